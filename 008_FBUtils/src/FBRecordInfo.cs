@@ -1,0 +1,410 @@
+using PrideVex;
+using BBLogLibraryCore;
+using FBEditorCore;
+using FBEditorWrappersAndHelpers;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
+using System.Windows.Media.Imaging;
+
+namespace FBUtils
+{
+    /// <summary>
+    /// Stored in the records list JSON. The JsonIgnore properties below are computed from stored
+    /// fields, so they are never written.
+    /// </summary>
+    [Serializable]
+    public class FBRecordInfo : ICloneable
+    {
+        /// <summary>
+        /// Titles longer than this are cut to their first 256 characters by the Title setter.
+        /// </summary>
+        private static int MaxTitleLength = 256;
+
+        private string _Title;
+
+        public DateTime CreationTime;
+        public DateTime LastAccessTime;
+        public string Id;
+        public string SequenceId;
+        public int TrimLength;
+        public string Path;
+        public double FPS;
+        public double Duration;
+        public double SelectionStart;
+        public double SelectionEnd;
+        public bool AspectRatioFromVideo;
+        public double AspectRatio;
+        public int Width;
+        public int Height;
+        public string ThumbId;
+        public string ProjectPath;
+        public bool New;
+        public bool LimitedSDMode;
+        public bool LimitedTimeMode;
+        public FBRecordStatus Status;
+        public HashSet<FBRecordSource> Sources;
+
+        public string Title
+        {
+            get { return _Title; }
+            set
+            {
+                if (value.Length > MaxTitleLength)
+                {
+                    _Title = value.Substring(0, MaxTitleLength);
+                }
+                else
+                {
+                    _Title = value;
+                }
+            }
+        }
+
+        /// <summary>
+        /// A record counts as edited as soon as it has a project path. The Copy and rename
+        /// operations then work on the project folder instead of Path.
+        /// </summary>
+        [Newtonsoft.Json.JsonIgnoreAttribute()]
+        public bool IsEdited
+        {
+            get { return !string.IsNullOrEmpty(ProjectPath); }
+        }
+
+        [Newtonsoft.Json.JsonIgnoreAttribute()]
+        public bool IsFB5Video
+        {
+            // Extension test ignores case, so ".FBR" and ".fbr" both match.
+            get { return System.IO.Path.GetExtension(Path).ToLower() == ".fbr"; }
+        }
+
+        [Newtonsoft.Json.JsonIgnoreAttribute()]
+        public bool IsAudioOnly
+        {
+            // Needs at least one audio source and no visual source. An empty Sources set gives
+            // false.
+            get { return (Sources.Contains(FBRecordSource.Microphone) || Sources.Contains(FBRecordSource.PCAudio) || Sources.Contains(FBRecordSource.ProjectAudio)) && !(Sources.Contains(FBRecordSource.Screen) || Sources.Contains(FBRecordSource.Webcam) || Sources.Contains(FBRecordSource.ProjectVideo) || Sources.Contains(FBRecordSource.ProjectVisual)); }
+        }
+
+        /// <summary>
+        /// Only this constructor stamps the current time. The parameterless one leaves both times
+        /// at MinValue.
+        /// </summary>
+        public FBRecordInfo(string path) : this()
+        {
+            Path = path;
+            DateTime now = DateTime.Now;
+            CreationTime = now;
+            LastAccessTime = CreationTime;
+        }
+
+        public FBRecordInfo()
+        {
+            Path = "";
+            Title = "";
+            Duration = 0;
+            SelectionStart = -1;
+            SelectionEnd = -1;
+            AspectRatioFromVideo = true;
+            AspectRatio = 0;
+            Id = Guid.NewGuid().ToString();
+            // A new record starts with SequenceId equal to its own Id.
+            SequenceId = Id;
+            TrimLength = 0;
+            ThumbId = "";
+            CreationTime = DateTime.MinValue;
+            LastAccessTime = DateTime.MinValue;
+            New = false;
+            LimitedSDMode = false;
+            LimitedTimeMode = false;
+            Sources = new HashSet<FBRecordSource>();
+        }
+
+        public string GetThumbPath()
+        {
+            return System.IO.Path.Combine(FBRecordsList.GetThumbsPath(), ThumbId + ".jpg");
+        }
+
+        /// <summary>
+        /// Tries the cache once and builds it only if the thumbnail file is missing. Returns null
+        /// when it still can't be produced, for example for audio-only records, which never get a
+        /// thumbnail.
+        /// </summary>
+        public string GetThumbImageSource()
+        {
+            if (File.Exists(GetThumbPath()))
+                return GetThumbPath();
+
+            CreateCache();
+
+            if (File.Exists(GetThumbPath()))
+                return GetThumbPath();
+
+            return null;
+        }
+
+        public void StopCacheGeneration()
+        {
+            BBLog.Info(MethodInfo.GetCurrentMethod(), "Enter");
+            // Takes the same lock as CreateCache, so it waits for a generation already holding the
+            // lock to finish before returning.
+            lock (this)
+            {
+                stopCacheGeneration = true;
+                BBLog.Info(MethodInfo.GetCurrentMethod(), "Exit");
+            }
+        }
+
+
+        /// <summary>
+        /// Volatile because CreateCache reads it outside the lock, possibly on another thread.
+        /// </summary>
+        private volatile bool stopCacheGeneration;
+
+        [Newtonsoft.Json.JsonIgnoreAttribute()]
+        internal bool ChangedAfterCacheUpdate;
+
+        /// <summary>
+        /// An existing thumbnail file counts as the cache being current. Audio-only records have no
+        /// thumbnail, so for them a non-zero Duration plays that role.
+        /// </summary>
+        public void CreateCache()
+        {
+            BBLog.Info(MethodInfo.GetCurrentMethod(), "Enter");
+
+            if (stopCacheGeneration)
+            {
+                BBLog.Info(MethodInfo.GetCurrentMethod(), "Exit, cache generation stopped");
+                return;
+            }
+
+            lock (this)
+            {
+                if (File.Exists(GetThumbPath()))
+                {
+                    BBLog.Info(MethodInfo.GetCurrentMethod(), "Exit, no need updating cache");
+                    return;
+                }
+
+                if (IsAudioOnly)
+                {
+                    if (Duration != 0)
+                    {
+                        BBLog.Info(MethodInfo.GetCurrentMethod(), "Exit, no need updating audio duration");
+                        return;
+                    }
+                }
+
+                if (File.Exists(Path))
+                {
+                    // A new ThumbId is taken before any work, so the new thumbnail never
+                    // overwrites a file under the old id. Thumbnails left under old ids are
+                    // deleted by FBRecordsList.UpdateCache on the next Load.
+                    ThumbId = Guid.NewGuid().ToString();
+
+                    if(System.IO.Path.GetExtension(Path).ToLower() == ".fbr")
+                    {
+                        BBLog.Info(MethodInfo.GetCurrentMethod(), "Process FBR file");
+
+                        using(TFBRImportHelper pFBRImportHelper = new TFBRImportHelper(Path, false))
+                        {
+                            if (pFBRImportHelper.CanUse())
+                            {
+                                Guid g = Guid.NewGuid();
+                                var tmp = BBUtils.GetTempFile(g.ToString() + ".bmp");
+
+                                if (pFBRImportHelper.FBRContainerCore.ExportFirstFrameAsBitmap(tmp))
+                                {
+                                    var ft = new BitmapImage();
+                                    using (FileStream f = File.OpenRead(tmp))
+                                    {
+                                        ft.BeginInit();
+                                        // OnLoad decodes the whole image before the stream is
+                                        // closed. This lets the temporary bitmap be deleted right
+                                        // after.
+                                        ft.CacheOption = BitmapCacheOption.OnLoad;
+                                        ft.StreamSource = f;
+                                        ft.EndInit();
+                                    }
+
+                                    UpdateThumbnailFromImage(ft);
+                                    BBUtils.TryDeleteFile(tmp);
+
+                                    // Tells FBRecordsList.HasChangedAfterCache that the record
+                                    // needs saving. FBRecordsList.Save clears the flag.
+                                    ChangedAfterCacheUpdate = true;
+                                }
+                                else
+                                    BBLog.Error(MethodInfo.GetCurrentMethod(), "ExportFirstFrameAsBitmap failed");
+                            }
+                            else
+                                BBLog.Error(MethodInfo.GetCurrentMethod(), "pFBRImportHelper.CanUse() returned false");
+
+                        }
+                    }
+                    else
+                    {
+                        BBLog.Info(MethodInfo.GetCurrentMethod(), "Process common media file");
+
+                        FBMediaFileInfo fbMediaFileInfo = new FBMediaFileInfo(Path);
+                        // Only the video branch writes a thumbnail. Audio gets just its duration.
+                        if (fbMediaFileInfo.Type == FBMediaFileType.Video)
+                        {
+                            Duration = fbMediaFileInfo.Duration;
+                            FPS = fbMediaFileInfo.FPS;
+                            Width = fbMediaFileInfo.Width;
+                            Height = fbMediaFileInfo.Height;
+
+                            fbMediaFileInfo.CreateThumbnail(GetThumbPath(), 640, 640);
+                            ChangedAfterCacheUpdate = true;
+                        }
+                        else if (fbMediaFileInfo.Type == FBMediaFileType.Audio)
+                        {
+                            Duration = fbMediaFileInfo.Duration;
+                            ChangedAfterCacheUpdate = true;
+                        }
+                        else
+                        {
+                            BBLog.Error(MethodInfo.GetCurrentMethod(), "Not a video or audio");
+                        }
+                    }
+                }
+
+                BBLog.Info(MethodInfo.GetCurrentMethod(), "Exit");
+            }
+        }
+
+        public bool UpdateThumbnailFromImage(BitmapSource bmp)
+        {
+            // A record with no ThumbId gets one here, and the change is flagged so the new id gets
+            // saved.
+            if (string.IsNullOrEmpty(ThumbId))
+            {
+                ThumbId = Guid.NewGuid().ToString();
+                ChangedAfterCacheUpdate = true;
+            }
+
+            return FBMediaFileInfo.CreateThumbnail(bmp, GetThumbPath(), 640, 640);
+        }
+
+        /// <summary>
+        /// Keeps the directory and extension of filePath. Example: "C:\R\clip.mp4" with "Demo"
+        /// gives "C:\R\Demo.mp4", or "Demo_1.mp4", "Demo_2.mp4"… if those exist. Renaming to the
+        /// current name gives "_1", because the file itself exists.
+        /// </summary>
+        public static string GetFilePathWithNewName(string filePath, string newName)
+        {
+            string name = BBUtils.GetSafeFileName(newName, false);
+
+            int iteration = 0;
+            string newPath;
+            do
+            {
+                if (iteration > 0)
+                {
+                    newPath = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(filePath), $"{name}_{iteration}{System.IO.Path.GetExtension(filePath)}");
+                }
+                else
+                {
+                    newPath = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(filePath), name + System.IO.Path.GetExtension(filePath));
+                }
+                iteration++;
+            }
+            while (File.Exists(newPath));
+
+            return newPath;
+        }
+
+        /// <summary>
+        /// The project sits in its own folder, and that folder is renamed beside it. Example:
+        /// "C:\R\Old\Old.x" with "Demo" gives "C:\R\Demo\Demo.x", or "C:\R\Demo_1\Demo.x" if
+        /// "C:\R\Demo" exists. The file part never gets the suffix.
+        /// </summary>
+        public static string GetProjectPathWithNewName(string filePath, string newName)
+        {
+            string name = BBUtils.GetSafeFileName(newName, false);
+            string projectDir = System.IO.Path.GetDirectoryName(filePath);
+
+            int iteration = 0;
+            string newDir;
+            do
+            {
+                if (iteration > 0)
+                {
+                    newDir = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(projectDir), $"{name}_{iteration}");
+                }
+                else
+                {
+                    newDir = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(projectDir), $"{name}");
+                }
+                iteration++;
+            }
+            while (Directory.Exists(newDir));
+
+            return System.IO.Path.Combine(newDir, name + System.IO.Path.GetExtension(filePath));
+        }
+
+        /// <summary>
+        /// Path changes only after File.Move succeeds. On any exception it is left as is and false
+        /// is returned.
+        /// </summary>
+        public bool RenameFile(string newName)
+        {
+            BBLog.Info(MethodInfo.GetCurrentMethod(), "Enter");
+
+            bool ret = false;
+            try
+            {
+                var newPath = GetFilePathWithNewName(Path, newName);
+                File.Move(Path, newPath);
+                Path = newPath;
+                ret = true;
+            }
+            catch (Exception e)
+            {
+                BBLog.ExceptionD(MethodInfo.GetCurrentMethod(), e);
+            }
+
+            BBLog.Info(MethodInfo.GetCurrentMethod(), "Exit with {0}", ret);
+
+            return ret;
+        }
+
+        public bool RenameProject(string newName)
+        {
+            BBLog.Info(MethodInfo.GetCurrentMethod(), "Enter");
+
+            bool ret = false;
+            try
+            {
+                var newPath = GetProjectPathWithNewName(ProjectPath, newName);
+
+                // The folder is moved first. The project file still has its old name, so it is
+                // looked up inside the moved folder and then renamed.
+                Directory.Move(System.IO.Path.GetDirectoryName(ProjectPath), System.IO.Path.GetDirectoryName(newPath));
+                File.Move(System.IO.Path.Combine(System.IO.Path.GetDirectoryName(newPath), System.IO.Path.GetFileName(ProjectPath)), newPath);
+
+                ProjectPath = newPath;
+
+                ret = true;
+            }
+            catch (Exception e)
+            {
+                BBLog.ExceptionD(MethodInfo.GetCurrentMethod(), e);
+            }
+
+            BBLog.Info(MethodInfo.GetCurrentMethod(), "Exit with {0}", ret);
+
+            return ret;
+        }
+
+        /// <summary>
+        /// Shallow copy: the clone shares the same Sources set with the original.
+        /// </summary>
+        public virtual object Clone()
+        {
+            return MemberwiseClone();
+        }
+    }
+}

@@ -1,0 +1,13 @@
+#if NETCOREAPP
+namespace FBCustomControlsNew
+#else
+namespace FBProEditorUI.Controls
+#endif
+{
+    public enum TransitionKind
+    {
+        FadeIn,
+        FadeOut,
+        CrossFade
+    }
+}

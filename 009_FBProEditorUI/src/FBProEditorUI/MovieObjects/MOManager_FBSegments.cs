@@ -1,0 +1,10 @@
+using BBLogLibraryCore;
+using FBEditorCore;
+using FBEditorWrappersAndHelpers;
+
+namespace FBProEditorUI.MovieObjects
+{
+	public partial class MOManager
+	{
+	}
+}

@@ -1,0 +1,18 @@
+namespace FBEditorControls.MovieObjects
+{
+    public class MOAudio : MOBase
+    {
+        protected override FBEditorCore.TFBMovieObjectType GetMOType()
+        {
+            return FBEditorCore.TFBMovieObjectType.MOTypeVideo;
+        }
+
+        /// <summary>
+        /// This is the name reported through TypeName for this object.
+        /// </summary>
+        protected override string GetTypeName()
+        {
+            return "Audio";
+        }
+    }
+}

@@ -1,0 +1,30 @@
+using System;
+
+namespace FBEditorControls
+{
+    public enum FBexDialogEventKind
+    {
+        None,
+        Show,
+        Ok,
+        Apply,
+        Cancel,
+        Hide,
+        Close,
+
+        CustomEvent
+    }
+
+    /// <summary>
+    /// Задача выполняемая в WPF фоне с ожиданием выполнения
+    /// </summary>
+    public class CommandItem
+    {
+        /// <summary>
+        /// Work to run; the bool result reports success.
+        /// </summary>
+        public Func<bool> Func;
+
+        public bool DoProgress;
+	 }
+}

@@ -1,0 +1,34 @@
+using System.Reflection;
+
+using FBTypes;
+using BBLogLibraryCore;
+using FBEditorCore;
+
+
+namespace FBEditorWrappersAndHelpers
+{
+    /// <summary>
+    /// A audio segment element
+    /// </summary>
+    public class TAudioSegment : TSegment
+    {
+
+        /// <param name="pSegmentsManager">Segments manager</param>
+        /// <param name="iID">Segment ID</param>
+        /// <param name="iBaseMovieObjectId">Base media MOVIE object id</param>
+        /// <param name="iCurrentMovieObjectId">Current media MOVIE object id</param>
+        public TAudioSegment(TSegmentsManager pSegmentsManager, int iID, int iBaseMovieObjectId, int iCurrentMovieObjectId) :
+            base(pSegmentsManager, iID, iBaseMovieObjectId, iCurrentMovieObjectId)
+        {
+            // Only logs entry and exit; all state is set up by the TSegment base.
+            using (new AutoLog(MethodBase.GetCurrentMethod()))
+            {
+                
+            }
+        }
+
+    }
+
+
+
+}

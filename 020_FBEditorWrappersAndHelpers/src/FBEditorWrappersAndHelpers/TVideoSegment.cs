@@ -1,0 +1,21 @@
+using BBLogLibraryCore;
+
+using System.Reflection;
+
+namespace FBEditorWrappersAndHelpers
+{
+    /// <summary>
+    /// Video segment type; all state and behaviour come from TSegment, and the constructor only
+    /// adds entry/exit logging.
+    /// </summary>
+    public class TVideoSegment : TSegment
+    {
+        public TVideoSegment(TSegmentsManager pSegmentsManager, int iID, int iBaseMovieObjectId, int iCurrentMovieObjectId)
+            : base(pSegmentsManager, iID, iBaseMovieObjectId, iCurrentMovieObjectId)
+        {
+            using (new AutoLog(MethodInfo.GetCurrentMethod()))
+            {
+            }
+        }
+    }
+}
