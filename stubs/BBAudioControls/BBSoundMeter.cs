@@ -30,7 +30,7 @@ namespace BBAudioControls
             set
             {
                 device = value;
-                AudioInfo = value == null ? null : new BBAudioInfo { Type = value.Type };
+                AudioInfo = value == null ? null : new BBAudioInfo();
             }
         }
 

@@ -45,8 +45,6 @@ namespace BBAudioCore
     /// <summary>Volume level (0..1) of one device; OnLevel is raised when the device changes it, which no stand-in device does.</summary>
     public class BBAudioInfo
     {
-        public BBAudioInfoType Type { get; set; }
-
         public double Level { get; set; } = 1.0;
 
         public event EventHandler<BBAudioLevelEventArgs> OnLevel;
