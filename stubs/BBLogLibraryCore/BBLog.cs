@@ -136,7 +136,7 @@ namespace BBLogLibraryCore
 
         static string ExceptionText(Exception ex)
         {
-            return ex == null ? "Exception: null" : "Exception: " + ex.GetType().FullName + ": " + ex.Message + Environment.NewLine + ex.StackTrace
+            return ex == null ? "Exception: null" : "Exception: " + ex.GetType().FullName + ": " + ex.Message + (ex.StackTrace != null ? Environment.NewLine + ex.StackTrace : "")
                 + (ex.InnerException != null ? Environment.NewLine + "Inner " + ExceptionText(ex.InnerException) : "");
         }
 
@@ -261,7 +261,7 @@ namespace BBLogLibraryCore
                 return;
             registered = true;
             Process p = Process.GetCurrentProcess();
-            try { File.WriteAllText(Path.Combine(ClientsFolder, p.Id + ".txt"), p.ProcessName); } catch { }
+            try { File.WriteAllText(Path.Combine(ClientsFolder, p.Id + ".txt"), p.StartTime.ToUniversalTime().Ticks.ToString()); } catch { }
             AppDomain.CurrentDomain.ProcessExit += (s, e) => Unregister();
         }
 
@@ -294,17 +294,18 @@ namespace BBLogLibraryCore
             try
             {
                 string[] lines = File.ReadAllLines(ServerFile);
-                return IsAlive(int.Parse(lines[1]), null) ? lines : null;
+                return IsAlive(int.Parse(lines[1]), 0) ? lines : null;
             }
             catch { return null; }
         }
 
-        static bool IsAlive(int pid, string name)
+        /// <summary>Whether a process runs; a known start time (UTC ticks) tells it from a later one with the same id.</summary>
+        static bool IsAlive(int pid, long startTicks)
         {
             try
             {
                 Process p = Process.GetProcessById(pid);
-                return !p.HasExited && (name == null || p.ProcessName == name);
+                return !p.HasExited && (startTicks == 0 || Math.Abs(p.StartTime.ToUniversalTime().Ticks - startTicks) < TimeSpan.TicksPerSecond);
             }
             catch { return false; }
         }
@@ -357,7 +358,7 @@ namespace BBLogLibraryCore
                     sessionPath = NewSession(logPath);
                 }
             }
-            TrimSessions(logPath, maxBytes);
+            try { TrimSessions(logPath, maxBytes); } catch { }
             listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             File.WriteAllLines(ServerFile, new[] { ((IPEndPoint)listener.LocalEndpoint).Port.ToString(), Process.GetCurrentProcess().Id.ToString(), sessionPath });
@@ -439,9 +440,9 @@ namespace BBLogLibraryCore
             foreach (string file in Directory.GetFiles(ClientsFolder, "*.txt"))
             {
                 int pid;
-                string name = null;
-                try { name = File.ReadAllText(file).Trim(); } catch { }
-                if (int.TryParse(Path.GetFileNameWithoutExtension(file), out pid) && IsAlive(pid, name))
+                long start = 0;
+                try { long.TryParse(File.ReadAllText(file).Trim(), out start); } catch { }
+                if (int.TryParse(Path.GetFileNameWithoutExtension(file), out pid) && IsAlive(pid, start))
                     count++;
                 else
                     try { File.Delete(file); } catch { }
