@@ -162,10 +162,10 @@ namespace FBRecorderWPFTest
             timerLogMemoryStatus.Start();
 
 
-            cbWebCamFlipMode.Items.Add(TFBFlipTypesCore.FBFlipTypes_None);
-            cbWebCamFlipMode.Items.Add(TFBFlipTypesCore.FBFlipTypes_Vertical);
-            cbWebCamFlipMode.Items.Add(TFBFlipTypesCore.FBFlipTypes_Horizontal);
-            cbWebCamFlipMode.Items.Add(TFBFlipTypesCore.FBFlipTypes_BothVertAndHorz);
+            cbWebCamFlipMode.Items.Add(TFBFlipTypesCore.None);
+            cbWebCamFlipMode.Items.Add(TFBFlipTypesCore.Vertical);
+            cbWebCamFlipMode.Items.Add(TFBFlipTypesCore.Horizontal);
+            cbWebCamFlipMode.Items.Add(TFBFlipTypesCore.Both);
             cbWebCamFlipMode.SelectedIndex = 0;
 
             cbNNProvider.Items.Add(TFBProviderTypeCore.FBProviderType_Onnx);
@@ -190,11 +190,11 @@ namespace FBRecorderWPFTest
             cbEachNFrame.SelectedIndex = 0;
 
 
-            cbBackgroundType.Items.Add(TFBBackgroundTypesCore.FBBackgroundTypes_Plain);
-            cbBackgroundType.Items.Add(TFBBackgroundTypesCore.FBBackgroundTypes_Image);
-            cbBackgroundType.Items.Add(TFBBackgroundTypesCore.FBBackgroundTypes_Blur);
+            cbBackgroundType.Items.Add(TFBBackgroundTypesCore.FBRemoveBackgroundColor);
+            cbBackgroundType.Items.Add(TFBBackgroundTypesCore.FBRemoveBackgroundImage);
+            cbBackgroundType.Items.Add(TFBBackgroundTypesCore.FBRemoveBackgroundBlur);
             cbBackgroundType.Items.Add(TFBBackgroundTypesCore.FBBackgroundTypes_BlurMask);
-            cbBackgroundType.Items.Add(TFBBackgroundTypesCore.FBBackgroundTypes_Mask);
+            cbBackgroundType.Items.Add(TFBBackgroundTypesCore.foreground_mask_core);
             cbBackgroundType.SelectedIndex = 0;
 
 
@@ -236,9 +236,9 @@ namespace FBRecorderWPFTest
             cbThreshold.Items.Add((double)0.9);
             cbThreshold.SelectedIndex = 0;
 
-            cbBlurEffect.Items.Add(TBackgroundBlurEffectCore.GaussianBlur);
-            cbBlurEffect.Items.Add(TBackgroundBlurEffectCore.BoxBlur);
-            cbBlurEffect.Items.Add(TBackgroundBlurEffectCore.StackBlur);
+            cbBlurEffect.Items.Add(TFBBackgroundBlurEffectCore.GaussianBlur);
+            cbBlurEffect.Items.Add(TFBBackgroundBlurEffectCore.BoxBlur);
+            cbBlurEffect.Items.Add(TFBBackgroundBlurEffectCore.StackBlur);
             cbBlurEffect.SelectedIndex = 0;
 
             cbBoxBlurKernelSize.Items.Add(3);
@@ -273,10 +273,10 @@ namespace FBRecorderWPFTest
             cbFaceFollowingModel.Items.Add(TFBNNModelNameIDCore.Onnx320);
             cbFaceFollowingModel.SelectedIndex = 0;
 
-            cbRecordMouseCursorForm.Items.Add(TRecordMouseCursorFormCore.RecordNothing);
+            cbRecordMouseCursorForm.Items.Add(TRecordMouseCursorFormCore.RecordMouseCursorForm_Disable_DontCaptureCore);
             cbRecordMouseCursorForm.Items.Add(TRecordMouseCursorFormCore.RecordHighQualityCursor);
             cbRecordMouseCursorForm.Items.Add(TRecordMouseCursorFormCore.RecordSimpleCursorIfCursorIsNotBlendedWithScreen);
-            cbRecordMouseCursorForm.Items.Add(TRecordMouseCursorFormCore.RecordSimpleCursor);
+            cbRecordMouseCursorForm.Items.Add(TRecordMouseCursorFormCore.RecordMouseCursorForm_ImageDrawOnFrameCore);
             cbRecordMouseCursorForm.SelectedItem = TRecordMouseCursorFormCore.RecordHighQualityCursor;
 
 
@@ -735,7 +735,7 @@ namespace FBRecorderWPFTest
 
             if (cbTrackPerVideoCaptureDevice.IsChecked == true)
             {
-                if ((TFBFlipTypesCore)cbWebCamFlipMode.SelectedItem != TFBFlipTypesCore.FBFlipTypes_None)
+                if ((TFBFlipTypesCore)cbWebCamFlipMode.SelectedItem != TFBFlipTypesCore.None)
                 {
                     foreach (var VideoCaptureDevice in FBRecorderSettingsCore.listVideoCaptureDevices)
                     {
@@ -767,8 +767,8 @@ namespace FBRecorderWPFTest
 
             if (cbHighlightMouseClicks.IsChecked == true)
             {
-                FBRecorderSettingsCore.pMouseCursorCaptureParametersCore.dictMouseClickHighlightImagesIds[TMouseInputTypesCore.FBMouseInputType_LeftButtonDown] = listMouseLeftClickHighlightImagesIds;
-                FBRecorderSettingsCore.pMouseCursorCaptureParametersCore.dictMouseClickHighlightImagesIds[TMouseInputTypesCore.FBMouseInputType_RightButtonDown] = listMouseRightClickHighlightImagesIds;
+                FBRecorderSettingsCore.pMouseCursorCaptureParametersCore.dictMouseClickHighlightImagesIds[TMouseInputTypesCore.MouseInputType_LButtonDownCore] = listMouseLeftClickHighlightImagesIds;
+                FBRecorderSettingsCore.pMouseCursorCaptureParametersCore.dictMouseClickHighlightImagesIds[TMouseInputTypesCore.MouseInputType_RButtonDownCore] = listMouseRightClickHighlightImagesIds;
                 FBRecorderSettingsCore.pMouseCursorCaptureParametersCore.i32MouseClickHighlightImageDelayMs = 200;
             }
             else

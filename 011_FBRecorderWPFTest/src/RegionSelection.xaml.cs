@@ -1,6 +1,5 @@
 using PrideVex;
 using BBLogLibraryCore;
-using FBRecorderCore.Logic;
 using System;
 using System.ComponentModel;
 using System.Drawing;

@@ -60,20 +60,20 @@ namespace FBRecorderWPFTest
 
             this.pChangeBackground = pChangeBackground;
 
-            cbBackgroundType.Items.Add(TFBBackgroundTypesCore.FBBT_Black);
+            cbBackgroundType.Items.Add(TFBBackgroundTypesCore.FBRemoveBackgroundColor);
             cbBackgroundType.Items.Add(TFBBackgroundTypesCore.FBBT_White);
             cbBackgroundType.Items.Add(TFBBackgroundTypesCore.FBBT_GreenScreen);
-            cbBackgroundType.Items.Add(TFBBackgroundTypesCore.FBBT_ShowImage);
-            cbBackgroundType.Items.Add(TFBBackgroundTypesCore.FBBT_BlackTransparent);
+            cbBackgroundType.Items.Add(TFBBackgroundTypesCore.FBRemoveBackgroundImage);
+            cbBackgroundType.Items.Add(TFBBackgroundTypesCore.FBRemoveBackgroundTransparency);
             // This raises SelectionChanged, so the preview also receives the starting background,
             // not only later choices.
             cbBackgroundType.SelectedItem = FBBackgroundTypesCore;
             
 
-            cbFlipType.Items.Add(TFBFlipTypesCore.FBFT_None);
-            cbFlipType.Items.Add(TFBFlipTypesCore.FBFT_FlipUpDown);
-            cbFlipType.Items.Add(TFBFlipTypesCore.FBFT_FlipLeftRight);
-            cbFlipType.Items.Add(TFBFlipTypesCore.FBFT_FlipBoth);
+            cbFlipType.Items.Add(TFBFlipTypesCore.None);
+            cbFlipType.Items.Add(TFBFlipTypesCore.Vertical);
+            cbFlipType.Items.Add(TFBFlipTypesCore.Horizontal);
+            cbFlipType.Items.Add(TFBFlipTypesCore.Both);
             // As with the background, this pushes the starting flip type to the preview.
             cbFlipType.SelectedItem = FBFlipTypesCore;
         }

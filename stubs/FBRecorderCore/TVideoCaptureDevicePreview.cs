@@ -2,6 +2,7 @@
 // a started preview hands its WPF player one blank frame of the device's format size.
 using System;
 using System.Runtime.InteropServices;
+using System.Threading.Tasks;
 using FBTypesCore;
 
 namespace FBRecorderCore
@@ -105,12 +106,18 @@ namespace FBRecorderCore
             return TVideoPacketManaged.CopyBlank(pVideoPacket, pBuffer, iStride, iWidth, iHeight);
         }
 
+        /// <summary>Hands the player one blank frame shortly after it is attached, from another thread as a capture would.</summary>
         private void SendBlankFrame()
         {
-            if (bStarted && pWPFPlayerWindowCallback != null)
-                pWPFPlayerWindowCallback(new TVideoPacketManaged(
-                    pDevice.pFBVideoCaptureDeviceDescriptionCore.FormatWidth(pDevice.i32StreamIndex, pDevice.i32FormatIndex),
-                    pDevice.pFBVideoCaptureDeviceDescriptionCore.FormatHeight(pDevice.i32StreamIndex, pDevice.i32FormatIndex)));
+            var pCallback = pWPFPlayerWindowCallback;
+            if (bStarted && pCallback != null)
+                Task.Delay(100).ContinueWith(t =>
+                {
+                    if (bStarted && pWPFPlayerWindowCallback == pCallback)
+                        pCallback(new TVideoPacketManaged(
+                            pDevice.pFBVideoCaptureDeviceDescriptionCore.FormatWidth(pDevice.i32StreamIndex, pDevice.i32FormatIndex),
+                            pDevice.pFBVideoCaptureDeviceDescriptionCore.FormatHeight(pDevice.i32StreamIndex, pDevice.i32FormatIndex)));
+                });
         }
     }
 }
