@@ -2,7 +2,6 @@ using System;
 using System.Reflection;
 using System.Windows;
 
-using FBTypes;
 using FBTypesCore;
 using FBv5UtilitiesCore;
 using BBLogLibraryCore;
@@ -20,6 +19,9 @@ namespace FBEditorWrappersAndHelpers
         /// The method information.
         /// </summary>
         private MethodBase pMethodBase;
+
+        /// <summary>Logs against the calling method.</summary>
+        public AutoLog() : this(new System.Diagnostics.StackFrame(1).GetMethod()) { }
 
         /// <param name="pMethodBase">The method information</param>
         public AutoLog(MethodBase pMethodBase)

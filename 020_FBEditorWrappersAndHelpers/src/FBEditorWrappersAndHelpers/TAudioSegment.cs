@@ -1,6 +1,5 @@
 using System.Reflection;
 
-using FBTypes;
 using BBLogLibraryCore;
 using FBEditorCore;
 

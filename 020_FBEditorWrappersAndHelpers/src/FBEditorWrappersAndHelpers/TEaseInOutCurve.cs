@@ -4,7 +4,6 @@ using System.Linq;
 using System.Reflection;
 using System.Windows;
 
-using FBTypes;
 using FBTypesCore;
 using FBv5UtilitiesCore;
 using FBEditorCore;
@@ -80,7 +79,7 @@ namespace FBEditorWrappersAndHelpers
         /// <param name="CurveType">TCurveType : cubic</param>
         /// <param name="iPointsCount">The number of points to divide the curve</param>
         /// <param name="bInverse">Inverse the results values</param>
-        public static Tuple<double, double>[] GetCurve(TCurveType CurveType, int iPointsCount, bool bInverse  )
+        public static Tuple<double, double>[] GetCurve(TCurveType CurveType, int iPointsCount, bool bInverse = false )
         {
             using (new AutoLog(MethodBase.GetCurrentMethod()))
             {

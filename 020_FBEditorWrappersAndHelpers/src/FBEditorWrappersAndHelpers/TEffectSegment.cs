@@ -1,7 +1,6 @@
 using System.Reflection;
 
 using FBTypesCore;
-using FBTypes;
 using FBv5UtilitiesCore;
 using FBEditorCore;
 using BBLogLibraryCore;

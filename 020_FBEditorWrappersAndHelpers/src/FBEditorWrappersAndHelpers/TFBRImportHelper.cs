@@ -772,7 +772,7 @@ namespace FBEditorWrappersAndHelpers
                                     pEffectParams.FadeInAudioSamplesLength = iLengthLeftSamples;
                                     pEffectParams.FadeOutAudioSamplesLength = iLengthRightSamples;
 
-                                    pEffectParams.TransitionVideoEffectKind = TFBTransitionVideoEffectKindCore.ThroughColorAlpha;
+                                    pEffectParams.TransitionVideoEffectKind = TFBTransitionVideoEffectKindCore.FBTransitionVideoEffectKindFadeColorSysColorCore;
 
                                     switch (pTransitionCore.TransitionType)
                                     {

@@ -33,6 +33,7 @@ namespace FBEditorWrappersAndHelpers
             // thread until OK is pressed.
             MessageBoxMethod( IntPtr.Zero, message + "\n" + sEntry, "Error", MB_ICONERROR | MB_TASKMODAL | MB_TOPMOST );
         }
+        public TNotImplementedException( string message ) : this( new System.Diagnostics.StackFrame( 1 ).GetMethod(), message ) { }
         public TNotImplementedException( MethodBase pMethodBase, string message ) : base( message ) {
             BBLogLibraryCore.BBLog.Error( pMethodBase, message );
             DisplayMessage( pMethodBase, message );

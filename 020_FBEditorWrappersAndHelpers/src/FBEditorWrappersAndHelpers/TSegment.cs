@@ -69,22 +69,20 @@ namespace FBEditorWrappersAndHelpers
 			switch(pMovieObject.Type)
 			{
                 // the improtant part, how to find out the segment type
-                case TFBMovieObjectType.FBMOVIEOBJECTTYPE_VIDEO:
+                case TFBMovieObjectType.Video:
 					return TSegment.TSegmentType.Video;
-				case TFBMovieObjectType.FBMOVIEOBJECTTYPE_IMAGE:
-				case TFBMovieObjectType.FBMOVIEOBJECTTYPE_IMAGE_BMP:
+				case TFBMovieObjectType.Image:
+				case TFBMovieObjectType.BitmapImage:
 					return TSegment.TSegmentType.Image;
-				case TFBMovieObjectType.FBMOVIEOBJECTTYPE_WAV:
+				case TFBMovieObjectType.Audio:
 					return TSegment.TSegmentType.Audio;
-				case TFBMovieObjectType.FBMOVIEOBJECTTYPE_FBMOUSEPOINTER:
+				case TFBMovieObjectType.Cursor:
 					return TSegment.TSegmentType.FBMousePointer;
-				case TFBMovieObjectType.FBMOVIEOBJECTTYPE_BASE_VIDEO_EFFECT_BEGIN:
-				case TFBMovieObjectType.FBMOVIEOBJECTTYPE_BASE_AUDIO_EFFECT_BEGIN:
-				case TFBMovieObjectType.FBMOVIEOBJECTTYPE_EFFECTOBJECT_VIDEO:
-				case TFBMovieObjectType.FBMOVIEOBJECTTYPE_EFFECTOBJECT_AUDIO:
-                case TFBMovieObjectType.FBMOVIEOBJECTTYPE_SMARTBLUROBJECT:
+				case TFBMovieObjectType.VideoEffect:
+				case TFBMovieObjectType.AudioEffect:
+                case TFBMovieObjectType.Blur:
 					return TSegment.TSegmentType.Effect;
-                case TFBMovieObjectType.FBMOVIEOBJECTTYPE_SUBTITLES:
+                case TFBMovieObjectType.Subtitle:
                     return TSegment.TSegmentType.Subtitles;
                 default:
 					return TSegment.TSegmentType.Unknown;

@@ -458,7 +458,7 @@ namespace MouseUtilities
             double distance,
             MouseTrajectorySettings settings)
         {
-            if (settings.SpeedAlgorithm == MouseTrajectorySpeedAlgorithm.Normal)
+            if (settings.SpeedAlgorithm == MouseTrajectorySpeedAlgorithm.FixedSpeed)
                 return settings.NormalSpeed;
 
             // 500 px is the distance at multiplier 1. Example: 1000 px with NormalSpeed 900 gives
@@ -665,7 +665,7 @@ namespace MouseUtilities
 
             double clampedElapsed = Clamp(elapsedSeconds, 0, durationSeconds);
 
-            if (settings.EasingMode == MouseTrajectoryEasingMode.Power)
+            if (settings.EasingMode == MouseTrajectoryEasingMode.FullDuration)
             {
                 double linearProgress = clampedElapsed / durationSeconds;
                 return EaseInOut(linearProgress, settings.EasingPower);
