@@ -121,6 +121,13 @@ namespace FBEditorCore
         public uint TextColorBGRA;
         public uint BoxColorBGRA;
         public int Padding;
+        public int BoxWidthPercents_1_100;
+        public int BoxHeightPercents_1_100;
+        public int FontSizeInPixels;
+        public int CornersRadius;
+        public int ProjectPaddingPercentsX_1_100;
+        public int ProjectPaddingPercentsY_1_100;
+        public bool Bold;
         public TTextAlignmentCore TextAlignment;
         public TLocationCore Location;
     }

@@ -20,6 +20,9 @@ namespace FBv5UtilitiesCore
         public long i64StartSampleIndex;
         public long i64StartTimestampIncludingMs;
         public long i64EndTimestampIncludingMs;
+        public long i64PosInFile;
+        public long i64SizeInFile;
+        public int i32Volume;
     }
 
     public class TVideoTrackCore

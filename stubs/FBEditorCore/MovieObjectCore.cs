@@ -11,7 +11,7 @@ using System.Windows.Media.Imaging;
 
 namespace FBEditorCore
 {
-    public class TFBMovieObjectCore
+    public partial class TFBMovieObjectCore
     {
         internal TFBSceneCore Scene;
         internal List<TFBMovieObjectSegment> SegmentsList = new List<TFBMovieObjectSegment>();
@@ -125,7 +125,7 @@ namespace FBEditorCore
         }
 
         /// <summary>Splits at both ends of the range and returns the segments inside it.</summary>
-        List<TFBMovieObjectSegment> RangeSegments(long from, long length)
+        internal List<TFBMovieObjectSegment> RangeSegments(long from, long length)
         {
             Split(from, false);
             Split(from + length, false);
@@ -347,7 +347,7 @@ namespace FBEditorCore
             using (FileStream fs = File.Create(sThumbnailsFilename)) encoder.Save(fs);
             File.WriteAllText(sThumbnailsIndexFilename, i64StartSceneAudioSample + " " + new FileInfo(sThumbnailsFilename).Length);
             SetThumbnailsFiles(sThumbnailsFilename, sThumbnailsIndexFilename);
-            pThumbnailProgressorEvent?.Invoke(1, 1);
+            pThumbnailProgressorEvent?.Invoke(1, 1, i64StartSceneAudioSample, 0, (int)new FileInfo(sThumbnailsFilename).Length);
             return true;
         }
 

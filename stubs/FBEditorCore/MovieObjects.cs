@@ -162,7 +162,7 @@ namespace FBEditorCore
         {
             long mediaLength = Owner.MediaLength > 0 ? Owner.MediaLength : Length;
             long start = MediaStart, length = mediaLength;
-            if (bApplySpeedRatio)
+            if (bApplySpeedRatio && SpeedRatio.Item1 != 0)
             {
                 start = start * SpeedRatio.Item2 / SpeedRatio.Item1;
                 length = length * SpeedRatio.Item2 / SpeedRatio.Item1;
@@ -170,6 +170,12 @@ namespace FBEditorCore
             i64StartOfSourceMediaOnTheSceneInSceneAudioSamples = From - start;
             i64LengthOfSourceMediaOnTheSceneInSceneAudioSamples = length;
             return true;
+        }
+
+        public bool GetMediaLimits(out long i64StartOfSourceMediaOnTheSceneInSceneAudioSamples, out long i64LengthOfSourceMediaOnTheSceneInSceneAudioSamples)
+        {
+            i64StartOfSourceMediaOnTheSceneInSceneAudioSamples = i64LengthOfSourceMediaOnTheSceneInSceneAudioSamples = 0;
+            return GetMediaLimits(ref i64StartOfSourceMediaOnTheSceneInSceneAudioSamples, ref i64LengthOfSourceMediaOnTheSceneInSceneAudioSamples, true);
         }
 
         public virtual void CopyVisualProperties(TFBMovieObjectSegment pFrom)
@@ -221,6 +227,7 @@ namespace FBEditorCore
         public virtual int Count { get { return list.Count; } }
         public virtual TFBMovieObjectSegment this[int index] { get { return list[index]; } }
         public virtual TFBMovieObjectSegment GetById(int iId) { return list.FirstOrDefault(s => s.Id == iId); }
+        public virtual int GetIndexById(int iId) { return list.FindIndex(s => s.Id == iId); }
         public virtual IEnumerator<TFBMovieObjectSegment> GetEnumerator() { return list.GetEnumerator(); }
         IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
     }

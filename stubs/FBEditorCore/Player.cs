@@ -15,7 +15,7 @@ using FBTypesCore;
 
 namespace FBEditorCore
 {
-    public delegate bool TThumbnailProgressorEvent(long i64Current, long i64Total);
+    public delegate bool TThumbnailProgressorEvent(long i64Current, long i64Total, long i64ThumbnailTimestampSceneAudioSample, long i64ThumbnailPosition, int i32ThumbnailSize);
     public delegate bool TAudioPlayerProgressorEvent(long i64Current, long i64Total);
     public delegate void TNewFrameReady(TVideoPacketManaged pVideoPacket);
     public delegate void TFrameDisplayedEvent(long i64AudioSampleIndex);
@@ -185,7 +185,7 @@ namespace FBEditorCore
         public long CurrentAudioSample { get; private set; }
         public bool IsPlaying { get { return timer != null; } }
         public double MasterVolume { get; set; } = 1.0;
-        public double PlaySpeedFactor { get; set; } = 1.0;
+        public Tuple<long, long> PlaySpeedFactor { get; set; } = new Tuple<long, long>(1, 1);
         public bool CanUse() { return scene != null; }
         public bool MustBeRecreated() { return false; }
         public void Dispose() { Stop(); }
@@ -203,7 +203,7 @@ namespace FBEditorCore
 
         void Tick()
         {
-            long pos = playFrom + (long)((DateTime.UtcNow - playStart).TotalSeconds * PlaySpeedFactor * scene.AudioSampleRate);
+            long pos = playFrom + (long)((DateTime.UtcNow - playStart).TotalSeconds * PlaySpeedFactor.Item1 / PlaySpeedFactor.Item2 * scene.AudioSampleRate);
             bool end = pos >= scene.AudioSamplesNumber;
             CurrentAudioSample = Math.Min(pos, Math.Max(0, scene.AudioSamplesNumber));
             Present();
@@ -231,11 +231,12 @@ namespace FBEditorCore
 
         public bool Refresh() { Present(); return true; }
 
-        public bool RefreshWithContext(TVideoRefreshContextCore pVideoRefreshContextCore, bool bDisableRedraw = false)
+        public TVideoRefreshContextCore RefreshWithContext(TVideoRefreshContextCore pVideoRefreshContextCore, bool bDisableRedraw = false)
         {
-            if (pVideoRefreshContextCore != null) pVideoRefreshContextCore.Scene = scene;
+            if (pVideoRefreshContextCore == null) pVideoRefreshContextCore = new TVideoRefreshContextCore();
+            pVideoRefreshContextCore.Scene = scene;
             if (!bDisableRedraw) Present();
-            return true;
+            return pVideoRefreshContextCore;
         }
 
         public bool UpdateScene() { Present(); return true; }

@@ -15,7 +15,7 @@ namespace FBEditorCore
 {
     public delegate bool TProgressorEvent(long i64Current, long i64Total);
 
-    public class TFBSceneCore : IDisposable
+    public partial class TFBSceneCore : IDisposable
     {
         internal readonly List<TFBMovieObjectCore> Objects = new List<TFBMovieObjectCore>();
         int lastObjectId, lastSegmentId;
@@ -464,7 +464,7 @@ namespace FBEditorCore
         public int Width { get; private set; }
         public int Height { get; private set; }
         public Tuple<long, long> FPS { get; set; }
-        public int AudioSampleRate { get; }
+        public int AudioSampleRate { get; set; }
         public long AudioSamplesNumber { get; internal set; }
         public TFBSceneCore TopScene { get; }
 

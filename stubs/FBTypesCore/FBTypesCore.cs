@@ -25,10 +25,10 @@ namespace FBTypesCore
         public string sName;
         public bool bHardware;
         public TFBVideoEncoderTypeCore FBVideoEncoderType;
-        public bool IsH264 { get { return sName.Contains("264"); } }
-        public bool IsH265 { get { return sName.Contains("265") || sName.Contains("hevc"); } }
-        public bool IsVP8 { get { return sName.Contains("vp8"); } }
-        public bool IsVP9 { get { return sName.Contains("vp9"); } }
+        public bool IsH264() { return sName.Contains("264"); }
+        public bool IsH265() { return sName.Contains("265") || sName.Contains("hevc"); }
+        public bool IsVP8() { return sName.Contains("vp8"); }
+        public bool IsVP9() { return sName.Contains("vp9"); }
         public override string ToString() { return sName; }
     }
 
