@@ -6,7 +6,7 @@ using System.Reflection;
 namespace FBEditorCore
 {
     public enum TVideoEffectTypeCore { Blur, veZoomPan, vetMousePointerZoom, Transition }
-    public enum TAudioEffectTypeCore { atNone, atFadeEffect }
+    public enum TAudioEffectTypeCore { atNone, atFade }
     public enum TAudioEffectDirectionCore { aedIn, aedFadeOut, aedBothisCore }
     public enum TFadeAudioEffectKindCore { TFadeInAudio, TFadeOutAudio }
     public enum TFadeEffectKindCore { feFadeFromColor, feFadeToColor }
@@ -47,6 +47,7 @@ namespace FBEditorCore
     public class TAudioEffectParametersCore : TEffectParametersCore
     {
         public TAudioEffectTypeCore AudioEffectType;
+        public TAudioEffectDirectionCore AudioEffectDirection;
     }
 
     public class TBlurEffectParametersCore : TVideoEffectParametersCore
@@ -102,13 +103,12 @@ namespace FBEditorCore
         public bool InvertFadeOutTransitionVideo;
         public TPushTransitionDirectionCore PushTransitionDirection;
         public string TransitionVideo;
-        public bool UseDestinationA;
+        public bool UseDestinationAspectRatioForVideoTransition;
     }
 
     public class TAudioFadeEffectParametersCore : TAudioEffectParametersCore
     {
-        public TAudioFadeEffectParametersCore() { AudioEffectType = TAudioEffectTypeCore.atFadeEffect; }
-        public TAudioEffectDirectionCore AudioEffectDirection;
+        public TAudioFadeEffectParametersCore() { AudioEffectType = TAudioEffectTypeCore.atFade; }
         public double FadeInSecs;
         public double FadeOutSecs;
         public bool InverseFade;
@@ -170,5 +170,7 @@ namespace FBEditorCore
         public double TauDragSecs;
         public double DragTimeoutSecs;
         public bool LimitTrajectory;
+        public bool EstimateTauIdleFromMousePointerFPS;
+        public double TauNumerator;
     }
 }

@@ -43,6 +43,7 @@ namespace FBMediaInfoCore
 
     public class TVideoCaptureTrackMetadataCore
     {
+        public int TrackIndex;
         public long TimestampMs;
         public TVideoCaptureShapeCore Shape;
         public double Left, Top, Width, Height, Radius;
@@ -58,6 +59,7 @@ namespace FBMediaInfoCore
         public bool EditorHighlightMouseCursor, EditorShowMouseCursorClicks;
         public uint EditorHighlightMouseCursorColor, EditorShowMouseCursorClicksColor;
         public TVideoCaptureTrackMetadataCore[] VideoCaptureTrackMetadataCore = new TVideoCaptureTrackMetadataCore[0];
+        public bool[] CustomBool = new bool[0];
         public bool GetCustomMovieDataBool(int i32Index, ref bool bValue) { return false; }
     }
 

@@ -75,12 +75,12 @@ namespace FBEditorCore
         public virtual TFBVideoObjectTypeCore VideoObjectType { get { return VideoType; } }
         public virtual int SourceWidth { get { return Width; } }
         public virtual int SourceHeight { get { return Height; } }
-        public virtual bool IsMousePointer { get { return ObjectType == TFBMovieObjectType.Cursor; } }
+        public virtual bool IsMousePointer { get { return ObjectType == TFBMovieObjectType.CursorOverlay; } }
         public virtual bool IsScreenVideo { get { return ObjectType == TFBMovieObjectType.Video && VideoType == TFBVideoObjectTypeCore.VideoTrack; } }
         public virtual string[] FilenamesRelative { get { return Files.ToArray(); } }
 
         /// <summary>Ids of the scene's mouse-pointer objects that can go with this video.</summary>
-        public virtual int[] MousePointerObjectIds { get { return Scene.Objects.Where(o => o.ObjectType == TFBMovieObjectType.Cursor).Select(o => o.ObjectId).ToArray(); } }
+        public virtual int[] MousePointerObjectIds { get { return Scene.Objects.Where(o => o.ObjectType == TFBMovieObjectType.CursorOverlay).Select(o => o.ObjectId).ToArray(); } }
 
         /// <summary>End of the last non-empty segment, or the media length when that is longer.</summary>
         public virtual long RealLengthSceneAudioSamples { get { return Math.Max(MediaLength, NonEmpty.Select(s => s.From + s.Length).DefaultIfEmpty(0).Max()); } }

@@ -14,19 +14,19 @@ namespace FBEditorCore
 {
     public enum TFBMovieObjectType
     {
-        None, Video, Audio, Image, BitmapImage, Cursor, VideoEffect, AudioEffect, Blur, Subtitle,
-        Title, TextImage, Fade, Transition, ZoomPanEffect, CursorZoom, LayoutKeyframe, WpfTextbox, Filler,
+        None, Video, Audio, TextImage, BitmapImage, CursorOverlay, VideoEffect, AudioEffect, Blur, Subtitle,
+        Title, Fade, Transition, ZoomPanEffect, CursorZoom, LayoutKeyframe, WpfTextbox, Filler,
         Drawing, Visual, BitmapVideo, fbmtHighlight, fbmtZoomAndFollow, motProperty, motPath,
         MIX_ENF_IMAGE_TRIM_BG, fbmotFBStitchImages, MO_SubType
     }
 
-    public enum TFBVideoObjectTypeCore { VideoTrack, MonitorImage, FBVideoObjectMonitor }
+    public enum TFBVideoObjectTypeCore { VideoTrack, MonitorImage, FBVideoObjectMonitor, VO_ImageCursor }
 
     public enum TVideoObjectMediaTypeCore { HasVideoAndAudio, HasVideoNoAudio }
 
-    public enum TGenerationAlgorithmCore { KeyFrames, ImageSequence }
+    public enum TGenerationAlgorithmCore { ImageSequence, GENERATIONALGORITHM_CORE_AVERAGE }
 
-    public enum TFramePositionTypeCore { TFramePositionTypeStart, TFramePositionTypeEnd }
+    public enum TFramePositionTypeCore { ftFirstFrame, ftLastFrame }
 
     public class TSegmentIntersectionCore
     {

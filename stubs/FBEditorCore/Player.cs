@@ -16,7 +16,7 @@ using FBTypesCore;
 namespace FBEditorCore
 {
     public delegate bool TThumbnailProgressorEvent(long i64Current, long i64Total, long i64ThumbnailTimestampSceneAudioSample, long i64ThumbnailPosition, int i32ThumbnailSize);
-    public delegate bool TAudioPlayerProgressorEvent(long i64Current, long i64Total);
+    public delegate void TAudioPlayerProgressorEvent(double dPlaybackTimeSecs, bool bEOF);
     public delegate void TNewFrameReady(TVideoPacketManaged pVideoPacket);
     public delegate void TFrameDisplayedEvent(long i64AudioSampleIndex);
     public delegate void TEndOfPlayEvent();
@@ -64,6 +64,12 @@ namespace FBEditorCore
             if (i32Width <= 0 || i32Height <= 0 || i32AudioSampleRate <= 0) return false;
             Project = new TFBProjectCore(sProjectFolder, i32Width, i32Height, tFPS, i32AudioSampleRate);
             return true;
+        }
+
+        /// <summary>A project sized after the external video, showing it; the video stays where it is.</summary>
+        public bool CreateProjectForExternalVideoFile(string sProjectFolder, string sVideoFilename)
+        {
+            return CreateProject(sProjectFolder, Path.GetFullPath(sVideoFilename));
         }
 
         /// <summary>Writes the project (sizes, duration, scene) and the caller's data to the state file.</summary>
@@ -240,6 +246,7 @@ namespace FBEditorCore
         }
 
         public bool UpdateScene() { Present(); return true; }
+        public bool IsRefreshContextValid(TVideoRefreshContextCore pVideoRefreshContextCore) { return pVideoRefreshContextCore != null && (pVideoRefreshContextCore.Scene == null || pVideoRefreshContextCore.Scene == scene); }
 
         void Present() { wpfCallback?.Invoke(new TVideoPacketManaged(scene.Width, scene.Height)); }
 

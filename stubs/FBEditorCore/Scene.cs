@@ -105,7 +105,7 @@ namespace FBEditorCore
             if (info == null || !info.CanUse) return false;
             List<TFBMovieObjectCore> list = new List<TFBMovieObjectCore>();
             foreach (TMediaTrackInfoCore t in info.VideoTracks)
-                list.Add(AddTrack(i64PositionSceneAudioSampleIndex, sMediaFilenameRelative, t, t.mttType == TMediaTrackTypeCore.mttImage ? TFBMovieObjectType.Image : TFBMovieObjectType.Video));
+                list.Add(AddTrack(i64PositionSceneAudioSampleIndex, sMediaFilenameRelative, t, t.mttType == TMediaTrackTypeCore.mttImage ? TFBMovieObjectType.TextImage : TFBMovieObjectType.Video));
             foreach (TMediaTrackInfoCore t in info.AudioTracks)
                 list.Add(AddTrack(i64PositionSceneAudioSampleIndex, sMediaFilenameRelative, t, TFBMovieObjectType.Audio));
             aMovieObjects = list.ToArray();
@@ -124,7 +124,7 @@ namespace FBEditorCore
         {
             TMediaTrackInfoCore t = Track(sMediaFilenameRelative, true, i32TrackIndex);
             if (t == null) return false;
-            pMovieObject = AddTrack(i64PositionSceneAudioSampleIndex, sMediaFilenameRelative, t, TFBMovieObjectType.Cursor);
+            pMovieObject = AddTrack(i64PositionSceneAudioSampleIndex, sMediaFilenameRelative, t, TFBMovieObjectType.CursorOverlay);
             return true;
         }
 
@@ -140,7 +140,7 @@ namespace FBEditorCore
         {
             if (i64SceneAudioSamplesLength <= 0) return false;
             TMediaTrackInfoCore t = Track(sImageFilenameRelative, true, 0);
-            pMovieObject = AddObject(TFBMovieObjectType.Image, i64PositionSceneAudioSampleIndex, i64SceneAudioSamplesLength);
+            pMovieObject = AddObject(TFBMovieObjectType.TextImage, i64PositionSceneAudioSampleIndex, i64SceneAudioSamplesLength);
             pMovieObject.Files.Add(sImageFilenameRelative);
             if (t != null && t.Video.i32Width > 0) { pMovieObject.Width = t.Video.i32Width; pMovieObject.Height = t.Video.i32Height; }
             return true;
@@ -150,7 +150,7 @@ namespace FBEditorCore
         public bool InsertMousePointer(long i64PositionSceneAudioSampleIndex, long i64SceneAudioSamplesLength, string sMousePointerFilenameRelative, ref TFBMovieObjectCore pMovieObject)
         {
             if (i64SceneAudioSamplesLength <= 0) return false;
-            pMovieObject = AddObject(TFBMovieObjectType.Cursor, i64PositionSceneAudioSampleIndex, i64SceneAudioSamplesLength);
+            pMovieObject = AddObject(TFBMovieObjectType.CursorOverlay, i64PositionSceneAudioSampleIndex, i64SceneAudioSamplesLength);
             pMovieObject.Files.Add(sMousePointerFilenameRelative);
             return true;
         }
@@ -159,14 +159,16 @@ namespace FBEditorCore
         public bool InsertDummyVisualObject(long i64PositionSceneAudioSampleIndex, long i64SceneAudioSamplesLength, ref TFBMovieObjectCore pMovieObject)
         {
             if (i64SceneAudioSamplesLength <= 0) return false;
-            pMovieObject = AddObject(TFBMovieObjectType.Image, i64PositionSceneAudioSampleIndex, i64SceneAudioSamplesLength);
+            pMovieObject = AddObject(TFBMovieObjectType.TextImage, i64PositionSceneAudioSampleIndex, i64SceneAudioSamplesLength);
             return true;
         }
 
         public bool InsertVideoEffect(TVideoEffectParametersCore pParameters, ref TFBMovieObjectCore pMovieObject)
         {
             if (pParameters == null || pParameters.SceneAudioSamplesLength <= 0) return false;
-            pMovieObject = AddObject(TFBMovieObjectType.VideoEffect, pParameters.PositionSceneAudioSampleIndex, pParameters.SceneAudioSamplesLength);
+            TFBMovieObjectType type = pParameters is TTransitionVideoEffectParametersCore ? TFBMovieObjectType.Transition : pParameters is TZoomPanEffectParametersCore ? TFBMovieObjectType.ZoomPanEffect
+                : pParameters is TMousePointerZoomEffectParametersCore ? TFBMovieObjectType.CursorZoom : pParameters is TBlurEffectParametersCore ? TFBMovieObjectType.Blur : TFBMovieObjectType.VideoEffect;
+            pMovieObject = AddObject(type, pParameters.PositionSceneAudioSampleIndex, pParameters.SceneAudioSamplesLength);
             pMovieObject.EffectParameters = pParameters.Copy();
             return true;
         }
@@ -382,7 +384,10 @@ namespace FBEditorCore
             return true;
         }
 
-        public bool IsRefreshContextValid(TVideoRefreshContextCore pVideoRefreshContextCore) { return pVideoRefreshContextCore != null; }
+        public bool IsRefreshContextValid(TVideoRefreshContextCore pVideoRefreshContextCore) { return pVideoRefreshContextCore != null && (pVideoRefreshContextCore.Scene == null || pVideoRefreshContextCore.Scene == this); }
+
+        /// <summary>Pauses the scene's live sources while it is held; the stand-in has none to pause.</summary>
+        public TAutoStopStartQueueCore CreateAutoStopStartQueue() { return new TAutoStopStartQueueCore(); }
 
         /// <summary>The corners of the object's segment showing at the position.</summary>
         public bool GetActualRegionForObjectAtSceneAudioSample(int iObjectId, long i64PositionSceneAudioSampleIndex, ref Point LeftTop, ref Point RightTop, ref Point RightBottom, ref Point LeftBottom)
@@ -439,6 +444,12 @@ namespace FBEditorCore
             tempWidth = i32Width; tempHeight = i32Height; tempFPS = tFPS;
         }
         #endregion
+    }
+
+    public class TAutoStopStartQueueCore : IDisposable
+    {
+        public bool CanUse { get { return true; } }
+        public void Dispose() { }
     }
 
     /// <summary>Sizes and positions of a scene, saved before a temporary resize.</summary>

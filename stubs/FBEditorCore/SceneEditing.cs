@@ -150,7 +150,7 @@ namespace FBEditorCore
         {
             pMovieObject = null;
             if (i64SceneAudioSamplesLength <= 0 || tZoomRect.Width <= 0 || tZoomRect.Height <= 0) return false;
-            pMovieObject = AddEffect(TFBMovieObjectType.VideoEffect, new TZoomPanEffectParametersCore
+            pMovieObject = AddEffect(TFBMovieObjectType.ZoomPanEffect, new TZoomPanEffectParametersCore
             {
                 PositionSceneAudioSampleIndex = i64PositionSceneAudioSampleIndex, SceneAudioSamplesLength = i64SceneAudioSamplesLength,
                 Left = tZoomRect.X, Top = tZoomRect.Y, Width = tZoomRect.Width, Height = tZoomRect.Height, CurveType = CurveType,

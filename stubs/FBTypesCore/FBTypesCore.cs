@@ -2,6 +2,7 @@
 // capture and encoder kinds, encoder lists and parameters, export parameters, global errors.
 // Plain data; encoders are listed as one software encoder each, no device is probed.
 using System;
+using System.Linq;
 using System.Windows.Media.Imaging;
 
 namespace FBTypesCore
@@ -52,6 +53,17 @@ namespace FBTypesCore
         public int i32RefFramesNum;
         public bool bEnableCabac;
         public bool bLowLatency;
+        public System.Collections.Generic.Dictionary<string, object> ExtendedParameters = new System.Collections.Generic.Dictionary<string, object>();
+
+        public const string key_x264exe_path_core = "x264exe_path";
+
+        /// <summary>The encoder of that type and name, else one of the same hardware kind, else the first (x264 exe encoders only when that exe exists).</summary>
+        public static TVideoEncoderInfoCore GetPreferredH264EncoderFromArray(TVideoEncoderInfoCore[] aEncoders, TFBVideoEncoderTypeCore EncoderType, string sEncoderName, bool bHardware, bool bX264ExeExists)
+        {
+            TVideoEncoderInfoCore[] usable = aEncoders.Where(e => e.IsH264()).ToArray();
+            return usable.FirstOrDefault(e => e.FBVideoEncoderType == EncoderType && e.sName == sEncoderName)
+                ?? usable.FirstOrDefault(e => e.bHardware == bHardware) ?? usable.FirstOrDefault();
+        }
 
         public static TVideoEncoderInfoCore[] EnumerateH264Encoders(bool bOnlyAvailable)
         {
@@ -78,6 +90,11 @@ namespace FBTypesCore
         {
             return new[] { new TAudioEncoderInfoCore { sName = "aac" }, new TAudioEncoderInfoCore { sName = "libmp3lame" } };
         }
+
+        public static TAudioEncoderInfoCore[] EnumerateMP3Encoders()
+        {
+            return new[] { new TAudioEncoderInfoCore { sName = "libmp3lame" } };
+        }
     }
 
     public class TFBVideoAudioExportParametersCore
@@ -95,11 +112,21 @@ namespace FBTypesCore
         public int i32OverlayBottom;
     }
 
-    /// <summary>Errors the engine raised since the last reset; the stand-in raises none.</summary>
-    public static class TFBGlobalDataCore
+    /// <summary>
+    /// The engine's global data: errors raised since the last reset (the stand-in raises none) and the
+    /// images shared with the renderer, kept by id.
+    /// </summary>
+    public class TFBGlobalDataCore
     {
-        public static void ResetGlobalErrors() { }
-        public static TFBGlobalErrorCore[] GetGlobalErrors() { return new TFBGlobalErrorCore[0]; }
+        readonly System.Collections.Generic.Dictionary<int, BitmapSource> images = new System.Collections.Generic.Dictionary<int, BitmapSource>();
+        int lastImageId;
+
+        public bool DebugParametersViewerEnabled { get; set; }
+        public void ResetGlobalErrors() { }
+        public TFBGlobalErrorCore[] GetGlobalErrors() { return new TFBGlobalErrorCore[0]; }
+        public int AddImage(BitmapSource pImage) { images[++lastImageId] = pImage; return lastImageId; }
+        public bool ReplaceImage(int iId, BitmapSource pImage) { if (!images.ContainsKey(iId)) return false; images[iId] = pImage; return true; }
+        public bool RemoveImage(int iId) { return images.Remove(iId); }
     }
 }
 

@@ -71,15 +71,18 @@ namespace FBEditorWrappersAndHelpers
                 // the improtant part, how to find out the segment type
                 case TFBMovieObjectType.Video:
 					return TSegment.TSegmentType.Video;
-				case TFBMovieObjectType.Image:
+				case TFBMovieObjectType.TextImage:
 				case TFBMovieObjectType.BitmapImage:
 					return TSegment.TSegmentType.Image;
 				case TFBMovieObjectType.Audio:
 					return TSegment.TSegmentType.Audio;
-				case TFBMovieObjectType.Cursor:
+				case TFBMovieObjectType.CursorOverlay:
 					return TSegment.TSegmentType.FBMousePointer;
 				case TFBMovieObjectType.VideoEffect:
 				case TFBMovieObjectType.AudioEffect:
+				case TFBMovieObjectType.Transition:
+				case TFBMovieObjectType.ZoomPanEffect:
+				case TFBMovieObjectType.CursorZoom:
                 case TFBMovieObjectType.Blur:
 					return TSegment.TSegmentType.Effect;
                 case TFBMovieObjectType.Subtitle:
