@@ -35,7 +35,8 @@ namespace FBMediaInfoCore
         public Tuple<long, long> tTrackLengthSecs = new Tuple<long, long>(0, 1);
         public long i64SamplesNumber;
         public TVideoMediaStreamInformationCore Video = new TVideoMediaStreamInformationCore();
-        public bool bIsWebCam, bIsWebCamMask, bIsScreenUnderWebCam, bIsScreenUnderWebCamInfo, bIsAreaUnderMouseCursor, bIsAreaUnderMouseCursorInfo, bIsMousePointer;
+        public bool bIsWebCam, bIsWebCamMask, bIsScreenUnderWebCam, bIsScreenUnderWebCamInfo, bIsAreaUnderMouseCursor, bIsAreaUnderMouseCursorInfo;
+        internal bool bIsMousePointer;
 
         public bool IsMousePointer() { return bIsMousePointer; }
         public bool IsScreenOrWebCamVideo() { return mttType == TMediaTrackTypeCore.mttVideo && !bIsMousePointer; }

@@ -139,7 +139,7 @@ namespace FBEditorCore
         }
 
         /// <summary>Copies the GIF as the MP4 (the stand-in does not transcode).</summary>
-        public static bool ConvertGifToMp4WithPngTrack(string sGifFilename, string sMp4Filename, TProgressorEvent pProgressor, int i32Reserved = 0)
+        public static bool ConvertGifToMp4WithPngTrack(string sGifFilename, string sMp4Filename, TProgressorEvent pProgressor, int i32FPS)
         {
             if (!File.Exists(sGifFilename)) return false;
             File.Copy(sGifFilename, sMp4Filename, true);

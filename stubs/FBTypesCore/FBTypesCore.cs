@@ -149,8 +149,15 @@ namespace FBTypesCore
         static readonly HashSet<string> unplayable = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
         public static bool IsMP4VideoPlayable(string sFilename) { return File.Exists(sFilename) && !unplayable.Contains(Path.GetFullPath(sFilename)); }
-        public static bool MakeMP4VideoPlayable(string sFilename) { return File.Exists(sFilename) && unplayable.Remove(Path.GetFullPath(sFilename)) | true; }
-        public static bool MakeMP4VideoUnplayable(string sFilename) { return File.Exists(sFilename) && unplayable.Add(Path.GetFullPath(sFilename)) | true; }
+        public static bool MakeMP4VideoPlayable(string sFilename) { return SetPlayable(sFilename, true); }
+        public static bool MakeMP4VideoUnplayable(string sFilename) { return SetPlayable(sFilename, false); }
+
+        static bool SetPlayable(string sFilename, bool bPlayable)
+        {
+            if (!File.Exists(sFilename)) return false;
+            if (bPlayable) unplayable.Remove(Path.GetFullPath(sFilename)); else unplayable.Add(Path.GetFullPath(sFilename));
+            return true;
+        }
 
         /// <summary>Writes the destination from the first source (the stand-in cannot join MP4 streams).</summary>
         public static bool MergeMP4Files(IList<string> aFilenames, string sDstFilename, int i32Reserved, TMP4ToolsProgressorCallback pProgressor)
