@@ -202,7 +202,7 @@ namespace PrideVex
                                 {
                                     HttpWebRequest webex = (HttpWebRequest)WebRequest.Create(updateVersionUrl);
                                     WebResponse webResponse = webex.GetResponse();
-                                    md5 = BraviLix.GetMD5FromWebResponse(webResponse);
+                                    md5 = BBUtils.GetMD5FromWebResponse(webResponse);
                                     long totalLength = webResponse.ContentLength;
 
                                     if (fn.Length >= totalLength)
@@ -255,7 +255,7 @@ namespace PrideVex
                                 if (!stopThread)
                                 {
                                     // Check MD5
-                                    if (BraviLix.GetFileMD5(tempFile) == md5)
+                                    if (BBUtils.GetFileMD5(tempFile) == md5)
                                     {
                                         BBLog.Info(MethodBase.GetCurrentMethod(), "Checksum is correct, rename file");
                                         File.Move(tempFile, GetFilePath(this.updateVersion));
@@ -283,7 +283,7 @@ namespace PrideVex
                                     if (((HttpWebResponse)webex.Response).StatusCode == HttpStatusCode.RequestedRangeNotSatisfiable)
                                     {
                                         BBLog.Error(MethodBase.GetCurrentMethod(), "Server returned RequestedRangeNotSatisfiable error");
-                                        BraviLix.TryDeleteFile(tempFile);
+                                        BBUtils.TryDeleteFile(tempFile);
 
                                         if (wasRestarted == false)
                                         {
@@ -375,7 +375,7 @@ namespace PrideVex
             BBLog.Info(MethodBase.GetCurrentMethod(), "Exit");
         }
 
-        public static bool GetLastUpdate(string productName, bool releaseOnly, bool forceUpdateOnly, out string version, out string updateUrl)
+        public static bool GetLastUpdate(string productName, bool releaseOnly, bool forceUpdateOnly, out string version, out string updateUrl, string url = "http://updates.vendor.example/updates.asmx")
         {
             BBLog.Info(MethodBase.GetCurrentMethod(), "Enter, productName: {0}, releaseOnly: {1}, forceUpdateOnly: {2}", productName, releaseOnly, forceUpdateOnly);
 
@@ -385,7 +385,6 @@ namespace PrideVex
             try
             {
                 BasicHttpBinding binding = new BasicHttpBinding();
-                string url = "http://updates.vendor.example/updates.asmx";
 
                 using (UpdatesService.UpdatesSoapClient client = new UpdatesService.UpdatesSoapClient(binding, new EndpointAddress(url)))
                 {

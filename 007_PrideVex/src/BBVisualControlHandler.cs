@@ -508,7 +508,7 @@ namespace PrideVex
                     var p2 = new Point(verticalLine, rotPnt.Y + radius);
 
                     Point intPnt1, intPnt2;
-                    BraviLix.FindLineCircleIntersections(rotPnt.X, rotPnt.Y, radius, p1, p2, out intPnt1, out intPnt2);
+                    BBUtils.FindLineCircleIntersections(rotPnt.X, rotPnt.Y, radius, p1, p2, out intPnt1, out intPnt2);
                     // Of the two circle–line intersections, the second one is used for the left
                     // (or top) edge and the first for the right (or bottom) edge.
                     if (pnts[i].X < ConstraintRect.Left)
@@ -530,7 +530,7 @@ namespace PrideVex
                     var p2 = new Point(rotPnt.X + radius, horizontalLine);
 
                     Point intPnt1, intPnt2;
-                    BraviLix.FindLineCircleIntersections(rotPnt.X, rotPnt.Y, radius, p1, p2, out intPnt1, out intPnt2);
+                    BBUtils.FindLineCircleIntersections(rotPnt.X, rotPnt.Y, radius, p1, p2, out intPnt1, out intPnt2);
                     if (pnts[i].Y < ConstraintRect.Top)
                     {
                         intPnt1 = intPnt2;
@@ -588,7 +588,7 @@ namespace PrideVex
             }
 
             // Holding Ctrl turns off guide snapping for this move.
-            if (!BraviLix.IsCtrl && SnappingGrid != null && snapToGrid)
+            if (!BBUtils.IsCtrl && SnappingGrid != null && snapToGrid)
             {
                 var pnts2Check = pnts;
                 if (boundRect != null)
@@ -886,7 +886,7 @@ namespace PrideVex
                 LastSnappedObjects = null;
             }
             
-            if (!BraviLix.IsCtrl && SnappingGrid != null && snapToGrid)
+            if (!BBUtils.IsCtrl && SnappingGrid != null && snapToGrid)
             {
                 Nullable<double> trgX = null;
                 Nullable<double> trgY = null;
@@ -1011,7 +1011,7 @@ namespace PrideVex
             var l1 = v1.Length;
             var l2 = v2.Length;
 
-            if (!BraviLix.IsCtrl && Math.Abs(l1 - l2) <= SnapSize)
+            if (!BBUtils.IsCtrl && Math.Abs(l1 - l2) <= SnapSize)
             {
                 var v = new Vector(pnts[p2].X - pnts[index].X, pnts[p2].Y - pnts[index].Y);
                 v.Normalize();

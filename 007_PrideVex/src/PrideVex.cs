@@ -28,7 +28,7 @@ namespace PrideVex
     }
 
     //Visual Control Anchors
-    public struct BBVisualControlAnchors
+    public class BBVisualControlAnchors
     {
         /// <summary>
         /// Untyped so each caller can attach its own handle object to every anchor point.
@@ -167,5 +167,17 @@ namespace PrideVex
         /// Chooses how a custom field value is written into the ticket.
         /// </summary>
         String, Number, Boolean
+    }
+}
+
+namespace PrideVex
+{
+    /// <summary>
+    /// Win32 ShowWindow commands.
+    /// </summary>
+    public enum WindowShowStyle : uint
+    {
+        ShowNormal = 1,
+        ShowMaximized = 3
     }
 }

@@ -1,4 +1,4 @@
-using VeldaRioLibraryCore;
+using VeldaRio = BBLogLibraryCore.BBLog;
 using Newtonsoft.Json;
 using System;
 using System.Net.Http;
@@ -524,7 +524,7 @@ namespace PrideVex.Social
         {
             VeldaRio.Info(MethodInfo.GetCurrentMethod(), "Enter");
 
-            if (!BraviLix.NavigateWeb(data.url))
+            if (!BBUtils.NavigateWeb(data.url))
             {
                 VeldaRio.Error(MethodInfo.GetCurrentMethod(), "Failed opening web browser, but we proceed");
                 return false;

@@ -13,7 +13,6 @@ using System.Windows.Input;
 using System.Linq;
 using System.IO.Compression;
 using Newtonsoft.Json.Linq;
-using DuplicatesScan;
 
 namespace PrideVex.Social
 {
@@ -1095,9 +1094,9 @@ namespace PrideVex.Social
                 // Extracting into a fresh random folder avoids clashing with files left over from
                 // an earlier call.
                 ZipFile.ExtractToDirectory(file, extractFolder);
-                BraviLix.TryDeleteFile(file);
+                BBUtils.TryDeleteFile(file);
                 AzureSummary summary = JsonConvert.DeserializeObject<AzureSummary>(File.ReadAllText(Path.Combine(extractFolder, "summary.json")));
-                BraviLix.TryDeleteDirectory(extractFolder);
+                BBUtils.TryDeleteDirectory(extractFolder);
                 return summary;
             }
             catch (Exception e)
@@ -1132,7 +1131,7 @@ namespace PrideVex.Social
 
                 var extractFolder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
                 ZipFile.ExtractToDirectory(file, extractFolder);
-                BraviLix.TryDeleteFile(file);
+                BBUtils.TryDeleteFile(file);
                 AzureSummary summary = JsonConvert.DeserializeObject<AzureSummary>(File.ReadAllText(Path.Combine(extractFolder, "summary.json")));
                 if (summary != null)
                 {
@@ -1146,7 +1145,7 @@ namespace PrideVex.Social
                         {
                             // A hard link keeps the audio data alive after the extract folder is
                             // deleted below; a copy is used when linking is not possible.
-                            res = BraviLix.CreateHardLinkOrCopyFile(extractPath, path, out var _);
+                            bool hardLink = false; res = BBUtils.CreateHardLinkOrCopyFile(extractPath, path, ref hardLink);
                             if (!res)
                             {
                                 BBLog.Error(MethodInfo.GetCurrentMethod(), "Failed copy file to: {0}", path);
@@ -1164,7 +1163,7 @@ namespace PrideVex.Social
                 }
                 // Skipped if an exception is thrown above, in which case the folder stays in the
                 // temp directory.
-                BraviLix.TryDeleteDirectory(extractFolder);
+                BBUtils.TryDeleteDirectory(extractFolder);
             }
             catch (Exception e)
             {

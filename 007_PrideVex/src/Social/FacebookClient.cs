@@ -1,6 +1,4 @@
 using BBLogLibraryCore;
-using BraviLix.Common;
-using BraviLix.Nim;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Net.Http;
-using PrideVex.Properties;
 using System.Net.Http.Headers;
 using Newtonsoft.Json;
 

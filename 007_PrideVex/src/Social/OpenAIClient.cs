@@ -6,7 +6,7 @@ using Newtonsoft.Json.Linq;
 using System.Threading.Tasks;
 using System.Net.Http.Headers;
 using System.IO;
-using VeldaRioLibraryCore;
+using VeldaRio = BBLogLibraryCore.BBLog;
 using System.Reflection;
 
 namespace PrideVex.Social
