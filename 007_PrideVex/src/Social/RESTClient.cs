@@ -172,7 +172,10 @@ namespace PrideVex.Social
                 data.Add("client_secret", clientSecret);
             try
             {
-                return PostAsync<RefreshTokenResult>(path, GetPayoad(data)).Result;
+                var res = PostAsync<RefreshTokenResult>(path, GetPayoad(data)).Result;
+                if (!string.IsNullOrEmpty(res?.RefreshToken))
+                    refreshTokenValue = res.RefreshToken;
+                return res;
             }
             catch (Exception e)
             {
@@ -183,15 +186,17 @@ namespace PrideVex.Social
         }
 
         /// <summary>
-        /// Asks again for a token with what the last refresh used; null when there was none.
+        /// Asks again for a token with what the last refresh used (and the refresh token it got
+        /// back); null when there was none.
         /// </summary>
         protected RefreshTokenResult RefreshTokenAgain()
         {
             if (refreshPath == null)
                 return null;
-            var res = RefreshToken(refreshPath, refreshClientId, refreshSecret, refreshTokenValue, out bool _);
+            string refreshToken = refreshTokenValue;
+            var res = RefreshToken(refreshPath, refreshClientId, refreshSecret, refreshToken, out bool _);
             if (res != null && string.IsNullOrEmpty(res.RefreshToken))
-                res.RefreshToken = refreshTokenValue;
+                res.RefreshToken = refreshToken;
             return res;
         }
 
