@@ -1,6 +1,9 @@
 using PrideVex;
 using Xunit;
 
+// Mono can crash loading types on parallel test threads; the tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace BBUtils.Tests
 {
     public class UndoManagerTests
@@ -85,6 +88,24 @@ namespace BBUtils.Tests
             Assert.Equal("1.5 KB", PrideVex.BBUtils.GetSizeFormatted(1536, 0L, true));
             Assert.Equal("5 MB", PrideVex.BBUtils.GetSizeFormatted(5L << 20, 100L << 20));
             Assert.Equal("0.5 MB", PrideVex.BBUtils.GetSizeFormatted(512L << 10, 2L << 20, true));
+        }
+    }
+}
+
+namespace BBUtils.Tests
+{
+    public class CryptoTests
+    {
+        [Fact]
+        public void TextComesBackOnlyWithTheSamePasswordAndUnaltered()
+        {
+            string secret = PrideVex.BBCrypto.SimpleEncryptWithPassword("{\"Access\":\"token\"}", "hwid-123", new byte[] { 1, 2 });
+
+            Assert.Equal("{\"Access\":\"token\"}", PrideVex.BBCrypto.SimpleDecryptWithPassword(secret, "hwid-123", 2));
+            Assert.Null(PrideVex.BBCrypto.SimpleDecryptWithPassword(secret, "hwid-124", 2));
+            byte[] data = System.Convert.FromBase64String(secret);
+            data[data.Length / 2] ^= 1;
+            Assert.Null(PrideVex.BBCrypto.SimpleDecryptWithPassword(System.Convert.ToBase64String(data), "hwid-123", 2));
         }
     }
 }
