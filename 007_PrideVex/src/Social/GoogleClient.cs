@@ -1041,6 +1041,20 @@ namespace PrideVex.Social
         }
 
         /// <summary>
+        /// Checks stored tokens through GetUserInfo (refreshing the access token when it has
+        /// expired): the account, or null when the tokens are refused or, with connectionError, the
+        /// service could not be reached.
+        /// </summary>
+        public static Task<UserInfoResult> CheckValidity(string accessToken, string refreshToken,
+            string clientId, string clientSecret, out bool connectionError)
+        {
+            using (GoogleClient client = new GoogleClient())
+            {
+                return Task.FromResult(client.GetUserInfo(clientId, clientSecret, ref refreshToken, ref accessToken, out connectionError));
+            }
+        }
+
+        /// <summary>
         /// Runs the browser authorization flow and waits for the redirect on a local listener. When
         /// scopes beyond the basic identity ones are requested, a basic-scope pass is done first
         /// and must succeed before the extra scopes are requested.

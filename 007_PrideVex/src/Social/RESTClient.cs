@@ -8,6 +8,7 @@ using System.Reflection;
 using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
+using PrideVex.Social;
 
 namespace PrideVex.Social
 {
@@ -34,6 +35,10 @@ namespace PrideVex.Social
         public System.IO.Stream PictureStream { get; set; }
     }
 
+}
+
+namespace PrideVex
+{
     /// <summary>
     /// JSON over HTTP. A reply with an error status gives null (its status is kept in
     /// lastErrorCode); a transport failure throws, so callers tell the two apart.
