@@ -41,7 +41,8 @@ namespace PrideVex
 {
     /// <summary>
     /// JSON over HTTP. A reply with an error status gives null (its status is kept in
-    /// lastErrorCode); a transport failure throws, so callers tell the two apart.
+    /// lastErrorCode); a transport failure throws, so callers tell the two apart. Awaits don't
+    /// come back to the caller's context, as callers block on .Result from the UI thread.
     /// </summary>
     public class RESTClient : IDisposable
     {
@@ -70,7 +71,7 @@ namespace PrideVex
         {
             using (response)
             {
-                string text = await response.Content.ReadAsStringAsync();
+                string text = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
                 if (!response.IsSuccessStatusCode)
                 {
                     lastErrorCode = response.StatusCode;
@@ -100,7 +101,7 @@ namespace PrideVex
 
         protected async Task<T> GetAsync<T>(string path, string query = null, CancellationToken? cancelToken = null)
         {
-            return await ReadAsync<T>(await GetAsync(path, query, cancelToken));
+            return await ReadAsync<T>(await GetAsync(path, query, cancelToken).ConfigureAwait(false)).ConfigureAwait(false);
         }
 
         protected Task<byte[]> GetAsByteArrayAsync(string path)
@@ -130,7 +131,7 @@ namespace PrideVex
 
         protected async Task<T> PostAsync<T>(string path, HttpContent content, string query = null, CancellationToken? cancelToken = null)
         {
-            return await ReadAsync<T>(await httpClient.PostAsync(Url(path, query), content, cancelToken ?? CancellationToken.None));
+            return await ReadAsync<T>(await httpClient.PostAsync(Url(path, query), content, cancelToken ?? CancellationToken.None).ConfigureAwait(false)).ConfigureAwait(false);
         }
 
         protected Task<T> PostAsync<T>(string path, object data, string query = null, CancellationToken? cancelToken = null)
@@ -150,7 +151,7 @@ namespace PrideVex
 
         protected async Task<bool> DeleteAsync(string path)
         {
-            using (var response = await httpClient.DeleteAsync(path))
+            using (var response = await httpClient.DeleteAsync(path).ConfigureAwait(false))
                 return response.IsSuccessStatusCode;
         }
 
