@@ -35,7 +35,7 @@ namespace BBIPCManagerCore
 
     unsafe public partial class BBIPCManager : IDisposable
     {
-        void* ipcManagerBase;
+        TIPCManager ipcManagerBase;
 
         protected BBIPCManagerMessageHandler OnMessage;
 
@@ -75,13 +75,10 @@ namespace BBIPCManagerCore
         /// </summary>
         void _dispose()
         {
-            TIPCManager* ipcManager = (TIPCManager*)ipcManagerBase;
+            TIPCManager ipcManager = ipcManagerBase;
             if (ipcManager != null)
             {
                 ThreadSafeRemoveIPCManager(ipcManager);
-
-                // The size matches the Size=448 layout of TIPCManager.
-                delete(ipcManager, 448ul);
             }
         }
 
@@ -135,24 +132,19 @@ namespace BBIPCManagerCore
             {
                 if (OnMessage == null)
                 {
-                    // Only the first subscriber installs the native callback; later ones just join
-                    // the delegate chain. The native side hands back a GCHandle pointer that must
-                    // resolve to event args.
-                    EvMessage evMessage = (IntPtr sender, IntPtr e) =>
-                        raise_Message(this, (BBIPCManagerMessageEventArgs)PointerToObject(e.ToPointer()));
-                    // Nothing here stores evMessage, so the native pointer stays valid only while
-                    // this delegate is reachable from elsewhere.
-                    set_OnBBIPCManagerEvent((TIPCManager*)ipcManagerBase, 0, Marshal.GetFunctionPointerForDelegate(evMessage));
+                    // Only the first subscriber marks the client ready; later ones just join
+                    // the delegate chain.
+                    ipcManagerBase.SetReady(true);
                 }
                 OnMessage = (BBIPCManagerMessageHandler)Delegate.Combine(OnMessage, value);
             }
             remove
             {
-                // Removing the last handler clears the native callback with a null pointer, so
-                // adding again reinstalls it.
+                // Removing the last handler marks the client not ready, so adding again marks it
+                // ready again.
                 OnMessage = (BBIPCManagerMessageHandler)Delegate.Remove(OnMessage, value);
                 if (OnMessage == null)
-                    set_OnBBIPCManagerEvent((TIPCManager*)ipcManagerBase, 0, IntPtr.Zero);
+                    ipcManagerBase.SetReady(false);
             }
         }
 
