@@ -41,11 +41,11 @@ namespace FTSUploadAgent
             res.Progress = td.SourceFileSize != 0 ? (int)(td.lastCalculatedUploadedSize * 100 / td.SourceFileSize) : 0;
             switch (td.State)
             {
-                case TransferDescription.TransferStates.PendingUpload:
+                case TransferDescription.TransferStates.Scheduled:
                     res.Status = FTSFileUploadStatus.Queued;
                     res.Progress = 0;
                     break;
-                case TransferDescription.TransferStates.Uploading:
+                case TransferDescription.TransferStates.InProgress:
                     res.Status = FTSFileUploadStatus.InProgress;
                     break;
                 // PendingFileAdd already counts as completed for clients, so they see 100 before

@@ -306,7 +306,7 @@ namespace FTSUploadAgent
 
                     // Any state other than Ok means the service still has an open upload, which is
                     // cancelled after the lock is released.
-                    if (td.State != TransferDescription.TransferStates.Ok)
+                    if (td.State != TransferDescription.TransferStates.Completed)
                     {
                         fileStillUploading = true;
                     }
@@ -552,7 +552,7 @@ namespace FTSUploadAgent
             foreach (TransferDescription td in s3ft.TransferDescriptions)
             {
                 if (td.State == TransferDescription.TransferStates.Ready ||
-                    td.State == TransferDescription.TransferStates.Ok ||
+                    td.State == TransferDescription.TransferStates.Completed ||
                     td.State == TransferDescription.TransferStates.InProgress ||
                     td.State == TransferDescription.TransferStates.Scheduled ||
                     td.State == TransferDescription.TransferStates.Paused)
@@ -724,8 +724,7 @@ namespace FTSUploadAgent
 
             // A finished upload must be confirmed with the service. If confirmation fails, the
             // upload is cancelled there, and the failing code is still returned to the caller.
-            if (td.State == TransferDescription.TransferStates.Ok ||
-                td.State == TransferDescription.TransferStates.Completed)
+            if (td.State == TransferDescription.TransferStates.Completed)
             {
                 try
                 {
