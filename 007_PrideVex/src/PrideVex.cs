@@ -168,10 +168,7 @@ namespace PrideVex
         /// </summary>
         String, Number, Boolean
     }
-}
 
-namespace PrideVex
-{
     /// <summary>
     /// Win32 ShowWindow commands.
     /// </summary>
