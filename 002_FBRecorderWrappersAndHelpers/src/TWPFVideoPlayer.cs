@@ -8,6 +8,7 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
+using FBEditorCore;
 using FBRecorderCore;
 
 namespace FBRecorderWrappersAndHelpers;

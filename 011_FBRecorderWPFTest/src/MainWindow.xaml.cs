@@ -373,7 +373,7 @@ namespace FBRecorderWPFTest
             foreach(var VideoEncoder in VideoEncoders)
             {
                 cbVideoCodec.Items.Add(VideoEncoder);
-                if(VideoEncoder.FBVideoEncoderType == TFBVideoEncoderTypeCore.FBVideoEncoder_MSMF && !VideoEncoder.bHardware)
+                if(VideoEncoder.FBVideoEncoderType == TFBVideoEncoderTypeCore.CPU && !VideoEncoder.bHardware)
                 {
                     i32MFEncoderIndex = cbVideoCodec.Items.Count - 1;
                 }
@@ -487,7 +487,7 @@ namespace FBRecorderWPFTest
             }
             else
             {
-                return TFBGraphicsManagerTypeCore.FBGraphicsManagerType_Direct3D9;
+                return TFBGraphicsManagerTypeCore.TFBGMUseD3D;
             }
         }
 
@@ -532,14 +532,14 @@ namespace FBRecorderWPFTest
             FBRecorderSettingsCore.bCreateUnplayable = cbCreateUnplayable.IsChecked == true;
             FBRecorderSettingsCore.bGMUseSurfacePool = cbGMUseSurfacePool.IsChecked == true;
 
-            FBRecorderSettingsCore.OutputFormat = TFBVideoAudioExportTypeCore.FBVideoAudioExport_MP4;
+            FBRecorderSettingsCore.OutputFormat = TFBVideoAudioExportTypeCore.expfile_MP4;
             if(rbOutputFormatFBR.IsChecked == true)
             {
                 FBRecorderSettingsCore.OutputFormat = TFBVideoAudioExportTypeCore.FBVideoAudioExport_FBR;
             }
             else if(rbOutputFormatAAC.IsChecked == true)
             {
-                FBRecorderSettingsCore.OutputFormat = TFBVideoAudioExportTypeCore.FBVideoAudioExport_AAC;
+                FBRecorderSettingsCore.OutputFormat = TFBVideoAudioExportTypeCore.TFBVideoAudioExportTypeAAC;
             }
             else if(rbOutputFormatMP3.IsChecked == true)
             {

@@ -7,6 +7,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
+using FBEditorCore;
 using FBMediaInfoCore;
 using FBTypesCore;
 
@@ -249,7 +250,7 @@ namespace FBRecorderCore
 
         public bool GetDataForWPFPlayerWindow(TVideoPacketManaged pVideoPacket, IntPtr pBuffer, int iStride, int iWidth, int iHeight)
         {
-            return TVideoPacketManaged.CopyBlank(pVideoPacket, pBuffer, iStride, iWidth, iHeight);
+            return TVideoCaptureDevicePreview.CopyBlank(pVideoPacket, pBuffer, iStride, iWidth, iHeight);
         }
 
         /// <summary>No Direct3D surface exists: returns a null pointer.</summary>

@@ -1,38 +1,13 @@
-// Stand-in for the webcam preview and frame packets of the maker's capture engine (FBRecorderCore): no capture;
-// a started preview hands its WPF player one blank frame of the device's format size.
+// Stand-in for the webcam preview of the maker's capture engine (FBRecorderCore): no capture; a started
+// preview hands its WPF player one blank frame (the engine's TVideoPacketManaged) of the device's format size.
 using System;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
+using FBEditorCore;
 using FBTypesCore;
 
 namespace FBRecorderCore
 {
-    /// <summary>One frame handed to a WPF player window; its pixels are read through GetDataForWPFPlayerWindow.</summary>
-    public class TVideoPacketManaged : IDisposable
-    {
-        public int Width { get; private set; }
-        public int Height { get; private set; }
-
-        internal TVideoPacketManaged(int width, int height)
-        {
-            Width = width;
-            Height = height;
-        }
-
-        public void Dispose()
-        {
-        }
-
-        /// <summary>Fills the caller's buffer with a blank (all-zero) frame of the asked size.</summary>
-        internal static bool CopyBlank(TVideoPacketManaged pVideoPacket, IntPtr pBuffer, int iStride, int iWidth, int iHeight)
-        {
-            if (pVideoPacket == null || pBuffer == IntPtr.Zero || iStride < iWidth * 4)
-                return false;
-            Marshal.Copy(new byte[iStride * iHeight], 0, pBuffer, iStride * iHeight);
-            return true;
-        }
-    }
-
     public class TVideoCaptureDevicePreview : IDisposable
     {
         private readonly TFBRecorderVideoCaptureDevice pDevice;
@@ -103,7 +78,16 @@ namespace FBRecorderCore
 
         public bool GetDataForWPFPlayerWindow(TVideoPacketManaged pVideoPacket, IntPtr pBuffer, int iStride, int iWidth, int iHeight)
         {
-            return TVideoPacketManaged.CopyBlank(pVideoPacket, pBuffer, iStride, iWidth, iHeight);
+            return CopyBlank(pVideoPacket, pBuffer, iStride, iWidth, iHeight);
+        }
+
+        /// <summary>Fills the caller's buffer with a blank (all-zero) frame of the asked size.</summary>
+        internal static bool CopyBlank(TVideoPacketManaged pVideoPacket, IntPtr pBuffer, int iStride, int iWidth, int iHeight)
+        {
+            if (pVideoPacket == null || pBuffer == IntPtr.Zero || iStride < iWidth * 4)
+                return false;
+            Marshal.Copy(new byte[iStride * iHeight], 0, pBuffer, iStride * iHeight);
+            return true;
         }
 
         /// <summary>Hands the player one blank frame shortly after it is attached, from another thread as a capture would.</summary>

@@ -11,7 +11,7 @@ namespace FBTypesCore
 
     public enum TFBCaptureModeCore { Disabled, FBCaptureMode_GDI, FBCaptureMode_DupAPI, DDAPIAndWinAPI }
 
-    public enum TFBVideoEncoderTypeCore { notInited, CPU, D3DAcceleration, NvidiaNvenc, FBVideoEncoder_FFMPEG, MPEG4Part2, FBVideoEncoder_BadArgument }
+    public enum TFBVideoEncoderTypeCore { notInited, CPU, D3DAcceleration, NvidiaNvenc, FBVideoEncoder_FFMPEG, MPEG4Part2, FBVideoEncoder_BadArgument, FBVideoEncoder_x264 }
 
     public enum TFBVideoAudioExportTypeCore { expfile_MP4, TFBVideoAudioExportTypeAAC, TFBVideoAudioExportTypeGif, FFMPEG_MUXER, FBVideoAudioExport_MP3, FBVideoAudioExport_FBR, expfile_AVI, expfile_MKV, expfile_WMV }
 
