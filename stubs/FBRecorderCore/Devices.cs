@@ -106,7 +106,7 @@ namespace FBRecorderCore
         public Tuple<long, long> rDesiredFPS;
         public int i32DrawAtX;
         public int i32DrawAtY;
-        public int i32ScreenVideoTrackIndexToDrawOn = -1;
+        public int i32ScreenVideoTrackIndexToDrawOn;
         public List<TFBVideoFilterParametersCore> listFBVideoFilterParametersCore = new List<TFBVideoFilterParametersCore>();
 
         public TFBRecorderVideoCaptureDevice(TFBVideoCaptureDeviceDescriptionCore pFBVideoCaptureDeviceDescriptionCore, int i32StreamIndex, int i32FormatIndex, bool bLowLatency)

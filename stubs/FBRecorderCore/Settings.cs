@@ -55,7 +55,7 @@ namespace FBRecorderCore
 
         public TFBCaptureModeCore FBCaptureModeCore;
         public TFBGraphicsManagerTypeCore PreferableGraphicsEngineType;
-        public bool bRecordScreen = true;
+        public bool bRecordScreen;
         public bool bCreateUnplayable;
         public bool bGMUseSurfacePool;
         public bool bWriteRecoveryInfo;
