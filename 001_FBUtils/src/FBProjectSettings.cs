@@ -97,55 +97,6 @@ namespace FBUtils
             return Path.Combine(MediaFolderName, MediaFileName);
         }
 
-        /// <summary>
-        /// Brings a file into the project's Media folder under a new unique name and records it.
-        /// Returns null if the source is missing or the link or copy fails. In that case MediaList
-        /// is unchanged.
-        /// </summary>
-        public FBMediaItem AddMedia(string MediaPath, bool IsPermanent)
-        {
-            BBLog.Info(System.Reflection.MethodBase.GetCurrentMethod(), "Enter");
-
-            if (!File.Exists(MediaPath))
-            {
-                BBLog.Error(System.Reflection.MethodBase.GetCurrentMethod(), "Media doesn't exist: {0}", MediaPath);
-                return null;
-            }
-
-            // A GUID name is already unique. The loop still adds a counter on a clash, so a taken
-            // name becomes the GUID plus "_1" and the extension, then "_2", and so on.
-            string BaseName = Guid.NewGuid().ToString();
-            string NewFileName = BaseName + Path.GetExtension(MediaPath);
-            if (File.Exists(GetMediaPath(NewFileName)))
-            {
-                int i = 1;
-                while (File.Exists(GetMediaPath(NewFileName)))
-                {
-                    NewFileName = BaseName + "_" + (i++).ToString() + Path.GetExtension(MediaPath);
-                }
-            }
-
-            bool hardLinkCreated = false;
-            FBMediaItem MediaItem = null;
-            // A hard link avoids duplicating large media on the same volume, with a copy as the
-            // fallback. The item is only added to MediaList when the file really landed in Media.
-            if (BBUtils.CreateHardLinkOrCopyFile(MediaPath, GetMediaPath(NewFileName), ref hardLinkCreated))
-            {
-                MediaItem = new FBMediaItem();
-                MediaItem.FileName = NewFileName;
-                MediaItem.IsPermanent = IsPermanent;
-                MediaItem.CreationTime = DateTime.Now;
-                MediaList.Add(MediaItem);
-            }
-            else
-            {
-                BBLog.Error(System.Reflection.MethodBase.GetCurrentMethod(), "Failed BBUtils::CreateHardLinkOrCopyFile");
-            }
-
-            BBLog.Info(System.Reflection.MethodBase.GetCurrentMethod(), "Exit with {0}", MediaItem);
-            return MediaItem;
-        }
-
         public string GetStateFilePath(string StateFileName)
         {
             return GetStateRawPath(StateFileName) + StateExtension;

@@ -275,52 +275,6 @@ namespace FBUtils
         }
 
         /// <summary>
-        /// 'new' hides the base Save. The file name is fixed, so there is one recorder settings
-        /// file.
-        /// </summary>
-        public new void Save(bool checkLoad)
-        {
-            BBLog.Info(System.Reflection.MethodBase.GetCurrentMethod(), "Enter");
-
-            this.Save("RecorderSettings.json", this, null, checkLoad);
-
-            BBLog.Info(System.Reflection.MethodBase.GetCurrentMethod(), "Exit");
-        }
-
-        public static FBRecorderSettings Load()
-        {
-            BBLog.Info(System.Reflection.MethodBase.GetCurrentMethod(), "Enter");
-
-            FBRecorderSettings Settings = (FBRecorderSettings)FBSettings.Load("RecorderSettings.json", typeof(FBRecorderSettings), null);
-
-			// v6.10 introduces new feature record floating toolbar. Need to show notification
-			if (Settings.Version != null && !Settings.Version.Equals(""))
-			{
-				System.Version lastVersion = new System.Version(Settings.Version);
-				System.Version vDefault = new System.Version("1.0.0.0");
-				System.Version v6100 = new System.Version("6.10.0.424");
-				if (lastVersion != vDefault && lastVersion < v6100)
-				{
-					Settings.ShowRecordNotification = true;
-				}
-			}
-
-            // The version is overwritten with the running app's version, so the forced
-            // notification happens only once after an upgrade.
-            Settings.Version = BBUtils.GetApplicationVersion();
-
-            // A save folder that has since been deleted or unmounted is replaced with the default.
-            if (!Directory.Exists(Settings.SavePath))
-                Settings.SetDefaultSavePath();
-
-            // This can delete files from the webcam background folder on every load.
-            Settings.CheckWebcamBackgroundImages();
-
-            BBLog.Info(System.Reflection.MethodBase.GetCurrentMethod(), "Exit");
-            return Settings;
-        }
-
-        /// <summary>
         /// Builds a path only and does not check that the file exists.
         /// </summary>
         public string GetVideoCaptureBackgroundImagePath(string fileName)

@@ -31,36 +31,15 @@ namespace FBUtils
                 List<string> cacheFiles = new List<string>(
                     Directory.EnumerateFiles(thumbsPath));
 
-                string wavesPath = GetWavesPath();
-                BBUtils.TryCreateDirectory(wavesPath);
-                List<string> wavesFiles = new List<string>(
-                    Directory.EnumerateFiles(wavesPath));
-
-                string srtPath = GetSRTsPath();
-                BBUtils.TryCreateDirectory(srtPath);
-                List<string> subsFiles = new List<string>(
-                    Directory.EnumerateFiles(srtPath));
 
                 foreach (FBRecordInfo record in Files)
                 {
                     // Matching is exact full-path string equality, so the path built here must
                     // match GetThumbPath, GetWavePath and GetSRTPath exactly.
                     cacheFiles.Remove(Path.Combine(thumbsPath, record.ThumbId + ".jpg"));
-                    wavesFiles.Remove(Path.Combine(wavesPath, record.WaveId + ".dat"));
-                    subsFiles.Remove(Path.Combine(srtPath, record.SrtId + ".srt"));
                 }
 
                 foreach (string s in cacheFiles)
-                {
-                    File.Delete(s);
-                }
-
-                foreach (string s in wavesFiles)
-                {
-                    File.Delete(s);
-                }
-
-                foreach (string s in subsFiles)
                 {
                     File.Delete(s);
                 }
@@ -195,16 +174,6 @@ namespace FBUtils
 
                             // If there are WF and SRT files are copy with its differnt ids.
                             resultRecord.CreateCache();
-                            if (File.Exists(srcRecord.GetWavePath()))
-                            {
-                                resultRecord.WaveId = Guid.NewGuid().ToString();
-                                File.Copy(srcRecord.GetWavePath(), resultRecord.GetWavePath());
-                            }
-                            if (File.Exists(srcRecord.GetSRTPath()))
-                            {
-                                resultRecord.SrtId = Guid.NewGuid().ToString();
-                                File.Copy(srcRecord.GetSRTPath(), resultRecord.GetSRTPath());
-                            }
 
                             this.Files.Add(resultRecord);
                         }
@@ -263,16 +232,5 @@ namespace FBUtils
                 "Maple Labs", "FlashbackExpress6", "RecordThumbs");
         }
 
-        public static string GetWavesPath()
-        {
-            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-                "Maple Labs", "FlashbackExpress6", "RecordWaves");
-        }
-
-        public static string GetSRTsPath()
-        {
-            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-                "Maple Labs", "FlashbackExpress6", "RecordSubs");
-        }
     }
 }

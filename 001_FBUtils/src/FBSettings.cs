@@ -15,16 +15,6 @@ using System.Linq;
 
 namespace FBUtils
 {
-    public class FBSettingsUpdatedArgs : EventArgs
-    {
-        public bool IsInitial;
-
-        public FBSettingsUpdatedArgs(bool _bIsInitial)
-        {
-            this.IsInitial = _bIsInitial;
-        }
-    }
-
     public delegate void FBSettingsUpdatedHandler(object sender, FBSettingsUpdatedArgs e);
 
     public class FBSettings : IDisposable
@@ -724,44 +714,6 @@ namespace FBUtils
             SetDefaultExportPath();
 
             BBLog.Info(MethodInfo.GetCurrentMethod(), "Exit");
-        }
-
-        public void Save(bool checkLoad)
-        {
-            BBLog.Info(MethodInfo.GetCurrentMethod(), "Enter");
-
-            Save("EditorSettings.json", this, null, checkLoad);
-
-            BBLog.Info(MethodInfo.GetCurrentMethod(), "Exit");
-        }
-
-        /// <summary>
-        /// The stored Version is always replaced with the running application's version. Saved
-        /// folders that no longer exist fall back to the defaults, so callers always get existing
-        /// paths when creation succeeds.
-        /// </summary>
-        public static FBEditorSettings Load()
-        {
-            BBLog.Info(MethodInfo.GetCurrentMethod(), "Enter");
-
-            // The cast cannot see null, because this Load overload always falls back to .bak or a
-            // new instance.
-            FBEditorSettings obj = (FBEditorSettings)Load("EditorSettings.json", typeof(FBEditorSettings), null);
-            obj.Version = BBUtils.GetApplicationVersion();
-
-            if (!Directory.Exists(obj.ProjectsFolder))
-            {
-                obj.SetDefaultProjectsFolder();
-            }
-
-            if (!Directory.Exists(obj.ExportPath))
-            {
-                obj.SetDefaultExportPath();
-            }
-
-            BBLog.Info(MethodInfo.GetCurrentMethod(), "Exit");
-
-            return obj;
         }
     }
 

@@ -54,6 +54,9 @@ namespace FBUtils
 
 		public bool AutoApplyCursorSmooth;
 
+		public bool AskIfOpenFullScreenVideoInAnEditor;
+		public bool ShowDontAskCheckboxFullScreenVideoInAnEditor;
+
 		static string LibraryFolderName = "Library";
 
 		/// <summary>
@@ -142,7 +145,7 @@ namespace FBUtils
 			MasterVolume = 1.0;
 			TimelineScale = 1.0;
 
-			MediaReaderProvider = TMediaReaderProviderCore.FFMPEG;
+			MediaReaderProvider = TMediaReaderProviderCore.TMediaReaderProviderFFMPEG;
 
 			GraphicsManagerType = TFBGraphicsManagerTypeCore.AUTO;
 			GMUseSurfacePool = false;
@@ -172,11 +175,55 @@ namespace FBUtils
 			DontShowFeatures = new HashSet<int>();
 
 			AutoApplyCursorSmooth = true;
+			AskIfOpenFullScreenVideoInAnEditor = true;
+			ShowDontAskCheckboxFullScreenVideoInAnEditor = true;
 
 			SetDefaultProjectsFolder();
 			SetDefaultExportPath();
 
 			BBLog.Info(MethodBase.GetCurrentMethod(), "Exit");
+		}
+
+		public void Save(bool checkLoad = true)
+		{
+			BBLog.Info(MethodInfo.GetCurrentMethod(), "Enter");
+
+			Save("EditorSettings.json", this, null, checkLoad);
+
+			BBLog.Info(MethodInfo.GetCurrentMethod(), "Exit");
+		}
+
+		/// <summary>
+		/// The stored Version is always replaced with the running application's version. Saved
+		/// folders that no longer exist fall back to the defaults, so callers always get existing
+		/// paths when creation succeeds.
+		/// </summary>
+		public static FBEditorSettings Load()
+		{
+			BBLog.Info(MethodInfo.GetCurrentMethod(), "Enter");
+
+			// The cast cannot see null, because this Load overload always falls back to .bak or a
+			// new instance.
+			FBEditorSettings obj = (FBEditorSettings)Load("EditorSettings.json", typeof(FBEditorSettings), null);
+			obj.Version = BBUtils.GetApplicationVersion();
+
+			if (!Directory.Exists(obj.ProjectsFolder))
+			{
+				obj.SetDefaultProjectsFolder();
+			}
+
+			if (!Directory.Exists(obj.ExportPath))
+			{
+				obj.SetDefaultExportPath();
+			}
+
+			// Items read from the file get their owner and storage folder back.
+			obj.MediaLibrary.Init();
+			obj.MediaLibrary.SetStoragePath(GetPath(LibraryFolderName));
+
+			BBLog.Info(MethodInfo.GetCurrentMethod(), "Exit");
+
+			return obj;
 		}
 
 		/// <summary>

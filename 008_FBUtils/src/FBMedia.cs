@@ -1,7 +1,6 @@
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
-using System.Runtime.Serialization.Json;
 using PrideVex;
 using System.IO;
 using BBLogLibraryCore;
@@ -9,7 +8,6 @@ using System.Reflection;
 using System.Windows.Media.Imaging;
 using FBMediaInfoCore;
 using FBEditorCore;
-using Microsoft.WindowsAPICodePack.Shell;
 using System.Windows;
 using System.Windows.Shapes;
 using System.Windows.Controls;

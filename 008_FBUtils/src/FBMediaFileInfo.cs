@@ -249,6 +249,13 @@ namespace FBUtils
 			BBLog.Info(MethodBase.GetCurrentMethod(), "Exit");
 		}
 
+		/// <summary>
+		/// Reads the file with the editor's default reader.
+		/// </summary>
+		public FBMediaFileInfo(string path) : this(path, TMediaReaderProviderCore.TMediaReaderProviderFFMPEG)
+		{
+		}
+
 		public FBMediaFileType Type
 		{
 			get

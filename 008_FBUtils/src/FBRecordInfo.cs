@@ -1,11 +1,11 @@
 using PrideVex;
 using BBLogLibraryCore;
-using FBEditorCore;
 using FBEditorWrappersAndHelpers;
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Windows.Media.Imaging;
 
 namespace FBUtils
@@ -21,6 +21,13 @@ namespace FBUtils
         /// Titles longer than this are cut to their first 256 characters by the Title setter.
         /// </summary>
         private static int MaxTitleLength = 256;
+
+        /// <summary>
+        /// This is the wave-form sampling rate as a ratio. Item2 is multiplied by Duration to
+        /// estimate how many samples cover the real recording, for example 12.5 s * 40 = 500
+        /// samples.
+        /// </summary>
+        public static Tuple<int, int> WaveFormFileRatio = new Tuple<int, int>(1, 40);
 
         private string _Title;
 
@@ -39,12 +46,24 @@ namespace FBUtils
         public int Width;
         public int Height;
         public string ThumbId;
+        /// <summary>
+        /// WaveId and SrtId are file names without extension inside the app data cache dirs. An
+        /// empty id still forms a path, ".dat" or ".srt", which normally does not exist.
+        /// </summary>
+        public string WaveId;
+        public string SrtId;
+
+        // Shortcut user-selected srt language
+        public string SrtLang;
+
         public string ProjectPath;
         public bool New;
         public bool LimitedSDMode;
         public bool LimitedTimeMode;
         public FBRecordStatus Status;
         public HashSet<FBRecordSource> Sources;
+
+        public Dictionary<string, string> SubtitleInfo;
 
         public string Title
         {
@@ -113,17 +132,57 @@ namespace FBUtils
             SequenceId = Id;
             TrimLength = 0;
             ThumbId = "";
+            this.WaveId = "";
+            this.SrtId = "";
+            this.SrtLang = "en";
             CreationTime = DateTime.MinValue;
             LastAccessTime = DateTime.MinValue;
             New = false;
             LimitedSDMode = false;
             LimitedTimeMode = false;
             Sources = new HashSet<FBRecordSource>();
+
+            this.SubtitleInfo = new Dictionary<string, string>();
         }
 
         public string GetThumbPath()
         {
             return System.IO.Path.Combine(FBRecordsList.GetThumbsPath(), ThumbId + ".jpg");
+        }
+
+        public string GetWavePath()
+        {
+            return System.IO.Path.Combine(
+                FBRecordsList.GetWavesPath(),
+                this.WaveId + ".dat");
+        }
+
+        public string GetSRTPath()
+        {
+            return System.IO.Path.Combine(FBRecordsList.GetSRTsPath(), this.SrtId + ".srt");
+        }
+
+        public byte[] GetWaveData()
+        {
+            if (File.Exists(this.GetWavePath()))
+            {
+                return this.ReadWaveData();
+            }
+            return null;
+        }
+
+        byte[] ReadWaveData()
+        {
+            try
+            {
+                return File.ReadAllBytes(GetWavePath());
+            }
+            catch (Exception ex)
+            {
+                BBLog.Exception(MethodBase.GetCurrentMethod(), ex);
+            }
+
+            return null;
         }
 
         /// <summary>
@@ -397,6 +456,182 @@ namespace FBUtils
             BBLog.Info(MethodInfo.GetCurrentMethod(), "Exit with {0}", ret);
 
             return ret;
+        }
+
+        /// <summary>
+        /// This merges the "&lt;name&gt;_N.wf" files found next to the media, counting from N=0
+        /// until the first missing index, into one 10000-byte normalized wave-form. It writes the
+        /// result to the waves cache under a new WaveId.
+        /// </summary>
+        [return: MarshalAs(UnmanagedType.U1)]
+        public bool CreateWaveDataFromFile([MarshalAs(UnmanagedType.U1)] bool deleteWaveFiles)
+        {
+            BBLog.Info(MethodBase.GetCurrentMethod(), "Enter");
+
+            bool ret = false;
+
+            List<string> waveFormFiles = new List<string>();
+
+            int wavIdx = 0;
+            string wfPath;
+
+            wfPath = GetWaveFormFilePath(wavIdx, Path);
+            if (File.Exists(wfPath))
+            {
+                do
+                {
+                    waveFormFiles.Add(wfPath);
+                    ++wavIdx;
+                    wfPath = GetWaveFormFilePath(wavIdx, Path);
+                }
+                while (File.Exists(wfPath));
+            }
+
+            BBLog.Info(MethodBase.GetCurrentMethod(), "Files count {0}", waveFormFiles.Count);
+
+            if (waveFormFiles.Count > 0)
+            {
+                string waveFilePath = String.Empty;
+                byte[] samples = null;
+                byte[] data = null;
+
+                // Total recoring length in sec * wav files creation frequency
+                int recLenSecsRate = (int)(this.Duration * WaveFormFileRatio.Item2);
+
+                Exception ex = null;
+
+                // There are 10000 output slots. Each file adds its own per-slot mean, and the
+                // total is divided by the file count afterwards.
+                uint[] cummulOfSampleFiles = new uint[10000];
+
+                try
+                {
+                    foreach (string filePath in waveFormFiles)
+                    {
+                        waveFilePath = filePath;
+
+                        samples = File.ReadAllBytes(waveFilePath);
+
+                        if (samples.Length == 0)
+                        {
+                            BBLog.Warning(MethodBase.GetCurrentMethod(), "Files length is zero: {0}", waveFilePath);
+                        }
+                        else
+                        {
+                            // Exact number of samples which correspond to the the real recording seconds played
+                            int slotsSamplesCount = Math.Min(recLenSecsRate, samples.Length);
+                            // exact number of samples each slot
+                            double eachSlotLen = slotsSamplesCount / 10000.0;
+
+                            // The walk starts at the tail of the file. Only the last
+                            // slotsSamplesCount samples are treated as belonging to the played
+                            // recording, and any extra leading samples are skipped.
+                            double indecatorF = samples.Length - slotsSamplesCount;
+
+                            for (int i = 0; i < 10000; ++i)
+                            {
+                                uint val = 0;
+                                int numAdds = 0;
+                                for (
+                                    int j = (int)(indecatorF);
+                                    j < (int)Math.Ceiling(indecatorF + eachSlotLen) && j < samples.Length;
+                                    ++j)
+                                {
+                                    // double the amplitude since only the lower and upper positive half carry info
+                                    val += (uint)(Math.Abs((sbyte)samples[j]) * 2);
+                                    numAdds += 1;
+                                }
+
+                                indecatorF += eachSlotLen;
+
+                                // calculate medium
+                                cummulOfSampleFiles[i] += val / (uint)numAdds;
+                            }
+                        }
+                    }
+
+                    // Normalize to a maximum of 255 value
+                    data = new byte[10000];
+                    byte max = 0;
+                    int dataLen = data.Length;
+                    for (int i = 0; i < dataLen; ++i)
+                    {
+                        // Averages the per-file sums across the files. Taking max afterwards lets
+                        // the next loop stretch the loudest slot to 255.
+                        data[i] = (byte)(cummulOfSampleFiles[i] / (uint)waveFormFiles.Count);
+                        max = Math.Max(data[i], max);
+                    }
+
+                    // An all-silent wave-form stays all zeros, which avoids dividing by zero.
+                    if (max > 0)
+                    {
+                        for (int i = 0; i < dataLen; ++i)
+                        {
+                            data[i] = (byte)((uint)((double)data[i] / (double)max * 255.0) & 0xFF);
+                        }
+                    }
+
+                    this.WaveId = Guid.NewGuid().ToString();
+                    File.WriteAllBytes(this.GetWavePath(), data);
+                    ret = true;
+                }
+                catch (Exception inner)
+                {
+                    ex = inner;
+                    ret = false;
+                    BBLog.Exception(MethodBase.GetCurrentMethod(), ex);
+                }
+
+                // Source .wf files are deleted even if merging failed. Each delete failure is
+                // logged and the loop continues.
+                if (deleteWaveFiles)
+                {
+                    Exception wex = null;
+                    foreach (string filePath in waveFormFiles)
+                    {
+                        try
+                        {
+                            File.Delete(filePath);
+                        }
+                        catch (Exception inner)
+                        {
+                            wex = inner;
+                            BBLog.Exception(MethodBase.GetCurrentMethod(), wex);
+                        }
+                    }
+                }
+            }
+
+            BBLog.Info(MethodBase.GetCurrentMethod(), "Exit with {0}", ret);
+
+            return ret;
+        }
+
+        public static string GetWaveFormFilePath(int index, string filePath)
+        {
+            int iA = index;
+
+            return System.IO.Path.Combine(
+                 System.IO.Path.GetDirectoryName(filePath),
+                 System.IO.Path.GetFileNameWithoutExtension(filePath) + "_" + iA + ".wf");
+        }
+
+        /// <summary>
+        /// The old subtitle file is removed before SrtId changes, because the path is derived from
+        /// SrtId. An empty srt clears the subtitles but still records the new id.
+        /// </summary>
+        public void UpdateSRT(string Id, string srt)
+        {
+            if (File.Exists(GetSRTPath()))
+            {
+                File.Delete(GetSRTPath());
+            }
+
+            SrtId = Id;
+            if (!String.IsNullOrEmpty(srt))
+            {
+                File.WriteAllText(GetSRTPath(), srt, System.Text.Encoding.UTF8);
+            }
         }
 
         /// <summary>

@@ -265,6 +265,8 @@ namespace FBUtils
 
         public bool PrecheckMousePositionForDuplicationAPI;
 
+        public bool FFMpegDebugLogEnabled;
+
         /// <summary>
         /// Returns the app folder under My Videos, or under Documents when My Videos cannot be
         /// reached. The folder is created if missing, and a failure is only logged.
@@ -444,6 +446,7 @@ namespace FBUtils
             this.GMUseSurfacePool                      = false;
             this.UseMpeg4Part2Encoder                  = false;
             this.PrecheckMousePositionForDuplicationAPI   = false;
+            this.FFMpegDebugLogEnabled                 = false;
 
             // The background folder must exist before CheckWebcamBackgroundImages enumerates it,
             // since Directory.EnumerateFiles throws on a missing folder.
@@ -452,6 +455,52 @@ namespace FBUtils
             this.SetDefaultSavePath();
 
             BBLog.Info( System.Reflection.MethodBase.GetCurrentMethod(), "Exit");
+        }
+
+        /// <summary>
+        /// 'new' hides the base Save. The file name is fixed, so there is one recorder settings
+        /// file.
+        /// </summary>
+        public new void Save(bool checkLoad = true)
+        {
+            BBLog.Info(System.Reflection.MethodBase.GetCurrentMethod(), "Enter");
+
+            this.Save("RecorderSettings.json", this, null, checkLoad);
+
+            BBLog.Info(System.Reflection.MethodBase.GetCurrentMethod(), "Exit");
+        }
+
+        public static FBRecorderSettings Load()
+        {
+            BBLog.Info(System.Reflection.MethodBase.GetCurrentMethod(), "Enter");
+
+            FBRecorderSettings Settings = (FBRecorderSettings)FBSettings.Load("RecorderSettings.json", typeof(FBRecorderSettings), null);
+
+			// v6.10 introduces new feature record floating toolbar. Need to show notification
+			if (Settings.PreviousVersion != null && !Settings.PreviousVersion.Equals(""))
+			{
+				System.Version lastVersion = new System.Version(Settings.PreviousVersion);
+				System.Version vDefault = new System.Version("1.0.0.0");
+				System.Version v6100 = new System.Version("6.10.0.424");
+				if (lastVersion != vDefault && lastVersion < v6100)
+				{
+					Settings.ShowRecordNotification = true;
+				}
+			}
+
+            // The version is overwritten with the running app's version, so the forced
+            // notification happens only once after an upgrade.
+            Settings.Version = BBUtils.GetApplicationVersion();
+
+            // A save folder that has since been deleted or unmounted is replaced with the default.
+            if (!Directory.Exists(Settings.SavePath))
+                Settings.SetDefaultSavePath();
+
+            // This can delete files from the webcam background folder on every load.
+            Settings.CheckWebcamBackgroundImages();
+
+            BBLog.Info(System.Reflection.MethodBase.GetCurrentMethod(), "Exit");
+            return Settings;
         }
 
         public string GetVideoCaptureBackgroundImagePath(string fileName)

@@ -1,6 +1,5 @@
 using PrideVex;
 using BBLogLibraryCore;
-using FBEditorWrappersAndHelpers;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -31,11 +30,35 @@ namespace FBUtils
 
                 List<string> thumbs = new List<string>(Directory.EnumerateFiles(folder));
 
-                foreach (FBRecordInfo file in Files)
-                    thumbs.Remove(Path.Combine(folder, file.ThumbId + ".jpg"));
+                string wavesPath = GetWavesPath();
+                BBUtils.TryCreateDirectory(wavesPath);
+                List<string> wavesFiles = new List<string>(
+                    Directory.EnumerateFiles(wavesPath));
+
+                string srtPath = GetSRTsPath();
+                BBUtils.TryCreateDirectory(srtPath);
+                List<string> subsFiles = new List<string>(
+                    Directory.EnumerateFiles(srtPath));
+
+                foreach (FBRecordInfo record in Files)
+                {
+                    thumbs.Remove(Path.Combine(folder, record.ThumbId + ".jpg"));
+                    wavesFiles.Remove(Path.Combine(wavesPath, record.WaveId + ".dat"));
+                    subsFiles.Remove(Path.Combine(srtPath, record.SrtId + ".srt"));
+                }
 
                 foreach (var t in thumbs)
                     File.Delete(t);
+
+                foreach (string s in wavesFiles)
+                {
+                    File.Delete(s);
+                }
+
+                foreach (string s in subsFiles)
+                {
+                    File.Delete(s);
+                }
             }
             catch(Exception e)
             {
@@ -53,7 +76,10 @@ namespace FBUtils
             Files = new List<FBRecordInfo>();
         }
 
-        public void Save(bool checkLoad)
+        /// <summary>
+        /// The list is written at once; callers only ask for an immediate save (delayedSave false).
+        /// </summary>
+        public void Save(bool checkLoad = true, bool delayedSave = false)
         {
             BBLog.Info(MethodInfo.GetCurrentMethod(), "Enter");
 
@@ -162,7 +188,7 @@ namespace FBUtils
 
             if (record != null)
             {
-                if (record.Status == FBRecordStatus.Final)
+                if (record.Status == FBRecordStatus.Ready)
                 {
                     progressCallback?.Invoke(0, 100);
                     BBUtils.CreateHardLinkOrCopyFolderResult copyRes = BBUtils.CreateHardLinkOrCopyFolderResult.CreationFailed;
@@ -264,6 +290,16 @@ namespace FBUtils
                             }
                             else
                                 resultRecord.ThumbId = "";
+                            if (File.Exists(record.GetWavePath()))
+                            {
+                                resultRecord.WaveId = Guid.NewGuid().ToString();
+                                File.Copy(record.GetWavePath(), resultRecord.GetWavePath());
+                            }
+                            if (File.Exists(record.GetSRTPath()))
+                            {
+                                resultRecord.SrtId = Guid.NewGuid().ToString();
+                                File.Copy(record.GetSRTPath(), resultRecord.GetSRTPath());
+                            }
 
                             if (record.IsEdited == true)
                             {
@@ -355,7 +391,19 @@ namespace FBUtils
         /// </summary>
         public static string GetThumbsPath()
         {
-            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Taltebex Software", "FlashbackExpress7", "RecordThumbs");
+            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), FBConst.CompanyName, FBConst.AppNameLongNS, "RecordThumbs");
+        }
+
+        public static string GetWavesPath()
+        {
+            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+                FBConst.CompanyName, FBConst.AppNameLongNS, "RecordWaves");
+        }
+
+        public static string GetSRTsPath()
+        {
+            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+                FBConst.CompanyName, FBConst.AppNameLongNS, "RecordSubs");
         }
     }
 }

@@ -54,5 +54,19 @@ namespace FBUtils
 
             BBLog.Info(MethodInfo.GetCurrentMethod(), "Exit");
         }
+
+        /// <summary>
+        /// The file is encrypted with the hardware id as password, so it opens only on this
+        /// machine; a wrong id reads as a damaged file.
+        /// </summary>
+        public void Save(string hardwareId, bool checkLoad = true)
+        {
+            Save("SecureSettings.dat", this, hardwareId, checkLoad);
+        }
+
+        public static FBSecureSettings Load(string hardwareId)
+        {
+            return (FBSecureSettings)Load("SecureSettings.dat", typeof(FBSecureSettings), hardwareId);
+        }
     }
 }

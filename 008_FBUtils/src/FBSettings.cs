@@ -4,6 +4,16 @@ using System.IO;
 
 namespace FBUtils
 {
+    public class FBSettingsUpdatedArgs : EventArgs
+    {
+        public bool IsInitial;
+
+        public FBSettingsUpdatedArgs(bool _bIsInitial)
+        {
+            this.IsInitial = _bIsInitial;
+        }
+    }
+
     #region FBSettings
     //---
     public class FBSettings : IDisposable
@@ -655,6 +665,16 @@ namespace FBUtils
             // Makes sure the custom data folder exists every time defaults are applied.
             PrideVex.BBUtils.TryCreateDirectory(GetCustomDataPath());
             BBLogLibraryCore.BBLog.Info(System.Reflection.MethodInfo.GetCurrentMethod(), "Exit");
+        }
+
+        public void Save(bool checkLoad = true)
+        {
+            Save("CommonSettings.json", this, null, checkLoad);
+        }
+
+        public static FBCommonSettings Load()
+        {
+            return (FBCommonSettings)Load("CommonSettings.json", typeof(FBCommonSettings), null);
         }
         //---
         #endregion Public

@@ -33,6 +33,10 @@ namespace FBUtils {
         /// Шаблоны заголовков
         /// </summary>
         TitleTemplate,
+        /// <summary>
+        /// The "add media" tile of the editor's library list, not a file
+        /// </summary>
+        AddMedia,
     }
     /// <summary>
     /// Список платных функций
@@ -112,6 +116,14 @@ namespace FBUtils {
         /// Записано сегментов записи, готовы к просмотру
         /// </summary>
         ReadySequence,
+        /// <summary>
+        /// Temporary record of a new project not saved yet
+        /// </summary>
+        Temp,
+        /// <summary>
+        /// Restoring a recording is under way
+        /// </summary>
+        MP4Restoring,
     }
     /// <summary>
     /// Тип области записи
@@ -188,6 +200,20 @@ namespace FBUtils {
         TaskDisabled,
     }
     /// <summary>
+    /// Days a scheduled task repeats on; None means the task runs once
+    /// </summary>
+    [System.Flags]
+    public enum FBScheduledTaskRepeat {
+        None = 0,
+        MON = 1,
+        TUE = 2,
+        WED = 4,
+        THU = 8,
+        FRI = 16,
+        SAT = 32,
+        SUN = 64,
+    }
+    /// <summary>
     /// Состояние задачи
     /// </summary>
     public enum FBScheduledTaskStatus {
@@ -220,6 +246,10 @@ namespace FBUtils {
         /// Круг
         /// </summary>
         Cirlce,
+        /// <summary>
+        /// Овал
+        /// </summary>
+        Oval,
     }
 }
 #pragma warning restore 1591
