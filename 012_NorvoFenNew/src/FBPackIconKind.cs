@@ -461,6 +461,17 @@ namespace NorvoFenNew
         /// This is the last member. Appending new kinds after it leaves all existing values
         /// unchanged.
         /// </summary>
-        ProMusic48
+        ProMusic48,
+        AudioPlot,
+        MovieObjectText,
+        SelectionDrag,
+        WindowAlt,
+        Monitor,
+        MonitorRemove,
+        DrawPenThin,
+        DrawPenMedium,
+        DrawPenThick,
+        pauseBox,
+        playBox
     }
 }

@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls.Primitives;
-using NorvoFenNew;
 using FBThirdPartyToolkit;
 
 namespace FBProStyle

@@ -72,6 +72,13 @@ namespace BBCustomControlsNew
         }
         protected BBDialogBaseOptions BaseOptions { get; set; }
 
+        // Dialogs derived from this one take the window template (title bar, close button,
+        // content) from Themes/Generic.xaml.
+        static BBDialogBase()
+        {
+            DefaultStyleKeyProperty.OverrideMetadata(typeof(BBDialogBase), new FrameworkPropertyMetadata(typeof(BBDialogBase)));
+        }
+
         public BBDialogBase() : base()
         {
             // WPF accepts AllowsTransparency only together with WindowStyle.None and only before

@@ -39,6 +39,11 @@ namespace BBCustomControlsNew
 
         private CancellationTokenSource delayToken;
 
+        static BBProgressDialog()
+        {
+            DefaultStyleKeyProperty.OverrideMetadata(typeof(BBProgressDialog), new FrameworkPropertyMetadata(typeof(BBProgressDialog)));
+        }
+
         public BBProgressDialog() : base()
         {
             _cancelToken = new CancellationTokenSource();

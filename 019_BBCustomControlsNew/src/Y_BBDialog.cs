@@ -110,11 +110,20 @@ namespace BBCustomControlsNew
         //Daca a fost bifata optiunea dontshowagain
         public bool IsDontShowAgainSet { get; internal set; }
 
+        // Number of the button that closed the dialog: 1 to 3, or 0 for the title close button.
+        private int clickedButton;
+
         //Intorcatorul de apel in momentul excutiei actiunii
         public BeforeActionEventDelegate BeforeActionEvent { get; set; }
 
         //Intorcatorul de apel in momentul excutiei navigate
         public BeforeNavigateEventDelegate BeforeNavigateEvent { get; set; }
+
+        // Takes its own style (the message layout) from Themes/Generic.xaml.
+        static BBDialog()
+        {
+            DefaultStyleKeyProperty.OverrideMetadata(typeof(BBDialog), new FrameworkPropertyMetadata(typeof(BBDialog)));
+        }
 
         /// <summary>
         /// Starts with default options so Options is set before the template is applied.
@@ -135,6 +144,7 @@ namespace BBCustomControlsNew
             // Read before the result is decided, so the checkbox state is recorded even when
             // BeforeActionEvent later cancels.
             IsDontShowAgainSet = cbxDontShowAgain.IsChecked.Value;
+            clickedButton = sender == button1 ? 1 : sender == button2 ? 2 : sender == button3 ? 3 : 0;
 
             //Daca butonul pentru close din titlu este activ (Options.HandleXClose==false) si s-a apasat butonul pentru close titlu atunci nu se
             //tine cont de optiunile de mai sus, rezultatul final va fi XClose
@@ -469,7 +479,7 @@ namespace BBCustomControlsNew
         public static BBDialogResult Show(string Text,
             string Caption = "",
             BBMessageBoxButtons Buttons = BBMessageBoxButtons.OK,
-            BBMessageBoxIcon Icon = BBMessageBoxIcon.None,
+            BBMessageBoxIcon icon = BBMessageBoxIcon.None,
             Window owner = null)
         {
             // Only Owner, Text, Caption, Buttons and Icon are set. Every other option keeps its
@@ -480,8 +490,37 @@ namespace BBCustomControlsNew
                 Text = Text,
                 Caption = Caption,
                 Buttons = Buttons,
-                Icon = Icon
+                Icon = icon
             });
+        }
+
+        public static BBDialogResult Show(string Text, string Caption, Window Owner)
+        {
+            return Show(Text, Caption, owner: Owner);
+        }
+
+        /// <summary>
+        /// Names the buttons of the layout from buttonNames and shows the "don't show again" box when
+        /// chkDontAskNext is set. Result is the number of the button pressed (1 to 3, 0 for the title
+        /// close button); DoNotAskChecked is the state of the box.
+        /// </summary>
+        public static (int Result, bool DoNotAskChecked) Show(string Text, string Caption, string[] buttonNames,
+            BBMessageBoxButtons Buttons, BBMessageBoxIcon icon, Window owner, bool chkDontAskNext)
+        {
+            var dialog = Create(new BBDialogOptions
+            {
+                Owner = owner,
+                Text = Text,
+                Caption = Caption,
+                Buttons = Buttons,
+                Icon = icon,
+                Button1Name = buttonNames.Length > 0 ? buttonNames[0] : null,
+                Button2Name = buttonNames.Length > 1 ? buttonNames[1] : null,
+                Button3Name = buttonNames.Length > 2 ? buttonNames[2] : null,
+                DontShowAgainVisible = chkDontAskNext
+            });
+            dialog.ShowDialog();
+            return (dialog.clickedButton, dialog.IsDontShowAgainSet);
         }
 
         //Metoda pentru afisare
