@@ -4,27 +4,17 @@ using System.Windows.Controls;
 using PrideVex;
 using BBCustomControlsNew;
 using BBLogLibraryCore;
-using FBPlayer;
-using FBProEditorCore;
-using FBProRecorderCore;
 using FBThirdPartyToolkit;
 using System.Reflection;
 using Microsoft.Win32;
 using System.Resources;
 using System.Runtime.CompilerServices;
-using BBUtils;
-using BBComputerManager;
 using BBAudioCore;
 using System.Windows.Threading;
-using FBProSettings.Data;
-using FBTypesCore.Data;
 using FBProRecorderUI.Data;
 using static System.Windows.Controls.Primitives.StatusBar;
 using System.Windows.Interop;
 using System.Management;
-using static BBUtils.DateTimeFormatHelper;
-using FBProRecorderUI.Global;
-using static FBProRecorderUI.Helpers.MessageBoxHelper;
 
 namespace FBProRecorderUI
 {

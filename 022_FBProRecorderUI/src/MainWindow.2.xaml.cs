@@ -21,7 +21,6 @@ using System.Windows.Media.Animation;
 using System.Windows.Shapes;
 
 using BBLogLibraryCore;
-using BBUtils;
 using BBAudioCore;
 using FBProRecorderUI.Data;
 using FBProRecorderUI.Properties;

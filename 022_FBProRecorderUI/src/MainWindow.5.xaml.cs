@@ -1,4 +1,3 @@
-using FBProCommon;
 using PrideVex;
 using BBCustomControlsNew;
 using BBLogLibraryCore;

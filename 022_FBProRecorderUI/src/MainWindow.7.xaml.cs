@@ -19,9 +19,6 @@ using PrideVex;
 using BBCustomControlsNew;
 using BBIPCManagerCore;
 using BBLogLibraryCore;
-using FBProCommon;
-using FBProSettings;
-using FBProSettings.Data;
 using FBEditorCore;
 using FBRecorderCore;
 using FBRecorderWrappersAndHelpers;
@@ -35,7 +32,6 @@ using Path = System.IO.Path;
 using Point = System.Drawing.Point;
 using PopupBox = MaterialDesignThemes.Wpf.PopupBox;
 using FBTypesCore;
-using FBProRecorderUI.Helpers;
 
 
 namespace FBProRecorderUI

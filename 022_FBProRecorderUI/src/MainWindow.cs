@@ -6,8 +6,6 @@ namespace FBProRecorderUI
 	using FBTypesCore;
 	using FBUtils;
 	using BBLogLibraryCore;
-	using FBRecorderWrappersAndHelpers.UserControls;
-	using FBThirdPartyToolkit.MahApps.ToggleSwitch;
 	using Microsoft.Win32;
 	using Newtonsoft.Json;
 	using System;
@@ -23,7 +21,6 @@ namespace FBProRecorderUI
 	using System.Reflection;
 	using System.Media;
 	using Forms = System.Windows.Forms;
-	using Xceed.Wpf.AvalonDock.Layout;
 	using System.Windows.Markup;
 	using System.Security.Cryptography;
 	using Newtonsoft.Json.Converters;
@@ -31,10 +28,8 @@ namespace FBProRecorderUI
 	using System.Net.Http;
 	using System.Timers;
 	using System.Windows.Media.Effects;
-	using Xceed.Wpf.AvalonDock.Controls;
 	using System.Net.NetworkInformation;
 	using System.Windows.Documents;
-	using BBUtils;
 
 	public partial class MainWindow : MetroWindow
 	{

@@ -1,10 +1,8 @@
 using BBIPCManagerCore;
 using FBEditorCore;
-using FBProCommon;
 using FBProRecorderUI.Data;
 using FBRecorderCore;
 using FBRecorderWrappersAndHelpers;
-using FBSettings;
 using FBThirdPartyToolkit.MahApps;
 using FBTypesCore;
 using FBUtils;
@@ -31,10 +29,8 @@ using MenuItem = System.Windows.Controls.MenuItem;
 using System.Net.Http;
 using BBAudioCore;
 using PrideVex;
-using Microsoft.Win32.TaskScheduler;
 using BBLogLibraryCore;
 using Task = System.Threading.Tasks.Task;
-using FBProCommon.Entities;
 using BBCustomControlsNew;
 
 namespace FBProRecorderUI
@@ -230,18 +226,6 @@ namespace FBProRecorderUI
         private FBScheduledTask scheduledTaskRecording = null;
 
         private Int32Rect lastWebcamRect = new Int32Rect();
-
-        internal bool IsVideoCaptureAsSeparateTrack => FBEditorCommon.IsVideoCaptureAsSeparateTrack(app.recorderSettings.VideoCaptureDevice);
-
-        private Thickness RecordButtonPadding => IsVideoCaptureAsSeparateTrack
-            ? new Thickness(DPI.Instance.FromI(FBProCommon.PropertyHolder.ButtonPaddingLeftI),
-                DPI.Instance.FromI(FBProCommon.PropertyHolder.ButtonPaddingTopHalfI),
-                DPI.Instance.FromI(FBProCommon.PropertyHolder.ButtonPaddingRightHalf6I),
-                DPI.Instance.FromI(FBProCommon.PropertyHolder.ButtonPaddingBottomHalfI))
-            : new Thickness(DPI.Instance.FromI(FBProCommon.PropertyHolder.ButtonPaddingLeftI),
-                DPI.Instance.FromI(FBProCommon.PropertyHolder.ButtonPaddingTopHalfI),
-                DPI.Instance.FromI(FBProCommon.PropertyHolder.ButtonPaddingRightI),
-                DPI.Instance.FromI(FBProCommon.PropertyHolder.ButtonPaddingBottomHalfI));
 
         public MainWindow()
         {

@@ -1,5 +1,4 @@
 using BBLogLibraryCore;
-using FBProRecorderUI.Others;
 using System.Reflection;
 using System.Windows;
 using System.Windows.Controls;

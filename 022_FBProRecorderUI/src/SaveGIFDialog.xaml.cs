@@ -6,7 +6,6 @@ using System.Windows.Media.Animation;
 
 using BBCustomControlsNew;
 using BBLogLibraryCore;
-using BBUtils;
 using FBUtils;
 
 namespace FBProRecorderUI

@@ -4,15 +4,11 @@ using System.Windows.Controls;
 
 using BBLogLibraryCore;
 
-using FBConnection;
-using FBLocalSettings;
 using FBUtils;
 using FBRecorderWrappersAndHelpers;
 using FBRecorderCore;
 using FBTypesCore;
 using BBCustomControlsNew;
-using BBSettings;
-using BBUtils;
 using System.Reflection;
 using PrideVex;
 

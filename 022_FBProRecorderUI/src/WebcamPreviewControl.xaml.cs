@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Interop;
-using FBLocalSettings;
 using BBLogLibraryCore;
 using FBTypesCore;
 using FBRecorderWrappersAndHelpers;
@@ -11,7 +10,6 @@ using System.Diagnostics;
 using System.Threading;
 using System.Linq;
 using System.Reflection;
-using BBUtils;
 using PrideVex;
 using FBUtils;
 using System.Windows.Media;

@@ -3,16 +3,12 @@ using System.Windows.Controls;
 
 using BBLogLibraryCore;
 
-using FBConnection;
-using FBLocalSettings;
 using FBUtils;
 using FBRecorderWrappersAndHelpers;
 using FBRecorderCore;
 using FBTypesCore;
 using BBCustomControlsNew;
-using BBSettings;
 using BBAudioCore;
-using BBUtils;
 
 using System.Windows.Media.Animation;
 using PrideVex;
@@ -22,7 +18,6 @@ using Newtonsoft.Json.Serialization;
 using System.Windows.Interop;
 using System.Windows.Threading;
 using Microsoft.Win32;
-using BBConstants;
 
 namespace FBProRecorderUI
 {

@@ -1,6 +1,18 @@
+namespace FBProRecorderUI
+{
+    public enum FBWebcamEffectKind
+    {
+        NoEffect,
+        Blur,
+        Transparent,
+        Image,
+        UserImage,
+        AddNew
+    }
+}
+
 namespace FBProRecorderUI.Data
 {
-    using FBRecorderCore.Utils;
     using System;
     using System.IO;
     using System.Windows;
@@ -10,7 +22,6 @@ namespace FBProRecorderUI.Data
     using System.Windows.Media.Imaging;
     using System.Reflection;
     using Properties;
-    using BBUtils;
 
     /// <summary>
     /// One entry in the webcam effect list: a built-in effect, a bundled background image, a user

@@ -1,6 +1,5 @@
 namespace FBProRecorderUI.Data
 {
-    using FBRecorderCore.Utils;
     using System;
     using System.ComponentModel;
     using System.IO;
@@ -19,8 +18,6 @@ namespace FBProRecorderUI.Data
     using FBUtils;
     using BBCustomControlsNew;
     using System.Windows.Controls;
-    using BBAudioCore.Streams;
-    using BBUtils;
 
     /// <summary>
     /// MainParams class
