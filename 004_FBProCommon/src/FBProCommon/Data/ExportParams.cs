@@ -417,7 +417,14 @@ namespace FBProCommon.Data {
             BBLog.Info(MethodInfo.GetCurrentMethod(), "Exit");
         }
 
-        public void SetSourceParams(string exportFolder, string sourceMediaPath, bool sourceMediaIsAudio, string fileName, int videoWidth, int videoHeight, bool hasAudio, bool exportAudioOnly) {
+        /// <summary>
+        /// The whole scene: no start or end position.
+        /// </summary>
+        public ExportParams(bool addWatermark, bool enableFastExport, double exportVideoMasterTrackImageSizeMultiplierForHQZoomPan, TFBSceneCore fbSceneCore, TFBVideoAudioPlayerCore fbVideoAudioPlayerCore)
+            : this(addWatermark, enableFastExport, exportVideoMasterTrackImageSizeMultiplierForHQZoomPan, fbSceneCore, fbVideoAudioPlayerCore, 0, 0) {
+        }
+
+        public void SetSourceParams(string exportFolder, string sourceMediaPath, bool sourceMediaIsAudio, string fileName, int videoWidth, int videoHeight, bool hasAudio, bool exportAudioOnly = false) {
             BBLog.Info(MethodInfo.GetCurrentMethod(), "Enter videoWidth: {0}, videoHeight: {1}, hasAudio: {2}, exportAudioOnly: {3}",
                 videoWidth, videoHeight, hasAudio, exportAudioOnly);
 
@@ -451,17 +458,17 @@ namespace FBProCommon.Data {
 
             TFBVideoAudioExportParametersCore flFBVideoAudioExportParametersCore = new TFBVideoAudioExportParametersCore();
 
-            flFBVideoAudioExportParametersCore.FBVideoAudioExportType = TFBVideoAudioExportTypeCore.FB_MUX_MEDIA;
+            flFBVideoAudioExportParametersCore.FBVideoAudioExportType = TFBVideoAudioExportTypeCore.FFMPEG_MUXER;
 
             if (ExportAudioOnly) {
                 switch (AudioEncoder.Encoder) {
                     case ExportParamsAudioEncoder.MP3:
-                        flFBVideoAudioExportParametersCore.FFMPEGMuxer = TFFMPEGMuxerCore.MUX_MP3;
+                        flFBVideoAudioExportParametersCore.FFMPEGMuxer = TFFMPEGMuxerCore.eMP3_MUXER;
                         break;
                     case ExportParamsAudioEncoder.AAC:
                     // AAC is the fallback for any other audio kind.
                     default:
-                        flFBVideoAudioExportParametersCore.FFMPEGMuxer = TFFMPEGMuxerCore.MUX_AAC;
+                        flFBVideoAudioExportParametersCore.FFMPEGMuxer = TFFMPEGMuxerCore.eAAC_MUXER;
                         break;
                 }
 
@@ -473,11 +480,11 @@ namespace FBProCommon.Data {
                 flFBVideoAudioExportParametersCore.FBAudioEncoderParameters[0].i32AudioBitrateKbps = (int)AudioBitrate;
             } else {
                 if (VideoFormat == ExportParamsVideoFormat.GIF) {
-                    flFBVideoAudioExportParametersCore.FBVideoAudioExportType = TFBVideoAudioExportTypeCore.FB_EXPORT_GIF;
+                    flFBVideoAudioExportParametersCore.FBVideoAudioExportType = TFBVideoAudioExportTypeCore.TFBVideoAudioExportTypeGif;
                 } else {
                 
                     // Assumes the video format values line up with the muxer values.
-                    flFBVideoAudioExportParametersCore.FFMPEGMuxer = VideoFormat;
+                    flFBVideoAudioExportParametersCore.FFMPEGMuxer = (TFFMPEGMuxerCore)VideoFormat;
                 }
 
                 flFBVideoAudioExportParametersCore.i32VideoTracks = 1;
@@ -527,7 +534,7 @@ namespace FBProCommon.Data {
                 flFBVideoAudioExportParametersCore.FBVideoEncoderParameters[0].i32VideoWidth = i32ExportWidth;
                 flFBVideoAudioExportParametersCore.FBVideoEncoderParameters[0].i32VideoHeight = i32ExportHeight;
                 flFBVideoAudioExportParametersCore.FBVideoEncoderParameters[0].tFPS = tFPS;
-                flFBVideoAudioExportParametersCore.FBVideoEncoderParameters[0].VideoBitrateQualityMode = TFBBitrateQualityModeCore.CQ_CONSTANT_QUALITY_BITRATE_MODE;
+                flFBVideoAudioExportParametersCore.FBVideoEncoderParameters[0].VideoBitrateQualityMode = TFBBitrateQualityModeCore.Quality;
                 flFBVideoAudioExportParametersCore.FBVideoEncoderParameters[0].i32QualityLevel_min_1_max_100 = (int) VideoQuality;
                 flFBVideoAudioExportParametersCore.FBVideoEncoderParameters[0].i32GOPSize = 30;
                 flFBVideoAudioExportParametersCore.FBVideoEncoderParameters[0].i32BFramesNum = 2;
@@ -564,6 +571,38 @@ namespace FBProCommon.Data {
         }
 
         CancellationToken? cancellationToken = null;
+
+        /// <summary>
+        /// Exports the range from startPos to endPos (to the end of the scene when endPos is 0) into path
+        /// through the engine, raising ProgressEvent; false when the engine fails or the token cancels it.
+        /// The scene gets back the sizes GetParametersCore changed.
+        /// </summary>
+        public bool Export(string path, CancellationToken cancellationToken) {
+            BBLog.Info(MethodInfo.GetCurrentMethod(), "Enter path: {0}", path);
+
+            this.cancellationToken = cancellationToken;
+            bool res = false;
+            TAllSizesAndPositionsCore allSizesAndPositions = null;
+            try {
+                long startSample = GetSampleByTime(startPos);
+                long endSample = endPos > 0 ? GetSampleByTime(endPos) : SamplesCount;
+                var parameters = GetParametersCore(out allSizesAndPositions);
+
+                using (var exporter = new TFBVideoAudioExporterCore(FBSceneCore)) {
+                    res = exporter.Export(startSample, endSample - startSample, path, parameters, ProgressCallback);
+                }
+            } catch (Exception ex) {
+                BBLog.Exception(MethodInfo.GetCurrentMethod(), ex);
+            } finally {
+                if (allSizesAndPositions != null) {
+                    FBSceneCore.SetAllSizesAndPositions(allSizesAndPositions);
+                }
+            }
+
+            res = res && !cancellationToken.IsCancellationRequested;
+            BBLog.Info(MethodInfo.GetCurrentMethod(), "Exit with {0}", res);
+            return res;
+        }
 
         public delegate void ProgressEventHandler(object sender, ProgressEventArgs e);
 

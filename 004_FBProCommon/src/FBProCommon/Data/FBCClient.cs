@@ -73,7 +73,7 @@ namespace FBProCommon.Data
 
             // The hub gets 5 seconds to reply. A timeout (null reply) is treated the same as
             // having no licence, so a guest account is created.
-            var msgReply = ipcManager.Send((int)FBHubMessageType.GetFBCLicense, null, FBConst.IPCHubName, false, TimeSpan.FromSeconds(5));
+            var msgReply = ipcManager.Send((int)FBIPCMessageTypes.GetFBCLicense, null, FBConst.IPCHubName, false, TimeSpan.FromSeconds(5));
             if (cancellationToken.IsCancellationRequested)
             {
                 return CheckAndConnectFBCLicenceResult.Cancelled;
@@ -232,7 +232,7 @@ namespace FBProCommon.Data
             {
                 BBLog.Info(MethodInfo.GetCurrentMethod(), "Token exists");
 
-                var msgReply = ipcManager.Send((int)FBHubMessageType.GetFBCLicense, null, FBConst.IPCHubName, false, TimeSpan.FromSeconds(5));
+                var msgReply = ipcManager.Send((int)FBIPCMessageTypes.GetFBCLicense, null, FBConst.IPCHubName, false, TimeSpan.FromSeconds(5));
                 // Unlike CheckAndConnectFBCLicence, a missing hub reply here leaves the account
                 // unchanged and skips the product info update.
                 if (msgReply == null)
@@ -386,7 +386,7 @@ namespace FBProCommon.Data
                 switch (userData.LicenceStatus)
                 {
                     // Normal account
-                    case LicenceStatus.Default:
+                    case LicenceStatus.Valid:
                         // do nothing
                         break;
 
@@ -437,7 +437,7 @@ namespace FBProCommon.Data
         /// again. Returns true only after a successful check of both the token and the account
         /// state.
         /// </summary>
-        async public Task<bool> AuthenticateFBConnect(Window owner, CancellationToken cancellationToken)
+        async public Task<bool> AuthenticateFBConnect(Window owner = null, CancellationToken cancellationToken = default)
         {
             BBLog.Info(MethodInfo.GetCurrentMethod(), "Enter");
 
@@ -612,7 +612,7 @@ namespace FBProCommon.Data
                         switch (connectRes)
                         {
                             case CheckAndConnectFBCLicenceResult.NoCDSorFBCAccount:
-                                message.Text = Resources.Couldnt_find_your_Taltebex_Flashback_account;
+                                message.Text = Resources.Couldnt_find_your_Blueberry_Flashback_account;
                                 reloginRequested = BBDialog.Show(message) == BBDialogResult.Button1;
                                 break;
 

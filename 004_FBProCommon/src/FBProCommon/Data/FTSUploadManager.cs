@@ -165,7 +165,7 @@ namespace FBProCommon.Data
             BBLog.Info(MethodBase.GetCurrentMethod(), "Enter");
 
             // Clear all items from the FTS Upload queue
-            ipcManager.Post((int)FBUtils.FBIPCMessageTypes.FTSReqClearAll, null, FBUtils.FBConst.IPCFTSUploadAgentName);
+            ipcManager.Post((int)FBUtils.FBIPCMessageTypes.FTSClearUploads, null, FBUtils.FBConst.IPCFTSUploadAgentName);
 
             BBLog.Info(MethodBase.GetCurrentMethod(), "Exit");
         }
@@ -175,7 +175,7 @@ namespace FBProCommon.Data
             BBLog.Info(MethodBase.GetCurrentMethod(), "Enter");
 
             // Remove the item from the FTS Upload queue
-            ipcManager.Post((int)FBUtils.FBIPCMessageTypes.FTSReqRemoveFile, filePath, FBUtils.FBConst.IPCFTSUploadAgentName);
+            ipcManager.Post((int)FBUtils.FBIPCMessageTypes.FTSRemoveFile, filePath, FBUtils.FBConst.IPCFTSUploadAgentName);
 
             BBLog.Info(MethodBase.GetCurrentMethod(), "Exit");
         }
@@ -434,7 +434,7 @@ namespace FBProCommon.Data
             // be read as FTSIPCAddFile may still leave uploadRes null.
             FTSIPCAddFile uploadRes = new FTSIPCAddFile { Result = FTS.FTSClientErrorCode.ServerError };
 
-            var mngRes = ipcManager.SendObject((int)FBUtils.FBIPCMessageTypes.FTSReqAddFile, message, FBUtils.FBConst.IPCFTSUploadAgentName, true, TimeSpan.FromSeconds(10));
+            var mngRes = ipcManager.SendObject((int)FBUtils.FBIPCMessageTypes.FTSAddFile, message, FBUtils.FBConst.IPCFTSUploadAgentName, true, TimeSpan.FromSeconds(10));
 
             if (mngRes != null)
             {
@@ -471,7 +471,7 @@ namespace FBProCommon.Data
 
             FTSIPCAddFile uploadRes = new FTSIPCAddFile { Result = FTS.FTSClientErrorCode.ServerError };
 
-            var mngRes = ipcManager.SendObject((int)FBUtils.FBIPCMessageTypes.FTSReqAddFile, message, FBUtils.FBConst.IPCFTSUploadAgentName, true, TimeSpan.FromSeconds(10));
+            var mngRes = ipcManager.SendObject((int)FBUtils.FBIPCMessageTypes.FTSAddFile, message, FBUtils.FBConst.IPCFTSUploadAgentName, true, TimeSpan.FromSeconds(10));
 
             if (mngRes != null)
             {
@@ -507,7 +507,7 @@ namespace FBProCommon.Data
 
             FTSIPCAddFile uploadRes = new FTSIPCAddFile { Result = FTS.FTSClientErrorCode.ServerError };
 
-            var mngRes = ipcManager.SendObject((int)FBUtils.FBIPCMessageTypes.FTSReqAddFile, message, FBUtils.FBConst.IPCFTSUploadAgentName, true, TimeSpan.FromSeconds(10));
+            var mngRes = ipcManager.SendObject((int)FBUtils.FBIPCMessageTypes.FTSAddFile, message, FBUtils.FBConst.IPCFTSUploadAgentName, true, TimeSpan.FromSeconds(10));
 
             if (mngRes != null)
             {
@@ -537,7 +537,7 @@ namespace FBProCommon.Data
 
                     // A hub reply within 5 s that can be read as a licence counts as having an FBC
                     // licence. A timeout is treated as having none.
-                    var fbcLicense = ipcManager.Send((int)FBUtils.FBIPCMessageTypes.FBCGetLicense, null, FBUtils.FBConst.IPCHubName, false, TimeSpan.FromSeconds(5))?.MessageAs<FBUtils.FBIPCFBCLicense>();
+                    var fbcLicense = ipcManager.Send((int)FBUtils.FBIPCMessageTypes.GetFBCLicense, null, FBUtils.FBConst.IPCHubName, false, TimeSpan.FromSeconds(5))?.MessageAs<FBUtils.FBIPCFBCLicense>();
 
                     if (fbcLicense != null)
                     {

@@ -70,7 +70,7 @@ namespace FBProCommon.Dialogs
         {
             // path is passed by ref and returned as OpenFolderDialog leaves it; if the call makes
             // no change, the incoming folder comes back.
-            BBUtils.OpenFolderDialog(ref path, FBUtils.RecordingPathDefault, true);
+            BBUtils.OpenFolderDialog(ref path, System.Environment.GetFolderPath(System.Environment.SpecialFolder.MyVideos), true);
             return path;
         }
 

@@ -1,4 +1,3 @@
-using FBCommon;
 using FBProCommon.Data;
 using BBCustomControlsNew;
 using System.Threading;
@@ -6,7 +5,6 @@ using System.Windows;
 using BBLogLibraryCore;
 using PrideVex;
 using System.Reflection;
-using FBInterface;
 using FBProCommon.Properties;
 
 namespace FBProCommon.Dialogs

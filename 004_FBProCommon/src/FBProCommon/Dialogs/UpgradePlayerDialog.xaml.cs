@@ -23,11 +23,11 @@ namespace FBProCommon.Dialogs
 
             // The labels are visible in XAML, so each one is set explicitly to Collapsed when its
             // feature is absent.
-            lblWebcamBackgrounds.Visibility = featureSet.Contains(FBProFeatures.webcamBg) ? Visibility.Visible : Visibility.Collapsed;
-            lblCursorEffects.Visibility = featureSet.Contains(FBProFeatures.cursorEffect) ? Visibility.Visible : Visibility.Collapsed;
+            lblWebcamBackgrounds.Visibility = featureSet.Contains(FBProFeatures.WebcamBackground) ? Visibility.Visible : Visibility.Collapsed;
+            lblCursorEffects.Visibility = featureSet.Contains(FBProFeatures.CursorEffects) ? Visibility.Visible : Visibility.Collapsed;
             // One label covers two features; either captureRegion or captureWindow shows it.
-            lblRegionOrWindow.Visibility = featureSet.Contains(FBProFeatures.captureRegion) || featureSet.Contains(FBProFeatures.captureWindow) ? Visibility.Visible : Visibility.Collapsed;
-            lblAutoTrimming.Visibility = featureSet.Contains(FBProFeatures.trimming) ? Visibility.Visible : Visibility.Collapsed;
+            lblRegionOrWindow.Visibility = featureSet.Contains(FBProFeatures.RegionMode) || featureSet.Contains(FBProFeatures.WindowMode) ? Visibility.Visible : Visibility.Collapsed;
+            lblAutoTrimming.Visibility = featureSet.Contains(FBProFeatures.Trimming) ? Visibility.Visible : Visibility.Collapsed;
             BBLog.Info(MethodBase.GetCurrentMethod(), "Exit");
         }
 

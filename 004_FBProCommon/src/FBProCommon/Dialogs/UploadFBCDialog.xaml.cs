@@ -116,7 +116,7 @@ namespace FBProCommon.Dialogs
             // export work begins.
             if (fbcClient.VideosUsed >= fbcClient.VideosAllowed)
             {
-                ftsUploadManager.ShowUploadErrorMessage(new FTSUploadAgent.FTSIPCAddFile { Result = FTS.FTSClientErrorCode.NotEnoughVideosQuota, Param = fbcClient.VideosAllowed.ToString() }, FBProductInfo, commonSettings, secureSettings, this);
+                ftsUploadManager.ShowUploadErrorMessage(new FTSUploadAgent.FTSIPCAddFile { Result = FTS.FTSClientErrorCode.VideosQuotaExceeded, Param = fbcClient.VideosAllowed.ToString() }, FBProductInfo, commonSettings, secureSettings, this);
                 DialogResult = false;
                 BBLog.Info(MethodBase.GetCurrentMethod(), "Exit with false, not enough videos quota. VideosAllowed: {0}, VideosUsed: {1}", fbcClient.VideosAllowed, fbcClient.VideosUsed);
                 return;
@@ -125,7 +125,7 @@ namespace FBProCommon.Dialogs
             {
                 // The limit is shown to the user divided by 60, so a MaxVideoDuration of 600
                 // appears as "10".
-                ftsUploadManager.ShowUploadErrorMessage(new FTSUploadAgent.FTSIPCAddFile { Result = FTS.FTSClientErrorCode.VideoIsTooLong, Param = (fbcClient.MaxVideoDuration / 60).ToString() }, FBProductInfo, commonSettings, secureSettings, this);
+                ftsUploadManager.ShowUploadErrorMessage(new FTSUploadAgent.FTSIPCAddFile { Result = FTS.FTSClientErrorCode.VideoTooLong, Param = (fbcClient.MaxVideoDuration / 60).ToString() }, FBProductInfo, commonSettings, secureSettings, this);
                 DialogResult = false;
                 BBLog.Info(MethodBase.GetCurrentMethod(), "Exit with false, max video duration exceeded. MaxVideoDuration: {0}, ExportDuration: {1}", fbcClient.MaxVideoDuration, exportParams.ExportDuration);
                 return;
@@ -173,7 +173,7 @@ namespace FBProCommon.Dialogs
             // Duration is passed in whole milliseconds, so 12.5 s becomes 12500. The upload is
             // always marked Private.
             FTSUploadAgent.FTSIPCAddFile ret = ftsUploadManager.UploadVideo(movieGuid, uploadTitle, "", "", FTS.FBCPublicity.Private, (int)exportParams.VideoFPS, exportPath, uploadTitle, "", exportParams.VideoWidth, exportParams.VideoHeight, (int)(exportParams.ExportDuration * 1000.0), "");
-            if (ret == null || ret.Result != FTS.FTSClientErrorCode.NoError)
+            if (ret == null || ret.Result != FTS.FTSClientErrorCode.Ok)
             {
                 // The exported file is deleted on failure. exportPath stays set, so OnClosing
                 // repeats the removal and delete.

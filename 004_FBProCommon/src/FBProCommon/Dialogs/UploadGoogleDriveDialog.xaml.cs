@@ -7,7 +7,6 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using PrideVex;
 using PrideVex.Social;
-using FBProSettings;
 using FBThirdPartyToolkit;
 using FBTypesCore;
 using FBUtils;

@@ -13,7 +13,6 @@ using PrideVex.Social;
 using BBCustomControlsNew;
 using BBLogLibraryCore;
 using FBProCommon.Data;
-using FBProCommon.Properties;
 using FBUtils;
 
 namespace FBProCommon.Dialogs
@@ -122,15 +121,15 @@ namespace FBProCommon.Dialogs
 			{
 				case Stage.Main:
 					// The description is reset to the default text every time Main is entered.
-					edtDescription.Text = String.Format(Resources.Created_with_p, FBConst.AppNameLong);
+					edtDescription.Text = String.Format(Properties.Resources.Created_with_p, FBConst.AppNameLong);
 					break;
 				case Stage.SavingVideo:
-					lblUpload.Text = Resources.Saving_video_d;
+					lblUpload.Text = Properties.Resources.Saving_video_d;
 					lblProgressSize.Visibility = Visibility.Hidden;
 					pbProgress.Value = 0;
 					break;
 				case Stage.Uploading:
-					lblUpload.Text = Resources.Uploading_d;
+					lblUpload.Text = Properties.Resources.Uploading_d;
 					lblProgressSize.Text = "";
 					lblProgressSize.Visibility = Visibility.Visible;
 					pbProgress.Value = 0;
@@ -351,7 +350,7 @@ namespace FBProCommon.Dialogs
 				// The failure message is shown only when the user did not cancel.
 				if (String.IsNullOrEmpty(t.Result) && !this.cancellationTokenSource.IsCancellationRequested)
 				{
-					BBDialog.Show(Resources.Failed_saving_file, this.Title, BBMessageBoxButtons.Ok, BBMessageBoxIcon.Error);
+					BBDialog.Show(Properties.Resources.Failed_saving_file, this.Title, BBMessageBoxButtons.Ok, BBMessageBoxIcon.Error);
 					this.Close();
 					return;
 				}
@@ -384,7 +383,7 @@ namespace FBProCommon.Dialogs
 					  {
 						  if (!this.cancellationTokenSource.IsCancellationRequested)
 						  {
-							  BBDialog.Show(Resources.Failed_uploading_video, this.Title, BBMessageBoxButtons.Ok, BBMessageBoxIcon.Error);
+							  BBDialog.Show(Properties.Resources.Failed_uploading_video, this.Title, BBMessageBoxButtons.Ok, BBMessageBoxIcon.Error);
 						  }
 
 						  this.Close();
@@ -464,7 +463,7 @@ namespace FBProCommon.Dialogs
 			BBLog.Info(MethodBase.GetCurrentMethod(), "Enter");
 			if (!BBUtils.TryCopyToClipboard(edtUploadVideoUrl.Text))
 			{
-				BBDialog.Show(Resources.Access_to_the_clipboard_is_being_blocked_by_another_application, base.Title, BBMessageBoxButtons.Ok, BBMessageBoxIcon.Error, this);
+				BBDialog.Show(Properties.Resources.Access_to_the_clipboard_is_being_blocked_by_another_application, base.Title, BBMessageBoxButtons.Ok, BBMessageBoxIcon.Error, this);
 			}
 			BBLog.Info(MethodBase.GetCurrentMethod(), "Exit");
 		}
@@ -475,7 +474,7 @@ namespace FBProCommon.Dialogs
 
 			if (!BBUtils.TryCopyToClipboard(this.edtConnectUrl.Text))
 			{
-				BBDialog.Show(Resources.Access_to_the_clipboard_is_being_blocked_by_another_application, base.Title, BBMessageBoxButtons.Ok, BBMessageBoxIcon.Error, this);
+				BBDialog.Show(Properties.Resources.Access_to_the_clipboard_is_being_blocked_by_another_application, base.Title, BBMessageBoxButtons.Ok, BBMessageBoxIcon.Error, this);
 			}
 
 			BBLog.Info(MethodBase.GetCurrentMethod(), "Exit");

@@ -20,7 +20,7 @@ namespace FBProCommon.Dialogs
 
 		/// <summary>
 		/// The registered name must stay "ftsUploadManager", because the list binds to
-		/// ftsUploadManager.Uploads.
+		/// ftsUploadManager.UploadItems.
 		/// </summary>
 		public readonly static DependencyProperty ftsUploadManagerProperty = DependencyProperty.Register("ftsUploadManager", typeof(FTSUploadManager), typeof(FTSUploadsDialog));
 		public FTSUploadManager ftsUploadManager
