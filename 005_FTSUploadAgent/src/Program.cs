@@ -157,7 +157,7 @@ namespace FTSUploadAgent
                 
                 StartLogServer();
                 BBLog.Info(MethodBase.GetCurrentMethod(), "IPC client: {0}, id: {1}, processId: 0x{2:X8}",
-                    FBConst.IPCEditorName, ipcManager.GetClientId(), Process.GetCurrentProcess().Id);
+                    FBConst.IPCFTSUploadAgentName, ipcManager.GetClientId(), Process.GetCurrentProcess().Id);
 
                 ipcManager.Message += new BBIPCManagerMessageHandler(IpcManager_Message);
 
@@ -181,7 +181,7 @@ namespace FTSUploadAgent
             transferEngine.OnLoaded_Event += new S3TransferEngine.OnLoadedEvent(this.OnLoadedEvent);
 
             // after all subscriptions
-            ipcManager.PostObject((uint)FBIPCMessageTypes.IPCAppStarted, new FBIPCAppStarted(FBApplication.FTSUploadAgent,
+            ipcManager.PostObject((uint)FBIPCMessageTypes.AppStarted, new FBIPCAppStarted(FBApplication.FTSUploadAgent,
                                         Process.GetCurrentProcess().Id), true);
             BBLog.Info(MethodBase.GetCurrentMethod(), "Exit with true");
             return true;
@@ -215,7 +215,7 @@ namespace FTSUploadAgent
             }
             if (ipcManager != null)
             {
-                ipcManager.PostObject((uint)FBIPCMessageTypes.IPCAppExit, new FBIPCAppExit(Process.GetCurrentProcess().Id), FBConst.IPCHubName, true);
+                ipcManager.PostObject((uint)FBIPCMessageTypes.AppExit, new FBIPCAppExit(Process.GetCurrentProcess().Id), FBConst.IPCHubName, true);
                 ipcManager.Dispose();
             }
             BBLog.Info(MethodBase.GetCurrentMethod(), "Exit");
@@ -287,7 +287,7 @@ namespace FTSUploadAgent
                         FTSClientErrorCode res = AddFile(e.MessageAs<FTSIPCFile>(), out resParam);
                         // Reply is addressed to the sender and tied to its message id so it can be
                         // matched to the request.
-                        ipcManager.PostObjectById((uint)FBIPCMessageTypes.FTSReplyAddFile, new FTSIPCAddFile() {Result=res, Param=resParam}, e.ClientId, e.MessageId);
+                        ipcManager.PostObjectById((uint)FBIPCMessageTypes.Complete, new FTSIPCAddFile() {Result=res, Param=resParam}, e.ClientId, e.MessageId);
                         break;
                     case FBIPCMessageTypes.FTSRemoveFile:
                         RemoveFileBySource(e.MessageAs<string>());
@@ -394,7 +394,7 @@ namespace FTSUploadAgent
         {
             BBLog.Info(MethodBase.GetCurrentMethod(), "Enter");
             FTSIPCFileStatus status = FTSIPCFileStatus.CreateFromTransferDescription((TransferDescription)tdObject);
-            ipcManager.PostObject((uint)FBIPCMessageTypes.FTSFinished, status, true);
+            ipcManager.PostObject((uint)FBIPCMessageTypes.FTSNotifyFileRemoved, status, true);
             BBLog.Info(MethodBase.GetCurrentMethod(), "Exit");
         }
 
@@ -424,7 +424,7 @@ namespace FTSUploadAgent
             foreach (TransferDescription td in tdList)
             {
                 FTSIPCFileStatus status = FTSIPCFileStatus.CreateFromTransferDescription(td);
-                ipcManager.PostObject((uint)FBIPCMessageTypes.FTSFinished, status, true);
+                ipcManager.PostObject((uint)FBIPCMessageTypes.FTSNotifyFileRemoved, status, true);
             }
             BBLog.Info(MethodBase.GetCurrentMethod(), "Exit");
         }
@@ -526,7 +526,7 @@ namespace FTSUploadAgent
                 (from x in fileList
                  select FTSIPCFileStatus.CreateFromTransferDescription(x))
                  .ToArray();
-            ipcManager.PostObject((uint)FBIPCMessageTypes.IPCUploadsLoaded, fileListGUI, true);
+            ipcManager.PostObject((uint)FBIPCMessageTypes.FTSNotifyFileStatusList, fileListGUI, true);
             BBLog.Info(MethodBase.GetCurrentMethod(), "Exit");
         }
 
@@ -537,7 +537,7 @@ namespace FTSUploadAgent
         void ProgressEvent(Part part)
         {
             FTSIPCFileStatus status = FTSIPCFileStatus.CreateFromTransferDescription(part.td);
-            ipcManager.PostObject((uint)FBIPCMessageTypes.FTSUpdateFileProgress, status, true);
+            ipcManager.PostObject((uint)FBIPCMessageTypes.FTSNotifyFileStatus, status, true);
         }
 
 
@@ -545,7 +545,7 @@ namespace FTSUploadAgent
         {
             BBLog.Info(MethodBase.GetCurrentMethod(), "Enter");
             FTSIPCFileStatus status = FTSIPCFileStatus.CreateFromTransferDescription(td);
-            ipcManager.PostObject((uint)FBIPCMessageTypes.FTSUpdateFileProgress, status, true);
+            ipcManager.PostObject((uint)FBIPCMessageTypes.FTSNotifyFileStatus, status, true);
 
             // Trimming runs only when an entry finishes and its description file is kept;
             // otherwise the entry leaves on its own.

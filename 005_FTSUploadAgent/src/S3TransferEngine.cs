@@ -620,7 +620,8 @@ namespace FTSUploadAgent
                     return "https://s3-sa-east-1.amazonaws.com";
             }
 
-            return "";
+            // An answer may give the endpoint URL itself.
+            return Uri.IsWellFormedUriString(region, UriKind.Absolute) ? region : "";
         }
 
         /// <summary>

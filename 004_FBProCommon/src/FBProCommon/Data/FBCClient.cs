@@ -592,7 +592,7 @@ namespace FBProCommon.Data
                     var message = new BBDialogOptions
                     {
                         Caption = Resources.Flashback_Connect,
-                        Buttons = BBMessageBoxButtons.OkCancel,
+                        Buttons = BBMessageBoxButtons.OKCancel,
                         Button1Name = Resources.Login,
                         Icon = BBMessageBoxIcon.Warning
                     };
@@ -600,7 +600,7 @@ namespace FBProCommon.Data
                     // Exception
                     if (exception)
                     {
-                        BBDialog.Show(Resources.Unable_to_connect_to_Flashback_Connect_server, Resources.Flashback_Connect, BBMessageBoxButtons.Ok, BBMessageBoxIcon.Warning, null);
+                        BBDialog.Show(Resources.Unable_to_connect_to_Flashback_Connect_server, Resources.Flashback_Connect, BBMessageBoxButtons.OK, BBMessageBoxIcon.Warning, null);
                         // An exception ends the loop without offering Login, because a message box
                         // with only OK is shown.
                         break;
@@ -613,12 +613,12 @@ namespace FBProCommon.Data
                         {
                             case CheckAndConnectFBCLicenceResult.NoCDSorFBCAccount:
                                 message.Text = Resources.Couldnt_find_your_Blueberry_Flashback_account;
-                                reloginRequested = BBDialog.Show(message) == BBDialogResult.Button1;
+                                reloginRequested = BBDialog.Show(message) == BBDialogResult.OK;
                                 break;
 
                             case CheckAndConnectFBCLicenceResult.FailedCreatingAccount:
                                 message.Text = Resources.Failed_creating_Flashback_Connect_account;
-                                reloginRequested = BBDialog.Show(message) == BBDialogResult.Button1;
+                                reloginRequested = BBDialog.Show(message) == BBDialogResult.OK;
                                 break;
                         }
                         // In a do-while, continue jumps to the reloginRequested test. The loop
@@ -635,22 +635,22 @@ namespace FBProCommon.Data
                             case UserAuthenticateResult.IncorrectEmail:
                             case UserAuthenticateResult.IncorrectToken:
                                 message.Text = Resources.Incorrect_email_or_password;
-                                reloginRequested = BBDialog.Show(message) == BBDialogResult.Button1;
+                                reloginRequested = BBDialog.Show(message) == BBDialogResult.OK;
                                 break;
 
                             case UserAuthenticateResult.Locked:
                                 message.Text = Resources.Your_Flashback_Connect_account_has_been_disabled;
-                                reloginRequested = BBDialog.Show(message) == BBDialogResult.Button1;
+                                reloginRequested = BBDialog.Show(message) == BBDialogResult.OK;
                                 break;
 
                             case UserAuthenticateResult.Timeout:
                                 message.Text = Resources.Too_many_incorrect_login_attempts;
-                                reloginRequested = BBDialog.Show(message) == BBDialogResult.Button1;
+                                reloginRequested = BBDialog.Show(message) == BBDialogResult.OK;
                                 break;
 
                             default:
                                 message.Text = Resources.Undefined_error;
-                                reloginRequested = BBDialog.Show(message) == BBDialogResult.Button1;
+                                reloginRequested = BBDialog.Show(message) == BBDialogResult.OK;
                                 break;
                         }
                         continue;
@@ -663,22 +663,22 @@ namespace FBProCommon.Data
                         {
                             case CheckUserResult.LicenseExpired:
                                 message.Text = Resources.Flashback_Connect_license_has_expired;
-                                reloginRequested = BBDialog.Show(message) == BBDialogResult.Button1;
+                                reloginRequested = BBDialog.Show(message) == BBDialogResult.OK;
                                 break;
 
                             case CheckUserResult.QuotaExceeded:
                                 message.Text = Resources.Youve_exceeded_your_storage_quota;
-                                reloginRequested = BBDialog.Show(message) == BBDialogResult.Button1;
+                                reloginRequested = BBDialog.Show(message) == BBDialogResult.OK;
                                 break;
 
                             case CheckUserResult.SubscriberAccount:
                                 message.Text = Resources.You_cannot_upload_to_a_Flashback_Connect_Subscriber_account;
-                                reloginRequested = BBDialog.Show(message) == BBDialogResult.Button1;
+                                reloginRequested = BBDialog.Show(message) == BBDialogResult.OK;
                                 break;
 
                             default:
                                 message.Text = Resources.Undefined_error;
-                                reloginRequested = BBDialog.Show(message) == BBDialogResult.Button1;
+                                reloginRequested = BBDialog.Show(message) == BBDialogResult.OK;
                                 break;
                         }
                         continue;

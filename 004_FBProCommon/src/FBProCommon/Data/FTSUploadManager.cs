@@ -193,7 +193,7 @@ namespace FBProCommon.Data
             BBDialogOptions opt = new BBDialogOptions();
             opt.Owner = owner;
             opt.Caption = FBProCommon.Properties.Resources.Flashback_Connect;
-            opt.Buttons = BBMessageBoxButtons.OkCancel;
+            opt.Buttons = BBMessageBoxButtons.OKCancel;
             opt.Icon = BBMessageBoxIcon.Question;
 
             // Read once, so the dialog text and the Button1 target both use the licence state at

@@ -85,7 +85,7 @@ namespace FBProCommon.Dialogs
                 // Both map to one message, so the user is not told which of the two was wrong.
                 case FBOClient.UserLoginResult.IncorrectEmail:
                 case FBOClient.UserLoginResult.IncorrectPassword:
-                    BBDialog.Show(Properties.Resources.Incorrect_email_or_password, Properties.Resources.Login_to_Flashback_Connect, BBMessageBoxButtons.OK, BBMessageBoxIcon.Attention, this);
+                    BBDialog.Show(Properties.Resources.Incorrect_email_or_password, Properties.Resources.Login_to_Flashback_Connect, BBMessageBoxButtons.OK, BBMessageBoxIcon.Warning, this);
                     break;
                 case FBOClient.UserLoginResult.Locked:
                     BBDialog.Show(Properties.Resources.Your_Flashback_Connect_account_has_been_disabled, Properties.Resources.Login_to_Flashback_Connect, BBMessageBoxButtons.OK, BBMessageBoxIcon.Warning, this);

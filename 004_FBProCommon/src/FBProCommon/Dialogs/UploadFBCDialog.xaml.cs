@@ -387,7 +387,7 @@ namespace FBProCommon.Dialogs
             // instead of the copy failing silently.
             if (!BBUtils.TryCopyToClipboard(edtUploadVideoUrl.Text))
             {
-                BBDialog.Show(Properties.Resources.Access_to_the_clipboard_is_being_blocked_by_another_application, Title, BBMessageBoxButtons.OK, BBMessageBoxIcon.Exclamation, this);
+                BBDialog.Show(Properties.Resources.Access_to_the_clipboard_is_being_blocked_by_another_application, Title, BBMessageBoxButtons.OK, BBMessageBoxIcon.Warning, this);
             }
             BBLog.Info(MethodBase.GetCurrentMethod(), "Exit", new object[] { });
         }

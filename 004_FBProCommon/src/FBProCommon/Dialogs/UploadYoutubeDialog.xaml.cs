@@ -350,7 +350,7 @@ namespace FBProCommon.Dialogs
 				// The failure message is shown only when the user did not cancel.
 				if (String.IsNullOrEmpty(t.Result) && !this.cancellationTokenSource.IsCancellationRequested)
 				{
-					BBDialog.Show(Properties.Resources.Failed_saving_file, this.Title, BBMessageBoxButtons.Ok, BBMessageBoxIcon.Error);
+					BBDialog.Show(Properties.Resources.Failed_saving_file, this.Title, BBMessageBoxButtons.OK, BBMessageBoxIcon.Error);
 					this.Close();
 					return;
 				}
@@ -383,7 +383,7 @@ namespace FBProCommon.Dialogs
 					  {
 						  if (!this.cancellationTokenSource.IsCancellationRequested)
 						  {
-							  BBDialog.Show(Properties.Resources.Failed_uploading_video, this.Title, BBMessageBoxButtons.Ok, BBMessageBoxIcon.Error);
+							  BBDialog.Show(Properties.Resources.Failed_uploading_video, this.Title, BBMessageBoxButtons.OK, BBMessageBoxIcon.Error);
 						  }
 
 						  this.Close();
@@ -463,7 +463,7 @@ namespace FBProCommon.Dialogs
 			BBLog.Info(MethodBase.GetCurrentMethod(), "Enter");
 			if (!BBUtils.TryCopyToClipboard(edtUploadVideoUrl.Text))
 			{
-				BBDialog.Show(Properties.Resources.Access_to_the_clipboard_is_being_blocked_by_another_application, base.Title, BBMessageBoxButtons.Ok, BBMessageBoxIcon.Error, this);
+				BBDialog.Show(Properties.Resources.Access_to_the_clipboard_is_being_blocked_by_another_application, base.Title, BBMessageBoxButtons.OK, BBMessageBoxIcon.Error, this);
 			}
 			BBLog.Info(MethodBase.GetCurrentMethod(), "Exit");
 		}
@@ -474,7 +474,7 @@ namespace FBProCommon.Dialogs
 
 			if (!BBUtils.TryCopyToClipboard(this.edtConnectUrl.Text))
 			{
-				BBDialog.Show(Properties.Resources.Access_to_the_clipboard_is_being_blocked_by_another_application, base.Title, BBMessageBoxButtons.Ok, BBMessageBoxIcon.Error, this);
+				BBDialog.Show(Properties.Resources.Access_to_the_clipboard_is_being_blocked_by_another_application, base.Title, BBMessageBoxButtons.OK, BBMessageBoxIcon.Error, this);
 			}
 
 			BBLog.Info(MethodBase.GetCurrentMethod(), "Exit");
