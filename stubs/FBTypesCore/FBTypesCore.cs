@@ -105,7 +105,7 @@ namespace FBTypesCore
         public int i32AudioTracks;
         public TFBVideoEncoderParametersCore[] FBVideoEncoderParameters;
         public TFBAudioEncoderParametersCore[] FBAudioEncoderParameters;
-        public BitmapSource OverlayBitmap;
+        public object OverlayBitmap; // the watermark (a BitmapSource); typed object so the class loads where WPF is absent (tests under Mono)
         public int i32OverlayLeft;
         public int i32OverlayTop;
         public int i32OverlayRight;

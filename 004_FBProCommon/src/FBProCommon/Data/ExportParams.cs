@@ -555,6 +555,18 @@ namespace FBProCommon.Data {
                 // The watermark is 30% of the export width, centred, and its bottom edge sits 16
                 // px above the bottom. For 1920 wide, it is 576 wide, starting at 672.
                 if (AddWatermark) {
+                    SetWatermark(flFBVideoAudioExportParametersCore, i32ExportWidth, i32ExportHeight);
+                }
+            }
+
+            return flFBVideoAudioExportParametersCore;
+        }
+
+        /// <summary>
+        /// Kept apart so that building the parameters loads no WPF type unless there is a watermark.
+        /// </summary>
+        void SetWatermark(TFBVideoAudioExportParametersCore flFBVideoAudioExportParametersCore, int i32ExportWidth, int i32ExportHeight) {
+                {
                     var img = new BitmapImage(new Uri("pack://application:,,,/FBProCommon;Component/Images/watermark.png", UriKind.RelativeOrAbsolute));
                     int additionalWidth = (int)(i32ExportWidth * 0.3);
                     int additionalHeight = (int)(((double)img.PixelHeight / img.PixelWidth) * additionalWidth);
@@ -565,9 +577,6 @@ namespace FBProCommon.Data {
                     flFBVideoAudioExportParametersCore.i32OverlayBottom = i32ExportHeight - 16;
                     flFBVideoAudioExportParametersCore.i32OverlayTop = flFBVideoAudioExportParametersCore.i32OverlayBottom - additionalHeight;
                 }
-            }
-
-            return flFBVideoAudioExportParametersCore;
         }
 
         CancellationToken? cancellationToken = null;
