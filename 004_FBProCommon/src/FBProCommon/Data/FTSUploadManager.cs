@@ -238,7 +238,7 @@ namespace FBProCommon.Data
                         break;
 
                     case FTS.FTSClientErrorCode.VideosQuotaExceeded:
-                        opt.Buttons = BBMessageBoxButtons.Close;
+                        opt.Buttons = BBMessageBoxButtons.OKCancel;
                         opt.Button2Name = FBProCommon.Properties.Resources.Close;
 
                         // When Param is missing or not a number, totalInQuota is 0 and the count
@@ -291,7 +291,7 @@ namespace FBProCommon.Data
                             opt.Text = String.Format(FBProCommon.Properties.Resources.FTSUploadError_MaxVideoDurationExceeded_Free_p, maxSpanStr);
                             // Only free users get the upgrade button. Paid users keep the default
                             // OkCancel buttons, so Button1 takes them to the online account.
-                            opt.Buttons = BBMessageBoxButtons.Close;
+                            opt.Buttons = BBMessageBoxButtons.OKCancel;
                             opt.Button1Name = FBProCommon.Properties.Resources.Upload_Longer_Videos;
                             opt.Button1CustomStyle = System.Windows.Application.Current.Resources["FBDialogBtnAmber"] as System.Windows.Style;
                             opt.Button2Name = FBProCommon.Properties.Resources.Close;
@@ -311,7 +311,7 @@ namespace FBProCommon.Data
             {
                 cancelAction = false;
 
-                if (kind == BBDialogResult.Button1)
+                if (kind == BBDialogResult.OK)
                 {
 
                     // Only these four errors have a web target. For any other result Button1

@@ -326,7 +326,7 @@ namespace FBProCommon.Dialogs
         VideoPrivacy getPrivacy()
         {
             if (this.cbxPrivacy.SelectedIndex == 1)
-                return VideoPrivacy.OnlyMe;
+                return VideoPrivacy.Private;
             if (this.cbxPrivacy.SelectedIndex == 2)
                 return VideoPrivacy.Public;
 
@@ -538,11 +538,11 @@ namespace FBProCommon.Dialogs
                         // Each pass sends one chunk and returns the advanced session. The loop
                         // ends when the session is Finished, Failed or null, on a connection
                         // error, or on cancellation.
-                        while (this.uploadSession != null && this.uploadSession.State != VideoSessionState.Finished
+                        while (this.uploadSession != null && this.uploadSession.State != VideoSessionState.Complete
                         && !this.cancellationTokenSource.IsCancellationRequested)
                         {
                             VideoUploadSession session = client.VideoUploadDrive(this.uploadSession, path,
-                        ref this.uploadConnectionError, this.cancellationTokenSource.Token);
+                        out this.uploadConnectionError, this.cancellationTokenSource.Token);
 
                             // On a connection error the previous session is kept and the returned
                             // one is not stored, so a retry resumes from the last confirmed
@@ -552,7 +552,7 @@ namespace FBProCommon.Dialogs
                             this.uploadSession = session;
 
 
-                            if (this.uploadSession == null || this.uploadSession.State == VideoSessionState.Failed)
+                            if (this.uploadSession == null || this.uploadSession.State == VideoSessionState.Init)
                                 break;
 
                             // StartOffset is the number of bytes already accepted. It drives the
@@ -576,13 +576,13 @@ namespace FBProCommon.Dialogs
                         // a retry.
                         if (this.uploadSession != null && !this.uploadConnectionError)
                         {
-                            bool socialResult = this.uploadSession.State != VideoSessionState.Failed;
-                            if (this.uploadSession.State == VideoSessionState.Finished)
+                            bool socialResult = this.uploadSession.State != VideoSessionState.Init;
+                            if (this.uploadSession.State == VideoSessionState.Complete)
                             {
                                 // Finishing applies the chosen privacy and returns the file info
                                 // whose webViewLink is shown on completion. A null return counts
                                 // as failure even though every chunk was accepted.
-                                this.uploadFileInfo = client.FinishVideoUploadDrive(this.uploadSession, privacy, ref uploadConnectionError);
+                                this.uploadFileInfo = client.FinishVideoUploadDrive(this.uploadSession, privacy, out uploadConnectionError);
                                 if (this.uploadFileInfo == null)
                                     socialResult = false;
                             }

@@ -235,7 +235,7 @@ namespace FBProCommon.Dialogs
 			{
 				try
 				{
-					return GoogleClient.GetUserInfo(this.secureSettings.GoogleYoutubeAuth.Refresh, this.secureSettings.GoogleYoutubeAuth.Access).Result;
+					return GoogleClient.CheckValidity(this.secureSettings.GoogleYoutubeAuth.Access, this.secureSettings.GoogleYoutubeAuth.Refresh, FBConst.FBGoogleClientId, FBConst.FBGoogleClientSecret, out connectionError).Result;
 				}
 				catch (WebException x)
 				{
@@ -526,20 +526,20 @@ namespace FBProCommon.Dialogs
 						{
 							this.uploadSession = client.InitVideoUpload(path, title, desc, privacy);
 						}
-						while (this.uploadSession != null && this.uploadSession.State != VideoSessionState.UploadIsOver &&
+						while (this.uploadSession != null && this.uploadSession.State != VideoSessionState.Complete &&
 							!this.cancellationTokenSource.IsCancellationRequested)
 						{
 							// Break before assigning the result so that uploadSession keeps the
 							// last good session. Retry passes clearSession false and resumes from
 							// that session's offset.
-							var ses = client.VideoUpload(this.uploadSession, path, ref this.uploadConnectionError, this.cancellationTokenSource.Token);
+							var ses = client.VideoUpload(this.uploadSession, path, out this.uploadConnectionError, this.cancellationTokenSource.Token);
 							if (this.uploadConnectionError)
 							{
 								break;
 							}
 							this.uploadSession = ses;
 
-							if (this.uploadSession == null || this.uploadSession.State == VideoSessionState.NoDataWritten)
+							if (this.uploadSession == null || this.uploadSession.State == VideoSessionState.Init)
 							{
 								break;
 							}
@@ -563,11 +563,11 @@ namespace FBProCommon.Dialogs
 							// NoDataWritten counts as a failure. Any other state that is not
 							// UploadIsOver means the loop stopped early, for example after
 							// cancellation, so the server-side upload is cancelled.
-							bool result = this.uploadSession.State != VideoSessionState.NoDataWritten;
+							bool result = this.uploadSession.State != VideoSessionState.Init;
 
-							if (this.uploadSession.State == VideoSessionState.UploadIsOver)
+							if (this.uploadSession.State == VideoSessionState.Complete)
 							{
-								result = client.FinishVideoUpload(this.uploadSession, title, desc, privacy, ref this.uploadConnectionError);
+								result = client.FinishVideoUpload(this.uploadSession, title, desc, privacy, out this.uploadConnectionError);
 							}
 							else
 							{
