@@ -1,8 +1,5 @@
-using FBEditorControls.Resources;
 using FBEditorCore;
-using FBSettings;
 using FBTypesCore;
-using Syncfusion.Windows.Controls.Notification;
 using System;
 using System.Windows;
 using System.Windows.Controls;

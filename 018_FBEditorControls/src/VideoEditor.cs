@@ -2,19 +2,6 @@ using System;
 
 namespace FBEditorControls
 {
-    public enum FBexDialogEventKind
-    {
-        None,
-        Show,
-        Ok,
-        Apply,
-        Cancel,
-        Hide,
-        Close,
-
-        CustomEvent
-    }
-
     /// <summary>
     /// Задача выполняемая в WPF фоне с ожиданием выполнения
     /// </summary>

@@ -518,7 +518,7 @@ namespace FBEditorControls
                 case FBexDialogEventKind.FormCustom:
                     switch ((FBexDialogExportEventKind)e.CustomFormEvent)
                     {
-                        case FBexDialogExportEventKind.SaveSelectedFramesOptionChanged:
+                        case FBexDialogExportEventKind.SizeOptionSwitch:
                             if (this.dlgExportMP4.cbxSaveSelectedFrames.IsSelected)
                             {
                                 this.KeepSelection(_PART_SELECT_LEN, true);

@@ -2,7 +2,6 @@ using BBCustomControls;
 using FBEditorCore;
 using FBEditorControls.MovieObjects;
 using FBMediaInfoCore;
-using FBSettings;
 using FBTypesCore;
 using FBUtils;
 using BBLogLibraryCore;
@@ -22,7 +21,7 @@ namespace FBEditorControls
 {
     public class VideoEditorCore : IDisposable
     {
-        TMediaReaderProviderCore MediaReaderProviderInternal = null;
+        TMediaReaderProviderCore MediaReaderProviderInternal = TMediaReaderProviderCore.TMediaReaderProviderBest;
         FBUndoManager undoManager;
         bool disposed;
         BBProgressDialog progressDlg = null;
@@ -64,7 +63,7 @@ namespace FBEditorControls
         public string VideoPath { get; private set; } = null;
         public bool IsFBProject { get; private set; } = false;
 
-        public TFBGraphicsManagerTypeCore GraphicsManagerType { get; set; } = TFBGraphicsManagerTypeCore.DirectX;
+        public TFBGraphicsManagerTypeCore GraphicsManagerType { get; set; } = TFBGraphicsManagerTypeCore.TFBGMUseD3D;
 
         #region Destructors/Disposables
         public VideoEditorCore()
@@ -1010,7 +1009,7 @@ namespace FBEditorControls
                     using (TFBVideoAudioExporterCore pFBVideoAudioExporterCore = new TFBVideoAudioExporterCore(FBSceneCore))
                     {
                         TFBVideoAudioExportParametersCore pTFBVideoAudioExportParameters = new TFBVideoAudioExportParametersCore();
-                        pTFBVideoAudioExportParameters.FBVideoAudioExportType = TFBVideoAudioExportTypeCore.FB_VIDEO_AUDIO_EXPORT_TYPE_MP4;
+                        pTFBVideoAudioExportParameters.FBVideoAudioExportType = TFBVideoAudioExportTypeCore.expfile_MP4;
                         // Export writes a single video track, with the size and frame rate taken
                         // from the options rather than from the scene.
                         pTFBVideoAudioExportParameters.i32VideoTracks = 1;

@@ -1,5 +1,3 @@
-using FBEditorControls.Resources;
-using FBSettings;
 using System;
 using System.Linq;
 using System.Windows;

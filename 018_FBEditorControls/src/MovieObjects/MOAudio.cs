@@ -4,7 +4,7 @@ namespace FBEditorControls.MovieObjects
     {
         protected override FBEditorCore.TFBMovieObjectType GetMOType()
         {
-            return FBEditorCore.TFBMovieObjectType.MOTypeVideo;
+            return FBEditorCore.TFBMovieObjectType.Audio;
         }
 
         /// <summary>

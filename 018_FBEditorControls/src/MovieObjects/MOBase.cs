@@ -17,7 +17,7 @@ namespace FBEditorControls.MovieObjects
         // because Owner will be serialized as MovieObject and here we will hold just the reference
         // that is why we mark it with attribute [JsonIgnore]
         [JsonIgnore]
-        public FBEditorControls.MovieObject Owner;
+        public MovieObject Owner;
 
         // we need to define clone, so we can easily clone all derieved classe MOBase
         public object Clone()
@@ -37,7 +37,7 @@ namespace FBEditorControls.MovieObjects
 
         protected virtual FBEditorCore.TFBMovieObjectType GetMOType()
         {
-            return FBEditorCore.TFBMovieObjectType.MOTypeUnknown;
+            return FBEditorCore.TFBMovieObjectType.None;
         }
 
         /// <summary>
@@ -48,11 +48,11 @@ namespace FBEditorControls.MovieObjects
         {
             switch (moType)
             {
-                case FBEditorCore.TFBMovieObjectType.MOTypeVideo:
+                case FBEditorCore.TFBMovieObjectType.Video:
                     return typeof(MOVideo);
-                case FBEditorCore.TFBMovieObjectType.MOTypeAudio:
+                case FBEditorCore.TFBMovieObjectType.Audio:
                     return typeof(MOAudio);
-                case FBEditorCore.TFBMovieObjectType.MOTypeImage:
+                case FBEditorCore.TFBMovieObjectType.Image:
                     return typeof(MOImage);
                 default:
                     return null;

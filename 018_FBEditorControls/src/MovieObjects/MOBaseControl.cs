@@ -578,7 +578,7 @@ namespace FBEditorControls.MovieObjects
                     double x = (pnts[i].X < 0 ? 0 : parentSize.Width);
                     Point pnt1 = new Point(x, renderOrigin.Y - radius), pnt2 = new Point(x, renderOrigin.Y + radius);
                     Point p1 = new Point(), p2 = new Point();
-                    PrideVex.BBUtils.FindLineCircleIntersections(renderOrigin.X, renderOrigin.Y, radius, pnt1, pnt2, ref p1, ref p2);
+                    PrideVex.BBUtils.FindLineCircleIntersections(renderOrigin.X, renderOrigin.Y, radius, pnt1, pnt2, out p1, out p2);
 
                     // select correct point
                     if (pnts[i].X < 0)
@@ -596,7 +596,7 @@ namespace FBEditorControls.MovieObjects
                     double y = pnts[i].Y < 0 ? 0 : parentSize.Height;
                     Point pnt1 = new Point(renderOrigin.X - radius, y), pnt2 = new Point(renderOrigin.X + radius, y);
                     Point p1 = new Point(), p2 = new Point();
-                    PrideVex.BBUtils.FindLineCircleIntersections(renderOrigin.X, renderOrigin.Y, radius, pnt1, pnt2, ref p1, ref p2);
+                    PrideVex.BBUtils.FindLineCircleIntersections(renderOrigin.X, renderOrigin.Y, radius, pnt1, pnt2, out p1, out p2);
 
                     // select correct point
                     if (pnts[i].Y < 0)

@@ -10,10 +10,7 @@ using System.Windows.Media.Effects;
 using System.Windows.Shapes;
 using BBLogLibraryCore;
 using FBEditorCore;
-using FBEditorControls.Controls;
-using FBEditorControls.Main;
 using FBMediaInfoCore;
-using FBSettings;
 using FBUtils;
 
 namespace FBEditorControls.MovieObjects
@@ -120,10 +117,10 @@ namespace FBEditorControls.MovieObjects
             MOBaseControl mo = null;
             switch (obj.MOType)
             {
-                case TFBMovieObjectType.fbmotFBVideo:
+                case TFBMovieObjectType.Video:
                     mo = new MOVideoControl();
                     break;
-                case TFBMovieObjectType.fbmotImage:
+                case TFBMovieObjectType.Image:
                     mo = new MOImageControl();
                     break;
             }
@@ -297,7 +294,7 @@ namespace FBEditorControls.MovieObjects
         {
             // Ordering places FB video first, stitched images second, then the remaining types by
             // enum value, with Id breaking ties, so levels stay stable between calls.
-            var items = Objects.OrderBy(x => x.MOType == TFBMovieObjectType.fbmotFBVideo ? 0 :
+            var items = Objects.OrderBy(x => x.MOType == TFBMovieObjectType.Video ? 0 :
                                             (x.MOType == TFBMovieObjectType.fbmotFBStitchImages ? 1 : (int)x.MOType)).
                                 ThenBy(x => x.Id).ToArray();
             for (int i = 0; i < items.Count(); i++) items[i].TimelineLevel = i;

@@ -5,11 +5,6 @@ using FBEditorCore;
 
 namespace FBEditorControls.MovieObjects
 {
-    public enum MOBaseControlActionKind
-    {
-        None, Resize, Rotate
-    }
-
     /// <summary>
     /// Arguments for routed events raised when a resize or rotate action happens on a movie
     /// object's controls.

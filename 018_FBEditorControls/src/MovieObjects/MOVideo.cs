@@ -5,10 +5,7 @@ using Newtonsoft.Json;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Effects;
-using FBEditorControls.Controls;
-using FBSettings;
 using FBEditorCore;
-using FBEditorControls.Main;
 using FBMediaInfoCore;
 
 namespace FBEditorControls.MovieObjects
@@ -35,7 +32,7 @@ namespace FBEditorControls.MovieObjects
             }
         }
 
-        protected override TFBMovieObjectType GetMOType() { return TFBMovieObjectType.fbmotFBVideo; }
+        protected override TFBMovieObjectType GetMOType() { return TFBMovieObjectType.Video; }
         protected override string GetTypeName()
         {
             return "Video";

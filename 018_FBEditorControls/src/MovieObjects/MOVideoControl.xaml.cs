@@ -5,9 +5,7 @@ using System.Windows;
 using System.Drawing.Imaging;
 using System.Windows.Input;
 using FBTypesCore;
-using BBUtils;
 using BBLogLibraryCore;
-using FBSettings;
 using System.Windows.Controls;
 
 

@@ -321,8 +321,8 @@ namespace FBEditorControls.MovieObjects
             get
             {
                 // Only subtitle and visual types count as visual; a null core gives false.
-                return (moCore?.Type == TFBMovieObjectType.ttSubtitle ||
-                        moCore?.Type == TFBMovieObjectType.ttVisual);
+                return (moCore?.Type == TFBMovieObjectType.Subtitle ||
+                        moCore?.Type == TFBMovieObjectType.Visual);
             }
         }
         public bool IsVisibleAtSample(long sample)

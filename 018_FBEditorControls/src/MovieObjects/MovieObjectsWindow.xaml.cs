@@ -1,4 +1,3 @@
-using FBSettings;
 using BBLogLibraryCore;
 using FBEditorCore;
 using System.Windows;
