@@ -882,7 +882,7 @@ namespace FBEditorControls
             // their coordinates.
             foreach (TFBMovieObjectCore it in FBProjectCore.TopScene.MovieObjects)
             {
-                if (it.Type == TFBMovieObjectType.Image || it.Type == TFBMovieObjectType.Video)
+                if (it.Type == TFBMovieObjectType.TextImage || it.Type == TFBMovieObjectType.Video)
                 {                    
                         // Corner coordinates are truncated to whole pixels.
                         it.LeftTop = new Point((int)(relX * it.LeftTop.X), (int)(relY * it.LeftTop.Y));

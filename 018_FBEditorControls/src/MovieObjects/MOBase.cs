@@ -52,7 +52,7 @@ namespace FBEditorControls.MovieObjects
                     return typeof(MOVideo);
                 case FBEditorCore.TFBMovieObjectType.Audio:
                     return typeof(MOAudio);
-                case FBEditorCore.TFBMovieObjectType.Image:
+                case FBEditorCore.TFBMovieObjectType.TextImage:
                     return typeof(MOImage);
                 default:
                     return null;

@@ -17,7 +17,7 @@ namespace FBEditorControls.MovieObjects
             }
         }
 
-        protected override TFBMovieObjectType GetMOType() => TFBMovieObjectType.Image;
+        protected override TFBMovieObjectType GetMOType() => TFBMovieObjectType.TextImage;
         protected override string GetTypeName() => "Image";
     }
 }

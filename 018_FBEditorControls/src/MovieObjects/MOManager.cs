@@ -120,7 +120,7 @@ namespace FBEditorControls.MovieObjects
                 case TFBMovieObjectType.Video:
                     mo = new MOVideoControl();
                     break;
-                case TFBMovieObjectType.Image:
+                case TFBMovieObjectType.TextImage:
                     mo = new MOImageControl();
                     break;
             }
