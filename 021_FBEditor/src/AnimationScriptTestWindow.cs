@@ -12,6 +12,7 @@ namespace FBEditor
     using FBEditorControls;
     using FBEditorCore;
     using FBEditorWrappersAndHelpers;
+    using Newtonsoft.Json.Linq;
 
     /// <summary>
     /// Interaction logic for AnimationScriptTestWindow.xaml
@@ -78,6 +79,47 @@ namespace FBEditor
             internal string sName = "";
             internal string sFileName = "";
             internal Dictionary<string, double> predefinedVars = new Dictionary<string, double>();
+        }
+
+        public AnimationScriptTestWindow(VideoEditor videoEditor)
+        {
+            using (new AutoLog(MethodInfo.GetCurrentMethod()))
+            {
+                InitializeComponent();
+
+                this.videoEditor = videoEditor;
+                pScene = videoEditor.EditorCore.FBSceneCore;
+                pSegmentsManager = new TSegmentsManager(pScene, true);
+
+                // The variables the editor sets itself, shown beside the user variables.
+                aSysVars = new string[] { "_dAnimationInSecs", "_dAnimationOutSecs" };
+                tbSysVars.Text = string.Join("\n", aSysVars);
+
+                // One slot per animation script mode; the slot must be chosen before segments are listed.
+                foreach (TFBAnimationScriptMode mode in Enum.GetValues(typeof(TFBAnimationScriptMode)))
+                {
+                    cbSlot.Items.Add((int)mode);
+                }
+                cbSlot.SelectedIndex = 0;
+
+                // The sample scripts listed in AnimationScripts.json next to the program.
+                dictScripts = new Dictionary<string, TScript>();
+                if (File.Exists(AnimationScriptsJson))
+                {
+                    foreach (JToken item in JObject.Parse(File.ReadAllText(AnimationScriptsJson))["Scripts"])
+                    {
+                        TScript script = new TScript { sName = (string)item["Name"], sFileName = (string)item["File"] };
+                        if (item["PredefinedVars"] != null && item["PredefinedVars"].HasValues)
+                        {
+                            script.predefinedVars = item["PredefinedVars"].ToObject<Dictionary<string, double>>();
+                        }
+                        dictScripts[script.sName] = script;
+                        cbSampleScripts.Items.Add(script.sName);
+                    }
+                }
+
+                UpdateSegmentsLists();
+            }
         }
 
         /// <summary>

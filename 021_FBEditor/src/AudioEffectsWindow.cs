@@ -37,10 +37,10 @@ namespace FBEditor
                 // The segments manager is built from the project's top scene, not from pScene.
                 pSegmentsManager = new TSegmentsManager(videoEditor.EditorCore.FBProjectCore.TopScene, true);
 
-                cbEffectType.Items.Add(TAudioEffectTypeCore.atFadeEffect);
+                cbEffectType.Items.Add(TAudioEffectTypeCore.atFade);
                 cbEffectType.SelectedIndex = 0;
                 cbFadeEffectDirection.Items.Add(TAudioEffectDirectionCore.aedFadeOut);
-                cbFadeEffectDirection.Items.Add(TAudioEffectDirectionCore.aedFadeIn);
+                cbFadeEffectDirection.Items.Add(TAudioEffectDirectionCore.aedIn);
                 cbFadeEffectDirection.Items.Add(TAudioEffectDirectionCore.aedBothisCore);
                 cbFadeEffectDirection.SelectedIndex = 0;
 
@@ -60,7 +60,7 @@ namespace FBEditor
                 {
                     // Only effect segments of the fade type are listed, since the editing controls
                     // handle fade parameters alone.
-                    if (pSegment.GetAudioEffectType() == TAudioEffectTypeCore.atFadeEffect)
+                    if (pSegment.GetAudioEffectType() == TAudioEffectTypeCore.atFade)
                     {
                         cbEffectsSegments.Items.Add(pSegment);
                     }
@@ -123,7 +123,7 @@ namespace FBEditor
                     MessageBox.Show("The effect type must be selected.", "Warning", MessageBoxButton.OK, MessageBoxImage.Warning);
                     return;
                 }
-                if ((TAudioEffectTypeCore)cbEffectType.SelectedItem != TAudioEffectTypeCore.atFadeEffect)
+                if ((TAudioEffectTypeCore)cbEffectType.SelectedItem != TAudioEffectTypeCore.atFade)
                 {
                     MessageBox.Show("Selected effect type is not supported yet.", "Warning", MessageBoxButton.OK, MessageBoxImage.Warning);
                     return;

@@ -59,7 +59,7 @@ namespace FBEditor
 
                 foreach (TFBMovieObjectCore pMovie in pScene.MovieObjects)
                 {
-                    if (pMovie.Type == TFBMovieObjectType.movoPicture)
+                    if (pMovie.Type == TFBMovieObjectType.Video)
                     {
                         cbParentVideoObjects.Items.Add(pMovie);
                         cbAllVideoObjects.Items.Add(pMovie);

@@ -43,7 +43,7 @@ namespace FBEditor
             FBMediaInfoCore.TFBMediaInformationCore pMediaInformation =
                 FBMediaInfoCore.TFBMediaInformationCore.ReadMediaInformation(
                     tbFilename.Text,
-                    FBMediaInfoCore.TMediaReaderProviderCore.mrpFBWrapper,
+                    FBMediaInfoCore.TMediaReaderProviderCore.MediaReaderProviderFBP,
                     null);
 
             if (pMediaInformation == null)
@@ -59,7 +59,7 @@ namespace FBEditor
             }
 
             // The video track list is read but not used further here.
-            List<FBMediaInfoCore.TVideoMediaStreamInformationCore> pVideoTracks =
+            FBMediaInfoCore.TMediaTrackInfoCore[] pVideoTracks =
                 pMediaInformation.VideoTracks;
 
             FBMediaInfoCore.TFBMetaData pMetaData = pMediaInformation.GetFBMetaData();
@@ -76,7 +76,7 @@ namespace FBEditor
                 return;
             }
 
-            TFBVideoCaptureTrack pVideoCaptureTrackMetadata =
+            FBMediaInfoCore.TVideoCaptureTrackMetadataCore[] pVideoCaptureTrackMetadata =
                 pMetaData.VideoCaptureTrackMetadataCore;
 
             tbMetaData.Text =

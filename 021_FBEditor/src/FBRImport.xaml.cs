@@ -275,7 +275,7 @@ namespace FBEditor
                     return;
                 }
 
-                var res = BBCustomControls.BBDialog.Show("FlashBack will create a new project for your video in:\r\n" + this.app.editorSettings.ProjectsFolder, this.Title, BBCustomControls.BBMessageBoxButtons.OkCancel, BBCustomControls.BBMessageBoxIcon.Question);
+                var res = BBCustomControls.BBDialog.Show("FlashBack will create a new project for your video in:\r\n" + this.app.editorSettings.ProjectsFolder, this.Title, BBCustomControls.BBMessageBoxButtons.OKCancel, BBCustomControls.BBMessageBoxIcon.Question);
                 if (res != BBCustomControls.BBDialogResult.OK)
                 {
                     return;

@@ -29,7 +29,7 @@ namespace FBEditor
       if (pMovieObjects.Count == 1)
       {
         pMovieObject = pMovieObjects[0];
-        if (pMovieObject.Type != TFBMovieObjectType.TFBMovieObjectType_Video)
+        if (pMovieObject.Type != TFBMovieObjectType.Video)
           pMovieObject = null;      
       }
 

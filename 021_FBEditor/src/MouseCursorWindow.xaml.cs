@@ -703,7 +703,7 @@ namespace FBEditor
             // The newly written smoothed file is read with the FFmpeg provider before it is
             // inserted as a pointer track.
             TFBMediaInformationCore.ReadMediaInformation(System.IO.Path.Combine(pScene.FBProjectCore.ProjectFolder,
-                options.MousePointerFileRelative), TMediaReaderProviderCore.prvFFMpeg, null);
+                options.MousePointerFileRelative), TMediaReaderProviderCore.TMediaReaderProviderFFMPEG, null);
             TFBMousePointerSegment segMousePointer = null;
 
             // The smoothed track always uses track index 0 of the new file and is inserted at
@@ -741,7 +741,7 @@ namespace FBEditor
             }
 
             TFBMediaInformationCore.ReadMediaInformation(System.IO.Path.Combine(pScene.FBProjectCore.ProjectFolder,
-                MousePointerFileRelative), TMediaReaderProviderCore.prvFFMpeg, null);
+                MousePointerFileRelative), TMediaReaderProviderCore.TMediaReaderProviderFFMPEG, null);
             TFBMousePointerSegment segMousePointer = null;
 
             pSegmentsManager.InsertMousePointerTrack(0, MousePointerFileRelative, 0, ref segMousePointer);

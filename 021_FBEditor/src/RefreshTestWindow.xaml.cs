@@ -44,7 +44,7 @@ namespace FBEditor
             // loop stops at it, so later ones are never listed.
             foreach (TSegment ImageSegment in pSegmentsManager.ImageSegmentsList)
             {
-                if (ImageSegment.SegmentType == TSegment.TSegmentType.Photo)
+                if (ImageSegment.SegmentType == TSegment.TSegmentType.Image)
                 {
                     pImageSegment = ImageSegment;
 

@@ -134,7 +134,7 @@ namespace FBEditor
 
                 // If the insert fails, the copied file stays in the Media folder and the lists are
                 // not refreshed.
-                if (pSegmentsManager.InsertSubtitles(pSubtitlesParametersCore, out pSubtitlesSegmentOut) == false)
+                if (pSegmentsManager.InsertSubtitles(pSubtitlesParametersCore, ref pSubtitlesSegmentOut) == false)
                 {
                     System.Windows.MessageBox.Show("pSegmentsManager.InsertSubtitles error", "Error");
                     return;
@@ -330,7 +330,7 @@ namespace FBEditor
                 // value is scaled by the scene rate and truncated toward zero. For example, 2.5 s
                 // at 48000 Hz gives sample 120000, and 2.4999 s gives 119995.
                 long atSceneAudioSample = (long)((double)pScene.AudioSampleRate * slSplitAt.Value);
-                if (pSubtitlesSegment.Split(atSceneAudioSample, out pSegmentNew, false) == false)
+                if (pSubtitlesSegment.Split(atSceneAudioSample, ref pSegmentNew, false) == false)
                 {
                     System.Windows.MessageBox.Show("Split error.", "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
                     return;
@@ -614,7 +614,7 @@ namespace FBEditor
                 int iIndex = -1;
 
                 // The index reported through iIndex is not used; the list is reloaded instead.
-                pSubtitlesSegment.InsertSubtitle(long.Parse(tbStartTimeMs.Text), long.Parse(tbEndTimeMs.Text), tbText.Text, out iIndex);
+                pSubtitlesSegment.InsertSubtitle(long.Parse(tbStartTimeMs.Text), long.Parse(tbEndTimeMs.Text), tbText.Text, ref iIndex);
 
                 GetSubtitlesList();
 

@@ -37,7 +37,7 @@ namespace FBEditor
                 // skipped.
                 foreach (TFBMovieObjectCore movieObject in pScene.MovieObjects)
                 {
-                    if (movieObject.Type == TMovieObjectType.moDummyVisualObject)
+                    if (movieObject.Type == TFBMovieObjectType.TextImage)
                     {
                         cbDummyVisualObjects.Items.Add(movieObject);
                     }
@@ -60,7 +60,7 @@ namespace FBEditor
             TFBMovieObjectCore movieObject = null;
             // The new object spans from sample 0 to the scene's audio sample count, covering the
             // whole audio length.
-            if (pScene.InsertDummyVisualObject(0, pScene.AudioSamplesNumber, out movieObject))
+            if (pScene.InsertDummyVisualObject(0, pScene.AudioSamplesNumber, ref movieObject))
             {
                 MessageBox.Show("Created!", "Success", MessageBoxButton.OK, MessageBoxImage.Information);
             }

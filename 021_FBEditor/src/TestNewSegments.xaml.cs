@@ -194,7 +194,8 @@ namespace FBEditor
                 MessageBox.Show(string.Format("A left point must be inside a segment"), "Error");
                 return;
             }
-            if (pSegment.Split(iPointInScene))
+            TSegment pNewSegment = null;
+            if (pSegment.Split(iPointInScene, ref pNewSegment, false))
             {
                 MessageBox.Show("Split ok", "Info");
             }
@@ -509,8 +510,8 @@ namespace FBEditor
                 return;
             }
             TSegment pSegment = (TSegment)cbSegments.SelectedItem;
-            TSegment pNewSegment;
-            if (pSegment.Clone(out pNewSegment) == false)
+            TSegment pNewSegment = null;
+            if (pSegment.Clone(ref pNewSegment) == false)
             {
                 MessageBox.Show("pSegment.Clone error");
                 return;
@@ -536,7 +537,7 @@ namespace FBEditor
             }
             TSegment pSegment = (TSegment)cbSegments.SelectedItem;
             // Keeps the bytes in a field, so any number of pastes can reuse one copy.
-            if (pSegment.CopyAsBytes(out pSegmentAsBytes) == false)
+            if (pSegment.CopyAsBytes(ref pSegmentAsBytes) == false)
             {
                 MessageBox.Show("pSegment.CopyAsBytes error");
                 return;
@@ -553,8 +554,8 @@ namespace FBEditor
                 MessageBox.Show("pSegmentAsBytes is null", "Error");
                 return;
             }
-            TSegment pNewSegment;
-            if (pSegmentsManager.InsertSegmentFromBytes(pSegmentAsBytes, out pNewSegment) == false)
+            TSegment pNewSegment = null;
+            if (pSegmentsManager.InsertSegmentFromBytes(pSegmentAsBytes, ref pNewSegment) == false)
             {
                 MessageBox.Show("pSegmentsManager.InsertSegmentFromBytess error");
                 return;

@@ -45,7 +45,7 @@ namespace FBEditor
             // Only the first video movie object in the scene is used.
             foreach (TFBMovieObjectCore movieObject in videoEditor.EditorCore.FBSceneCore.MovieObjects)
             {
-                if (movieObject.Type == TFBMovieObjectType.MediaTypeVideo)
+                if (movieObject.Type == TFBMovieObjectType.Video)
                 {
                     pMovieObject = movieObject;
                     break;

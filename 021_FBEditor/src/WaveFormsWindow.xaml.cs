@@ -32,7 +32,7 @@ namespace FBEditor {
 			// Find MXF audio
 			foreach (TFBMovieObjectCore tMovie in videoEditor.EditorCore.FBSceneCore.MovieObjects) {
 
-				if (tMovie.Type == TFBMovieObjectType.FBMOVIEOT_MXF_AUDIO) {
+				if (tMovie.Type == TFBMovieObjectType.Audio) {
 
 					this.pMovieObject = tMovie;
 					break;
@@ -132,7 +132,7 @@ namespace FBEditor {
 			Byte channels = 0;
 
 			// Reads from the file just generated; returns one signed byte per column of the image.
-			sbyte[] bWaveForms = pMovieObject.GetWaveForms((Int64)slLoadFrom.Value, (Int64)slLoadLength.Value, out requestedTime, out channels);
+			sbyte[] bWaveForms = pMovieObject.GetWaveForms((Int64)slLoadFrom.Value, (Int64)slLoadLength.Value, ref requestedTime, ref channels);
 
 			if (bWaveForms.Length == 0) {
 				return;
@@ -215,7 +215,7 @@ namespace FBEditor {
 
 				// The start is five seconds' worth of samples before the segment, a negative
 				// offset relative to it.
-				sbyte[] bWaveForms = tSegment.GetWaveForms((Int64)(-5 * videoEditor.EditorCore.FBSceneCore.AudioSampleRate), (Int64)slLoadLength.Value, out requestedTime, out channels);
+				sbyte[] bWaveForms = tSegment.GetWaveForms((Int64)(-5 * videoEditor.EditorCore.FBSceneCore.AudioSampleRate), (Int64)slLoadLength.Value, ref requestedTime, ref channels);
 
 				if (bWaveForms.Length == 0) {
 					return;

@@ -57,7 +57,7 @@ namespace FBEditor
 
 
                 cbEasyCurveType.Items.Add(TEasyCurveTypeCore.FBEaCitCustomBezier);
-                cbEasyCurveType.Items.Add(TEasyCurveTypeCore.FBEaCitLinear);
+                cbEasyCurveType.Items.Add(TEasyCurveTypeCore.linear);
                 cbEasyCurveType.Items.Add(TEasyCurveTypeCore.FBEaCitEaseIn);
                 cbEasyCurveType.Items.Add(TEasyCurveTypeCore.FBEaCitEaseOut);
                 cbEasyCurveType.Items.Add(TEasyCurveTypeCore.FBEaCitEaseInEaseOut);
@@ -97,7 +97,7 @@ namespace FBEditor
 
                 foreach (var pSeg in pSegmentsManager.EffectSegmentsList)
                 {
-                    if (pSeg.GetVideoEffectType() == TVideoEffectTypeCore.FBVideoEffectZoomPan)
+                    if (pSeg.GetVideoEffectType() == TVideoEffectTypeCore.veZoomPan)
                         cbZoomPanSegments.Items.Add(pSeg);
                 }
 

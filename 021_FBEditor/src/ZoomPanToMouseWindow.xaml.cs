@@ -25,7 +25,7 @@ namespace FBEditor
 
             TFBMovieObjectCore pMonitor=null;
             foreach (var pMovieObject in pMovieObjects)
-                if (pMovieObject.Type == TFBMovieObjectType.FBVideoTrack && pMovieObject.VideoObjectType==TFBVideoObjectTypeCore.FBVideoObjectMonitor)
+                if (pMovieObject.Type == TFBMovieObjectType.Video && pMovieObject.VideoObjectType==TFBVideoObjectTypeCore.FBVideoObjectMonitor)
                 {
                     pMonitor = pMovieObject;
                     break;

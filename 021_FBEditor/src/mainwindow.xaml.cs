@@ -15,7 +15,6 @@ using FBRecorderCore;
 using FBUtils;
 using System.Reflection;
 
-using BBUtils;
 using BBLogLibraryCore;
 using FBEditorWrappersAndHelpers;
 using FBEditor.Properties;
@@ -85,7 +84,7 @@ namespace FBEditor
             // The items are added before SelectedIndex is set, so selecting index 0 raises
             // SelectionChanged. That handler writes to videoEditor.VideoPlayer.Editor during
             // construction, right after InitializeComponent.
-            cbGraphicsEngine.Items.Add(FBTypesCore.TFBGraphicsManagerTypeCore.TFBGMUseBasedOnDataSource);
+            cbGraphicsEngine.Items.Add(FBTypesCore.TFBGraphicsManagerTypeCore.AUTO);
             cbGraphicsEngine.Items.Add(FBTypesCore.TFBGraphicsManagerTypeCore.TFBGMUseGDI);
             cbGraphicsEngine.Items.Add(FBTypesCore.TFBGraphicsManagerTypeCore.TFBGMUseD3D);
             cbGraphicsEngine.SelectedIndex = 0;
@@ -487,11 +486,11 @@ namespace FBEditor
             {
                 foreach (FBMediaInfoCore.TMediaTrackInfoCore item in pMediaInfo.VideoTracks)
                 {
-                    if ((item.mttType == FBMediaInfoCore.TMediaTrackTypeCore.TMediaTrackTypeVideo) && (item.mtfFormat == FBMediaInfoCore.TMediaTrackFormatCore.TMediaTrackFormatBitmap))
+                    if ((item.mttType == FBMediaInfoCore.TMediaTrackTypeCore.mttVideo) && (item.mtfFormat == FBMediaInfoCore.TMediaTrackFormatCore.TMediaTrackFormatBitmap))
                     {
                         FBEditorCore.TFBMovieObjectCore pMovieObject = null;
 
-                        if (videoEditor.EditorCore.FBSceneCore.InsertVideoTrack(100000, "test.mp4", item.i32TrackIndex, out pMovieObject))
+                        if (videoEditor.EditorCore.FBSceneCore.InsertVideoTrack(100000, "test.mp4", item.i32TrackIndex, ref pMovieObject))
                         {
                             pMovieObject.Depth = 100;
                             videoEditor.EditorCore.Refresh();
@@ -568,7 +567,7 @@ namespace FBEditor
             //test new image track
             FBEditorCore.TFBMovieObjectCore pNewImageObject = null;
             Int64 i64NewPos = videoEditor.EditorCore.FBSceneCore.AudioSampleRate / 20;
-            videoEditor.EditorCore.FBSceneCore.InsertImageFile(videoEditor.EditorCore.FBSceneCore.AudioSampleRate * 12, i64NewPos, "test.png", out pNewImageObject);
+            videoEditor.EditorCore.FBSceneCore.InsertImageFile(videoEditor.EditorCore.FBSceneCore.AudioSampleRate * 12, i64NewPos, "test.png", ref pNewImageObject);
             pNewImageObject.Depth = 100;
             var files1 = pNewImageObject.FilenamesRelative;
 
@@ -666,9 +665,9 @@ namespace FBEditor
             {
                 var list2 = pMediaInfo.AudioTracks;
 
-                FBEditorCore.TFBMovieObjectCore pMovieObject;
+                FBEditorCore.TFBMovieObjectCore pMovieObject = null;
 
-                videoEditor.EditorCore.FBSceneCore.InsertAudioTrack(0, "test.mp3", 0, out pMovieObject);
+                videoEditor.EditorCore.FBSceneCore.InsertAudioTrack(0, "test.mp3", 0, ref pMovieObject);
             }
         }
 
@@ -679,9 +678,9 @@ namespace FBEditor
             {
                 var list2 = pMediaInfo.AudioTracks;
 
-                FBEditorCore.TFBMovieObjectCore pMovieObject;
+                FBEditorCore.TFBMovieObjectCore pMovieObject = null;
 
-                videoEditor.EditorCore.FBSceneCore.InsertAudioTrack(0, "test.wav", 0, out pMovieObject);
+                videoEditor.EditorCore.FBSceneCore.InsertAudioTrack(0, "test.wav", 0, ref pMovieObject);
             }
         }
 
@@ -697,8 +696,8 @@ namespace FBEditor
             {
                 Int64 from = segment.FromSceneAudioSample;
                 Int64 length = segment.LengthSceneAudioSamples;
-                Int64 fromInclude = (Int64)segment.StartIncludingAtSecs;
-                Int64 fromExclude = (Int64)segment.EndExcludingAtSecs;
+                Int64 fromInclude = segment.StartIncludingAtSecs.Item1 / segment.StartIncludingAtSecs.Item2;
+                Int64 fromExclude = segment.EndExcludingAtSecs.Item1 / segment.EndExcludingAtSecs.Item2;
 
             }
 
@@ -741,7 +740,7 @@ namespace FBEditor
                 }
             }
 
-            pParams.FBVideoAudioExportType = FBTypesCore.TFBVideoAudioExportTypeCore.TFBVideoAudioExportTypeMp4;
+            pParams.FBVideoAudioExportType = FBTypesCore.TFBVideoAudioExportTypeCore.expfile_MP4;
             // The array is sized from i32VideoTracks, so raising the track count needs no other
             // change here.
             pParams.FBVideoEncoderParameters = new FBTypesCore.TFBVideoEncoderParametersCore[pParams.i32VideoTracks];
@@ -832,7 +831,7 @@ namespace FBEditor
                 videoEditor.EditorCore.FBSceneCore.AudioSampleRate * 3, 
                 videoEditor.EditorCore.FBSceneCore.AudioSampleRate * 15, 
                 videoEditor.EditorCore.FBSceneCore.AudioSampleRate * 4, 
-                new Int32Rect(50, 50, 150, 150), FBEditorCore.TEasyCurveTypeCore.TLinear, out pNewZoomPanObject))
+                new Int32Rect(50, 50, 150, 150), FBEditorCore.TEasyCurveTypeCore.linear, out pNewZoomPanObject))
             {
                 pNewZoomPanObject.Depth = 100;
             }
@@ -852,7 +851,7 @@ namespace FBEditor
             // white variant below differs only in kind and depth.
             if (videoEditor.EditorCore.FBSceneCore.InsertVideoTransitionObject(videoEditor.EditorCore.FBSceneCore.AudioSampleRate * 3,
                 videoEditor.EditorCore.FBSceneCore.AudioSampleRate * 6, 
-                FBEditorCore.TFBTransitionVideoEffectKindCore.TFBTransitionVideoEffectKindCrossFade,
+                FBEditorCore.TFBTransitionVideoEffectKindCore.CrossFade,
                 videoEditor.EditorCore.FBSceneCore.AudioSampleRate * 2, 
                 out pNewTransitionObject))
             {
@@ -872,7 +871,7 @@ namespace FBEditor
             FBEditorCore.TFBMovieObjectCore pNewTransitionObject = null;
             if (videoEditor.EditorCore.FBSceneCore.InsertVideoTransitionObject(videoEditor.EditorCore.FBSceneCore.AudioSampleRate * 3,
                 videoEditor.EditorCore.FBSceneCore.AudioSampleRate * 6,
-                FBEditorCore.TFBTransitionVideoEffectKindCore.TFBTransitionVideoEffectKindWhite,
+                FBEditorCore.TFBTransitionVideoEffectKindCore.FBTransitionVideoEffectKindFadeColorSysColorCore,
                 videoEditor.EditorCore.FBSceneCore.AudioSampleRate * 2,
                 out pNewTransitionObject))
             {
@@ -1095,6 +1094,29 @@ namespace FBEditor
             }
 
             UpdateEditor();
+
+            BBLog.Info(MethodBase.GetCurrentMethod(), "Exit");
+        }
+
+        /// <summary>
+        /// Saves a part of an MP4 as a new MP4 without re-encoding: 10 s from the start of the
+        /// chosen file.
+        /// </summary>
+        private void miSaveRawMP4Clip_Click(object sender, RoutedEventArgs e)
+        {
+            BBLog.Info(MethodBase.GetCurrentMethod(), "Enter");
+
+            OpenFileDialog dlgOpen = new OpenFileDialog();
+            dlgOpen.Filter = "MP4|*.mp4";
+            SaveFileDialog dlgSave = new SaveFileDialog();
+            dlgSave.Filter = "MP4|*.mp4";
+            if (dlgOpen.ShowDialog() == true && dlgSave.ShowDialog() == true)
+            {
+                if (!FBTypesCore.TFBRawMP4ClipExporterCore.Trim(dlgOpen.FileName, dlgSave.FileName, 0, 10, (i64Current, i64Total) => true))
+                {
+                    MessageBox.Show("Unable to save raw MP4 clip.", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                }
+            }
 
             BBLog.Info(MethodBase.GetCurrentMethod(), "Exit");
         }
@@ -1581,7 +1603,7 @@ namespace FBEditor
 
                     foreach (var obj in objs)
                     {
-                        if (obj.Type != FBEditorCore.TFBMovieObjectType.TFBMovieObjectTypeVideo)
+                        if (obj.Type != FBEditorCore.TFBMovieObjectType.Video)
                         {
                             String msg = "Each of two tracks/objects must be video.";
                             MessageBox.Show(msg);
@@ -1606,7 +1628,7 @@ namespace FBEditor
                             // Fade in starts where that segment starts. Fade out ends where it
                             // ends. Example: a segment from 480000 that is 960000 long, with a
                             // 240000 sample span, starts the fade out at 1200000.
-                            if (j == FBEditorCore.TFadeEffectKindCore.TFadeIn)
+                            if (j == FBEditorCore.TFadeEffectKindCore.feFadeFromColor)
                             {
                                 // Segment index 1 is read, not 0; the object must have at least
                                 // two segments.
@@ -1896,7 +1918,7 @@ namespace FBEditor
 
                 foreach (var obj in videoEditor.EditorCore.FBSceneCore.MovieObjects)
                 {
-                    if (obj.Type == FBEditorCore.TFBMovieObjectType.TFBMovieObjectTypeVideo)
+                    if (obj.Type == FBEditorCore.TFBMovieObjectType.Video)
                     {
                         pVideoObject = obj;
                         break;
@@ -1959,7 +1981,7 @@ namespace FBEditor
 
                 foreach (var obj in videoEditor.EditorCore.FBSceneCore.MovieObjects)
                 {
-                    if (obj.Type == FBEditorCore.TFBMovieObjectType.TFBMovieObjectTypeVideo)
+                    if (obj.Type == FBEditorCore.TFBMovieObjectType.Video)
                     {
                         pVideoObject = obj;
                         break;
@@ -2014,7 +2036,7 @@ namespace FBEditor
 
                 foreach (var obj in videoEditor.EditorCore.FBSceneCore.MovieObjects)
                 {
-                    if (obj.Type == FBEditorCore.TFBMovieObjectType.TFBMovieObjectTypeAudio)
+                    if (obj.Type == FBEditorCore.TFBMovieObjectType.Audio)
                     {
                         pAudioObject = obj;
                         break;
@@ -2068,7 +2090,7 @@ namespace FBEditor
 
                 foreach (var obj in videoEditor.EditorCore.FBSceneCore.MovieObjects)
                 {
-                    if (obj.Type == FBEditorCore.TFBMovieObjectType.TFBMovieObjectTypeVideo)
+                    if (obj.Type == FBEditorCore.TFBMovieObjectType.Video)
                     {
                         pVideoObject = obj;
                         break;
@@ -2135,7 +2157,7 @@ namespace FBEditor
 
                 foreach (var obj in videoEditor.EditorCore.FBSceneCore.MovieObjects)
                 {
-                    if (obj.Type == FBEditorCore.TFBMovieObjectType.TFBMovieObjectTypeVideo)
+                    if (obj.Type == FBEditorCore.TFBMovieObjectType.Video)
                     {
                         pVideoObject = obj;
                         break;
@@ -2204,7 +2226,7 @@ namespace FBEditor
 
                 foreach (var obj in videoEditor.EditorCore.FBSceneCore.MovieObjects)
                 {
-                    if (obj.Type == FBEditorCore.TFBMovieObjectType.TFBMovieObjectTypeAudio)
+                    if (obj.Type == FBEditorCore.TFBMovieObjectType.Audio)
                     {
                         pVideoObject = obj;
                         break;
@@ -2377,7 +2399,7 @@ namespace FBEditor
 
                 foreach (var obj in videoEditor.EditorCore.FBSceneCore.MovieObjects)
                 {
-                    if (obj.Type == FBEditorCore.TFBMovieObjectType.TFBMovieObjectTypeVideo)
+                    if (obj.Type == FBEditorCore.TFBMovieObjectType.Video)
                     {
                         pVideoObject = obj;
                         break;
@@ -2412,7 +2434,7 @@ namespace FBEditor
 
                 // The first and last frame images of the same segment are written to two PNG
                 // files.
-                BitmapSource first = videoEditor.EditorCore.FBSceneCore.GetFrameImageFromMovieObjectSegment(pVideoObject.Id, iSegmentId, 0, FBEditorCore.TFramePositionTypeCore.TFramePositionTypeStart);
+                BitmapSource first = videoEditor.EditorCore.FBSceneCore.GetFrameImageFromMovieObjectSegment(pVideoObject.Id, iSegmentId, 0, FBEditorCore.TFramePositionTypeCore.ftFirstFrame);
                 using (var fileStream = new FileStream("d:/test_first.png", FileMode.Create))
                 {
                     var pngEncoder = new PngBitmapEncoder();
@@ -2420,7 +2442,7 @@ namespace FBEditor
                     pngEncoder.Save(fileStream);
                 }
 
-                BitmapSource last = videoEditor.EditorCore.FBSceneCore.GetFrameImageFromMovieObjectSegment(pVideoObject.Id, iSegmentId, 0, FBEditorCore.TFramePositionTypeCore.TFramePositionTypeEnd);
+                BitmapSource last = videoEditor.EditorCore.FBSceneCore.GetFrameImageFromMovieObjectSegment(pVideoObject.Id, iSegmentId, 0, FBEditorCore.TFramePositionTypeCore.ftLastFrame);
                 using (var fileStream = new FileStream("d:/test_last.png", FileMode.Create))
                 {
                     var pngEncoder = new PngBitmapEncoder();

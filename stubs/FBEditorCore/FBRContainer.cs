@@ -99,7 +99,7 @@ namespace FBv5UtilitiesCore
 
         public bool CanUse() { return exists; }
         public void Destroy() { }
-        public void Play() { }
+        public bool Play() { return exists; }
         public void Pause() { }
         public void Rewind() { }
 

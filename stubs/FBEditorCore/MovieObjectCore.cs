@@ -364,7 +364,7 @@ namespace FBEditorCore
         public virtual TThumbnailDescriptionCore GetThumbnail(long i64SceneAudioSample, long i64DistanceSceneAudioSamples)
         {
             if (ThumbnailsFile == null || !File.Exists(ThumbnailsFile)) return null;
-            return new TThumbnailDescriptionCore(0, (int)new FileInfo(ThumbnailsFile).Length, i64SceneAudioSample);
+            return new TThumbnailDescriptionCore(i64SceneAudioSample, 0, (int)new FileInfo(ThumbnailsFile).Length);
         }
 
         /// <summary>Writes silence: one zero value per wave-form step over the object's length.</summary>

@@ -41,7 +41,7 @@ namespace FBEditorCore
         public int i32Size;
         public long i64TimestampSceneAudioSample;
 
-        public TThumbnailDescriptionCore(long i64Position, int i32Size, long i64TimestampSceneAudioSample)
+        public TThumbnailDescriptionCore(long i64TimestampSceneAudioSample, long i64Position, int i32Size)
         {
             this.i64Position = i64Position;
             this.i32Size = i32Size;

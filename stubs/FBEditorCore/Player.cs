@@ -163,11 +163,11 @@ namespace FBEditorCore
         internal Dictionary<int, BitmapSource> Images = new Dictionary<int, BitmapSource>();
         internal TFBSceneCore Scene;
 
-        public BitmapSource GetVisualObjectImage(int iObjectId)
+        public WriteableBitmap GetVisualObjectImage(int iObjectId)
         {
-            if (Images.TryGetValue(iObjectId, out BitmapSource bmp)) return bmp;
+            if (Images.TryGetValue(iObjectId, out BitmapSource bmp)) return new WriteableBitmap(bmp);
             TFBMovieObjectCore o = Scene?.GetMovieObjectById(iObjectId);
-            return o == null ? null : TFBSceneCore.BlankImage(o.Width, o.Height);
+            return o == null ? null : new WriteableBitmap(TFBSceneCore.BlankImage(o.Width, o.Height));
         }
 
         public byte[] GetStaticMousePointerData(int iObjectId) { return Scene?.GetStaticMousePointerData(iObjectId); }

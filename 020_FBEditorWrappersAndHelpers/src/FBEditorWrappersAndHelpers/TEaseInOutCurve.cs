@@ -24,7 +24,9 @@ namespace FBEditorWrappersAndHelpers
         public enum TCurveType
         {
             InCubic,
-            OutCubic
+            OutCubic,
+            tcLinear,
+            tcSinus
         };
 
         public TEaseInOutCurve()
@@ -55,6 +57,14 @@ namespace FBEditorWrappersAndHelpers
 
                 case TCurveType.OutCubic:
                     fEaseInValue = 1.0 - Math.Pow(1.0 - x, 3);
+                    break;
+
+                case TCurveType.tcLinear:
+                    fEaseInValue = x;
+                    break;
+
+                case TCurveType.tcSinus:
+                    fEaseInValue = (1.0 - Math.Cos(Math.PI * x)) / 2.0;
                     break;
 
                 default:
