@@ -127,6 +127,7 @@ namespace FBEditorControls
 
         static SideDialogBase()
         {
+            DefaultStyleKeyProperty.OverrideMetadata(typeof(SideDialogBase), new FrameworkPropertyMetadata(typeof(SideDialogBase)));
             // The default is Stretch, but the defaults of the three rows already match Stretch,
             // because the callback runs only when the value changes.
             Control.VerticalContentAlignmentProperty.OverrideMetadata(typeof(SideDialogBase),
