@@ -2,10 +2,8 @@ using PrideVex;
 using BBCustomControlsNew;
 using BBIPCManagerCore;
 using BBLogLibraryCore;
-using Emoji.Wpf;
 using FBEditorCore;
 using FBMediaInfoCore;
-using FBProCommon;
 using FBTypesCore;
 using System;
 using System.Collections.Generic;
@@ -228,7 +226,7 @@ namespace FBUtils
 
         internal static bool IsLicenseLimited
         {
-            get { return LicenseStatus != RegSysLicenceStatus.ValidOK && LicenseStatus != RegSysLicenceStatus.ValidBeta; }
+            get { return LicenseStatus != RegSysLicenceStatus.Valid && LicenseStatus != RegSysLicenceStatus.ValidBeta; }
         }
 
         internal static DateTime LicenseExpireDate
@@ -692,7 +690,7 @@ namespace FBUtils
                         if (!needInstall || !CheckForUpdate.IsAvailableUpdate)
                         {
                             needInstall = false;
-                            if (progressDlg.CancelToken.IsCancellationRequested || BBDialog.Show(FailedDownloadingUpdateText, FBConst.AppNameFriendly, BBMessageBoxButtons.OkCancel, BBMessageBoxIcon.Exclamation) == BBDialogResult.Cancel)
+                            if (progressDlg.CancelToken.IsCancellationRequested || BBDialog.Show(FailedDownloadingUpdateText, FBConst.AppNameFriendly, BBMessageBoxButtons.OKCancel, BBMessageBoxIcon.Warning) == BBDialogResult.Cancel)
                                 break;
                         }
                     }
@@ -1141,7 +1139,7 @@ namespace FBUtils
             }
 
             if (result)
-                ipcManager.PostObject((int)FBIPCMessageTypes.LoadApp, new FBIPCAppStart(srcApp, Process.GetCurrentProcess().Id), appName, true);
+                ipcManager.PostObject((int)FBIPCMessageTypes.AppStart, new FBIPCAppStart(srcApp, Process.GetCurrentProcess().Id), appName, true);
 
             IsStartingApp = false;
             BBLog.Info(MethodBase.GetCurrentMethod(), "Exit with {0}", result);
@@ -1151,7 +1149,7 @@ namespace FBUtils
         internal static async Task<bool> StartRecorder(BBIPCManager ipcManager, string flags)
         {
             BBLog.Info(MethodBase.GetCurrentMethod(), "Enter");
-            bool res = await CheckAndStartApp(ipcManager, FBApplication.Hub, FBConst.IPCRecorderName, Path.Combine(ExecutionFolderPath, @"FBProRecorderUI.exe"), flags, false);
+            bool res = await CheckAndStartApp(ipcManager, FBApplication.HUB, FBConst.IPCRecorderName, Path.Combine(ExecutionFolderPath, @"FBProRecorderUI.exe"), flags, false);
             if (res)
                 ipcManager.Post((int)FBIPCMessageTypes.Activate, null, FBConst.IPCRecorderName, true);
 
@@ -1159,10 +1157,10 @@ namespace FBUtils
             return res;
         }
         
-        internal static async Task<bool> StartEditor(BBIPCManager ipcManager, string flags, bool waitAppStarted, bool activate)
+        internal static async Task<bool> StartEditor(BBIPCManager ipcManager, string flags, bool waitAppStarted = true, bool activate = true)
         {
             BBLog.Info(MethodBase.GetCurrentMethod(), "Enter");
-            bool res = await CheckAndStartApp(ipcManager, FBApplication.Hub, FBConst.IPCEditorName, Path.Combine(ExecutionFolderPath, @"FBProEditorUI.exe"), flags, waitAppStarted);
+            bool res = await CheckAndStartApp(ipcManager, FBApplication.HUB, FBConst.IPCEditorName, Path.Combine(ExecutionFolderPath, @"FBProEditorUI.exe"), flags, waitAppStarted);
             if (res && activate)
                 ipcManager.Post((int)FBIPCMessageTypes.Activate, null, FBConst.IPCEditorName, true);
 
@@ -1173,7 +1171,7 @@ namespace FBUtils
         internal static async Task<bool> StartFTSUploadAgent(BBIPCManager ipcManager)
         {
             BBLog.Info(MethodBase.GetCurrentMethod(), "Enter");
-            bool res = await CheckAndStartApp(ipcManager, FBApplication.Hub, FBConst.IPCFTSUploadAgentName, Path.Combine(ExecutionFolderPath, @"FTSUploadAgent.exe"), null, false);
+            bool res = await CheckAndStartApp(ipcManager, FBApplication.HUB, FBConst.IPCFTSUploadAgentName, Path.Combine(ExecutionFolderPath, @"FTSUploadAgent.exe"), null, false);
             BBLog.Info(MethodBase.GetCurrentMethod(), "Exit with {0}", res);
             return res;
         }
@@ -1310,7 +1308,7 @@ namespace FBUtils
                 recordsList.Remove(f.Id);
             }
 
-            FBRecordInfo[] restoreFiles = recordsList.Files.Where(x => x.Status == FBRecordStatus.NeedToRestore).ToArray();
+            FBRecordInfo[] restoreFiles = recordsList.Files.Where(x => x.Status == FBRecordStatus.Recovering).ToArray();
             if (restoreFiles.Count() > 0)
             {
                 BBLog.Info(MethodBase.GetCurrentMethod(), "Need to restore {0} records", restoreFiles.Count());
@@ -1372,7 +1370,7 @@ namespace FBUtils
             string projectPath = Path.Combine(sequenceTempDir, @"merged.mp4");
 
             foreach (var r in p.sequence)
-                r.Status = FBRecordStatus.MP4Merging;
+                r.Status = FBRecordStatus.Merging;
 
             recordsList.Save(false);
 
@@ -1556,7 +1554,7 @@ namespace FBUtils
             bool res = false;
             // Records still marked as merging were left by a session that ended mid-merge; they
             // are reset to Ready and merged again below if they still share a sequence.
-            FBRecordInfo[] badFiles = recordsList.Files.Where(x => x.Status == FBRecordStatus.MP4Merging).ToArray();
+            FBRecordInfo[] badFiles = recordsList.Files.Where(x => x.Status == FBRecordStatus.Merging).ToArray();
             foreach (var f in badFiles)
             {
                 BBLog.Info(MethodBase.GetCurrentMethod(), "Failed to merge in prev session, set to ready {0}", f.Path);

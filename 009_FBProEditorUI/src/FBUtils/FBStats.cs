@@ -423,7 +423,7 @@ namespace FBUtils
 							case PerStatKind.Movie:
 								{
 									var res = rc.AddMovieStat(LicenseDetails.LicenceInfo.Key, version, msgs, cancelToken.Token);
-									if (res == null || res.Result != FBConnectResult.Success)
+									if (res == null || res.Result != AddMovieStatResults.Success)
 									{
 										return SendStatRes.NetworkError;
 									}
@@ -432,7 +432,7 @@ namespace FBUtils
 							case PerStatKind.Project:
 								{
 									var res = rc.AddProjectStat(LicenseDetails.LicenceInfo.Key, version, msgs, cancelToken.Token);
-									if (res == null || res.Result != FBConnectResult.Success)
+									if (res == null || res.Result != AddProjectStatResults.Success)
 									{
 										return SendStatRes.NetworkError;
 									}
@@ -634,7 +634,7 @@ namespace FBUtils
 						{
 							var res = rc.AddUsageStat(LicenseDetails.LicenceInfo.Key, stats[i].Version, stats[i].Stats, cancelToken.Token);
 							//ignore network errors
-							if (res == null || res.Result != FBConnectResult.Success)
+							if (res == null || res.Result != AddUsageStatResults.Success)
 								break;
 							stats.RemoveAt(i);
 						}
@@ -724,7 +724,7 @@ namespace FBUtils
 						{
 							BBLog.Error(MethodInfo.GetCurrentMethod(), "res == null");
 						}
-						else if (res.Result == FBConnectResult.Success)
+						else if (res.Result == AddCommonStatResults.Success)
 						{
 							// Crash statistics are cleared only after the server accepts them, so
 							// a failed send keeps them for the next attempt.

@@ -5,7 +5,6 @@ using BBLogLibraryCore;
 using System.Text;
 using System.Windows;
 using System.Reflection;
-using BBIPCManagerCore;
 using System.Collections.Generic;
 
 namespace FBUtils

@@ -103,7 +103,8 @@ namespace FBUtils {
   /// </summary>
   public enum FBState {
     RecordWindowActive, VideosWindowActive, ClipperWindowActive, Recording, WebcamInit,
-    SettingsWindowActive, EditorWindowActive, HUBWindowActive, HUBSettingsWindowActive
+    SettingsWindowActive, EditorWindowActive, HUBWindowActive, HUBSettingsWindowActive,
+    HighDetailTimeline, LowPriorityBackgroundStateGroup, HighPriorityBackgroundStateGroup
   }
 
   /// <summary>

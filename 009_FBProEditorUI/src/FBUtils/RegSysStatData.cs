@@ -1,7 +1,5 @@
 using PrideVex;
 using BBLogLibraryCore;
-using FBEditorCore;
-using FBEditorWrappersAndHelpers;
 using System.Collections.Generic;
 using System.Threading;
 using System;

@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Controls;
 
 using PrideVex;
-using BBCustomControls;
 using System.Windows.Threading;
 using FBUtils;
 

@@ -1,5 +1,4 @@
 using BBLogLibraryCore;
-using BBUtils;
 using System;
 using System.ComponentModel;
 using System.Windows;

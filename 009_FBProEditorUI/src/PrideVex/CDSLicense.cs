@@ -241,8 +241,8 @@ namespace PrideVex
             // By default there are no standard buttons, only the styled first button. The Expired
             // case reached from somewhere other than key entry switches to OK/Cancel with an Exit
             // button.
-            options.Buttons = BBMessageBoxButtons.None;
-            options.Button1Style = BBMessageBoxButtonStyle.Default;
+            options.Buttons = BBMessageBoxButtons.OK;
+            options.Button1Style = BBMessageBoxButtonStyle.Normal;
 
             switch (error)
             {
@@ -264,7 +264,7 @@ namespace PrideVex
                         {
                             options.Text = string.Format(Properties.Resources.License_state_text_invalid_file_p, productFriendlyName, supportUrl);
                             options.Caption = Properties.Resources.Invalid_license_file;
-                            options.Button1Style = BBMessageBoxButtonStyle.Cancel;
+                            options.Button1Style = BBMessageBoxButtonStyle.Gray;
                         }
                         else
                         {
@@ -304,8 +304,8 @@ namespace PrideVex
                     else
                     {
                         options.Buttons = BBMessageBoxButtons.OKCancel;
-                        options.Button1Style = BBMessageBoxButtonStyle.Cancel;
-                        options.Button2Style = BBMessageBoxButtonStyle.Cancel;
+                        options.Button1Style = BBMessageBoxButtonStyle.Gray;
+                        options.Button2Style = BBMessageBoxButtonStyle.Gray;
                         options.Button2Name = Properties.Resources.Exit;
 
                         // Status and mode are compared without regard to culture, so a valid trial

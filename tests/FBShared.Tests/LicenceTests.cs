@@ -1,0 +1,145 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using FBUtils;
+using Newtonsoft.Json;
+using PrideVex;
+using Xunit;
+
+namespace FBShared.Tests
+{
+    /// <summary>A licence server stand-in on 127.0.0.1 that answers every request with one refusing reply.</summary>
+    sealed class FakeLicenceServer : IDisposable
+    {
+        readonly HttpListener listener = new HttpListener();
+        readonly Thread thread;
+        public readonly List<string> Requests = new List<string>();
+        public string Url { get; }
+
+        public FakeLicenceServer(string reply)
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            Url = "http://127.0.0.1:" + port;
+            listener.Prefixes.Add(Url + "/");
+            listener.Start();
+            thread = new Thread(() =>
+            {
+                try
+                {
+                    while (true)
+                    {
+                        var ctx = listener.GetContext();
+                        using (var sr = new StreamReader(ctx.Request.InputStream))
+                            lock (Requests) Requests.Add(ctx.Request.Url.AbsolutePath + " " + sr.ReadToEnd());
+                        byte[] b = Encoding.UTF8.GetBytes(reply);
+                        ctx.Response.ContentType = "application/json";
+                        ctx.Response.OutputStream.Write(b, 0, b.Length);
+                        ctx.Response.Close();
+                    }
+                }
+                catch { }
+            }) { IsBackground = true };
+            thread.Start();
+        }
+
+        public void Dispose() { listener.Close(); }
+    }
+
+    public class LicenceTests
+    {
+        const string Product = "Flashback Express", Version = "7", Lang = "English";
+
+        // A licence as the server would send it, but with a signature that is not the server's.
+        static LicenceData Licence(string product, string version, string status, string expiredOn) => new LicenceData
+        {
+            Product = new RegSysProductInfo { Name = product, Version = version, Language = Lang },
+            LicenceInfo = new MainLicenceInfo { Key = "ABCD-EFGH-IJKL-MNOP", Mode = "FULL", Status = status, IssuedOn = new DateTime(2025, 1, 1), ExpiredOn = expiredOn },
+            Signature = Convert.ToBase64String(new byte[128])
+        };
+
+        [Fact]
+        public void KeyRefusedByServerIsInvalid()
+        {
+            Assert.False(CDSLicense.CheckLicense("abcd-efgh-ijkl-mno", out _, out _));
+            Assert.True(CDSLicense.CheckLicense("abcd efgh-ijkl mnop", out string key, out bool offline));
+            Assert.Equal("ABCD-EFGH-IJKL-MNOP", key);
+            Assert.False(offline);
+
+            using (var server = new FakeLicenceServer("{\"Result\":2}"))
+            {
+                var res = CDSLicense.CheckLicenseOnServer(server.Url, key, false, Product, Version, Lang, out LicenceData data, out _, out _);
+                Assert.Equal(CDSLicense.VerifyLicenseResult.Invalid, res);
+                Assert.Null(data);
+                Assert.Single(server.Requests);
+                Assert.StartsWith("/api/licence/getlicence ", server.Requests[0]);
+                Assert.Contains("\"LicenceKey\":\"ABCD-EFGH-IJKL-MNOP\"", server.Requests[0]);
+            }
+        }
+
+        [Fact]
+        public void KeyWithoutServerReplyIsConnectionProblem()
+        {
+            string url;
+            using (var server = new FakeLicenceServer("")) url = server.Url;
+            var res = CDSLicense.CheckLicenseOnServer(url, "ABCD-EFGH-IJKL-MNOP", false, Product, Version, Lang, out _, out _, out _);
+            Assert.Equal(CDSLicense.VerifyLicenseResult.ConnectionProblem, res);
+        }
+
+        [Fact]
+        public void OfflineLicenceFileThatDoesNotVerifyIsRefusedBeforeAskingServer()
+        {
+            string json = JsonConvert.SerializeObject(Licence(Product, Version, "VALID", "Never"));
+            string file = "####\r\n" + Convert.ToBase64String(Encoding.Unicode.GetBytes(json)) + "\r\n####\r\n";
+            Assert.True(CDSLicense.CheckLicense(file, out string text, out bool offline));
+            Assert.True(offline);
+            Assert.Equal(json, text);
+
+            using (var server = new FakeLicenceServer("{\"Result\":0}"))
+            {
+                var res = CDSLicense.CheckLicenseOnServer(server.Url, text, true, Product, Version, Lang, out _, out _, out _);
+                Assert.Equal(CDSLicense.VerifyLicenseResult.Invalid, res);
+                Assert.Empty(server.Requests);
+            }
+        }
+
+        [Theory]
+        [InlineData("Other Product", Version, "VALID", "Never")]
+        [InlineData(Product, "6", "VALID", "Never")]
+        [InlineData(Product, Version, "EXPIRED", "2024-01-01")]
+        public void LicenceServerSendsForOtherProductVersionOrExpiredIsRefused(string product, string version, string status, string expiredOn)
+        {
+            var reply = new LicenceDetailsResult { Result = 0, ProductLicence = Licence(product, version, status, expiredOn) };
+            using (var server = new FakeLicenceServer(JsonConvert.SerializeObject(reply)))
+            {
+                var res = CDSLicense.CheckLicenseOnServer(server.Url, "ABCD-EFGH-IJKL-MNOP", false, Product, Version, Lang, out LicenceData data, out string text, out _);
+                Assert.Equal(CDSLicense.VerifyLicenseResult.Invalid, res);
+                Assert.Equal(product, data.Product.Name);
+                Assert.Equal(CDSLicense.VerifyLicenseResult.Invalid, CDSLicense.VerifyLicense(data, text, Product, Version, Lang, out RegSysLicenceStatus status2));
+                Assert.Equal(RegSysLicenceStatus.Unknown, status2);
+            }
+        }
+
+        [Fact]
+        public void OnlyValidAndBetaLicencesAreNotLimited()
+        {
+            FBCommon.LicenseDetails = null;
+            FBCommon.LicenseStatus = RegSysLicenceStatus.Valid;
+            Assert.False(FBCommon.IsLicenseLimited);
+            Assert.False(FBCommon.IsLicenseLimitedFor(FBCommon.FBLimitation.ScheduleRecording));
+
+            FBCommon.LicenseStatus = RegSysLicenceStatus.ValidGuest;
+            Assert.True(FBCommon.IsLicenseLimited);
+            Assert.True(FBCommon.IsLicenseLimitedFor(FBCommon.FBLimitation.ScheduleRecording));
+
+            FBCommon.LicenseStatus = RegSysLicenceStatus.Unknown;
+            Assert.True(FBCommon.IsLicenseLimited);
+        }
+    }
+}
