@@ -101,7 +101,7 @@ namespace FBShared.Tests
             Assert.True(offline);
             Assert.Equal(json, text);
 
-            using (var server = new FakeLicenceServer("{\"Result\":0}"))
+            using (var server = new FakeLicenceServer("{\"Result\":2}"))
             {
                 var res = CDSLicense.CheckLicenseOnServer(server.Url, text, true, Product, Version, Lang, out _, out _, out _);
                 Assert.Equal(CDSLicense.VerifyLicenseResult.Invalid, res);
@@ -113,16 +113,18 @@ namespace FBShared.Tests
         [InlineData("Other Product", Version, "VALID", "Never")]
         [InlineData(Product, "6", "VALID", "Never")]
         [InlineData(Product, Version, "EXPIRED", "2024-01-01")]
-        public void LicenceServerSendsForOtherProductVersionOrExpiredIsRefused(string product, string version, string status, string expiredOn)
+        public void LicenceForOtherProductVersionOrExpiredIsRefused(string product, string version, string status, string expiredOn)
         {
-            var reply = new LicenceDetailsResult { Result = 0, ProductLicence = Licence(product, version, status, expiredOn) };
-            using (var server = new FakeLicenceServer(JsonConvert.SerializeObject(reply)))
+            var licence = Licence(product, version, status, expiredOn);
+            string text = JsonConvert.SerializeObject(licence);
+            Assert.Equal(CDSLicense.VerifyLicenseResult.Invalid, CDSLicense.VerifyLicense(licence, text, Product, Version, Lang, out RegSysLicenceStatus licenceStatus));
+            Assert.Equal(RegSysLicenceStatus.Unknown, licenceStatus);
+
+            using (var server = new FakeLicenceServer("{\"Result\":2}"))
             {
-                var res = CDSLicense.CheckLicenseOnServer(server.Url, "ABCD-EFGH-IJKL-MNOP", false, Product, Version, Lang, out LicenceData data, out string text, out _);
+                var res = CDSLicense.CheckLicenseOnServer(server.Url, text, true, Product, Version, Lang, out _, out _, out _);
                 Assert.Equal(CDSLicense.VerifyLicenseResult.Invalid, res);
-                Assert.Equal(product, data.Product.Name);
-                Assert.Equal(CDSLicense.VerifyLicenseResult.Invalid, CDSLicense.VerifyLicense(data, text, Product, Version, Lang, out RegSysLicenceStatus status2));
-                Assert.Equal(RegSysLicenceStatus.Unknown, status2);
+                Assert.Empty(server.Requests);
             }
         }
 
