@@ -15,7 +15,7 @@ namespace FBTypesCore
 
     public enum TFBVideoAudioExportTypeCore { expfile_MP4, TFBVideoAudioExportTypeAAC, TFBVideoAudioExportTypeGif, FFMPEG_MUXER, FBVideoAudioExport_MP3, FBVideoAudioExport_FBR, expfile_AVI, expfile_MKV, expfile_WMV }
 
-    public enum TFFMPEGMuxerCore { eMP4_MUXER, eMATROSKA_MUXER, eWEBM_MUXER, eAVI_MUXER, eMP3_MUXER, eAAC_MUXER }
+    public enum TFFMPEGMuxerCore { eMATROSKA_MUXER = 1, eMP4_MUXER = 2, eWEBM_MUXER = 4, eAVI_MUXER, eMP3_MUXER, eAAC_MUXER } // 004 ExportParams casts its format (MKV 1, MP4 2, Webm 4) to the muxer
 
     public enum TFBBitrateQualityModeCore { Bitrate, Quality, FBBitrateQualityMode_UnconstrainedVBR }
 
