@@ -165,7 +165,7 @@ namespace FBProCommon.Data
             BBLog.Info(MethodBase.GetCurrentMethod(), "Enter");
 
             // Clear all items from the FTS Upload queue
-            ipcManager.Post((int)FBUtils.FBIPCMessageTypes.FTSReqClearAll, null, FBUtils.FBConst.IPCFTSUploadAgentName);
+            ipcManager.Post((int)FBUtils.FBIPCMessageTypes.FTSClearUploads, null, FBUtils.FBConst.IPCFTSUploadAgentName);
 
             BBLog.Info(MethodBase.GetCurrentMethod(), "Exit");
         }
@@ -175,7 +175,7 @@ namespace FBProCommon.Data
             BBLog.Info(MethodBase.GetCurrentMethod(), "Enter");
 
             // Remove the item from the FTS Upload queue
-            ipcManager.Post((int)FBUtils.FBIPCMessageTypes.FTSReqRemoveFile, filePath, FBUtils.FBConst.IPCFTSUploadAgentName);
+            ipcManager.Post((int)FBUtils.FBIPCMessageTypes.FTSRemoveFile, filePath, FBUtils.FBConst.IPCFTSUploadAgentName);
 
             BBLog.Info(MethodBase.GetCurrentMethod(), "Exit");
         }
@@ -193,7 +193,7 @@ namespace FBProCommon.Data
             BBDialogOptions opt = new BBDialogOptions();
             opt.Owner = owner;
             opt.Caption = FBProCommon.Properties.Resources.Flashback_Connect;
-            opt.Buttons = BBMessageBoxButtons.OkCancel;
+            opt.Buttons = BBMessageBoxButtons.OKCancel;
             opt.Icon = BBMessageBoxIcon.Question;
 
             // Read once, so the dialog text and the Button1 target both use the licence state at
@@ -238,7 +238,7 @@ namespace FBProCommon.Data
                         break;
 
                     case FTS.FTSClientErrorCode.VideosQuotaExceeded:
-                        opt.Buttons = BBMessageBoxButtons.Close;
+                        opt.Buttons = BBMessageBoxButtons.OKCancel;
                         opt.Button2Name = FBProCommon.Properties.Resources.Close;
 
                         // When Param is missing or not a number, totalInQuota is 0 and the count
@@ -291,7 +291,7 @@ namespace FBProCommon.Data
                             opt.Text = String.Format(FBProCommon.Properties.Resources.FTSUploadError_MaxVideoDurationExceeded_Free_p, maxSpanStr);
                             // Only free users get the upgrade button. Paid users keep the default
                             // OkCancel buttons, so Button1 takes them to the online account.
-                            opt.Buttons = BBMessageBoxButtons.Close;
+                            opt.Buttons = BBMessageBoxButtons.OKCancel;
                             opt.Button1Name = FBProCommon.Properties.Resources.Upload_Longer_Videos;
                             opt.Button1CustomStyle = System.Windows.Application.Current.Resources["FBDialogBtnAmber"] as System.Windows.Style;
                             opt.Button2Name = FBProCommon.Properties.Resources.Close;
@@ -311,7 +311,7 @@ namespace FBProCommon.Data
             {
                 cancelAction = false;
 
-                if (kind == BBDialogResult.Button1)
+                if (kind == BBDialogResult.OK)
                 {
 
                     // Only these four errors have a web target. For any other result Button1
@@ -434,7 +434,7 @@ namespace FBProCommon.Data
             // be read as FTSIPCAddFile may still leave uploadRes null.
             FTSIPCAddFile uploadRes = new FTSIPCAddFile { Result = FTS.FTSClientErrorCode.ServerError };
 
-            var mngRes = ipcManager.SendObject((int)FBUtils.FBIPCMessageTypes.FTSReqAddFile, message, FBUtils.FBConst.IPCFTSUploadAgentName, true, TimeSpan.FromSeconds(10));
+            var mngRes = ipcManager.SendObject((int)FBUtils.FBIPCMessageTypes.FTSAddFile, message, FBUtils.FBConst.IPCFTSUploadAgentName, true, TimeSpan.FromSeconds(10));
 
             if (mngRes != null)
             {
@@ -471,7 +471,7 @@ namespace FBProCommon.Data
 
             FTSIPCAddFile uploadRes = new FTSIPCAddFile { Result = FTS.FTSClientErrorCode.ServerError };
 
-            var mngRes = ipcManager.SendObject((int)FBUtils.FBIPCMessageTypes.FTSReqAddFile, message, FBUtils.FBConst.IPCFTSUploadAgentName, true, TimeSpan.FromSeconds(10));
+            var mngRes = ipcManager.SendObject((int)FBUtils.FBIPCMessageTypes.FTSAddFile, message, FBUtils.FBConst.IPCFTSUploadAgentName, true, TimeSpan.FromSeconds(10));
 
             if (mngRes != null)
             {
@@ -507,7 +507,7 @@ namespace FBProCommon.Data
 
             FTSIPCAddFile uploadRes = new FTSIPCAddFile { Result = FTS.FTSClientErrorCode.ServerError };
 
-            var mngRes = ipcManager.SendObject((int)FBUtils.FBIPCMessageTypes.FTSReqAddFile, message, FBUtils.FBConst.IPCFTSUploadAgentName, true, TimeSpan.FromSeconds(10));
+            var mngRes = ipcManager.SendObject((int)FBUtils.FBIPCMessageTypes.FTSAddFile, message, FBUtils.FBConst.IPCFTSUploadAgentName, true, TimeSpan.FromSeconds(10));
 
             if (mngRes != null)
             {
@@ -537,7 +537,7 @@ namespace FBProCommon.Data
 
                     // A hub reply within 5 s that can be read as a licence counts as having an FBC
                     // licence. A timeout is treated as having none.
-                    var fbcLicense = ipcManager.Send((int)FBUtils.FBIPCMessageTypes.FBCGetLicense, null, FBUtils.FBConst.IPCHubName, false, TimeSpan.FromSeconds(5))?.MessageAs<FBUtils.FBIPCFBCLicense>();
+                    var fbcLicense = ipcManager.Send((int)FBUtils.FBIPCMessageTypes.GetFBCLicense, null, FBUtils.FBConst.IPCHubName, false, TimeSpan.FromSeconds(5))?.MessageAs<FBUtils.FBIPCFBCLicense>();
 
                     if (fbcLicense != null)
                     {
