@@ -55,7 +55,7 @@ namespace FBProRecorderUI
                 BBLog.Warning("Already running");
                 // The second launch asks the running recorder to show itself and then quits, so
                 // the user sees one recorder window either way.
-                ipcManager.Post((int)FBIPCMessageTypes.LaunchApp, (string)null, FBConst.IPCRecorderName, true);
+                ipcManager.Post((int)FBIPCMessageTypes.Activate, (string)null, FBConst.IPCRecorderName, true);
                 BBLog.Warning("Shutdown");
                 Shutdown();
                 BBLog.Warning("Done");
@@ -227,7 +227,7 @@ namespace FBProRecorderUI
             BBLog.Info(MethodBase.GetCurrentMethod(), "Message type: {0}, from client: {1}, id: {2}", msgType, e.ClientName, e.ClientId);
             switch (msgType)
             {
-                case FBIPCMessageTypes.LaunchApp:
+                case FBIPCMessageTypes.Activate:
                     {
                         // The sender is recorded so that OnExit can hand focus back to the editor
                         // if it launched this recorder.
@@ -235,7 +235,7 @@ namespace FBProRecorderUI
                         Dispatcher.BeginInvoke((System.Action)(() => { (MainWindow as MainWindow)?.UpdateLicenseState(); (MainWindow as MainWindow)?.trayShowFlashBack_Click(null, null); }));
                         break;
                     }
-                case FBIPCMessageTypes.ExitAppRequest:
+                case FBIPCMessageTypes.Close:
                     {
                         Dispatcher.BeginInvoke((System.Action)(() => { (MainWindow as MainWindow)?.ExitApplication(); }));
                         break;
@@ -389,11 +389,11 @@ namespace FBProRecorderUI
                 ipcManager.PostObject((int)FBIPCMessageTypes.AppExit, new FBIPCAppExit(Process.GetCurrentProcess().Id), FBConst.IPCHubName, true);
                 if ((ActivatedFromApp == FBConst.IPCEditorName) && ipcManager.HasClientOfName(FBConst.IPCEditorName))
                 {
-                    ipcManager.Post((int)FBIPCMessageTypes.LaunchApp, (string)null, FBConst.IPCEditorName, true);
+                    ipcManager.Post((int)FBIPCMessageTypes.Activate, (string)null, FBConst.IPCEditorName, true);
                 }
                 else
                 {
-                    ipcManager.PostObject((int)FBIPCMessageTypes.ExitAppRequest, null, true);
+                    ipcManager.PostObject((int)FBIPCMessageTypes.Close, null, true);
                 }
             }
             // fbStats is null when startup stopped before the license step.

@@ -127,7 +127,7 @@ namespace FBProRecorderUI
             }
             else if (curRecordInfo != null)
             {
-                curRecordInfo.Status = FBRecordStatus.Created;
+                curRecordInfo.Status = FBRecordStatus.Ready;
                 // check if video recording is multipart
                 var multipartRecordings = app.recordsList.Files.Where(x => x.SequenceId == curRecordInfo.SequenceId).OrderBy(x => x.CreationTime).ToArray();
                 if (multipartRecordings.Count() > 1)
@@ -135,7 +135,7 @@ namespace FBProRecorderUI
                     BBLog.Info(MethodInfo.GetCurrentMethod(), "Sequence of {0} records, merge them", multipartRecordings.Count());
                     // The records file watcher is switched off for the length of the merge and
                     // switched back on afterwards, whether or not the merge succeeded.
-                    app.ipcManager.SendObject((UInt32)FBIPCMessageType.SetRecordingsFileWatcher,
+                    app.ipcManager.SendObject((UInt32)FBIPCMessageTypes.SetRecordingsFileWatcher,
                         new FBIPCSetRecordingsFileWatcher(false), FBConst.IPCHubName, true);
 
                     BBProgressDialogOptions pParams = new BBProgressDialogOptions();
@@ -150,7 +150,7 @@ namespace FBProRecorderUI
                     };
                     // The progress dialog and the error box appear only in a logged-on session.
                     // Otherwise the merge runs synchronously with no UI.
-                    if (CurrentSessionState == SessionNotification.SessionLogon)
+                    if (CurrentSessionState == SessionNotification.Unlock)
                     {
                         bSuccess = pFinalizeRecordingDialog.ShowWithAsyncTask((dlg, p) => FBCommon.MergeRecordings(app.recordsList, dlg, p), pMergeParams);
                     }
@@ -166,12 +166,12 @@ namespace FBProRecorderUI
                     {
                         // A failed merge still goes on to tag and save curRecordInfo. Only the
                         // refresh and preview below are skipped, because bSuccess is false.
-                        if (CurrentSessionState == SessionNotification.SessionLogon)
+                        if (CurrentSessionState == SessionNotification.Unlock)
                         {
                             BBDialog.Show(Properties.Resources.Failed_merging_recordings, Title, BBMessageBoxButtons.OK, BBMessageBoxIcon.Error);
                         }
                     }
-                    app.ipcManager.SendObject((UInt32)FBIPCMessageType.SetRecordingsFileWatcher,
+                    app.ipcManager.SendObject((UInt32)FBIPCMessageTypes.SetRecordingsFileWatcher,
                         new FBIPCSetRecordingsFileWatcher(true), FBConst.IPCHubName, true);
                 }
                 else
@@ -183,8 +183,8 @@ namespace FBProRecorderUI
                 // Sources are taken from the current settings when recording stops.
                 if (app.recorderSettings.ScreenCaptureEnabled) curRecordInfo.Sources.Add(FBRecordSource.Screen);
                 if (app.recorderSettings.VideoCaptureEnabled) curRecordInfo.Sources.Add(FBRecordSource.Webcam);
-                if (app.recorderSettings.AudioMicEnabled) curRecordInfo.Sources.Add(FBRecordSource.AudioMic);
-                if (app.recorderSettings.AudioPCEnabled) curRecordInfo.Sources.Add(FBRecordSource.AudioPC);
+                if (app.recorderSettings.AudioMicEnabled) curRecordInfo.Sources.Add(FBRecordSource.Microphone);
+                if (app.recorderSettings.AudioPCEnabled) curRecordInfo.Sources.Add(FBRecordSource.PCAudio);
 
                 //create preview cache file
                 curRecordInfo.CreateCache();
@@ -239,7 +239,7 @@ namespace FBProRecorderUI
             {
                 regionFrame.DetachPreviewFromCoreWebcam();
             }
-            if (CurrentSessionState == SessionNotification.SessionLogon)
+            if (CurrentSessionState == SessionNotification.Unlock)
             {
                 // In a logged-on session, the stop runs behind a progress dialog that appears only
                 // if it takes longer than 5 seconds.

@@ -36,7 +36,7 @@ namespace FBProRecorderUI
             // Clears the selected webcam effect only when the background is an image and that
             // image fails to load. In every other case the current effect is signalled again so
             // listeners pick up the reloaded state.
-            if (!LoadWebcamBackgroundImage() && app.recorderSettings.VideoCaptureBackgroundType == (int)TFBBackgroundTypesCore.fbbtImage)
+            if (!LoadWebcamBackgroundImage() && app.recorderSettings.VideoCaptureBackgroundType == (int)TFBBackgroundTypesCore.FBRemoveBackgroundImage)
             {
                 MainParams.SelectedWebcamEffect = null;
             }
@@ -77,9 +77,9 @@ namespace FBProRecorderUI
 
             // Window and polygon selections are not restored on load. They fall back to a manually
             // specified region.
-            if (app.recorderSettings.RecordingAreaMode == FBRecordingAreaMode.WindowSelection || app.recorderSettings.RecordingAreaMode == FBRecordingAreaMode.Polygon)
+            if (app.recorderSettings.RecordingAreaMode == FBRecordingAreaMode.Window || app.recorderSettings.RecordingAreaMode == FBRecordingAreaMode.Unused)
             {
-                app.recorderSettings.RecordingAreaMode = FBRecordingAreaMode.SpecifyManually;
+                app.recorderSettings.RecordingAreaMode = FBRecordingAreaMode.CustomSize;
             }
 
             if (videoEncoders == null)
@@ -113,7 +113,7 @@ namespace FBProRecorderUI
             // support alone.
             if (bD3D11Supported)
             {
-                app.recorderSettings.PreferredD3DEngine = TFBGraphicsManagerTypeCore.d3d11Engine;
+                app.recorderSettings.PreferredD3DEngine = TFBGraphicsManagerTypeCore.DX11;
             }
             else if (TFBRecorderCore.AreFeaturesOfGraphicsEngineSupported(TFBGraphicsManagerTypeCore.d2d1Engine))
             {
@@ -121,10 +121,10 @@ namespace FBProRecorderUI
             }
             else
             {
-                app.recorderSettings.PreferredD3DEngine = TFBGraphicsManagerTypeCore.noEngine;
+                app.recorderSettings.PreferredD3DEngine = TFBGraphicsManagerTypeCore.None;
             }
 
-            app.recorderSettings.ScreenCaptureMode = bD3D11Supported ? TFBCaptureModeCore.d3d11Mode : TFBCaptureModeCore.nonD3DMode;
+            app.recorderSettings.ScreenCaptureMode = bD3D11Supported ? TFBCaptureModeCore.FBCaptureMode_DupAPI : TFBCaptureModeCore.FBCaptureMode_GDI;
 
             BBLog.Info(MethodInfo.GetCurrentMethod(), $"PreferredD3DEngine: {app.recorderSettings.PreferredD3DEngine}, ScreenCaptureMode: {app.recorderSettings.ScreenCaptureMode}");
 
@@ -143,7 +143,7 @@ namespace FBProRecorderUI
 
             switch (app.recorderSettings.RecordingAreaMode)
             {
-                case FBRecordingAreaMode.SpecifyManually:
+                case FBRecordingAreaMode.CustomSize:
                     {
                         // The label shows "no screen" only for the region and window modes. Every
                         // other mode always shows full screen, whether or not screen capture is
@@ -153,7 +153,7 @@ namespace FBProRecorderUI
                         iconNoScreenResolution.Kind = FBPackIconKind.SelectionDrag;
                         break;
                     }
-                case FBRecordingAreaMode.WindowSelection:
+                case FBRecordingAreaMode.Window:
                     {
                         lblScreenResolution.Text = app.recorderSettings.ScreenCaptureEnabled ? Properties.Resources.Window : Properties.Resources.No_Screen_2;
                         iconScreenResolution.Kind = FBPackIconKind.WindowAlt;
@@ -185,7 +185,7 @@ namespace FBProRecorderUI
                 // description; otherwise the header cast yields null and the id read throws.
                 selectedItem = menuSoundSrcMic.Items[0] as MenuItem;
                 app.recorderSettings.AudioMicEndpoint = (selectedItem.Header as TFBAudioDeviceDescriptionCore).sDeviceId;
-                app.recorderSettings.AudioMicIsASIO = (selectedItem.Header as TFBAudioDeviceDescriptionCore).FBAudioDeviceType == TFBAudioDeviceTypeCore.adtASIO;
+                app.recorderSettings.AudioMicIsASIO = (selectedItem.Header as TFBAudioDeviceDescriptionCore).FBAudioDeviceType == TFBAudioDeviceTypeCore.FBASIO;
             }
 
             // With mic off, or no match, the last menu entry is checked and the mic is marked
@@ -221,7 +221,7 @@ namespace FBProRecorderUI
             if (selectedItem != null && (selectedItem.Header is TFBAudioDeviceDescriptionCore))
             {
                 app.recorderSettings.AudioMicEndpoint = (selectedItem.Header as TFBAudioDeviceDescriptionCore).sDeviceId;
-                app.recorderSettings.AudioMicIsASIO = (selectedItem.Header as TFBAudioDeviceDescriptionCore).FBAudioDeviceType == TFBAudioDeviceTypeCore.adtASIO;
+                app.recorderSettings.AudioMicIsASIO = (selectedItem.Header as TFBAudioDeviceDescriptionCore).FBAudioDeviceType == TFBAudioDeviceTypeCore.FBASIO;
                 app.recorderSettings.AudioMicEnabled = true;
             }
             else
@@ -420,7 +420,7 @@ namespace FBProRecorderUI
             currentSettingsDialog.Closing += CurrentSettingsDialog_Closing;
 
             BBLog.Info(MethodInfo.GetCurrentMethod(), "Before SettingsDialog show");
-            app.crashStat.BeginState(FBApplication.Main, FBState.SettingsWindowActive);
+            app.crashStat.BeginState(FBApplication.Recorder, FBState.SettingsWindowActive);
 
             // Settings are saved and the UI refreshed only when the dialog returns true. A
             // cancelled dialog still sets the out close mode and refreshes the mic state.
@@ -437,7 +437,7 @@ namespace FBProRecorderUI
                 UpdateUISettings();
             }
 
-            app.crashStat.EndState(FBApplication.Main, FBState.SettingsWindowActive);
+            app.crashStat.EndState(FBApplication.Recorder, FBState.SettingsWindowActive);
 
             settingsCloseMode = currentSettingsDialog.closeMode;
             UpdateSoundSrcMic();

@@ -389,7 +389,7 @@ namespace FBProRecorderUI
             {
                 // Falls through to the normal choice when the FFmpeg "mpeg4" encoder is not
                 // available.
-                var found = TFBVideoEncoderParametersCore.EnumerateFFMPEGEncoders(false).FirstOrDefault(x => x.FBVideoEncoderType == TFBVideoEncoderTypeCore.FBVIDEOENCODERTYPEcore_FFMPEG && x.sName == "mpeg4");
+                var found = TFBVideoEncoderParametersCore.EnumerateFFMPEGEncoders(false).FirstOrDefault(x => x.FBVideoEncoderType == TFBVideoEncoderTypeCore.FBVideoEncoder_FFMPEG && x.sName == "mpeg4");
                 if (found != null)
                     return found;
             }
@@ -398,7 +398,7 @@ namespace FBProRecorderUI
             // ignoreHardwareSetting skips this step.
             if (!app.recorderSettings.UseVideoEncoderHardware && !ignoreHardwareSetting)
             {
-                var mftSwH264 = videoEncoders.FirstOrDefault(x => x.FBVideoEncoderType == TFBVideoEncoderTypeCore.FBVIDEOENCODERTYPEcore_MFT_H264 && !x.bHardware);
+                var mftSwH264 = videoEncoders.FirstOrDefault(x => x.FBVideoEncoderType == TFBVideoEncoderTypeCore.CPU && !x.bHardware);
                 if (mftSwH264 != null)
                     return mftSwH264;
             }
@@ -420,7 +420,7 @@ namespace FBProRecorderUI
             FBRecorderSettingsCore.bRecordScreen = app.recorderSettings.ScreenCaptureEnabled || scheduledTaskRecording != null;
             // The capture mode setting is used only when hardware encoding is on. Otherwise GDI
             // capture is always forced.
-            FBRecorderSettingsCore.FBCaptureModeCore = app.recorderSettings.UseVideoEncoderHardware ? app.recorderSettings.ScreenCaptureMode : TFBCaptureModeCore.FBCAPTUREMODEcore_GDI;
+            FBRecorderSettingsCore.FBCaptureModeCore = app.recorderSettings.UseVideoEncoderHardware ? app.recorderSettings.ScreenCaptureMode : TFBCaptureModeCore.FBCaptureMode_GDI;
             FBRecorderSettingsCore.PreferableGraphicsEngineType = app.recorderSettings.PreferredD3DEngine;
             FBRecorderSettingsCore.bPrecheckMousePositionForDuplicationAPI = app.recorderSettings.PrecheckMousePositionForDuplicationAPI;
             // Capture area
@@ -471,13 +471,13 @@ namespace FBProRecorderUI
             FBRecorderSettingsCore.FBVideoEncoderParametersCore.EncoderInfo = GetPreferredH264Encoder(false);
             // Recording cannot start without a real encoder. Both a null result and the None type
             // are treated as missing.
-            if (FBRecorderSettingsCore.FBVideoEncoderParametersCore.EncoderInfo == null || FBRecorderSettingsCore.FBVideoEncoderParametersCore.EncoderInfo.FBVideoEncoderType == TFBVideoEncoderTypeCore.FBVIDEOENCODERTYPEcore_None)
+            if (FBRecorderSettingsCore.FBVideoEncoderParametersCore.EncoderInfo == null || FBRecorderSettingsCore.FBVideoEncoderParametersCore.EncoderInfo.FBVideoEncoderType == TFBVideoEncoderTypeCore.notInited)
             {
                 BBLog.Error(MethodInfo.GetCurrentMethod(), "Exit, unable to find encoder");
                 return InitRecorderResult.NoVideoEncoder;
             }
             // Set x264 exe path if needed
-            if (FBRecorderSettingsCore.FBVideoEncoderParametersCore.EncoderInfo.FBVideoEncoderType == TFBVideoEncoderTypeCore.FBVIDEOENCODERTYPEcore_x264_exe)
+            if (FBRecorderSettingsCore.FBVideoEncoderParametersCore.EncoderInfo.FBVideoEncoderType == TFBVideoEncoderTypeCore.FBVideoEncoder_x264)
                 FBRecorderSettingsCore.FBVideoEncoderParametersCore.ExtendedParameters[TFBVideoEncoderParametersCore.key_x264exe_path_core] = GetX264ExePath();
 
             // Duplication API sync is always on. Only the fallback sync can be configured.
@@ -492,7 +492,7 @@ namespace FBProRecorderUI
                 // the cursor image is drawn into each frame.
                 if (app.recorderSettings.MultiTrackCursor)
                 {
-                    FBRecorderSettingsCore.pMouseCursorCaptureParametersCore.RecordForm = TRecordMouseCursorFormCore.RecordMouseCursorForm_DataStreamWithPositionsCore;
+                    FBRecorderSettingsCore.pMouseCursorCaptureParametersCore.RecordForm = TRecordMouseCursorFormCore.RecordHighQualityCursor;
                     FBRecorderSettingsCore.pMouseCursorCaptureParametersCore.bSaveTheAreaUnderMousePointer = true;
                     // Set cursor highlight parameters if present and needed
                     FBRecorderSettingsCore.pMouseCursorCaptureParametersCore.bEditorHighlightMouseCursor = app.recorderSettings.ShowHighlightCursor;

@@ -486,7 +486,7 @@ namespace FBProRecorderUI
 
                 switch (e.Notification)
                 {
-                    case SessionNotification.WTS_SESSION_LOCK:
+                    case SessionNotification.Lock:
                         // Topmost is saved and cleared on every window that can be on top. UNLOCK
                         // restores each one from these fields. sidePanel and the two task dialogs
                         // are only saved and restored when they exist at that moment.
@@ -526,18 +526,18 @@ namespace FBProRecorderUI
                             // if the session never unlocks.
                             if (pFBRecorderSecond != null && nextRecordInfo != null)
                             {
-                                curRecordInfo.Status = FBRecordStatus.fbRecordStatus_Scheduled;
+                                curRecordInfo.Status = FBRecordStatus.ReadySequence;
                             }
                             else
                             {
-                                curRecordInfo.Status = FBRecordStatus.fbRecordStatus_Succeeded;
+                                curRecordInfo.Status = FBRecordStatus.Ready;
                             }
                             app.recordsList.Save();
                         }
                         regionFrame.StopWebcamPreview(false);
                         break;
 
-                    case SessionNotification.WTS_SESSION_UNLOCK:
+                    case SessionNotification.Unlock:
                         //return back to the old components to be on top
                         regionFrame.Topmost = topmostRegionFrameOnWakeup;
                         Topmost = topmostOnWakeup;
@@ -586,7 +586,7 @@ namespace FBProRecorderUI
                                     // touches windows and records is posted to the dispatcher.
                                     Dispatcher.BeginInvoke(new Action(() =>
                                     {
-                                        if (t.Result == InitRecorderResult.ok && StartRecording())
+                                        if (t.Result == InitRecorderResult.Success && StartRecording())
                                         {
                                             if (IsVideoCaptureAsSeparateTrack)
                                             {
@@ -612,7 +612,7 @@ namespace FBProRecorderUI
                                                 // wait for this.
                                                 InitRecording(pFBRecorderSecond, nextRecordInfo, false).ContinueWith(task =>
                                                 {
-                                                    if (task.Result != InitRecorderResult.ok)
+                                                    if (task.Result != InitRecorderResult.Success)
                                                     {
                                                         nextRecordInfo = null;
                                                     }
@@ -787,7 +787,7 @@ namespace FBProRecorderUI
             {
                 app.recorderSettings.ScreenCaptureEnabled = true;
                 UpdateScreenCaptureUI();
-                app.recorderSettings.RecordingAreaMode = FBRecordingAreaMode.fbRecArea_Region;
+                app.recorderSettings.RecordingAreaMode = FBRecordingAreaMode.CustomSize;
                 bool bEditMode = (sender == miCustomSize);
                 if (bEditMode)
                 {
@@ -808,7 +808,7 @@ namespace FBProRecorderUI
             {
                 app.recorderSettings.ScreenCaptureEnabled = true;
                 UpdateScreenCaptureUI();
-                app.recorderSettings.RecordingAreaMode = FBRecordingAreaMode.fbRecArea_Window;
+                app.recorderSettings.RecordingAreaMode = FBRecordingAreaMode.Window;
                 regionFrame.SwitchMode(RegionFrame.Mode.Window);
             }
             else
@@ -818,7 +818,7 @@ namespace FBProRecorderUI
                 {
                     app.recorderSettings.ScreenCaptureEnabled = true;
                     UpdateScreenCaptureUI();
-                    app.recorderSettings.RecordingAreaMode = FBRecordingAreaMode.fbRecArea_FullScreen;
+                    app.recorderSettings.RecordingAreaMode = FBRecordingAreaMode.Fullscreen;
                     if (sender == miFullscreen || (sender as MenuItem).Tag == null)
                     {
                         // When miFullscreen is the first menu entry, it stands for the first
@@ -888,7 +888,7 @@ namespace FBProRecorderUI
                     MenuItem mi = menuScreenCapture.Items[i] as MenuItem;
                     // An item is checked only in fullscreen mode. A tagged item must match the
                     // stored display name, and the untagged item matches an empty name.
-                    mi.IsChecked = app.recorderSettings.RecordingAreaMode == FBRecordingAreaMode.fbRecArea_FullScreen
+                    mi.IsChecked = app.recorderSettings.RecordingAreaMode == FBRecordingAreaMode.Fullscreen
                       && (
                       (mi.Tag != null && (mi.Tag as TDisplayAdapterOutputCore).sName == app.recorderSettings.RecordingDisplay)
                       ||

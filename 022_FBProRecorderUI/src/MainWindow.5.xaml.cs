@@ -45,12 +45,12 @@ namespace FBProRecorderUI
 
             app.recorderSettings.RecordingAreaMode = e.Mode;
             //Differ Different screens and Primary screen
-            if (displayInfo != null && e.Mode != FBRecordingAreaMode.SpecificScreen)
+            if (displayInfo != null && e.Mode != FBRecordingAreaMode.Window)
             {
                 // A selection that exactly matches one display's bounds is recorded as
                 // PrimaryScreen unless the user explicitly picked SpecificScreen; RecordingDisplay
                 // still names the matched display.
-                app.recorderSettings.RecordingAreaMode = FBRecordingAreaMode.PrimaryScreen;
+                app.recorderSettings.RecordingAreaMode = FBRecordingAreaMode.Fullscreen;
             }
             UpdateScreenTitle();
             if (!app.recorderSettings.VideoCaptureEnabled)
@@ -177,7 +177,7 @@ namespace FBProRecorderUI
             BBLog.Info(MethodBase.GetCurrentMethod(), "Enter");
 
             FBCommon.IPCClientAllowSetForegroundWindow(app.ipcManager, FBConst.IPCHubName);
-            app.ipcManager.PostObject((int)FBIPCCode.ActivateFromRecorderApp, null, FBConst.IPCHubName);
+            app.ipcManager.PostObject((int)FBIPCMessageTypes.Activate, null, FBConst.IPCHubName);
 
             ShowAllMainUI(false);
 
@@ -594,7 +594,7 @@ namespace FBProRecorderUI
             {
                 BBLog.Info(MethodBase.GetCurrentMethod(), "Exit, hide application");
                 ShowAllMainUI(false);
-                app.ipcManager.Post((int)FBIPCCode.ActivateFromRecorderApp, null, FBConst.IPCEditorName);
+                app.ipcManager.Post((int)FBIPCMessageTypes.Activate, null, FBConst.IPCEditorName);
                 return false;
             }
             else
@@ -643,7 +643,7 @@ namespace FBProRecorderUI
             }
 
             app.fbStats.UpdateMovieStat(updateMovieStatMsg);
-            app.ipcManager.Post((int)FBIPCCode.DataChanged_Records, null, true);
+            app.ipcManager.Post((int)FBIPCMessageTypes.ForceProcessStat, null, true);
 
             BBLog.Info(MethodBase.GetCurrentMethod(), "Exit");
         }
@@ -689,11 +689,11 @@ namespace FBProRecorderUI
             BBLog.Info(MethodBase.GetCurrentMethod(), "Enter");
             if (IsVisible)
             {
-                app.crashStat.BeginState(FBApplication.OV7Recorder, FBState.RecordWindowActive);
+                app.crashStat.BeginState(FBApplication.Recorder, FBState.RecordWindowActive);
             }
             else
             {
-                app.crashStat.EndState(FBApplication.OV7Recorder, FBState.RecordWindowActive);
+                app.crashStat.EndState(FBApplication.Recorder, FBState.RecordWindowActive);
             }
             BBLog.Info(MethodBase.GetCurrentMethod(), "Exit");
         }

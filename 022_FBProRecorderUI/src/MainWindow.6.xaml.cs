@@ -63,15 +63,15 @@ namespace FBProRecorderUI
             if (success)
             {
                 scheduledTaskRecording.LastError = FBScheduledTaskError.None;
-                if (scheduledTaskRecording.Repeat == FBScheduledTaskRepeat.Once)
+                if (scheduledTaskRecording.Repeat == FBScheduledTaskRepeat.None)
                 {
                     scheduledTaskRecording.Status = FBUtils.FBScheduledTaskStatus.Completed;
                 }
             }
             else
             {
-                scheduledTaskRecording.LastError = FBScheduledTaskError.RecordingFailed;
-                if (scheduledTaskRecording.Repeat == FBScheduledTaskRepeat.Once)
+                scheduledTaskRecording.LastError = FBScheduledTaskError.FailedStartRecording;
+                if (scheduledTaskRecording.Repeat == FBScheduledTaskRepeat.None)
                 {
                     scheduledTaskRecording.Status = FBUtils.FBScheduledTaskStatus.Failed;
                 }
@@ -108,7 +108,7 @@ namespace FBProRecorderUI
               if (DateTime.Now >= scheduledTaskRecording.EndTime)
               {
                 BBLog.Info(MethodBase.GetCurrentMethod(), "Task recording should be stopped: {0}", scheduledTaskRecording.Name);
-                if (CurrentSessionState == PrideVex.SessionNotification.SessionLock)
+                if (CurrentSessionState == PrideVex.SessionNotification.Lock)
                 {
                   BBLog.Info(MethodBase.GetCurrentMethod(), "Session is locked");
                 }
@@ -118,26 +118,26 @@ namespace FBProRecorderUI
                 // The finish action (exit, sleep, shutdown) runs only while the session is
                 // unlocked; on a locked session the recording still stops but the action is
                 // skipped and logged.
-                if (CurrentSessionState == PrideVex.SessionNotification.SessionUnlock)
+                if (CurrentSessionState == PrideVex.SessionNotification.Unlock)
                 {
                   switch (scheduledTaskRecording.FinishAction)
                   {
                     case FBScheduledTaskEnd.Exit:
                       ExitApplication();
                       break;
-                    case FBScheduledTaskEnd.Hibernate:
+                    case FBScheduledTaskEnd.SleepPC:
                       // hibernate is false here, so the Hibernate choice puts the machine to sleep
                       // rather than hibernating.
                       PrideVex.BBUtils.SetSuspendState(hibernate: false, forceCritical: true);
                       break;
-                    case FBScheduledTaskEnd.Shutdown:
+                    case FBScheduledTaskEnd.ShutdownPC:
                       PrideVex.BBUtils.ShutdownPC();
                       break;
                   }
                 }
                 else
                 {
-                  if (scheduledTaskRecording.FinishAction != FBScheduledTaskEnd.None)
+                  if (scheduledTaskRecording.FinishAction != FBScheduledTaskEnd.Nothing)
                   {
                     BBLog.Info(MethodBase.GetCurrentMethod(), "Session is locked, don't execute finish action");
                   }
@@ -168,7 +168,7 @@ namespace FBProRecorderUI
 
             // Trimming also requires an unlocked session and no start or stop already in progress;
             // elapsed time is measured by recordStopwatch against AutoTrimmingMinutes.
-            if (app.recorderSettings.AutoTrimmingEnabled && (CurrentSessionState == PrideVex.SessionNotification.SessionUnlock) && pFBRecorder.IsRecording() && !startStopRecordingInProcess)
+            if (app.recorderSettings.AutoTrimmingEnabled && (CurrentSessionState == PrideVex.SessionNotification.Unlock) && pFBRecorder.IsRecording() && !startStopRecordingInProcess)
             {
                 if (recordStopwatch.Elapsed.TotalMinutes >= app.recorderSettings.AutoTrimmingMinutes)
                 {
@@ -187,11 +187,11 @@ namespace FBProRecorderUI
                     // trimmed and the recording is stopped below.
                     if (nextRecordInfo != null)
                     {
-                        curRecordInfo.Status = FBUtils.FBRecordStatus.Saved;
+                        curRecordInfo.Status = FBUtils.FBRecordStatus.ReadySequence;
                     }
                     else
                     {
-                        curRecordInfo.Status = FBUtils.FBRecordStatus.Trimmed;
+                        curRecordInfo.Status = FBUtils.FBRecordStatus.Ready;
                     }
 
                     bool ok = false;
@@ -369,7 +369,7 @@ namespace FBProRecorderUI
                 case FBVideoCaptureShape.Oval:
                     TVideoCaptureTrackMetadataCore.Shape = TVideoCaptureShapeCore.Oval;
                     break;
-                case FBVideoCaptureShape.Circle:
+                case FBVideoCaptureShape.Cirlce:
                     TVideoCaptureTrackMetadataCore.Shape = TVideoCaptureShapeCore.Circle;
                     break;
                 default:
@@ -390,7 +390,7 @@ namespace FBProRecorderUI
             else
             {
                 webcamRect = new Int32Rect(0, 0, VideoCaptureFormatWidth, VideoCaptureFormatHeight);
-                if (app.recorderSettings.VideoCaptureShape == FBVideoCaptureShape.Circle)
+                if (app.recorderSettings.VideoCaptureShape == FBVideoCaptureShape.Cirlce)
                 {
                     // A circle uses the smaller side for both, e.g. 1280x720 becomes 720x720.
                     webcamRect.Width = webcamRect.Height = Math.Min(webcamRect.Width, webcamRect.Height);

@@ -130,17 +130,17 @@ namespace FBProRecorderUI
 							}
 
 							// ML provider selection
-							filterParameter.dictParameters[TFBVideoFilterParametersCore.key_nn_provider_type_core] = (int)TFBProviderTypeCore.provider_mkldnn_core;
+							filterParameter.dictParameters[TFBVideoFilterParametersCore.key_nn_provider_type_core] = (int)TFBProviderTypeCore.FBProviderType_MklDnn;
 
 							// The provider is always set to MKL-DNN just above, so only the
 							// provider_mkldnn_core branch runs here. The other branches only take
 							// effect if that assignment changes.
 							switch ((TFBProviderTypeCore)filterParameter.dictParameters[TFBVideoFilterParametersCore.key_nn_provider_type_core])
 							{
-								case TFBProviderTypeCore.provider_onnx_runtime_core:
+								case TFBProviderTypeCore.FBProviderType_Onnx:
 									filterParameter.dictParameters[TFBVideoFilterParametersCore.key_nn_paths_core] = Path.Combine(curAssemblyDir, "ONNX");
 									break;
-								case TFBProviderTypeCore.provider_mkldnn_core:
+								case TFBProviderTypeCore.FBProviderType_MklDnn:
 									filterParameter.dictParameters[TFBVideoFilterParametersCore.key_nn_paths_core] = Path.Combine(curAssemblyDir, "MklDnn");
 									// The CPU type test runs only once. Its result is cached in
 									// MklDnnBackgroundRemovalCPUTypeCore and reused for every
@@ -151,7 +151,7 @@ namespace FBProRecorderUI
 									}
 									filterParameter.dictParameters[TFBVideoFilterParametersCore.key_MklDnnBackgroundRemovalCPUType_core] = (int)MklDnnBackgroundRemovalCPUTypeCore;
 									break;
-								case TFBProviderTypeCore.provider_openvino_core:
+								case TFBProviderTypeCore.FBProviderType_OpenVino:
 								{
 									// just guess as default folder location, fall back to development location
 									string ovPath = Path.Combine(curAssemblyDir, "OpenVINO");
@@ -182,7 +182,7 @@ namespace FBProRecorderUI
 							filterParameter.dictParameters[TFBVideoFilterParametersCore.key_mask_kernel_size_core] = removeBackgroundMaskBlurKernelSize;
 							filterParameter.dictParameters[TFBVideoFilterParametersCore.key_blur_iterations_core] = removeBackgroundBlurIterations;
 							filterParameter.dictParameters[TFBVideoFilterParametersCore.key_gaussian_blur_sigma_core] = (int)removeBackgroundBlurSigma;
-							filterParameter.dictParameters[TFBVideoFilterParametersCore.key_background_blur_effect_core] = (int)TFBBackgroundBlurEffectCore.gaussian_blur_core;
+							filterParameter.dictParameters[TFBVideoFilterParametersCore.key_background_blur_effect_core] = (int)TFBBackgroundBlurEffectCore.GaussianBlur;
 							filterParameter.dictParameters[TFBVideoFilterParametersCore.key_blur_kernel_size_core] = removeBackgroundBoxBlurKernelSize;
 							filterParameter.dictParameters[TFBVideoFilterParametersCore.key_blur_mask_core] = removeBackgroundBlurMask;
 
@@ -219,19 +219,19 @@ namespace FBProRecorderUI
 
 						if (app.recorderSettings.VideoCaptureFlipImageHorz && app.recorderSettings.VideoCaptureFlipImageVert)
 						{
-							filterParameter.dictParameters[TFBVideoFilterParametersCore.key_flip_type_core] = (int)TFBVideoFlipTypeCore.flip_both_core;
+							filterParameter.dictParameters[TFBVideoFilterParametersCore.key_flip_type_core] = (int)TFBFlipTypesCore.Both;
 						}
 						else if (app.recorderSettings.VideoCaptureFlipImageVert)
 						{
-							filterParameter.dictParameters[TFBVideoFilterParametersCore.key_flip_type_core] = (int)TFBVideoFlipTypeCore.flip_vert_core;
+							filterParameter.dictParameters[TFBVideoFilterParametersCore.key_flip_type_core] = (int)TFBFlipTypesCore.Vertical;
 						}
 						else if (app.recorderSettings.VideoCaptureFlipImageHorz)
 						{
-							filterParameter.dictParameters[TFBVideoFilterParametersCore.key_flip_type_core] = (int)TFBVideoFlipTypeCore.flip_horz_core;
+							filterParameter.dictParameters[TFBVideoFilterParametersCore.key_flip_type_core] = (int)TFBFlipTypesCore.Horizontal;
 						}
 						else
 						{
-							filterParameter.dictParameters[TFBVideoFilterParametersCore.key_flip_type_core] = (int)TFBVideoFlipTypeCore.flip_none_core;
+							filterParameter.dictParameters[TFBVideoFilterParametersCore.key_flip_type_core] = (int)TFBFlipTypesCore.None;
 						}
 
 						captureDevice.listFBVideoFilterParametersCore.Add(filterParameter);
@@ -299,7 +299,7 @@ namespace FBProRecorderUI
 			FBRecordInfo recordInfo = new FBRecordInfo()
 			{
 				CreationTime = now,
-				Status = FBRecordStatus.Completed,
+				Status = FBRecordStatus.InProgress,
 				Path = GetNextVideoPath(now, excludePath),
 				Title = GetNextVideoTitle(now)
 			};
@@ -315,11 +315,11 @@ namespace FBProRecorderUI
 			{
 				// These flags are written only for limited licenses. Normal and blur backgrounds,
 				// and the unset value -1, do not count as a paid background feature.
-				FBRecorderSettingsCore.dictCustomMovieData[(int)FBProFeatures.FBProFeaturesVideoCaptureClicks] = app.recorderSettings.ScreenCaptureEnabled && (app.recorderSettings.ShowCursorClicks || app.recorderSettings.ShowHighlightCursor);
-				FBRecorderSettingsCore.dictCustomMovieData[(int)FBProFeatures.FBProFeaturesVideoCaptureBackgrounds] = app.recorderSettings.VideoCaptureEnabled && (app.recorderSettings.VideoCaptureBackgroundType != -1 && app.recorderSettings.VideoCaptureBackgroundType != ((int)TFBBackgroundTypesCore.normal_background_core) && app.recorderSettings.VideoCaptureBackgroundType != ((int)TFBBackgroundTypesCore.blur_background_core));
-				FBRecorderSettingsCore.dictCustomMovieData[(int)FBProFeatures.FBProFeaturesAutoTrimming] = app.recorderSettings.AutoTrimmingEnabled;
-				FBRecorderSettingsCore.dictCustomMovieData[(int)FBProFeatures.FBProFeaturesCustomResolution] = app.recorderSettings.ScreenCaptureEnabled && (app.recorderSettings.RecordingAreaMode == FBRecordingAreaMode.FBRecordingAreaModeCustomResolution);
-				FBRecorderSettingsCore.dictCustomMovieData[(int)FBProFeatures.FBProFeaturesAutoWindowTracking] = app.recorderSettings.ScreenCaptureEnabled && (app.recorderSettings.RecordingAreaMode == FBRecordingAreaMode.FBRecordingAreaModeAutoWindow);
+				FBRecorderSettingsCore.dictCustomMovieData[(int)FBProFeatures.CursorEffects] = app.recorderSettings.ScreenCaptureEnabled && (app.recorderSettings.ShowCursorClicks || app.recorderSettings.ShowHighlightCursor);
+				FBRecorderSettingsCore.dictCustomMovieData[(int)FBProFeatures.WebcamBackground] = app.recorderSettings.VideoCaptureEnabled && (app.recorderSettings.VideoCaptureBackgroundType != -1 && app.recorderSettings.VideoCaptureBackgroundType != ((int)TFBBackgroundTypesCore.normal_background_core) && app.recorderSettings.VideoCaptureBackgroundType != ((int)TFBBackgroundTypesCore.FBBlur));
+				FBRecorderSettingsCore.dictCustomMovieData[(int)FBProFeatures.Trimming] = app.recorderSettings.AutoTrimmingEnabled;
+				FBRecorderSettingsCore.dictCustomMovieData[(int)FBProFeatures.RegionMode] = app.recorderSettings.ScreenCaptureEnabled && (app.recorderSettings.RecordingAreaMode == FBRecordingAreaMode.CustomSize);
+				FBRecorderSettingsCore.dictCustomMovieData[(int)FBProFeatures.WindowMode] = app.recorderSettings.ScreenCaptureEnabled && (app.recorderSettings.RecordingAreaMode == FBRecordingAreaMode.Window);
 
 				HashSet<FBProFeatures> featureSet = new HashSet<FBProFeatures>();
 
@@ -354,7 +354,7 @@ namespace FBProRecorderUI
 			TFBRecorderSettingsCore FBRecorderSettingsCore = new TFBRecorderSettingsCore();
 
 			// With neither screen nor webcam enabled, the output is audio-only m4a instead of mp4.
-			FBRecorderSettingsCore.OutputFormat = IsAudioRecordingOnly ? TFBVideoAudioExportTypeCore.m4a_only_core : TFBVideoAudioExportTypeCore.mp4_core;
+			FBRecorderSettingsCore.OutputFormat = IsAudioRecordingOnly ? TFBVideoAudioExportTypeCore.TFBVideoAudioExportTypeAAC : TFBVideoAudioExportTypeCore.expfile_MP4;
 
 			FBRecorderSettingsCore.sRecordingFilename = recordInfo.Path;
 
@@ -410,7 +410,7 @@ namespace FBProRecorderUI
 				{
 					// This runs on a worker thread. When the MSMF software fallback was used, it
 					// is recorded instead of the configured encoder type.
-					app.recorderSettings.LastVideoEncoderType = recorder.MSMFSoftwareEncoderFallbackWasUsed() ? TFBVideoEncoderTypeCore.software_based_core : FBRecorderSettingsCore.FBVideoEncoderParametersCore.EncoderInfo.FBVideoEncoderType;
+					app.recorderSettings.LastVideoEncoderType = recorder.MSMFSoftwareEncoderFallbackWasUsed() ? TFBVideoEncoderTypeCore.CPU : FBRecorderSettingsCore.FBVideoEncoderParametersCore.EncoderInfo.FBVideoEncoderType;
 				}
 
 				if (startVideoCapture && (FBRecorderSettingsCore.listVideoCaptureDevices.Count > 0))
@@ -634,7 +634,7 @@ namespace FBProRecorderUI
 			bool result = StartRecordingInternal();
 			if (result)
 			{
-				app.crashStat.BeginState(FBApplication.recorder, FBState.Recording);
+				app.crashStat.BeginState(FBApplication.Recorder, FBState.Recording);
 			}
 			else
 			{

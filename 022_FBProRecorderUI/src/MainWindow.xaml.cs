@@ -111,7 +111,7 @@ namespace FBProRecorderUI
             get { return BBUtils.GetTotalPhysicalMemory() / 1024 / 1024 / 1024 > 4; }
         }
 
-        public PrideVex.SessionNotification CurrentSessionState { get; private set; } = SessionNotification.SessionStateChange_SessionLock;
+        public PrideVex.SessionNotification CurrentSessionState { get; private set; } = SessionNotification.Unlock;
 
         private List<int> mouseClickHighlightIds;
 
@@ -149,7 +149,7 @@ namespace FBProRecorderUI
         private DispatcherTimer timerSchedulerAndAutoTrimming = new DispatcherTimer();
 
         private static readonly TFBBackgroundTypesCore[] AllowedBackgroundEffects = new[] {
-                    TFBBackgroundTypesCore.FBNone,
+                    TFBBackgroundTypesCore.normal_background_core,
                     TFBBackgroundTypesCore.FBBlur,
 #if !WIN7COMPATIBLE64
                     TFBBackgroundTypesCore.FBHulkSmash,
@@ -339,7 +339,7 @@ namespace FBProRecorderUI
                 BBLog.Info(MethodInfo.GetCurrentMethod(), "Before smSoundSrcPC dispose");
                 smSoundSrcPC.Dispose();
 
-                app.ipcManager.Post((int)IPCMessageIDs.Exit, null, true);
+                app.ipcManager.Post((int)FBIPCMessageTypes.Shutdown, null, true);
 
                 if (trayIcon != null) trayIcon.Visible = false;
 
@@ -452,7 +452,7 @@ namespace FBProRecorderUI
         {
             BBLog.Info(MethodInfo.GetCurrentMethod(), "Enter");
 
-            bD3D11Supported = TFBRecorderCore.AreFeaturesOfGraphicsEngineSupported(TFBGraphicsManagerTypeCore.D3D11);
+            bD3D11Supported = TFBRecorderCore.AreFeaturesOfGraphicsEngineSupported(TFBGraphicsManagerTypeCore.DX11);
 
             SetupDisplayAdapters();
 

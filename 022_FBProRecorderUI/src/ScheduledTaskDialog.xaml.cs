@@ -31,7 +31,7 @@ namespace FBProRecorderUI
 			{ get; private set; }
 
 
-		private FBRecordingAreaMode selectedRecordingAreaMode = FBRecordingAreaMode.RECORD_REGION;
+		private FBRecordingAreaMode selectedRecordingAreaMode = FBRecordingAreaMode.CustomSize;
 
 		public bool IsDialogResultOk 
 			{ get; private set; }
@@ -303,9 +303,9 @@ namespace FBProRecorderUI
 			// A selection that exactly matches a display's bounds counts as full screen unless a
 			// window was picked. For example, a 1920x1080 rect at 0,0 that equals a monitor's
 			// bounds becomes RECORD_DISPLAY.
-			if (display!=null&&e.Mode!=FBRecordingAreaMode.RECORD_WINDOW)
+			if (display!=null&&e.Mode!=FBRecordingAreaMode.Window)
 			{
-				Task.RecordingAreaMode=FBRecordingAreaMode.RECORD_DISPLAY;
+				Task.RecordingAreaMode=FBRecordingAreaMode.Fullscreen;
 			}
 
 			UpdateScreenTitle();
@@ -325,7 +325,7 @@ namespace FBProRecorderUI
 				var screen = System.Windows.Forms.Screen.FromPoint(new System.Drawing.Point(rect.X + rect.Width / 2, rect.Y + rect.Height / 2));
 				if (screen==null)
 					screen = System.Windows.Forms.Screen.PrimaryScreen;
-				Task.RecordingAreaMode=FBRecordingAreaMode.RECORD_DISPLAY;
+				Task.RecordingAreaMode=FBRecordingAreaMode.Fullscreen;
 				Task.RegionRect=new Int32Rect(screen.Bounds.X, screen.Bounds.Y, screen.Bounds.Width, screen.Bounds.Height);
 				regionFrame.SetSelectionRect(Task.RegionRect);
 			}
@@ -347,10 +347,10 @@ namespace FBProRecorderUI
 
 			switch (Task.RecordingAreaMode)
 			{
-				case FBRecordingAreaMode.RECORD_REGION:
+				case FBRecordingAreaMode.CustomSize:
 					lblScreenResolution.Text = FBProRecorderUI.Properties.Resources.Region;
 					break;
-				case FBRecordingAreaMode.RECORD_WINDOW:
+				case FBRecordingAreaMode.Window:
 					lblScreenResolution.Text = FBProRecorderUI.Properties.Resources.Window;
 					break;
 				default:

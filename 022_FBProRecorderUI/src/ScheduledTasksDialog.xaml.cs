@@ -247,7 +247,7 @@ namespace FBProRecorderUI
             ScheduledTaskItem item = (sender as FrameworkElement).DataContext as ScheduledTaskItem;
             // Only a paused task asks for confirmation; a task in any other status is deleted at
             // once. The || short-circuits, so the prompt never shows for those.
-            if (item.Task.Status != FBScheduledTaskStatus.Paused || BBCustomControlsNew.BBDialog.Show(FBProRecorderUI.Properties.Resources.Delete_the_task_q, Title, BBCustomControlsNew.BBMessageBoxButtons.OKCancel,
+            if (item.Task.Status != FBScheduledTaskStatus.Active || BBCustomControlsNew.BBDialog.Show(FBProRecorderUI.Properties.Resources.Delete_the_task_q, Title, BBCustomControlsNew.BBMessageBoxButtons.OKCancel,
                     BBCustomControlsNew.BBMessageBoxIcon.Question, this) == BBCustomControlsNew.BBDialogResult.OK)
             {
                 Scheduler.DeleteTask(item);

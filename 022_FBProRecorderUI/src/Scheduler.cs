@@ -253,7 +253,7 @@ namespace FBProRecorderUI
         {
             // These are checked in order of precedence: a locked session wins over recording, and
             // recording wins over open dialogs.
-            if (mainWindow.CurrentSessionState == SessionNotification.Locked)
+            if (mainWindow.CurrentSessionState == SessionNotification.Lock)
                 return FBScheduledTaskError.SessionLocked;
             if (mainWindow.IsRecording || mainWindow.startStopRecordingInProcess)
                 return FBScheduledTaskError.InRecordState;
@@ -483,23 +483,23 @@ namespace FBProRecorderUI
             {
                 case ValidateTaskResult.TimeInPast:
                     BBCustomControlsNew.BBDialog.Show(Properties.Resources.Start_time_is_in_the_past, Properties.Resources.Scheduling_conflict,
-                        BBCustomControlsNew.BBMessageBoxButtons.Ok, BBCustomControlsNew.BBMessageBoxIcon.Error, owner);
+                        BBCustomControlsNew.BBMessageBoxButtons.OK, BBCustomControlsNew.BBMessageBoxIcon.Error, owner);
                     break;
                 case ValidateTaskResult.IncorrectEndTime:
                     BBCustomControlsNew.BBDialog.Show(Properties.Resources.Start_Time_must_be_earlier_than_the_End_Time,
-                        Properties.Resources.Scheduling_conflict, BBCustomControlsNew.BBMessageBoxButtons.Ok, BBCustomControlsNew.BBMessageBoxIcon.Error, owner);
+                        Properties.Resources.Scheduling_conflict, BBCustomControlsNew.BBMessageBoxButtons.OK, BBCustomControlsNew.BBMessageBoxIcon.Error, owner);
                     break;
                 case ValidateTaskResult.IncorrectDuration:
                     BBCustomControlsNew.BBDialog.Show(Properties.Resources.Duration_is_zero,
-                        Properties.Resources.Scheduling_conflict, BBCustomControlsNew.BBMessageBoxButtons.Ok, BBCustomControlsNew.BBMessageBoxIcon.Error, owner);
+                        Properties.Resources.Scheduling_conflict, BBCustomControlsNew.BBMessageBoxButtons.OK, BBCustomControlsNew.BBMessageBoxIcon.Error, owner);
                     break;
                 case ValidateTaskResult.DurationExceeded:
                     BBCustomControlsNew.BBDialog.Show(Properties.Resources.Recording_duration_must_be_less_than_24_hours,
-                        Properties.Resources.Scheduling_conflict, BBCustomControlsNew.BBMessageBoxButtons.Ok, BBCustomControlsNew.BBMessageBoxIcon.Error, owner);
+                        Properties.Resources.Scheduling_conflict, BBCustomControlsNew.BBMessageBoxButtons.OK, BBCustomControlsNew.BBMessageBoxIcon.Error, owner);
                     break;
                 case ValidateTaskResult.IntersectsWithOtherTask:
                     BBCustomControlsNew.BBDialog.Show(string.Format(Properties.Resources.This_scheduled_event_overlaps_p, otherTaskName),
-                        Properties.Resources.Scheduling_conflict, BBCustomControlsNew.BBMessageBoxButtons.Ok, BBCustomControlsNew.BBMessageBoxIcon.Error, owner);
+                        Properties.Resources.Scheduling_conflict, BBCustomControlsNew.BBMessageBoxButtons.OK, BBCustomControlsNew.BBMessageBoxIcon.Error, owner);
                     break;
             }
             BBLog.Info(MethodInfo.GetCurrentMethod(), "Exit with result: {0}", valResult);
@@ -521,19 +521,19 @@ namespace FBProRecorderUI
             switch (time.DayOfWeek)
             {
                 case DayOfWeek.Monday:
-                    return repeat.HasFlag(FBScheduledTaskRepeat.Monday);
+                    return repeat.HasFlag(FBScheduledTaskRepeat.MON);
                 case DayOfWeek.Tuesday:
-                    return repeat.HasFlag(FBScheduledTaskRepeat.Tuesday);
+                    return repeat.HasFlag(FBScheduledTaskRepeat.TUE);
                 case DayOfWeek.Wednesday:
-                    return repeat.HasFlag(FBScheduledTaskRepeat.Wednesday);
+                    return repeat.HasFlag(FBScheduledTaskRepeat.WED);
                 case DayOfWeek.Thursday:
-                    return repeat.HasFlag(FBScheduledTaskRepeat.Thursday);
+                    return repeat.HasFlag(FBScheduledTaskRepeat.THU);
                 case DayOfWeek.Friday:
-                    return repeat.HasFlag(FBScheduledTaskRepeat.Friday);
+                    return repeat.HasFlag(FBScheduledTaskRepeat.FRI);
                 case DayOfWeek.Saturday:
-                    return repeat.HasFlag(FBScheduledTaskRepeat.Saturday);
+                    return repeat.HasFlag(FBScheduledTaskRepeat.SAT);
                 case DayOfWeek.Sunday:
-                    return repeat.HasFlag(FBScheduledTaskRepeat.Sunday);
+                    return repeat.HasFlag(FBScheduledTaskRepeat.SUN);
                 default:
                     return false;
             }

@@ -651,7 +651,7 @@ namespace FBProRecorderUI
             if ((Keyboard.Modifiers & ModifierKeys.Shift) > 0)
             {
                 MainParams.DevMode = !MainParams.DevMode;
-                app.ipcManager.PostObject((int)IPCMessage.SetDevMode, new FBIPCSetDevMode(MainParams.DevMode), FBConst.IPCHubName, true);
+                app.ipcManager.PostObject((int)FBIPCMessageTypes.SetDevMode, new FBIPCSetDevMode(MainParams.DevMode), FBConst.IPCHubName, true);
             }
 
             BBLog.Info(MethodBase.GetCurrentMethod(), "Exit");
@@ -795,7 +795,7 @@ namespace FBProRecorderUI
 
             // This waits up to 5 seconds on the UI thread. If the call times out, the flags keep
             // their previous values.
-            var result = app.ipcManager.Send((int)IPCMessage.Update_Status, null, FBConst.IPCHubName, true, TimeSpan.FromSeconds(5));
+            var result = app.ipcManager.Send((int)FBIPCMessageTypes.Update_GetStatus, null, FBConst.IPCHubName, true, TimeSpan.FromSeconds(5));
             if (result != null)
             {
                 var status = result.MessageAs<FBIPCUpdate_Status>();
@@ -871,7 +871,7 @@ namespace FBProRecorderUI
 
             if (confirmResult == BBDialogResult.OK)
             {
-                app.ipcManager.Post((int)IPCMessage.Update_InstallNow, null, FBConst.IPCHubName, true);
+                app.ipcManager.Post((int)FBIPCMessageTypes.Update_Restart, null, FBConst.IPCHubName, true);
 
                 // Setting DialogResult closes the dialog, which triggers the save in the Closed
                 // handler, after the install request has been posted.
@@ -925,7 +925,7 @@ namespace FBProRecorderUI
 
             if (!IsUpdateDownloading && !IsUpdateAvailable)
             {
-                app.ipcManager.Send((int)IPCMessage.Update_Check, null, FBConst.IPCHubName, true);
+                app.ipcManager.Send((int)FBIPCMessageTypes.Update_StartDownload, null, FBConst.IPCHubName, true);
                 InitCheckForUpdates();
             }
             else if (IsUpdateAvailable)
@@ -1219,7 +1219,7 @@ namespace FBProRecorderUI
             Task.Run(() =>
             {
                 FBCommon.IPCClientAllowSetForegroundWindow(app.ipcManager, FBConst.IPCHubName);
-                app.ipcManager.SendObject((int)IPCMessage.ShowWhatsNew, new FBIPCShowWhatsNew(true), FBConst.IPCHubName, true);
+                app.ipcManager.SendObject((int)FBIPCMessageTypes.ShowWhatsNew, new FBIPCShowWhatsNew(true), FBConst.IPCHubName, true);
                 this.Dispatcher.Invoke(() =>
                 {
                     this.IsEnabled = true;

@@ -301,7 +301,7 @@ namespace FBProRecorderUI
                             FormatWidth = w; FormatHeight = h;
                             if (pFBRecorderVideoCaptureDevice != null)
                             {
-                                app.crashStat.BeginState(FBApplication.FBRecorder, FBState.WebcamInit);
+                                app.crashStat.BeginState(FBApplication.Recorder, FBState.WebcamInit);
                                 mainWindow.pFBGlobalData.ResetGlobalErrors();
 
                                 pVideoCaptureDevicePreview = new TVideoCaptureDevicePreview(TCaptureDevicePreviewMode.FBProDevice,
@@ -314,7 +314,7 @@ namespace FBProRecorderUI
                                 // Start is called only when CanUse succeeded, so canStart is false
                                 // whenever canUse is false.
                                 var canStart = canUse && pVideoCaptureDevicePreview.Start();
-                                app.crashStat.EndState(FBApplication.FBRecorder, FBState.WebcamInit);
+                                app.crashStat.EndState(FBApplication.Recorder, FBState.WebcamInit);
 
                                 if (!canUse)
                                 {
