@@ -49,18 +49,18 @@ namespace FBProRecorderUI
         /// </summary>
         private static LangItem[] languages = new LangItem[]
         {
-            new LangItem() { WindowsCode = "en", AssemblyAICode = "en", Name = Resources.Global_English},
-            new LangItem() { WindowsCode = "en-AU", AssemblyAICode = "en_au", Name = Resources.Australian_English},
-            new LangItem() { WindowsCode = "en-GB", AssemblyAICode = "en_uk", Name = Resources.British_English},
-            new LangItem() { WindowsCode = "en-US", AssemblyAICode = "en_us", Name = Resources.US_English},
-            new LangItem() { WindowsCode = "es", AssemblyAICode = "es", Name = Resources.Spanish},
-            new LangItem() { WindowsCode = "fr", AssemblyAICode = "fr", Name = Resources.French},
-            new LangItem() { WindowsCode = "de", AssemblyAICode = "de", Name = Resources.German},
-            new LangItem() { WindowsCode = "it", AssemblyAICode = "it", Name = Resources.Italian},
-            new LangItem() { WindowsCode = "pt", AssemblyAICode = "pt", Name = Resources.Portuguese},
-            new LangItem() { WindowsCode = "nl", AssemblyAICode = "nl", Name = Resources.Dutch},
-            new LangItem() { WindowsCode = "hi", AssemblyAICode = "hi", Name = Resources.Hindi},
-            new LangItem() { WindowsCode = "ja", AssemblyAICode = "ja", Name = Resources.Japanese},
+            new LangItem() { WindowsCode = "en", AssemblyAICode = "en", Name = Properties.Resources.Global_English},
+            new LangItem() { WindowsCode = "en-AU", AssemblyAICode = "en_au", Name = Properties.Resources.Australian_English},
+            new LangItem() { WindowsCode = "en-GB", AssemblyAICode = "en_uk", Name = Properties.Resources.British_English},
+            new LangItem() { WindowsCode = "en-US", AssemblyAICode = "en_us", Name = Properties.Resources.US_English},
+            new LangItem() { WindowsCode = "es", AssemblyAICode = "es", Name = Properties.Resources.Spanish},
+            new LangItem() { WindowsCode = "fr", AssemblyAICode = "fr", Name = Properties.Resources.French},
+            new LangItem() { WindowsCode = "de", AssemblyAICode = "de", Name = Properties.Resources.German},
+            new LangItem() { WindowsCode = "it", AssemblyAICode = "it", Name = Properties.Resources.Italian},
+            new LangItem() { WindowsCode = "pt", AssemblyAICode = "pt", Name = Properties.Resources.Portuguese},
+            new LangItem() { WindowsCode = "nl", AssemblyAICode = "nl", Name = Properties.Resources.Dutch},
+            new LangItem() { WindowsCode = "hi", AssemblyAICode = "hi", Name = Properties.Resources.Hindi},
+            new LangItem() { WindowsCode = "ja", AssemblyAICode = "ja", Name = Properties.Resources.Japanese},
         };
 
         public string LangCode { get; private set; }

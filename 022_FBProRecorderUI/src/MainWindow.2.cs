@@ -313,7 +313,7 @@ namespace FBProRecorderUI
                 {
                     startStopRecordingInProcess = false;
                 }
-                StartRecordingUI(startImmediately: true);
+                StartRecordingUI(noUI: true, isRestart: true);
             }
 
             BBLog.Info(MethodInfo.GetCurrentMethod(), "Exit");

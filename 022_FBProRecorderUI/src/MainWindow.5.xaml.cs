@@ -321,7 +321,7 @@ namespace FBProRecorderUI
         internal bool LoadWebcamBackgroundImage()
         {
             BBLog.Info(MethodBase.GetCurrentMethod(), "Enter");
-            var bitmap = MainParams.SelectedWebcamEffect?.BackgroundImage;
+            BitmapSource bitmap = MainParams.SelectedWebcamEffect?.BackgroundImage;
             bool bitmapLoaded = (bitmap != null);
             // With no effect image, a 128x128 all-black Bgr32 image is used so an image slot
             // always exists; the return value tells the caller whether a real background was

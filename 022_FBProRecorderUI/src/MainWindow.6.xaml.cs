@@ -234,7 +234,7 @@ namespace FBProRecorderUI
                             // Initialisation runs asynchronously; if it fails, nextRecordInfo is
                             // cleared so the next trimming tick ends the recording instead of
                             // switching to an uninitialised recorder.
-                            InitRecording(pFBRecorderSecond, nextRecordInfo, disableMaximize: false).ContinueWith((task) =>
+                            InitRecording(pFBRecorderSecond, nextRecordInfo, startVideoCapture: false).ContinueWith((task) =>
                             {
                                 if (task.Result != InitRecorderResult.Success)
                                 {
@@ -282,7 +282,7 @@ namespace FBProRecorderUI
                 FBCommon.IPCClientAllowSetForegroundWindow(app.ipcManager, FBConst.IPCHubName);
                 app.ipcManager.PostObject(12, new FBIPCVideoInfo(recInfo), FBConst.IPCHubName);
                 app.fbStats.AddUsageStat(FBUtils.UsageStatAction.PlayerRunAfterRecord);
-                ShowAllMainUI();
+                ShowAllMainUI(false);
             }
             else
             {
@@ -327,7 +327,7 @@ namespace FBProRecorderUI
 
             if (editorStarted)
             {
-                ShowAllMainUI();
+                ShowAllMainUI(false);
             }
 
             BBLog.Info(MethodBase.GetCurrentMethod(), "Exit with {0}", editorStarted);

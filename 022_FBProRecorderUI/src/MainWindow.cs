@@ -524,7 +524,7 @@ namespace FBProRecorderUI
 										pViewLogWindow.BBLogLibraryViewMainWindow.AddEntryS(logEntry);
 									}
 
-									StartRecording();
+									StartRecording(noUI);
 								}
 								else
 								{

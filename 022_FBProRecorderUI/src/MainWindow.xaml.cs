@@ -1,5 +1,6 @@
 using BBIPCManagerCore;
 using FBEditorCore;
+using FBProCommon;
 using FBProRecorderUI.Data;
 using FBRecorderCore;
 using FBRecorderWrappersAndHelpers;

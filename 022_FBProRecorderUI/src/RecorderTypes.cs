@@ -68,3 +68,17 @@ namespace FBProRecorderUI
         BlurElement
     }
 }
+
+namespace FBProRecorderUI
+{
+    internal static class CultureInfoExtensions
+    {
+        /// <summary>
+        /// True when the culture's short time pattern has no AM/PM designator.
+        /// </summary>
+        public static bool Is24HourTime(this System.Globalization.CultureInfo culture)
+        {
+            return !culture.DateTimeFormat.ShortTimePattern.Contains("t");
+        }
+    }
+}

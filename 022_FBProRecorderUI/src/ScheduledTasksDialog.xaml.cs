@@ -111,7 +111,7 @@ namespace FBProRecorderUI
             if ((sender as ToggleButton).IsChecked == true)
             {
                 if (FBProRecorderUI.Scheduler.ValidateTaskWithUI(this, item.Task, app.recorderSettings.ScheduledTasks) 
-                    == FBProRecorderUI.Scheduler.TaskValidationResults.Valid
+                    == FBProRecorderUI.Scheduler.ValidateTaskResult.Success
                     )
                 {
                     // Only the task is set here because the TwoWay binding has already set

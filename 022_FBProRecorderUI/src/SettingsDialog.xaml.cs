@@ -117,16 +117,16 @@ namespace FBProRecorderUI
 
                     switch (collectType)
                     {
-                        case BBLogCollect.TwoSessions:
+                        case BBLogCollect.LastTwoSessions:
                             item.Content = String.Format(Properties.Resources.Last_two_sessions_p, maxSessionString);
                             break;
-                        case BBLogCollect.OneDay:
+                        case BBLogCollect.LastDay:
                             item.Content = String.Format(Properties.Resources.Last_day_p, maxSessionString); ;
                             break;
                         case BBLogCollect.TwoDays:
                             item.Content = String.Format(Properties.Resources.Last_2_days_p, maxSessionString); ;
                             break;
-                        case BBLogCollect.AllFiles:
+                        case BBLogCollect.FiveDays:
                             item.Content = String.Format(Properties.Resources.Last_5_days_p, maxSessionString); ;
                             break;
 
@@ -749,7 +749,7 @@ namespace FBProRecorderUI
             edtReportText.Text = "";
             // After a report is sent, the form goes back to the same default the XAML sets, where
             // SelectedIndex 1 is OneDay.
-            cbxReportLogsFor.SelectedIndex = (int)BBLogCollect.OneDay;
+            cbxReportLogsFor.SelectedIndex = (int)BBLogCollect.LastDay;
             ctrlAttachedFiles.Items.Clear();
             UpdateAttachedFileUI();
             btnReportSend.IsEnabled = true;
@@ -1060,8 +1060,8 @@ namespace FBProRecorderUI
             // The add button shows when the status is anything other than Unknown, and the details
             // grid shows only when it is Unknown. The two conditions are exact opposites, so
             // exactly one of the two grids is ever visible.
-            gridLicenseAdd.Visibility = FBCommon.LicenseStatus != TFBLicenseStatus.Unknown ? Visibility.Visible : Visibility.Collapsed;
-            gridLicenseExists.Visibility = FBCommon.LicenseStatus == TFBLicenseStatus.Unknown ? Visibility.Visible : Visibility.Collapsed;
+            gridLicenseAdd.Visibility = FBCommon.LicenseStatus != RegSysLicenceStatus.Unknown ? Visibility.Visible : Visibility.Collapsed;
+            gridLicenseExists.Visibility = FBCommon.LicenseStatus == RegSysLicenceStatus.Unknown ? Visibility.Visible : Visibility.Collapsed;
 
             BBLog.Info(MethodBase.GetCurrentMethod(), "Exit");
         }

@@ -160,7 +160,7 @@ namespace FBProRecorderUI
                     if (_time >= MaxTimeForLimited) 
                     {
                         BBLog.Info(MethodBase.GetCurrentMethod(), "Stop recording, license limited, max time reached");
-                        mainWindow.StopRecordingUI(isCancel: false, isTimeout: true, removeEmptyRecording: true);
+                        mainWindow.StopRecordingUI(deleteVideo: false, stopOnTimeLimit: true, openForPreview: true);
                     }
 
                 }
@@ -222,7 +222,7 @@ namespace FBProRecorderUI
 
  			_penToolbar = new SidePanelTools(this, 
                 new RegionFrame.DrawMode[] { RegionFrame.DrawMode.Pen },
-                thickness: new double[] { 3, 6, 12 });
+                thicknesses: new double[] { 3, 6, 12 });
             _penToolbar.UpdateColor += (Color color) => 
             {
                 mainWindow.regionFrame.InitialColor = color;
@@ -234,7 +234,7 @@ namespace FBProRecorderUI
 
             _highlighterToolbar = new SidePanelTools(this, 
                 new RegionFrame.DrawMode[] { RegionFrame.DrawMode.Highlighter },
-                thickness: new double[] { 24, 36, 48 });
+                thicknesses: new double[] { 24, 36, 48 });
             _highlighterToolbar.UpdateColor += (Color color) => 
             {
                 mainWindow.regionFrame.InitialColor = color;
@@ -246,7 +246,7 @@ namespace FBProRecorderUI
 
  			_shapeToolbar = new SidePanelTools(this, 
                 new RegionFrame.DrawMode[] { RegionFrame.DrawMode.Arrow, RegionFrame.DrawMode.Rect, RegionFrame.DrawMode.Ellipse },
-                thickness: new double[] { 3, 6, 12 });
+                thicknesses: new double[] { 3, 6, 12 });
             _shapeToolbar.UpdateColor += (Color color) => 
             {
                 mainWindow.regionFrame.InitialColor = color;
@@ -262,8 +262,8 @@ namespace FBProRecorderUI
 
             _textToolbar = new SidePanelTools(this, 
                 new RegionFrame.DrawMode[] { RegionFrame.DrawMode.Text },
-                thickness: new double[] { 14, 24, 40 },
-                isText: true);
+                thicknesses: new double[] { 14, 24, 40 },
+                usefonticons: true);
             _textToolbar.UpdateColor += (Color color) => 
             {
                 mainWindow.regionFrame.InitialColor = color;
@@ -504,6 +504,22 @@ namespace FBProRecorderUI
             BBLog.Info(MethodBase.GetCurrentMethod(), "Exit");
         }
         
+        /// <summary>
+        /// The recording did not start: the time stops, the tool menus close and the panel hides
+        /// until the next start shows it again.
+        /// </summary>
+        public void StopRecordingPausedClicked()
+        {
+            BBLog.Info(MethodBase.GetCurrentMethod(), "Enter");
+            PauseTimer();
+            foreach (var item in itemsList)
+            {
+                item?.Submenu?.Hide();
+            }
+            SetVisible(false);
+            BBLog.Info(MethodBase.GetCurrentMethod(), "Exit");
+        }
+
         public void AfterRecordStart()
         {
             BBLog.Info(MethodBase.GetCurrentMethod(), "Enter");
@@ -570,7 +586,7 @@ namespace FBProRecorderUI
                 // The timer is paused before the stop request so the displayed time no longer
                 // advances while stopping.
                 PauseTimer();
-                mainWindow.StopRecordingUI(isCancel: false, isTimeout: false, removeEmptyRecording: true);
+                mainWindow.StopRecordingUI(deleteVideo: false, stopOnTimeLimit: false, openForPreview: true);
                 foreach (var item in itemsList)
                 {
                     item?.Submenu?.Hide();

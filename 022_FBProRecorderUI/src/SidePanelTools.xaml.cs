@@ -80,10 +80,10 @@ namespace FBProRecorderUI {
             BBLog.Info(MethodInfo.GetCurrentMethod(), "Enter");
             var windowHandle = new WindowInteropHelper(this).Handle;
             var windowStyle = (int)GetWindowLong(windowHandle, GetWindowLongFields.GWL_STYLE);
-            windowStyle &= ~(int)WindowStyles.WS_SYSMENU;
+            windowStyle &= ~(int)WindowsStyles.WS_SYSMENU;
             SetWindowLong(windowHandle, GetWindowLongFields.GWL_STYLE, new IntPtr(windowStyle));
             var style = (int)GetWindowLong(windowHandle, GetWindowLongFields.GWL_EXSTYLE);
-            style |= (int)WindowStyles.WS_EX_TOOLWINDOW;
+            style |= (int)WindowsStyles.WS_EX_TOOLWINDOW;
             SetWindowLong(windowHandle, GetWindowLongFields.GWL_EXSTYLE, new IntPtr(style));
             // With no shape column the triangle is centred vertically; otherwise it points at the
             // first shape button.

@@ -123,7 +123,7 @@ namespace FBProRecorderUI
 
             // Saves webcam location for next time
             if (dragMoveStarted && mainWindow.IsRecording)
-                mainWindow.CreateWebcamMetadata(resetCount: false, timeChange: true, checkTransition: false, rect: null);
+                mainWindow.CreateWebcamMetadata(closeWebcam: false, checkLastPosAndSize: true, replaceMetadata: false, FBRecorderSettingsCore: null);
 
             dragMoveStarted = false;
 
