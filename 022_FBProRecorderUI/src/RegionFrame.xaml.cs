@@ -49,6 +49,7 @@ namespace FBProRecorderUI
         public static readonly int frameMinSize = 100;
 
         private const int countdownSeconds = 3;
+        private const double snapDistance = 10;
 
         private MainWindow mainWindow { get { return Application.Current.MainWindow as MainWindow; } }
         private App app { get { return Application.Current as App; } }
@@ -163,12 +164,29 @@ namespace FBProRecorderUI
             var r = FrameRect;
             r.X = Math.Max(0, Math.Min(r.X + e.HorizontalChange, Width - r.Width));
             r.Y = Math.Max(0, Math.Min(r.Y + e.VerticalChange, Height - r.Height));
+            if (app.recorderSettings.SnapRegionDragging)
+            {
+                // Edges within snapDistance of a desktop edge stick to it.
+                if (r.X < snapDistance) r.X = 0;
+                if (r.Y < snapDistance) r.Y = 0;
+                if (Width - r.Right < snapDistance) r.X = Width - r.Width;
+                if (Height - r.Bottom < snapDistance) r.Y = Height - r.Height;
+            }
             PlaceFrame(r);
         }
 
         private void thumbSize_DragDelta(object sender, DragDeltaEventArgs e)
         {
             var r = FrameRect;
+            if (app.recorderSettings.RegionSizeARLocked)
+            {
+                // A preset aspect ratio is kept: the height follows the width.
+                double ratio = r.Height / r.Width;
+                r.Width = Math.Max(frameMinSize, Math.Min(r.Width + e.HorizontalChange, Math.Min(Width - r.X, (Height - r.Y) / ratio)));
+                r.Height = r.Width * ratio;
+                PlaceFrame(r);
+                return;
+            }
             r.Width = Math.Max(frameMinSize, Math.Min(r.Width + e.HorizontalChange, Width - r.X));
             r.Height = Math.Max(frameMinSize, Math.Min(r.Height + e.VerticalChange, Height - r.Y));
             PlaceFrame(r);

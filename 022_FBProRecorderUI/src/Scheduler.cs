@@ -23,7 +23,7 @@ namespace FBProRecorderUI
 
         public ObservableCollection<ScheduledTaskItem> Tasks { get; private set; } = new ObservableCollection<ScheduledTaskItem>();
         private MainWindow mainWindow => Application.Current.MainWindow as MainWindow;
-        private App app = (App)Application.Current;
+        private App app => (App)Application.Current;
 
         private int activeTasksCount;
         public int ActiveTasksCount
