@@ -1,6 +1,5 @@
 using FBThirdPartyToolkit;
 using FBEditorCore;
-using FBProEditorUI.Helpers;
 using FBUtils;
 using System;
 using System.Globalization;

@@ -21,7 +21,6 @@ using FBEditorWrappersAndHelpers;
 using FBMediaInfoCore;
 using FBProCommon.Data;
 using FBProEditorUI.MovieObjects;
-using FBProSettings;
 using FBUtils;
 using FBv5UtilitiesCore;
 using Newtonsoft.Json;

@@ -1,10 +1,8 @@
 using PrideVex;
 using BBCustomControlsNew;
 using BBLogLibraryCore;
-using FBProEditorUI.Helpers;
 using FBProEditorUI.MovieObjects;
 using FBProEditorUI.Properties;
-using FBProSettings;
 using FBUtils;
 using System;
 using System.IO;

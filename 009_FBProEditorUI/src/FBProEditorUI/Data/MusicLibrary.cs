@@ -1,7 +1,6 @@
 using PrideVex;
 using BBCustomControlsNew;
 using FBThirdPartyToolkit;
-using FBProEditorUI.Helpers;
 using FBProEditorUI.MovieObjects;
 using FBUtils;
 using Newtonsoft.Json;

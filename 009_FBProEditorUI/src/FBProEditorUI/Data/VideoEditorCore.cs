@@ -7,7 +7,6 @@ using FBEditorWrappersAndHelpers;
 using FBMediaInfoCore;
 using FBProCommon;
 using FBProEditorUI.MovieObjects;
-using FBProSettings;
 using FBRecorderCore;
 using FBThirdPartyToolkit;
 using FBTypesCore;

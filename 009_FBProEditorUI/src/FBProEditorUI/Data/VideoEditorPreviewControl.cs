@@ -5,7 +5,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Reflection;
 using WinInterop = System.Windows.Interop;
-using FBProSettings;
 using FBEditorCore;
 using System.Windows.Interop;
 using System.Runtime.CompilerServices;

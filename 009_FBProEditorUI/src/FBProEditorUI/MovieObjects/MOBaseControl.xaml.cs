@@ -1,5 +1,4 @@
 using BBLogLibraryCore;
-using FBProEditorUI.Managers.AdvancedTweener.Core.Tween;
 using FBProEditorUI.MovieObjects;
 using System;
 using System.ComponentModel;

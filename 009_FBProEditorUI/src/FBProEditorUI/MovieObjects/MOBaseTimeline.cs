@@ -7,10 +7,7 @@ using PrideVex;
 using System;
 using BBLogLibraryCore;
 using System.Reflection;
-using FBBackgroundManager;
 using FBEditorCore;
-using ChartComponents;
-using MOManager;
 using static BBAudioRender.BBAudioWaveRender;
 
 namespace FBProEditorUI.MovieObjects { public class MOBaseTimeline : UserControl {

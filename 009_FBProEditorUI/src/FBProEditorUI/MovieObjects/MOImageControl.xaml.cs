@@ -4,9 +4,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using PrideVex;
 using BBLogLibraryCore;
-using BBUtils.FModel;
 using FBEditorCore;
-using FBEditorCore.MovieObjects;
 using FBTypesCore;
 
 namespace FBProEditorUI.MovieObjects {

@@ -12,9 +12,7 @@ using System.Windows;
 using Newtonsoft.Json;
 using XamlAnimatedGif;
 using FBUtils;
-using FBV5Utilities;
 using BBAudioControls;
-using BBUtils;
 
 namespace FBProEditorUI.MovieObjects
 {

@@ -2,8 +2,6 @@ using BBCustomControlsNew;
 using BBLogLibraryCore;
 using FBProEditorUI.MovieObjects;
 using FBProEditorUI.Properties;
-using FBProSettings.Settings;
-using NorvoFen;
 using FBThirdPartyToolkit;
 using System;
 using System.Collections.Generic;

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Reflection;
-using FBProSettings;
 using FBProEditorUI.Data;
 using FBUtils;
 using BBLogLibraryCore;

@@ -1,9 +1,7 @@
 using BBLogLibraryCore;
 using FBEditorCore;
-using FBEditorCore.Audio;
 using FBEditorWrappersAndHelpers;
 using FBProEditorUI.Data;
-using FBProEditorUI.Settings;
 using System;
 using System.Reflection;
 using System.Windows;

@@ -1,8 +1,5 @@
 using BBLogLibraryCore;
-using FBEditorCore.Interfaces;
-using FBObjectsCore;
 using FBProEditorUI.Data;
-using FBProSettings;
 using Newtonsoft.Json;
 using System.Linq;
 using System.Windows;

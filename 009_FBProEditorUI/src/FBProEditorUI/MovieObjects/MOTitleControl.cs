@@ -1,6 +1,4 @@
 using PrideVex;
-using FBEditorCore.Interfaces;
-using FBObjectsCore;
 using FBProEditorUI.Data;
 using NorvoFenNew;
 using MaterialDesignThemes.Wpf;

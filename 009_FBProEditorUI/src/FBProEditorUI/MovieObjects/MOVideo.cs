@@ -2,7 +2,6 @@ using BBLogLibraryCore;
 using FBEditorCore;
 using FBEditorWrappersAndHelpers;
 using FBProEditorUI.Data;
-using FBProEditorUI.Settings;
 using MaterialDesignThemes.Wpf;
 using System.Reflection;
 using System.Windows;

@@ -5,7 +5,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Xml.Serialization;
 using BBLogLibraryCore;
-using FBEditorCore.IPCTypes;
 using FBProEditorUI.Data;
 using Newtonsoft.Json;
 

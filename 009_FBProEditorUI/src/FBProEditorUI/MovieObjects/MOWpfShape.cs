@@ -1,6 +1,5 @@
 using PrideVex;
 using BBLogLibraryCore;
-using FBEditorCore.Interfaces;
 using FBThirdPartyToolkit;
 using Newtonsoft.Json;
 using System;

@@ -1,11 +1,6 @@
 using PrideVex;
 using BBCustomControlsNew;
 using BBLogLibraryCore;
-using BBThirdPartyControlsNew;
-using BBUtils.Interfaces;
-using FBEditorCore.Interfaces;
-using FBObjectsCore;
-using FBProSettings;
 using NorvoFenNew;
 using Newtonsoft.Json;
 using System;

@@ -1,10 +1,8 @@
 using BBLogLibraryCore;
-using BBUtils;
 using FBEditorCore;
 using FBEditorWrappersAndHelpers;
 using FBProEditorUI;
 using FBProEditorUI.MovieObjects;
-using FBProSettings.Resources;
 using System.Reflection;
 
 namespace FBProEditorUI.MovieObjects

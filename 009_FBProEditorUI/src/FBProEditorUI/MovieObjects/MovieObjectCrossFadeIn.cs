@@ -6,7 +6,6 @@ using FBThirdPartyToolkit;
 using FBEditorCore;
 using BBLogLibraryCore;
 using System.Reflection;
-using BBUtils;
 using BBCustomControlsNew.Controls;
 
 namespace FBProEditorUI.MovieObjects

@@ -9,7 +9,6 @@ using BBLogLibraryCore;
 using System.Reflection;
 using FBProEditorUI.Data;
 using BBCustomControlsNew.Controls;
-using BBUtils;
 
 namespace FBProEditorUI.MovieObjects
 {

@@ -5,7 +5,6 @@ using FBThirdPartyToolkit;
 using FBUtils;
 using BBLogLibraryCore;
 using System.Reflection;
-using BBUtils;
 using BBCustomControlsNew.Controls;
 using FBEditorCore;
 

@@ -7,7 +7,6 @@ using BBLogLibraryCore;
 using FBEditorCore;
 using FBEditorWrappersAndHelpers;
 using FBMediaInfoCore;
-using FBSettings;
 
 namespace FBProEditorUI.MovieObjects
 {

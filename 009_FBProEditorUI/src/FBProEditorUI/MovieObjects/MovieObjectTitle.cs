@@ -9,7 +9,6 @@ using System.Windows.Media.Imaging;
 using FBEditorCore;
 using FBEditorWrappersAndHelpers;
 using FBThirdPartyToolkit;
-using FBProEditorUI.Misc;
 
 namespace FBProEditorUI.MovieObjects
 {

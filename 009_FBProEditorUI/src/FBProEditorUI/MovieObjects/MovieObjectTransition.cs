@@ -2,7 +2,6 @@ using PrideVex;
 using BBLogLibraryCore;
 using FBEditorCore;
 using FBEditorWrappersAndHelpers;
-using FBProSettings;
 using FBUtils;
 using System;
 using System.IO;

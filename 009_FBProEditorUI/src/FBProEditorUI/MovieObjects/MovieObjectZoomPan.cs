@@ -1,11 +1,9 @@
 using PrideVex;
 using BBLogLibraryCore;
-using BBUtils;
 using FBEditorCore;
 using FBEditorWrappersAndHelpers;
 using FBProEditorUI;
 using FBProEditorUI.MovieObjects;
-using FBProSettings.Resources;
 using System;
 using System.Linq;
 using System.Reflection;

@@ -7,7 +7,6 @@ using BBLogLibraryCore;
 using System.Windows.Controls;
 using FBProEditorUI.Data;
 using System.Reflection;
-using BBUtils;
 
 namespace FBProEditorUI.MovieObjects
 {
