@@ -1,4 +1,4 @@
-// PART-1 BRIDGE, not product code: the shell (App.xaml.cs, MainWindow*.cs) is out of the build until part 2
+// PART-1 BRIDGE, not product code: the shell (App.xaml.cs, MainWindow*.cs, Controls/Timeline) is out of the build until part 2
 // (issue 16 part 2). These are the shell members the model (Data, MovieObjects) calls, with the shell's own
 // signatures, so the model compiles meanwhile. Part 2 deletes this file and its Compile Include.
 using System;
@@ -55,5 +55,16 @@ namespace FBProEditorUI
         internal void UpdateSnapLines(BBVisualSnappingObject[] snaps) => throw new NotImplementedException();
         internal void UpdateSubtitleItemText(MovieObjectSubtitle obj, int uniqueId, string text) => throw new NotImplementedException();
         internal void UpdateSubtitleItemTime(MovieObjectSubtitle obj, int uniqueId, long startTimeMs, long endTimeMs) => throw new NotImplementedException();
+    }
+}
+
+namespace FBProEditorUI.Controls
+{
+    public partial class Timeline : System.Windows.Controls.UserControl
+    {
+        public double Position { get; set; }
+        internal MOManager moManager { get; set; }
+        public double PixelsPerSecond { get; private set; }
+        public MovieObject[] GetSelectedObjects(bool onlyTrackObjects) => throw new NotImplementedException();
     }
 }

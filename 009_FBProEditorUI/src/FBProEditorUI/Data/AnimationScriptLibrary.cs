@@ -172,7 +172,7 @@ namespace FBProEditorUI.Data
                 name = "None";
             }
             // Only None and Html scripts can be found by name; other types return null.
-            return Items.Where (x => x.Type == AnimationScriptType.None || x.Type == AnimationScriptType.Html).FirstOrDefault (x => x.Name == name);
+            return Items.Where (x => x.Type == AnimationScriptType.None || x.Type == AnimationScriptType.Script).FirstOrDefault (x => x.Name == name);
         }
 
         /// <summary>

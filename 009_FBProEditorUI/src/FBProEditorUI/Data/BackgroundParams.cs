@@ -140,7 +140,7 @@ namespace FBProEditorUI.Data
             BBLog.Info(MethodBase.GetCurrentMethod(), "Enter");
 
             GraphicsItem item = null;
-            if (BackgroundImageLibrary.AddMedia(path, app.editorSettings.MediaReaderProvider, FBMediaFileType.None, out bool added) is FBMediaLibraryItem media)
+            if (BackgroundImageLibrary.AddMedia(path, app.editorSettings.MediaReaderProvider, FBMediaFileType.Unknown, out bool added) is FBMediaLibraryItem media)
             {
                 // A file already in the library is dropped from its old position, so it appears
                 // once and moves to the top.

@@ -166,7 +166,7 @@ namespace FBProEditorUI.Data
         {
             BBLog.Info(MethodBase.GetCurrentMethod(), "Enter");
 
-            uint creditsPerMin = CreditsPerMinute[(int)CreditsMode.SpeechToSrt];
+            uint creditsPerMin = CreditsPerMinute[(int)CreditsMode.Subtitles];
             // Seconds are worked out before dividing, so small balances still show. 3 credits at
             // 5/min give 36 s and 0 minutes.
             uint secondsLeft = Credits * 60 / creditsPerMin;
@@ -186,7 +186,7 @@ namespace FBProEditorUI.Data
                 AIFillerWordsRemovalNote = AutoSubtitlesNote;
             }
 
-            creditsPerMin = CreditsPerMinute[(int)CreditsMode.Translate];
+            creditsPerMin = CreditsPerMinute[(int)CreditsMode.Translation];
             secondsLeft = Credits * 60 / creditsPerMin;
             minutesLeft = (uint)(Credits / creditsPerMin);
             if (FBCommon.IsLicenseLimited)
@@ -202,7 +202,7 @@ namespace FBProEditorUI.Data
 
             // Subtitles with translation costs both rates, 5 + 8 = 13 per minute, so 26 credits
             // last 2 minutes.
-            creditsPerMin = CreditsPerMinute[(int)CreditsMode.SpeechToSrt] + CreditsPerMinute[(int)CreditsMode.Translate];
+            creditsPerMin = CreditsPerMinute[(int)CreditsMode.Subtitles] + CreditsPerMinute[(int)CreditsMode.Translation];
             secondsLeft = Credits * 60 / creditsPerMin;
             minutesLeft = (uint)(Credits / creditsPerMin);
             if (FBCommon.IsLicenseLimited)
@@ -216,7 +216,7 @@ namespace FBProEditorUI.Data
                 AutoSubtitlesWithTranslateNoteShort = AutoSubtitlesWithTranslateNote;
             }
 
-            creditsPerMin = CreditsPerMinute[(int)CreditsMode.Synthesis];
+            creditsPerMin = CreditsPerMinute[(int)CreditsMode.AIVoiceover];
             secondsLeft = Credits * 60 / creditsPerMin;
             minutesLeft = (uint)(Credits / creditsPerMin);
             if (FBCommon.IsLicenseLimited)
@@ -228,7 +228,7 @@ namespace FBProEditorUI.Data
                 AIVoiceoverNote = (minutesLeft <= 0) ? string.Format(Resources.seconds_credits_remaining_p, secondsLeft, Credits) : string.Format(Resources.minutes_credits_remaining_p, minutesLeft, Credits);
             }
             
-            creditsPerMin = CreditsPerMinute[(int)CreditsMode.Synthesis] + CreditsPerMinute[(int)CreditsMode.Translate];
+            creditsPerMin = CreditsPerMinute[(int)CreditsMode.AIVoiceover] + CreditsPerMinute[(int)CreditsMode.Translation];
             secondsLeft = Credits * 60 / creditsPerMin;
             minutesLeft = (uint)(Credits / creditsPerMin);
             if (FBCommon.IsLicenseLimited)
@@ -259,7 +259,7 @@ namespace FBProEditorUI.Data
                 {
                     BBLog.Error(MethodBase.GetCurrentMethod(), "client.GetUserFeatureCredits returned null");
                 }
-                else if (resp.Result != CDSResults.Ok)
+                else if (resp.Result != UserFeatureCreditsResult.Success)
                 {
                     BBLog.Error(MethodBase.GetCurrentMethod(), "client.GetUserFeatureCredits returned {0}", resp.Result);
                 }

@@ -4,7 +4,6 @@ using BBLogLibraryCore;
 using FBEditorCore;
 using FBEditorWrappersAndHelpers;
 using FBProEditorUI.MovieObjects;
-using FBRecorderCore;
 using FBTypesCore;
 using FBUtils;
 using System;
@@ -359,7 +358,7 @@ namespace FBProEditorUI.Data
 		/// <summary>
 		/// Saves editor state
 		/// </summary>
-		public bool SaveEditorState(bool saveUIPropertiesOnly)
+		public bool SaveEditorState(bool saveUIPropertiesOnly = false)
 		{
 			BBLog.Info(MethodBase.GetCurrentMethod(), "Enter, saveUIPropertiesOnly: {0}", saveUIPropertiesOnly);
 			var res = false;

@@ -38,7 +38,7 @@ namespace FBProEditorUI.Data
     {
         private App app { get { return ((App)Application.Current); } }
         private MainWindow mainWindow;
-        public FTSUploadManager ftsUploadManager { get; private set; }
+       public FTSUploadManager ftsUploadManager { get; private set; }
 
         public static bool IsMultiselectShortcutPressed { get { return BBUtils.IsShift; } }
 
@@ -638,7 +638,7 @@ namespace FBProEditorUI.Data
                     string errorText = "";
                     if (!mainWindow.EditorCore.FBEditorCore.CompileAnimationScript(code, ref errLine, ref errColumn, ref bytecode, ref ace, ref errorText))
                     {
-                        BBDialog.Show($"Error at line {errLine}, column {errColumn}: {errorText}", "Compile script", BBMessageBoxButtons.Ok, BBMessageBoxIcon.Stop);
+                        BBDialog.Show($"Error at line {errLine}, column {errColumn}: {errorText}", "Compile script", BBMessageBoxButtons.OK, BBMessageBoxIcon.Error);
                     }
                     else
                     {
@@ -661,7 +661,7 @@ namespace FBProEditorUI.Data
         {
             BBLog.Info(MethodBase.GetCurrentMethod(), "Enter");
             this.mainWindow = mainWindow;
-            ftsUploadManager = new FTSUploadManager(app.ipcManager, app.secureSettings.fbcSettings);
+           ftsUploadManager = new FTSUploadManager(app.ipcManager, app.secureSettings.fbcSettings);
 
             //Pexels API
             pexelsClient = new PexelsClient(PexelsApiKey);
@@ -832,12 +832,12 @@ namespace FBProEditorUI.Data
             CursorItems.Add(new CustomItem { Type = CustomItemType.CursorAutoSmooth, MOType = TFBMovieObjectType.fbmtHighlight, Title = Properties.Resources.Cursor_smoothing, Thumb = @"/Images/Custom/cursor-auto-smooth.png" });
 
             EffectItems.Clear();
-            EffectItems.Add(new CustomItem { Type = CustomItemType.ZoomPan, MOType = TFBMovieObjectType.fbmtZoomPan, Title = Properties.Resources.Zoom_and_Pan, Thumb = @"/Images/Custom/effect-zoompan.png" });
-            if (DevMode) EffectItems.Add(new CustomItem { Type = CustomItemType.LayoutKeyframe, MOType = TFBMovieObjectType.fbmtLayoutKeyframe, SubType = MovieObjectUISubType.LayoutKeyframe, Title = "Layout Keyframe", Thumb = @"/Images/Custom/effect-layoutkeyframe.png" });
+            EffectItems.Add(new CustomItem { Type = CustomItemType.ZoomPan, MOType = TFBMovieObjectType.ZoomPanEffect, Title = Properties.Resources.Zoom_and_Pan, Thumb = @"/Images/Custom/effect-zoompan.png" });
+            if (DevMode) EffectItems.Add(new CustomItem { Type = CustomItemType.LayoutKeyframe, MOType = TFBMovieObjectType.LayoutKeyframe, SubType = MovieObjectUISubType.LayoutKeyframe, Title = "Layout Keyframe", Thumb = @"/Images/Custom/effect-layoutkeyframe.png" });
 
             AudioEffectsItems.Clear();
-            AudioEffectsItems.Add(new CustomItem { Type = CustomItemType.AIVoiceover, MOType = TFBMovieObjectType.fbmtAudio, Title = Properties.Resources.AI_Voice_Changer_2, ThumbStretch = Stretch.UniformToFill, Thumb = @"/Images/Custom/ai-voiceover.png" });
-            AudioEffectsItems.Add(new CustomItem { Type = CustomItemType.AIFillerWordsRemoval, MOType = TFBMovieObjectType.fbmtAudio, Title = Properties.Resources.AI_Filler_Words_Removal, ThumbStretch = Stretch.UniformToFill, Thumb = @"/Images/Custom/ai-fillerwordsremoval.png" });
+            AudioEffectsItems.Add(new CustomItem { Type = CustomItemType.AIVoiceover, MOType = TFBMovieObjectType.Audio, Title = Properties.Resources.AI_Voice_Changer_2, ThumbStretch = Stretch.UniformToFill, Thumb = @"/Images/Custom/ai-voiceover.png" });
+            AudioEffectsItems.Add(new CustomItem { Type = CustomItemType.AIFillerWordsRemoval, MOType = TFBMovieObjectType.Audio, Title = Properties.Resources.AI_Filler_Words_Removal, ThumbStretch = Stretch.UniformToFill, Thumb = @"/Images/Custom/ai-fillerwordsremoval.png" });
             AudioEffectsItems.Add(new CustomItem { Type = CustomItemType.AIDirector, MOType = TFBMovieObjectType.fbmtHighlight, Title = "AI Director", ThumbStretch = Stretch.UniformToFill, Thumb = @"/Images/Custom/ai-director.png" });
 
             BBLog.Info(MethodBase.GetCurrentMethod(), "Exit");
@@ -900,7 +900,7 @@ namespace FBProEditorUI.Data
             BBLog.Info(MethodBase.GetCurrentMethod(), "Enter");
             Init();
             SignalProperties();
-            SelectedToolPanel = (moManager.AllObjects.Count() == 0) ? FBToolPanelItem.Music : FBToolPanelItem.Texts;
+            SelectedToolPanel = (moManager.AllObjects.Count() == 0) ? FBToolPanelItem.Audio : FBToolPanelItem.Text;
             BBLog.Info(MethodBase.GetCurrentMethod(), "Exit");
         }
 
@@ -1463,7 +1463,7 @@ namespace FBProEditorUI.Data
         private void UpdateMediaLibraryItemsView()
         {
             BBLog.Info(MethodBase.GetCurrentMethod(), "Enter");
-            if (MediaLibraryFilter != FBMediaFileType.NotInit)
+            if (MediaLibraryFilter != FBMediaFileType.Unknown)
             {
                 MediaLibraryItemsView.Filter = new Predicate<object>(x => x is MediaLibraryItem && (x as MediaLibraryItem).Type == MediaLibraryFilter);
             }
@@ -1514,9 +1514,9 @@ namespace FBProEditorUI.Data
             bool newItem;
             MediaLibraryItem mlItem = null;
             if (mediaInfo != null)
-                item = app.editorSettings.MediaLibrary.AddMedia(path, mediaInfo, FBMediaFileType.NotInit, out newItem);
+                item = app.editorSettings.MediaLibrary.AddMedia(path, mediaInfo, FBMediaFileType.Unknown, out newItem);
             else
-                item = app.editorSettings.MediaLibrary.AddMedia(path, app.editorSettings.MediaReaderProvider, FBMediaFileType.NotInit, out newItem);
+                item = app.editorSettings.MediaLibrary.AddMedia(path, app.editorSettings.MediaReaderProvider, FBMediaFileType.Unknown, out newItem);
             if (item != null)
             {
                 if (!newItem)

@@ -3,7 +3,6 @@ using BBLogLibraryCore;
 using FBThirdPartyToolkit;
 using FBEditorCore;
 using FBEditorWrappersAndHelpers;
-using FBProEditorUI.Dialogs;
 using FBProEditorUI.MovieObjects;
 using FBProEditorUI.Properties;
 using FBTypesCore;

@@ -128,11 +128,11 @@ namespace FBProEditorUI.Data
 					case FBMediaFileType.Image:
 					case FBMediaFileType.Video:
 						return FBEditorCore.TFBMovieObjectType.Visual;
-					case FBMediaFileType.Sound:
+					case FBMediaFileType.Audio:
 						return FBEditorCore.TFBMovieObjectType.Audio;
 					case FBMediaFileType.AddMedia:
 						return FBEditorCore.TFBMovieObjectType.Drawing;
-					case FBMediaFileType.Title:
+					case FBMediaFileType.TitleTemplate:
 						return FBEditorCore.TFBMovieObjectType.Drawing;
 				}
 				return FBEditorCore.TFBMovieObjectType.None;
@@ -143,7 +143,7 @@ namespace FBProEditorUI.Data
 		{
 			get
 			{
-				if (Type == FBMediaFileType.Title)
+				if (Type == FBMediaFileType.TitleTemplate)
 				{
 					return MovieObjectUISubType.Title;
 				}

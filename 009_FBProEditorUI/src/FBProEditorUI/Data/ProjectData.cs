@@ -127,7 +127,7 @@ namespace FBProEditorUI.Data
             BBLog.Info(MethodBase.GetCurrentMethod(), "Enter");
             // The filter lambda reads MainParams.MediaLibraryFilter each time it runs, not the
             // value at assignment.
-            if (MainParams.MediaLibraryFilter != FBMediaFileType.None)
+            if (MainParams.MediaLibraryFilter != FBMediaFileType.Unknown)
                 MediaLibraryItemsView.Filter = (x) => (x is MediaLibraryItem && (x as MediaLibraryItem).Type == MainParams.MediaLibraryFilter);
             else
                 MediaLibraryItemsView.Filter = null;
@@ -190,9 +190,9 @@ namespace FBProEditorUI.Data
             bool added;
 
             if (mediaInfo != null)
-                media = fbProjectSettings.MediaLibrary.AddMedia(path, mediaInfo, FBMediaFileType.None, out added);
+                media = fbProjectSettings.MediaLibrary.AddMedia(path, mediaInfo, FBMediaFileType.Unknown, out added);
             else
-                media = fbProjectSettings.MediaLibrary.AddMedia(path, app.editorSettings.MediaReaderProvider, FBMediaFileType.None, out added);
+                media = fbProjectSettings.MediaLibrary.AddMedia(path, app.editorSettings.MediaReaderProvider, FBMediaFileType.Unknown, out added);
 
             if (media != null)
             {

@@ -238,7 +238,7 @@ namespace FBProEditorUI.Data
 			BBLog.Info(System.Reflection.MethodInfo.GetCurrentMethod(), "Enter");
 			List<SubtitlesSourceItem> res = new List<SubtitlesSourceItem>();
 
-			foreach (var obj in moManager.GetAllObjects<MovieObjectAudio>(excludeParents: new Type[] { typeof(MovieObjectTitle) }))
+			foreach (var obj in moManager.GetAllObjects<MovieObjectAudio>(exceptTypes: new Type[] { typeof(MovieObjectTitle) }))
 			{
 				res.Add(new SubtitlesSourceItem(obj));
 			}
@@ -495,7 +495,7 @@ namespace FBProEditorUI.Data
 				{
 					switch (transcribeAudioResult?.Status)
 					{
-						case FBConnectClientStatus.OK:
+						case FBConnectClientStatus.Completed:
 							{
 								res.Url = transcribeAudioResult.Url;
 								res.LangCode = transcribeAudioResult.LangCode;
@@ -519,13 +519,13 @@ namespace FBProEditorUI.Data
 								{
 									switch (transcribeAudioResult.Error.Value)
 									{
-										case FBConnectClient.FBV6SubtitleErrorCodes.TranslateError:
+										case FBConnectClient.FBV6SubtitleErrorCodes.GoogleCloudError:
 											{
 												res.Error = AutoTranscribeError.TranslateError;
 											}
 											break;
 
-										case FBConnectClient.FBV6SubtitleErrorCodes.VoiceoverError:
+										case FBConnectClient.FBV6SubtitleErrorCodes.AzureError:
 											{
 												res.Error = AutoTranscribeError.VoiceoverError;
 											}
@@ -671,7 +671,7 @@ namespace FBProEditorUI.Data
 
 			// Prefers the subtitle object of the topmost audio at this time that already has this
 			// language; otherwise any object of the language is used.
-			MovieObjectSubtitle subObj = (moManager.GetAllObjects<MovieObjectAudio>(excludeParents: new Type[] { typeof(MovieObjectTitle) }).OrderByDescending(x => x.Depth).FirstOrDefault(x => x.IsAtTime(time) && x.Siblings.Any(y => (y is MovieObjectSubtitle) && ((y as MovieObjectSubtitle).Language == language)))?.Siblings?.FirstOrDefault(x => (x is MovieObjectSubtitle) && ((x as MovieObjectSubtitle).Language == language))) as MovieObjectSubtitle;
+			MovieObjectSubtitle subObj = (moManager.GetAllObjects<MovieObjectAudio>(exceptTypes: new Type[] { typeof(MovieObjectTitle) }).OrderByDescending(x => x.Depth).FirstOrDefault(x => x.IsAtTime(time) && x.Siblings.Any(y => (y is MovieObjectSubtitle) && ((y as MovieObjectSubtitle).Language == language)))?.Siblings?.FirstOrDefault(x => (x is MovieObjectSubtitle) && ((x as MovieObjectSubtitle).Language == language))) as MovieObjectSubtitle;
 			if (subObj == null)
 			{
 				subObj = moManager.AllObjects.FirstOrDefault(x => (x is MovieObjectSubtitle) && ((x as MovieObjectSubtitle).Language == language)) as MovieObjectSubtitle;
@@ -902,7 +902,7 @@ namespace FBProEditorUI.Data
 				{
 					switch (transcribeAudioResult?.Status)
 					{
-						case FBConnectClientStatus.OK:
+						case FBConnectClientStatus.Completed:
 							{
 								res.Text = transcribeAudioResult.Text;
 								res.Error = TranslateError.Success;

@@ -62,9 +62,9 @@ namespace FBProEditorUI.Data
             bool? success = MainParams.VerifyLocalFile (
                 localPath,
                 FileUrl,
-                skipDialogs: true,
-                downloadMessage: Properties.Resources.Downloading_titles_d,
-                cancellation: CancellationToken.None
+                showDialog: false,
+                dialogText: Properties.Resources.Downloading_titles_d,
+                cancellationToken: CancellationToken.None
                 );
 
             BBLog.Info (BBLog.ExitWith (success));

@@ -5,9 +5,7 @@ using Emoji.Wpf;
 using FBEditorCore;
 using FBEditorWrappersAndHelpers;
 using FBMediaInfoCore;
-using FBProCommon;
 using FBProEditorUI.MovieObjects;
-using FBRecorderCore;
 using FBThirdPartyToolkit;
 using FBTypesCore;
 using FBUtils;
@@ -48,7 +46,7 @@ namespace FBProEditorUI.Data
         public TFBEditorCore FBEditorCore { get; private set; }
 
         #region MediaReaderProvider
-        private TMediaReaderProviderCore _MediaReaderProvider = null;
+        private TMediaReaderProviderCore _MediaReaderProvider = default;
         public TMediaReaderProviderCore MediaReaderProvider
         {
             get
@@ -92,7 +90,7 @@ namespace FBProEditorUI.Data
         public MOManager moManager { get; private set; }
         public List<TFBRFeatureCore> FBv5VideoImportUnsupportedFeatures { get; private set; } = new List<TFBRFeatureCore>();
 
-        public TFBGraphicsManagerTypeCore GraphicsManagerType { get; set; } = TFBGraphicsManagerTypeCore.Default;
+        public TFBGraphicsManagerTypeCore GraphicsManagerType { get; set; } = TFBGraphicsManagerTypeCore.AUTO;
 
         public bool IsOpened
         {
@@ -1255,7 +1253,7 @@ namespace FBProEditorUI.Data
                             {
                                 IntPtr hwnd = new WindowInteropHelper(Application.Current.MainWindow).EnsureHandle();
                                 string fbrPath = System.IO.Path.Combine(projectFolder, System.IO.Path.GetFileName(ProjectPath));
-                                if (Editor.OpenProject(fbrPath, Application.Current.MainWindow as MainWindow, (Application.Current.MainWindow as MainWindow)?.MainParams, hwnd, false) == RetCode.OK)
+                                if (Editor.OpenProject(fbrPath, Application.Current.MainWindow as MainWindow, (Application.Current.MainWindow as MainWindow)?.MainParams, hwnd, false) == OpenProjectResult.Success)
                                 {
                                     Editor.UndoManager.CleanupStates();
                                 }

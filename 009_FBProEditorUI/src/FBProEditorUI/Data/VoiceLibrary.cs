@@ -421,13 +421,13 @@ namespace FBProEditorUI.Data
         /// type above None allows a cross fade.
         /// </summary>
         [JsonIgnore]
-        public bool IsFadeInAllowed => Type > TransitionType.None && Type != TransitionType.CrossVideoPush;
+        public bool IsFadeInAllowed => Type > TransitionType.CategoryHeader && Type != TransitionType.CrossVideoPush;
 
         [JsonIgnore]
-        public bool IsFadeOutAllowed => Type > TransitionType.None && Type != TransitionType.CrossVideoPush;
+        public bool IsFadeOutAllowed => Type > TransitionType.CategoryHeader && Type != TransitionType.CrossVideoPush;
 
         [JsonIgnore]
-        public bool IsCrossFadeAllowed => Type > TransitionType.None;
+        public bool IsCrossFadeAllowed => Type > TransitionType.CategoryHeader;
 
         /// <summary>
         /// Push transitions run 0.7 seconds, all others 1.5.

@@ -157,7 +157,7 @@ namespace FBProEditorUI.Data
         private void GetMediaLimits(TSegment segment, out long sample, out long sampleLength)
         {
             sample = sampleLength = 0;
-            segment?.GetMediaLimits(ref sample, ref sampleLength);
+            segment?.GetMediaLimits(ref sample, ref sampleLength, true);
         }
         /// <summary>
         /// On any failure num and den stay 1/1 and false is returned. Callers must check the result

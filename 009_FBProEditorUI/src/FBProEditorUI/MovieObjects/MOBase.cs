@@ -13,6 +13,25 @@ namespace FBProEditorUI.MovieObjects
 {
     public class MOBase : BBModelBase, ICloneable
     {
+        /// <summary>
+        /// Notifies a property whose value was derived from another one; PropertyChanged carries no old value.
+        /// </summary>
+        protected void OnPropertyChanged(string propertyName, object oldValue)
+        {
+            OnPropertyChanged(propertyName);
+        }
+
+        /// <summary>
+        /// SetProperty that, when the value changed, also notifies the property derived from it.
+        /// </summary>
+        protected bool SetPropertyWithNotify<T>(ref T field, T value, string derivedPropertyName, [System.Runtime.CompilerServices.CallerMemberName] string propertyName = null)
+        {
+            if (!SetProperty(ref field, value, propertyName))
+                return false;
+            OnPropertyChanged(derivedPropertyName);
+            return true;
+        }
+
         #region Common Properties
 
         [JsonIgnore]
@@ -27,7 +46,7 @@ namespace FBProEditorUI.MovieObjects
         /// A fixed length applies only when it is positive and the alignment is neither None nor
         /// Free.
         /// </summary>
-        public bool HasFixedLength { get { return FixedLength > 0 && FixedLengthAlignment != MovieObjectFixedLengthAlignment.None && FixedLengthAlignment != MovieObjectFixedLengthAlignment.Free; } }
+        public bool HasFixedLength { get { return FixedLength > 0 && FixedLengthAlignment != MovieObjectFixedLengthAlignment.Undefined && FixedLengthAlignment != MovieObjectFixedLengthAlignment.Free; } }
         public double FixedLengthShift { get; set; }
 
         public int DepthOrder { get; set; }

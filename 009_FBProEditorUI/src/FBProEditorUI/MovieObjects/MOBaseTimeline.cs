@@ -8,7 +8,7 @@ using System;
 using BBLogLibraryCore;
 using System.Reflection;
 using FBEditorCore;
-using static BBAudioRender.BBAudioWaveRender;
+using static FBProEditorUI.MovieObjects.MOManager;
 
 namespace FBProEditorUI.MovieObjects { public class MOBaseTimeline : UserControl {
 

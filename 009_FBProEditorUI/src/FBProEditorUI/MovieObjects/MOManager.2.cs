@@ -12,7 +12,6 @@ using System.Windows;
 using Newtonsoft.Json;
 using XamlAnimatedGif;
 using FBUtils;
-using BBAudioControls;
 
 namespace FBProEditorUI.MovieObjects
 {
@@ -53,15 +52,15 @@ namespace FBProEditorUI.MovieObjects
                                 mo.SubType = MovieObjectUISubType.VideoWebcam;
                                 switch (camera.Shape)
                                 {
-                                    case TVideoCaptureShapeCore.VCShapeEllipseCore:
+                                    case TVideoCaptureShapeCore.Oval:
                                         // The half of the shorter side is the largest radius that
                                         // still fits. The ratio is clamped to 1, so a radius
                                         // beyond it gives a full ellipse. For example, 320x240
                                         // with radius 60 gives 60/120 = 0.5.
-                                        int minSize = Math.Min(camera.Width, camera.Height) / 2;
+                                        int minSize = (int)Math.Min(camera.Width, camera.Height) / 2;
                                         mo.CornerRadiusNum = Math.Min((double)camera.Radius / minSize, 1);
                                         break;
-                                    case TVideoCaptureShapeCore.VCShapeRoundedCornersCore:
+                                    case TVideoCaptureShapeCore.RectangleWithRoundCorners:
                                         mo.CornerRadiusNum = 1;
                                         break;
                                 }
@@ -94,7 +93,7 @@ namespace FBProEditorUI.MovieObjects
                                     if (parentSeg != null)
                                     {
                                         TSegment otherSeg = null;
-                                        if (parentSeg.Split(EditorCore.GetSampleByTime(pos), out otherSeg))
+                                        if (parentSeg.Split(EditorCore.GetSampleByTime(pos), ref otherSeg, false))
                                         {
                                             // After a split, the part from pos onward holds this
                                             // camera state. An invisible camera removes that part,
@@ -166,25 +165,25 @@ namespace FBProEditorUI.MovieObjects
             var allSegs = GetAllSegments().OrderBy(x => x.Depth).ToList();
 
             var fbmSegs = new List<TSegment>();
-            int mouseCursorID = allSegs.FirstOrDefault(x => x.CurrentMovieObject.Type == TFBMovieObjectType.movFBMousePointerCore)?.Id ?? -1;
+            int mouseCursorID = allSegs.FirstOrDefault(x => x.CurrentMovieObject.Type == TFBMovieObjectType.CursorOverlay)?.Id ?? -1;
             // Pointer segments are split at the start and end of every screen video, so each piece
             // lies wholly inside or outside one video. The second lookup runs after the first
             // split, so it sees the new pieces.
             if (mouseCursorID >= 0)
             {
-                foreach (var videoSeg in allSegs.Where(x => x.CurrentMovieObject.Type == TFBMovieObjectType.movVideoCore && x.CurrentMovieObject.VideoObjectType == TFBVideoObjectTypeCore.VOTScreenVideoCore).OrderBy(x => x.FromSceneAudioSample))
+                foreach (var videoSeg in allSegs.Where(x => x.CurrentMovieObject.Type == TFBMovieObjectType.Video && x.CurrentMovieObject.VideoObjectType == TFBVideoObjectTypeCore.VideoTrack).OrderBy(x => x.FromSceneAudioSample))
                 {
                     var fbmSeg = SegmentsManager.FBMousePointerSegmentsList.FirstOrDefault(x => x.Id == mouseCursorID && x.FromSceneAudioSample < videoSeg.FromSceneAudioSample && x.FromSceneAudioSample + x.LengthSceneAudioSamples > videoSeg.FromSceneAudioSample);
                     if (fbmSeg != null)
                     {
                         TSegment otherSeg = null;
-                        fbmSeg.Split(videoSeg.FromSceneAudioSample, out otherSeg);
+                        fbmSeg.Split(videoSeg.FromSceneAudioSample, ref otherSeg, false);
                     }
                     fbmSeg = SegmentsManager.FBMousePointerSegmentsList.FirstOrDefault(x => x.Id == mouseCursorID && x.FromSceneAudioSample < videoSeg.FromSceneAudioSample + videoSeg.LengthSceneAudioSamples && x.FromSceneAudioSample + x.LengthSceneAudioSamples > videoSeg.FromSceneAudioSample + videoSeg.LengthSceneAudioSamples);
                     if (fbmSeg != null)
                     {
                         TSegment otherSeg = null;
-                        fbmSeg.Split(videoSeg.FromSceneAudioSample + videoSeg.LengthSceneAudioSamples, out otherSeg);
+                        fbmSeg.Split(videoSeg.FromSceneAudioSample + videoSeg.LengthSceneAudioSamples, ref otherSeg, false);
                     }
                 }
                 // The pointer pieces collected here start as padding. Those claimed as siblings of
@@ -200,7 +199,7 @@ namespace FBProEditorUI.MovieObjects
 
                 TFBMovieObjectCore fbMO = seg.CurrentMovieObject;
 
-                if (fbMO.Type == TFBMovieObjectType.movVideoCore || fbMO.Type == TFBMovieObjectType.movSlideCore)
+                if (fbMO.Type == TFBMovieObjectType.Video || fbMO.Type == TFBMovieObjectType.TextImage)
                 {
                     FBMovieObject parent = new FBMovieObject() { Id = fbMO.Id, SegmentId = seg.Id };
                     FBTrack track = new FBTrack();
@@ -209,7 +208,7 @@ namespace FBProEditorUI.MovieObjects
                     // earlier ones.
                     EditorState.Tracks.Insert(0, track);
 
-                    if (fbMO.Type == TFBMovieObjectType.movVideoCore)
+                    if (fbMO.Type == TFBMovieObjectType.Video)
                     {
                         // Only a pointer piece lying fully within the video's time range is
                         // attached. Each piece is removed once claimed, so it is attached to one
@@ -223,7 +222,7 @@ namespace FBProEditorUI.MovieObjects
                         }
                     }
                 }
-                else if (fbMO.Type == TFBMovieObjectType.movSlideImageCore)
+                else if (fbMO.Type == TFBMovieObjectType.TextImage)
                 {
                     FBMovieObject imageObj = new FBMovieObject() { Id = fbMO.Id, SegmentId = seg.Id };
                     FBTrack track = new FBTrack();
@@ -232,7 +231,7 @@ namespace FBProEditorUI.MovieObjects
 
                     // A fade effect one depth below the image holds both fade lengths of the old
                     // layout. It is split into separate fade-out and fade-in transitions.
-                    var effectSeg0 = allSegs.FirstOrDefault(x => x.Depth == seg.Depth - 1 && x.CurrentMovieObject.Type == TFBMovieObjectType.movVideoEffectCore) as TEffectSegment;
+                    var effectSeg0 = allSegs.FirstOrDefault(x => x.Depth == seg.Depth - 1 && x.CurrentMovieObject.Type == TFBMovieObjectType.VideoEffect) as TEffectSegment;
                     if (effectSeg0 != null)
                     {
                         TTransitionVideoEffectParametersCore trans = new TTransitionVideoEffectParametersCore();
@@ -261,7 +260,7 @@ namespace FBProEditorUI.MovieObjects
                                             },
                                     TransitionVideoEffectKind = TFBTransitionVideoEffectKindCore.FBTransitionVideoEffectKindFadeSceneAudioSamplesCore
                                 };
-                                if (SegmentsManager.InsertVideoEffect(fadeOut, out newSeg))
+                                if (SegmentsManager.InsertVideoEffect(fadeOut, ref newSeg))
                                 {
                                     MOTransition mot = new MOTransition()
                                     {
@@ -338,7 +337,7 @@ namespace FBProEditorUI.MovieObjects
                     // A colour fade one depth above the image covers the boundary with the image
                     // one depth below. It becomes a CrossFadeIn on this image and a CrossFadeOut
                     // on the previous one.
-                    var effectSeg1 = allSegs.FirstOrDefault(x => x.Depth == seg.Depth + 1 && x.CurrentMovieObject.Type == TFBMovieObjectType.movVideoEffectCore) as TEffectSegment;
+                    var effectSeg1 = allSegs.FirstOrDefault(x => x.Depth == seg.Depth + 1 && x.CurrentMovieObject.Type == TFBMovieObjectType.VideoEffect) as TEffectSegment;
                     if (effectSeg1 != null)
                     {
                         TTransitionVideoEffectParametersCore params1 = new TTransitionVideoEffectParametersCore();
@@ -346,7 +345,7 @@ namespace FBProEditorUI.MovieObjects
                         {
                             TEffectSegment newSeg = null;
 
-                            TSegment imageSeg0 = allSegs.FirstOrDefault(x => x.Depth == seg.Depth - 1 && x.CurrentMovieObject.Type == TFBMovieObjectType.movSlideImageCore);
+                            TSegment imageSeg0 = allSegs.FirstOrDefault(x => x.Depth == seg.Depth - 1 && x.CurrentMovieObject.Type == TFBMovieObjectType.TextImage);
                             FBMovieObject imageObj0 = imageSeg0 != null ? EditorState.Tracks.SelectMany(x => x.Items).FirstOrDefault(x => x.Id == imageSeg0.CurrentMovieObjectId && x.SegmentId == imageSeg0.Id) : null; ;
                             if (imageObj0 != null)
                             {  
@@ -366,7 +365,7 @@ namespace FBProEditorUI.MovieObjects
                                     TransitionVideoEffectKind = TFBTransitionVideoEffectKindCore.FBTransitionVideoEffectKindFadeColorSysColorCore,
                                     ThroughColorBGRA = params1.ThroughColorBGRA
                                 };
-                                if (SegmentsManager.InsertVideoEffect(fadeOut, out newSeg))
+                                if (SegmentsManager.InsertVideoEffect(fadeOut, ref newSeg))
                                 {
                                     MOTransition mot = new MOTransition()
                                     {

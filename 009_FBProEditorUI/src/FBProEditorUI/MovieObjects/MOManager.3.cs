@@ -524,7 +524,7 @@ namespace FBProEditorUI.MovieObjects
         /// A newly used track goes to the front. A track is removed once its last object leaves.
         /// Depth is recomputed on every change.
         /// </summary>
-        internal void TrackChanged(MovieObjectTrack track, MovieObject obj, bool added)
+        internal void TrackChanged(MovieObjectTrack track, MovieObject obj = null, bool added = false)
         {
             if (added && !_Tracks.Contains(track))
                 _Tracks.Insert(0, track);

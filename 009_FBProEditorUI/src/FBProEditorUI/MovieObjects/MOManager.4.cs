@@ -269,7 +269,7 @@ namespace FBProEditorUI.MovieObjects
         /// <param name="height"></param>
         /// <param name="scaleObjects">Indicate to scale objects already in the timeline</param>
         /// <returns></returns>
-        private bool ChangeWidthHeight(int width, int height, bool scaleObjects)
+        private bool ChangeWidthHeight(int width, int height, bool scaleObjects = false)
         {
             BBLog.Info(MethodBase.GetCurrentMethod(), $"Enter, width: {width}, height: {height}, " +
                 $"scaleObjects: {scaleObjects}");
@@ -364,7 +364,7 @@ namespace FBProEditorUI.MovieObjects
         /// <param name="subType"></param>
         /// <returns></returns>
         public MovieObject[] AddMediaTrack(double pos, double duration, FBMediaItem mediaItem, FBMediaInfoCore.TMediaTrackInfoCore trackInfo,
-            FBMediaInfoCore.TFBMetaData metadata, MovieObjectUISubType? subType = null)
+            FBMediaInfoCore.TFBMetaData metadata = null, MovieObjectUISubType? subType = null)
         {
             BBLog.Info(MethodBase.GetCurrentMethod(), $"Enter pos: {pos}, duration: {duration}, " +
                 $"fileName: {mediaItem.FileName}, trackType: {trackInfo.mttType}, subType: {subType}");
@@ -410,7 +410,7 @@ namespace FBProEditorUI.MovieObjects
 
                         // Both checks must run before the insertion below, or the new track itself
                         // would count.
-                        bool bIsFirstVideo = !AllObjects.Any(x => x.MOType == FBEditorCore.TFBMovieObjectType.fbmotVideoTrack);
+                        bool bIsFirstVideo = !AllObjects.Any(x => x.MOType == global::FBEditorCore.TFBMovieObjectType.Video);
                         bool bIsFirstVisual = !AllObjects.Any(x => x.IsVisual);
                         int width = 0, height = 0;
                         // The first visual item sets the canvas to its own size.
@@ -544,7 +544,7 @@ namespace FBProEditorUI.MovieObjects
                             }
                         }
 
-                        bool isGif = newObj.MOType == FBEditorCore.TFBMovieObjectType.fbmotVideoTrack
+                        bool isGif = newObj.MOType == global::FBEditorCore.TFBMovieObjectType.Video
                             && System.IO.Path.GetExtension(mediaItem.SourceFileName).ToLower() == ".gif";
                         if (isGif)
                         {

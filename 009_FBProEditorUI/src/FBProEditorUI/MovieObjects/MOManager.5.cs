@@ -284,7 +284,7 @@ namespace FBProEditorUI.MovieObjects
                     if (!data.Media.Any(x => !File.Exists(x)))
                     {
                         // Need to update Technical Info?
-                        bool needUpdateInfo = !this.AllObjects.Any(x => x.MOType == TFBMovieObjectType.MO_VideoFile);
+                        bool needUpdateInfo = !this.AllObjects.Any(x => x.MOType == TFBMovieObjectType.Video);
                         bool needUpdateVideoFPS = !this.AllObjects.Any(x => x.IsVisual);
 
                         // Filter to exclude clipboard sibling objects with missing sources
@@ -378,7 +378,7 @@ namespace FBProEditorUI.MovieObjects
                                 if (bbChanged)
                                     newObj.UpdatePropertiesAndSiblings();
 
-                                if (needUpdateInfo && newObj.MOType == TFBMovieObjectType.MO_VideoFile && data.Media.Length > 0)
+                                if (needUpdateInfo && newObj.MOType == TFBMovieObjectType.Video && data.Media.Length > 0)
                                 {
                                     var info = FBMediaInfoCore.TFBMediaInformationCore.ReadMediaInformation(data.Media[0], EditorCore.MediaReaderProvider, null);
                                     // The original FPS is set only when the first video track
@@ -447,7 +447,7 @@ namespace FBProEditorUI.MovieObjects
                             }
 
                             // Copy layout keyframe
-                            if (newObj.GetSibling(TFBMovieObjectType.MO_SubType, MovieObjectUISubType.LayoutKeyframe, newObj.StartSample) is MovieObjectLayoutKeyframe mlk)
+                            if (newObj.GetSibling(TFBMovieObjectType.LayoutKeyframe, MovieObjectUISubType.LayoutKeyframe, newObj.StartSample) is MovieObjectLayoutKeyframe mlk)
                             {
                                 BBLog.Info(MethodInfo.GetCurrentMethod(), "LayoutKeyframe exists, create one for the image");
                                 var newMlk = MovieObjectLayoutKeyframe.CreateNew(this, EditorCore, MOLayoutKeyframeMotionKind.Easing, newObj.StartTime, 0, res_img);
@@ -551,7 +551,7 @@ namespace FBProEditorUI.MovieObjects
 
             if (obj != null)
             {
-                audio = obj.GetSibling(TFBMovieObjectType.MO_Audio, null, null);
+                audio = obj.GetSibling(TFBMovieObjectType.Audio, null, null);
                 if (audio != null)
                 {
                     obj.RemoveSibling(audio);
@@ -571,7 +571,7 @@ namespace FBProEditorUI.MovieObjects
             // null obj throws on the sibling lookup.
             MovieObjectAudio audio = obj as MovieObjectAudio;
             if (audio == null)
-                audio = obj.GetSibling(TFBMovieObjectType.MO_Audio, null, null) as MovieObjectAudio;
+                audio = obj.GetSibling(TFBMovieObjectType.Audio, null, null) as MovieObjectAudio;
             if (audio != null)
             {
                 switch (kind)

@@ -276,7 +276,7 @@ public partial class MOManager {
 
         aspectRatio = 0;
         // The media file with the lowest Id sets the ratio. For example, 1920x1080 gives 1.777.
-        var firstMedia = AllObjects.Where(x => x.MOType == TFBMovieObjectType.MediaFile).OrderBy(x => x.Id).FirstOrDefault();
+        var firstMedia = AllObjects.Where(x => x.MOType == TFBMovieObjectType.Video).OrderBy(x => x.Id).FirstOrDefault();
         if (firstMedia != null) {
             aspectRatio = firstMedia.MediaWidth / (double)firstMedia.MediaHeight;
         }

@@ -251,8 +251,8 @@ namespace FBProEditorUI.MovieObjects
             BBLog.Info(MethodBase.GetCurrentMethod(), "Enter");
 
             var movieObject = EditorCore.FBSceneCore.MovieObjects.FirstOrDefault(x =>
-                x.Type == TFBMovieObjectType.moVideo ||
-                x.Type == TFBMovieObjectType.moAudio);
+                x.Type == TFBMovieObjectType.Video ||
+                x.Type == TFBMovieObjectType.Audio);
 
             // Takes the first video or audio object and throws if there is none or it has no file
             // names. Metadata is read from that object's media file.
@@ -264,7 +264,7 @@ namespace FBProEditorUI.MovieObjects
             // Picks the video objects that are neither the screen-under-webcam nor the
             // area-under-cursor video. The first non-webcam one becomes the main video.
             var others = EditorCore.FBSceneCore.MovieObjects.Where(x =>
-                x.Type == TFBMovieObjectType.moVideo &&
+                x.Type == TFBMovieObjectType.Video &&
                     x.MediaTrackId != metadata?.ScreenUnderWebCamTrackId &&
                     x.MediaTrackId != metadata?.AreaUnderMouseCursorTrackId).ToArray();
             
@@ -292,9 +292,9 @@ namespace FBProEditorUI.MovieObjects
             // Excludes the main video object, then orders the remaining objects so the webcam
             // video comes first. This lets webcamElem exist before the microphone audio is
             // handled, so the mic can attach to it as a sibling.
-            var mainMedia = EditorCore.FBSceneCore.MovieObjects.Where(x => x.Id != (mainVideoObj?.Id ?? -1)).OrderBy(x => (x.Type == TFBMovieObjectType.moVideo && x.MediaTrackId == webcamId) ? 0 : 1).ToArray();
-            var hasWebCamOtherTracks = mainMedia.Any(x => x.Type == TFBMovieObjectType.moAudio && x.MediaTrackId == metadata?.AudioMicTrackId);
-            var hasPCOtherTracks = mainMedia.Any(x => x.Type == TFBMovieObjectType.moAudio && x.MediaTrackId == metadata?.AudioPCSoundsTrackId);
+            var mainMedia = EditorCore.FBSceneCore.MovieObjects.Where(x => x.Id != (mainVideoObj?.Id ?? -1)).OrderBy(x => (x.Type == TFBMovieObjectType.Video && x.MediaTrackId == webcamId) ? 0 : 1).ToArray();
+            var hasWebCamOtherTracks = mainMedia.Any(x => x.Type == TFBMovieObjectType.Audio && x.MediaTrackId == metadata?.AudioMicTrackId);
+            var hasPCOtherTracks = mainMedia.Any(x => x.Type == TFBMovieObjectType.Audio && x.MediaTrackId == metadata?.AudioPCSoundsTrackId);
 
             if (mainVideoObj != null || mainMedia.Length > 0)
             {
@@ -332,13 +332,13 @@ namespace FBProEditorUI.MovieObjects
                 var addedWebcam = false;
                 foreach (var mediaObj in mainMedia)
                 {
-                    var isAudioMic = mediaObj.Type == TFBMovieObjectType.moAudio && mediaObj.MediaTrackId == metadata?.AudioMicTrackId;
-                    var isAudioPC = mediaObj.Type == TFBMovieObjectType.moAudio && mediaObj.MediaTrackId == metadata?.AudioPCSoundsTrackId;
-                    var isAudioText = mediaObj.Type == TFBMovieObjectType.moAudio && !isAudioMic && !isAudioPC;
+                    var isAudioMic = mediaObj.Type == TFBMovieObjectType.Audio && mediaObj.MediaTrackId == metadata?.AudioMicTrackId;
+                    var isAudioPC = mediaObj.Type == TFBMovieObjectType.Audio && mediaObj.MediaTrackId == metadata?.AudioPCSoundsTrackId;
+                    var isAudioText = mediaObj.Type == TFBMovieObjectType.Audio && !isAudioMic && !isAudioPC;
                     var isTextObj = (int)mediaObj.Type == CursorObjectType;
-                    var isWebCamObj = mediaObj.Type == TFBMovieObjectType.moVideo && mediaObj.MediaTrackId == webcamId;
-                    var isScreenUnderWebCamObj = mediaObj.Type == TFBMovieObjectType.moVideo && mediaObj.MediaTrackId == metadata?.ScreenUnderWebCamTrackId;
-                    var isAreaUnderMouseCursorObj = mediaObj.Type == TFBMovieObjectType.moVideo && mediaObj.MediaTrackId == metadata?.AreaUnderMouseCursorTrackId;
+                    var isWebCamObj = mediaObj.Type == TFBMovieObjectType.Video && mediaObj.MediaTrackId == webcamId;
+                    var isScreenUnderWebCamObj = mediaObj.Type == TFBMovieObjectType.Video && mediaObj.MediaTrackId == metadata?.ScreenUnderWebCamTrackId;
+                    var isAreaUnderMouseCursorObj = mediaObj.Type == TFBMovieObjectType.Video && mediaObj.MediaTrackId == metadata?.AreaUnderMouseCursorTrackId;
 
                     // The first cursor object, and any screen-under-webcam or area-under-cursor
                     // video, is attached as a sibling of the main video element instead of getting

@@ -102,8 +102,8 @@ namespace FBProEditorUI.MovieObjects
 
 		public FBSubtitlesPosition Position
 		{
-			get { return _fbSubtitlesProps.Position; }
-			set { SetProperty(ref _fbSubtitlesProps.Position, value); }
+			get { return (FBSubtitlesPosition)_fbSubtitlesProps.Position; }
+			set { SetProperty(ref _fbSubtitlesProps.Position, (TLocationCore)value); }
 		}
 
 		public string Foreground

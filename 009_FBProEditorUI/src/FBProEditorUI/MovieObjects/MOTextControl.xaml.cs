@@ -313,7 +313,7 @@ namespace FBProEditorUI.MovieObjects
         tb.Margin = new Thickness(-PropsText.ShadowMargin.Left, -PropsText.ShadowMargin.Top, -PropsText.ShadowMargin.Right, -PropsText.ShadowMargin.Bottom);
       }
       tb.Width = Math.Max(1, PropsText.SizeNoShadow.Width - PropsText.PaddingBorder.Left - PropsText.PaddingBorder.Right);
-      tb.UpdateWPFContolActualSize();
+      BBUtils.UpdateWPFContolActualSize(tb);
       // The measured text height plus top and bottom PaddingBorder becomes the control height.
       Height = tb.ActualHeight + PropsText.PaddingBorder.Top + PropsText.PaddingBorder.Bottom;
       if (updateVisPropsAndClip)

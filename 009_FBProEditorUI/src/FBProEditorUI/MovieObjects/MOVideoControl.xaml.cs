@@ -154,7 +154,7 @@ namespace FBProEditorUI.MovieObjects
             base.OnAfterUpdateVisual(anchor, oneDimension);
             // Layout edits are reported against the layout keyframe at the current position when
             // one exists, otherwise against the object itself.
-            var keyFrame = MovieObject.GetSibling((TFBMovieObjectType)MovieObjectUIType.Layout,
+            var keyFrame = MovieObject.GetSibling(TFBMovieObjectType.LayoutKeyframe,
             MovieObjectUISubType.LayoutKeyframe, CurrentPosition) as MovieObjectLayoutKeyframe;
 
             RaiseActionEvent(MOBaseControlActionKind.Changed, keyFrame ?? MovieObject);

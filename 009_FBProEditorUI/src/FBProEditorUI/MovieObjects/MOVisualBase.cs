@@ -240,7 +240,7 @@ namespace FBProEditorUI.MovieObjects
 		public MOLayoutKeyframe GetLayoutKeyframe(double timePos)
 		{
 			return
-				(Owner?.GetSibling((FBEditorCore.TFBMovieObjectType) MovieObjectKind.LayoutKeyframe, MovieObjectUISubType.LayoutKeyframe, timePos) as
+				(Owner?.GetSibling(FBEditorCore.TFBMovieObjectType.LayoutKeyframe, MovieObjectUISubType.LayoutKeyframe, timePos) as
 					MovieObjectLayoutKeyframe)?.MOLayoutKeyframe;
 		}
 
@@ -476,7 +476,7 @@ namespace FBProEditorUI.MovieObjects
 				Size = new Size(Size.Width * scale, Size.Height * scale);
 			}
 		}
-		public virtual void CenterAndFill(double? timePos)
+		public virtual void CenterAndFill(double? timePos = null)
 		{
 			var mOLayoutKeyframe = timePos != null ? GetLayoutKeyframe(timePos.Value) : null;
 			// Max picks the larger ratio, so the object covers the whole video and may overflow
@@ -494,7 +494,7 @@ namespace FBProEditorUI.MovieObjects
 			else
 				Angle = 0;
 		}
-		public virtual void CenterAndFit(double? timePos)
+		public virtual void CenterAndFit(double? timePos = null)
 		{
 			var mOLayoutKeyframe = timePos != null ? GetLayoutKeyframe(timePos.Value) : null;
 			// Min picks the smaller ratio, so the whole object fits inside the video, leaving bars
@@ -514,7 +514,7 @@ namespace FBProEditorUI.MovieObjects
 		/// <summary>
 		/// Without centerPoint, the object goes to the video center. Angle is reset after moving.
 		/// </summary>
-		public virtual void Center(double? timePos, Point? centerPoint = null)
+		public virtual void Center(double? timePos = null, Point? centerPoint = null)
 		{
 			var mOLayoutKeyframe = timePos != null ? GetLayoutKeyframe(timePos.Value) : null;
 			if (centerPoint == null)

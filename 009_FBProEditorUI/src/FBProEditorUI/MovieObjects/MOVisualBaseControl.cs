@@ -374,7 +374,7 @@ namespace FBProEditorUI.MovieObjects
          if (anchor == visualControlHandler.Anchors.Move)
          {
             OnCreateAnchorPoints(out origPts);
-            visualControlHandler.TransformPoints(origPts);
+            visualControlHandler.TransformPoints(origPts, false);
          }
 
          // The control is updated first and the properties are written back second. The shift is
@@ -386,7 +386,7 @@ namespace FBProEditorUI.MovieObjects
          {
             // The points are cloned so the handler's array stays untransformed.
             Point[] newPts = pnts.Clone() as Point[];
-            visualControlHandler.TransformPoints(newPts);
+            visualControlHandler.TransformPoints(newPts, false);
 
             RaiseActionEvent(MOBaseControlActionKind.Moved, MovieObject, false, false, false,
                new Point(newPts[0].X - origPts[0].X, newPts[0].Y - origPts[0].Y));
@@ -617,7 +617,7 @@ namespace FBProEditorUI.MovieObjects
       public void Move(Point offset)
       {
          OnCreateAnchorPoints(out Point[] pnts);
-         visualControlHandler.TransformPoints(pnts);
+         visualControlHandler.TransformPoints(pnts, false);
          // The shift is applied in transformed space and then mapped back, so the offset is in
          // parent coordinates whatever the rotation.
          visualControlHandler.Shift(pnts, offset.X, offset.Y, false);

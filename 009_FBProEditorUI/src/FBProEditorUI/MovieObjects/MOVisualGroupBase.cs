@@ -2,7 +2,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media;
-using FBProCommon;
 
 namespace FBProEditorUI.MovieObjects
 {
@@ -76,7 +75,7 @@ namespace FBProEditorUI.MovieObjects
     /// Center the group and scale it to fill it as much as possible considerring aspect ratio
     /// </summary>
     /// <param name="timePos">Time in seconds</param>
-    public override void CenterAndFill(double? timePos)
+    public override void CenterAndFill(double? timePos = null)
     {
       base.CenterAndFill(timePos);
 
@@ -95,7 +94,7 @@ namespace FBProEditorUI.MovieObjects
     /// Center the group and scale it to fit project size as much as possible considerring aspect ratio
     /// </summary>
     /// <param name="timePos">Time in seconds</param>
-    public override void CenterAndFit(double? timePos)
+    public override void CenterAndFit(double? timePos = null)
     {
       base.CenterAndFit(timePos);
 
@@ -113,7 +112,7 @@ namespace FBProEditorUI.MovieObjects
     /// Center the group to projcect center
     /// </summary>
     /// <param name="timePos">Time in seconds</param>
-    public override void Center(double? timePos, Point? centerPoint = null)
+    public override void Center(double? timePos = null, Point? centerPoint = null)
     {
       base.Center(timePos, centerPoint);
 

@@ -1515,7 +1515,7 @@ namespace FBProEditorUI.MovieObjects
                                     // When the left edge moves by diff samples, the media start
                                     // moves by the same amount, so the content under the right
                                     // edge stays in place.
-                                    segment.ShiftMediaStartPosition(diff);
+                                    segment.ShiftMediaStartPosition(diff, true);
                                 }
                             }
                             rv = true;
@@ -1608,7 +1608,7 @@ namespace FBProEditorUI.MovieObjects
                                 {
                                     if (diff != 0)
                                     {
-                                        segment.ShiftMediaStartPosition(diff);
+                                        segment.ShiftMediaStartPosition(diff, true);
                                     }
                                 }
                                 rv = true;
@@ -2249,7 +2249,7 @@ namespace FBProEditorUI.MovieObjects
             return rv;
         }
 
-        public static MovieObject CreateFromClipboard(MOManager moManager, MovieObjectTrack moTrack, MovieObjectClipboardData data, MovieObject parent)
+        public static MovieObject CreateFromClipboard(MOManager moManager, MovieObjectTrack moTrack, MovieObjectClipboardData data, MovieObject parent = null)
         {
             BBLog.Info(MethodInfo.GetCurrentMethod(), "Enter");
 
@@ -2452,7 +2452,7 @@ namespace FBProEditorUI.MovieObjects
                     case TFBMovieObjectType.CursorZoom:
                         return new MovieObjectCursorZoom(moManager, moTrack, segment);
 
-                    case TFBMovieObjectType.Zoompan:
+                    case TFBMovieObjectType.ZoomPanEffect:
                         return new MovieObjectZoomPan(moManager, moTrack, segment);
 
                     case TFBMovieObjectType.Filler:

@@ -26,7 +26,7 @@ namespace FBProEditorUI.MovieObjects
         /// </summary>
         public override bool IsCustomDropObjectAllowed(FBEditorCore.TFBMovieObjectType moType, MovieObjectUISubType? moSubType = null)
         {
-            if (moType == FBEditorCore.TFBMovieObjectType.moAudio)
+            if (moType == FBEditorCore.TFBMovieObjectType.Audio)
                 return true;
             return false;
         }

@@ -124,7 +124,7 @@ namespace FBProEditorUI.MovieObjects
 				// Kind maps to two independent settings. The ellipse kinds set the mask, and the
 				// pixelate kinds choose PIXELATE over BOX.
 				BlurEffectParameters.EllipseMask = (MOBlur.Kind == MOBlurKind.Ellipse) || (MOBlur.Kind == MOBlurKind.EllipsePixelate);
-				BlurEffectParameters.BlurAlgorithm = ((MOBlur.Kind == MOBlurKind.RectPixelate) || (MOBlur.Kind == MOBlurKind.EllipsePixelate)) ? TBlurAlgorithmCore.PIXELATE : TBlurAlgorithmCore.BOX;
+				BlurEffectParameters.BlurAlgorithm = ((MOBlur.Kind == MOBlurKind.RectPixelate) || (MOBlur.Kind == MOBlurKind.EllipsePixelate)) ? TBlurAlgorithmCore.Pixelate : TBlurAlgorithmCore.Box;
 				BlurEffectParameters.BoxStrength_1_16 = MOBlur.Strength;
 				// Pixelate cells are square, so width and height take the same size.
 				BlurEffectParameters.PixelatePixelWidth = BlurEffectParameters.PixelatePixelHeight = MOBlur.PixelateSize;

@@ -6,7 +6,6 @@ using FBThirdPartyToolkit;
 using FBEditorCore;
 using BBLogLibraryCore;
 using System.Reflection;
-using BBCustomControlsNew.Controls;
 
 namespace FBProEditorUI.MovieObjects
 {
@@ -131,7 +130,7 @@ namespace FBProEditorUI.MovieObjects
             if (MOTransition.TransitionCurve == MOTransitionCurve.EaseCubic)
             {
                 // Second half, 0.5 to 1, of the ease curve, continuing the outgoing half.
-                VideoEffectParameters.TransitionCurve = MovieObjectTransition.GetPartCurve(TEaseInOutCurve.GetCurve(TEaseInOutCurve.TCurveType.ccEase, 100, true), 0.5, 1, true);
+                VideoEffectParameters.TransitionCurve = MovieObjectTransition.GetPartCurve(TEaseInOutCurve.GetCurve(TEaseInOutCurve.TCurveType.OutCubic, 100, true), 0.5, 1, true);
             }
             else
             {
@@ -157,7 +156,7 @@ namespace FBProEditorUI.MovieObjects
             if (MOTransition.TransitionCurve == MOTransitionCurve.EaseCubic)
             {
                 // Second half of the curve for this transition, continuing from 0.5.
-                VideoEffectParameters.TransitionCurve = MovieObjectTransition.GetPartCurve(TEaseInOutCurve.GetCurve(TEaseInOutCurve.TCurveType.ccEase, 100, false), 0.5, 1, false);
+                VideoEffectParameters.TransitionCurve = MovieObjectTransition.GetPartCurve(TEaseInOutCurve.GetCurve(TEaseInOutCurve.TCurveType.OutCubic, 100, false), 0.5, 1, false);
             }
             else
             {
@@ -168,11 +167,11 @@ namespace FBProEditorUI.MovieObjects
             UpdateVideoEffectParameters();
 
             // The second transition covers the same samples as this one.
-            MovieObjectTransition trans2 = CreateNew(moManager, TFBTransitionVideoEffectKindCore.vekCrossFade, StartSample, SamplesCount);
+            MovieObjectTransition trans2 = CreateNew(moManager, TFBTransitionVideoEffectKindCore.CrossFade, StartSample, SamplesCount);
             AddSibling(trans2, true);
             if (MOTransition.TransitionCurve == MOTransitionCurve.EaseCubic)
             {
-                trans2.VideoEffectParameters.TransitionCurve = MovieObjectTransition.GetPartCurve(TEaseInOutCurve.GetCurve(TEaseInOutCurve.TCurveType.ccEase, 100, true), 0.5, 1, false);
+                trans2.VideoEffectParameters.TransitionCurve = MovieObjectTransition.GetPartCurve(TEaseInOutCurve.GetCurve(TEaseInOutCurve.TCurveType.OutCubic, 100, true), 0.5, 1, false);
             }
             else
             {
@@ -200,7 +199,7 @@ namespace FBProEditorUI.MovieObjects
 
             if (MOTransition.TransitionCurve == MOTransitionCurve.EaseCubic)
             {
-                VideoEffectParameters.TransitionCurve = MovieObjectTransition.GetPartCurve(TEaseInOutCurve.GetCurve(TEaseInOutCurve.TCurveType.ccEase, 100, false), 0.5, 1, false);
+                VideoEffectParameters.TransitionCurve = MovieObjectTransition.GetPartCurve(TEaseInOutCurve.GetCurve(TEaseInOutCurve.TCurveType.OutCubic, 100, false), 0.5, 1, false);
             }
             else
             {

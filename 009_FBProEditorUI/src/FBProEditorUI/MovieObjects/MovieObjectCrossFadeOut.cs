@@ -8,7 +8,6 @@ using FBThirdPartyToolkit;
 using BBLogLibraryCore;
 using System.Reflection;
 using FBProEditorUI.Data;
-using BBCustomControlsNew.Controls;
 
 namespace FBProEditorUI.MovieObjects
 {
@@ -147,7 +146,7 @@ namespace FBProEditorUI.MovieObjects
             {
                 // Takes the first half, 0 to 0.5, of the ease curve, matching the incoming half
                 // that uses 0.5 to 1.
-                VideoEffectParameters.TransitionCurve = MovieObjectTransition.GetPartCurve(TEaseInOutCurve.GetCurve(TEaseInOutCurve.TCurveType.ccEase, 100, false), 0, 0.5, true);
+                VideoEffectParameters.TransitionCurve = MovieObjectTransition.GetPartCurve(TEaseInOutCurve.GetCurve(TEaseInOutCurve.TCurveType.OutCubic, 100, false), 0, 0.5, true);
             }
             else
             {
@@ -176,7 +175,7 @@ namespace FBProEditorUI.MovieObjects
 
             if (MOTransition.TransitionCurve == MOTransitionCurve.EaseCubic)
             {
-                VideoEffectParameters.TransitionCurve = MovieObjectTransition.GetPartCurve(TEaseInOutCurve.GetCurve(TEaseInOutCurve.TCurveType.ccEase, 100, true), 0, 0.5, false);
+                VideoEffectParameters.TransitionCurve = MovieObjectTransition.GetPartCurve(TEaseInOutCurve.GetCurve(TEaseInOutCurve.TCurveType.OutCubic, 100, true), 0, 0.5, false);
             }
             else
             {
@@ -187,11 +186,11 @@ namespace FBProEditorUI.MovieObjects
             }
             UpdateVideoEffectParameters();
             // The second transition covers the same samples as this one so both fade in step.
-            MovieObjectTransition trans2 = CreateNew(moManager, TFBTransitionVideoEffectKindCore.vekCrossFade, StartSample, SamplesCount);
+            MovieObjectTransition trans2 = CreateNew(moManager, TFBTransitionVideoEffectKindCore.CrossFade, StartSample, SamplesCount);
             AddSibling(trans2, true);
             if (MOTransition.TransitionCurve == MOTransitionCurve.EaseCubic)
             {
-                trans2.VideoEffectParameters.TransitionCurve = MovieObjectTransition.GetPartCurve(TEaseInOutCurve.GetCurve(TEaseInOutCurve.TCurveType.ccEase, 100, false), 0, 0.5, false);
+                trans2.VideoEffectParameters.TransitionCurve = MovieObjectTransition.GetPartCurve(TEaseInOutCurve.GetCurve(TEaseInOutCurve.TCurveType.OutCubic, 100, false), 0, 0.5, false);
             }
             else
             {
@@ -222,7 +221,7 @@ namespace FBProEditorUI.MovieObjects
 
             if (MOTransition.TransitionCurve == MOTransitionCurve.EaseCubic)
             {
-                VideoEffectParameters.TransitionCurve = MovieObjectTransition.GetPartCurve(TEaseInOutCurve.GetCurve(TEaseInOutCurve.TCurveType.ccEase, 100, false), 0, 0.5, false);
+                VideoEffectParameters.TransitionCurve = MovieObjectTransition.GetPartCurve(TEaseInOutCurve.GetCurve(TEaseInOutCurve.TCurveType.OutCubic, 100, false), 0, 0.5, false);
             }
             else
             {

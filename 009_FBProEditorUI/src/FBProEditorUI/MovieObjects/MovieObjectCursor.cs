@@ -5,7 +5,6 @@ using FBEditorCore;
 using FBEditorWrappersAndHelpers;
 using FBThirdPartyToolkit;
 using System.Collections.Generic;
-using FBProCommon;
 using BBLogLibraryCore;
 
 namespace FBProEditorUI.MovieObjects
@@ -101,9 +100,9 @@ namespace FBProEditorUI.MovieObjects
         {
             BBLog.Info(MethodBase.GetCurrentMethod(), "Enter");
             MovieObjectCursor result = null;
-            TSegment newCursorSegment;
+            TSegment newCursorSegment = null;
             // Cloning the segment can fail; the method then returns null, so callers must check.
-            if (cursorSegment.Clone(out newCursorSegment))
+            if (cursorSegment.Clone(ref newCursorSegment))
             {
                 result = new MovieObjectCursor(moManager, MOTrack, newCursorSegment);
                 // Cloned properties get fresh colour objects, and UpdateProperties pushes them
@@ -136,7 +135,7 @@ namespace FBProEditorUI.MovieObjects
             //using a different cursor than segment's one
             if (!string.IsNullOrEmpty(MOCursor.OriginalMouseTrack))
             {
-                if (!moManager.SegmentsManager.InsertMousePointerTrack(0, MOCursor.OriginalMouseTrack, MOCursor.OriginalMouseTrackId, out originalMousePointerSegment))
+                if (!moManager.SegmentsManager.InsertMousePointerTrack(0, MOCursor.OriginalMouseTrack, MOCursor.OriginalMouseTrackId, ref originalMousePointerSegment))
                 {
                     BBLog.Error(MethodBase.GetCurrentMethod(), "Exit with false, failed SegmentsManager.InsertMousePointerTrack on original mouse track");
                     return false;
@@ -146,10 +145,10 @@ namespace FBProEditorUI.MovieObjects
             bool success = originalMousePointerSegmentMovieObject.CreateSmoothedMousePointerMovements(smoothOptions);
             if (success)
             {
-                TFBMousePointerSegment mousePointerSegment;
+                TFBMousePointerSegment mousePointerSegment = null;
                 // The smoothed output is written to a new uniquely named file and inserted as a
                 // new segment.
-                success = moManager.SegmentsManager.InsertMousePointerTrack(0, smoothOptions.MousePointerFileRelative, 0, out mousePointerSegment);
+                success = moManager.SegmentsManager.InsertMousePointerTrack(0, smoothOptions.MousePointerFileRelative, 0, ref mousePointerSegment);
                 if (success)
                 {
                     EditorCore.fbProjectSettings.AddMediaRelative(smoothOptions.MousePointerFileRelative);
@@ -194,8 +193,8 @@ namespace FBProEditorUI.MovieObjects
             bool success = segment.SmoothMousePointer(mousePointerFileRelative, true);
             if (success)
             {
-                TFBMousePointerSegment mousePointerSegment;
-                success = moManager.SegmentsManager.InsertMousePointerTrack(0, mousePointerFileRelative, 0, out mousePointerSegment);
+                TFBMousePointerSegment mousePointerSegment = null;
+                success = moManager.SegmentsManager.InsertMousePointerTrack(0, mousePointerFileRelative, 0, ref mousePointerSegment);
                 if (success)
                 {
                     EditorCore.fbProjectSettings.AddMediaRelative( mousePointerFileRelative);

@@ -1,4 +1,5 @@
 using BBLogLibraryCore;
+using PrideVex;
 using FBEditorCore;
 using FBEditorWrappersAndHelpers;
 using FBMediaInfoCore;

@@ -113,7 +113,7 @@ namespace FBProEditorUI.MovieObjects
 			{
 				// Curve points run from (0,0) to (1,1): opacity rises as the fade progresses; the
 				// eased version is sampled at 100 points.
-				VideoEffectParameters.TransitionCurve = TEaseInOutCurve.GetCurve(TEaseInOutCurve.TCurveType.In, 100);
+				VideoEffectParameters.TransitionCurve = TEaseInOutCurve.GetCurve(TEaseInOutCurve.TCurveType.InCubic, 100);
 			}
 			else
 			{
@@ -131,7 +131,7 @@ namespace FBProEditorUI.MovieObjects
 			//Set transition properties
 			if (MOTransition.TransitionCurve == MOTransitionCurve.EaseCubic)
 			{
-				VideoEffectParameters.TransitionCurve = TEaseInOutCurve.GetCurve(TEaseInOutCurve.TCurveType.In, 100, true);
+				VideoEffectParameters.TransitionCurve = TEaseInOutCurve.GetCurve(TEaseInOutCurve.TCurveType.InCubic, 100, true);
 			}
 			else
 			{

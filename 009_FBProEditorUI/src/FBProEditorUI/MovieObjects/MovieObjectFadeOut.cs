@@ -5,7 +5,6 @@ using FBThirdPartyToolkit;
 using FBUtils;
 using BBLogLibraryCore;
 using System.Reflection;
-using BBCustomControlsNew.Controls;
 using FBEditorCore;
 
 namespace FBProEditorUI.MovieObjects
@@ -89,7 +88,7 @@ namespace FBProEditorUI.MovieObjects
             BBLog.Info(MethodBase.GetCurrentMethod(), "Enter");
             if (MOTransition.TransitionCurve == MOTransitionCurve.EaseCubic)
             {
-                VideoEffectParameters.TransitionCurve = TEaseInOutCurve.GetCurve(TEaseInOutCurve.TCurveType.ccEase, 100, true);
+                VideoEffectParameters.TransitionCurve = TEaseInOutCurve.GetCurve(TEaseInOutCurve.TCurveType.OutCubic, 100, true);
             }
             else
             {
@@ -107,7 +106,7 @@ namespace FBProEditorUI.MovieObjects
             BBLog.Info(MethodBase.GetCurrentMethod(), "Enter");
             if (MOTransition.TransitionCurve == MOTransitionCurve.EaseCubic)
             {
-                VideoEffectParameters.TransitionCurve = TEaseInOutCurve.GetCurve(TEaseInOutCurve.TCurveType.ccEase, 100, false);
+                VideoEffectParameters.TransitionCurve = TEaseInOutCurve.GetCurve(TEaseInOutCurve.TCurveType.OutCubic, 100, false);
             }
             else
             {

@@ -104,7 +104,7 @@ namespace FBProEditorUI.MovieObjects
 	            {
 		            // Clearing the flag sets SubType to Undefined, whatever subtype the object had
 		            // before.
-		            MOBase.SubType = value ? MovieObjectUISubType.Background : MovieObjectUISubType.Undefined;
+		            MOBase.SubType = value ? MovieObjectUISubType.Background : MovieObjectUISubType.None;
 		            if (IsBackground)
 		            {
 			            // When the image becomes a background it is stretched to fill the frame;
@@ -146,7 +146,7 @@ namespace FBProEditorUI.MovieObjects
 
         //////////////////////////////////////////////////////////////////////
 
-		protected virtual void UpdateImageInRefreshContext(BitmapSource bmp, bool syncEditorCore)
+		protected virtual void UpdateImageInRefreshContext(BitmapSource bmp, bool syncEditorCore = true)
 		{
 			BBLog.Info(MethodBase.GetCurrentMethod(), "Enter, syncEditorCore: {0}", syncEditorCore);
 
@@ -190,7 +190,7 @@ namespace FBProEditorUI.MovieObjects
 
 		    var obj = moManager.AddMediaTrack(pos, duration, mediaItem, new TMediaTrackInfoCore
 		    {
-			    mttType = TMediaTrackTypeCore.MP_TRACK_VIDEO,
+			    mttType = TMediaTrackTypeCore.mttVideo,
 			    i32TrackIndex = 0
 		    }).FirstOrDefault();
 		    if (obj == null)

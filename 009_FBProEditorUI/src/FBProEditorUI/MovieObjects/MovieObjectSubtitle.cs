@@ -184,7 +184,7 @@ namespace FBProEditorUI.MovieObjects
             // Stays -1 unless the insert succeeds and sets the new line's id.
             var ret = -1;
 
-            if (UpdateMediaFile() && subtitlesSegment.InsertSubtitle(startTimeMs, endTimeMs, text, out ret))
+            if (UpdateMediaFile() && subtitlesSegment.InsertSubtitle(startTimeMs, endTimeMs, text, ref ret))
             {
                 UpdateSegmentEndTime();
             }
@@ -224,7 +224,7 @@ namespace FBProEditorUI.MovieObjects
             textFormatCore.TextSize = TTextSizeCore.AbsoluteSize_In_Pixels1080p;
             textFormatCore.FontSizeInPixels = (int)props.FontSize;
             textFormatCore.Bold = false;
-            textFormatCore.Location = (TSubtitlesTextLocationCore)props.Position;
+            textFormatCore.Location = (TLocationCore)props.Position;
             textFormatCore.FontName = props.Font;
             // With the background off, box colour, padding and corner radius are all 0; only the
             // left padding and top-left radius are used.
@@ -334,7 +334,7 @@ namespace FBProEditorUI.MovieObjects
 
             TSubtitlesSegment segmentSubtitles = null;
 
-            if (!moManager.SegmentsManager.InsertSubtitles(subtitlesParameters, out segmentSubtitles))
+            if (!moManager.SegmentsManager.InsertSubtitles(subtitlesParameters, ref segmentSubtitles))
             {
                 BBLog.Error(MethodBase.GetCurrentMethod(), "Exit, failed InsertSubtitles");
 

@@ -169,7 +169,7 @@ namespace FBProEditorUI.MovieObjects
 
 			var obj = moManager.AddMediaTrack(pos, duration, mediaItem, new TMediaTrackInfoCore
 			{
-				mttType = TMediaTrackTypeCore.MP_TRACK_VIDEO,
+				mttType = TMediaTrackTypeCore.mttVideo,
 				i32TrackIndex = 0
 			}).FirstOrDefault();
 			if (obj == null)

@@ -51,10 +51,10 @@ namespace FBProEditorUI.MovieObjects
             get
             {
                 if (ObjectsCount == 0)
-                    return TFBMovieObjectType.motNone;
+                    return TFBMovieObjectType.None;
 
-                if (_Objects.Any(x => x.MOType == TFBMovieObjectType.motVideo))
-                    return TFBMovieObjectType.motVideo;
+                if (_Objects.Any(x => x.MOType == TFBMovieObjectType.Video))
+                    return TFBMovieObjectType.Video;
 
                 return _Objects.First().MOType;
             }

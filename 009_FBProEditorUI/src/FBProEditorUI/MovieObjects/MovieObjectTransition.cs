@@ -26,13 +26,13 @@ namespace FBProEditorUI.MovieObjects
             {
                 case MOTransitionType.FadeColor:
                 case MOTransitionType.CrossColor:
-                    return TFBTransitionVideoEffectKindCore.vekCrossColor;
+                    return TFBTransitionVideoEffectKindCore.FBTransitionVideoEffectKindFadeColorSysColorCore;
 
                 case MOTransitionType.CrossPush:
-                    return TFBTransitionVideoEffectKindCore.vekCrossPush;
+                    return TFBTransitionVideoEffectKindCore.tvePushWithVideo;
 
                 default:
-                    return TFBTransitionVideoEffectKindCore.vekCrossFade;
+                    return TFBTransitionVideoEffectKindCore.CrossFade;
             }
         }
 
@@ -145,7 +145,7 @@ namespace FBProEditorUI.MovieObjects
                 mi = moManager.EditorCore.fbProjectSettings.AddMedia(obj.MediaFullPath, false, false);
             }
 
-            var image = moManager.AddMediaTrack(StartTime, Duration, mi, newMediaTciInfo: new FBMediaInfoCore.TMediaTrackInfoCore() { mttType = FBMediaInfoCore.TMediaTrackTypeCore.mttVideo, i32TrackIndex = 0 }).FirstOrDefault() as MovieObjectImage;
+            var image = moManager.AddMediaTrack(StartTime, Duration, mi, trackInfo: new FBMediaInfoCore.TMediaTrackInfoCore() { mttType = FBMediaInfoCore.TMediaTrackTypeCore.mttVideo, i32TrackIndex = 0 }).FirstOrDefault() as MovieObjectImage;
             UpdateImageProps(obj, image);
             AddSibling(image, true);
 

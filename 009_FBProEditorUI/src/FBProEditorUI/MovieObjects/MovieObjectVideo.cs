@@ -47,14 +47,14 @@ namespace FBProEditorUI.MovieObjects
         {
             switch (moType)
             {
-                case TFBMovieObjectType.motVideoEffect:
-                case TFBMovieObjectType.motTransition:
-                    return Siblings.Any(x => x.MOType == TFBMovieObjectType.motVideoEffect);
+                case TFBMovieObjectType.VideoEffect:
+                case TFBMovieObjectType.Transition:
+                    return Siblings.Any(x => x.MOType == TFBMovieObjectType.VideoEffect);
 
                 case TFBMovieObjectType.motProperty:
                     return Siblings.Any(x => x.MOType == TFBMovieObjectType.motProperty);
 
-                case TFBMovieObjectType.motImage:
+                case TFBMovieObjectType.TextImage:
                     return true;
 
                 case TFBMovieObjectType.motPath:
@@ -172,10 +172,10 @@ namespace FBProEditorUI.MovieObjects
 
             //remove childs without sibling and add sibling without childs
             var childIds = MovieObjectCore.GetChildIds();
-            var actualIds = EditorCore.FBSceneCore.MovieObjects.Where(x => x.Type == TFBMovieObjectType.motVideo && childIds.Contains(x.Id)).Select(x => x.Id);
+            var actualIds = EditorCore.FBSceneCore.MovieObjects.Where(x => x.Type == TFBMovieObjectType.Video && childIds.Contains(x.Id)).Select(x => x.Id);
             // The query is made into an array so it is evaluated once, before children are
             // detached or attached.
-            actualIds = actualIds.Union(Siblings.Where(x => x.MOType == TFBMovieObjectType.motVideo).Select(x => x.Id)).ToArray().Distinct();
+            actualIds = actualIds.Union(Siblings.Where(x => x.MOType == TFBMovieObjectType.Video).Select(x => x.Id)).ToArray().Distinct();
 
             //remove
             foreach (var id in childIds.Where(x => !actualIds.Contains(x)))

@@ -122,7 +122,7 @@ namespace FBProEditorUI.MovieObjects
       PrideVex.BBUtils.TryDeleteFile(filename);
 
       // Returns null if the track adds no object, and that null is passed on to the caller.
-      MovieObject moNew = moManager.AddMediaTrack(pos, duration, mediaItem, new TMediaTrackInfoCore { mttType = TMediaTrackTypeCore.Video, i32TrackIndex = 0 }).FirstOrDefault();
+      MovieObject moNew = moManager.AddMediaTrack(pos, duration, mediaItem, new TMediaTrackInfoCore { mttType = TMediaTrackTypeCore.mttVideo, i32TrackIndex = 0 }).FirstOrDefault();
 
       if (moNew == null)
       {
