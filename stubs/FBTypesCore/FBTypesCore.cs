@@ -15,7 +15,7 @@ namespace FBTypesCore
 
     public enum TFBVideoAudioExportTypeCore { expfile_MP4, TFBVideoAudioExportTypeAAC, TFBVideoAudioExportTypeGif, FFMPEG_MUXER, FBVideoAudioExport_MP3, FBVideoAudioExport_FBR, expfile_AVI, expfile_MKV, expfile_WMV }
 
-    public enum TFFMPEGMuxerCore { eMP4_MUXER, eMATROSKA_MUXER, eWEBM_MUXER, eAVI_MUXER, eMP3_MUXER, eAAC_MUXER }
+    public enum TFFMPEGMuxerCore { eMATROSKA_MUXER = 1, eMP4_MUXER = 2, eWEBM_MUXER = 4, eAVI_MUXER, eMP3_MUXER, eAAC_MUXER } // 004 ExportParams casts its format (MKV 1, MP4 2, Webm 4) to the muxer
 
     public enum TFBBitrateQualityModeCore { Bitrate, Quality, FBBitrateQualityMode_UnconstrainedVBR }
 
@@ -105,7 +105,7 @@ namespace FBTypesCore
         public int i32AudioTracks;
         public TFBVideoEncoderParametersCore[] FBVideoEncoderParameters;
         public TFBAudioEncoderParametersCore[] FBAudioEncoderParameters;
-        public BitmapSource OverlayBitmap;
+        public object OverlayBitmap; // the watermark (a BitmapSource); typed object so the class loads where WPF is absent (tests under Mono)
         public int i32OverlayLeft;
         public int i32OverlayTop;
         public int i32OverlayRight;

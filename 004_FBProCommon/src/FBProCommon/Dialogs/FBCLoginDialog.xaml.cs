@@ -1,4 +1,3 @@
-using FBCommon;
 using FBProCommon.Data;
 using BBCustomControlsNew;
 using System.Threading;
@@ -6,7 +5,6 @@ using System.Windows;
 using BBLogLibraryCore;
 using PrideVex;
 using System.Reflection;
-using FBInterface;
 using FBProCommon.Properties;
 
 namespace FBProCommon.Dialogs
@@ -87,7 +85,7 @@ namespace FBProCommon.Dialogs
                 // Both map to one message, so the user is not told which of the two was wrong.
                 case FBOClient.UserLoginResult.IncorrectEmail:
                 case FBOClient.UserLoginResult.IncorrectPassword:
-                    BBDialog.Show(Properties.Resources.Incorrect_email_or_password, Properties.Resources.Login_to_Flashback_Connect, BBMessageBoxButtons.OK, BBMessageBoxIcon.Attention, this);
+                    BBDialog.Show(Properties.Resources.Incorrect_email_or_password, Properties.Resources.Login_to_Flashback_Connect, BBMessageBoxButtons.OK, BBMessageBoxIcon.Warning, this);
                     break;
                 case FBOClient.UserLoginResult.Locked:
                     BBDialog.Show(Properties.Resources.Your_Flashback_Connect_account_has_been_disabled, Properties.Resources.Login_to_Flashback_Connect, BBMessageBoxButtons.OK, BBMessageBoxIcon.Warning, this);

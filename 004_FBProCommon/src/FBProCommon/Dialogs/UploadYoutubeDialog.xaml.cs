@@ -13,7 +13,6 @@ using PrideVex.Social;
 using BBCustomControlsNew;
 using BBLogLibraryCore;
 using FBProCommon.Data;
-using FBProCommon.Properties;
 using FBUtils;
 
 namespace FBProCommon.Dialogs
@@ -122,15 +121,15 @@ namespace FBProCommon.Dialogs
 			{
 				case Stage.Main:
 					// The description is reset to the default text every time Main is entered.
-					edtDescription.Text = String.Format(Resources.Created_with_p, FBConst.AppNameLong);
+					edtDescription.Text = String.Format(Properties.Resources.Created_with_p, FBConst.AppNameLong);
 					break;
 				case Stage.SavingVideo:
-					lblUpload.Text = Resources.Saving_video_d;
+					lblUpload.Text = Properties.Resources.Saving_video_d;
 					lblProgressSize.Visibility = Visibility.Hidden;
 					pbProgress.Value = 0;
 					break;
 				case Stage.Uploading:
-					lblUpload.Text = Resources.Uploading_d;
+					lblUpload.Text = Properties.Resources.Uploading_d;
 					lblProgressSize.Text = "";
 					lblProgressSize.Visibility = Visibility.Visible;
 					pbProgress.Value = 0;
@@ -236,7 +235,7 @@ namespace FBProCommon.Dialogs
 			{
 				try
 				{
-					return GoogleClient.GetUserInfo(this.secureSettings.GoogleYoutubeAuth.Refresh, this.secureSettings.GoogleYoutubeAuth.Access).Result;
+					return GoogleClient.CheckValidity(this.secureSettings.GoogleYoutubeAuth.Access, this.secureSettings.GoogleYoutubeAuth.Refresh, FBConst.FBGoogleClientId, FBConst.FBGoogleClientSecret, out connectionError).Result;
 				}
 				catch (WebException x)
 				{
@@ -351,7 +350,7 @@ namespace FBProCommon.Dialogs
 				// The failure message is shown only when the user did not cancel.
 				if (String.IsNullOrEmpty(t.Result) && !this.cancellationTokenSource.IsCancellationRequested)
 				{
-					BBDialog.Show(Resources.Failed_saving_file, this.Title, BBMessageBoxButtons.Ok, BBMessageBoxIcon.Error);
+					BBDialog.Show(Properties.Resources.Failed_saving_file, this.Title, BBMessageBoxButtons.OK, BBMessageBoxIcon.Error);
 					this.Close();
 					return;
 				}
@@ -384,7 +383,7 @@ namespace FBProCommon.Dialogs
 					  {
 						  if (!this.cancellationTokenSource.IsCancellationRequested)
 						  {
-							  BBDialog.Show(Resources.Failed_uploading_video, this.Title, BBMessageBoxButtons.Ok, BBMessageBoxIcon.Error);
+							  BBDialog.Show(Properties.Resources.Failed_uploading_video, this.Title, BBMessageBoxButtons.OK, BBMessageBoxIcon.Error);
 						  }
 
 						  this.Close();
@@ -464,7 +463,7 @@ namespace FBProCommon.Dialogs
 			BBLog.Info(MethodBase.GetCurrentMethod(), "Enter");
 			if (!BBUtils.TryCopyToClipboard(edtUploadVideoUrl.Text))
 			{
-				BBDialog.Show(Resources.Access_to_the_clipboard_is_being_blocked_by_another_application, base.Title, BBMessageBoxButtons.Ok, BBMessageBoxIcon.Error, this);
+				BBDialog.Show(Properties.Resources.Access_to_the_clipboard_is_being_blocked_by_another_application, base.Title, BBMessageBoxButtons.OK, BBMessageBoxIcon.Error, this);
 			}
 			BBLog.Info(MethodBase.GetCurrentMethod(), "Exit");
 		}
@@ -475,7 +474,7 @@ namespace FBProCommon.Dialogs
 
 			if (!BBUtils.TryCopyToClipboard(this.edtConnectUrl.Text))
 			{
-				BBDialog.Show(Resources.Access_to_the_clipboard_is_being_blocked_by_another_application, base.Title, BBMessageBoxButtons.Ok, BBMessageBoxIcon.Error, this);
+				BBDialog.Show(Properties.Resources.Access_to_the_clipboard_is_being_blocked_by_another_application, base.Title, BBMessageBoxButtons.OK, BBMessageBoxIcon.Error, this);
 			}
 
 			BBLog.Info(MethodBase.GetCurrentMethod(), "Exit");
@@ -527,20 +526,20 @@ namespace FBProCommon.Dialogs
 						{
 							this.uploadSession = client.InitVideoUpload(path, title, desc, privacy);
 						}
-						while (this.uploadSession != null && this.uploadSession.State != VideoSessionState.UploadIsOver &&
+						while (this.uploadSession != null && this.uploadSession.State != VideoSessionState.Complete &&
 							!this.cancellationTokenSource.IsCancellationRequested)
 						{
 							// Break before assigning the result so that uploadSession keeps the
 							// last good session. Retry passes clearSession false and resumes from
 							// that session's offset.
-							var ses = client.VideoUpload(this.uploadSession, path, ref this.uploadConnectionError, this.cancellationTokenSource.Token);
+							var ses = client.VideoUpload(this.uploadSession, path, out this.uploadConnectionError, this.cancellationTokenSource.Token);
 							if (this.uploadConnectionError)
 							{
 								break;
 							}
 							this.uploadSession = ses;
 
-							if (this.uploadSession == null || this.uploadSession.State == VideoSessionState.NoDataWritten)
+							if (this.uploadSession == null || this.uploadSession.State == VideoSessionState.Init)
 							{
 								break;
 							}
@@ -564,11 +563,11 @@ namespace FBProCommon.Dialogs
 							// NoDataWritten counts as a failure. Any other state that is not
 							// UploadIsOver means the loop stopped early, for example after
 							// cancellation, so the server-side upload is cancelled.
-							bool result = this.uploadSession.State != VideoSessionState.NoDataWritten;
+							bool result = this.uploadSession.State != VideoSessionState.Init;
 
-							if (this.uploadSession.State == VideoSessionState.UploadIsOver)
+							if (this.uploadSession.State == VideoSessionState.Complete)
 							{
-								result = client.FinishVideoUpload(this.uploadSession, title, desc, privacy, ref this.uploadConnectionError);
+								result = client.FinishVideoUpload(this.uploadSession, title, desc, privacy, out this.uploadConnectionError);
 							}
 							else
 							{
