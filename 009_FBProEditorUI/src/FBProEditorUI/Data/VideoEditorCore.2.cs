@@ -31,6 +31,8 @@ namespace FBProEditorUI.Data
             MOManager.MOManagerInitMode initMode = MOManager.MOManagerInitMode.Normal;
             lock (this)
             {
+                // CloseVideo turned async operations off; the player's refresh context is queued on open.
+                enableAsyncOps = true;
                 FBEditorCore = new TFBEditorCore(GraphicsManagerType, hFocusWnd);
                 FBEditorCore.SetMediaReaderProvider(MediaReaderProvider);
                 FBEditorCore.SetGMUseSurfacePool(GMUseSurfacePool);
@@ -65,7 +67,6 @@ namespace FBProEditorUI.Data
             }
             if (res == OpenProjectResult.Success)
             {
-                enableAsyncOps = true;
                 OpenManagers(mainWindow, mainParams, initMode);
             }
             else
@@ -88,13 +89,13 @@ namespace FBProEditorUI.Data
             OpenProjectResult res = OpenProjectResult.FailedCreatingNewProject;
             string folder = fbProjectSettings.ProjectFolder;
             FBMediaItem first = fbProjectSettings.MediaList.OrderBy(x => x.CreationTime).FirstOrDefault();
+            int height = DefaultProjectHeight;
+            int width = (int)Math.Round(height * DefaultProjectAspectRatio);
+            long frameDurationMs = (long)Math.Ceiling(1000.0 * DefaultProjectFPS.Item2 / DefaultProjectFPS.Item1);
             if (first == null)
             {
-                int height = DefaultProjectHeight;
-                int width = (int)Math.Round(height * DefaultProjectAspectRatio);
-                long frameDurationMs = (long)Math.Ceiling(1000.0 * DefaultProjectFPS.Item2 / DefaultProjectFPS.Item1);
                 if (FBEditorCore.CreateEmptyProject(folder, width, height, DefaultProjectFPS, frameDurationMs, DefaultProjectAudioChannels, DefaultProjectAudioSampleRate)
-                    && ReopenFBEditorCore(false) && UndoManager.SaveState("New project") && UndoManager.SaveEditorState(false))
+                    && UndoManager.SaveState("New project") && UndoManager.SaveEditorState(false))
                 {
                     res = OpenProjectResult.Success;
                 }
@@ -106,7 +107,8 @@ namespace FBProEditorUI.Data
                 {
                     using (TFBRImportHelper importHelper = new TFBRImportHelper(fbProjectSettings.GetMediaPath(first.FileName), false))
                     {
-                        if (importHelper.CanUse() && FBEditorCore.CreateEmptyProject(folder, DefaultProjectHeight, DefaultProjectHeight, DefaultProjectFPS, 1, DefaultProjectAudioChannels, DefaultProjectAudioSampleRate))
+                        // The empty project takes the recording's rate, length and size in SetupProject.
+                        if (importHelper.CanUse() && FBEditorCore.CreateEmptyProject(folder, width, height, DefaultProjectFPS, frameDurationMs, DefaultProjectAudioChannels, DefaultProjectAudioSampleRate))
                         {
                             importHelper.SetupProject(FBEditorCore.Project);
                             if (importHelper.Import(FBEditorCore.Project, fbProjectSettings.GetMediaPathRelative("")))
