@@ -7,11 +7,8 @@ using PrideVex;
 using System;
 using BBLogLibraryCore;
 using System.Reflection;
-using FBBackgroundManager;
 using FBEditorCore;
-using ChartComponents;
-using MOManager;
-using static BBAudioRender.BBAudioWaveRender;
+using static FBProEditorUI.MovieObjects.MOManager;
 
 namespace FBProEditorUI.MovieObjects { public class MOBaseTimeline : UserControl {
 
