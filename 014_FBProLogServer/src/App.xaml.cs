@@ -374,6 +374,37 @@ namespace FBProLogServer
             }
         }
         /// <summary>
+        /// Builds the report ZIP and starts posting it to FBConst.SendReportUrl2; returns whether
+        /// the send started (the ReportSender_* handlers then finish it). Host polling is paused
+        /// while it runs; the progress dialog's Cancel ends the send as cancelled.
+        /// </summary>
+        private bool SendLog()
+        {
+            string zipFile = PrepareLogFile(sendLogParams.Email, sendLogParams.LogCollect ?? BBLogCollect.LastTwoSessions, sendLogParams.AttachedFiles);
+            if (zipFile == "" || zipFile == "error")
+            {
+                if (!sendLogParams.Silent)
+                    BBDialog.Show(
+                        new BBDialogOptions() { Text = zipFile == "" ? FBProLogServer.Properties.Resources.No_log_files_to_send : FBProLogServer.Properties.Resources.Failed_sending_report, Topmost = true, Caption = FBProLogServer.Properties.Resources.Send_a_Report, Icon = BBMessageBoxIcon.Error });
+                return false;
+            }
+
+            timer.Change(Timeout.Infinite, Timeout.Infinite);
+            CancellationToken token = globalCancelToken.Token;
+            if (!sendLogParams.Silent && !sendLogParams.NoProgress)
+            {
+                progressDlg = BBProgressDialog.Show(new BBProgressDialogOptions() { Text = FBProLogServer.Properties.Resources.Send_Report, Caption = FBProLogServer.Properties.Resources.Send_a_Report, Topmost = true });
+                token = CancellationTokenSource.CreateLinkedTokenSource(token, progressDlg.CancelToken.Token).Token;
+            }
+
+            ReportSender reportSender = new ReportSender(FBConst.SendReportUrl2);
+            reportSender.Progress += ReportSender_Progress;
+            reportSender.Complete += ReportSender_Complete;
+            reportSender.Error += ReportSender_Error;
+            reportSender.Send(zipFile, sendLogParams, token);
+            return true;
+        }
+        /// <summary>
         /// Returns the zip path, "" when there are no log sessions for logCollect, or "error" on
         /// failure, so callers have to tell these three apart.
         /// </summary>

@@ -78,19 +78,19 @@ case BBLogCollect.FiveDays:
         {
             if (String.IsNullOrWhiteSpace(edtEmail.Text))
             {
-                BBDialog.Show(Properties.Resources.Empty_email, Title, BBMessageBoxButtons.Ok, BBMessageBoxIcon.Error);
+                BBDialog.Show(Properties.Resources.Empty_email, Title, BBMessageBoxButtons.OK, BBMessageBoxIcon.Error);
                 return;
             }
 
             if (!edtEmail.Text.IsValidEmail())
             {
-                BBDialog.Show(Properties.Resources.Incorrect_email, Title, BBMessageBoxButtons.Ok, BBMessageBoxIcon.Error);
+                BBDialog.Show(Properties.Resources.Incorrect_email, Title, BBMessageBoxButtons.OK, BBMessageBoxIcon.Error);
                 return;
             }
 
             if (string.IsNullOrEmpty(edtDesc.Text.Trim()))
             {
-                BBDialog.Show(Properties.Resources.Please_add_some_description, Title, BBMessageBoxButtons.Ok, BBMessageBoxIcon.Error);
+                BBDialog.Show(Properties.Resources.Please_add_some_description, Title, BBMessageBoxButtons.OK, BBMessageBoxIcon.Error);
                 return;
             }
 
