@@ -10,13 +10,11 @@ using PrideVex;
 using BBCustomControlsNew;
 using BBIPCManagerCore;
 using BBLogLibraryCore;
-using BBUtils;
 using NorvoFenNew;
 using FBThirdPartyToolkit;
 using FBUtils;
 using System.Diagnostics;
 using FBTypesCore;
-using FBProCommon.FilesBrowser;
 using System.Globalization;
 using Newtonsoft.Json;
 using System.Windows.Interop;
@@ -26,11 +24,7 @@ using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Threading;
 using System.Linq;
-using FBProHubUI.SplashUI;
-using FBProHubUI.Tools;
 using FBProHubUI.Dialogs;
-using FBProHubUI.Views;
-using FBProHubUI.UploadControl;
 
 #endregion
 
@@ -77,7 +71,7 @@ namespace FBProHubUI
 			{
 				alreadyRunning = true;
 				BBLog.Warning("Already running");
-				ipcManager.Post((uint)FBIPCMessageTypes.BringUIToFront, null, FBConst.IPCHubName, true);
+				ipcManager.Post((uint)FBIPCMessageTypes.Activate, null, FBConst.IPCHubName, true);
 				BBLog.Warning("Shutdown");
 				this.Shutdown();
 				BBLog.Warning("Done");
@@ -165,7 +159,7 @@ namespace FBProHubUI
 					// Without an update checker the hub cannot continue. The broadcast tells the
 					// other programs to restart, and the success flag that stays false leads to
 					// Shutdown below.
-					ipcManager.Post((uint)FBIPCMessageTypes.ServiceRestart, null, true);
+					ipcManager.Post((uint)FBIPCMessageTypes.Shutdown, null, true);
 				}
 				if (success)
 				{
@@ -216,7 +210,7 @@ namespace FBProHubUI
 					fbStats.crashStat = crashStat;
 					// Discarded fire-and-forget task. Any exception thrown inside it is not
 					// observed here.
-					_ = Task.Run(() => { fbStats.ProcessCommonStat(FBApplication.netFBProHub); });
+					_ = Task.Run(() => { fbStats.ProcessCommonStat(FBApplication.HUB); });
 					FBCommon.UpdateSplashState(splash, SplashState.Load);
 					commonSettings.Updated += CommonSettings_Updated;
 					//Create libs->
@@ -261,7 +255,7 @@ namespace FBProHubUI
 					MainWindow = new MainWindow();
 					// The AppStarted broadcast goes out before the window is shown, so the other
 					// programs can already send requests to this hub.
-					ipcManager.PostObject((uint)FBIPCMessageTypes.AppStarted, new FBIPCAppStarted(FBApplication.netFBProHub, Process.GetCurrentProcess().Id), true);
+					ipcManager.PostObject((uint)FBIPCMessageTypes.AppStarted, new FBIPCAppStarted(FBApplication.HUB, Process.GetCurrentProcess().Id), true);
 					FBCommon.StartFTSUploadAgent(ipcManager).ConfigureAwait(false);
 					FBCommon.UpdateSplashState(splash, SplashState.Close);
 					MainWindow.Show();
@@ -385,7 +379,7 @@ namespace FBProHubUI
 			BBLog.Info(MethodBase.GetCurrentMethod(), "Message type: {0}, from client: {1}, id: {2}", type, e.ClientName, e.ClientId);
 			switch (type)
 			{
-				case FBIPCMessageTypes.BringUIToFront:
+				case FBIPCMessageTypes.Activate:
 					{
 						if (!doShutdown)
 						{
@@ -396,21 +390,21 @@ namespace FBProHubUI
 						break;
 					}
 				//FBC info
-				case FBIPCMessageTypes.GetFBCInfo:
+				case FBIPCMessageTypes.GetLicense:
 					{
-						ipcManager.PostObjectById((uint)FBIPCMessageTypes.LicenseInfo, new FBIPCLicense(FBCommon.LicenseDetails, FBCommon.LicenseStatus), e.ClientId, e.MessageId);
+						ipcManager.PostObjectById((uint)FBIPCMessageTypes.License, new FBIPCLicense(FBCommon.LicenseDetails, FBCommon.LicenseStatus), e.ClientId, e.MessageId);
 						break;
 					}
 				case FBIPCMessageTypes.GetFBCLicense:
 					{
-						ipcManager.PostObjectById((uint)FBIPCMessageTypes.FBCLicenseResponse, FBCommon.FBCLicense, e.ClientId, e.MessageId);
+						ipcManager.PostObjectById((uint)FBIPCMessageTypes.Complete, FBCommon.FBCLicense, e.ClientId, e.MessageId);
 						break;
 					}
 				case FBIPCMessageTypes.GetFBProductInfo:
 					{
 						// The reply uses the FBCLicenseResponse type. Requesters that match
 						// replies by MessageId depend on the type and id staying as they are.
-						ipcManager.PostObjectById((uint)FBIPCMessageTypes.FBCLicenseResponse, FBCommon.FBProductInfo, e.ClientId, e.MessageId);
+						ipcManager.PostObjectById((uint)FBIPCMessageTypes.Complete, FBCommon.FBProductInfo, e.ClientId, e.MessageId);
 						break;
 					}
 				//App
@@ -439,12 +433,12 @@ namespace FBProHubUI
 						Dispatcher.BeginInvoke(new Action(() => {
 							FBIPCEnterLicense info = e.MessageAs<FBIPCEnterLicense>();
 							(MainWindow as MainWindow)?.EnterLicense(true, info.DialogCenter);
-							ipcManager.PostById((uint)FBIPCMessageTypes.FBCLicenseResponse, null, e.ClientId, e.MessageId);
+							ipcManager.PostById((uint)FBIPCMessageTypes.Complete, null, e.ClientId, e.MessageId);
 						}));
 						break;
 					}
 
-				case FBIPCMessageTypes.CheckUpdate:
+				case FBIPCMessageTypes.Update_StartDownload:
 					{
 						string newBuildVersionString, newBuildFileNameString;
 						if (FBCommon.IsNewVersionAvailable(out newBuildVersionString, out newBuildFileNameString))
@@ -457,28 +451,28 @@ namespace FBProHubUI
 								CheckForUpdate.StartDownloadUpdate();
 							}
 						}
-						ipcManager.PostById((uint)FBIPCMessageTypes.FBCLicenseResponse, null, e.ClientId, e.MessageId);
+						ipcManager.PostById((uint)FBIPCMessageTypes.Complete, null, e.ClientId, e.MessageId);
 						break;
 					}
 
-				case FBIPCMessageTypes.UpdateStatus:
+				case FBIPCMessageTypes.Update_GetStatus:
 					{
 						// CheckForUpdate is non-null once startup has passed; messages arrive only
 						// after the handler is subscribed in that branch.
-						ipcManager.PostObjectById((uint)FBIPCMessageTypes.UpdateInfo, new FBIPCUpdate_Status(CheckForUpdate.IsAvailableUpdate, CheckForUpdate.IsDownloading), e.ClientId, e.MessageId);
+						ipcManager.PostObjectById((uint)FBIPCMessageTypes.Update_Status, new FBIPCUpdate_Status(CheckForUpdate.IsAvailableUpdate, CheckForUpdate.IsDownloading), e.ClientId, e.MessageId);
 						break;
 					}
 
-				case FBIPCMessageTypes.Update:
+				case FBIPCMessageTypes.Update_Restart:
 					{
 						// The restart itself is deferred. AppTimer_Tick closes the hub only once
 						// every tracked program has exited.
-						ipcManager.Post((uint)FBIPCMessageTypes.ServiceRestart, null, true);
+						ipcManager.Post((uint)FBIPCMessageTypes.Shutdown, null, true);
 						restartOnUpdate = true;
 						break;
 					}
 
-				case FBIPCMessageTypes.ServiceRestart:
+				case FBIPCMessageTypes.Shutdown:
 					// This also blocks BringUIToFront while the hub waits to close.
 					doShutdown = true;
 					break;
@@ -489,7 +483,7 @@ namespace FBProHubUI
 						break;
 					}
 
-				case FBIPCMessageTypes.PlayPreview:
+				case FBIPCMessageTypes.OpenForPreview:
 					{
 						Dispatcher.BeginInvoke(new Action(() => {
 							(MainWindow as MainWindow)?.StartPreviewVideo(e.MessageAs<FBIPCVideoInfo>().RecordInfo);
@@ -512,7 +506,7 @@ namespace FBProHubUI
 									BBLog.Exception(MethodBase.GetCurrentMethod(), ex);
 								}
 							}
-							ipcManager.PostById((uint)FBIPCMessageTypes.FBCLicenseResponse, null, e.ClientId, e.MessageId);
+							ipcManager.PostById((uint)FBIPCMessageTypes.Complete, null, e.ClientId, e.MessageId);
 						}));
 						break;
 					}
@@ -522,7 +516,7 @@ namespace FBProHubUI
 						Dispatcher.BeginInvoke(new Action(() => {
 							FBIPCSetRecordingsFileWatcher info = e.MessageAs<FBIPCSetRecordingsFileWatcher>();
 							(MainWindow as MainWindow)?.EnableFileWatcher(info.IsEnabled);
-							ipcManager.PostById((uint)FBIPCMessageTypes.FBCLicenseResponse, null, e.ClientId, e.MessageId);
+							ipcManager.PostById((uint)FBIPCMessageTypes.Complete, null, e.ClientId, e.MessageId);
 						}));
 						break;
 					}
@@ -555,12 +549,12 @@ namespace FBProHubUI
 			if (lastDownloadPerc != perc)
 			{
 				lastDownloadPerc = perc;
-				ipcManager.PostObject((uint)FBIPCMessageTypes.UpdateProgress, new FBIPCUpdate_Progress(false, lastDownloadPerc), false);
+				ipcManager.PostObject((uint)FBIPCMessageTypes.Update_Progress, new FBIPCUpdate_Progress(false, lastDownloadPerc), false);
 			}
 		}
 		private void CheckForUpdate_Complete(bool success)
 		{
-			ipcManager.PostObject((uint)FBIPCMessageTypes.UpdateProgress, new FBIPCUpdate_Progress(true, 100), false);
+			ipcManager.PostObject((uint)FBIPCMessageTypes.Update_Progress, new FBIPCUpdate_Progress(true, 100), false);
 		}
 		private void ComponentDispatcher_ThreadFilterMessage(ref MSG msg, ref bool handled)
 		{
@@ -662,7 +656,7 @@ namespace FBProHubUI
 			if (!alreadyRunning)
 			{
 				StartStopCheckForUpdates(true);
-				ipcManager?.Post((uint)FBIPCMessageTypes.ServiceRestart, null, true);
+				ipcManager?.Post((uint)FBIPCMessageTypes.Shutdown, null, true);
 			}
 			StopLicenseCheck();
 			ipcManager?.Dispose();
@@ -756,7 +750,7 @@ namespace FBProHubUI
 					(MainWindow as MainWindow)?.UpdateLicenseState();
 				}), DispatcherPriority.Send);
 			}
-			ipcManager.PostObject((uint)FBIPCMessageTypes.LicenseInfo, new FBIPCLicense(FBCommon.LicenseDetails, FBCommon.LicenseStatus), true);
+			ipcManager.PostObject((uint)FBIPCMessageTypes.License, new FBIPCLicense(FBCommon.LicenseDetails, FBCommon.LicenseStatus), true);
 			BBLog.Info(MethodBase.GetCurrentMethod(), "Exit");
 		}
 		private void StartLicenseCheck()
@@ -774,7 +768,7 @@ namespace FBProHubUI
 				BBLog.Info(MethodBase.GetCurrentMethod(), "Update license on timer");
 				var licenseDetails = FBCommon.LicenseDetails;
 				var licenseStatus = FBCommon.LicenseStatus;
-				FBCommon.UpdateLicense(fbStats, FBCommon.LicenseDetails?.LicenceInfo?.Key, null, false, ref licenseDetails, ref licenseStatus, out _);
+				FBCommon.UpdateLicense(fbStats, FBCommon.LicenseDetails?.LicenceInfo?.Key, null, false, ref licenseDetails, ref licenseStatus, out bool _);
 				FBCommon.LicenseDetails = licenseDetails;
 				FBCommon.LicenseStatus = licenseStatus;
 			}, null, 1000 * 60 * 60, 1000 * 60 * 60); //once an hour
@@ -839,7 +833,7 @@ namespace FBProHubUI
 					});
 					BBLog.Info(MethodBase.GetCurrentMethod(), "Send logs");
 					BBLog.Notify(BBLogNotify.SendCrashReports, jsonData);
-					BBDialog.Show(FBProHubUI.Properties.Resources.Your_logs_have_been_sent, FBProHubUI.Properties.Resources.Report_a_problem, BBMessageBoxButtons.OK, BBMessageBoxIcon.Support);
+					BBDialog.Show(FBProHubUI.Properties.Resources.Your_logs_have_been_sent, FBProHubUI.Properties.Resources.Report_a_problem, BBMessageBoxButtons.OK, BBMessageBoxIcon.Information);
 				}
 				// The crashed apps are dropped whether or not the user sent logs, so each is
 				// reported only once.

@@ -1,7 +1,6 @@
 using PrideVex;
 using BBCustomControlsNew;
 using BBLogLibraryCore;
-using ClientBackEnd;
 using FBUtils;
 using System;
 using System.Windows;

@@ -16,12 +16,10 @@ using System.IO;
 using System.Windows.Threading;
 using System.Net.Http;
 using Newtonsoft.Json;
-using FBProSettings;
 using System.Timers;
 using BBIPCManagerCore;
 using BBLogLibraryCore;
 using FBProHubUI.Previewer;
-using PrideVex.Interop;
 using System.Windows.Interop;
 using System.Collections;
 using System.Xml.Linq;
@@ -119,11 +117,11 @@ namespace FBProHubUI
             BBLog.Info(MethodBase.GetCurrentMethod(), "Enter");
             if (IsVisible)
             {
-                app.crashStat.BeginState(FBApplication.Hub, FBState.HUBWindowActive);
+                app.crashStat.BeginState(FBApplication.HUB, FBState.HUBWindowActive);
             }
             else
             {
-                app.crashStat.EndState(FBApplication.Hub, FBState.HUBWindowActive);
+                app.crashStat.EndState(FBApplication.HUB, FBState.HUBWindowActive);
             }
             BBLog.Info(MethodBase.GetCurrentMethod(), "Exit");
         }
@@ -326,7 +324,7 @@ namespace FBProHubUI
             BBLog.Info(MethodBase.GetCurrentMethod(), "Enter");
             if (!app.IsHiddenOnStartup)
             {
-                if (FBCommon.LicenseStatus == FBUtils.LicensingController.LicenseStatus.Full)
+                if (FBCommon.LicenseStatus == RegSysLicenceStatus.Valid)
                 {
                     if (app.commonSettings.MessageOnFullLicense)
                     {
@@ -355,7 +353,7 @@ namespace FBProHubUI
             if (show)
             {
                 IntPtr handle = new WindowInteropHelper(this).Handle;
-                Win32ShowWindowCommands cmd = lastWindowState == System.Windows.WindowState.Maximized ? Win32ShowWindowCommands.Maximize : Win32ShowWindowCommands.Normal;
+                WindowShowStyle cmd = lastWindowState == System.Windows.WindowState.Maximized ? WindowShowStyle.ShowMaximized : WindowShowStyle.ShowNormal;
                 BBUtils.ShowWindow(handle, (uint)cmd);
                 BBUtils.win32SetForegroundWindow(handle);
                 MainParams.WasActivatedFromEditor = activatedFromApp==FBConst.IPCEditorName;
@@ -436,7 +434,7 @@ namespace FBProHubUI
                     ShowAllMainUI(false);
                     SaveSettings(false);
 
-                    app.ipcManager.Post((int)FBIPCMessageTypes.AppClose, null, FBConst.IPCEditorName);
+                    app.ipcManager.Post((int)FBIPCMessageTypes.Close, null, FBConst.IPCEditorName);
                     return false;
                 }
 
@@ -448,7 +446,7 @@ namespace FBProHubUI
                     ShowAllMainUI(false);
                     SaveSettings(false);
 
-                    app.ipcManager.Post((int)FBIPCMessageTypes.AppClose, null, FBConst.IPCRecorderName);
+                    app.ipcManager.Post((int)FBIPCMessageTypes.Close, null, FBConst.IPCRecorderName);
                     return false;
                 }
             }
@@ -494,7 +492,7 @@ namespace FBProHubUI
             BBLog.Info(MethodBase.GetCurrentMethod(), "Enter");
 
             bool ok =  EnterLicenseDialog.Show(this, topmost, dialogCenter,
-                FBCommon.LicenseStatus == LicensingController.LicenseStatus.Full ? FBCommon.LicenseDetails?.LicenceInfo?.Key : "");
+                FBCommon.LicenseStatus == RegSysLicenceStatus.Valid ? FBCommon.LicenseDetails?.LicenceInfo?.Key : "");
 
             if (ok && currentSettingsDialog != null)
                 currentSettingsDialog.UpdateLicenseUI();
@@ -650,7 +648,7 @@ namespace FBProHubUI
                 switch (editVideoResult)
                 {
                     case FBIPCEditVideoResultKind.Error:
-                        BBDialog.Show(Properties.Resources.Open_in_Editor, Properties.Resources.Failed_opening_project, BBMessageBoxButtons.Retry, BBMessageBoxIcon.Warning);
+                        BBDialog.Show(Properties.Resources.Open_in_Editor, Properties.Resources.Failed_opening_project, BBMessageBoxButtons.RetryCancel, BBMessageBoxIcon.Warning);
                         break;
                     case FBIPCEditVideoResultKind.CannotClose:
                         BBDialog.Show(string.Format(Properties.Resources.Close_the_editor_window_before_p, Properties.Resources.opening), Properties.Resources.Failed_opening_project, BBMessageBoxButtons.OK, BBMessageBoxIcon.Question);
@@ -664,7 +662,7 @@ namespace FBProHubUI
                     // On success the hub hides and asks the editor to come forward.
                     case FBIPCEditVideoResultKind.AlreadyOpened:
                         ShowAllMainUI(false);
-                        app.ipcManager.Post((int)FBIPCMessageTypes.AppClose, null, FBConst.IPCEditorName);
+                        app.ipcManager.Post((int)FBIPCMessageTypes.Close, null, FBConst.IPCEditorName);
                         break;
                 }
             }
@@ -874,7 +872,7 @@ namespace FBProHubUI
             options.Text = Properties.Resources.Are_you_sure_you_want_to_delete_the_video_q;
             options.Buttons = BBMessageBoxButtons.OKCancel;
             options.Button1Name = Properties.Resources.Delete;
-            options.Button1Style = BBMessageBoxButtonStyle.Suggested;
+            options.Button1Style = BBMessageBoxButtonStyle.Normal;
             BBDialogResult result = BBDialog.Show(options);
             bool res = false;
             if (result == BBDialogResult.OK)
@@ -898,7 +896,7 @@ namespace FBProHubUI
                             o.Owner = owner;
                             o.Caption = Title;
                             o.Text = Properties.Resources.Failed_deleting_folder;
-                            o.Buttons = BBMessageBoxButtons.Retry;
+                            o.Buttons = BBMessageBoxButtons.RetryCancel;
                             o.Icon = BBMessageBoxIcon.Warning;
                             BBDialog.Show(o);
                             res = false;
@@ -916,7 +914,7 @@ namespace FBProHubUI
                                 o.Owner = owner;
                                 o.Caption = Title;
                                 o.Text = Properties.Resources.Failed_deleting_file;
-                                o.Buttons = BBMessageBoxButtons.Retry;
+                                o.Buttons = BBMessageBoxButtons.RetryCancel;
                                 o.Icon = BBMessageBoxIcon.Warning;
                                 BBDialog.Show(o);
                                 res = false;
@@ -1262,8 +1260,8 @@ namespace FBProHubUI
                 switch (result)
                 {
                     // None, such as closing the player, is treated like BackToRecorder.
-                    case VideoEditWindow.ResultMode.None:
-                    case VideoEditWindow.ResultMode.BackToRecorder:
+                    case VideoEditWindow.ResultMode.Normal:
+                    case VideoEditWindow.ResultMode.OpenRecorder:
                         StartRecorder().ConfigureAwait(false);
                         break;
                     case VideoEditWindow.ResultMode.OpenEditor:
@@ -1350,8 +1348,8 @@ namespace FBProHubUI
                 BBLog.Info(MethodBase.GetCurrentMethod(), "Has Editor running, add recording to project's media list and activate Editor");
                 // With an editor running, the recording is added to its open project instead of
                 // opening a new one.
-                app.ipcManager.PostObject((int)FBIPCMessageTypes.AddToProject, new FBIPCVideoInfo(recInfo, editFeature), FBConst.IPCEditorName);
-                app.ipcManager.Post((int)FBIPCMessageTypes.AppClose, null, FBConst.IPCEditorName);
+                app.ipcManager.PostObject((int)FBIPCMessageTypes.NewRecording, new FBIPCVideoInfo(recInfo, editFeature), FBConst.IPCEditorName);
+                app.ipcManager.Post((int)FBIPCMessageTypes.Close, null, FBConst.IPCEditorName);
             }
             else
             {

@@ -86,22 +86,22 @@ namespace FBProHubUI
                     // A count of exactly one uses the singular text; all other counts, zero
                     // included, use the plural format.
                     if (logCollectCount[i] == 1)
-                        sessionStr = Resources.one_session;
+                        sessionStr = Properties.Resources.one_session;
                     else
-                        sessionStr = string.Format(Resources.n_sessions, logCollectCount[i]);
+                        sessionStr = string.Format(Properties.Resources.n_sessions, logCollectCount[i]);
                     switch (collect)
                     {
-                        case BBLogCollect.LastSession:
-                            cbi.Content = string.Format(Resources.Last_two_sessions_p, sessionStr);
+                        case BBLogCollect.LastTwoSessions:
+                            cbi.Content = string.Format(Properties.Resources.Last_two_sessions_p, sessionStr);
                             break;
-                        case BBLogCollect.Day1:
-                            cbi.Content = string.Format(Resources.Last_day_p, sessionStr);
+                        case BBLogCollect.LastDay:
+                            cbi.Content = string.Format(Properties.Resources.Last_day_p, sessionStr);
                             break;
-                        case BBLogCollect.Day2:
-                            cbi.Content = string.Format(Resources.Last_2_days_p, sessionStr);
+                        case BBLogCollect.TwoDays:
+                            cbi.Content = string.Format(Properties.Resources.Last_2_days_p, sessionStr);
                             break;
-                        case BBLogCollect.Day5:
-                            cbi.Content = string.Format(Resources.Last_5_days_p, sessionStr);
+                        case BBLogCollect.FiveDays:
+                            cbi.Content = string.Format(Properties.Resources.Last_5_days_p, sessionStr);
                             break;
                     }
                 }
@@ -112,8 +112,8 @@ namespace FBProHubUI
         {
             BBLog.Info(MethodInfo.GetCurrentMethod(), "Enter");
 
-            lblVersion.Text = string.Format(Resources.Version_p, BBUtils.GetApplicationVersion(true));
-            lblCopyright.Text = string.Format(Resources.Copyright_year_p, DateTime.Now.Year);
+            lblVersion.Text = string.Format(Properties.Resources.Version_p, BBUtils.GetApplicationVersion(true));
+            lblCopyright.Text = string.Format(Properties.Resources.Copyright_year_p, DateTime.Now.Year);
 
             string logFolderPath = BBLog.GetLogFolderPath(FBConst.CompanyName, FBConst.AppNameLongNS, FBConst.LogFolder);
             UpdateLogCollect(BBLog.GetLogSessionsCountPerCollect(logFolderPath));
@@ -241,7 +241,7 @@ namespace FBProHubUI
             // text. Otherwise nothing is sent.
             if (string.IsNullOrWhiteSpace(edtReportEmail.Text) || !BBUtils.IsValidEmail(edtReportEmail.Text) || string.IsNullOrEmpty(edtReportText.Text.Trim()))
             {
-                BBDialog.Show(Resources.Your_report_is_incomplete, Resources.Report_a_problem, BBMessageBoxButtons.OK, BBMessageBoxIcon.Error, this);
+                BBDialog.Show(Properties.Resources.Your_report_is_incomplete, Properties.Resources.Report_a_problem, BBMessageBoxButtons.OK, BBMessageBoxIcon.Error, this);
                 BBLog.Info(MethodInfo.GetCurrentMethod(), "Exit, incorrect data");
                 return;
             }
@@ -280,7 +280,7 @@ namespace FBProHubUI
             BBLog.Notify(BBLogNotify.SendLog, parStr);
 
             btnReportSend.IsEnabled = false;
-            BBDialog.Show(Resources.Your_logs_have_been_sent, Resources.Report_a_problem, BBMessageBoxButtons.OK, BBMessageBoxIcon.Checked, this);
+            BBDialog.Show(Properties.Resources.Your_logs_have_been_sent, Properties.Resources.Report_a_problem, BBMessageBoxButtons.OK, BBMessageBoxIcon.Success, this);
             edtReportEmail.Text = "";
             edtReportText.Text = "";
             // Index 1 is the default log range after a send.
@@ -311,7 +311,7 @@ namespace FBProHubUI
             if (checkingForUpdate)
             {
                 pnlUpdateChecking.Visibility = Visibility.Visible;
-                lblUpdateChecking.Text = Resources.Checking_d;
+                lblUpdateChecking.Text = Properties.Resources.Checking_d;
             }
             else if (app.CheckForUpdate.IsDownloading)
             {
@@ -325,7 +325,7 @@ namespace FBProHubUI
             else if (!string.IsNullOrEmpty(availableUpdateVersion))
             {
                 pnlUpdateReady.Visibility = Visibility.Visible;
-                lblVersionAvailable.Text = string.Format(Resources.Version_n_is_available, availableUpdateVersion);
+                lblVersionAvailable.Text = string.Format(Properties.Resources.Version_n_is_available, availableUpdateVersion);
             }
             else
             {
@@ -354,7 +354,7 @@ namespace FBProHubUI
                 Dispatcher.BeginInvoke(new Action(() =>
                 {
                     lastDownloadPerc = perc;
-                    lblUpdateChecking.Text = string.Format(Resources.Downloading_update_perc, perc);
+                    lblUpdateChecking.Text = string.Format(Properties.Resources.Downloading_update_perc, perc);
                 }), DispatcherPriority.Send);
             }
         }
@@ -365,12 +365,12 @@ namespace FBProHubUI
 
             BBDialogOptions options = new BBDialogOptions();
             options.Owner = this;
-            options.Caption = Resources.Download_complete;
-            options.Text = Resources.Restart_Flashback_to_install_updates;
-            options.Button1Name = Resources.Restart_Now;
-            options.Button2Name = Resources.Later;
-            options.Buttons = BBMessageBoxButtons.RestartLater;
-            if (BBDialog.Show(options) == BBDialogResult.Restart)
+            options.Caption = Properties.Resources.Download_complete;
+            options.Text = Properties.Resources.Restart_Flashback_to_install_updates;
+            options.Button1Name = Properties.Resources.Restart_Now;
+            options.Button2Name = Properties.Resources.Later;
+            options.Buttons = BBMessageBoxButtons.OKCancel;
+            if (BBDialog.Show(options) == BBDialogResult.OK)
             {
                 // The owner reads closeMode after the dialog closes to decide whether to restart
                 // and install.
@@ -498,8 +498,8 @@ namespace FBProHubUI
             BBLog.Info(MethodInfo.GetCurrentMethod(), "Enter");
 
             OpenFileDialog od = new OpenFileDialog();
-            od.Title = Resources.Select_image;
-            od.Filter = Resources.Dialog_image_filter;
+            od.Title = Properties.Resources.Select_image;
+            od.Filter = Properties.Resources.Dialog_image_filter;
 
             // The flag stays true while the modal file dialog is open and is cleared on both the
             // OK and cancel paths.
@@ -512,7 +512,7 @@ namespace FBProHubUI
                 // same file picked through another relative form is still caught.
                 if (ctrlAttachedFiles.Items.Cast<AttachedFileItem>().Any(x => x.FilePath == Path.GetFullPath(od.FileName)))
                 {
-                    BBDialog.Show(Resources.This_file_is_already_attached, this.Title, BBMessageBoxButtons.OK, owner: this);
+                    BBDialog.Show(Properties.Resources.This_file_is_already_attached, this.Title, BBMessageBoxButtons.OK, owner: this);
                 }
                 else
                 {
@@ -542,7 +542,7 @@ namespace FBProHubUI
                     }
                     else
                     {
-                        BBDialog.Show(Resources.Failed_loading_image, this.Title, BBMessageBoxButtons.OK, BBMessageBoxIcon.Error, this);
+                        BBDialog.Show(Properties.Resources.Failed_loading_image, this.Title, BBMessageBoxButtons.OK, BBMessageBoxIcon.Error, this);
                     }
                 }
             }
@@ -592,8 +592,8 @@ namespace FBProHubUI
             
             // Exactly one of the add and existing-licence grids is visible, depending on whether
             // the status is OK.
-            gridLicenseAdd.Visibility = FBCommon.LicenseStatus != LicenseStatus.OK ? Visibility.Visible : Visibility.Collapsed;
-            gridLicenseExists.Visibility = FBCommon.LicenseStatus == LicenseStatus.OK ? Visibility.Visible : Visibility.Collapsed;
+            gridLicenseAdd.Visibility = FBCommon.LicenseStatus != RegSysLicenceStatus.Valid ? Visibility.Visible : Visibility.Collapsed;
+            gridLicenseExists.Visibility = FBCommon.LicenseStatus == RegSysLicenceStatus.Valid ? Visibility.Visible : Visibility.Collapsed;
 
             BBLog.Info(MethodInfo.GetCurrentMethod(), "Exit");
         }
@@ -613,7 +613,7 @@ namespace FBProHubUI
             }
             if (!BBUtils.TryCopyToClipboard(str))
             {
-                BBDialog.Show(Resources.Access_to_the_clipboard_is_being_blocked_by_another_application, FBConst.AppNameFriendly,
+                BBDialog.Show(Properties.Resources.Access_to_the_clipboard_is_being_blocked_by_another_application, FBConst.AppNameFriendly,
                     BBMessageBoxButtons.OK, BBMessageBoxIcon.Error, this);
             }
             BBLog.Info(MethodInfo.GetCurrentMethod(), "Exit");
@@ -624,7 +624,7 @@ namespace FBProHubUI
             BBLog.Info(MethodInfo.GetCurrentMethod(), "Enter");
             if (!BBUtils.TryCopyToClipboard(FBCommon.MaintenanceId))
             {
-                BBDialog.Show(Resources.Access_to_the_clipboard_is_being_blocked_by_another_application, FBConst.AppNameFriendly,
+                BBDialog.Show(Properties.Resources.Access_to_the_clipboard_is_being_blocked_by_another_application, FBConst.AppNameFriendly,
                     BBMessageBoxButtons.OK, BBMessageBoxIcon.Error, this);
             }
             BBLog.Info(MethodInfo.GetCurrentMethod(), "Exit");
@@ -634,7 +634,7 @@ namespace FBProHubUI
         {
             BBLog.Info(MethodInfo.GetCurrentMethod(), "Enter");
             // The licence UI is refreshed only when the entry dialog reports success.
-            if (EnterLicenseDialog.Show(this, licenceKey: licenseKey))
+            if (EnterLicenseDialog.Show(this, false, null, licenseKey))
             {
                 UpdateLicenseUI();
             }

@@ -259,7 +259,7 @@ namespace FBProHubUI.Data
 			// Edited items sort by last access and others by creation time, newest first; both
 			// lists keep this order.
 			FBRecordInfo[] items = recordsList.Files
-				.Where(x => x.Status == FBRecordStatus.Saved) //Skip deleted
+				.Where(x => x.Status == FBRecordStatus.Ready) //Skip deleted
 				.OrderByDescending(x => x.IsEdited ? x.LastAccessTime : x.CreationTime)
 				.ToArray();
 
@@ -384,7 +384,7 @@ namespace FBProHubUI.Data
 						{
 							CreationTime = projFileInfo.CreationTime,
 							LastAccessTime = projFileInfo.LastAccessTime,
-							Status = FBRecordStatus.Saved,
+							Status = FBRecordStatus.Ready,
 							ProjectPath = projFile,
 							Title = Path.GetFileNameWithoutExtension(projFile)
 						};
@@ -435,7 +435,7 @@ namespace FBProHubUI.Data
 				{
 					CreationTime = recInfo.CreationTime,
 					LastAccessTime = recInfo.LastAccessTime,
-					Status = FBRecordStatus.Saved,
+					Status = FBRecordStatus.Ready,
 					ProjectPath = recInfo.ProjectPath,
 
 					Title = recInfo.Title,
@@ -481,7 +481,7 @@ namespace FBProHubUI.Data
 						recInfo.Title = string.Format(Resources.Flashback_5_movie_p, Path.GetFileNameWithoutExtension(path));
 						recInfo.CreationTime = info.CreationTime;
 						recInfo.LastAccessTime = info.LastAccessTime;
-						recInfo.Status = FBRecordStatus.Saved;
+						recInfo.Status = FBRecordStatus.Ready;
 
 						using (TFBRImportHelper pFBRImportHelper = new TFBRImportHelper(path, false))
 						{
@@ -550,6 +550,35 @@ namespace FBProHubUI.Data
 			BBLog.Info(MethodInfo.GetCurrentMethod(), "Exit with {0}", result);
 
 			return result;
+		}
+
+		/// <summary>
+		/// Adds a chosen video to the recordings once per path (a ".fbr" through
+		/// AddFB5VideoToRecordings), then saves the list and refreshes the tiles.
+		/// </summary>
+		public void ImportVideo(string path)
+		{
+			BBLog.Info(MethodInfo.GetCurrentMethod(), "Enter, path: {0}", path);
+
+			bool added;
+			if (Path.GetExtension(path).ToLower() == ".fbr")
+			{
+				added = AddFB5VideoToRecordings(path);
+			}
+			else if (added = app.recordsList.Files.All(x => !BBUtils.PathsEqual(x.Path, path)))
+			{
+				FBRecordInfo recInfo = new FBRecordInfo(path) { Title = Path.GetFileNameWithoutExtension(path), Status = FBRecordStatus.Ready };
+				recInfo.CreateCache();
+				app.recordsList.Add(recInfo);
+			}
+
+			if (added)
+			{
+				app.recordsList.Save(false);
+				UpdateRecordsList(fullUpdate: false);
+			}
+
+			BBLog.Info(MethodInfo.GetCurrentMethod(), "Exit with {0}", added);
 		}
 
 		public static bool CheckFB5VideoSupported(string path)
@@ -703,7 +732,7 @@ namespace FBProHubUI.Data
 				{
 					foreach (FBRecordInfo recInfo in ex6RecordsList.Files)
 					{
-						if (recInfo.Status == FBRecordStatus.Saved //Skip deleted
+						if (recInfo.Status == FBRecordStatus.Ready //Skip deleted
 							&& File.Exists(recInfo.Path)
 							&& app.recordsList.Files.All(x => !BBUtils.PathsEqual(x.Path, recInfo.Path)))
 						{

@@ -54,7 +54,7 @@ namespace FBProHubUI.Dialogs
 
       // The past-due date is formatted once at construction, so the text always shows the value
       // read when the dialog was created.
-      lblSubscriptionPastDueText.Text = string.Format( Resources.Subscription_past_due_date_warning_p, 
+      lblSubscriptionPastDueText.Text = string.Format( Properties.Resources.Subscription_past_due_date_warning_p, 
         FBUtils.FBCommon.LicensePastDueDate.ToString( "dd MMM yyyy" ) );
 
       BBLog.Info( System.Reflection.MethodInfo.GetCurrentMethod(), "Exit" );

@@ -209,7 +209,7 @@ namespace FBProHubUI.Previewer
         {
             get
             {
-                return (FBSceneCore?.MovieObjects.Count(x => x.Type == TFBMovieObjectType.AudioTrack)).GetValueOrDefault();
+                return (FBSceneCore?.MovieObjects.Count(x => x.Type == TFBMovieObjectType.Audio)).GetValueOrDefault();
             }
         }
 
@@ -219,7 +219,7 @@ namespace FBProHubUI.Previewer
         {
             get
             {
-                return (FBSceneCore?.MovieObjects.Count(x => x.Type == TFBMovieObjectType.MousePointerContainer)).GetValueOrDefault();
+                return (FBSceneCore?.MovieObjects.Count(x => x.Type == TFBMovieObjectType.CursorOverlay)).GetValueOrDefault();
             }
         }
 
@@ -478,7 +478,7 @@ namespace FBProHubUI.Previewer
                 BBLog.InfoV(MethodBase.GetCurrentMethod(), "After lock");
 
                 FBEditorCore = new TFBEditorCore(app.editorSettings.GraphicsManagerType, focusWnd);
-                FBEditorCore.SetMediaReaderProvider(TMediaReaderProviderCore.FFMpeg);
+                FBEditorCore.SetMediaReaderProvider(TMediaReaderProviderCore.TMediaReaderProviderFFMPEG);
                 ProjectPath = BBUtils.GetTempDirectory(FBConst.AppNameLongNS + "_PreviewerProject");
                 if (BBUtils.TryCreateDirectory(ProjectPath))
                 {
@@ -707,7 +707,7 @@ namespace FBProHubUI.Previewer
             var metaData = GetMetaData(VideoPath);
 
             // Remove webcam track in simple mode if there are more than 1 video tracks
-            int countOfVideoTracks = FBSceneCore.MovieObjects.Count(x => x.Type == TFBMovieObjectType.VideoTrack);
+            int countOfVideoTracks = FBSceneCore.MovieObjects.Count(x => x.Type == TFBMovieObjectType.Video);
             // Tracks are disabled only when there are at least two video tracks, so a single-track
             // recording always stays visible. Tracks with null metadata are compared against null
             // IDs.
@@ -748,7 +748,7 @@ namespace FBProHubUI.Previewer
         {
             BBLog.Info(MethodBase.GetCurrentMethod(), "Enter, mediaPath: {0}", mediaPath);
 
-            var metaData = TFBMediaInformationCore.ReadMediaInformation(mediaPath, TMediaReaderProviderCore.FFMpeg)
+            var metaData = TFBMediaInformationCore.ReadMediaInformation(mediaPath, TMediaReaderProviderCore.TMediaReaderProviderFFMPEG)
                 .GetFBMetaData();
 
             BBLog.Info(MethodBase.GetCurrentMethod(), "Exit with {0}", metaData != null);
@@ -877,7 +877,7 @@ namespace FBProHubUI.Previewer
 
             aspectRatio = 0;
             // Only enabled tracks count, so after PreprocessVideo this skips the webcam tracks.
-            var firstActiveVideoTrack = FBSceneCore.MovieObjects.FirstOrDefault(x => x.Type == TFBMovieObjectType.VideoTrack && x.Enabled);
+            var firstActiveVideoTrack = FBSceneCore.MovieObjects.FirstOrDefault(x => x.Type == TFBMovieObjectType.Video && x.Enabled);
 
             if (firstActiveVideoTrack != null)
             {
@@ -894,7 +894,7 @@ namespace FBProHubUI.Previewer
 
             bool changed = false;
 
-            var firstActiveVideoTrack = FBSceneCore.MovieObjects.FirstOrDefault(x => x.Type == TFBMovieObjectType.VideoTrack && x.Enabled);
+            var firstActiveVideoTrack = FBSceneCore.MovieObjects.FirstOrDefault(x => x.Type == TFBMovieObjectType.Video && x.Enabled);
 
             if (firstActiveVideoTrack != null)
             {
@@ -916,7 +916,7 @@ namespace FBProHubUI.Previewer
                 var deltaY = (finalHeight - initialHeight) / 2.0;
 
                 // Offset the position of every video track so that they're aligned evenly within the expanded border.
-                foreach (var item in FBSceneCore.MovieObjects.Where(x => x.Type == TFBMovieObjectType.VideoTrack && x.Enabled))
+                foreach (var item in FBSceneCore.MovieObjects.Where(x => x.Type == TFBMovieObjectType.Video && x.Enabled))
                 {
                     // Every enabled video track gets the same offset, computed from the first
                     // track's size, so the tracks stay centred relative to that track.

@@ -23,6 +23,8 @@ using FBProCommon.Data;
 
 using FBProHubUI.Data;
 
+using FBProEditorUI.Controls;
+
 using NorvoFenNew;
 
 namespace FBProHubUI.Previewer
@@ -968,7 +970,7 @@ namespace FBProHubUI.Previewer
 
             if (result == CommandResult.Failed)
             {
-                BBCustomControlsNew.BBDialog.Show(FBProHubUI.Properties.Resources.Failed_performing_operation, FBProHubUI.Properties.Resources.Export, BBCustomControlsNew.BBMessageBoxButtons.Ok, BBCustomControlsNew.BBMessageBoxIcon.Warning);
+                BBCustomControlsNew.BBDialog.Show(FBProHubUI.Properties.Resources.Failed_performing_operation, FBProHubUI.Properties.Resources.Export, BBCustomControlsNew.BBMessageBoxButtons.OK, BBCustomControlsNew.BBMessageBoxIcon.Warning);
             }
 
             // The stat is recorded for every export attempt, whatever the result.
@@ -1169,10 +1171,10 @@ namespace FBProHubUI.Previewer
                     dlgOptions.Icon = BBCustomControlsNew.BBMessageBoxIcon.Question;
                     dlgOptions.Text = FBProHubUI.Properties.Resources.Export_complete; // Export complete
                     dlgOptions.Caption = FBProHubUI.Properties.Resources.Export; // Export
-                    dlgOptions.Buttons = BBCustomControlsNew.BBMessageBoxButtons.OkCancel;
+                    dlgOptions.Buttons = BBCustomControlsNew.BBMessageBoxButtons.OKCancel;
                     dlgOptions.Button1Name = FBProHubUI.Properties.Resources.Open_file_location; // Open file location
                     dlgOptions.Button2Name = FBProHubUI.Properties.Resources.Close; // Close
-                    if (BBCustomControlsNew.BBDialog.Show(dlgOptions) == BBCustomControlsNew.BBDialogResult.Ok)
+                    if (BBCustomControlsNew.BBDialog.Show(dlgOptions) == BBCustomControlsNew.BBDialogResult.OK)
                     {
                         PrideVex.BBUtils.OpenFileFolder(exportParams.UniqueFilePath);
                     }
@@ -1208,10 +1210,10 @@ namespace FBProHubUI.Previewer
                     dlgOptions.Icon = BBCustomControlsNew.BBMessageBoxIcon.Question;
                     dlgOptions.Text = FBProHubUI.Properties.Resources.Export_complete; // Export complete
                     dlgOptions.Caption = FBProHubUI.Properties.Resources.Export; // Export
-                    dlgOptions.Buttons = BBCustomControlsNew.BBMessageBoxButtons.OkCancel;
+                    dlgOptions.Buttons = BBCustomControlsNew.BBMessageBoxButtons.OKCancel;
                     dlgOptions.Button1Name = FBProHubUI.Properties.Resources.Open_file_location; // Open file location
                     dlgOptions.Button2Name = FBProHubUI.Properties.Resources.Close; // Close
-                    if (BBCustomControlsNew.BBDialog.Show(dlgOptions) == BBCustomControlsNew.BBDialogResult.Ok)
+                    if (BBCustomControlsNew.BBDialog.Show(dlgOptions) == BBCustomControlsNew.BBDialogResult.OK)
                     {
                         PrideVex.BBUtils.OpenFileFolder(exportParams.UniqueFilePath);
                     }
