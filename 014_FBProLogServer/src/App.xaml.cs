@@ -385,7 +385,7 @@ namespace FBProLogServer
             {
                 if (!sendLogParams.Silent)
                     BBDialog.Show(
-                        new BBDialogOptions() { Text = zipFile == "" ? FBProLogServer.Properties.Resources.No_log_files_to_send : FBProLogServer.Properties.Resources.Failed_sending_report, Topmost = true, Caption = FBProLogServer.Properties.Resources.Send_a_Report, Icon = BBMessageBoxIcon.Error });
+                        new BBDialogOptions() { Text = zipFile == "" ? FBProLogServer.Properties.Resources.No_log_files_to_send : FBProLogServer.Properties.Resources.Failed_sending_report, Topmost = true, Caption = FBProLogServer.Properties.Resources.Send_a_Report, Icon = zipFile == "" ? BBMessageBoxIcon.Warning : BBMessageBoxIcon.Error });
                 return false;
             }
 
