@@ -17,8 +17,6 @@ using PrideVex;
 using BBCustomControlsNew;
 using BBAudioCore;
 using BBLogLibraryCore;
-using FBProSettings;
-using FBProCommon;
 using FBProRecorderUI.Data;
 using BBIPCManagerCore;
 using System.Windows.Media.Animation;
@@ -29,42 +27,29 @@ using FBRecorderWrappersAndHelpers;
 using FBTypesCore;
 using FBUtils;
 using Application = System.Windows.Forms.Application;
-using NativeWrapper;
 using FBEditorCore;
 using TrayIcon = System.Windows.Forms.NotifyIcon;
-using FBRecorderWrapper;
-using FBThirdPartyToolkit.ListViewCustome;
 using System.IO;
 using System.Windows.Media.Converters;
-using BBUtils;
 using Brush = System.Windows.Media.Brush;
 using NorvoFenNew;
-using static FBRecorderWrappersAndHelpers.BBGPUHelpers;
-using BBUpdaterDlgs;
-using FBThirdPartyToolkit.DynamicGrid;
-using static FBProCommon.TaskScheduler;
 using static BBCustomControlsNew.TextBubble;
 using System.Threading.Tasks;
 using System.Windows.Controls.Ribbon;
 using FBThirdPartyToolkit.MahApps;
 using Image = System.Windows.Controls.Image;
 using Size = System.Windows.Size;
-using FBStore;
 using static BBCustomControlsNew.BBDialogBase;
 using Alignment = BBCustomControlsNew.RibbonButtonExtenders.RibbonWindow.Alignment;
 using Point = System.Windows.Point;
-using FBHelpers;
 using System.Windows.Media.Media3D;
 using System.Windows.Controls.Ribbon.Primitives;
-using FBThirdPartyToolkit.XamlAnimatedGif;
-using AviTiff;
 using System.Drawing;
 using ComboBox = System.Windows.Controls.ComboBox;
 using RibbonGroup = System.Windows.Controls.Ribbon.RibbonGroup;
 using ComboBoxItem = System.Windows.Controls.ComboBoxItem;
 using RibbonCheckBox = BBCustomControlsNew.RibbonButtonExtenders.RibbonCheckBox;
 using RibbonComboBox = BBCustomControlsNew.RibbonButtonExtenders.RibbonComboBox;
-using static FBProRecorderUI.RecorderService;
 using System.Windows.Markup;
 
 namespace FBProRecorderUI
@@ -142,7 +127,7 @@ namespace FBProRecorderUI
             }
             else if (curRecordInfo != null)
             {
-                curRecordInfo.Status = FBRecordStatus.Created;
+                curRecordInfo.Status = FBRecordStatus.Ready;
                 // check if video recording is multipart
                 var multipartRecordings = app.recordsList.Files.Where(x => x.SequenceId == curRecordInfo.SequenceId).OrderBy(x => x.CreationTime).ToArray();
                 if (multipartRecordings.Count() > 1)
@@ -150,7 +135,7 @@ namespace FBProRecorderUI
                     BBLog.Info(MethodInfo.GetCurrentMethod(), "Sequence of {0} records, merge them", multipartRecordings.Count());
                     // The records file watcher is switched off for the length of the merge and
                     // switched back on afterwards, whether or not the merge succeeded.
-                    app.ipcManager.SendObject((UInt32)FBIPCMessageType.SetRecordingsFileWatcher,
+                    app.ipcManager.SendObject((UInt32)FBIPCMessageTypes.SetRecordingsFileWatcher,
                         new FBIPCSetRecordingsFileWatcher(false), FBConst.IPCHubName, true);
 
                     BBProgressDialogOptions pParams = new BBProgressDialogOptions();
@@ -165,7 +150,7 @@ namespace FBProRecorderUI
                     };
                     // The progress dialog and the error box appear only in a logged-on session.
                     // Otherwise the merge runs synchronously with no UI.
-                    if (CurrentSessionState == SessionNotification.SessionLogon)
+                    if (CurrentSessionState == SessionNotification.Unlock)
                     {
                         bSuccess = pFinalizeRecordingDialog.ShowWithAsyncTask((dlg, p) => FBCommon.MergeRecordings(app.recordsList, dlg, p), pMergeParams);
                     }
@@ -181,12 +166,12 @@ namespace FBProRecorderUI
                     {
                         // A failed merge still goes on to tag and save curRecordInfo. Only the
                         // refresh and preview below are skipped, because bSuccess is false.
-                        if (CurrentSessionState == SessionNotification.SessionLogon)
+                        if (CurrentSessionState == SessionNotification.Unlock)
                         {
                             BBDialog.Show(Properties.Resources.Failed_merging_recordings, Title, BBMessageBoxButtons.OK, BBMessageBoxIcon.Error);
                         }
                     }
-                    app.ipcManager.SendObject((UInt32)FBIPCMessageType.SetRecordingsFileWatcher,
+                    app.ipcManager.SendObject((UInt32)FBIPCMessageTypes.SetRecordingsFileWatcher,
                         new FBIPCSetRecordingsFileWatcher(true), FBConst.IPCHubName, true);
                 }
                 else
@@ -198,8 +183,8 @@ namespace FBProRecorderUI
                 // Sources are taken from the current settings when recording stops.
                 if (app.recorderSettings.ScreenCaptureEnabled) curRecordInfo.Sources.Add(FBRecordSource.Screen);
                 if (app.recorderSettings.VideoCaptureEnabled) curRecordInfo.Sources.Add(FBRecordSource.Webcam);
-                if (app.recorderSettings.AudioMicEnabled) curRecordInfo.Sources.Add(FBRecordSource.AudioMic);
-                if (app.recorderSettings.AudioPCEnabled) curRecordInfo.Sources.Add(FBRecordSource.AudioPC);
+                if (app.recorderSettings.AudioMicEnabled) curRecordInfo.Sources.Add(FBRecordSource.Microphone);
+                if (app.recorderSettings.AudioPCEnabled) curRecordInfo.Sources.Add(FBRecordSource.PCAudio);
 
                 //create preview cache file
                 curRecordInfo.CreateCache();
@@ -254,7 +239,7 @@ namespace FBProRecorderUI
             {
                 regionFrame.DetachPreviewFromCoreWebcam();
             }
-            if (CurrentSessionState == SessionNotification.SessionLogon)
+            if (CurrentSessionState == SessionNotification.Unlock)
             {
                 // In a logged-on session, the stop runs behind a progress dialog that appears only
                 // if it takes longer than 5 seconds.
@@ -328,7 +313,7 @@ namespace FBProRecorderUI
                 {
                     startStopRecordingInProcess = false;
                 }
-                StartRecordingUI(startImmediately: true);
+                StartRecordingUI(noUI: true, isRestart: true);
             }
 
             BBLog.Info(MethodInfo.GetCurrentMethod(), "Exit");

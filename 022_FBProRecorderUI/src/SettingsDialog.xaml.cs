@@ -117,16 +117,16 @@ namespace FBProRecorderUI
 
                     switch (collectType)
                     {
-                        case BBLogCollect.TwoSessions:
+                        case BBLogCollect.LastTwoSessions:
                             item.Content = String.Format(Properties.Resources.Last_two_sessions_p, maxSessionString);
                             break;
-                        case BBLogCollect.OneDay:
+                        case BBLogCollect.LastDay:
                             item.Content = String.Format(Properties.Resources.Last_day_p, maxSessionString); ;
                             break;
                         case BBLogCollect.TwoDays:
                             item.Content = String.Format(Properties.Resources.Last_2_days_p, maxSessionString); ;
                             break;
-                        case BBLogCollect.AllFiles:
+                        case BBLogCollect.FiveDays:
                             item.Content = String.Format(Properties.Resources.Last_5_days_p, maxSessionString); ;
                             break;
 
@@ -651,7 +651,7 @@ namespace FBProRecorderUI
             if ((Keyboard.Modifiers & ModifierKeys.Shift) > 0)
             {
                 MainParams.DevMode = !MainParams.DevMode;
-                app.ipcManager.PostObject((int)IPCMessage.SetDevMode, new FBIPCSetDevMode(MainParams.DevMode), FBConst.IPCHubName, true);
+                app.ipcManager.PostObject((int)FBIPCMessageTypes.SetDevMode, new FBIPCSetDevMode(MainParams.DevMode), FBConst.IPCHubName, true);
             }
 
             BBLog.Info(MethodBase.GetCurrentMethod(), "Exit");
@@ -749,7 +749,7 @@ namespace FBProRecorderUI
             edtReportText.Text = "";
             // After a report is sent, the form goes back to the same default the XAML sets, where
             // SelectedIndex 1 is OneDay.
-            cbxReportLogsFor.SelectedIndex = (int)BBLogCollect.OneDay;
+            cbxReportLogsFor.SelectedIndex = (int)BBLogCollect.LastDay;
             ctrlAttachedFiles.Items.Clear();
             UpdateAttachedFileUI();
             btnReportSend.IsEnabled = true;
@@ -795,7 +795,7 @@ namespace FBProRecorderUI
 
             // This waits up to 5 seconds on the UI thread. If the call times out, the flags keep
             // their previous values.
-            var result = app.ipcManager.Send((int)IPCMessage.Update_Status, null, FBConst.IPCHubName, true, TimeSpan.FromSeconds(5));
+            var result = app.ipcManager.Send((int)FBIPCMessageTypes.Update_GetStatus, null, FBConst.IPCHubName, true, TimeSpan.FromSeconds(5));
             if (result != null)
             {
                 var status = result.MessageAs<FBIPCUpdate_Status>();
@@ -871,7 +871,7 @@ namespace FBProRecorderUI
 
             if (confirmResult == BBDialogResult.OK)
             {
-                app.ipcManager.Post((int)IPCMessage.Update_InstallNow, null, FBConst.IPCHubName, true);
+                app.ipcManager.Post((int)FBIPCMessageTypes.Update_Restart, null, FBConst.IPCHubName, true);
 
                 // Setting DialogResult closes the dialog, which triggers the save in the Closed
                 // handler, after the install request has been posted.
@@ -925,7 +925,7 @@ namespace FBProRecorderUI
 
             if (!IsUpdateDownloading && !IsUpdateAvailable)
             {
-                app.ipcManager.Send((int)IPCMessage.Update_Check, null, FBConst.IPCHubName, true);
+                app.ipcManager.Send((int)FBIPCMessageTypes.Update_StartDownload, null, FBConst.IPCHubName, true);
                 InitCheckForUpdates();
             }
             else if (IsUpdateAvailable)
@@ -1060,8 +1060,8 @@ namespace FBProRecorderUI
             // The add button shows when the status is anything other than Unknown, and the details
             // grid shows only when it is Unknown. The two conditions are exact opposites, so
             // exactly one of the two grids is ever visible.
-            gridLicenseAdd.Visibility = FBCommon.LicenseStatus != TFBLicenseStatus.Unknown ? Visibility.Visible : Visibility.Collapsed;
-            gridLicenseExists.Visibility = FBCommon.LicenseStatus == TFBLicenseStatus.Unknown ? Visibility.Visible : Visibility.Collapsed;
+            gridLicenseAdd.Visibility = FBCommon.LicenseStatus != RegSysLicenceStatus.Unknown ? Visibility.Visible : Visibility.Collapsed;
+            gridLicenseExists.Visibility = FBCommon.LicenseStatus == RegSysLicenceStatus.Unknown ? Visibility.Visible : Visibility.Collapsed;
 
             BBLog.Info(MethodBase.GetCurrentMethod(), "Exit");
         }
@@ -1219,7 +1219,7 @@ namespace FBProRecorderUI
             Task.Run(() =>
             {
                 FBCommon.IPCClientAllowSetForegroundWindow(app.ipcManager, FBConst.IPCHubName);
-                app.ipcManager.SendObject((int)IPCMessage.ShowWhatsNew, new FBIPCShowWhatsNew(true), FBConst.IPCHubName, true);
+                app.ipcManager.SendObject((int)FBIPCMessageTypes.ShowWhatsNew, new FBIPCShowWhatsNew(true), FBConst.IPCHubName, true);
                 this.Dispatcher.Invoke(() =>
                 {
                     this.IsEnabled = true;

@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Interop;
-using FBLocalSettings;
 using BBLogLibraryCore;
 using FBTypesCore;
 using FBRecorderWrappersAndHelpers;
@@ -11,7 +10,6 @@ using System.Diagnostics;
 using System.Threading;
 using System.Linq;
 using System.Reflection;
-using BBUtils;
 using PrideVex;
 using FBUtils;
 using System.Windows.Media;
@@ -303,7 +301,7 @@ namespace FBProRecorderUI
                             FormatWidth = w; FormatHeight = h;
                             if (pFBRecorderVideoCaptureDevice != null)
                             {
-                                app.crashStat.BeginState(FBApplication.FBRecorder, FBState.WebcamInit);
+                                app.crashStat.BeginState(FBApplication.Recorder, FBState.WebcamInit);
                                 mainWindow.pFBGlobalData.ResetGlobalErrors();
 
                                 pVideoCaptureDevicePreview = new TVideoCaptureDevicePreview(TCaptureDevicePreviewMode.FBProDevice,
@@ -316,7 +314,7 @@ namespace FBProRecorderUI
                                 // Start is called only when CanUse succeeded, so canStart is false
                                 // whenever canUse is false.
                                 var canStart = canUse && pVideoCaptureDevicePreview.Start();
-                                app.crashStat.EndState(FBApplication.FBRecorder, FBState.WebcamInit);
+                                app.crashStat.EndState(FBApplication.Recorder, FBState.WebcamInit);
 
                                 if (!canUse)
                                 {
