@@ -2,7 +2,6 @@ using BBCustomControlsNew;
 using BBLogLibraryCore;
 using PrideVex.Social;
 using FBMediaInfoCore;
-using FBProCommon.Data;
 using FBProEditorUI.Data;
 using FBProEditorUI.Dialogs;
 using FBProEditorUI.MovieObjects;

@@ -8,16 +8,13 @@ using BBLogLibraryCore;
 using FBEditorCore;
 using FBEditorWrappersAndHelpers;
 using FBMediaInfoCore;
-using FBProSettings;
 using FBThirdPartyToolkit.MahApps;
 using FBTypesCore;
 using FBv5UtilitiesCore;
 using FBProEditorUI.Data;
-using FBProEditorUI.Data.VideoEditorCore;
+using static FBProEditorUI.Data.VideoEditorCore;
 using FBProEditorUI.MovieObjects;
 using FBProEditorUI.Properties;
-using FBProEditorUI.TimelineControlsLogic;
-using FBProEditorUI.Utils;
 
 namespace FBProEditorUI
 {
@@ -33,31 +30,10 @@ namespace FBProEditorUI
             ShowWithDelay
         }
         
-        public enum ImportMediaFromUrlResult
-        {
-            Failed = -1,
-            
-            Success = 0,
-            
-            Cancelled = 1
-        }
-
-        
         #region MOM commands
 
-        private Task<CommandResult> ExecuteCommand(Func<CommandResult> func, string undoInfo,
-            CommandLoaderMode loaderMode = CommandLoaderMode.Show, bool updateAfterCommand = true,
-            bool updateRefreshContext = true)
-        {
-            return ExecuteCommand(new ExecuteCommandItem()
-            {
-                func = func
-            }, undoInfo, loaderMode, updateAfterCommand, updateRefreshContext);
-        }
-
-        private async Task<CommandResult> ExecuteCommand(ExecuteCommandItem item, string undoInfo,
-            CommandLoaderMode loaderMode = CommandLoaderMode.Show, bool updateAfterCommand = true,
-            bool updateRefreshContext = true)
+        private async Task<CommandResult> ExecuteCommandInternalAsync(ExecuteCommandItem item, string undoInfo,
+            bool updateAfterCommand, bool updateRefreshContext, CommandLoaderMode loaderMode)
         {
             BBLog.Info(MethodBase.GetCurrentMethod(),
                 $"Enter updateAfterCommand: {updateAfterCommand}, updateRefreshContext: {updateRefreshContext}, loaderMode: {loaderMode}, isAsync: {item.funcAsync != null}");
@@ -181,7 +157,7 @@ namespace FBProEditorUI
                     // On failure the editor reloads the state of the current undo step to throw
                     // away partial changes. Async commands pass ignoreLogic, and the exception
                     // path below does the same.
-                    await UndoRedoStep(ignoreLogic: isAsync);
+                    await UndoRedoStep(null, isAsync);
                 }
                 else if (res == CommandResult.Cancelled)
                     BBLog.Warning(MethodBase.GetCurrentMethod(), "func call cancelled");
@@ -195,7 +171,7 @@ namespace FBProEditorUI
                 BBLog.Exception(MethodBase.GetCurrentMethod(), e);
 
                 //надо вернуть состояние редактора как и перед началом операции
-                await UndoRedoStep(ignoreLogic: isAsync);
+                await UndoRedoStep(null, isAsync);
             }
             finally
             {
@@ -231,14 +207,14 @@ namespace FBProEditorUI
             {
                 var dlgOptions = new BBDialogOptions
                 {
-                    Caption = Resources.Cannot_create_project,
+                    Caption = Properties.Resources.Cannot_create_project,
                     Text = string.Format(
-                        Resources
+                        Properties.Resources
                             .Flashback_cant_save_the_project_to_p,
                         app.editorSettings.ProjectsFolder),
                     Icon = BBMessageBoxIcon.Warning,
                     Buttons = BBMessageBoxButtons.YesNo,
-                    Button1Name = Resources.Select_a_different_folder
+                    Button1Name = Properties.Resources.Select_a_different_folder
                 };
 
                 var dlg = BBDialog.Create(dlgOptions);
@@ -263,342 +239,5 @@ namespace FBProEditorUI
             return res == CreateProjectResult.Success;
         }
 
-        #region Grab media props and insert
-
-        /// <summary>
-        /// Returns Failed when the media file cannot be opened, or when the command fails. Only
-        /// Success and Cancelled are passed through from the command.
-        /// </summary>
-        public async Task<ImportMediaResult> GrabMediaPropsAndInsert(
-            string mediaPath, Point offset,
-            TMOTrackOffset getPositionAndTrack, bool updateAfterCommand = true, Func<MovieObject, bool> callbackFunc = null,
-            bool deleteSourceFile = false, MovieObjectUISubType? subType = null)
-        {
-            BBLog.Info(MethodBase.GetCurrentMethod(), $"Enter with mediaPath: {mediaPath}, offset: {offset}, getPositionAndTrack: {getPositionAndTrack}, updateAfterCommand: {updateAfterCommand}");
-
-            double position = 0;
-            SV_HAlign horzAlign;
-            SV_VAlign vertAlign;
-
-            MovieObject mainObj = null;
-
-            // This runs as a continuation on a thread-pool thread, so the UI work is sent to the
-            // dispatcher. The source file is deleted whatever the result was, including Cancelled.
-            void FinalActions(Task<CommandResult> res)
-            {
-                this.Dispatcher.Invoke(() =>
-                {
-                    // For Cancelled this stays null. It is set to the new main object only on
-                    // success.
-                    LastAddedMovieObject = null;
-                    
-                    switch (res.Result)
-                    {
-                        case CommandResult.Success:
-                        {
-                            UpdateAfterCommand(true, moManager.WidthHeightChanged);
-
-                            timeline.CreateMovieObjects();
-
-                            timeline.Redraw();
-
-                            if (mainObj != null)
-                                timeline.SetSelectedMovieObject(mainObj, false, true);
-
-                            //для панели до того как отрисовываться регулярно пользователь добавят новый медиа-контент чтобы у него кнопку не переставляло на новое место
-                            LastAddedMovieObject = mainObj;
-
-                            break;
-                        }
-                        case CommandResult.Failed:
-                            BBCustomControlsNew.BBDialog.Show(Resources.Failed_performing_operation, Resources.Import_media);
-                            break;
-                    }
-
-                    if (deleteSourceFile)
-                        //delete file if it needs
-                        PrideVex.BBUtils.TryDeleteFile(mediaPath);
-                });
-            }
-
-            var mediaInfo = MediaInfo.OpenFromFileCore(mediaPath, out var metaData);
-            
-            if (mediaInfo != null)
-            {
-                timeline.GetPositionAndHorzVertAlignment(getPositionAndTrack, out position,
-                    out horzAlign, out vertAlign);
-
-                var infos = mediaInfo.GetInfo();
-
-                var track = getPositionAndTrack.track;
-
-                Func<CommandResult> commandFunc = () =>
-                {
-                    //for detect if changed WidthHeight 
-                    moManager.ResetWidthHeightChanged();
-
-                    var item = EditorCore.fbProjectSettings.AddMedia(mediaPath, false, false);
-
-                    if (item == null)
-                        return CommandResult.Failed;
-
-                    MovieObject firstObj = null;
-
-                    //webCam на отдельной дорожке будет
-                    MovieObject webCamObj = null;
-                    MovieObject cursorObj = null;
-                    MovieObject areaUnderCursorObj = null;
-                    MovieObject mainVideoObj = null;
-                    MovieObject screenUnderWebcamObj = null;
-
-                    MovieObject audioMic = null;
-                    MovieObject audioPCSounds = null;
-                    MovieObject audioFile = null;
-
-                    int webCamInfoLength = 0;
-
-                    bool resAddObjs = false;
-
-                    // OrderBy is stable and false sorts before true. Screen and other tracks are
-                    // added first, and webcam, screen-under-webcam and area-under-cursor tracks
-                    // are added last, keeping their relative order.
-                    foreach (var info in infos.OrderBy(x => x.bIsWebCam || x.bIsScreenUnderWebCam ||
-                                                            x.bIsAreaUnderMouseCursor))
-                    {
-                        var objs = moManager.AddMediaTrack(position, MOManager.DefaultObjectDuration, item, info, metaData,
-                            subType);
-                        
-                        // The command succeeds if at least one track produced an object. Empty
-                        // results are otherwise ignored.
-                        resAddObjs |= objs.Length > 0;
-                        
-                        var curMovieObj = objs.FirstOrDefault();
-
-                        if (curMovieObj != null && firstObj == null)
-                            firstObj = curMovieObj;
-
-                        if (curMovieObj != null && curMovieObj.MOType == TFBMovieObjectType.Video)
-                        {
-                            if (info.bIsWebCam && webCamObj == null)
-                            {
-                                webCamObj = curMovieObj;
-                                // The number of objects from the webcam track is counted. A count
-                                // of exactly 1 is one of the conditions for treating the webcam as
-                                // visible.
-                                webCamInfoLength = objs.Length;
-                            }
-                            else if (mainVideoObj == null)
-                                mainVideoObj = curMovieObj;
-                        }
-
-                        if (curMovieObj != null && curMovieObj.MOType == TFBMovieObjectType.Cursor &&
-                            cursorObj == null)
-                            cursorObj = curMovieObj;
-
-                        if (curMovieObj != null && curMovieObj.MOType == TFBMovieObjectType.Audio)
-                        {
-                            if (info.bIsMic && audioMic == null)
-                                audioMic = curMovieObj;
-                            else if (info.bIsPCSounds && audioPCSounds == null)
-                                audioPCSounds = curMovieObj;
-                            else if (audioFile == null)
-                                audioFile = curMovieObj;
-                        }
-
-                        if (curMovieObj != null && curMovieObj.MOType == TFBMovieObjectType.Video &&
-                            info.bIsScreenUnderWebCam)
-                            screenUnderWebcamObj = curMovieObj;
-                        if (curMovieObj != null && curMovieObj.MOType == TFBMovieObjectType.Video &&
-                            info.bIsAreaUnderMouseCursor)
-                            areaUnderCursorObj = curMovieObj;
-                    }
-                    
-                    // The webcam counts as visible only when a webcam object exists, its track
-                    // produced one object, and no capture-track metadata is marked not visible.
-                    // Missing metadata does not block this.
-                    var webCamInfoWasVisible = webCamObj != null && webCamInfoLength == 1 &&
-                                               metaData?.VideoCaptureTrackMetadataCore?.Any(x => !x.Visible) != true;
-
-                    bool moveAudioOnWebcam = false;
-                    
-                    // If there is no screen video, the webcam is promoted to the main video. Its
-                    // audio is then arranged against it instead of against a separate webcam
-                    // object.
-                    if (mainVideoObj == null)
-                    {
-                        mainVideoObj = webCamObj;
-                        webCamObj = null;
-                        moveAudioOnWebcam = true;
-                    }
-
-                    // This is false only when the webcam was promoted to the main video and was
-                    // not visible. In that case every audio track goes onto its own new track
-                    // instead of being grouped.
-                    var webcamWasNotVisible = !moveAudioOnWebcam || webCamInfoWasVisible;
-                    
-                    // for webcam screen under webcam
-                    if (mainVideoObj != null && screenUnderWebcamObj != null)
-                    {
-                        BBLog.Info(MethodBase.GetCurrentMethod(), $"Start group screenUnderWebcamObj");
-                        
-                        // ToArray takes a snapshot, because attaching can change the track's
-                        // object list while it is being enumerated.
-                        foreach (var objId in screenUnderWebcamObj.MOTrack.Objects.ToArray()) // always 1 media info for webcam
-                            moManager.AttachObjectToParent(mainVideoObj, objId);
-
-                        BBLog.Info(MethodBase.GetCurrentMethod(), $"End group screenUnderWebcamObj");
-                    }
-
-                    //for mouse cursor area under cursor
-                    if (mainVideoObj != null && areaUnderCursorObj != null)
-                    {
-                        BBLog.Info(MethodBase.GetCurrentMethod(), $"Start group areaUnderMouseCursorObj");
-                        
-                        foreach (var objId in areaUnderCursorObj.MOTrack.Objects.ToArray()) // always 1 media info for webcam
-                            moManager.AttachObjectToParent(mainVideoObj, objId);
-                        
-                        BBLog.Info(MethodBase.GetCurrentMethod(), $"End group areaUnderMouseCursorObj");
-                    }
-                    
-                    //for audio
-                    if (mainVideoObj != null)
-                    {
-                        BBLog.Info(MethodBase.GetCurrentMethod(), $"Start group audio");
-
-                        if (webcamWasNotVisible)
-                        {
-                            if (audioMic != null)
-                            {
-                                // The microphone is grouped with a visible webcam that stays
-                                // separate. Otherwise it is grouped with the main video, unless
-                                // system sounds are also present and the webcam was not promoted,
-                                // in which case it gets its own track under the webcam or main
-                                // video.
-                                if (webCamInfoWasVisible && webCamObj != null)
-                                {
-                                    moManager.AttachObjectToParent(webCamObj, audioMic);
-                                }
-                                else
-                                {
-                                    if (moveAudioOnWebcam || audioPCSounds == null)
-                                    {
-                                        moManager.AttachObjectToParent(mainVideoObj, audioMic);
-                                    }
-                                    else
-                                    {
-                                        var newTrackForMic = moManager.InsertNewTrack((webCamObj ?? mainVideoObj).MOTrackIndex + 1);
-
-                                        moManager.MoveMovieObjectToTrack(audioMic, newTrackForMic, audioMic.StartTime);
-
-                                    }
-                                }
-                            }
-
-                            if (audioPCSounds != null)
-                            {
-                                if (!moveAudioOnWebcam || audioMic == null)
-                                {
-                                    moManager.AttachObjectToParent(mainVideoObj, audioPCSounds);
-                                }
-                                else
-                                {
-                                    var newTrackForPC = moManager.InsertNewTrack(mainVideoObj.MOTrackIndex + 1);
-
-                                    moManager.MoveMovieObjectToTrack(audioPCSounds, newTrackForPC, audioPCSounds.StartTime);
-                                }
-                            }
-
-                            if (audioFile != null)
-                            {
-                                // An audio file gets its own track whenever a mic, not grouped
-                                // with a visible webcam, or system sounds were also imported.
-                                // Otherwise it is grouped with the main video.
-                                if ((!webCamInfoWasVisible && audioMic != null) || audioPCSounds != null)
-                                {
-                                    var newTrackForFile = moManager.InsertNewTrack(mainVideoObj.MOTrackIndex + 1);
-
-                                    moManager.MoveMovieObjectToTrack(audioFile, newTrackForFile, audioFile.StartTime);
-                                }
-                                else
-                                {
-                                    moManager.AttachObjectToParent(mainVideoObj, audioFile);
-                                }
-                            }
-                        }
-                        else
-                        {
-                            if (audioMic != null)
-                            {
-                                var newTrackForMic = moManager.InsertNewTrack((webCamObj ?? mainVideoObj).MOTrackIndex + 1);
-
-                                moManager.MoveMovieObjectToTrack(audioMic, newTrackForMic, audioMic.StartTime);
-                            }
-
-                            if (audioPCSounds != null)
-                            {
-                                var newTrackForPC = moManager.InsertNewTrack(mainVideoObj.MOTrackIndex + 1);
-
-                                moManager.MoveMovieObjectToTrack(audioPCSounds, newTrackForPC, audioPCSounds.StartTime);
-                            }
-
-                            if (audioFile != null)
-                            {
-                                var newTrackForFile = moManager.InsertNewTrack(mainVideoObj.MOTrackIndex + 1);
-
-                                moManager.MoveMovieObjectToTrack(audioFile, newTrackForFile, audioFile.StartTime);
-                            }
-                        }
-
-                        BBLog.Info(MethodBase.GetCurrentMethod(), $"End group audio");
-                    }
-
-                    //for cursor
-                    if (mainVideoObj != null && cursorObj != null)
-                    {
-                        BBLog.Info(MethodBase.GetCurrentMethod(), $"Start group cursor");
-                        
-                        moManager.AttachObjectToParent(mainVideoObj, cursorObj);
-                        
-                        BBLog.Info(MethodBase.GetCurrentMethod(), $"End group cursor");
-                    }
-
-                    // The main object is chosen in this order: video, then system sounds,
-                    // microphone, audio file, cursor, and finally the first object created.
-                    mainObj = mainVideoObj ?? audioPCSounds ?? audioMic ?? audioFile ?? cursorObj ?? firstObj;
-                    
-                    //чтобwy move можно было подвинуть главному объекту, а трэки прицепились за ним
-                    if (resAddObjs && track != null)
-                        moManager.MoveMovieObjectToTrack(mainObj, track, position);
-
-                    // The callback can veto a successful import. Returning false makes the command
-                    // fail, which reloads the previous state.
-                    if (resAddObjs && callbackFunc != null)
-                        resAddObjs = callbackFunc(mainObj);
-                    
-                    if (!resAddObjs)
-                        return CommandResult.Failed;
-                    
-                    return CommandResult.Success;
-                };
-
-                var commandTask = ExecuteCommand(commandFunc, "Grab Media Props", CommandLoaderMode.Show, updateAfterCommand);
-
-                // FinalActions is awaited before the result is read, so the UI updates and file
-                // deletion are finished when this method returns.
-                await commandTask.ContinueWith(FinalActions);
-
-                switch (commandTask.Result)
-                {
-                    case CommandResult.Success:
-                        return ImportMediaResult.Success;
-                    case CommandResult.Cancelled:
-                        return ImportMediaResult.Cancelled;
-                }
-            }
-
-            return ImportMediaResult.Failed;
-        }
-
-        #endregion
     }
 }

@@ -20,7 +20,6 @@ namespace FBProEditorUI
   using FBEditorCore;
   using FBUtils;
   using MovieObjects;
-  using PexelsLib;
   using FBProEditorUI.Controls;
   using FBProEditorUI.Data;
   using Properties;

@@ -1,5 +1,4 @@
 using FBEditorCore;
-using FBEditorCore.Data.Recent;
 using FBUtils;
 using Emoji.Wpf;
 using Microsoft.Win32;
@@ -12,9 +11,7 @@ using System.Windows.Media.Imaging;
 using PrideVex;
 using BBCustomControlsNew;
 using FBRecorderCore;
-using FBStatCore;
 using System;
-using FBEditorCore.Data;
 using System.Runtime.InteropServices;
 using System.Windows.Media;
 using System.Linq;
@@ -24,10 +21,7 @@ using System.Timers;
 using System.Windows.Threading;
 using BBLogLibraryCore;
 using FBTypesCore;
-using DotNetProjects.SVGImage;
-using FBEditorCore.Data.Extensions;
 using Newtonsoft.Json;
-using PexelsDotNetSDK.Models.VideoPixelsModels;
 using System.ComponentModel;
 using PexelsDotNetSDK.Models;
 using System.Net.Http;
@@ -37,9 +31,6 @@ using FBProEditorUI.MovieObjects;
 using FBProEditorUI.Data;
 using FBThirdPartyToolkit;
 using FBThirdPartyToolkit.MahApps;
-using BBIPC;
-using PexelsLib;
-using static FBProEditorUI.Views.PexelsVideoDownloadManager;
 
 namespace FBProEditorUI
 {

@@ -10,42 +10,13 @@ using System.Windows.Threading;
 using System.Reflection;
 using PrideVex;
 using BBLogLibraryCore;
-using BBUtils;
-using FBCommonDataIO;
-using FBCommonDataIO.Subtitles;
-using FBEditorObjects;
-using FBEditorObjects.DataIO.FBProc;
-using FBMovieTypeDataIO;
 using FBProEditorUI;
 using FBProEditorUI.MovieObjects;
 using FBProEditorUI.Controls;
 using FBProEditorUI.Data;
-using FBProSettings;
 
 namespace FBProEditorUI {
     public partial class MainWindow : FBThirdPartyToolkit.MahApps.MetroWindow {
-        #region EditorCore
-
-        public MainParams MainParams { get; set; }
-        internal VideoEditorCore EditorCore => MainParams?.EditorCore;
-
-        #endregion
-
-        #region moManager
-
-        internal FBProEditorUI.MovieObjects.MOManager moManager => MainParams?.moManager;
-        public SubtitlesData SubtitlesData { get; set; }
-
-        #endregion
-
-        #region IsEditing, IsPlaying, EditObjectLocked
-
-        public bool IsEditing { get; set; }
-        public bool IsEditingEnabled { get; set; }
-        public bool IsPlaying { get; set; }
-        public bool EditObjectLocked { get; set; }
-
-        #endregion
 
         #region videoPlayer_VideoState()
 
@@ -92,7 +63,6 @@ namespace FBProEditorUI {
 
         #region videoPlayer_VideoTime()
 
-        private bool updateTimelinePos = false;
         private void videoPlayer_VideoTime(object sender, VideoTimeEventArgs e) {
             // The timeline only follows the player when the timeline itself is not driving the
             // position.
@@ -425,7 +395,6 @@ namespace FBProEditorUI {
 
         #region SaveMovieObjectsInternal()
 
-        private bool savingObject = false;
         private bool SaveMovieObjectsInternal(MovieObject[] objs, bool keepSelectedOnTimeline = false, bool updateAfterCommand = true, bool keepEdit = false) {
             BBLog.Info(MethodBase.GetCurrentMethod(), "Enter");
             // Re-entrant calls report success so that callers such as EditMovieObject keep going

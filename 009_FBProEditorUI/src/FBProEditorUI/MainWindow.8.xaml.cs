@@ -453,7 +453,7 @@ namespace FBProEditorUI
                 // Rebuilds the timeline objects that were removed up front, since the data
                 // deletion did not succeed.
                 timeline.CreateMovieObjects();
-                BBDialog.Show(Resources.Failed_performing_operation, Resources.Delete_movie_object, BBMessageBoxButtons.OK, BBMessageBoxIcon.Error, null);
+                BBDialog.Show(Properties.Resources.Failed_performing_operation, Properties.Resources.Delete_movie_object, BBMessageBoxButtons.OK, BBMessageBoxIcon.Error, null);
             }
 
             BBLog.Info(MethodBase.GetCurrentMethod(), "Exit");
@@ -506,7 +506,7 @@ namespace FBProEditorUI
             else if (result == CommandResult.Failed)
             {
                 timeline.CreateMovieObjects();
-                BBDialog.Show(Resources.Failed_performing_operation, Resources.Ripple_Delete, BBMessageBoxButtons.OK, BBMessageBoxIcon.Error, null);
+                BBDialog.Show(Properties.Resources.Failed_performing_operation, Properties.Resources.Ripple_Delete, BBMessageBoxButtons.OK, BBMessageBoxIcon.Error, null);
             }
 
             BBLog.Info(MethodBase.GetCurrentMethod(), "Exit");
@@ -541,7 +541,7 @@ namespace FBProEditorUI
                 timeline.SetSelectedMovieObjects(selectedObjects, false);
             }
             else if (result == CommandResult.Failed)
-                BBDialog.Show(Resources.Failed_performing_operation, Resources.Delete_empty_space, BBMessageBoxButtons.OK, BBMessageBoxIcon.Error, null);
+                BBDialog.Show(Properties.Resources.Failed_performing_operation, Properties.Resources.Delete_empty_space, BBMessageBoxButtons.OK, BBMessageBoxIcon.Error, null);
 
 
             BBLog.Info(MethodBase.GetCurrentMethod(), "Exit");

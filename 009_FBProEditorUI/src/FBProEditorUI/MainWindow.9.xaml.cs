@@ -7,7 +7,6 @@ using FBMediaInfoCore;
 using FBProEditorUI.Controls;
 using FBProEditorUI.Data;
 using FBProEditorUI.MovieObjects;
-using FBProSettings;
 using NorvoFenNew;
 using FBThirdPartyToolkit;
 using FBThirdPartyToolkit.MahApps;

@@ -2,7 +2,6 @@ using PrideVex;
 using PrideVex.Social;
 using BBCustomControlsNew;
 using BBLogLibraryCore;
-using BBThirdParty.FFmpeg;
 using FBEditorCore;
 using FBMediaInfoCore;
 using FBProEditorUI.AIDirector;
@@ -111,7 +110,7 @@ namespace FBProEditorUI
                 BBProgressDialog progressDlg;
                 if (bAudioNeedsRemove)
                 {
-                    progressDlg = BBProgressDialog.Create(Resources.Extracting_speech_from_audio_track_d, "AI Director");
+                    progressDlg = BBProgressDialog.Create(Properties.Resources.Extracting_speech_from_audio_track_d, "AI Director");
                     progressDlg.ShowWithAsyncTask((dlg, prm) =>
                     {
                         // The progress callback returns false to stop extraction once the user
@@ -140,7 +139,7 @@ namespace FBProEditorUI
                     }
                 }
 
-                progressDlg = BBProgressDialog.Create(new BBProgressDialogOptions() { Caption = "AI Director", Text = Resources.Analysing_speech_d, InfiniteProgress = true });
+                progressDlg = BBProgressDialog.Create(new BBProgressDialogOptions() { Caption = "AI Director", Text = Properties.Resources.Analysing_speech_d, InfiniteProgress = true });
                 var cancelToken = progressDlg.CancelToken.Token;
                 var subtitlesDataLocal = SubtitlesData;
 
@@ -279,13 +278,13 @@ namespace FBProEditorUI
                     CreditsDialog.Show(this, CreditsDialogKind.AIDirector, CreditsDialogMode.NoCredits, CreditsData.Credits, minuites);
                     break;
                 case Data.SubtitlesData.AutoTranscribeError.LanguageNotDetected:
-                    BBDialog.Show(Resources.No_speech_detected, "AI Director");
+                    BBDialog.Show(Properties.Resources.No_speech_detected, "AI Director");
                     break;
                 case Data.SubtitlesData.AutoTranscribeError.TranscribeError:
-                    BBDialog.Show(Resources.Failed_generating_transcript, "AI Director");
+                    BBDialog.Show(Properties.Resources.Failed_generating_transcript, "AI Director");
                     break;
                 case Data.SubtitlesData.AutoTranscribeError.Undefined:
-                    BBDialog.Show(Resources.Failed_performing_operation, "AI Director");
+                    BBDialog.Show(Properties.Resources.Failed_performing_operation, "AI Director");
                     break;
                 default:
                     break;
@@ -293,7 +292,7 @@ namespace FBProEditorUI
 
             if (error == SubtitlesData.AutoTranscribeError.Success)
             {
-                var progressDlg = BBProgressDialog.Create(new BBProgressDialogOptions() { Owner = this, InfiniteProgress = true, Text = Resources.Processing_d });
+                var progressDlg = BBProgressDialog.Create(new BBProgressDialogOptions() { Owner = this, InfiniteProgress = true, Text = Properties.Resources.Processing_d });
 
                 var methodInfo = BBLog.CreateMethodInfo(MethodBase.GetCurrentMethod(), obj);
                 ExecuteCommandAsync(() =>
@@ -459,7 +458,7 @@ namespace FBProEditorUI
             }
             else if (res == false)
             {
-                BBDialog.Show(Resources.Failed_downloading_media_file, Resources.Create_titles);
+                BBDialog.Show(Properties.Resources.Failed_downloading_media_file, Properties.Resources.Create_titles);
             }
 
             BBLog.Info(MethodBase.GetCurrentMethod(), "Exit");
@@ -473,7 +472,7 @@ namespace FBProEditorUI
             // finish with it before returning.
             using (var editor = new VideoEditorCore())
             {
-                var progressDlg = BBProgressDialog.Create(new BBProgressDialogOptions() { Caption = Resources.Title,  Text = Resources.Loading_title_c, InfiniteProgress = true, HideCancel = true });
+                var progressDlg = BBProgressDialog.Create(new BBProgressDialogOptions() { Caption = Properties.Resources.Title,  Text = Properties.Resources.Loading_title_c, InfiniteProgress = true, HideCancel = true });
 
                 var prm = MainParams;
                 // EnsureHandle creates the window handle if needed, so OpenProject always gets a
@@ -492,7 +491,7 @@ namespace FBProEditorUI
                 else
                 {
                     BBLog.Error(MethodBase.GetCurrentMethod(), "Failed opening titles project");
-                    BBDialog.Show(Resources.Failed_opening_titles_project, Title, BBMessageBoxButtons.OK, BBMessageBoxIcon.Error);
+                    BBDialog.Show(Properties.Resources.Failed_opening_titles_project, Title, BBMessageBoxButtons.OK, BBMessageBoxIcon.Error);
                 }
             }
             BBLog.Info(MethodBase.GetCurrentMethod(), "Exit");
@@ -544,7 +543,7 @@ namespace FBProEditorUI
             SaveSubtitlesProps(true);
             videoPlayer.Stop();
             var res = CommandResult.Failed;
-            BBProgressDialog.Create(new BBProgressDialogOptions() { Caption = this.Title, Text = Resources.Exporting_project_to_zip_file, InfiniteProgress = true, HideCancel = true }).ShowWithAsyncTask((d, p) =>
+            BBProgressDialog.Create(new BBProgressDialogOptions() { Caption = this.Title, Text = Properties.Resources.Exporting_project_to_zip_file, InfiniteProgress = true, HideCancel = true }).ShowWithAsyncTask((d, p) =>
             {
                 try
                 {

@@ -34,7 +34,7 @@ namespace FBProEditorUI
             BBProgressDialog prg = BBProgressDialog.Create(new BBProgressDialogOptions()
             {
                 Caption = Title,
-                Text = Resources.Importing_project_from_zip_file,
+                Text = Properties.Resources.Importing_project_from_zip_file,
                 InfiniteProgress = true,
                 HideCancel = true
             });
@@ -117,7 +117,7 @@ namespace FBProEditorUI
                     // Only the disk-full case gives the caller a message; any other exception
                     // leaves error null and just returns Failed.
                     BBLog.Exception(MethodBase.GetCurrentMethod(), ex);
-                    exceptionMessage = Resources.Not_enough_space_on_disk;
+                    exceptionMessage = Properties.Resources.Not_enough_space_on_disk;
                 }
                 catch (Exception ex)
                 {

@@ -17,6 +17,7 @@ using FBProEditorUI.MovieObjects;
 using FBProEditorUI.Properties;
 using FBTypesCore;
 using FBUtils;
+using FBThirdPartyToolkit.MahApps;
 
 namespace FBProEditorUI
 {

@@ -19,6 +19,7 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Data;
 using System.Windows.Interop;
 using System.Windows.Threading;
+using Button = System.Windows.Controls.Button;
 
 namespace FBProEditorUI
 {

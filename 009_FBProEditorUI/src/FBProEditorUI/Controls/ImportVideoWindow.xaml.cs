@@ -1,5 +1,4 @@
 using PrideVex;
-using FBProCommon;
 using FBProEditorUI.Data;
 using FBProEditorUI.MovieObjects;
 using FBProEditorUI.Properties;

@@ -1,16 +1,10 @@
 using PrideVex;
-using PrideVex.BBManagers;
 using PrideVex.Social;
 using BBLogLibraryCore;
-using BBUtils.XAML;
 using FBEditorCore;
-using FBEditorCore.ExportNotifications;
-using FBProCommon.Data;
 using FBProEditorUI.Data;
 using FBProEditorUI.Dialogs;
 using FBProEditorUI.MovieObjects;
-using FBProEditorUI.Tutorial;
-using FBv5Utilities;
 using System;
 using System.Collections.Generic;
 using System.Globalization;

@@ -56,7 +56,7 @@ namespace FBProEditorUI.Dialogs
 
 			// Limited licenses are offered an upgrade instead of buying credits. The hyperlink
 			// handler uses the same check.
-			lblMoreCredits.Text = FBCommon.IsLicenseLimited ? Resources.Upgrade_for_more : Resources.Buy_credits;
+			lblMoreCredits.Text = FBCommon.IsLicenseLimited ? Properties.Resources.Upgrade_for_more : Properties.Resources.Buy_credits;
 
 			BBLog.Info(MethodBase.GetCurrentMethod(), "Exit");
 		}

@@ -60,12 +60,12 @@ namespace FBProEditorUI.Dialogs
 		{
 			BBLog.Info(MethodBase.GetCurrentMethod(), "Enter");
 
-			lblSubtitlesMoreCredits.Text = FBUtils.FBCommon.IsLicenseLimited ? Resources.Upgrade_for_more : Resources.Buy_credits;
+			lblSubtitlesMoreCredits.Text = FBUtils.FBCommon.IsLicenseLimited ? Properties.Resources.Upgrade_for_more : Properties.Resources.Buy_credits;
 
 			// Lists every supported language, each cloned so that setting IsEnabled does not
 			// change the shared FBLanguages items. Languages the subtitles already use are shown
 			// but disabled through the item container style.
-			lblLanguage.Text = string.Format(Resources.Translate_all_subtitles_to_p, SubtitlesData.Language.ToString());
+			lblLanguage.Text = string.Format(Properties.Resources.Translate_all_subtitles_to_p, SubtitlesData.Language.ToString());
 			var usedLanguages = SubtitlesData.GetLanguages();
 			// Deferred LINQ query: clones are made when the combo box enumerates it, and again on
 			// any re-enumeration.
