@@ -35,7 +35,7 @@ namespace FBProEditorUI
     /// </summary>
     private bool alreadyRunning = false;
     private FBUtils.Splash splash = null;
-    private OnSettingCloseMode settingsCloseMode = OnSettingCloseMode.NoRestart;
+    private OnSettingCloseMode settingsCloseMode = OnSettingCloseMode.Normal;
     private CultureInfo defaultCultureInfo;
 
     
@@ -58,7 +58,7 @@ namespace FBProEditorUI
         //another instance running
         alreadyRunning = true;
         BBLogLibraryCore.BBLog.Warning("Already running");
-        ipcManager.Post(FBUtils.FBIPCMessageTypes.ActivateApp, null, FBUtils.FBConst.IPCEditorName, true);
+        ipcManager.Post(FBUtils.FBIPCMessageTypes.Activate, null, FBUtils.FBConst.IPCEditorName, true);
 
         BBLogLibraryCore.BBLog.Warning("Shutdown");
         Shutdown();
@@ -113,7 +113,7 @@ namespace FBProEditorUI
 
             Application.Current.Shutdown();
           }
-          else if (!Task.Run(async () => await FBUtils.FBCommon.CheckAndStartApp(this.ipcManager, FBUtils.FBApplication.FBEditor, FBUtils.FBConst.IPCHubName, System.IO.Path.Combine(FBUtils.FBCommon.ExecutionFolderPath, "FBProHubUI.exe"), FBUtils.FBCommon.hiddenOnStartupFlag, true)).Result)
+          else if (!Task.Run(async () => await FBUtils.FBCommon.CheckAndStartApp(this.ipcManager, FBUtils.FBApplication.Editor, FBUtils.FBConst.IPCHubName, System.IO.Path.Combine(FBUtils.FBCommon.ExecutionFolderPath, "FBProHubUI.exe"), FBUtils.FBCommon.hiddenOnStartupFlag, true)).Result)
           {
             FBUtils.FBCommon.UpdateSplashState(splash, FBUtils.SplashState.Close);
             Application.Current.Shutdown();
@@ -155,7 +155,7 @@ namespace FBProEditorUI
               };
               // Common stats run on a worker thread so that the window can open without waiting on
               // them.
-              Task.Run(() => { this.fbStats.ProcessCommonStat(FBUtils.FBApplication.FBEditor); });
+              Task.Run(() => { this.fbStats.ProcessCommonStat(FBUtils.FBApplication.Editor); });
 
               FBUtils.FBCommon.UpdateSplashState(splash, FBUtils.SplashState.Load);
 
@@ -189,7 +189,7 @@ namespace FBProEditorUI
               }
               this.MainWindow.Show();
 
-              ipcManager.PostObject(FBUtils.FBIPCMessageTypes.AppStarted, new FBUtils.FBIPCAppStarted(FBUtils.FBApplication.FBEditor, Process.GetCurrentProcess().Id), true);
+              ipcManager.PostObject(FBUtils.FBIPCMessageTypes.AppStarted, new FBUtils.FBIPCAppStarted(FBUtils.FBApplication.Editor, Process.GetCurrentProcess().Id), true);
 
               //do this last as this will cause the app to shutdown when the last window/dialog closes
               ShutdownMode = ShutdownMode.OnLastWindowClose;
@@ -300,16 +300,16 @@ namespace FBProEditorUI
 
       switch (msgType)
       {
-        case (int)(FBUtils.FBIPCMessageTypes.ActivateApp):
+        case (int)(FBUtils.FBIPCMessageTypes.Activate):
           Dispatcher.BeginInvoke(new Action(() =>
           {
             (this.MainWindow as MainWindow)?.ShowAllMainUI(true);
           }));
           break;
-        case (int)(FBUtils.FBIPCMessageTypes.UpdateServerObject):
+        case (int)(FBUtils.FBIPCMessageTypes.License):
           ProcessLicenseFromHUB(e.MessageAs<FBUtils.FBIPCLicense>());
           break;
-        case (int)(FBUtils.FBIPCMessageTypes.ExitApp):
+        case (int)(FBUtils.FBIPCMessageTypes.Close):
           Dispatcher.BeginInvoke(new Action(() =>
           {
             (this.MainWindow as MainWindow)?.ExitApplication();
@@ -327,25 +327,25 @@ namespace FBProEditorUI
               {
                 // The reply carries the original client and message ids so that the sender can
                 // match it to its request.
-                ipcManager.PostObjectById(FBUtils.FBIPCMessageTypes.RequestClientResponce, new FBUtils.FBIPCEditVideoResult(t.Result), e.ClientId, e.MessageId);
+                ipcManager.PostObjectById(FBUtils.FBIPCMessageTypes.EditVideo, new FBUtils.FBIPCEditVideoResult(t.Result), e.ClientId, e.MessageId);
               });
             }
             else
             {
-              ipcManager.PostObjectById(FBUtils.FBIPCMessageTypes.RequestClientResponce, new FBUtils.FBIPCEditVideoResult(FBUtils.FBIPCEditVideoResultKind.Error),e.ClientId, e.MessageId);
+              ipcManager.PostObjectById(FBUtils.FBIPCMessageTypes.EditVideo, new FBUtils.FBIPCEditVideoResult(FBUtils.FBIPCEditVideoResultKind.Error),e.ClientId, e.MessageId);
             }
           }));
           break;
-        case (int)(FBUtils.FBIPCMessageTypes.GetRecordingToEdit):
+        case (int)(FBUtils.FBIPCMessageTypes.GetEditVideo):
           Dispatcher.BeginInvoke(new Action(() =>
           {
             // If no editor window exists, recordInfo is null and a reply is still sent.
             var recordInfo = (this.MainWindow as MainWindow)?.MainParams.RecordInfo;
             var ipcInfo = new FBUtils.FBIPCVideoInfo(recordInfo, FBUtils.FBIPCEditVideoFeature.None);
-            ipcManager.PostObjectById(FBUtils.FBIPCMessageTypes.RequestClientResponce, ipcInfo, e.ClientId, e.MessageId);
+            ipcManager.PostObjectById(FBUtils.FBIPCMessageTypes.GetEditVideo, ipcInfo, e.ClientId, e.MessageId);
           }));
           break;
-        case (int)(FBUtils.FBIPCMessageTypes.UpdateProgress):
+        case (int)(FBUtils.FBIPCMessageTypes.Update_Progress):
           ProcessUpdateProgressFromHUB(e.MessageAs<FBUtils.FBIPCUpdate_Progress>());
           break;
         case (int)(FBUtils.FBIPCMessageTypes.NewRecording):
@@ -388,7 +388,7 @@ namespace FBProEditorUI
       var isOK = false;
       // This is a blocking request to the hub with a 5 second timeout. A null result means no
       // reply arrived.
-      var res = ipcManager.Send(FBUtils.FBIPCMessageTypes.RequestServerObject, null, FBUtils.FBConst.IPCHubName, true, TimeSpan.FromSeconds(5));
+      var res = ipcManager.Send(FBUtils.FBIPCMessageTypes.GetLicense, null, FBUtils.FBConst.IPCHubName, true, TimeSpan.FromSeconds(5));
       if (res != null)
       {
         isOK = ProcessLicenseFromHUB(res.MessageAs<FBUtils.FBIPCLicense>());
@@ -506,7 +506,7 @@ namespace FBProEditorUI
       }
 
       BBLogLibraryCore.BBLog.Info("Exit");
-      return settingsCloseMode != OnSettingCloseMode.NoRestart;
+      return settingsCloseMode != OnSettingCloseMode.Normal;
     }
 
     /// <summary>
@@ -522,11 +522,11 @@ namespace FBProEditorUI
         ipcManager.PostObject(FBUtils.FBIPCMessageTypes.AppExit, new FBUtils.FBIPCAppExit(Process.GetCurrentProcess().Id), FBUtils.FBConst.IPCHubName, true);
         if (ipcManager.HasClientOfName(FBUtils.FBConst.IPCRecorderName))
         {
-          ipcManager.Post(FBUtils.FBIPCMessageTypes.ActivateApp, null, FBUtils.FBConst.IPCRecorderName, true);
+          ipcManager.Post(FBUtils.FBIPCMessageTypes.Activate, null, FBUtils.FBConst.IPCRecorderName, true);
         }
         else
         {
-          ipcManager.Post(FBUtils.FBIPCMessageTypes.ExitApp, null, true);
+          ipcManager.Post(FBUtils.FBIPCMessageTypes.Close, null, true);
         }
       }
 

@@ -88,7 +88,7 @@ namespace FBProEditorUI
 				else
 				{
 					var dlg = BBDialog.Create(Properties.Resources.The_FBR_file_needs_to_be_updated_before_it_can_be_imported, Properties.Resources.Cannot_import_file);
-					dlg.BeforeNavigateEvent += (me, e) => MainParams.UpdateFBR(e.URI, FBView, moManager);
+					dlg.BeforeNavigateEvent += (string navigateAction, out bool cancelAction) => cancelAction = MainParams.UpdateFBR(sFilename);
 					dlg.ShowDialog();
 				}
 			}
@@ -177,10 +177,10 @@ namespace FBProEditorUI
 						Text = Properties.Resources.Importing_a_Flashback_Pro_5_FBR_file,
 						Icon = BBMessageBoxIcon.Question,
 						Button1Name = Properties.Resources.Create_New_Project,
-						Buttons = BBMessageBoxButtons.OK_Cancel,
+						Buttons = BBMessageBoxButtons.OKCancel,
 					};
 
-					if (BBDialog.Show(options) == BBDialogResult.Btn1)
+					if (BBDialog.Show(options) == BBDialogResult.OK)
 					{
 						ImportVideoAndStartEdit(path);
 					}

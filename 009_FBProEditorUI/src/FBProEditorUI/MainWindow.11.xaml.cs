@@ -182,7 +182,7 @@ namespace FBProEditorUI
                 // explicit subtype passes isImportDisabled as true, while a null subtype leaves
                 // import enabled.
                 bool isImportDisabled = subType.HasValue
-                    && !(subType == MovieObjectUISubType.Image || subType == MovieObjectUISubType.Gif || subType == MovieObjectUISubType.Video || subType == MovieObjectUISubType.Media);
+                    && !(subType == MovieObjectUISubType.None || subType == MovieObjectUISubType.Gif);
                 var importResult = moManager.ImportMedia(position, track, mediaPath, infos, metaData, deleteSourceFile, this, subType, callbackFunc, isImportDisabled, out mainObj);
                 LastAddedMovieObject = mainObj;
                 return importResult;
@@ -225,7 +225,7 @@ namespace FBProEditorUI
 
             // Selection is captured before the command because changing the aspect ratio rebuilds
             // the layout; it is restored after the redraw.
-            MovieObject[] selectedObjs = timeline.GetSelectedObjects();
+            MovieObject[] selectedObjs = timeline.GetSelectedObjects(false);
             bool changed = false;
 
             string methodInfo = BBLog.CreateMethodInfo(MethodBase.GetCurrentMethod(), aspectRatio, isOriginal);
@@ -503,7 +503,7 @@ namespace FBProEditorUI
             {
                 // Translation credits are checked along with transcription only when translation
                 // is needed, so the user is not charged for both otherwise.
-                var creditModes = new CreditsMode[] { CreditsMode.Transcription };
+                var creditModes = new CreditsMode[] { CreditsMode.Subtitles };
                 if (needTranslate)
                     creditModes = creditModes.Union(new CreditsMode[] { CreditsMode.Translation }).ToArray();
                 var checkRes = SubtitlesData.CheckCreditsResultToAutoTranscribeError(await this.SubtitlesData.CheckEnoughCredits(creditModes, audioDuration));

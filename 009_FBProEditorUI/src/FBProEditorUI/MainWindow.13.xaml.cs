@@ -40,7 +40,7 @@ namespace FBProEditorUI
                 // right after it is shown.
                 if (app.editorSettings.ShowCreditsInfoMessage && FBCommon.IsLicenseLimited)
                 {
-                    CreditsDialog.Show(this, CreditsDialogKind.AIFillerWordsRemoval, CreditsDialogMode.Info);
+                    CreditsDialog.Show(this, CreditsDialogKind.AIFillerWordsRemoval, CreditsDialogMode.Info, 0, 0);
                     app.editorSettings.ShowCreditsInfoMessage = false;
                 }
                 string newMediaPath = null;
@@ -148,7 +148,7 @@ namespace FBProEditorUI
                             }
                             // Only the separated vocals are transcribed, so background music does
                             // not reach the transcription.
-                            atRes = await subtitlesDataLocal.AutoTranscribe(separateAudio.VocalsPath, audioDuration, "", null, null, null, FBConnectClient.TranscribeAudioMode.FillerWordsRemoval, cancelToken);
+                            atRes = await subtitlesDataLocal.AutoTranscribe(separateAudio.VocalsPath, audioDuration, "", null, null, null, FBConnectClient.TranscribeAudioMode.Words, cancelToken);
                             if (atRes.Error != AutoTranscribeError.Success)
                             {
                                 fillerWordsRemover.Cleanup();

@@ -310,7 +310,7 @@ namespace FBProEditorUI
                     BBLog.Info(MethodBase.GetCurrentMethod(), "FullscreenWnd: {0}x{1}, ToolbarWnd: {2}x{3}", fullscreenWnd.ActualWidth, fullscreenWnd.ActualHeight, toolbarWnd.ActualWidth, toolbarWnd.ActualHeight);
                     // Toolbar band is the bottom strip of the fullscreen window, turned into
                     // pixels so it can be compared with the screen cursor position.
-                    Rect toolbarPixelRect = fullscreenWnd.WPFWindowToPixels(
+                    Rect toolbarPixelRect = BBUtils.WPFWindowToPixels(fullscreenWnd, 
                         new Rect(0, fullscreenWnd.ActualHeight - toolbarWnd.ActualHeight, fullscreenWnd.ActualWidth, toolbarWnd.ActualHeight));
                     bool overToolbar = toolbarPixelRect.Contains(newPos);
                     if (lastPos.X != newPos.X || lastPos.Y != newPos.Y)
@@ -371,7 +371,7 @@ namespace FBProEditorUI
                     (x as MovieObjectVideo).MOBase.SubType !=
                     MovieObjectUISubType.VideoWebcam))
                 {
-                    info.Sources.Add(FBUtils.FBRecordSource.Video);
+                    info.Sources.Add(FBUtils.FBRecordSource.ProjectVideo);
                 }
                 if (moManager.AllObjects.Any(x =>
                     x is MovieObjectVideo &&
@@ -383,12 +383,12 @@ namespace FBProEditorUI
                 if (moManager.AllObjects.Any(x =>
                     x.HasAudioTrack))
                 {
-                    info.Sources.Add(FBUtils.FBRecordSource.Audio);
+                    info.Sources.Add(FBUtils.FBRecordSource.ProjectAudio);
                 }
                 if (moManager.AllObjects.Any(x =>
                     x.IsVisual && !(x is MovieObjectVideo)))
                 {
-                    info.Sources.Add(FBUtils.FBRecordSource.Other);
+                    info.Sources.Add(FBUtils.FBRecordSource.ProjectVisual);
                 }
             }
 
@@ -493,7 +493,7 @@ namespace FBProEditorUI
             }
             else if (result == CommandResult.Failed)
             {
-                BBDialog.Show(Properties.Resources.Failed_performing_operation, "Smooth cursor", BBMessageBoxButtons.Ok, BBMessageBoxIcon.Error);
+                BBDialog.Show(Properties.Resources.Failed_performing_operation, "Smooth cursor", BBMessageBoxButtons.OK, BBMessageBoxIcon.Error);
 
             }
             BBLog.Info(MethodBase.GetCurrentMethod(), "Exit");

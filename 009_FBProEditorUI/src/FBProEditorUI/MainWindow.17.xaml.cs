@@ -124,8 +124,7 @@ namespace FBProEditorUI
 
                     UpdateVideoProps();
 
-                    timeline.SetVideoProps(videoPlayer.VideoDuration, calcMinSize: false,
-                        ignoreMovieObjectsLengthCounting: isTimelineEmptyOfMO, resetProjectDuration: false); // обновим у таймлайна состояние MOManager, та же длительность
+                    timeline.SetVideoProps(videoPlayer.VideoDuration); // обновим у таймлайна состояние MOManager, та же длительность
 
                     timeline.SetPositionNoCheckMovieObject(prevTimelinePos);
 
@@ -224,7 +223,7 @@ namespace FBProEditorUI
                 // The loop ends when the user declines or cancels the folder dialog. The chosen
                 // folder is saved to settings before the retry, so it is kept even if the next
                 // attempt fails as well.
-                if (dlg.ModalResult != BBDialogResult.Button1 ||
+                if (dlg.ModalResult != BBDialogResult.Yes ||
                     !PrideVex.BBUtils.OpenFolderDialog(
                         ref app.editorSettings.ProjectsFolder))
                     break;

@@ -215,7 +215,7 @@ namespace FBProEditorUI
                 // Scroll bars are used only for fit modes from FillWidthLeft onward in enum order.
                 // Those modes can make the video larger than the viewport, while the others keep
                 // it inside.
-                var barsVis = MainParams.VideoFit >= PivotViewControl.VideoFitMode.FillWidthLeft ?
+                var barsVis = MainParams.VideoFit >= FBVideoFit.Full100 ?
                     ScrollBarVisibility.Auto : ScrollBarVisibility.Disabled;
                 svVideo.HorizontalScrollBarVisibility = barsVis;
                 svVideo.VerticalScrollBarVisibility = barsVis;
@@ -242,7 +242,7 @@ namespace FBProEditorUI
 
         private void GraphicsLibrary_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
-            if (e.PropertyName == nameof(GraphicsLibraryWithGifs.SelectedCategory))
+            if (e.PropertyName == nameof(GraphicsLibrary.SelectedCategory))
             {
                 var svMusicTracks = lvGraphicsItems.FindChild<ScrollViewer>();
                 svMusicTracks?.ScrollToTop();
@@ -308,7 +308,7 @@ namespace FBProEditorUI
             var res = ofd.ShowDialog();
             if (res == true)
             {
-                CreateTitleFromProject(0, null, ofd.FileName);
+                CreateTitleFromProject(0, null, ofd.FileName, null);
             }
             BBLog.Info("Exit");
         }
@@ -321,7 +321,7 @@ namespace FBProEditorUI
             {
                 // Pending object and subtitle edits are saved and the player is stopped before the
                 // project files are copied, so the copy holds the current state.
-                SaveAllMovieObjects(doUpdateThumbnails: false, doSave: true);
+                SaveAllMovieObjects(false, true);
                 SaveSubtitlesProps();
                 videoPlayer.Stop();
 
@@ -330,8 +330,8 @@ namespace FBProEditorUI
                 // Folder naming example: if newIdx comes back as 1 and both "Out\Name" and
                 // "Out\Name Copy" already exist, the loop tries "Name Copy (2)", then "Name Copy
                 // (3)", and so on, and takes the first one that does not exist.
-                int newIdx;
-                newFolder = BBUtils.GetFileNameForCopy(newFolder, out newIdx);
+                int newIdx = 0;
+                newFolder = BBUtils.GetFileNameForCopy(newFolder, ref newIdx);
                 newFolder = Path.Combine(selFolder, newFolder);
                 if (Directory.Exists(newFolder))
                 {
@@ -361,7 +361,7 @@ namespace FBProEditorUI
                     // Playback is stopped first because while it runs, changes to the movie
                     // position are cached rather than applied, so the copy could miss them.
                     EditorCore.StopPlayback();//because if playback is in progress movie position change is "cached"
-                    if (!EditorCore.SaveProjectAs(newFolder, dlg))
+                    if (!EditorCore.SaveProjectAs(newFolder, true, false))
                     {
                         BBLog.Error("Failed exporting");
                         return false;
@@ -512,115 +512,27 @@ namespace FBProEditorUI
             BBLog.Info("Exit");
         }
 
+        /// <summary>
+        /// The hub's edit-video request: a new project is made from the recording and opened for
+        /// editing, showing the asked feature.
+        /// </summary>
         internal async Task<FBIPCEditVideoResultKind> EditRecordingInfo(FBRecordInfo info, FBIPCEditVideoFeature editFeature)
         {
-            // FailImportVideo is the starting value and also means "not handled yet". If the
-            // full-screen conversion below sets ImportVideoReady, the cache conversion step is
-            // skipped. Any other outcome falls through to it.
-            var resKind = FBIPCEditVideoResultKind.FailImportVideo;
-            var recDlg = _recordDlg;
-            if (app.editorSettings.AskIfOpenFullScreenVideoInAnEditor && info.RecordType != TRecordType.Image && info.RecordType != TRecordType.WebcastPresenter)
+            BBLog.Info("Enter editFeature: {0}", editFeature);
+            if (IsLoading)
             {
-                bool doConvert = false;
-                var askRes = BBDialog.Show($"Do you want to edit all the screen and audio for «{info.Title}»?",
-                        "Screen recording detected", new string[] { "Edit all", "Keep selected area", FBStrings.DlgAdjustCloseText },
-                        BBMessageBoxButtons.Custom, BBMessageBoxIcon.Question, this,
-                        chkDontAskNext: app.editorSettings.ShowDontAskCheckboxFullScreenVideoInAnEditor);
-                // Result 1 converts the whole screen and result 2 keeps the selected area. Both
-                // store the "don't ask" choice. Any other result, such as closing, cancels the
-                // whole edit.
-                switch(askRes.Result)
-                {
-                    case 1:
-                        app.editorSettings.AskIfOpenFullScreenVideoInAnEditor = !askRes.DoNotAskChecked;
-                        doConvert = true;
-                        break;
-                    case 2:
-                        app.editorSettings.AskIfOpenFullScreenVideoInAnEditor = !askRes.DoNotAskChecked;
-                        break;
-                    default:
-                        return FBIPCEditVideoResultKind.Cancelled;
-                }
-                if (doConvert)
-                {
-                    var origSourceType = MinProVideo.SourceType;
-                    // The source type is switched only for this Process call and restored
-                    // afterwards, also in the catch block, so later recordings use the original
-                    // type.
-                    MinProVideo.SourceType = Flashback.TSourceType.stAllScreenVideo;//includes stScreenVideo + videoHasAlpha = true, quickest and works with all audio sources
-                    try
-                    {                        
-                        await MinProVideo.Process(info.Path, out var openFile, out _, info.Title, out _, out var creationDateTime,
-                            out var subInfo, out var tags, out var appInfoJson);
-                        // A default creation time means the recording info could not be parsed. In
-                        // that case the record keeps its old time and the list is not saved.
-                        if (creationDateTime != default)
-                        {
-                            info.CreationDateTime = creationDateTime;
-                            app.recordsList.Save(false);
-                        }
-                        else
-                        {
-                            BBLog.Warning("Failed to parse recording info");
-                        }
-
-                        // If the user closed the export window during processing, the edit is
-                        // reported as cancelled instead of continuing with the import.
-                        if (recDlg.IsClosed)
-                        {
-                            BBLog.Warning("Export window is closed");
-                            return FBIPCEditVideoResultKind.Cancelled;
-                        }
-
-                        ParseSubtitlesInfoAndConvertToEngine(info.RecordType, subInfo, appInfoJson);
-
-                        MinProVideo.SourceType = origSourceType;
-
-                        recDlg.Close(null);
-                        resKind = FBIPCEditVideoResultKind.ImportVideoReady;
-                    }
-                    catch (Exception ex)
-                    {
-                        BBLog.Exception(ex);
-                        BBLog.Error("Failed to set video source type");
-                        MinProVideo.SourceType = origSourceType;
-                    }
-                }
+                BBLog.Warning("Exit, still starting edit");
+                return FBIPCEditVideoResultKind.Loading;
             }
-
-            // Runs when no conversion was requested or the conversion threw. StageImportVideo is
-            // the result only if ConvertRecordingCache neither finishes nor throws.
-            if (resKind == FBIPCEditVideoResultKind.FailImportVideo)
+            var newInfo = await EditVideo(info);
+            if (newInfo == null)
             {
-                resKind = FBIPCEditVideoResultKind.StageImportVideo;
-                try
-                {
-                    BBLog.Info("Saving");
-                    var convArgs = new FBConvertToMergedVideoPlaybackArgs()
-                    {
-                        CacheTo = MinPro.SourceType,
-                        CacheToPath = info.ConvertedCachePath,
-                        SourcePath = info.Path,
-                        TargetSize = new System.Drawing.Size(EditorCore.VideoWidth, EditorCore.VideoHeight)
-                    };
-
-                    await FBCore.ConvertRecordingCache(convArgs, this, info, recDlg);
-                    resKind = FBIPCEditVideoResultKind.ImportVideoReady;
-                }
-                catch(KeyNotFoundException ex)
-                {
-                    BBLog.Exception(ex);
-                    BBLog.Error("Exit with KeyNotFoundException, FBR source not found or not readable");
-                    resKind = FBIPCEditVideoResultKind.FailImportFromFbr;
-                }
-                catch (Exception ex)
-                {
-                    BBLog.Exception(ex);
-                    BBLog.Error("Exit with Exception");
-                    resKind = FBIPCEditVideoResultKind.FailImportVideo;
-                }
+                return FBIPCEditVideoResultKind.Error;
             }
-            return resKind;
+            StartEdit(newInfo, true);
+            ShowEditFeature(editFeature);
+            BBLog.Info("Exit");
+            return FBIPCEditVideoResultKind.Success;
         }
 
         public void StartEdit(FBRecordInfo recInfo, bool newProject, Func<bool, bool>? callback = null)
@@ -678,16 +590,16 @@ namespace FBProEditorUI
                     {
                         var featuresList = string.Join("\r\n", EditorCore.FBv5VideoImportUnsupportedFeatures.Select(x => Properties.Resources.ResourceManager.GetString("TFBRFeatureCore_" + Enum.GetName(typeof(TFBRFeatureCore), x), Properties.Resources.Culture)));
                         BBDialog.Show(string.Format(Properties.Resources.A_new_project_has_been_created_but_the_FBR_p,
-                            featuresList), Properties.Resources.Importing_FBR_file, BBMessageBoxButtons.Ok, BBMessageBoxIcon.Exclamation);
+                            featuresList), Properties.Resources.Importing_FBR_file, BBMessageBoxButtons.OK, BBMessageBoxIcon.Warning);
                     }
                     else
                     {
-                        BBDialog.Show(Properties.Resources.Import_complete, Properties.Resources.Importing_FBR_file, BBMessageBoxButtons.Ok, BBMessageBoxIcon.Information);
+                        BBDialog.Show(Properties.Resources.Import_complete, Properties.Resources.Importing_FBR_file, BBMessageBoxButtons.OK, BBMessageBoxIcon.Information);
                     }
                 }
                 else if (res == OpenProjectResult.FailedImportingFBv5Video)
                 {
-                    BBDialog.Show(Properties.Resources.Failed_importing, Properties.Resources.Importing_FBR_file, BBMessageBoxButtons.Ok, BBMessageBoxIcon.Warning);
+                    BBDialog.Show(Properties.Resources.Failed_importing, Properties.Resources.Importing_FBR_file, BBMessageBoxButtons.OK, BBMessageBoxIcon.Warning);
                     // After a failed FBR import, an empty project is opened instead, so the editor
                     // never stays without a project.
                     StartEditEmptyProject();
@@ -703,7 +615,7 @@ namespace FBProEditorUI
             {
                 // OpenArea shows the MyFiles panel, where the new recording appears, instead of a
                 // feature panel and hint.
-                if (editFeature == FBIPCEditVideoFeature.OpenArea)
+                if (editFeature == FBIPCEditVideoFeature.None)
                 {
                     MainParams.SelectedToolPanel = FBToolPanelItem.MyFiles;
                 }
@@ -802,7 +714,7 @@ namespace FBProEditorUI
             // inserted at the current playhead.
             if (item != null && item.IsAvailable)
             {
-                ImportMedia(timeline.Position, path: item.Path, showError: false);
+                ImportMedia(timeline.Position, null, item.Path);
             }
         }
 

@@ -150,7 +150,7 @@ namespace FBProEditorUI
           }
           // Custom items cannot be added by click, so the user is told which kind of track to drag
           // the effect onto. A type that is not listed in the switch leaves title and text null.
-          BBDialog.Show(text, title, BBMessageBoxButtons.Ok, BBMessageBoxIcon.Warning);
+          BBDialog.Show(text, title, BBMessageBoxButtons.OK, BBMessageBoxIcon.Warning);
         }
         dragSource.ReleaseMouseCapture();
       }
@@ -658,10 +658,10 @@ namespace FBProEditorUI
         MovieObjectUISubType? subtype = null;
         switch (giphyItem.Kind)
         {
-          case ImageSearchKind.Stickers:
+          case ImageSearchKind.Sticker:
             subtype = MovieObjectUISubType.Sticker;
             break;
-          case ImageSearchKind.Gifs:
+          case ImageSearchKind.GIF:
             subtype = MovieObjectUISubType.Gif;
             break;
         }

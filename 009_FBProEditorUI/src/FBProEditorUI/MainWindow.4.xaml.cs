@@ -145,7 +145,7 @@ namespace FBProEditorUI
 
                 // Export runs only when the dialog is confirmed. Usage is recorded only on
                 // success.
-                if (ExportDialog.Show(this, MainParams.DevMode, exportParams) && Export(exportParams) == AddMediaCore.ExportResult.Success)
+                if (ExportDialog.Show(this, MainParams.DevMode, exportParams) && Export(exportParams) == CommandResult.Success)
                 {
                     app.fbStats.AddUsageStat(UsageStatAction.MP4Export, "", 1);
 
@@ -155,10 +155,10 @@ namespace FBProEditorUI
                         Icon = BBMessageBoxIcon.Success,
                         Text = Properties.Resources.Export_complete,
                         Caption = Properties.Resources.Export,
-                        Buttons = BBMessageBoxButtons.OkCancel,
+                        Buttons = BBMessageBoxButtons.OKCancel,
                         Button1Name = Properties.Resources.Open_file_location,
                         Button2Name = Properties.Resources.Close
-                    }) == BBDialogResult.Button1) BBUtils.OpenFileFolder(exportParams.UniqueFilePath);
+                    }) == BBDialogResult.OK) BBUtils.OpenFileFolder(exportParams.UniqueFilePath);
                 }
             }
 
@@ -179,7 +179,7 @@ namespace FBProEditorUI
 
                 EditorCore.WaitForAsyncOpComplete();
 
-                if (ExportAudioDialog.Show(this, MainParams.DevMode, exportParams) && Export(exportParams) == AddMediaCore.ExportResult.Success)
+                if (ExportAudioDialog.Show(this, MainParams.DevMode, exportParams) && Export(exportParams) == CommandResult.Success)
                 {
                     if (BBDialog.Show(new BBDialogOptions()
                     {
@@ -187,10 +187,10 @@ namespace FBProEditorUI
                         Icon = BBMessageBoxIcon.Success,
                         Text = Properties.Resources.Export_complete,
                         Caption = Properties.Resources.Export,
-                        Buttons = BBMessageBoxButtons.OkCancel,
+                        Buttons = BBMessageBoxButtons.OKCancel,
                         Button1Name = Properties.Resources.Open_file_location,
                         Button2Name = Properties.Resources.Close
-                    }) == BBDialogResult.Button1) BBUtils.OpenFileFolder(exportParams.UniqueFilePath);
+                    }) == BBDialogResult.OK) BBUtils.OpenFileFolder(exportParams.UniqueFilePath);
                 }
             }
 
@@ -276,7 +276,7 @@ namespace FBProEditorUI
                 EditorCore.WaitForAsyncOpComplete();
 
                 // The callback supplies the image at time 0 on demand.
-                UploadFBCDialog.Show(this, MainParams.ProjectTitle, MainParams.ftsUploadManager, FBCommon.FBProductInfo, app.commonSettings, app.secureSettings, exportParams, () => EditorCore.GetImage(0, true));
+                UploadFBCDialog.Show(this, MainParams.ProjectTitle, MainParams.ftsUploadManager, FBCommon.FBProductInfo, app.commonSettings, app.secureSettings, exportParams, () => EditorCore.GetImage(0, true, false));
             }
 
             BBLog.Info(MethodInfo.GetCurrentMethod(), "Exit");

@@ -407,7 +407,7 @@ namespace FBProEditorUI
             openFileDialog.Filter = Properties.Resources.Import_zip_filter;
             if (openFileDialog.ShowDialog() == true)
             {
-                if (ImportFromZip(openFileDialog.FileName, out var projectPath, out var errorMsg) == CommandResult.Succeeded)
+                if (ImportFromZip(openFileDialog.FileName, out var projectPath, out var errorMsg) == CommandResult.Success)
                 {
                     // created means the project folder has no record yet. Only in that case is a
                     // record added on success, or the folder deleted on failure. Existing projects
@@ -499,10 +499,11 @@ namespace FBProEditorUI
                 var title = item.IsVideo ? Properties.Resources.Stock_Video_Attribution : Properties.Resources.Stock_Image_Attribution;
                 // The attribution text is chosen by media type. Links inside the dialog open in
                 // the web browser.
-                var dialog = BBDialog.Create(string.Format(item.IsVideo ? Properties.Resources.Video_by_p : Properties.Resources.Photo_by_p, item.UserName), title, BBMessageBoxButtons.OK, BBMessageBoxIcon.Info);
-                dialog.BeforeNavigateEvent += (s, args) =>
+                var dialog = BBDialog.Create(string.Format(item.IsVideo ? Properties.Resources.Video_by_p : Properties.Resources.Photo_by_p, item.UserName), title, BBMessageBoxButtons.OK, BBMessageBoxIcon.Information);
+                dialog.BeforeNavigateEvent += (string navigateAction, out bool cancelAction) =>
                 {
-                    BBUtils.NavigateWeb(args.targetUri);
+                    cancelAction = true;
+                    BBUtils.NavigateWeb(navigateAction);
                 };
                 dialog.ShowDialog();
             }

@@ -277,7 +277,7 @@ namespace FBProEditorUI
         /// Executes the command.
         /// </summary>
         /// <returns></returns>
-        private async Task<CommandResult> ExecuteCommandAsync(Func<CommandResult> func, string undoInfo, bool updateAfterCommand, bool updateRefreshContext = true, CommandLoaderMode loaderMode = CommandLoaderMode.ShowWithDelay)
+        private async Task<CommandResult> ExecuteCommandAsync(Func<CommandResult> func, string undoInfo, bool updateAfterCommand = true, bool updateRefreshContext = true, CommandLoaderMode loaderMode = CommandLoaderMode.ShowWithDelay)
         {
             IsEnabled = false;
             // The func runs on a thread-pool thread, so it must not touch WPF controls. The window
@@ -292,7 +292,7 @@ namespace FBProEditorUI
         /// Executes the command.
         /// </summary>
         /// <returns></returns>
-        private async Task<CommandResult> ExecuteCommandAsync(Func<Task<CommandResult>> func, string undoInfo, bool updateAfterCommand, bool updateRefreshContext = true, CommandLoaderMode loaderMode = CommandLoaderMode.ShowWithDelay)
+        private async Task<CommandResult> ExecuteCommandAsync(Func<Task<CommandResult>> func, string undoInfo, bool updateAfterCommand = true, bool updateRefreshContext = true, CommandLoaderMode loaderMode = CommandLoaderMode.ShowWithDelay)
         {
             IsEnabled = false;
             var result = await ExecuteCommandInternalAsync(new ExecuteCommandItem(func), undoInfo, updateAfterCommand, updateRefreshContext, loaderMode);
@@ -304,7 +304,7 @@ namespace FBProEditorUI
         /// Executes command
         /// </summary>
         /// <returns></returns>
-        private CommandResult ExecuteCommand(Func<CommandResult> func, string undoInfo, bool updateAfterCommand, bool updateRefreshContext = true, CommandLoaderMode loaderMode = CommandLoaderMode.ShowWithDelay)
+        private CommandResult ExecuteCommand(Func<CommandResult> func, string undoInfo, bool updateAfterCommand = true, bool updateRefreshContext = true, CommandLoaderMode loaderMode = CommandLoaderMode.ShowWithDelay)
         {
             // Blocks on Task.Result. If the command awaits anything that must continue on the UI
             // thread, this call deadlocks, so only fully synchronous funcs are suitable here.

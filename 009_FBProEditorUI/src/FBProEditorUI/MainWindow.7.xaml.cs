@@ -124,7 +124,7 @@ namespace FBProEditorUI {
         private void timeline_TimelineTime(object sender, TimelineTimeEventArgs e) {
             BBLog.Info(MethodBase.GetCurrentMethod(), "Enter, kind = {0}", e.Kind);
             switch (e.Kind) {
-                case TimelineTimeKind.CurrentPositionChanged:
+                case TimelineTimeKind.PosChanged:
                     // The flag is cleared while the player is moved, so the player's time event
                     // does not write the same position back to the timeline and cause a feedback
                     // loop.
@@ -340,7 +340,7 @@ namespace FBProEditorUI {
                             }
                         }), DispatcherPriority.ApplicationIdle);
                     }
-                    UpdateUI();
+                    UpdateUI(false);
                     BBLog.Info(MethodBase.GetCurrentMethod(), "Exit with true");
                     return editData;
                 }
@@ -457,7 +457,7 @@ namespace FBProEditorUI {
                 savingObject = false;
                 retVal = res == CommandResult.Success;
                 if (retVal && updateAfterCommand) {
-                    UpdateAfterCommand();
+                    UpdateAfterCommand(true, moManager.WidthHeightChanged);
                 }
                 timeline.Redraw();
             } else {
@@ -477,7 +477,7 @@ namespace FBProEditorUI {
             } else {
                 UpdateSnappingGrid(timeline.Position);
             }
-            UpdateUI();
+            UpdateUI(false);
             BBLog.Info(MethodBase.GetCurrentMethod(), $"Exit with {retVal}");
             return retVal;
         }
@@ -503,7 +503,7 @@ namespace FBProEditorUI {
             // Cancelling always clears the whole timeline selection, even when only some objects
             // are cancelled.
             timeline.SetSelectedMovieObject(null, false, true);
-            UpdateUI();
+            UpdateUI(false);
             BBLog.Info(MethodBase.GetCurrentMethod(), "Exit");
         }
 

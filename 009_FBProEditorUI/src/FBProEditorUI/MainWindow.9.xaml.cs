@@ -57,7 +57,7 @@ namespace FBProEditorUI
                     CommandResult.Success :
                     CommandResult.Failed;
             },
-            methodInfo, true, updateControlsAfter: true).ContinueWith(res =>
+            methodInfo, true, updateRefreshContext: true).ContinueWith(res =>
             {
                 // The continuation runs off the UI thread, so timeline updates are marshalled back
                 // through the Dispatcher. This method returns before the transition exists and
@@ -96,7 +96,7 @@ namespace FBProEditorUI
                     CommandResult.Success :
                     CommandResult.Failed;
             },
-            methodInfo, true, updateControlsAfter: true).ContinueWith(res =>
+            methodInfo, true, updateRefreshContext: true).ContinueWith(res =>
             {
                 Dispatcher.Invoke(() =>
                 {
@@ -132,7 +132,7 @@ namespace FBProEditorUI
                     CommandResult.Success :
                     CommandResult.Failed;
             },
-            methodInfo, true, updateControlsAfter: true).ContinueWith(res =>
+            methodInfo, true, updateRefreshContext: true).ContinueWith(res =>
             {
                 Dispatcher.Invoke(() =>
                 {
@@ -173,7 +173,7 @@ namespace FBProEditorUI
                     CommandResult.Success :
                     CommandResult.Failed;
             },
-            methodInfo, true, updateControlsAfter: false);
+            methodInfo, true, updateRefreshContext: false);
             if (result == CommandResult.Success)
             {
                 timeline.UpdateMovieObject(obj);
@@ -205,7 +205,7 @@ namespace FBProEditorUI
                     CommandResult.Success :
                     CommandResult.Failed;
             },
-            methodInfo, true, updateControlsAfter: true).ContinueWith(res =>
+            methodInfo, true, updateRefreshContext: true).ContinueWith(res =>
             {
                 Dispatcher.Invoke(() =>
                 {
@@ -243,7 +243,7 @@ namespace FBProEditorUI
                     CommandResult.Success :
                     CommandResult.Failed;
             },
-            methodInfo, true, updateControlsAfter: true);
+            methodInfo, true, updateRefreshContext: true);
             if (result == CommandResult.Success)
             {
                 timeline.UpdateMovieObject(obj);
@@ -500,7 +500,7 @@ namespace FBProEditorUI
         {
             BBLog.Info(MethodBase.GetCurrentMethod(), "Enter");
             FBRecordInfo info = CreateNextProjectInfo();
-            if (await CreateProject(info.ProjectPath))
+            if (await CreateProject(info.ProjectPath, null))
             {
                 return info;
             }
@@ -517,7 +517,7 @@ namespace FBProEditorUI
             created = false;
             // Reuses the existing record whose project path equals the given one; only when none
             // matches is a new temporary record made, and created reports which case occurred.
-            FBRecordInfo info = app.recordsList.Files.FirstOrDefault(x => x.ProjectPath.PathsEqual(projectPath));
+            FBRecordInfo info = app.recordsList.Files.FirstOrDefault(x => BBUtils.PathsEqual(x.ProjectPath, projectPath));
             if (info == null)
             {
                 created = true;

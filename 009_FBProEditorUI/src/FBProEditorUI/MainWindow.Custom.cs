@@ -153,7 +153,7 @@ namespace FBProEditorUI
                         PrideVex.Social.TranscribeSentence[] TranscribeSentences = null;
                         // Call speech engine with audio track file
                         atRes = await subtitlesDataLocal.AutoTranscribe(mediaPath, audioDuration, "",
-                                                                            "en", null, null, FBConnectClient.TranscribeAudioMode.TranscribeAndSpeech, cancelToken);
+                                                                            "en", null, null, FBConnectClient.TranscribeAudioMode.Sentences, cancelToken);
                         if (atRes.Error == SubtitlesData.AutoTranscribeError.Success)
                         {
                             // Download JSON
@@ -189,12 +189,12 @@ namespace FBProEditorUI
                         // button.
                         input.MouseEvents = moCursor.MovieObjectCore.GetMouseEvents().Select(x => new MouseEvent
                         {
-                            X = x.X,
-                            Y = x.Y,
+                            X = (int)x.X,
+                            Y = (int)x.Y,
                             TimestampMs = (uint)(x.SampleTimeSecs * 1000),
-                            EventType = x.MouseEvent == TMouseEventCore.MEVENT_MOVE ? MouseEventType.Movement :
-                                             x.MouseEvent == TMouseEventCore.MEVENT_BUTTONLEFTDOWN || x.MouseEvent == TMouseEventCore.MEVENT_BUTTONRIGHTDOWN || x.MouseEvent == TMouseEventCore.MEVENT_WHEELDOWN ? MouseEventType.ButtonDown :
-                                             x.MouseEvent == TMouseEventCore.MEVENT_BUTTONLEFTUP || x.MouseEvent == TMouseEventCore.MEVENT_BUTTONRIGHTUP || x.MouseEvent == TMouseEventCore.MEVENT_WHEELUP ? MouseEventType.ButtonUp : MouseEventType.Movement,
+                            EventType = x.MouseEvent == TMouseEventCore.MEVENT_MOVE ? MouseEventType.Move :
+                                             x.MouseEvent == TMouseEventCore.MEVENT_BUTTONLEFTDOWN || x.MouseEvent == TMouseEventCore.MEVENT_BUTTONRIGHTDOWN || x.MouseEvent == TMouseEventCore.MEVENT_WHEELDOWN ? MouseEventType.Click :
+                                             x.MouseEvent == TMouseEventCore.MEVENT_BUTTONLEFTUP || x.MouseEvent == TMouseEventCore.MEVENT_BUTTONRIGHTUP || x.MouseEvent == TMouseEventCore.MEVENT_WHEELUP ? MouseEventType.Move : MouseEventType.Move,
                             Button = x.MouseEvent == TMouseEventCore.MEVENT_BUTTONLEFTDOWN || x.MouseEvent == TMouseEventCore.MEVENT_BUTTONLEFTUP ? AIDirector.Contracts.MouseButton.Left :
                                       x.MouseEvent == TMouseEventCore.MEVENT_BUTTONRIGHTDBLCLICK || x.MouseEvent == TMouseEventCore.MEVENT_BUTTONRIGHTDOWN || x.MouseEvent == TMouseEventCore.MEVENT_BUTTONRIGHTUP ? AIDirector.Contracts.MouseButton.Right :
                                       x.MouseEvent == TMouseEventCore.MEVENT_WHEELDBLCLICK || x.MouseEvent == TMouseEventCore.MEVENT_WHEELDOWN || x.MouseEvent == TMouseEventCore.MEVENT_WHEELUP ? AIDirector.Contracts.MouseButton.Middle : AIDirector.Contracts.MouseButton.Left
@@ -238,7 +238,7 @@ namespace FBProEditorUI
                     // This runs for both outcomes and always replaces Error. A transcription error
                     // that was only logged above still ends as Success here, and the director then
                     // runs with null sentences.
-                    atRes.Error = t.Result ? SubtitlesData.AutoTranscribeError.Success : SubtitlesData.AutoTranscribeError.LocalAudioConvertion;
+                    atRes.Error = t.Result ? SubtitlesData.AutoTranscribeError.Success : SubtitlesData.AutoTranscribeError.Undefined;
                     // The dialog is closed through the dispatcher because the continuation runs on
                     // a pool thread. Closing it ends the modal ShowDialog below.
                     this.Dispatcher.Invoke(() =>

@@ -40,7 +40,7 @@ namespace FBProEditorUI
             }
             if (timeline.Position >= obj.StartTime && timeline.Position < obj.EndTime)
             {
-                var editObjs = this.EditMovieObject(obj, editSpeed: false, checkPosLimit: false, showInNewTab: false);
+                var editObjs = this.EditMovieObject(obj, false);
                 if (editObjs != null)
                 {
                     var editObjCursor = editObjs.Siblings.FirstOrDefault(x => x.Object is MovieObjectCursor);
@@ -106,7 +106,7 @@ namespace FBProEditorUI
             if (effectObj != null)
             {
                 if (effectObj is MovieObjectCursorZoom)
-                    this.EditMovieObject(effectObj, editSpeed: false, checkPosLimit: false, showInNewTab: false);
+                    this.EditMovieObject(effectObj, false);
             }
             else
             {
@@ -175,7 +175,7 @@ namespace FBProEditorUI
         {
             BBLog.Info(MethodBase.GetCurrentMethod(), "Enter");
 
-            if (!obj.IsCustomDropObjectAllowed(TFBMovieObjectType.IODSKeyframe, MovieObjectUISubType.LayoutKeyframe))
+            if (!obj.IsCustomDropObjectAllowed(TFBMovieObjectType.LayoutKeyframe, MovieObjectUISubType.LayoutKeyframe))
             {
                 BBLog.Info(MethodBase.GetCurrentMethod(), "Exit, TFBMovieObjectType.ZoomPanEffect isn't allowed for {0}", obj.MOType);
                 return;
@@ -340,7 +340,7 @@ namespace FBProEditorUI
                 // through the Dispatcher; ShowDialog below blocks until that close. When
                 // translating, the source language argument is left empty; otherwise it is derived
                 // from the voice's language.
-                SubtitlesData.AutoTranscribe(mediaPath, audioDuration, hasTranslation ? "" : FBLanguages.GetAssemblyAICodeFromVoiceover(voice.Language), translationWCode, voice.ShortName, voice.Language, FBConnectClient.TranscribeAudioMode.NotSet, progressDlg.CancelToken.Token).ContinueWith((t) =>
+                SubtitlesData.AutoTranscribe(mediaPath, audioDuration, hasTranslation ? "" : FBLanguages.GetAssemblyAICodeFromVoiceover(voice.Language), translationWCode, voice.ShortName, voice.Language, FBConnectClient.TranscribeAudioMode.SRT, progressDlg.CancelToken.Token).ContinueWith((t) =>
                 {
                     // Store new media file
                     res = t.Result;
@@ -408,22 +408,22 @@ namespace FBProEditorUI
                 case SubtitlesData.AutoTranscribeError.LanguageNotDetected:
                     BBDialog.Show(string.Format(Properties.Resources.No_speech_was_detected_p, FBLanguages.GetTitleByVoiceoverWindowsCode(voice.Language)),
                         Properties.Resources.No_speech_detected,
-                        BBMessageBoxButtons.Ok, BBMessageBoxIcon.Warning);
+                        BBMessageBoxButtons.OK, BBMessageBoxIcon.Warning);
                     break;
                 case SubtitlesData.AutoTranscribeError.TranscribeError:
                     BBDialog.Show(Properties.Resources.Failed_generating_transcript,
                         Properties.Resources.Generate_AI_voice,
-                        BBMessageBoxButtons.Retry_Cancel, BBMessageBoxIcon.Warning);
+                        BBMessageBoxButtons.RetryCancel, BBMessageBoxIcon.Warning);
                     break;
                 case SubtitlesData.AutoTranscribeError.VoiceoverError:
                     BBDialog.Show(Properties.Resources.Failed_generating_voiceover,
                         Properties.Resources.Generate_AI_voice,
-                        BBMessageBoxButtons.Retry_Cancel, BBMessageBoxIcon.Warning);
+                        BBMessageBoxButtons.RetryCancel, BBMessageBoxIcon.Warning);
                     break;
                 case SubtitlesData.AutoTranscribeError.Undefined:
                     BBDialog.Show(Properties.Resources.Failed_performing_operation,
                         Properties.Resources.Generate_AI_voice,
-                        BBMessageBoxButtons.Retry_Cancel, BBMessageBoxIcon.Warning);
+                        BBMessageBoxButtons.RetryCancel, BBMessageBoxIcon.Warning);
                     break;
             }
 
@@ -469,13 +469,13 @@ namespace FBProEditorUI
                     this.app.fbStats.AddUsageStat(FBUtils.UsageStatAction.EditorAIVoiceChangerUsed);
                     BBDialog.Show(Properties.Resources.The_AI_voice_has_been_added,
                         Properties.Resources.AI_voice_added,
-                        BBMessageBoxButtons.Ok, BBMessageBoxIcon.Information);
+                        BBMessageBoxButtons.OK, BBMessageBoxIcon.Information);
                 }
                 else if (cmdSatus == CommandResult.Failed)
                 {
                     BBDialog.Show(Properties.Resources.Failed_performing_operation,
                         Properties.Resources.Generate_AI_voice,
-                        BBMessageBoxButtons.Retry_Cancel, BBMessageBoxIcon.Warning);
+                        BBMessageBoxButtons.RetryCancel, BBMessageBoxIcon.Warning);
                 }
                 // The downloaded file is removed whether or not the insert succeeded; the project
                 // copy is made by AddMedia.

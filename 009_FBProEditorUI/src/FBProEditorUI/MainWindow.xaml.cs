@@ -136,11 +136,11 @@ namespace FBProEditorUI
 
             if (IsVisible)
             {
-                app.crashStat.BeginState(FBApplication.FBEditor, FBState.EditorWindowActive);
+                app.crashStat.BeginState(FBApplication.Editor, FBState.EditorWindowActive);
             }
             else
             {
-                app.crashStat.EndState(FBApplication.FBEditor, FBState.EditorWindowActive);
+                app.crashStat.EndState(FBApplication.Editor, FBState.EditorWindowActive);
             }
 
             BBLog.Info(MethodBase.GetCurrentMethod(), "Exit");
@@ -531,7 +531,7 @@ namespace FBProEditorUI
             BBLog.Info(MethodBase.GetCurrentMethod(), "Enter");
             // The media reader provider is always forced to BBMedia, whatever value was saved,
             // before it is copied to EditorCore.
-            app.editorSettings.MediaReaderProvider = TMediaReaderProviderCore.BBMedia;
+            app.editorSettings.MediaReaderProvider = TMediaReaderProviderCore.MediaReaderProviderFBP;
             EditorCore.MediaReaderProvider = app.editorSettings.MediaReaderProvider;
             EditorCore.GraphicsManagerType = app.editorSettings.GraphicsManagerType;
             EditorCore.GMUseSurfacePool = app.editorSettings.GMUseSurfacePool;

@@ -89,16 +89,16 @@ namespace FBProEditorUI
                         }
                         switch (collect)
                         {
-                            case BBLogLibraryCore.BBLogCollect.LastThreeSessions:
+                            case BBLogLibraryCore.BBLogCollect.LastTwoSessions:
                                 ctrl.Content = string.Format(Properties.Resources.Last_two_sessions_p, sessionsStr);
                                 break;
                             case BBLogLibraryCore.BBLogCollect.LastDay:
                                 ctrl.Content = string.Format(Properties.Resources.Last_day_p, sessionsStr);
                                 break;
-                            case BBLogLibraryCore.BBLogCollect.Last2Days:
+                            case BBLogLibraryCore.BBLogCollect.TwoDays:
                                 ctrl.Content = string.Format(Properties.Resources.Last_2_days_p, sessionsStr);
                                 break;
-                            case BBLogLibraryCore.BBLogCollect.Last5Days:
+                            case BBLogLibraryCore.BBLogCollect.FiveDays:
                                 ctrl.Content = string.Format(Properties.Resources.Last_5_days_p, sessionsStr);
                                 break;
                         }
@@ -371,7 +371,7 @@ namespace FBProEditorUI
 
             // The call blocks the UI thread for up to five seconds. On timeout the previous
             // IsUpdateAvailable and IsUpdateDownloading values are kept.
-            var result = app.ipcManager.Send((int)FBUtils.FBIPCMessageType.AutoUpdateStatus, null, FBUtils.FBConst.IPCHubName, true, TimeSpan.FromSeconds(5));
+            var result = app.ipcManager.Send((int)FBUtils.FBIPCMessageTypes.Update_GetStatus, null, FBUtils.FBConst.IPCHubName, true, TimeSpan.FromSeconds(5));
             if (result != null)
             {
                 FBUtils.FBIPCUpdate_Status status = result.MessageAs<FBUtils.FBIPCUpdate_Status>();
@@ -444,9 +444,9 @@ namespace FBProEditorUI
                 Button2Name = Properties.Resources.Later,
                 Buttons = BBCustomControlsNew.BBMessageBoxButtons.OKCancel,
             };
-            if (BBCustomControlsNew.BBDialog.Show(dialogOptions) == BBCustomControlsNew.BBDialogResult.Button1)
+            if (BBCustomControlsNew.BBDialog.Show(dialogOptions) == BBCustomControlsNew.BBDialogResult.OK)
             {
-                app.ipcManager.Post((int)FBUtils.FBIPCMessageType.AutoUpdateInstall, null, FBUtils.FBConst.IPCHubName, true);
+                app.ipcManager.Post((int)FBUtils.FBIPCMessageTypes.Update_Restart, null, FBUtils.FBConst.IPCHubName, true);
 
                 this.DialogResult = true;
             }
@@ -505,7 +505,7 @@ namespace FBProEditorUI
             // and the panels are refreshed. If a download is running, nothing more happens.
             if (!IsUpdateDownloading && !IsUpdateAvailable)
             {
-                app.ipcManager.Send((int)FBUtils.FBIPCMessageType.AutoUpdateCheckAndDownload, null, FBUtils.FBConst.IPCHubName, true);
+                app.ipcManager.Send((int)FBUtils.FBIPCMessageTypes.Update_StartDownload, null, FBUtils.FBConst.IPCHubName, true);
                 InitCheckForUpdates();
             }
             else if (IsUpdateAvailable)
@@ -661,8 +661,8 @@ namespace FBProEditorUI
 
             // The add panel and the key panel are mutually exclusive, and only a Valid status
             // shows the key.
-            this.gridLicenseAdd.Visibility = FBUtils.FBCommon.LicenseStatus != FBUtils.FBLicenseStatus.Valid ? Visibility.Visible : Visibility.Collapsed;
-            this.gridLicenseExists.Visibility = FBUtils.FBCommon.LicenseStatus == FBUtils.FBLicenseStatus.Valid ? Visibility.Visible : Visibility.Collapsed;
+            this.gridLicenseAdd.Visibility = FBUtils.FBCommon.LicenseStatus != PrideVex.RegSysLicenceStatus.Valid ? Visibility.Visible : Visibility.Collapsed;
+            this.gridLicenseExists.Visibility = FBUtils.FBCommon.LicenseStatus == PrideVex.RegSysLicenceStatus.Valid ? Visibility.Visible : Visibility.Collapsed;
 
             BBLogLibraryCore.BBLog.Info(MethodInfo.GetCurrentMethod(), $"Exit");
         }
@@ -739,7 +739,7 @@ namespace FBProEditorUI
             Task.Run(() =>
             {
                 FBUtils.FBCommon.IPCClientAllowSetForegroundWindow(app.ipcManager, FBUtils.FBConst.IPCHubName);
-                app.ipcManager.SendObject((int)FBUtils.FBIPCMessageType.ShowWhatsNew, new FBUtils.FBIPCShowWhatsNew(true), FBUtils.FBConst.IPCHubName, true);
+                app.ipcManager.SendObject((int)FBUtils.FBIPCMessageTypes.ShowWhatsNew, new FBUtils.FBIPCShowWhatsNew(true), FBUtils.FBConst.IPCHubName, true);
 
                 Dispatcher.Invoke(() =>
                 {

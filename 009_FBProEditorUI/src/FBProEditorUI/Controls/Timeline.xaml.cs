@@ -268,7 +268,7 @@ namespace FBProEditorUI.Controls
             BBLog.Info(MethodInfo.GetCurrentMethod(), "Exit");
         }
 
-        public void SetVideoProps(double Duration, bool updateObjects, bool fitTimelineScale, bool redrawTimeline)
+        public void SetVideoProps(double Duration, bool updateObjects = true, bool fitTimelineScale = false, bool redrawTimeline = true)
         {
             BBLog.Info(MethodInfo.GetCurrentMethod(), "Enter Duration: {0}, updateObjects: {1}, fitTimelineScale: {2}, redrawTimeline: {3}", Duration, updateObjects, fitTimelineScale, redrawTimeline);
             // The scale is mapped back from the old pixels-per-second only when both old and new
@@ -1015,7 +1015,7 @@ namespace FBProEditorUI.Controls
                         }
                         else
                         {
-                            if (mainWindow.EditMovieObject(lockedMovieObject.MovieObject) != null)
+                            if (mainWindow.EditMovieObject(lockedMovieObject.MovieObject, true) != null)
                                 mainWindow.EditObjectLocked = true;
                         }
                     }
@@ -1501,7 +1501,7 @@ namespace FBProEditorUI.Controls
                             lockedMoviePosition = futurePos;
                             if (lockedMovingGroup?.Length > 1)
                             { 
-                                var minPosGrp = lockedMovingGroup.MinBy(x=>x.obj.Position);
+                                var minPosGrp = lockedMovingGroup.OrderBy(x=>x.obj.Position).First();
                                 // A group can move left only until its leftmost member reaches
                                 // zero.
                                 lockedMoviePosition = Math.Max(lockedMovieObject.Position - minPosGrp.obj.Position, lockedMoviePosition);
@@ -1509,7 +1509,7 @@ namespace FBProEditorUI.Controls
                             lockedMoviePosition = Math.Min(TimelineDuration - lockedMovieDuration, lockedMoviePosition);
                             if (lockedMovingGroup?.Length > 1)
                             {
-                                var maxPosGrp = lockedMovingGroup.MaxBy(x => x.obj.Position);
+                                var maxPosGrp = lockedMovingGroup.OrderByDescending(x => x.obj.Position).First();
                                 var maxPosGrpOffset = maxPosGrp.obj.Position + maxPosGrp.obj.Duration - lockedMovieObject.Position;
                                 // A group can move right only until its rightmost member reaches
                                 // the end of the timeline.
@@ -2825,9 +2825,9 @@ namespace FBProEditorUI.Controls
                         else
                         {
                             if (gItem.IsLocalFile)
-                            mainWindow.ImportMedia(lockedMovieObjectPlaceholderPosition, targetTrack, gItem.FilePath, id: gItem.Id, fixedStrokeWidth: gItem.FixedStrokeWidth, color: gItem.Color);
+                            mainWindow.ImportMedia(lockedMovieObjectPlaceholderPosition, targetTrack, gItem.FilePath, templateId: gItem.Id, SVGFixedStrokeWidth: gItem.FixedStrokeWidth, SVGOverrideColor: gItem.Color);
                             else
-                            mainWindow.ImportMediaFromUrl(lockedMovieObjectPlaceholderPosition, targetTrack, gItem.FilePath, false, id: gItem.Id, fixedStrokeWidth: gItem.FixedStrokeWidth, color: gItem.Color);
+                            mainWindow.ImportMediaFromUrl(lockedMovieObjectPlaceholderPosition, targetTrack, gItem.FilePath, false, templateId: gItem.Id, SVGFixedStrokeWidth: gItem.FixedStrokeWidth, SVGOverrideColor: gItem.Color);
                         }
                         app.fbStats.AddUsageStat(gItem.UsageStatAction);
                     }
@@ -2839,11 +2839,11 @@ namespace FBProEditorUI.Controls
                             case ImageSearchKind.Sticker:
                                 uiSubType = MovieObjectUISubType.Sticker;
                                 break;
-                            case ImageSearchKind.Gif:
+                            case ImageSearchKind.GIF:
                                 uiSubType = MovieObjectUISubType.Gif;
                                 break;
                         }
-                        if (mainWindow.ImportMediaFromUrl(lockedMovieObjectPlaceholderPosition, targetTrack, (dropItem as GiphyItem).Data.url, true, uiSubType: uiSubType))
+                        if (mainWindow.ImportMediaFromUrl(lockedMovieObjectPlaceholderPosition, targetTrack, (dropItem as GiphyItem).Data.url, true, subType: uiSubType))
                             app.fbStats.AddUsageStat((dropItem as GiphyItem).UsageStatAction);
                     }
                     else if (dropItem is EmojiItem)
