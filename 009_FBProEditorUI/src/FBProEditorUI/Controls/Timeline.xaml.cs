@@ -1501,7 +1501,7 @@ namespace FBProEditorUI.Controls
                             lockedMoviePosition = futurePos;
                             if (lockedMovingGroup?.Length > 1)
                             { 
-                                var minPosGrp = lockedMovingGroup.OrderBy(x=>x.obj.Position).First();
+                                var minPosGrp = lockedMovingGroup.MinBy(x=>x.obj.Position);
                                 // A group can move left only until its leftmost member reaches
                                 // zero.
                                 lockedMoviePosition = Math.Max(lockedMovieObject.Position - minPosGrp.obj.Position, lockedMoviePosition);
@@ -1509,7 +1509,7 @@ namespace FBProEditorUI.Controls
                             lockedMoviePosition = Math.Min(TimelineDuration - lockedMovieDuration, lockedMoviePosition);
                             if (lockedMovingGroup?.Length > 1)
                             {
-                                var maxPosGrp = lockedMovingGroup.OrderByDescending(x => x.obj.Position).First();
+                                var maxPosGrp = lockedMovingGroup.MaxBy(x => x.obj.Position);
                                 var maxPosGrpOffset = maxPosGrp.obj.Position + maxPosGrp.obj.Duration - lockedMovieObject.Position;
                                 // A group can move right only until its rightmost member reaches
                                 // the end of the timeline.
