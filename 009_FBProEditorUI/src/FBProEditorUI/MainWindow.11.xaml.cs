@@ -14,7 +14,6 @@ using System.Windows.Shapes;
 using FBMediaInfoCore;
 using FBProEditorUI.Data;
 using FBProEditorUI.MovieObjects;
-using NorvoFenNew;
 using FBThirdPartyToolkit.MahApps;
 using FBUtils;
 using PrideVex.Social;

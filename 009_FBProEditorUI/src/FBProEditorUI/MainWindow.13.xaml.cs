@@ -5,7 +5,6 @@ using FBMediaInfoCore;
 using FBProEditorUI.Data;
 using FBProEditorUI.Dialogs;
 using FBProEditorUI.MovieObjects;
-using FBTypesCore;
 using FBUtils;
 using Newtonsoft.Json;
 using System;

@@ -16,7 +16,6 @@ namespace FBProEditorUI
   using PrideVex.Social;
   using BBCustomControlsNew;
   using BBLogLibraryCore;
-  using BBAudioControls;
   using FBEditorCore;
   using FBUtils;
   using MovieObjects;

@@ -1,6 +1,4 @@
-using FBEditorCore;
 using FBUtils;
-using Emoji.Wpf;
 using Microsoft.Win32;
 using System.IO;
 using System.Windows.Controls;
@@ -10,7 +8,6 @@ using System.Windows;
 using System.Windows.Media.Imaging;
 using PrideVex;
 using BBCustomControlsNew;
-using FBRecorderCore;
 using System;
 using System.Runtime.InteropServices;
 using System.Windows.Media;
@@ -20,16 +17,13 @@ using System.Windows.Shapes;
 using System.Timers;
 using System.Windows.Threading;
 using BBLogLibraryCore;
-using FBTypesCore;
 using Newtonsoft.Json;
 using System.ComponentModel;
 using PexelsDotNetSDK.Models;
 using System.Net.Http;
 using System.Threading.Tasks;
-using BBAudioControls;
 using FBProEditorUI.MovieObjects;
 using FBProEditorUI.Data;
-using FBThirdPartyToolkit;
 using FBThirdPartyToolkit.MahApps;
 
 namespace FBProEditorUI

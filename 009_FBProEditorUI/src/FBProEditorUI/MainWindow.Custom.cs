@@ -3,7 +3,6 @@ using PrideVex.Social;
 using BBCustomControlsNew;
 using BBLogLibraryCore;
 using FBEditorCore;
-using FBMediaInfoCore;
 using FBProEditorUI.AIDirector;
 using FBProEditorUI.AIDirector.Contracts;
 using FBProEditorUI.Data;

@@ -8,7 +8,6 @@ using PrideVex.Social;
 using BBCustomControlsNew;
 using BBLogLibraryCore;
 using FBEditorCore;
-using FBEditorWrappersAndHelpers;
 using FBMediaInfoCore;
 using FBProEditorUI.Controls;
 using FBProEditorUI.Data;
