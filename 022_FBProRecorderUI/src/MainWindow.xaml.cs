@@ -4,7 +4,6 @@ using FBProCommon;
 using FBProRecorderUI.Data;
 using FBRecorderCore;
 using FBRecorderWrappersAndHelpers;
-using FBSettings;
 using FBThirdPartyToolkit.MahApps;
 using FBTypesCore;
 using FBUtils;
@@ -31,10 +30,8 @@ using MenuItem = System.Windows.Controls.MenuItem;
 using System.Net.Http;
 using BBAudioCore;
 using PrideVex;
-using Microsoft.Win32.TaskScheduler;
 using BBLogLibraryCore;
 using Task = System.Threading.Tasks.Task;
-using FBProCommon.Entities;
 using BBCustomControlsNew;
 
 namespace FBProRecorderUI
@@ -115,7 +112,7 @@ namespace FBProRecorderUI
             get { return BBUtils.GetTotalPhysicalMemory() / 1024 / 1024 / 1024 > 4; }
         }
 
-        public PrideVex.SessionNotification CurrentSessionState { get; private set; } = SessionNotification.SessionStateChange_SessionLock;
+        public PrideVex.SessionNotification CurrentSessionState { get; private set; } = SessionNotification.Unlock;
 
         private List<int> mouseClickHighlightIds;
 
@@ -153,7 +150,7 @@ namespace FBProRecorderUI
         private DispatcherTimer timerSchedulerAndAutoTrimming = new DispatcherTimer();
 
         private static readonly TFBBackgroundTypesCore[] AllowedBackgroundEffects = new[] {
-                    TFBBackgroundTypesCore.FBNone,
+                    TFBBackgroundTypesCore.normal_background_core,
                     TFBBackgroundTypesCore.FBBlur,
 #if !WIN7COMPATIBLE64
                     TFBBackgroundTypesCore.FBHulkSmash,
@@ -230,18 +227,6 @@ namespace FBProRecorderUI
         private FBScheduledTask scheduledTaskRecording = null;
 
         private Int32Rect lastWebcamRect = new Int32Rect();
-
-        internal bool IsVideoCaptureAsSeparateTrack => FBEditorCommon.IsVideoCaptureAsSeparateTrack(app.recorderSettings.VideoCaptureDevice);
-
-        private Thickness RecordButtonPadding => IsVideoCaptureAsSeparateTrack
-            ? new Thickness(DPI.Instance.FromI(FBProCommon.PropertyHolder.ButtonPaddingLeftI),
-                DPI.Instance.FromI(FBProCommon.PropertyHolder.ButtonPaddingTopHalfI),
-                DPI.Instance.FromI(FBProCommon.PropertyHolder.ButtonPaddingRightHalf6I),
-                DPI.Instance.FromI(FBProCommon.PropertyHolder.ButtonPaddingBottomHalfI))
-            : new Thickness(DPI.Instance.FromI(FBProCommon.PropertyHolder.ButtonPaddingLeftI),
-                DPI.Instance.FromI(FBProCommon.PropertyHolder.ButtonPaddingTopHalfI),
-                DPI.Instance.FromI(FBProCommon.PropertyHolder.ButtonPaddingRightI),
-                DPI.Instance.FromI(FBProCommon.PropertyHolder.ButtonPaddingBottomHalfI));
 
         public MainWindow()
         {
@@ -355,7 +340,7 @@ namespace FBProRecorderUI
                 BBLog.Info(MethodInfo.GetCurrentMethod(), "Before smSoundSrcPC dispose");
                 smSoundSrcPC.Dispose();
 
-                app.ipcManager.Post((int)IPCMessageIDs.Exit, null, true);
+                app.ipcManager.Post((int)FBIPCMessageTypes.Shutdown, null, true);
 
                 if (trayIcon != null) trayIcon.Visible = false;
 
@@ -468,7 +453,7 @@ namespace FBProRecorderUI
         {
             BBLog.Info(MethodInfo.GetCurrentMethod(), "Enter");
 
-            bD3D11Supported = TFBRecorderCore.AreFeaturesOfGraphicsEngineSupported(TFBGraphicsManagerTypeCore.D3D11);
+            bD3D11Supported = TFBRecorderCore.AreFeaturesOfGraphicsEngineSupported(TFBGraphicsManagerTypeCore.DX11);
 
             SetupDisplayAdapters();
 

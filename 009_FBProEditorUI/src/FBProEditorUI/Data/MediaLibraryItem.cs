@@ -1,10 +1,8 @@
 using PrideVex;
 using BBCustomControlsNew;
 using BBLogLibraryCore;
-using FBProEditorUI.Helpers;
 using FBProEditorUI.MovieObjects;
 using FBProEditorUI.Properties;
-using FBProSettings;
 using FBUtils;
 using System;
 using System.IO;
@@ -130,11 +128,11 @@ namespace FBProEditorUI.Data
 					case FBMediaFileType.Image:
 					case FBMediaFileType.Video:
 						return FBEditorCore.TFBMovieObjectType.Visual;
-					case FBMediaFileType.Sound:
+					case FBMediaFileType.Audio:
 						return FBEditorCore.TFBMovieObjectType.Audio;
 					case FBMediaFileType.AddMedia:
 						return FBEditorCore.TFBMovieObjectType.Drawing;
-					case FBMediaFileType.Title:
+					case FBMediaFileType.TitleTemplate:
 						return FBEditorCore.TFBMovieObjectType.Drawing;
 				}
 				return FBEditorCore.TFBMovieObjectType.None;
@@ -145,7 +143,7 @@ namespace FBProEditorUI.Data
 		{
 			get
 			{
-				if (Type == FBMediaFileType.Title)
+				if (Type == FBMediaFileType.TitleTemplate)
 				{
 					return MovieObjectUISubType.Title;
 				}
