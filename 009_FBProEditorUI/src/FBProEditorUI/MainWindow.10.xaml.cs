@@ -88,7 +88,15 @@ namespace FBProEditorUI
 				else
 				{
 					var dlg = BBDialog.Create(Properties.Resources.The_FBR_file_needs_to_be_updated_before_it_can_be_imported, Properties.Resources.Cannot_import_file);
-					dlg.BeforeNavigateEvent += (string navigateAction, out bool cancelAction) => cancelAction = MainParams.UpdateFBR(sFilename);
+					dlg.BeforeNavigateEvent += (string navigateAction, out bool cancelAction) =>
+					{
+						if (navigateAction == "fb://updatefbrlink/")
+						{
+							dlg.ManualClose();
+							PrideVex.BBUtils.NavigateWeb(FBCommon.HowToUpdateFBv5VideoLink);
+						}
+						cancelAction = true;
+					};
 					dlg.ShowDialog();
 				}
 			}

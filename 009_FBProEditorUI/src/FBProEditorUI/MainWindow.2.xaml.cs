@@ -360,7 +360,7 @@ namespace FBProEditorUI
                 {
                     // Playback is stopped first because while it runs, changes to the movie
                     // position are cached rather than applied, so the copy could miss them.
-                    EditorCore.StopPlayback();//because if playback is in progress movie position change is "cached"
+                    EditorCore.Stop();//because if playback is in progress movie position change is "cached"
                     if (!EditorCore.SaveProjectAs(newFolder, true, false))
                     {
                         BBLog.Error("Failed exporting");
