@@ -2,11 +2,9 @@ using BBCustomControlsNew;
 using BBLogLibraryCore;
 using PrideVex.Social;
 using FBMediaInfoCore;
-using FBProCommon.Data;
 using FBProEditorUI.Data;
 using FBProEditorUI.Dialogs;
 using FBProEditorUI.MovieObjects;
-using FBTypesCore;
 using FBUtils;
 using Newtonsoft.Json;
 using System;
@@ -41,7 +39,7 @@ namespace FBProEditorUI
                 // right after it is shown.
                 if (app.editorSettings.ShowCreditsInfoMessage && FBCommon.IsLicenseLimited)
                 {
-                    CreditsDialog.Show(this, CreditsDialogKind.AIFillerWordsRemoval, CreditsDialogMode.Info);
+                    CreditsDialog.Show(this, CreditsDialogKind.AIFillerWordsRemoval, CreditsDialogMode.Info, 0, 0);
                     app.editorSettings.ShowCreditsInfoMessage = false;
                 }
                 string newMediaPath = null;
@@ -149,7 +147,7 @@ namespace FBProEditorUI
                             }
                             // Only the separated vocals are transcribed, so background music does
                             // not reach the transcription.
-                            atRes = await subtitlesDataLocal.AutoTranscribe(separateAudio.VocalsPath, audioDuration, "", null, null, null, FBConnectClient.TranscribeAudioMode.FillerWordsRemoval, cancelToken);
+                            atRes = await subtitlesDataLocal.AutoTranscribe(separateAudio.VocalsPath, audioDuration, "", null, null, null, FBConnectClient.TranscribeAudioMode.Words, cancelToken);
                             if (atRes.Error != AutoTranscribeError.Success)
                             {
                                 fillerWordsRemover.Cleanup();

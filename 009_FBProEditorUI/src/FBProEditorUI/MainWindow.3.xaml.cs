@@ -16,11 +16,9 @@ namespace FBProEditorUI
   using PrideVex.Social;
   using BBCustomControlsNew;
   using BBLogLibraryCore;
-  using BBAudioControls;
   using FBEditorCore;
   using FBUtils;
   using MovieObjects;
-  using PexelsLib;
   using FBProEditorUI.Controls;
   using FBProEditorUI.Data;
   using Properties;
@@ -151,7 +149,7 @@ namespace FBProEditorUI
           }
           // Custom items cannot be added by click, so the user is told which kind of track to drag
           // the effect onto. A type that is not listed in the switch leaves title and text null.
-          BBDialog.Show(text, title, BBMessageBoxButtons.Ok, BBMessageBoxIcon.Warning);
+          BBDialog.Show(text, title, BBMessageBoxButtons.OK, BBMessageBoxIcon.Warning);
         }
         dragSource.ReleaseMouseCapture();
       }
@@ -659,10 +657,10 @@ namespace FBProEditorUI
         MovieObjectUISubType? subtype = null;
         switch (giphyItem.Kind)
         {
-          case ImageSearchKind.Stickers:
+          case ImageSearchKind.Sticker:
             subtype = MovieObjectUISubType.Sticker;
             break;
-          case ImageSearchKind.Gifs:
+          case ImageSearchKind.GIF:
             subtype = MovieObjectUISubType.Gif;
             break;
         }

@@ -1,7 +1,4 @@
-using FBEditorCore;
-using FBEditorCore.Data.Recent;
 using FBUtils;
-using Emoji.Wpf;
 using Microsoft.Win32;
 using System.IO;
 using System.Windows.Controls;
@@ -11,10 +8,7 @@ using System.Windows;
 using System.Windows.Media.Imaging;
 using PrideVex;
 using BBCustomControlsNew;
-using FBRecorderCore;
-using FBStatCore;
 using System;
-using FBEditorCore.Data;
 using System.Runtime.InteropServices;
 using System.Windows.Media;
 using System.Linq;
@@ -23,23 +17,14 @@ using System.Windows.Shapes;
 using System.Timers;
 using System.Windows.Threading;
 using BBLogLibraryCore;
-using FBTypesCore;
-using DotNetProjects.SVGImage;
-using FBEditorCore.Data.Extensions;
 using Newtonsoft.Json;
-using PexelsDotNetSDK.Models.VideoPixelsModels;
 using System.ComponentModel;
 using PexelsDotNetSDK.Models;
 using System.Net.Http;
 using System.Threading.Tasks;
-using BBAudioControls;
 using FBProEditorUI.MovieObjects;
 using FBProEditorUI.Data;
-using FBThirdPartyToolkit;
 using FBThirdPartyToolkit.MahApps;
-using BBIPC;
-using PexelsLib;
-using static FBProEditorUI.Views.PexelsVideoDownloadManager;
 
 namespace FBProEditorUI
 {
@@ -286,7 +271,7 @@ namespace FBProEditorUI
         /// Executes the command.
         /// </summary>
         /// <returns></returns>
-        private async Task<CommandResult> ExecuteCommandAsync(Func<CommandResult> func, string undoInfo, bool updateAfterCommand, bool updateRefreshContext = true, CommandLoaderMode loaderMode = CommandLoaderMode.ShowWithDelay)
+        private async Task<CommandResult> ExecuteCommandAsync(Func<CommandResult> func, string undoInfo, bool updateAfterCommand = true, bool updateRefreshContext = true, CommandLoaderMode loaderMode = CommandLoaderMode.ShowWithDelay)
         {
             IsEnabled = false;
             // The func runs on a thread-pool thread, so it must not touch WPF controls. The window
@@ -301,7 +286,7 @@ namespace FBProEditorUI
         /// Executes the command.
         /// </summary>
         /// <returns></returns>
-        private async Task<CommandResult> ExecuteCommandAsync(Func<Task<CommandResult>> func, string undoInfo, bool updateAfterCommand, bool updateRefreshContext = true, CommandLoaderMode loaderMode = CommandLoaderMode.ShowWithDelay)
+        private async Task<CommandResult> ExecuteCommandAsync(Func<Task<CommandResult>> func, string undoInfo, bool updateAfterCommand = true, bool updateRefreshContext = true, CommandLoaderMode loaderMode = CommandLoaderMode.ShowWithDelay)
         {
             IsEnabled = false;
             var result = await ExecuteCommandInternalAsync(new ExecuteCommandItem(func), undoInfo, updateAfterCommand, updateRefreshContext, loaderMode);
@@ -313,7 +298,7 @@ namespace FBProEditorUI
         /// Executes command
         /// </summary>
         /// <returns></returns>
-        private CommandResult ExecuteCommand(Func<CommandResult> func, string undoInfo, bool updateAfterCommand, bool updateRefreshContext = true, CommandLoaderMode loaderMode = CommandLoaderMode.ShowWithDelay)
+        private CommandResult ExecuteCommand(Func<CommandResult> func, string undoInfo, bool updateAfterCommand = true, bool updateRefreshContext = true, CommandLoaderMode loaderMode = CommandLoaderMode.ShowWithDelay)
         {
             // Blocks on Task.Result. If the command awaits anything that must continue on the UI
             // thread, this call deadlocks, so only fully synchronous funcs are suitable here.

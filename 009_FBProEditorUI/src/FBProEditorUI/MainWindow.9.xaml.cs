@@ -2,16 +2,12 @@ using PrideVex;
 using BBCustomControlsNew;
 using BBLogLibraryCore;
 using FBEditorCore;
-using FBEditorWrappersAndHelpers;
 using FBMediaInfoCore;
 using FBProEditorUI.Controls;
 using FBProEditorUI.Data;
 using FBProEditorUI.MovieObjects;
-using FBProSettings;
-using NorvoFenNew;
 using FBThirdPartyToolkit;
 using FBThirdPartyToolkit.MahApps;
-using FBTypesCore;
 using FBUtils;
 using Microsoft.Win32;
 using Newtonsoft.Json;
@@ -58,7 +54,7 @@ namespace FBProEditorUI
                     CommandResult.Success :
                     CommandResult.Failed;
             },
-            methodInfo, true, updateControlsAfter: true).ContinueWith(res =>
+            methodInfo, true, updateRefreshContext: true).ContinueWith(res =>
             {
                 // The continuation runs off the UI thread, so timeline updates are marshalled back
                 // through the Dispatcher. This method returns before the transition exists and
@@ -97,7 +93,7 @@ namespace FBProEditorUI
                     CommandResult.Success :
                     CommandResult.Failed;
             },
-            methodInfo, true, updateControlsAfter: true).ContinueWith(res =>
+            methodInfo, true, updateRefreshContext: true).ContinueWith(res =>
             {
                 Dispatcher.Invoke(() =>
                 {
@@ -133,7 +129,7 @@ namespace FBProEditorUI
                     CommandResult.Success :
                     CommandResult.Failed;
             },
-            methodInfo, true, updateControlsAfter: true).ContinueWith(res =>
+            methodInfo, true, updateRefreshContext: true).ContinueWith(res =>
             {
                 Dispatcher.Invoke(() =>
                 {
@@ -174,7 +170,7 @@ namespace FBProEditorUI
                     CommandResult.Success :
                     CommandResult.Failed;
             },
-            methodInfo, true, updateControlsAfter: false);
+            methodInfo, true, updateRefreshContext: false);
             if (result == CommandResult.Success)
             {
                 timeline.UpdateMovieObject(obj);
@@ -206,7 +202,7 @@ namespace FBProEditorUI
                     CommandResult.Success :
                     CommandResult.Failed;
             },
-            methodInfo, true, updateControlsAfter: true).ContinueWith(res =>
+            methodInfo, true, updateRefreshContext: true).ContinueWith(res =>
             {
                 Dispatcher.Invoke(() =>
                 {
@@ -244,7 +240,7 @@ namespace FBProEditorUI
                     CommandResult.Success :
                     CommandResult.Failed;
             },
-            methodInfo, true, updateControlsAfter: true);
+            methodInfo, true, updateRefreshContext: true);
             if (result == CommandResult.Success)
             {
                 timeline.UpdateMovieObject(obj);
@@ -501,7 +497,7 @@ namespace FBProEditorUI
         {
             BBLog.Info(MethodBase.GetCurrentMethod(), "Enter");
             FBRecordInfo info = CreateNextProjectInfo();
-            if (await CreateProject(info.ProjectPath))
+            if (await CreateProject(info.ProjectPath, null))
             {
                 return info;
             }
@@ -518,7 +514,7 @@ namespace FBProEditorUI
             created = false;
             // Reuses the existing record whose project path equals the given one; only when none
             // matches is a new temporary record made, and created reports which case occurred.
-            FBRecordInfo info = app.recordsList.Files.FirstOrDefault(x => x.ProjectPath.PathsEqual(projectPath));
+            FBRecordInfo info = app.recordsList.Files.FirstOrDefault(x => BBUtils.PathsEqual(x.ProjectPath, projectPath));
             if (info == null)
             {
                 created = true;

@@ -2,9 +2,7 @@ using PrideVex;
 using PrideVex.Social;
 using BBCustomControlsNew;
 using BBLogLibraryCore;
-using BBThirdParty.FFmpeg;
 using FBEditorCore;
-using FBMediaInfoCore;
 using FBProEditorUI.AIDirector;
 using FBProEditorUI.AIDirector.Contracts;
 using FBProEditorUI.Data;
@@ -111,7 +109,7 @@ namespace FBProEditorUI
                 BBProgressDialog progressDlg;
                 if (bAudioNeedsRemove)
                 {
-                    progressDlg = BBProgressDialog.Create(Resources.Extracting_speech_from_audio_track_d, "AI Director");
+                    progressDlg = BBProgressDialog.Create(Properties.Resources.Extracting_speech_from_audio_track_d, "AI Director");
                     progressDlg.ShowWithAsyncTask((dlg, prm) =>
                     {
                         // The progress callback returns false to stop extraction once the user
@@ -140,7 +138,7 @@ namespace FBProEditorUI
                     }
                 }
 
-                progressDlg = BBProgressDialog.Create(new BBProgressDialogOptions() { Caption = "AI Director", Text = Resources.Analysing_speech_d, InfiniteProgress = true });
+                progressDlg = BBProgressDialog.Create(new BBProgressDialogOptions() { Caption = "AI Director", Text = Properties.Resources.Analysing_speech_d, InfiniteProgress = true });
                 var cancelToken = progressDlg.CancelToken.Token;
                 var subtitlesDataLocal = SubtitlesData;
 
@@ -154,7 +152,7 @@ namespace FBProEditorUI
                         PrideVex.Social.TranscribeSentence[] TranscribeSentences = null;
                         // Call speech engine with audio track file
                         atRes = await subtitlesDataLocal.AutoTranscribe(mediaPath, audioDuration, "",
-                                                                            "en", null, null, FBConnectClient.TranscribeAudioMode.TranscribeAndSpeech, cancelToken);
+                                                                            "en", null, null, FBConnectClient.TranscribeAudioMode.Sentences, cancelToken);
                         if (atRes.Error == SubtitlesData.AutoTranscribeError.Success)
                         {
                             // Download JSON
@@ -190,12 +188,12 @@ namespace FBProEditorUI
                         // button.
                         input.MouseEvents = moCursor.MovieObjectCore.GetMouseEvents().Select(x => new MouseEvent
                         {
-                            X = x.X,
-                            Y = x.Y,
+                            X = (int)x.X,
+                            Y = (int)x.Y,
                             TimestampMs = (uint)(x.SampleTimeSecs * 1000),
-                            EventType = x.MouseEvent == TMouseEventCore.MEVENT_MOVE ? MouseEventType.Movement :
-                                             x.MouseEvent == TMouseEventCore.MEVENT_BUTTONLEFTDOWN || x.MouseEvent == TMouseEventCore.MEVENT_BUTTONRIGHTDOWN || x.MouseEvent == TMouseEventCore.MEVENT_WHEELDOWN ? MouseEventType.ButtonDown :
-                                             x.MouseEvent == TMouseEventCore.MEVENT_BUTTONLEFTUP || x.MouseEvent == TMouseEventCore.MEVENT_BUTTONRIGHTUP || x.MouseEvent == TMouseEventCore.MEVENT_WHEELUP ? MouseEventType.ButtonUp : MouseEventType.Movement,
+                            EventType = x.MouseEvent == TMouseEventCore.MEVENT_MOVE ? MouseEventType.Move :
+                                             x.MouseEvent == TMouseEventCore.MEVENT_BUTTONLEFTDOWN || x.MouseEvent == TMouseEventCore.MEVENT_BUTTONRIGHTDOWN || x.MouseEvent == TMouseEventCore.MEVENT_WHEELDOWN ? MouseEventType.Click :
+                                             x.MouseEvent == TMouseEventCore.MEVENT_BUTTONLEFTUP || x.MouseEvent == TMouseEventCore.MEVENT_BUTTONRIGHTUP || x.MouseEvent == TMouseEventCore.MEVENT_WHEELUP ? MouseEventType.Move : MouseEventType.Move,
                             Button = x.MouseEvent == TMouseEventCore.MEVENT_BUTTONLEFTDOWN || x.MouseEvent == TMouseEventCore.MEVENT_BUTTONLEFTUP ? AIDirector.Contracts.MouseButton.Left :
                                       x.MouseEvent == TMouseEventCore.MEVENT_BUTTONRIGHTDBLCLICK || x.MouseEvent == TMouseEventCore.MEVENT_BUTTONRIGHTDOWN || x.MouseEvent == TMouseEventCore.MEVENT_BUTTONRIGHTUP ? AIDirector.Contracts.MouseButton.Right :
                                       x.MouseEvent == TMouseEventCore.MEVENT_WHEELDBLCLICK || x.MouseEvent == TMouseEventCore.MEVENT_WHEELDOWN || x.MouseEvent == TMouseEventCore.MEVENT_WHEELUP ? AIDirector.Contracts.MouseButton.Middle : AIDirector.Contracts.MouseButton.Left
@@ -239,7 +237,7 @@ namespace FBProEditorUI
                     // This runs for both outcomes and always replaces Error. A transcription error
                     // that was only logged above still ends as Success here, and the director then
                     // runs with null sentences.
-                    atRes.Error = t.Result ? SubtitlesData.AutoTranscribeError.Success : SubtitlesData.AutoTranscribeError.LocalAudioConvertion;
+                    atRes.Error = t.Result ? SubtitlesData.AutoTranscribeError.Success : SubtitlesData.AutoTranscribeError.Undefined;
                     // The dialog is closed through the dispatcher because the continuation runs on
                     // a pool thread. Closing it ends the modal ShowDialog below.
                     this.Dispatcher.Invoke(() =>
@@ -279,13 +277,13 @@ namespace FBProEditorUI
                     CreditsDialog.Show(this, CreditsDialogKind.AIDirector, CreditsDialogMode.NoCredits, CreditsData.Credits, minuites);
                     break;
                 case Data.SubtitlesData.AutoTranscribeError.LanguageNotDetected:
-                    BBDialog.Show(Resources.No_speech_detected, "AI Director");
+                    BBDialog.Show(Properties.Resources.No_speech_detected, "AI Director");
                     break;
                 case Data.SubtitlesData.AutoTranscribeError.TranscribeError:
-                    BBDialog.Show(Resources.Failed_generating_transcript, "AI Director");
+                    BBDialog.Show(Properties.Resources.Failed_generating_transcript, "AI Director");
                     break;
                 case Data.SubtitlesData.AutoTranscribeError.Undefined:
-                    BBDialog.Show(Resources.Failed_performing_operation, "AI Director");
+                    BBDialog.Show(Properties.Resources.Failed_performing_operation, "AI Director");
                     break;
                 default:
                     break;
@@ -293,7 +291,7 @@ namespace FBProEditorUI
 
             if (error == SubtitlesData.AutoTranscribeError.Success)
             {
-                var progressDlg = BBProgressDialog.Create(new BBProgressDialogOptions() { Owner = this, InfiniteProgress = true, Text = Resources.Processing_d });
+                var progressDlg = BBProgressDialog.Create(new BBProgressDialogOptions() { Owner = this, InfiniteProgress = true, Text = Properties.Resources.Processing_d });
 
                 var methodInfo = BBLog.CreateMethodInfo(MethodBase.GetCurrentMethod(), obj);
                 ExecuteCommandAsync(() =>
@@ -459,7 +457,7 @@ namespace FBProEditorUI
             }
             else if (res == false)
             {
-                BBDialog.Show(Resources.Failed_downloading_media_file, Resources.Create_titles);
+                BBDialog.Show(Properties.Resources.Failed_downloading_media_file, Properties.Resources.Create_titles);
             }
 
             BBLog.Info(MethodBase.GetCurrentMethod(), "Exit");
@@ -473,7 +471,7 @@ namespace FBProEditorUI
             // finish with it before returning.
             using (var editor = new VideoEditorCore())
             {
-                var progressDlg = BBProgressDialog.Create(new BBProgressDialogOptions() { Caption = Resources.Title,  Text = Resources.Loading_title_c, InfiniteProgress = true, HideCancel = true });
+                var progressDlg = BBProgressDialog.Create(new BBProgressDialogOptions() { Caption = Properties.Resources.Title,  Text = Properties.Resources.Loading_title_c, InfiniteProgress = true, HideCancel = true });
 
                 var prm = MainParams;
                 // EnsureHandle creates the window handle if needed, so OpenProject always gets a
@@ -492,7 +490,7 @@ namespace FBProEditorUI
                 else
                 {
                     BBLog.Error(MethodBase.GetCurrentMethod(), "Failed opening titles project");
-                    BBDialog.Show(Resources.Failed_opening_titles_project, Title, BBMessageBoxButtons.OK, BBMessageBoxIcon.Error);
+                    BBDialog.Show(Properties.Resources.Failed_opening_titles_project, Title, BBMessageBoxButtons.OK, BBMessageBoxIcon.Error);
                 }
             }
             BBLog.Info(MethodBase.GetCurrentMethod(), "Exit");
@@ -544,7 +542,7 @@ namespace FBProEditorUI
             SaveSubtitlesProps(true);
             videoPlayer.Stop();
             var res = CommandResult.Failed;
-            BBProgressDialog.Create(new BBProgressDialogOptions() { Caption = this.Title, Text = Resources.Exporting_project_to_zip_file, InfiniteProgress = true, HideCancel = true }).ShowWithAsyncTask((d, p) =>
+            BBProgressDialog.Create(new BBProgressDialogOptions() { Caption = this.Title, Text = Properties.Resources.Exporting_project_to_zip_file, InfiniteProgress = true, HideCancel = true }).ShowWithAsyncTask((d, p) =>
             {
                 try
                 {

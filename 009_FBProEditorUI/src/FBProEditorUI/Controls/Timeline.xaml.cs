@@ -1,16 +1,10 @@
 using PrideVex;
-using PrideVex.BBManagers;
 using PrideVex.Social;
 using BBLogLibraryCore;
-using BBUtils.XAML;
 using FBEditorCore;
-using FBEditorCore.ExportNotifications;
-using FBProCommon.Data;
 using FBProEditorUI.Data;
 using FBProEditorUI.Dialogs;
 using FBProEditorUI.MovieObjects;
-using FBProEditorUI.Tutorial;
-using FBv5Utilities;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -274,7 +268,7 @@ namespace FBProEditorUI.Controls
             BBLog.Info(MethodInfo.GetCurrentMethod(), "Exit");
         }
 
-        public void SetVideoProps(double Duration, bool updateObjects, bool fitTimelineScale, bool redrawTimeline)
+        public void SetVideoProps(double Duration, bool updateObjects = true, bool fitTimelineScale = false, bool redrawTimeline = true)
         {
             BBLog.Info(MethodInfo.GetCurrentMethod(), "Enter Duration: {0}, updateObjects: {1}, fitTimelineScale: {2}, redrawTimeline: {3}", Duration, updateObjects, fitTimelineScale, redrawTimeline);
             // The scale is mapped back from the old pixels-per-second only when both old and new
@@ -1021,7 +1015,7 @@ namespace FBProEditorUI.Controls
                         }
                         else
                         {
-                            if (mainWindow.EditMovieObject(lockedMovieObject.MovieObject) != null)
+                            if (mainWindow.EditMovieObject(lockedMovieObject.MovieObject, true) != null)
                                 mainWindow.EditObjectLocked = true;
                         }
                     }
@@ -2831,9 +2825,9 @@ namespace FBProEditorUI.Controls
                         else
                         {
                             if (gItem.IsLocalFile)
-                            mainWindow.ImportMedia(lockedMovieObjectPlaceholderPosition, targetTrack, gItem.FilePath, id: gItem.Id, fixedStrokeWidth: gItem.FixedStrokeWidth, color: gItem.Color);
+                            mainWindow.ImportMedia(lockedMovieObjectPlaceholderPosition, targetTrack, gItem.FilePath, templateId: gItem.Id, SVGFixedStrokeWidth: gItem.FixedStrokeWidth, SVGOverrideColor: gItem.Color);
                             else
-                            mainWindow.ImportMediaFromUrl(lockedMovieObjectPlaceholderPosition, targetTrack, gItem.FilePath, false, id: gItem.Id, fixedStrokeWidth: gItem.FixedStrokeWidth, color: gItem.Color);
+                            mainWindow.ImportMediaFromUrl(lockedMovieObjectPlaceholderPosition, targetTrack, gItem.FilePath, false, templateId: gItem.Id, SVGFixedStrokeWidth: gItem.FixedStrokeWidth, SVGOverrideColor: gItem.Color);
                         }
                         app.fbStats.AddUsageStat(gItem.UsageStatAction);
                     }
@@ -2845,11 +2839,11 @@ namespace FBProEditorUI.Controls
                             case ImageSearchKind.Sticker:
                                 uiSubType = MovieObjectUISubType.Sticker;
                                 break;
-                            case ImageSearchKind.Gif:
+                            case ImageSearchKind.GIF:
                                 uiSubType = MovieObjectUISubType.Gif;
                                 break;
                         }
-                        if (mainWindow.ImportMediaFromUrl(lockedMovieObjectPlaceholderPosition, targetTrack, (dropItem as GiphyItem).Data.url, true, uiSubType: uiSubType))
+                        if (mainWindow.ImportMediaFromUrl(lockedMovieObjectPlaceholderPosition, targetTrack, (dropItem as GiphyItem).Data.url, true, subType: uiSubType))
                             app.fbStats.AddUsageStat((dropItem as GiphyItem).UsageStatAction);
                     }
                     else if (dropItem is EmojiItem)
