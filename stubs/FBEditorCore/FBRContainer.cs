@@ -12,7 +12,8 @@ namespace FBv5UtilitiesCore
     public enum TFBRFeatureCore
     {
         eFeatureAlphaComposing, eFeatureFBRMetadata, eFeatureJsonClips, eFeatureJsonFreeze,
-        eFeatureJsonMousePointers, eFeatureJsonStatistics, eFeatureJsonTextOutlines, eFeatureJsonTransitions
+        eFeatureJsonMousePointers, eFeatureJsonStatistics, eFeatureJsonTextOutlines, eFeatureJsonTransitions,
+        Blur, Button, Crop, MouseCursorHighlight, ObjectFadeInOut, Pause, VideoTransition, ZoomPan
     }
 
     public class TClipCore

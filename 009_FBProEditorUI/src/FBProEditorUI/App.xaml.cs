@@ -327,12 +327,12 @@ namespace FBProEditorUI
               {
                 // The reply carries the original client and message ids so that the sender can
                 // match it to its request.
-                ipcManager.PostObjectById(FBUtils.FBIPCMessageTypes.EditVideo, new FBUtils.FBIPCEditVideoResult(t.Result), e.ClientId, e.MessageId);
+                ipcManager.PostObjectById(FBUtils.FBIPCMessageTypes.Complete, new FBUtils.FBIPCEditVideoResult(t.Result), e.ClientId, e.MessageId);
               });
             }
             else
             {
-              ipcManager.PostObjectById(FBUtils.FBIPCMessageTypes.EditVideo, new FBUtils.FBIPCEditVideoResult(FBUtils.FBIPCEditVideoResultKind.Error),e.ClientId, e.MessageId);
+              ipcManager.PostObjectById(FBUtils.FBIPCMessageTypes.Complete, new FBUtils.FBIPCEditVideoResult(FBUtils.FBIPCEditVideoResultKind.Error),e.ClientId, e.MessageId);
             }
           }));
           break;
@@ -342,7 +342,7 @@ namespace FBProEditorUI
             // If no editor window exists, recordInfo is null and a reply is still sent.
             var recordInfo = (this.MainWindow as MainWindow)?.MainParams.RecordInfo;
             var ipcInfo = new FBUtils.FBIPCVideoInfo(recordInfo, FBUtils.FBIPCEditVideoFeature.None);
-            ipcManager.PostObjectById(FBUtils.FBIPCMessageTypes.GetEditVideo, ipcInfo, e.ClientId, e.MessageId);
+            ipcManager.PostObjectById(FBUtils.FBIPCMessageTypes.Complete, ipcInfo, e.ClientId, e.MessageId);
           }));
           break;
         case (int)(FBUtils.FBIPCMessageTypes.Update_Progress):

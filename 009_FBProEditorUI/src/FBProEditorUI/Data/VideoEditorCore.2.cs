@@ -114,6 +114,9 @@ namespace FBProEditorUI.Data
                             if (importHelper.Import(FBEditorCore.Project, fbProjectSettings.GetMediaPathRelative("")))
                             {
                                 initMode = MOManager.MOManagerInitMode.ProcessFBv5Project;
+                                // The recording's features the editor cannot bring over are listed to the user after opening.
+                                TFBRFeatureCore[] unsupported = { TFBRFeatureCore.Blur, TFBRFeatureCore.Button, TFBRFeatureCore.Crop, TFBRFeatureCore.MouseCursorHighlight, TFBRFeatureCore.ObjectFadeInOut, TFBRFeatureCore.Pause, TFBRFeatureCore.VideoTransition, TFBRFeatureCore.ZoomPan };
+                                FBv5VideoImportUnsupportedFeatures.AddRange(unsupported.Except(importHelper.FBRContainerCore.HasFeatures(unsupported)));
                                 res = OpenProjectResult.Success;
                             }
                         }

@@ -222,7 +222,7 @@ namespace FBProEditorUI.MovieObjects
                         }
                     }
                 }
-                else if (fbMO.Type == TFBMovieObjectType.TextImage)
+                else if (fbMO.Type == TFBMovieObjectType.BitmapImage)
                 {
                     FBMovieObject imageObj = new FBMovieObject() { Id = fbMO.Id, SegmentId = seg.Id };
                     FBTrack track = new FBTrack();
@@ -345,7 +345,7 @@ namespace FBProEditorUI.MovieObjects
                         {
                             TEffectSegment newSeg = null;
 
-                            TSegment imageSeg0 = allSegs.FirstOrDefault(x => x.Depth == seg.Depth - 1 && x.CurrentMovieObject.Type == TFBMovieObjectType.TextImage);
+                            TSegment imageSeg0 = allSegs.FirstOrDefault(x => x.Depth == seg.Depth - 1 && x.CurrentMovieObject.Type == TFBMovieObjectType.BitmapImage);
                             FBMovieObject imageObj0 = imageSeg0 != null ? EditorState.Tracks.SelectMany(x => x.Items).FirstOrDefault(x => x.Id == imageSeg0.CurrentMovieObjectId && x.SegmentId == imageSeg0.Id) : null; ;
                             if (imageObj0 != null)
                             {  
