@@ -17,7 +17,7 @@ namespace FBEditorCore
         None, Video, Audio, TextImage, BitmapImage, CursorOverlay, VideoEffect, AudioEffect, Blur, Subtitle,
         Title, Fade, Transition, ZoomPanEffect, CursorZoom, LayoutKeyframe, WpfTextbox, Filler,
         Drawing, Visual, BitmapVideo, fbmtHighlight, fbmtZoomAndFollow, motProperty, motPath,
-        MIX_ENF_IMAGE_TRIM_BG, fbmotFBStitchImages, MO_SubType
+        MIX_ENF_IMAGE_TRIM_BG, fbmotFBStitchImages, MO_SubType, movSlideCore
     }
 
     public enum TFBVideoObjectTypeCore { VideoTrack, MonitorImage, FBVideoObjectMonitor, VO_ImageCursor }

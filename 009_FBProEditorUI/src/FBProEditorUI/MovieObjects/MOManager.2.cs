@@ -199,7 +199,7 @@ namespace FBProEditorUI.MovieObjects
 
                 TFBMovieObjectCore fbMO = seg.CurrentMovieObject;
 
-                if (fbMO.Type == TFBMovieObjectType.Video || fbMO.Type == TFBMovieObjectType.TextImage)
+                if (fbMO.Type == TFBMovieObjectType.Video || fbMO.Type == TFBMovieObjectType.movSlideCore)
                 {
                     FBMovieObject parent = new FBMovieObject() { Id = fbMO.Id, SegmentId = seg.Id };
                     FBTrack track = new FBTrack();
@@ -222,7 +222,7 @@ namespace FBProEditorUI.MovieObjects
                         }
                     }
                 }
-                else if (fbMO.Type == TFBMovieObjectType.BitmapImage)
+                else if (fbMO.Type == TFBMovieObjectType.TextImage)
                 {
                     FBMovieObject imageObj = new FBMovieObject() { Id = fbMO.Id, SegmentId = seg.Id };
                     FBTrack track = new FBTrack();
@@ -345,7 +345,7 @@ namespace FBProEditorUI.MovieObjects
                         {
                             TEffectSegment newSeg = null;
 
-                            TSegment imageSeg0 = allSegs.FirstOrDefault(x => x.Depth == seg.Depth - 1 && x.CurrentMovieObject.Type == TFBMovieObjectType.BitmapImage);
+                            TSegment imageSeg0 = allSegs.FirstOrDefault(x => x.Depth == seg.Depth - 1 && x.CurrentMovieObject.Type == TFBMovieObjectType.TextImage);
                             FBMovieObject imageObj0 = imageSeg0 != null ? EditorState.Tracks.SelectMany(x => x.Items).FirstOrDefault(x => x.Id == imageSeg0.CurrentMovieObjectId && x.SegmentId == imageSeg0.Id) : null; ;
                             if (imageObj0 != null)
                             {  
