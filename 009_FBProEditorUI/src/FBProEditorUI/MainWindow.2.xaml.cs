@@ -524,12 +524,13 @@ namespace FBProEditorUI
                 BBLog.Warning("Exit, still starting edit");
                 return FBIPCEditVideoResultKind.Loading;
             }
-            var newInfo = await EditVideo(info);
+            // A record that already has a project opens it; a recording gets a new project.
+            var newInfo = info.IsEdited ? info : await EditVideo(info);
             if (newInfo == null)
             {
                 return FBIPCEditVideoResultKind.Error;
             }
-            StartEdit(newInfo, true);
+            StartEdit(newInfo, !info.IsEdited);
             ShowEditFeature(editFeature);
             BBLog.Info("Exit");
             return FBIPCEditVideoResultKind.Success;
