@@ -598,6 +598,8 @@ namespace FBProRecorderUI
                                             app.recordsList.Add(curRecordInfo);
                                             app.recordsList.Save();
 
+                                            // PauseRecording refuses to run while a start is in progress.
+                                            startStopRecordingInProcess = false;
                                             if (bPauseOnWakeup)
                                             {
                                                 BBLog.Info(MethodInfo.GetCurrentMethod(), "Pause recording after session unlock");
@@ -618,7 +620,6 @@ namespace FBProRecorderUI
                                                     }
                                                 }).ConfigureAwait(false);
                                             }
-                                            startStopRecordingInProcess = false;
                                         }
                                         else
                                         {
