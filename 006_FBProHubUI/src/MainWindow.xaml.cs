@@ -434,7 +434,7 @@ namespace FBProHubUI
                     ShowAllMainUI(false);
                     SaveSettings(false);
 
-                    app.ipcManager.Post((int)FBIPCMessageTypes.Close, null, FBConst.IPCEditorName);
+                    app.ipcManager.Post((int)FBIPCMessageTypes.Activate, null, FBConst.IPCEditorName);
                     return false;
                 }
 
@@ -446,7 +446,7 @@ namespace FBProHubUI
                     ShowAllMainUI(false);
                     SaveSettings(false);
 
-                    app.ipcManager.Post((int)FBIPCMessageTypes.Close, null, FBConst.IPCRecorderName);
+                    app.ipcManager.Post((int)FBIPCMessageTypes.Activate, null, FBConst.IPCRecorderName);
                     return false;
                 }
             }
@@ -662,7 +662,7 @@ namespace FBProHubUI
                     // On success the hub hides and asks the editor to come forward.
                     case FBIPCEditVideoResultKind.AlreadyOpened:
                         ShowAllMainUI(false);
-                        app.ipcManager.Post((int)FBIPCMessageTypes.Close, null, FBConst.IPCEditorName);
+                        app.ipcManager.Post((int)FBIPCMessageTypes.Activate, null, FBConst.IPCEditorName);
                         break;
                 }
             }
@@ -1349,7 +1349,7 @@ namespace FBProHubUI
                 // With an editor running, the recording is added to its open project instead of
                 // opening a new one.
                 app.ipcManager.PostObject((int)FBIPCMessageTypes.NewRecording, new FBIPCVideoInfo(recInfo, editFeature), FBConst.IPCEditorName);
-                app.ipcManager.Post((int)FBIPCMessageTypes.Close, null, FBConst.IPCEditorName);
+                app.ipcManager.Post((int)FBIPCMessageTypes.Activate, null, FBConst.IPCEditorName);
             }
             else
             {
