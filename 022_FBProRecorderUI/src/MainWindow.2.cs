@@ -33,14 +33,12 @@ using System.IO;
 using System.Windows.Media.Converters;
 using Brush = System.Windows.Media.Brush;
 using NorvoFenNew;
-using static BBCustomControlsNew.TextBubble;
 using System.Threading.Tasks;
 using System.Windows.Controls.Ribbon;
 using FBThirdPartyToolkit.MahApps;
 using Image = System.Windows.Controls.Image;
 using Size = System.Windows.Size;
 using static BBCustomControlsNew.BBDialogBase;
-using Alignment = BBCustomControlsNew.RibbonButtonExtenders.RibbonWindow.Alignment;
 using Point = System.Windows.Point;
 using System.Windows.Media.Media3D;
 using System.Windows.Controls.Ribbon.Primitives;
@@ -48,8 +46,6 @@ using System.Drawing;
 using ComboBox = System.Windows.Controls.ComboBox;
 using RibbonGroup = System.Windows.Controls.Ribbon.RibbonGroup;
 using ComboBoxItem = System.Windows.Controls.ComboBoxItem;
-using RibbonCheckBox = BBCustomControlsNew.RibbonButtonExtenders.RibbonCheckBox;
-using RibbonComboBox = BBCustomControlsNew.RibbonButtonExtenders.RibbonComboBox;
 using System.Windows.Markup;
 
 namespace FBProRecorderUI

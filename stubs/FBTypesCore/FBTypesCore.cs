@@ -211,7 +211,6 @@ namespace FBTypesCore
         public bool WriteInt(string sName, int iValue) { members[sName] = iValue; return true; }
         public bool WriteLong(string sName, long iValue) { members[sName] = iValue; return true; }
         public bool WriteString(string sName, string sValue) { members[sName] = sValue ?? ""; return true; }
-        public bool WriteBytes(string sName, byte[] aValue) { members[sName] = aValue ?? new byte[0]; return true; }
         public TFBSerializerCore AddChild(string sName) { TFBSerializerCore child = new TFBSerializerCore(); members[sName] = child; return child; }
         public bool SaveChild() { return true; }
 
@@ -236,7 +235,6 @@ namespace FBTypesCore
                     case int i: w.Write((byte)0); w.Write(i); break;
                     case long l: w.Write((byte)1); w.Write(l); break;
                     case string s: w.Write((byte)2); w.Write(s); break;
-                    case byte[] b: w.Write((byte)3); w.Write(b.Length); w.Write(b); break;
                     case TFBSerializerCore c: w.Write((byte)4); c.Write(w); break;
                 }
             }
@@ -272,7 +270,6 @@ namespace FBTypesCore
                     case 0: d[k] = r.ReadInt32(); break;
                     case 1: d[k] = r.ReadInt64(); break;
                     case 2: d[k] = r.ReadString(); break;
-                    case 3: d[k] = r.ReadBytes(r.ReadInt32()); break;
                     default: d[k] = new TFBDeserializerCore { members = Read(r) }; break;
                 }
             }
@@ -285,6 +282,5 @@ namespace FBTypesCore
         public bool ReadInt(string sName, ref int iValue) { if (!(members.TryGetValue(sName, out object o) && o is int v)) return false; iValue = v; return true; }
         public bool ReadLong(string sName, ref long iValue) { if (!(members.TryGetValue(sName, out object o) && o is long v)) return false; iValue = v; return true; }
         public bool ReadString(string sName, ref string sValue) { if (!(members.TryGetValue(sName, out object o) && o is string v)) return false; sValue = v; return true; }
-        public bool ReadBytes(string sName, ref byte[] aValue) { if (!(members.TryGetValue(sName, out object o) && o is byte[] v)) return false; aValue = v; return true; }
     }
 }

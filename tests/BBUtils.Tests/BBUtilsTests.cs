@@ -4,7 +4,7 @@ using Xunit;
 // Mono can crash loading types on parallel test threads; the tests run one at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
-namespace BBUtils.Tests
+namespace PrideVex.Tests
 {
     public class UndoManagerTests
     {
@@ -92,7 +92,7 @@ namespace BBUtils.Tests
     }
 }
 
-namespace BBUtils.Tests
+namespace PrideVex.Tests
 {
     public class CryptoTests
     {

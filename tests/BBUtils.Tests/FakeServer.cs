@@ -6,11 +6,12 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 
-namespace BBUtils.Tests
+namespace PrideVex.Tests
 {
     /// <summary>
     /// HTTP server on 127.0.0.1 for one test: each request (method, path and query, body) is
-    /// logged and answered by the handler with status, body and extra headers.
+    /// logged and answered by the handler with status, body and extra headers. FTSClient.Tests and
+    /// FBShared.Tests link this file too.
     /// </summary>
     public sealed class FakeServer : IDisposable
     {

@@ -4,7 +4,7 @@ using PrideVex;
 using PrideVex.Social;
 using Xunit;
 
-namespace BBUtils.Tests
+namespace PrideVex.Tests
 {
     public class UpdateCheckTests
     {

@@ -11,6 +11,8 @@ namespace FBEditorWrappersAndHelpers.Tests
         [Theory]
         [InlineData(TEaseInOutCurve.TCurveType.InCubic, 0.125)]
         [InlineData(TEaseInOutCurve.TCurveType.OutCubic, 0.875)]
+        [InlineData(TEaseInOutCurve.TCurveType.tcLinear, 0.5)]
+        [InlineData(TEaseInOutCurve.TCurveType.tcSinus, 0.5)]
         public void CurveRunsFromZeroToOne(TEaseInOutCurve.TCurveType type, double middle)
         {
             double[] y = TEaseInOutCurve.GetCurve(type, 3, false).Select(p => System.Math.Round(p.Item2, 9)).ToArray();

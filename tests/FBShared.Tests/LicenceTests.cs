@@ -1,13 +1,10 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
-using System.Threading;
 using FBUtils;
 using Newtonsoft.Json;
 using PrideVex;
+using PrideVex.Tests;
 using Xunit;
 
 namespace FBShared.Tests
@@ -15,41 +12,16 @@ namespace FBShared.Tests
     /// <summary>A licence server stand-in on 127.0.0.1 that answers every request with one refusing reply.</summary>
     sealed class FakeLicenceServer : IDisposable
     {
-        readonly HttpListener listener = new HttpListener();
-        readonly Thread thread;
-        public readonly List<string> Requests = new List<string>();
-        public string Url { get; }
+        readonly FakeServer server;
+        public List<string> Requests => server.Log;
+        public string Url => server.Url.TrimEnd('/');
 
         public FakeLicenceServer(string reply)
         {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            Url = "http://127.0.0.1:" + port;
-            listener.Prefixes.Add(Url + "/");
-            listener.Start();
-            thread = new Thread(() =>
-            {
-                try
-                {
-                    while (true)
-                    {
-                        var ctx = listener.GetContext();
-                        using (var sr = new StreamReader(ctx.Request.InputStream))
-                            lock (Requests) Requests.Add(ctx.Request.Url.AbsolutePath + " " + sr.ReadToEnd());
-                        byte[] b = Encoding.UTF8.GetBytes(reply);
-                        ctx.Response.ContentType = "application/json";
-                        ctx.Response.OutputStream.Write(b, 0, b.Length);
-                        ctx.Response.Close();
-                    }
-                }
-                catch { }
-            }) { IsBackground = true };
-            thread.Start();
+            server = new FakeServer((request, body, headers) => { headers["Content-Type"] = "application/json"; return (200, reply); });
         }
 
-        public void Dispose() { listener.Close(); }
+        public void Dispose() { server.Dispose(); }
     }
 
     public class LicenceTests
@@ -78,7 +50,7 @@ namespace FBShared.Tests
                 Assert.Equal(CDSLicense.VerifyLicenseResult.Invalid, res);
                 Assert.Null(data);
                 Assert.Single(server.Requests);
-                Assert.StartsWith("/api/licence/getlicence ", server.Requests[0]);
+                Assert.StartsWith("POST /api/licence/getlicence ", server.Requests[0]);
                 Assert.Contains("\"LicenceKey\":\"ABCD-EFGH-IJKL-MNOP\"", server.Requests[0]);
             }
         }

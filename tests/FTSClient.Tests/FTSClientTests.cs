@@ -1,13 +1,10 @@
 using FTS;
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Net;
-using System.Net.Sockets;
 using System.Security;
-using System.Text;
 using System.Text.RegularExpressions;
-using System.Threading;
+using PrideVex.Tests;
 using Xunit;
 
 namespace FTSClient.Tests
@@ -18,55 +15,33 @@ namespace FTSClient.Tests
     /// </summary>
     public sealed class FakeFTSService : IDisposable
     {
-        readonly HttpListener listener = new HttpListener();
+        readonly FakeServer server;
         public readonly Dictionary<string, string> Answers = new Dictionary<string, string>();
         public readonly List<string> Requests = new List<string>();
-        public string Url { get; }
+        public string Url => server.Url + "FTS/FTSWebService.asmx";
 
         public FakeFTSService()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            Url = $"http://127.0.0.1:{port}/FTS/FTSWebService.asmx";
-            listener.Prefixes.Add($"http://127.0.0.1:{port}/FTS/");
-            listener.Start();
-            new Thread(Serve) { IsBackground = true }.Start();
+            server = new FakeServer(Answer);
         }
 
-        void Serve()
+        (int, string) Answer(HttpListenerRequest request, string body, Dictionary<string, string> headers)
         {
-            while (listener.IsListening)
-            {
-                HttpListenerContext context;
-                try { context = listener.GetContext(); } catch (Exception) { return; }
-                string body = new StreamReader(context.Request.InputStream).ReadToEnd();
-                string operation = context.Request.Headers["SOAPAction"].Trim('"').Replace("http://tempuri.org/", "");
-                lock (Requests) Requests.Add(body);
-                string result = null;
-                if (operation == "SetLoginDetails" && body.Contains("<Password>secret</Password>"))
-                    context.Response.SetCookie(new Cookie("session", "s1"));
-                else if (context.Request.Cookies["session"]?.Value != "s1" || !Answers.TryGetValue(operation, out result))
-                {
-                    Reply(context, 500, "<soap:Fault><faultcode>soap:Client</faultcode><faultstring>Not signed in</faultstring></soap:Fault>");
-                    continue;
-                }
-                Reply(context, 200, $"<{operation}Response xmlns=\"http://tempuri.org/\">{result}</{operation}Response>");
-            }
+            string operation = request.Headers["SOAPAction"].Trim('"').Replace("http://tempuri.org/", "");
+            lock (Requests) Requests.Add(body);
+            headers["Content-Type"] = "text/xml; charset=utf-8";
+            string result = null;
+            if (operation == "SetLoginDetails" && body.Contains("<Password>secret</Password>"))
+                headers["Set-Cookie"] = "session=s1";
+            else if (request.Cookies["session"]?.Value != "s1" || !Answers.TryGetValue(operation, out result))
+                return (500, Envelope("<soap:Fault><faultcode>soap:Client</faultcode><faultstring>Not signed in</faultstring></soap:Fault>"));
+            return (200, Envelope($"<{operation}Response xmlns=\"http://tempuri.org/\">{result}</{operation}Response>"));
         }
 
-        static void Reply(HttpListenerContext context, int status, string body)
-        {
-            byte[] data = Encoding.UTF8.GetBytes("<?xml version=\"1.0\" encoding=\"utf-8\"?><soap:Envelope xmlns:soap=\"http://schemas.xmlsoap.org/soap/envelope/\"><soap:Body>"
-                + body + "</soap:Body></soap:Envelope>");
-            context.Response.StatusCode = status;
-            context.Response.ContentType = "text/xml; charset=utf-8";
-            context.Response.OutputStream.Write(data, 0, data.Length);
-            context.Response.Close();
-        }
+        static string Envelope(string body) => "<?xml version=\"1.0\" encoding=\"utf-8\"?><soap:Envelope xmlns:soap=\"http://schemas.xmlsoap.org/soap/envelope/\"><soap:Body>"
+            + body + "</soap:Body></soap:Envelope>";
 
-        public void Dispose() => listener.Close();
+        public void Dispose() => server.Dispose();
     }
 
     public class FTSClientTests : IDisposable
