@@ -211,7 +211,7 @@ namespace FBProRecorderUI
                     BBLog.Error(MethodBase.GetCurrentMethod(), "Exception original: {0}", ex.InnerException.Message);
                     BBLog.Error(MethodBase.GetCurrentMethod(), "Exception original stack: {0}", ex.InnerException.StackTrace);
                 }
-                BBLog.Notify(BBLogNotify.Error);
+                BBLog.Notify(BBLogNotify.ShowErrorMessage);
                 FBCommon.UpdateSplashState(splash, SplashState.Close);
                 Shutdown();
             }

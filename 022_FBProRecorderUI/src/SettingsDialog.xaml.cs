@@ -740,7 +740,7 @@ namespace FBProRecorderUI
 
             BBLog.Info(MethodBase.GetCurrentMethod(), "Send logs");
 
-            BBLog.Notify(BBLogNotify.LogSend, param);
+            BBLog.Notify(BBLogNotify.SendLog, param);
 
             btnReportSend.IsEnabled = false;
             BBDialog.Show(Properties.Resources.Your_logs_have_been_sent, Properties.Resources.Report_a_problem, BBMessageBoxButtons.OK, BBMessageBoxIcon.Success, this);

@@ -23,7 +23,7 @@ namespace BBLogLibraryCore
     /// <summary>Which log sessions a report takes; the values are the report combo box indexes.</summary>
     public enum BBLogCollect { LastTwoSessions, LastDay, TwoDays, FiveDays, SelAll }
 
-    public enum BBLogNotify { HostReady, ServerStop, SendLog, LogSend, SendCrashReports, ShowErrorMessage, Error }
+    public enum BBLogNotify { HostReady, ServerStop, SendLog, SendCrashReports, ShowErrorMessage }
 
     public enum BBLogMode { OnHostReady }
 
