@@ -36,7 +36,7 @@ namespace FBMediaInfoCore
         public long i64SamplesNumber;
         public TVideoMediaStreamInformationCore Video = new TVideoMediaStreamInformationCore();
         public bool bIsWebCam, bIsWebCamMask, bIsScreenUnderWebCam, bIsScreenUnderWebCamInfo, bIsAreaUnderMouseCursor, bIsAreaUnderMouseCursorInfo;
-        internal bool bIsMousePointer;
+        internal bool bIsMousePointer, bIsScreen;
 
         public bool IsMousePointer() { return bIsMousePointer; }
         public bool IsScreenOrWebCamVideo() { return mttType == TMediaTrackTypeCore.mttVideo && !bIsMousePointer; }
@@ -51,10 +51,10 @@ namespace FBMediaInfoCore
         public bool Visible;
     }
 
-    /// <summary>The recorder's metadata stored in a recording; files the stand-in reads carry none.</summary>
+    /// <summary>The recorder's metadata stored in a recording: which track is which; files without roles carry none.</summary>
     public class TFBMetaData
     {
-        public bool CanUse { get { return false; } }
+        public bool CanUse { get; internal set; }
         public int[] WebCamTrackIds = new int[0];
         public int ScreenUnderWebCamTrackId = -1, AreaUnderMouseCursorTrackId = -1, AudioMicTrackId = -1, AudioPCSoundsTrackId = -1;
         public bool EditorHighlightMouseCursor, EditorShowMouseCursorClicks;
@@ -64,6 +64,16 @@ namespace FBMediaInfoCore
         public bool GetCustomMovieDataBool(int i32Index, ref bool bValue) { return false; }
     }
 
+    /// <summary>One track of a media description that the stand-ins write: video when Width &gt; 0, else audio;
+    /// Role is "" or one of screen, webcam, cursor, mic, system; LengthSecs &lt; 0 takes the description's length.</summary>
+    public class TMediaDescriptionTrackCore
+    {
+        public int Width, Height, SampleRate;
+        public Tuple<long, long> FPS = new Tuple<long, long>(30, 1);
+        public string Role = "";
+        public double LengthSecs = -1;
+    }
+
     public class TFBMediaInformationCore : IDisposable
     {
         const string DescriptionHeader = "FBEditorCore stand-in media";
@@ -71,8 +81,11 @@ namespace FBMediaInfoCore
         public bool CanUse { get; private set; }
         public TMediaTrackInfoCore[] VideoTracks { get; private set; } = new TMediaTrackInfoCore[0];
         public TMediaTrackInfoCore[] AudioTracks { get; private set; } = new TMediaTrackInfoCore[0];
-        public bool IsScreenRecording() { return false; }
-        public TFBMetaData GetFBMetaData() { return new TFBMetaData(); }
+        /// <summary>Set when the file is a description: the overlay (watermark) it was exported with, if any.</summary>
+        public bool HasOverlay { get; private set; }
+        TFBMetaData metaData = new TFBMetaData();
+        public bool IsScreenRecording() { return VideoTracks.Any(x => x.bIsScreen); }
+        public TFBMetaData GetFBMetaData() { return metaData; }
         public void Dispose() { }
 
         /// <summary>Null when the file does not exist; CanUse false when nothing in it could be read.</summary>
@@ -133,16 +146,32 @@ namespace FBMediaInfoCore
             catch (Exception) { CanUse = false; }
         }
 
-        /// <summary>Writes a media file as the stand-in's exporter does: a description of what it holds.</summary>
+        /// <summary>Writes a media file as the stand-in's exporter does: one video track (when the width is not 0) and one audio track (when the rate is not 0).</summary>
         public static void WriteMediaDescription(string sFilename, double dLengthSecs, int i32Width, int i32Height, Tuple<long, long> tFPS, int i32AudioSampleRate)
         {
-            File.WriteAllLines(sFilename, new[]
-            {
-                DescriptionHeader,
-                string.Format(CultureInfo.InvariantCulture, "length={0:R}", dLengthSecs),
-                string.Format(CultureInfo.InvariantCulture, "video={0}x{1}@{2}/{3}", i32Width, i32Height, tFPS.Item1, tFPS.Item2),
-                string.Format(CultureInfo.InvariantCulture, "audio={0}", i32AudioSampleRate)
-            });
+            List<TMediaDescriptionTrackCore> tracks = new List<TMediaDescriptionTrackCore>();
+            if (i32Width > 0) tracks.Add(new TMediaDescriptionTrackCore { Width = i32Width, Height = i32Height, FPS = tFPS });
+            if (i32AudioSampleRate > 0) tracks.Add(new TMediaDescriptionTrackCore { SampleRate = i32AudioSampleRate });
+            WriteMediaDescription(sFilename, dLengthSecs, tracks);
+        }
+
+        /// <summary>Writes a media description: its length, its tracks in index order with their roles, the webcam
+        /// placements and cursor settings of a recording, and whether an overlay was drawn.</summary>
+        public static void WriteMediaDescription(string sFilename, double dLengthSecs, IEnumerable<TMediaDescriptionTrackCore> tracks,
+            IEnumerable<TVideoCaptureTrackMetadataCore> webcamMetadata = null, TFBMetaData cursorSettings = null, bool bOverlay = false)
+        {
+            List<string> lines = new List<string> { DescriptionHeader, string.Format(CultureInfo.InvariantCulture, "length={0:R}", dLengthSecs) };
+            foreach (TMediaDescriptionTrackCore t in tracks)
+                lines.Add(string.Format(CultureInfo.InvariantCulture, t.Width > 0 ? "track=video {0}x{1}@{2}/{3} {4:R} {5}" : "track=audio {6} {4:R} {5}",
+                    t.Width, t.Height, t.FPS.Item1, t.FPS.Item2, t.LengthSecs < 0 ? dLengthSecs : t.LengthSecs, t.Role, t.SampleRate));
+            foreach (TVideoCaptureTrackMetadataCore m in webcamMetadata ?? new TVideoCaptureTrackMetadataCore[0])
+                lines.Add(string.Format(CultureInfo.InvariantCulture, "webcam={0} {1} {2:R} {3:R} {4:R} {5:R} {6:R} {7} {8}",
+                    m.TrackIndex, m.TimestampMs, m.Left, m.Top, m.Width, m.Height, m.Radius, m.Shape, m.Visible));
+            if (cursorSettings != null)
+                lines.Add(string.Format(CultureInfo.InvariantCulture, "cursor={0} {1} {2} {3}", cursorSettings.EditorHighlightMouseCursor,
+                    cursorSettings.EditorHighlightMouseCursorColor, cursorSettings.EditorShowMouseCursorClicks, cursorSettings.EditorShowMouseCursorClicksColor));
+            if (bOverlay) lines.Add("overlay=True");
+            File.WriteAllLines(sFilename, lines);
         }
 
         bool ReadDescription(string sFilename)
@@ -152,18 +181,67 @@ namespace FBMediaInfoCore
                 using (StreamReader r = new StreamReader(sFilename))
                 {
                     if (r.ReadLine() != DescriptionHeader) return false;
-                    Dictionary<string, string> d = new Dictionary<string, string>();
-                    for (string line; (line = r.ReadLine()) != null;) { int i = line.IndexOf('='); if (i > 0) d[line.Substring(0, i)] = line.Substring(i + 1); }
-                    double secs = double.Parse(d["length"], CultureInfo.InvariantCulture);
-                    string[] v = d["video"].Split('x', '@', '/');
-                    int w = int.Parse(v[0]), h = int.Parse(v[1]), rate = int.Parse(d["audio"]);
-                    if (w > 0) VideoTracks = new[] { VideoTrack(0, secs, w, h, new Tuple<long, long>(long.Parse(v[2]), long.Parse(v[3])), false) };
-                    if (rate > 0) AudioTracks = new[] { AudioTrack(VideoTracks.Length, secs, rate) };
+                    List<TMediaTrackInfoCore> video = new List<TMediaTrackInfoCore>(), audio = new List<TMediaTrackInfoCore>();
+                    List<TVideoCaptureTrackMetadataCore> webcam = new List<TVideoCaptureTrackMetadataCore>();
+                    int index = 0;
+                    for (string line; (line = r.ReadLine()) != null;)
+                    {
+                        int i = line.IndexOf('=');
+                        if (i <= 0) continue;
+                        string key = line.Substring(0, i);
+                        string[] v = line.Substring(i + 1).Split(' ');
+                        if (key == "track" && v[0] == "video")
+                        {
+                            string[] size = v[1].Split('x', '@', '/');
+                            TMediaTrackInfoCore t = VideoTrack(index, Double(v[2]), int.Parse(size[0]), int.Parse(size[1]), new Tuple<long, long>(long.Parse(size[2]), long.Parse(size[3])), false);
+                            t.bIsScreen = v[3] == "screen";
+                            t.bIsWebCam = v[3] == "webcam";
+                            t.bIsMousePointer = v[3] == "cursor";
+                            Role(v[3], index);
+                            video.Add(t);
+                            index++;
+                        }
+                        else if (key == "track")
+                        {
+                            audio.Add(AudioTrack(index, Double(v[2]), int.Parse(v[1])));
+                            Role(v[3], index);
+                            index++;
+                        }
+                        else if (key == "webcam")
+                            webcam.Add(new TVideoCaptureTrackMetadataCore
+                            {
+                                TrackIndex = int.Parse(v[0]), TimestampMs = long.Parse(v[1]), Left = Double(v[2]), Top = Double(v[3]), Width = Double(v[4]), Height = Double(v[5]),
+                                Radius = Double(v[6]), Shape = (TVideoCaptureShapeCore)Enum.Parse(typeof(TVideoCaptureShapeCore), v[7]), Visible = bool.Parse(v[8])
+                            });
+                        else if (key == "cursor")
+                        {
+                            metaData.EditorHighlightMouseCursor = bool.Parse(v[0]);
+                            metaData.EditorHighlightMouseCursorColor = uint.Parse(v[1]);
+                            metaData.EditorShowMouseCursorClicks = bool.Parse(v[2]);
+                            metaData.EditorShowMouseCursorClicksColor = uint.Parse(v[3]);
+                        }
+                        else if (key == "overlay")
+                            HasOverlay = bool.Parse(v[0]);
+                    }
+                    VideoTracks = video.ToArray();
+                    AudioTracks = audio.ToArray();
+                    metaData.VideoCaptureTrackMetadataCore = webcam.ToArray();
                     CanUse = true;
                     return true;
                 }
             }
             catch (Exception) { return false; }
+        }
+
+        static double Double(string s) { return double.Parse(s, CultureInfo.InvariantCulture); }
+
+        /// <summary>Records a track's role in the recording's metadata; a file with any role is a recording.</summary>
+        void Role(string role, int index)
+        {
+            if (role == "webcam") metaData.WebCamTrackIds = metaData.WebCamTrackIds.Concat(new[] { index }).ToArray();
+            else if (role == "mic") metaData.AudioMicTrackId = index;
+            else if (role == "system") metaData.AudioPCSoundsTrackId = index;
+            if (role != "") metaData.CanUse = true;
         }
     }
 }
