@@ -326,8 +326,8 @@ namespace FBProEditorUI
               mw.EditRecordingInfo(ipcInfo.RecordInfo, ipcInfo.EditFeature).ContinueWith(t =>
               {
                 // The reply carries the original client and message ids so that the sender can
-                // match it to its request.
-                ipcManager.PostObjectById(FBUtils.FBIPCMessageTypes.Complete, new FBUtils.FBIPCEditVideoResult(t.Result), e.ClientId, e.MessageId);
+                // match it to its request; an edit that threw is answered as an Error.
+                ipcManager.PostObjectById(FBUtils.FBIPCMessageTypes.Complete, new FBUtils.FBIPCEditVideoResult(t.IsFaulted ? FBUtils.FBIPCEditVideoResultKind.Error : t.Result), e.ClientId, e.MessageId);
               });
             }
             else

@@ -514,7 +514,7 @@ namespace FBProEditorUI
 
         /// <summary>
         /// The hub's edit-video request: a new project is made from the recording and opened for
-        /// editing, showing the asked feature.
+        /// editing, showing the asked feature; without a recording the open project stays.
         /// </summary>
         internal async Task<FBIPCEditVideoResultKind> EditRecordingInfo(FBRecordInfo info, FBIPCEditVideoFeature editFeature)
         {
@@ -524,6 +524,9 @@ namespace FBProEditorUI
                 BBLog.Warning("Exit, still starting edit");
                 return FBIPCEditVideoResultKind.Loading;
             }
+            // The hub's "Open editor" sends no record: the editor comes forward (the hub's Activate) with the project it has.
+            if (info == null)
+                return FBIPCEditVideoResultKind.Success;
             // A record that already has a project opens it; a recording gets a new project.
             var newInfo = info.IsEdited ? info : await EditVideo(info);
             if (newInfo == null)
