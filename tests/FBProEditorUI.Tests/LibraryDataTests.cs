@@ -45,8 +45,8 @@ namespace FBProEditorUI.Tests
             string dir = Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "AnimationScripts");
             var library = JsonConvert.DeserializeObject<AnimationScriptLibrary>(File.ReadAllText(Path.Combine(dir, "AnimationScripts.json")));
             Assert.Equal("None", library.Items[0].Name);
-            Assert.Equal(new[] { "None", "FadeIn" }, library.ItemsIn.Select(x => x.Name));
-            Assert.Same(library.Items[2], library.GetScriptByName("FadeOut"));
+            Assert.Equal(new[] { "None", "Fade" }, library.ItemsOut.Select(x => x.Name));
+            Assert.Same(library.Items[1], library.GetScriptByName("Fade"));
         }
     }
 }

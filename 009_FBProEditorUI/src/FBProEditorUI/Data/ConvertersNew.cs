@@ -109,4 +109,12 @@ namespace FBProEditorUI.Data
 			throw new NotSupportedException();
 		}
 	}
+
+	/// <summary>The bound values as one array, e.g. a script's code and "in" / "out" for AnimationScriptApplyCommand.</summary>
+	public class ValuesConverter : IMultiValueConverter
+	{
+		public object Convert(object[] values, Type targetType, object parameter, CultureInfo culture) => values.Clone();
+
+		public object[] ConvertBack(object value, Type[] targetTypes, object parameter, CultureInfo culture) => throw new NotSupportedException();
+	}
 }
