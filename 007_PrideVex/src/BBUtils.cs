@@ -681,14 +681,14 @@ namespace PrideVex
         }
 
         /// <summary>
-        /// Fills inlines with text whose web addresses are links; a click asks navigate first and
-        /// opens the address unless it returns true.
+        /// Fills inlines with text whose web addresses and fb:// actions are links; a click asks
+        /// navigate first and opens the address unless it returns true.
         /// </summary>
         public static void ProcessTextStyling(InlineCollection inlines, string text, Func<string, bool> navigate)
         {
             inlines.Clear();
             int pos = 0;
-            foreach (Match m in Regex.Matches(text ?? "", @"(https?://|www\.)[^\s]+"))
+            foreach (Match m in Regex.Matches(text ?? "", @"(https?://|www\.|fb://)[^\s]+"))
             {
                 inlines.Add(new Run(text.Substring(pos, m.Index - pos)));
                 var link = new Hyperlink(new Run(m.Value));

@@ -3,6 +3,7 @@ using FBMediaInfoCore;
 using FBProCommon.Data;
 using FBTypesCore;
 using System;
+using System.ComponentModel;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -121,6 +122,12 @@ namespace FBProCommon.Tests
             var exportParams = NewParams(false);
 
             Assert.False(exportParams.Export(exportParams.UniqueFilePath, new CancellationToken(true)));
+        }
+
+        [Fact]
+        public void FrameRate_IsShownWithItsNumber()
+        {
+            Assert.Equal("24 fps", TypeDescriptor.GetConverter(typeof(ExportParamsVideoFPS)).ConvertToString(ExportParamsVideoFPS.FPS_24));
         }
     }
 }
