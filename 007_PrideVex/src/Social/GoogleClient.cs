@@ -1042,10 +1042,10 @@ namespace PrideVex.Social
 
         /// <summary>
         /// Checks stored tokens through GetUserInfo (refreshing the access token when it has
-        /// expired): the account, or null when the tokens are refused or, with connectionError, the
-        /// service could not be reached.
+        /// expired, and handing the refreshed pair back): the account, or null when the tokens are
+        /// refused or, with connectionError, the service could not be reached.
         /// </summary>
-        public static Task<UserInfoResult> CheckValidity(string accessToken, string refreshToken,
+        public static Task<UserInfoResult> CheckValidity(ref string accessToken, ref string refreshToken,
             string clientId, string clientSecret, out bool connectionError)
         {
             using (GoogleClient client = new GoogleClient())

@@ -237,6 +237,7 @@ namespace FBProCommon.Dialogs
                 UpdateUI();
 
                 bool connectionError = false;
+                string access = this.secureSettings.GoogleDriveAuth.Access, refresh = this.secureSettings.GoogleDriveAuth.Refresh;
                 // connectionError is set by the out parameter inside the task and read in the
                 // continuation, which runs only after the task has completed. A null result
                 // together with connectionError means a network failure, so a retry is offered; a
@@ -245,8 +246,8 @@ namespace FBProCommon.Dialogs
                 Task.Run(() =>
                 {
                     return GoogleClient.CheckValidity(
-                        this.secureSettings.GoogleDriveAuth.Access,
-                        this.secureSettings.GoogleDriveAuth.Refresh,
+                        ref access,
+                        ref refresh,
                         FBConst.FBGoogleClientId,
                         FBConst.FBGoogleClientSecret,
                         out connectionError).Result;
@@ -256,6 +257,12 @@ namespace FBProCommon.Dialogs
                     {
                         if (t.Result != null)
                         {
+                            // A refreshed pair is saved as the upload's AuthUpdateEvent does, so the upload uses it.
+                            if (access != this.secureSettings.GoogleDriveAuth.Access)
+                            {
+                                this.secureSettings.GoogleDriveAuth = new FBAuthToken() { Access = access, Refresh = refresh };
+                                this.secureSettings.Save(BBHardwareId.Value.ToString());
+                            }
                             this.UpdateUserInfo(t.Result);
                             this.stage = Stage.Main;
                         }

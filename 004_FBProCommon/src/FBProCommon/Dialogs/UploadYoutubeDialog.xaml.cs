@@ -230,12 +230,13 @@ namespace FBProCommon.Dialogs
 			// This flag is captured by the lambda and set on a pool thread. The continuation reads
 			// it only after that task has finished.
 			bool connectionError = false;
+			string access = this.secureSettings.GoogleYoutubeAuth.Access, refresh = this.secureSettings.GoogleYoutubeAuth.Refresh;
 
 			Task.Run(() =>
 			{
 				try
 				{
-					return GoogleClient.CheckValidity(this.secureSettings.GoogleYoutubeAuth.Access, this.secureSettings.GoogleYoutubeAuth.Refresh, FBConst.FBGoogleClientId, FBConst.FBGoogleClientSecret, out connectionError).Result;
+					return GoogleClient.CheckValidity(ref access, ref refresh, FBConst.FBGoogleClientId, FBConst.FBGoogleClientSecret, out connectionError).Result;
 				}
 				catch (WebException x)
 				{
@@ -256,6 +257,12 @@ namespace FBProCommon.Dialogs
 				// the user back to Connect to sign in again.
 				if (t.Result != null)
 				{
+					// A refreshed pair is saved as the upload's AuthUpdateEvent does, so the upload uses it.
+					if (access != this.secureSettings.GoogleYoutubeAuth.Access)
+					{
+						this.secureSettings.GoogleYoutubeAuth = new FBAuthToken() { Refresh = refresh, Access = access };
+						this.secureSettings.Save(BBHardwareId.Value.ToString());
+					}
 					this.UpdateUserInfo(t.Result);
 					this.stage = Stage.Main;
 				}
