@@ -176,7 +176,7 @@ namespace Blueberry.S3FileTransfer
         public readonly TransferDescriptionList TransferDescriptions = new TransferDescriptionList();
         volatile bool disposed;
 
-        FTSClientErrorCode SetState(TransferDescription td, TransferDescription.TransferStates state)
+        internal FTSClientErrorCode SetState(TransferDescription td, TransferDescription.TransferStates state)
         {
             td.State = state;
             td.Save();

@@ -74,7 +74,7 @@ namespace Blueberry.TDFHandler
                     {
                         var td = TransferDescription.Load(file);
                         if (td.State == TransferDescription.TransferStates.InProgress)
-                            td.State = TransferDescription.TransferStates.Scheduled;
+                            s3ft.SetState(td, TransferDescription.TransferStates.Scheduled);
                         s3ft.TransferDescriptions.Add(td);
                     }
                 }
@@ -89,8 +89,7 @@ namespace Blueberry.TDFHandler
                     {
                         MoveFile(file, transfersFolder);
                         var td = TransferDescription.Load(Path.Combine(transfersFolder, Path.GetFileName(file)));
-                        td.State = TransferDescription.TransferStates.Scheduled;
-                        td.UpdateTitleInFile();
+                        s3ft.SetState(td, TransferDescription.TransferStates.Scheduled);
                         s3ft.TransferDescriptions.Add(td);
                     }
                     var waiting = s3ft.TransferDescriptions.Where(x => x.State == TransferDescription.TransferStates.Scheduled).OrderBy(x => x.Created).ToList();

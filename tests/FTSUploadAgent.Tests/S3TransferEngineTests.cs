@@ -176,7 +176,7 @@ namespace FTSUploadAgent.Tests
             Assert.StartsWith("POST /videos/u1/clip.mp4?uploads", requests[0]);
             Assert.Equal(3, requests.Count(x => x.StartsWith("PUT /videos/u1/clip.mp4?") && x.Contains("uploadId=U1")));
             Assert.StartsWith("POST /videos/u1/clip.mp4?uploadId=U1", requests.Last());
-            Assert.Equal(new[] { "InProgress", "PendingFileAdd", "Completed" }, states.ToArray());
+            Assert.Equal(new[] { "Scheduled", "InProgress", "PendingFileAdd", "Completed" }, states.ToArray());
             Assert.Equal("POST /FTS/FTSWebService.asmx", fts.RequestsSoFar().Last());
             Assert.Equal(FTSFileUploadStatus.Completed, FTSIPCFileStatus.CreateFromTransferDescription(td).Status);
         }
@@ -218,7 +218,25 @@ namespace FTSUploadAgent.Tests
             Assert.Empty(engine.GetAllFiles());
             Assert.Contains(s3.RequestsSoFar(), x => x.StartsWith("DELETE /videos/u1/clip.mp4?uploadId=U1"));
             Assert.DoesNotContain(s3.RequestsSoFar(), x => x.StartsWith("POST /videos/u1/clip.mp4?uploadId="));
-            Assert.Equal(new[] { "InProgress", "Paused", "InProgress", "Paused" }, states.ToArray());
+            Assert.Equal(new[] { "Scheduled", "InProgress", "Paused", "InProgress", "Paused" }, states.ToArray());
+        }
+
+        [Fact]
+        public void FileAddedWhileAnotherUploads_IsReportedQueued()
+        {
+            StartEngine(1024);
+            partGate.Reset();
+            Assert.Equal(FTSClientErrorCode.Ok, Add(NewFile(2000), out _));
+            Assert.True(WaitForState("InProgress"));
+            string second = Path.Combine(folder, "second.mp4");
+            File.WriteAllBytes(second, new byte[10]);
+            var reported = new List<FTSFileUploadStatus>();
+            engine.StateChange_Event += td => { if (td.Source == second) lock (reported) reported.Add(FTSIPCFileStatus.CreateFromTransferDescription(td).Status); };
+
+            Assert.Equal(FTSClientErrorCode.Ok, Add(second, out _));
+
+            Assert.True(SpinWait.SpinUntil(() => { lock (reported) return reported.Count > 0; }, 20000));
+            Assert.Equal(FTSFileUploadStatus.Queued, reported[0]);
         }
 
         [Fact]
