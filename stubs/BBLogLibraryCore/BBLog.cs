@@ -64,6 +64,7 @@ namespace BBLogLibraryCore
         static string sessionPath;
         static bool isServer;
         static bool registered;
+        static bool followServer;
         static TcpListener listener;
         static Thread readThread;
         static EventHandler<BBLogLibStateEventArgs> stateChanged;
@@ -162,6 +163,8 @@ namespace BBLogLibraryCore
             {
                 try
                 {
+                    if (followServer)
+                        FollowServer();
                     if (writer == null)
                         OpenWriter();
                     writer.WriteLine(line);
@@ -193,6 +196,20 @@ namespace BBLogLibraryCore
             if (File.Exists(file))
                 file = Path.Combine(sessionPath, p.ProcessName + "_" + p.Id + ".log");
             writer = new StreamWriter(new FileStream(file, FileMode.Append, FileAccess.Write, FileShare.ReadWrite | FileShare.Delete), Encoding.UTF8) { AutoFlush = true };
+        }
+
+        /// <summary>Once the server StartLogger awaits has its session, moves this program's file into it.</summary>
+        static void FollowServer()
+        {
+            string[] server = ReadServerFile();
+            if (server == null || server.Length < 3 || !Directory.Exists(server[2]))
+                return;
+            followServer = false;
+            if (server[2] == sessionPath)
+                return;
+            writer?.Dispose();
+            writer = null;
+            sessionPath = server[2];
         }
 
         static string NewSession(string logPath)
@@ -248,11 +265,14 @@ namespace BBLogLibraryCore
         {
             Register();
             string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, exeName);
-            if (GetServer() == 0 && File.Exists(exe))
+            bool started = GetServer() != 0;
+            if (!started && File.Exists(exe))
             {
-                try { Process.Start(exe); }
+                try { Process.Start(exe); started = true; }
                 catch (Exception ex) { Exception(MethodBase.GetCurrentMethod(), ex); }
             }
+            // Lines logged before the server ran went into a session of their own; the next ones go into the server's.
+            lock (sync) followServer = started && !isServer;
         }
 
         static void Register()
