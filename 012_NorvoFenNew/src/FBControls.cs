@@ -1,9 +1,6 @@
-using System;
-using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
-using System.Windows.Data;
 
 namespace NorvoFenNew
 {
@@ -61,22 +58,6 @@ namespace NorvoFenNew
         public static void SetIconKind(DependencyObject element, FBPackIconKind value)
         {
             element.SetValue(IconKindProperty, value);
-        }
-    }
-
-    /// <summary>
-    /// True gives Visible, anything else Hidden (keeps the element's place in the layout).
-    /// </summary>
-    public class BooleanToVisibilityConverterHidden : IValueConverter
-    {
-        public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
-        {
-            return value is bool b && b ? Visibility.Visible : Visibility.Hidden;
-        }
-
-        public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
-        {
-            throw new NotSupportedException();
         }
     }
 }
