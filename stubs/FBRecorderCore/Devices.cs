@@ -1,5 +1,5 @@
 // Stand-in for the device descriptions of the maker's capture engine (FBRecorderCore). Displays are the
-// real screens; no audio or webcam device exists, so those lists are empty.
+// real screens; the webcam list is one stand-in webcam (no capture: its preview and track are blank).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -77,9 +77,16 @@ namespace FBRecorderCore
         /// <summary>Formats per stream.</summary>
         public List<TFBVideoCaptureDeviceFormatDescriptionCore[]> Streams = new List<TFBVideoCaptureDeviceFormatDescriptionCore[]>();
 
+        /// <summary>One stand-in webcam: one stream in 640x480 and 1280x720 at 30 frames per second.</summary>
         public static List<TFBVideoCaptureDeviceDescriptionCore> EnumerateVideoCaptureDevices()
         {
-            return new List<TFBVideoCaptureDeviceDescriptionCore>();
+            var webcam = new TFBVideoCaptureDeviceDescriptionCore { SymbolicName = "stand-in-webcam", FriendlyName = "Stand-in webcam", Provider = TVideoCaptureProviderCore.XImageSource_ND };
+            webcam.Streams.Add(new[]
+            {
+                new TFBVideoCaptureDeviceFormatDescriptionCore { Width = 640, Height = 480, MF_MT_SUBTYPE = "NV12", MF_MT_FRAME_RATE = new Tuple<long, long>(30, 1) },
+                new TFBVideoCaptureDeviceFormatDescriptionCore { Width = 1280, Height = 720, MF_MT_SUBTYPE = "NV12", MF_MT_FRAME_RATE = new Tuple<long, long>(30, 1) }
+            });
+            return new List<TFBVideoCaptureDeviceDescriptionCore> { webcam };
         }
 
         public int StreamsCount { get { return Streams.Count; } }

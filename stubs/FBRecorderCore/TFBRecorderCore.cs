@@ -1,12 +1,12 @@
 // Stand-in for the recorder of the maker's capture engine (FBRecorderCore): no capture, no encoding. It keeps
-// the settings, state, webcam metadata and blur areas it is given; on stop it writes the output file as a
-// small valid MP4 container (no tracks) whose length is the time spent recording.
+// the settings, state, webcam metadata and blur areas it is given; on stop it writes the output file in the
+// media description format that the media information stand-in reads: the tracks it was asked to record
+// (screen, webcams, cursor, microphone, system sound) over the time spent recording, the webcam placements
+// and the cursor settings. Its audio device list is one stand-in microphone and one system-sound device.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
-using System.IO;
 using System.Linq;
-using System.Text;
 using FBEditorCore;
 using FBMediaInfoCore;
 using FBTypesCore;
@@ -46,9 +46,14 @@ namespace FBRecorderCore
             }).ToList();
         }
 
+        /// <summary>One stand-in microphone and one system-sound (playback) device, both the default of their kind.</summary>
         public static List<TFBAudioDeviceDescriptionCore> EnumerateAudioOutputs()
         {
-            return new List<TFBAudioDeviceDescriptionCore>();
+            return new List<TFBAudioDeviceDescriptionCore>
+            {
+                new TFBAudioDeviceDescriptionCore { FBAudioDeviceType = TFBAudioDeviceTypeCore.AEP_DEVICE_TYPE_INPUT, sDeviceId = "Stand-in microphone", bDefault = true },
+                new TFBAudioDeviceDescriptionCore { FBAudioDeviceType = TFBAudioDeviceTypeCore.FBAUDIODEVICETYPEcore_Playback, sDeviceId = "Stand-in system sound", bDefault = true }
+            };
         }
 
         /// <summary>No graphics engine is driven by the stand-in.</summary>
@@ -128,7 +133,7 @@ namespace FBRecorderCore
             pSettings = null;
             try
             {
-                WriteMP4(settings.sRecordingFilename, (uint)pRecordingTime.ElapsedMilliseconds);
+                WriteRecording(settings, pRecordingTime.Elapsed.TotalSeconds);
                 return true;
             }
             catch (Exception)
@@ -161,37 +166,48 @@ namespace FBRecorderCore
         {
         }
 
-        private static void WriteMP4(string sFilename, uint u32DurationMs)
+        /// <summary>No setting gives an audio rate: the stand-in's audio tracks are 48 kHz.</summary>
+        private const int AudioSampleRate = 48000;
+
+        /// <summary>Writes the recording from its settings: the screen area (its resized size when set) at the
+        /// frame rate, each webcam that has its own track at its format size (after its crop filter), the cursor
+        /// track when cursor data is recorded, and one audio track per device (one mixed track when several are
+        /// mixed); with the webcam placements and the cursor settings.</summary>
+        private void WriteRecording(TFBRecorderSettingsCore settings, double dLengthSecs)
         {
-            using (var writer = new BinaryWriter(File.Create(sFilename)))
+            var tracks = new List<TMediaDescriptionTrackCore>();
+            Tuple<long, long> fps = settings.FBVideoEncoderParametersCore.tFPS;
+            int width = settings.i32ResizedRegionWidth > 0 ? settings.i32ResizedRegionWidth : settings.i32RegionRight - settings.i32RegionLeft;
+            int height = settings.i32ResizedRegionHeight > 0 ? settings.i32ResizedRegionHeight : settings.i32RegionBottom - settings.i32RegionTop;
+            if (settings.bRecordScreen)
+                tracks.Add(new TMediaDescriptionTrackCore { Width = width, Height = height, FPS = fps, Role = "screen" });
+            if (settings.bCreateTrackPerVideoCaptureDevice)
+                foreach (TFBRecorderVideoCaptureDevice device in settings.listVideoCaptureDevices)
+                {
+                    TFBVideoCaptureDeviceFormatDescriptionCore format = device.pFBVideoCaptureDeviceDescriptionCore.Streams[device.i32StreamIndex][device.i32FormatIndex];
+                    Dictionary<string, object> crop = device.listFBVideoFilterParametersCore.Select(x => x.dictParameters).FirstOrDefault(x => x.ContainsKey(TFBVideoFilterParametersCore.key_crop_width_core));
+                    tracks.Add(new TMediaDescriptionTrackCore
+                    {
+                        Width = crop != null ? (int)crop[TFBVideoFilterParametersCore.key_crop_width_core] : format.Width,
+                        Height = crop != null ? (int)crop[TFBVideoFilterParametersCore.key_crop_height_core] : format.Height,
+                        FPS = device.rDesiredFPS ?? fps, Role = "webcam"
+                    });
+                }
+            TMouseCursorCaptureParametersCore cursor = settings.pMouseCursorCaptureParametersCore;
+            bool bCursorTrack = settings.bRecordScreen && cursor.RecordForm == TRecordMouseCursorFormCore.RecordHighQualityCursor;
+            if (bCursorTrack)
+                tracks.Add(new TMediaDescriptionTrackCore { Width = width, Height = height, FPS = fps, Role = "cursor" });
+            List<string> audioRoles = settings.FBRecorderAudioSettingsCore.vecFBRecorderAudioDevices
+                .Select(x => x.FBAudioDeviceType == TFBAudioDeviceTypeCore.FBAUDIODEVICETYPEcore_Playback ? "system" : "mic").ToList();
+            if (!settings.bCreateTrackPerAudioOutput && audioRoles.Count > 1)
+                audioRoles = new List<string> { "" };
+            tracks.AddRange(audioRoles.Select(x => new TMediaDescriptionTrackCore { SampleRate = AudioSampleRate, Role = x }));
+            TFBMetaData cursorSettings = !bCursorTrack ? null : new TFBMetaData
             {
-                void Box(string type, int size) { WriteUInt32(writer, (uint)size); writer.Write(Encoding.ASCII.GetBytes(type)); }
-
-                Box("ftyp", 24);
-                writer.Write(Encoding.ASCII.GetBytes("isom"));
-                WriteUInt32(writer, 0x200);
-                writer.Write(Encoding.ASCII.GetBytes("isommp41"));
-
-                Box("moov", 8 + 108);
-                Box("mvhd", 108);
-                WriteUInt32(writer, 0); // version, flags
-                WriteUInt32(writer, 0); // creation time
-                WriteUInt32(writer, 0); // modification time
-                WriteUInt32(writer, 1000); // time scale: milliseconds
-                WriteUInt32(writer, u32DurationMs);
-                WriteUInt32(writer, 0x00010000); // rate 1.0
-                writer.Write(new byte[] { 1, 0 }); // volume 1.0
-                writer.Write(new byte[10]);
-                foreach (var v in new uint[] { 0x00010000, 0, 0, 0, 0x00010000, 0, 0, 0, 0x40000000 }) // unity matrix
-                    WriteUInt32(writer, v);
-                writer.Write(new byte[24]);
-                WriteUInt32(writer, 1); // next track id
-            }
-        }
-
-        private static void WriteUInt32(BinaryWriter writer, uint value)
-        {
-            writer.Write(new[] { (byte)(value >> 24), (byte)(value >> 16), (byte)(value >> 8), (byte)value });
+                EditorHighlightMouseCursor = cursor.bEditorHighlightMouseCursor, EditorHighlightMouseCursorColor = cursor.ui32EditorHighlightMouseCursorColor,
+                EditorShowMouseCursorClicks = cursor.bEditorShowMouseCursorClicks, EditorShowMouseCursorClicksColor = cursor.ui32EditorShowMouseCursorClicksColor
+            };
+            TFBMediaInformationCore.WriteMediaDescription(settings.sRecordingFilename, dLengthSecs, tracks, listWebcamMetadata, cursorSettings);
         }
 
         #endregion
@@ -202,6 +218,8 @@ namespace FBRecorderCore
         {
             if (!bRecording || pMetadata == null)
                 return false;
+            if (pMetadata.TimestampMs < 0) // -1: now, in recording time
+                pMetadata.TimestampMs = pRecordingTime.ElapsedMilliseconds;
             listWebcamMetadata.Add(pMetadata);
             return true;
         }

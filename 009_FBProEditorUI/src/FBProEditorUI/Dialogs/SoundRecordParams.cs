@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Windows;
 using BBAudioControls;
@@ -54,6 +55,10 @@ namespace FBProEditorUI.Dialogs
                 sRecordingFilename = recordPath,
                 bRecordScreen = false
             };
+            // The system's default microphone, as the recorder picks it when no device is chosen.
+            var mic = TFBRecorderCore.EnumerateAudioOutputs().FirstOrDefault(x => x.bDefault && x.FBAudioDeviceType != TFBAudioDeviceTypeCore.FBAUDIODEVICETYPEcore_Playback);
+            if (mic != null)
+                settings.FBRecorderAudioSettingsCore.vecFBRecorderAudioDevices.Add(mic);
             var res = recorder.InitRecording(settings) && recorder.StartRecording();
             BBLog.Info(MethodBase.GetCurrentMethod(), "Exit with {0}, path: {1}", res, recordPath);
         }
