@@ -498,6 +498,22 @@ namespace FBProRecorderUI
 
             BBLog.Info(MethodInfo.GetCurrentMethod(), "Exit");
         }
+        /// <summary>
+        /// Opens the settings dialog on its help tab with the problem-report form shown, as the
+        /// "send report" link of an error dialog asks; hideMainUI hides the main window first.
+        /// </summary>
+        void SendReport(bool hideMainUI)
+        {
+            BBLog.Info(MethodInfo.GetCurrentMethod(), "Enter, hideMainUI {0}", hideMainUI);
+
+            if (hideMainUI)
+                ShowMainUI(false);
+
+            ShowSettings(this, MainWindowViewModel.AboutAndHelpActiveTab.Help, SettingsDialogTabOption.SendReport, out OnSettingCloseMode settingsCloseMode);
+            app.ProcessOnSettingsClose(settingsCloseMode);
+
+            BBLog.Info(MethodInfo.GetCurrentMethod(), "Exit");
+        }
         void VideoCaptureDeviceMenuItem_Click(object sender, RoutedEventArgs e)
         {
             BBLog.Info(MethodInfo.GetCurrentMethod(), "Enter");

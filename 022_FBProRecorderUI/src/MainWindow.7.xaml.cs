@@ -69,34 +69,130 @@ namespace FBProRecorderUI
             AccessDenied = 5,
             Win32Error = 6,
             FailedInit = 7,
-            AudioDeviceError1 = 8,
         }
 
         /// <summary>
-        /// Starts the recorder that StartRecordingUI initialised during the countdown, then updates
-        /// the UI. When auto-trimming is on, it also primes a second recorder for the next record.
+        /// Starts a recording. It takes the main recorder's initialisation that StartRecordingUI
+        /// ran during the countdown, reports setup errors unless noUI is set, then starts recording
+        /// and updates the UI. When auto-trimming is on, it also primes a second recorder for the
+        /// next record.
         /// </summary>
-        private void StartRecording(bool noUI)
+        private async void StartRecording(bool noUI, Task<InitRecorderResult> retInit)
         {
-            BBLog.Info(System.Reflection.MethodBase.GetCurrentMethod(), "Enter, noUI {0}", noUI);
+            BBLog.Info(System.Reflection.MethodBase.GetCurrentMethod());
 
-            // Settings are saved before recording starts.
-            app.recorderSettings.Save();
+            bool proceed = true;
+            bool chooseDifferentFolder = false;
 
-            bool proceed = StartRecording();
+            await retInit;
+
+            // Any result other than Success cancels the start; when noUI is set the user is not
+            // told why.
+            if ( retInit.Result != InitRecorderResult.Success )
+            {
+                if ( !noUI )
+                {
+                    // Results with no case here, such as AlreadyRecording or Undefined, show no
+                    // dialog but still stop the start.
+                    switch ( retInit.Result )
+                    {
+                        case InitRecorderResult.FileNotFound:
+                        case InitRecorderResult.PathNotFound:
+                        case InitRecorderResult.AccessDenied:
+                        {
+                            BBDialog dialog = BBDialog.Create(new BBDialogOptions
+                                {
+                                    Caption = FBProRecorderUI.Properties.Resources.Cannot_start_recording,
+                                    Text = String.Format( FBProRecorderUI.Properties.Resources.Flashback_cant_save_the_recording_to_p, app.recorderSettings.SavePath),
+                                    Icon = BBMessageBoxIcon.Error,
+                                    Buttons = BBMessageBoxButtons.OKCancel,
+                                    Button1Name = FBProRecorderUI.Properties.Resources.Select_a_different_folder,
+                                    Button2Name = FBProRecorderUI.Properties.Resources.Cancel_recording
+                                });
+
+                            dialog.ShowDialog();
+
+                            if ( dialog.ModalResult == BBDialogResult.OK )
+                            {
+                                // OpenFolderDialog writes the chosen folder straight into the
+                                // settings; its return value decides whether recording is retried.
+                                chooseDifferentFolder = PrideVex.BBUtils.OpenFolderDialog(ref app.recorderSettings.SavePath);
+                            }
+
+                            break;
+                        }
+                        case InitRecorderResult.Win32Error:
+                        {
+                            BBDialogOptions opt = new BBDialogOptions
+                            {
+                                Caption = FBProRecorderUI.Properties.Resources.Unable_to_start_recording,
+                                Text = FBProRecorderUI.Properties.Resources.Flashback_could_not_start_recording,
+                                Icon = BBMessageBoxIcon.Error
+                            };
+
+                            BBDialog dlg = BBDialog.Create( opt );
+
+                            // Every link in the dialog is cancelled so nothing opens in the
+                            // browser; only the send-report link acts, closing the dialog and
+                            // sending the report after the dialog has closed.
+                            dlg.BeforeNavigateEvent += ( string navigateAction, out bool cancelAction ) =>
+                            {
+                                if ( navigateAction == "fb://sendreport/" )
+                                {
+                                    dlg.ManualClose();
+                                    Dispatcher.BeginInvoke( (Action)delegate { SendReport( false ); } );
+                                }
+
+                                cancelAction = true;
+                            };
+
+                            dlg.ShowDialog();
+
+                            break;
+                        }
+                        case InitRecorderResult.FailedInit:
+                        {
+                            BBDialog.Show(
+                                FBProRecorderUI.Properties.Resources.Unable_to_init_recording,
+                                FBProRecorderUI.Properties.Resources.Error,
+                                icon: BBMessageBoxIcon.Error );
+                            break;
+                        }
+                        case InitRecorderResult.NoVideoEncoder:
+                        {
+                            BBDialog.Show(
+                                FBProRecorderUI.Properties.Resources.Unable_to_find_video_encoder,
+                                FBProRecorderUI.Properties.Resources.Error,
+                                icon: BBMessageBoxIcon.Error );
+                            break;
+                        }
+                    }
+                }
+
+                proceed = false;
+            }
 
             if ( proceed )
             {
-                if ( IsVideoCaptureAsSeparateTrack || scheduledTaskRecording != null )
-                {
-                    // A scheduled recording starts the core webcam preview only when each
-                    // device has its own track; otherwise the frame is just made visible.
-                    if ( scheduledTaskRecording == null || app.recorderSettings.VideoCaptureTrackPerDevice )
-                    {
-                        regionFrame.StartPreviewFromCoreWebcam();
-                    }
+                // Settings are saved before recording starts, so a folder picked in the retry
+                // dialog is kept.
+                app.recorderSettings.Save();
 
-                    regionFrame.SetVisible( true );
+                proceed = StartRecording();
+
+                if ( proceed )
+                {
+                    if ( IsVideoCaptureAsSeparateTrack || scheduledTaskRecording != null )
+                    {
+                        // A scheduled recording starts the core webcam preview only when each
+                        // device has its own track; otherwise the frame is just made visible.
+                        if ( scheduledTaskRecording == null || app.recorderSettings.VideoCaptureTrackPerDevice )
+                        {
+                            regionFrame.StartPreviewFromCoreWebcam();
+                        }
+
+                        regionFrame.SetVisible( true );
+                    }
                 }
             }
 
@@ -179,6 +275,13 @@ namespace FBProRecorderUI
             // Cleared on both paths, so a later start or stop is never blocked by this attempt.
             startStopRecordingInProcess = false;
 
+            if ( chooseDifferentFolder )
+            {
+                // Runs only after the user picked a new folder in the save-folder dialog; it
+                // restarts the whole flow with that path, queued on the dispatcher so this call
+                // finishes and clears its flags first.
+                Dispatcher.BeginInvoke( (Action)(() => StartRecordingUI()) );
+            }
             BBLog.Info(System.Reflection.MethodBase.GetCurrentMethod(), "Exit");
         }
     }

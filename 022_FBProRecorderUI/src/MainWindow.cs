@@ -524,7 +524,7 @@ namespace FBProRecorderUI
 										pViewLogWindow.BBLogLibraryViewMainWindow.AddEntryS(logEntry);
 									}
 
-									StartRecording(noUI);
+									StartRecording(noUI, x);
 								}
 								else
 								{
@@ -544,51 +544,11 @@ namespace FBProRecorderUI
 								BBCustomControlsNew.BBDialog.Show(Properties.Resources.Recording_in_progress, Properties.Resources.Error, BBCustomControlsNew.BBMessageBoxButtons.OK, BBCustomControlsNew.BBMessageBoxIcon.Error);
 							}
 							break;
-						case InitRecorderResult.PathNotFound:
-							{
-								startStopRecordingInProcess = false;
-								regionFrame.SetVisible(false);
-								isCountdown = false;
-								sidePanel.StopRecordingPausedClicked();
-								BBCustomControlsNew.BBDialog.Show(Properties.Resources.PathNotFoundMsg, Properties.Resources.FileOrPathNotFoundTitle, BBCustomControlsNew.BBMessageBoxButtons.OK, BBCustomControlsNew.BBMessageBoxIcon.Error);
-							}
-							break;
-						case InitRecorderResult.AccessDenied:
-							{
-								startStopRecordingInProcess = false;
-								regionFrame.SetVisible(false);
-								isCountdown = false;
-								sidePanel.StopRecordingPausedClicked();
-								BBCustomControlsNew.BBDialog.Show(Properties.Resources.PathAccessDeniedMsg, Properties.Resources.AccessDeniedTitle, BBCustomControlsNew.BBMessageBoxButtons.OK, BBCustomControlsNew.BBMessageBoxIcon.Error);
-							}
-							break;
-						// InitRecording never returns AudioDeviceError1. It can only arrive here
-						// as a result of InitRecorderSettingsVideo.
-						case InitRecorderResult.AudioDeviceError1:
-							{
-								startStopRecordingInProcess = false;
-								regionFrame.SetVisible(false);
-								isCountdown = false;
-								sidePanel.StopRecordingPausedClicked();
-								BBCustomControlsNew.BBDialog.Show(Properties.Resources.AudioDeviceError1, Properties.Resources.Error, BBCustomControlsNew.BBMessageBoxButtons.OK, BBCustomControlsNew.BBMessageBoxIcon.Error);
-							}
-							break;
-						case InitRecorderResult.FileNotFound:
-							{
-								startStopRecordingInProcess = false;
-								regionFrame.SetVisible(false);
-								isCountdown = false;
-								sidePanel.StopRecordingPausedClicked();
-								BBCustomControlsNew.BBDialog.Show(Properties.Resources.FileNotFoundMsg, Properties.Resources.FileOrPathNotFoundTitle, BBCustomControlsNew.BBMessageBoxButtons.OK, BBCustomControlsNew.BBMessageBoxIcon.Error);
-							}
-							break;
 						default:
 							{
-								startStopRecordingInProcess = false;
-								regionFrame.SetVisible(false);
-								isCountdown = false;
-								sidePanel.StopRecordingPausedClicked();
-								BBCustomControlsNew.BBDialog.Show(Properties.Resources.Unable_to_start_recording, Properties.Resources.Error, BBCustomControlsNew.BBMessageBoxButtons.OK, BBCustomControlsNew.BBMessageBoxIcon.Error);
+								// The other results are the failed init: StartRecording reports
+								// them and brings the main window back.
+								StartRecording(noUI, x);
 							}
 							break;
 					}

@@ -504,22 +504,6 @@ namespace FBProRecorderUI
             BBLog.Info(MethodBase.GetCurrentMethod(), "Exit");
         }
         
-        /// <summary>
-        /// The recording did not start: the time stops, the tool menus close and the panel hides
-        /// until the next start shows it again.
-        /// </summary>
-        public void StopRecordingPausedClicked()
-        {
-            BBLog.Info(MethodBase.GetCurrentMethod(), "Enter");
-            PauseTimer();
-            foreach (var item in itemsList)
-            {
-                item?.Submenu?.Hide();
-            }
-            SetVisible(false);
-            BBLog.Info(MethodBase.GetCurrentMethod(), "Exit");
-        }
-
         public void AfterRecordStart()
         {
             BBLog.Info(MethodBase.GetCurrentMethod(), "Enter");

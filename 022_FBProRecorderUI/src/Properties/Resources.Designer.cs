@@ -3293,42 +3293,6 @@ namespace FBProRecorderUI.Properties {
             }
         }
         
-        public static string AccessDeniedTitle {
-            get {
-                return ResourceManager.GetString("AccessDeniedTitle", resourceCulture);
-            }
-        }
-        
-        public static string AudioDeviceError1 {
-            get {
-                return ResourceManager.GetString("AudioDeviceError1", resourceCulture);
-            }
-        }
-        
-        public static string FileNotFoundMsg {
-            get {
-                return ResourceManager.GetString("FileNotFoundMsg", resourceCulture);
-            }
-        }
-        
-        public static string FileOrPathNotFoundTitle {
-            get {
-                return ResourceManager.GetString("FileOrPathNotFoundTitle", resourceCulture);
-            }
-        }
-        
-        public static string PathAccessDeniedMsg {
-            get {
-                return ResourceManager.GetString("PathAccessDeniedMsg", resourceCulture);
-            }
-        }
-        
-        public static string PathNotFoundMsg {
-            get {
-                return ResourceManager.GetString("PathNotFoundMsg", resourceCulture);
-            }
-        }
-        
         public static string Recording_in_progress {
             get {
                 return ResourceManager.GetString("Recording_in_progress", resourceCulture);
