@@ -1,9 +1,10 @@
 // Stand-in for FBv5UtilitiesCore, the maker's reader and exporter for the old .fbr recording
 // container. The stand-in does not know that format: an existing file opens, with no tracks or
-// objects found in it; each export writes its output file from the item it was given.
+// objects found in it; each export writes its output file from the item it was given, the first frame a blank bitmap.
 using System;
 using System.IO;
 using System.Linq;
+using System.Windows.Media.Imaging;
 
 namespace FBv5UtilitiesCore
 {
@@ -132,7 +133,15 @@ namespace FBv5UtilitiesCore
         public bool ExportAudioTrackAsMP3(TAudioTrackCore pTrack, string sDstFilename) { return Write(pTrack, sDstFilename); }
         public bool ExportAudioTrackAsWAV(TAudioTrackCore pTrack, string sDstFilename) { return Write(pTrack, sDstFilename); }
         public bool ExportMouseCursors(string sDstFilename) { return Write(this, sDstFilename); }
-        public bool ExportFirstFrameAsBitmap(string sDstFilename) { return Write(this, sDstFilename); }
+        /// <summary>A blank bitmap of the container's size.</summary>
+        public bool ExportFirstFrameAsBitmap(string sDstFilename)
+        {
+            if (!exists) return false;
+            BmpBitmapEncoder encoder = new BmpBitmapEncoder();
+            encoder.Frames.Add(BitmapFrame.Create(FBEditorCore.TFBSceneCore.BlankImage(Width, Height)));
+            using (FileStream fs = File.Create(sDstFilename)) encoder.Save(fs);
+            return true;
+        }
         public bool ExportImage(TImageCore pImage, string sDstSourceFilename, string sDstFinalFilename) { return Write(pImage, sDstSourceFilename) && Write(pImage, sDstFinalFilename); }
         public bool ExportTextBox(TTextBoxCore pTextBox, string sDstFilename) { return Write(pTextBox, sDstFilename); }
         public bool ExportHighlight(THighlightCore pHighlight, string sDstFilename) { return Write(pHighlight, sDstFilename); }

@@ -61,7 +61,7 @@ namespace FBMediaInfoCore
         public uint EditorHighlightMouseCursorColor, EditorShowMouseCursorClicksColor;
         public TVideoCaptureTrackMetadataCore[] VideoCaptureTrackMetadataCore = new TVideoCaptureTrackMetadataCore[0];
         public bool[] CustomBool = new bool[0];
-        public bool GetCustomMovieDataBool(int i32Index, ref bool bValue) { return false; }
+        public bool GetCustomMovieDataBool(int i32Index, ref bool bValue) { if (i32Index < 0 || i32Index >= CustomBool.Length) return false; bValue = CustomBool[i32Index]; return true; }
     }
 
     /// <summary>One track of a media description that the stand-ins write: video when Width &gt; 0, else audio;
@@ -84,6 +84,8 @@ namespace FBMediaInfoCore
         /// <summary>Set when the file is a description: the overlay (watermark) it was exported with, if any.</summary>
         public bool HasOverlay { get; private set; }
         TFBMetaData metaData = new TFBMetaData();
+        List<TMediaDescriptionTrackCore> described; // the tracks of a description, as written
+        double describedLength;
         public bool IsScreenRecording() { return VideoTracks.Any(x => x.bIsScreen); }
         public TFBMetaData GetFBMetaData() { return metaData; }
         public void Dispose() { }
@@ -147,16 +149,16 @@ namespace FBMediaInfoCore
         }
 
         /// <summary>Writes a media file as the stand-in's exporter does: one video track (when the width is not 0) and one audio track (when the rate is not 0).</summary>
-        public static void WriteMediaDescription(string sFilename, double dLengthSecs, int i32Width, int i32Height, Tuple<long, long> tFPS, int i32AudioSampleRate)
+        public static void WriteMediaDescription(string sFilename, double dLengthSecs, int i32Width, int i32Height, Tuple<long, long> tFPS, int i32AudioSampleRate, bool bOverlay = false)
         {
             List<TMediaDescriptionTrackCore> tracks = new List<TMediaDescriptionTrackCore>();
             if (i32Width > 0) tracks.Add(new TMediaDescriptionTrackCore { Width = i32Width, Height = i32Height, FPS = tFPS });
             if (i32AudioSampleRate > 0) tracks.Add(new TMediaDescriptionTrackCore { SampleRate = i32AudioSampleRate });
-            WriteMediaDescription(sFilename, dLengthSecs, tracks);
+            WriteMediaDescription(sFilename, dLengthSecs, tracks, bOverlay: bOverlay);
         }
 
         /// <summary>Writes a media description: its length, its tracks in index order with their roles, the webcam
-        /// placements and cursor settings of a recording, and whether an overlay was drawn.</summary>
+        /// placements, cursor settings and custom movie data (CustomBool) of a recording, and whether an overlay was drawn.</summary>
         public static void WriteMediaDescription(string sFilename, double dLengthSecs, IEnumerable<TMediaDescriptionTrackCore> tracks,
             IEnumerable<TVideoCaptureTrackMetadataCore> webcamMetadata = null, TFBMetaData cursorSettings = null, bool bOverlay = false)
         {
@@ -170,6 +172,7 @@ namespace FBMediaInfoCore
             if (cursorSettings != null)
                 lines.Add(string.Format(CultureInfo.InvariantCulture, "cursor={0} {1} {2} {3}", cursorSettings.EditorHighlightMouseCursor,
                     cursorSettings.EditorHighlightMouseCursorColor, cursorSettings.EditorShowMouseCursorClicks, cursorSettings.EditorShowMouseCursorClicksColor));
+            if (cursorSettings?.CustomBool.Length > 0) lines.Add("custom=" + string.Join(" ", cursorSettings.CustomBool));
             if (bOverlay) lines.Add("overlay=True");
             File.WriteAllLines(sFilename, lines);
         }
@@ -183,6 +186,7 @@ namespace FBMediaInfoCore
                     if (r.ReadLine() != DescriptionHeader) return false;
                     List<TMediaTrackInfoCore> video = new List<TMediaTrackInfoCore>(), audio = new List<TMediaTrackInfoCore>();
                     List<TVideoCaptureTrackMetadataCore> webcam = new List<TVideoCaptureTrackMetadataCore>();
+                    described = new List<TMediaDescriptionTrackCore>();
                     int index = 0;
                     for (string line; (line = r.ReadLine()) != null;)
                     {
@@ -197,6 +201,7 @@ namespace FBMediaInfoCore
                             t.bIsScreen = v[3] == "screen";
                             t.bIsWebCam = v[3] == "webcam";
                             t.bIsMousePointer = v[3] == "cursor";
+                            described.Add(new TMediaDescriptionTrackCore { Width = t.Video.i32Width, Height = t.Video.i32Height, FPS = t.Video.tFPS, Role = v[3], LengthSecs = Double(v[2]) });
                             Role(v[3], index);
                             video.Add(t);
                             index++;
@@ -204,9 +209,12 @@ namespace FBMediaInfoCore
                         else if (key == "track")
                         {
                             audio.Add(AudioTrack(index, Double(v[2]), int.Parse(v[1])));
+                            described.Add(new TMediaDescriptionTrackCore { SampleRate = int.Parse(v[1]), Role = v[3], LengthSecs = Double(v[2]) });
                             Role(v[3], index);
                             index++;
                         }
+                        else if (key == "length")
+                            describedLength = Double(v[0]);
                         else if (key == "webcam")
                             webcam.Add(new TVideoCaptureTrackMetadataCore
                             {
@@ -220,6 +228,8 @@ namespace FBMediaInfoCore
                             metaData.EditorShowMouseCursorClicks = bool.Parse(v[2]);
                             metaData.EditorShowMouseCursorClicksColor = uint.Parse(v[3]);
                         }
+                        else if (key == "custom")
+                            metaData.CustomBool = v.Select(bool.Parse).ToArray();
                         else if (key == "overlay")
                             HasOverlay = bool.Parse(v[0]);
                     }
@@ -231,6 +241,20 @@ namespace FBMediaInfoCore
                 }
             }
             catch (Exception) { return false; }
+        }
+
+        /// <summary>For FBTypesCore's MP4 tools, which call it by name (this assembly references theirs): writes the description of the
+        /// parts played one after another, cut to dLengthSecs from dFromSecs, with the first part's tracks and recording data; each
+        /// length (the description's and each track's) is the sum of the parts' so cut. False when a part is not a description.</summary>
+        static bool WriteJoinedDescription(IList<string> aParts, string sDstFilename, double dFromSecs, double dLengthSecs)
+        {
+            TFBMediaInformationCore[] parts = aParts.Select(p => ReadMediaInformation(p, TMediaReaderProviderCore.TMediaReaderProviderBest)).ToArray();
+            if (parts.Length == 0 || parts.Any(p => p?.described == null)) return false;
+            Func<Func<TFBMediaInformationCore, double>, double> cut = length => Math.Max(0, Math.Min(parts.Sum(length) - dFromSecs, dLengthSecs));
+            List<TMediaDescriptionTrackCore> tracks = parts[0].described;
+            for (int i = 0; i < tracks.Count; i++) tracks[i].LengthSecs = cut(p => i < p.described.Count ? p.described[i].LengthSecs : 0);
+            WriteMediaDescription(sDstFilename, cut(p => p.describedLength), tracks, parts[0].metaData.VideoCaptureTrackMetadataCore, parts[0].metaData, parts[0].HasOverlay);
+            return true;
         }
 
         static double Double(string s) { return double.Parse(s, CultureInfo.InvariantCulture); }

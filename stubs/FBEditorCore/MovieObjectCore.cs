@@ -28,6 +28,7 @@ namespace FBEditorCore
         internal List<TSubtitleCore> SubtitlesList = new List<TSubtitleCore>();
         internal string ThumbnailsFile, WaveFormsFile;
         internal Tuple<long, long> WaveFormsFrequency = new Tuple<long, long>(1, 100);
+        internal byte[] Data;
 
         public TFBMovieObjectCore() { }
 
@@ -69,7 +70,8 @@ namespace FBEditorCore
         public virtual Point LeftBottomCrop { get; set; }
         public virtual bool Enabled { get; set; } = true;
         public virtual bool Loop { get; set; }
-        public virtual Stream CustomData { get; set; }
+        /// <summary>The bytes are kept; every get hands out a new stream over them (empty when unset).</summary>
+        public virtual Stream CustomData { get { return new MemoryStream(Data ?? new byte[0], false); } set { Data = TFBMovieObjectSegment.Bytes(value); } }
         public virtual int MediaTrackId { get; internal set; }
         public virtual int MediaTrackSequenceIndex { get; internal set; }
         public virtual TFBVideoObjectTypeCore VideoObjectType { get { return VideoType; } }

@@ -14,7 +14,7 @@ namespace FBEditorCore
 {
     public enum TFBMovieObjectType
     {
-        None, Video, Audio, TextImage, BitmapImage, CursorOverlay, VideoEffect, AudioEffect, Blur, Subtitle,
+        None, Video, Audio, TextImage, BitmapImage, CursorOverlay = 135, VideoEffect, AudioEffect, Blur, Subtitle,
         Title, Fade, Transition, ZoomPanEffect, CursorZoom, LayoutKeyframe, WpfTextbox, Filler,
         Drawing, Visual, BitmapVideo, fbmtHighlight, fbmtZoomAndFollow, motProperty, motPath,
         MIX_ENF_IMAGE_TRIM_BG, fbmotFBStitchImages, MO_SubType, movSlideCore
@@ -81,6 +81,7 @@ namespace FBEditorCore
         internal Dictionary<int, string> ScriptUserVars = new Dictionary<int, string>();
         internal Dictionary<int, bool> ScriptEnabled = new Dictionary<int, bool>();
         internal TMousePointerParametersCore MousePointerParameters = new TMousePointerParametersCore();
+        internal byte[] Data;
 
         public TFBMovieObjectSegment() { }
 
@@ -88,7 +89,8 @@ namespace FBEditorCore
         public virtual bool Empty { get; set; }
         public virtual bool Enabled { get; set; } = true;
         public virtual int Depth { get; set; }
-        public virtual Stream CustomData { get; set; }
+        /// <summary>The bytes are kept; every get hands out a new stream over them (empty when unset).</summary>
+        public virtual Stream CustomData { get { return new MemoryStream(Data ?? new byte[0], false); } set { Data = Bytes(value); } }
         public virtual Point LeftTop { get; set; }
         public virtual Point RightTop { get; set; }
         public virtual Point RightBottom { get; set; }
@@ -112,6 +114,16 @@ namespace FBEditorCore
         public virtual Tuple<long, long> StartObjectSampleSecs { get { return new Tuple<long, long>(MediaStart, Rate); } }
         public virtual double StartObjectSampleSecsDouble { get { return (double)MediaStart / Rate; } }
 
+        /// <summary>All the stream's bytes, from its start; null for no stream.</summary>
+        internal static byte[] Bytes(Stream s)
+        {
+            if (s == null) return null;
+            if (s.CanSeek) s.Position = 0;
+            MemoryStream ms = new MemoryStream();
+            s.CopyTo(ms);
+            return ms.ToArray();
+        }
+
         /// <summary>Media played per scene sample: SpeedRatio Item1 / Item2.</summary>
         internal long ToMedia(long i64SceneSamples) { return i64SceneSamples * SpeedRatio.Item1 / SpeedRatio.Item2; }
 
@@ -119,10 +131,10 @@ namespace FBEditorCore
         public virtual bool Split(long i64AtSceneAudioSample, ref int iNewSegmentId, bool bResetStartSampleIndexToZero)
         {
             if (i64AtSceneAudioSample <= From || i64AtSceneAudioSample >= From + Length) return false;
-            TFBMovieObjectSegment right = Owner.NewSegment(i64AtSceneAudioSample, From + Length - i64AtSceneAudioSample, Empty);
+            TFBMovieObjectSegment right = CopyTo(Owner, Owner.Scene.NextSegmentId());
+            right.From = i64AtSceneAudioSample;
+            right.Length = From + Length - i64AtSceneAudioSample;
             right.MediaStart = bResetStartSampleIndexToZero ? 0 : MediaStart + ToMedia(i64AtSceneAudioSample - From);
-            right.SpeedRatio = SpeedRatio;
-            right.CopyVisualProperties(this);
             Length = i64AtSceneAudioSample - From;
             Owner.SegmentsList.Insert(Owner.SegmentsList.IndexOf(this) + 1, right);
             iNewSegmentId = right.Id;

@@ -1,7 +1,7 @@
 // Stand-in for the editor core object, player, exporter, audio player and refresh context of the
 // maker's native video engine (FBEditorCore). The player keeps a position and moves it in real time
 // while playing, reporting each frame; frames are blank. The exporter writes its output file from
-// what it was given. Nothing is decoded or rendered.
+// what it was given (saying whether an overlay was drawn). Nothing is decoded or rendered.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -138,11 +138,18 @@ namespace FBEditorCore
             return true;
         }
 
-        /// <summary>Copies the GIF as the MP4 (the stand-in does not transcode).</summary>
+        /// <summary>Writes the MP4 as a media description (the stand-in does not transcode): a video track and the PNG track
+        /// after it, both of the GIF's size and length; a frame delay of 0 plays as 100 ms, as browsers do.</summary>
         public static bool ConvertGifToMp4WithPngTrack(string sGifFilename, string sMp4Filename, TProgressorEvent pProgressor, int i32FPS)
         {
-            if (!File.Exists(sGifFilename)) return false;
-            File.Copy(sGifFilename, sMp4Filename, true);
+            TMediaTrackInfoCore gif = TFBMediaInformationCore.ReadMediaInformation(sGifFilename, TMediaReaderProviderCore.TMediaReaderProviderBest)?.VideoTracks.FirstOrDefault();
+            if (gif == null) return false;
+            double secs;
+            using (FileStream fs = File.OpenRead(sGifFilename))
+                secs = new GifBitmapDecoder(fs, BitmapCreateOptions.None, BitmapCacheOption.OnLoad).Frames.Select(f => f.Metadata as BitmapMetadata)
+                    .Sum(m => m != null && m.ContainsQuery("/grctlext/Delay") && Convert.ToInt32(m.GetQuery("/grctlext/Delay")) > 0 ? Convert.ToInt32(m.GetQuery("/grctlext/Delay")) / 100.0 : 0.1);
+            TMediaDescriptionTrackCore track = new TMediaDescriptionTrackCore { Width = gif.Video.i32Width, Height = gif.Video.i32Height, FPS = new Tuple<long, long>(Math.Max(1, i32FPS), 1) };
+            TFBMediaInformationCore.WriteMediaDescription(sMp4Filename, secs, new[] { track, track });
             pProgressor?.Invoke(1, 1);
             return true;
         }
@@ -288,7 +295,7 @@ namespace FBEditorCore
             if (pProgressor != null && !pProgressor(0, i64LengthSceneAudioSamples)) return false;
             TFBMediaInformationCore.WriteMediaDescription(sFilename, (double)i64LengthSceneAudioSamples / scene.AudioSampleRate,
                 v == null ? 0 : (v.i32VideoWidth > 0 ? v.i32VideoWidth : scene.Width), v == null ? 0 : (v.i32VideoHeight > 0 ? v.i32VideoHeight : scene.Height),
-                v?.tFPS ?? scene.FPS, pParameters.i32AudioTracks > 0 ? scene.AudioSampleRate : 0);
+                v?.tFPS ?? scene.FPS, pParameters.i32AudioTracks > 0 ? scene.AudioSampleRate : 0, pParameters.OverlayBitmap != null);
             pProgressor?.Invoke(i64LengthSceneAudioSamples, i64LengthSceneAudioSamples);
             return true;
         }

@@ -10,6 +10,7 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using FBMediaInfoCore;
 using FBTypesCore;
+using Newtonsoft.Json;
 
 namespace FBEditorCore
 {
@@ -98,6 +99,12 @@ namespace FBEditorCore
             return tracks == null ? null : tracks.FirstOrDefault(t => t.i32TrackIndex == index) ?? (index < tracks.Length && index >= 0 ? tracks[index] : null);
         }
 
+        /// <summary>A recording's cursor track gives a mouse-pointer object, an image an image object, other video a video object.</summary>
+        static TFBMovieObjectType VideoObjectType(TMediaTrackInfoCore t)
+        {
+            return t.IsMousePointer() ? TFBMovieObjectType.CursorOverlay : t.mttType == TMediaTrackTypeCore.mttImage ? TFBMovieObjectType.TextImage : TFBMovieObjectType.Video;
+        }
+
         /// <summary>One object per video and audio track of the file (an image gives one image object).</summary>
         public bool InsertMediaFile(long i64PositionSceneAudioSampleIndex, string sMediaFilenameRelative, ref TFBMovieObjectCore[] aMovieObjects)
         {
@@ -105,7 +112,7 @@ namespace FBEditorCore
             if (info == null || !info.CanUse) return false;
             List<TFBMovieObjectCore> list = new List<TFBMovieObjectCore>();
             foreach (TMediaTrackInfoCore t in info.VideoTracks)
-                list.Add(AddTrack(i64PositionSceneAudioSampleIndex, sMediaFilenameRelative, t, t.mttType == TMediaTrackTypeCore.mttImage ? TFBMovieObjectType.TextImage : TFBMovieObjectType.Video));
+                list.Add(AddTrack(i64PositionSceneAudioSampleIndex, sMediaFilenameRelative, t, VideoObjectType(t)));
             foreach (TMediaTrackInfoCore t in info.AudioTracks)
                 list.Add(AddTrack(i64PositionSceneAudioSampleIndex, sMediaFilenameRelative, t, TFBMovieObjectType.Audio));
             aMovieObjects = list.ToArray();
@@ -187,7 +194,23 @@ namespace FBEditorCore
             pMovieObject = AddObject(TFBMovieObjectType.Subtitle, pParameters.PositionSceneAudioSampleIndex, pParameters.SceneAudioSamplesLength);
             pMovieObject.SubtitlesParameters = pParameters;
             if (!string.IsNullOrEmpty(pParameters.FilenameRelative)) pMovieObject.Files.Add(pParameters.FilenameRelative);
+            if (File.Exists(FullPath(pParameters.FilenameRelative))) pMovieObject.SubtitlesList = ReadSrt(File.ReadAllText(FullPath(pParameters.FilenameRelative)));
             return true;
+        }
+
+        /// <summary>The items of an SRT text: blocks of a number, a "start --&gt; end" line and the text lines.</summary>
+        static List<TSubtitleCore> ReadSrt(string sText)
+        {
+            List<TSubtitleCore> items = new List<TSubtitleCore>();
+            foreach (string block in System.Text.RegularExpressions.Regex.Split(sText.Replace("\r", ""), @"\n\s*\n"))
+            {
+                string[] lines = block.Trim('\n').Split('\n');
+                string[] time = lines.Length > 2 ? lines[1].Split(new[] { "-->" }, StringSplitOptions.None) : new string[0];
+                if (time.Length == 2 && TimeSpan.TryParse(time[0].Trim().Replace(',', '.'), System.Globalization.CultureInfo.InvariantCulture, out TimeSpan start)
+                    && TimeSpan.TryParse(time[1].Trim().Replace(',', '.'), System.Globalization.CultureInfo.InvariantCulture, out TimeSpan end))
+                    items.Add(new TSubtitleCore { UniqueId = items.Count + 1, StartMs = (long)start.TotalMilliseconds, EndMs = (long)end.TotalMilliseconds, Text = string.Join(Environment.NewLine, lines.Skip(2)) });
+            }
+            return items;
         }
 
         /// <summary>A new object of the same media with no segments yet.</summary>
@@ -198,7 +221,7 @@ namespace FBEditorCore
                 MediaLength = o.MediaLength, Width = o.Width, Height = o.Height, Files = new List<string>(o.Files), ParentId = o.ParentId,
                 VideoType = o.VideoType, MediaType = o.MediaType, EffectParameters = (o.EffectParameters as TEffectParametersCore)?.Copy(),
                 SubtitlesParameters = o.SubtitlesParameters, SubtitlesList = o.SubtitlesList.Select(s => new TSubtitleCore { UniqueId = s.UniqueId, StartMs = s.StartMs, EndMs = s.EndMs, Text = s.Text }).ToList(),
-                Depth = Objects.Max(x => x.Depth) + 1, Enabled = o.Enabled, Loop = o.Loop
+                Depth = Objects.Max(x => x.Depth) + 1, Enabled = o.Enabled, Loop = o.Loop, Data = o.Data
             };
             c.MediaTrackId = o.MediaTrackId;
             c.MediaTrackSequenceIndex = o.MediaTrackSequenceIndex;
@@ -279,6 +302,13 @@ namespace FBEditorCore
             pWriter.WriteInt("VideoType", (int)pObject.VideoType);
             pWriter.WriteLong("MediaLength", pObject.MediaLength);
             pWriter.WriteString("Files", string.Join("\n", pObject.Files));
+            pWriter.WriteInt("Enabled", pObject.Enabled ? 1 : 0);
+            pWriter.WriteInt("Loop", pObject.Loop ? 1 : 0);
+            pWriter.WriteString("Data", Convert.ToBase64String(pObject.Data ?? new byte[0]));
+            pWriter.WriteString("EffectType", pObject.EffectParameters?.GetType().FullName);
+            pWriter.WriteString("Effect", JsonConvert.SerializeObject(pObject.EffectParameters));
+            pWriter.WriteString("SubtitlesParameters", JsonConvert.SerializeObject(pObject.SubtitlesParameters));
+            pWriter.WriteString("Subtitles", JsonConvert.SerializeObject(pObject.SubtitlesList));
             TFBSerializerCore segs = pWriter.AddChild("Segments");
             segs.WriteInt("Count", pObject.SegmentsList.Count);
             for (int i = 0; i < pObject.SegmentsList.Count; i++)
@@ -296,6 +326,9 @@ namespace FBEditorCore
                 w.WriteLong("Speed2", s.SpeedRatio.Item2);
                 WritePoint(w, "LT", s.LeftTop); WritePoint(w, "RT", s.RightTop); WritePoint(w, "RB", s.RightBottom); WritePoint(w, "LB", s.LeftBottom);
                 WritePoint(w, "LTC", s.LeftTopCrop); WritePoint(w, "RTC", s.RightTopCrop); WritePoint(w, "RBC", s.RightBottomCrop); WritePoint(w, "LBC", s.LeftBottomCrop);
+                w.WriteString("Data", Convert.ToBase64String(s.Data ?? new byte[0]));
+                // Volume, corners, opacity, animation scripts and mouse-pointer parameters, read back by DeserializeObject.
+                w.WriteString("Kept", JsonConvert.SerializeObject(new { s.Volume, s.CornersRadius, s.CornersSoftness, s.OpacityEnabled, s.OpacityMultiplyAlpha, s.Opacity, s.Scripts, s.ScriptUserVars, s.ScriptEnabled, s.MousePointerParameters }));
             }
             return true;
         }
@@ -306,11 +339,17 @@ namespace FBEditorCore
             if (pReader == null || !pReader.Exists("Segments")) return false;
             int type = 0, depth = 0, parent = -1, track = 0, seq = 0, w = 0, h = 0, vt = 0, count = 0;
             long mediaLength = 0;
-            string files = "";
+            string files = "", data = "", effectType = "", effect = "null", subtitlesParameters = "null", subtitles = "[]";
+            int objectEnabled = 1, loop = 0;
             pReader.ReadInt("Type", ref type); pReader.ReadInt("Depth", ref depth); pReader.ReadInt("Parent", ref parent);
             pReader.ReadInt("Track", ref track); pReader.ReadInt("Sequence", ref seq); pReader.ReadInt("Width", ref w); pReader.ReadInt("Height", ref h);
             pReader.ReadInt("VideoType", ref vt); pReader.ReadLong("MediaLength", ref mediaLength); pReader.ReadString("Files", ref files);
-            TFBMovieObjectCore o = new TFBMovieObjectCore(this, (TFBMovieObjectType)type) { Depth = depth, ParentId = parent, Width = w, Height = h, VideoType = (TFBVideoObjectTypeCore)vt, MediaLength = mediaLength };
+            pReader.ReadInt("Enabled", ref objectEnabled); pReader.ReadInt("Loop", ref loop); pReader.ReadString("Data", ref data); pReader.ReadString("EffectType", ref effectType);
+            pReader.ReadString("Effect", ref effect); pReader.ReadString("SubtitlesParameters", ref subtitlesParameters); pReader.ReadString("Subtitles", ref subtitles);
+            TFBMovieObjectCore o = new TFBMovieObjectCore(this, (TFBMovieObjectType)type) { Depth = depth, ParentId = parent, Width = w, Height = h, VideoType = (TFBVideoObjectTypeCore)vt, MediaLength = mediaLength,
+                Enabled = objectEnabled != 0, Loop = loop != 0, Data = data == "" ? null : Convert.FromBase64String(data),
+                EffectParameters = effectType == "" ? null : JsonConvert.DeserializeObject(effect, typeof(TEffectParametersCore).Assembly.GetType(effectType)),
+                SubtitlesParameters = JsonConvert.DeserializeObject<TSubtitlesParametersCore>(subtitlesParameters), SubtitlesList = JsonConvert.DeserializeObject<List<TSubtitleCore>>(subtitles) };
             o.MediaTrackId = track;
             o.MediaTrackSequenceIndex = seq;
             o.Files.AddRange(files.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries));
@@ -327,6 +366,12 @@ namespace FBEditorCore
                 s.Id = id; s.Enabled = enabled != 0; s.Depth = sdepth; s.MediaStart = mediaStart; s.SpeedRatio = new Tuple<long, long>(sp1, sp2);
                 s.LeftTop = ReadPoint(r, "LT"); s.RightTop = ReadPoint(r, "RT"); s.RightBottom = ReadPoint(r, "RB"); s.LeftBottom = ReadPoint(r, "LB");
                 s.LeftTopCrop = ReadPoint(r, "LTC"); s.RightTopCrop = ReadPoint(r, "RTC"); s.RightBottomCrop = ReadPoint(r, "RBC"); s.LeftBottomCrop = ReadPoint(r, "LBC");
+                string sdata = "", kept = "";
+                r.ReadString("Data", ref sdata); r.ReadString("Kept", ref kept);
+                s.Data = sdata == "" ? null : Convert.FromBase64String(sdata);
+                var k = JsonConvert.DeserializeAnonymousType(kept, new { s.Volume, s.CornersRadius, s.CornersSoftness, s.OpacityEnabled, s.OpacityMultiplyAlpha, s.Opacity, s.Scripts, s.ScriptUserVars, s.ScriptEnabled, s.MousePointerParameters });
+                s.Volume = k.Volume; s.CornersRadius = k.CornersRadius; s.CornersSoftness = k.CornersSoftness; s.OpacityEnabled = k.OpacityEnabled; s.OpacityMultiplyAlpha = k.OpacityMultiplyAlpha; s.Opacity = k.Opacity;
+                s.Scripts = k.Scripts; s.ScriptUserVars = k.ScriptUserVars; s.ScriptEnabled = k.ScriptEnabled; s.MousePointerParameters = k.MousePointerParameters;
                 o.SegmentsList.Add(s);
                 lastSegmentId = Math.Max(lastSegmentId, id);
             }

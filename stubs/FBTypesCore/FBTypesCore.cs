@@ -1,6 +1,7 @@
 // Stand-in for FBTypesCore, the shared types of the maker's native video engine: graphics manager,
-// capture and encoder kinds, encoder lists and parameters, export parameters, global errors.
-// Plain data; encoders are listed as one software encoder each, no device is probed.
+// capture and encoder kinds, encoder lists and parameters, export parameters, global errors, MP4 tools, state serializer.
+// Plain data; encoders are listed as one software encoder each, no device is probed; the MP4 tools join and cut the
+// stand-in's media descriptions.
 using System;
 using System.Linq;
 using System.Windows.Media.Imaging;
@@ -134,6 +135,7 @@ namespace FBTypesCore
 {
     using System.Collections.Generic;
     using System.IO;
+    using System.Reflection;
 
     public delegate bool TMP4ToolsProgressorCallback(long i64Current, long i64Total);
 
@@ -159,13 +161,22 @@ namespace FBTypesCore
             return true;
         }
 
-        /// <summary>Writes the destination from the first source (the stand-in cannot join MP4 streams).</summary>
+        /// <summary>Sources in the stand-in's media description: the destination describes them joined (lengths summed); other files:
+        /// the destination is the first source (the stand-in cannot join MP4 streams).</summary>
         public static bool MergeMP4Files(IList<string> aFilenames, string sDstFilename, int i32Reserved, TMP4ToolsProgressorCallback pProgressor)
         {
             if (aFilenames == null || aFilenames.Count == 0 || !File.Exists(aFilenames[0])) return false;
-            File.Copy(aFilenames[0], sDstFilename, true);
+            if (!WriteJoinedDescription(aFilenames, sDstFilename, 0, double.MaxValue)) File.Copy(aFilenames[0], sDstFilename, true);
             pProgressor?.Invoke(aFilenames.Count, aFilenames.Count);
             return true;
+        }
+
+        /// <summary>The media-information stand-in (in FBEditorCore, which references this assembly, so it is called by name) writes the
+        /// description of the sources joined and cut; false when a source is not such a description.</summary>
+        internal static bool WriteJoinedDescription(IList<string> aSources, string sDstFilename, double dFromSecs, double dLengthSecs)
+        {
+            MethodInfo m = Type.GetType("FBMediaInfoCore.TFBMediaInformationCore, FBEditorCore")?.GetMethod("WriteJoinedDescription", BindingFlags.NonPublic | BindingFlags.Static);
+            return m != null && (bool)m.Invoke(null, new object[] { aSources, sDstFilename, dFromSecs, dLengthSecs });
         }
 
         public static bool ExtractAudioTrackWithFFMPEG(string sSrcFilename, int i32TrackSequenceId, long i64StartMs, long i64LengthMs, string sDstFilename, TMP4ToolsProgressorCallback pProgressor)
@@ -188,13 +199,14 @@ namespace FBTypesCore
         }
     }
 
-    /// <summary>Cuts a clip out of an MP4 without re-encoding: the stand-in copies the source.</summary>
+    /// <summary>Cuts a clip out of an MP4 without re-encoding: a source in the stand-in's media description gives the description of
+    /// the clip; another file is copied whole.</summary>
     public static class TFBRawMP4ClipExporterCore
     {
         public static bool Trim(string sSrcFilename, string sDstFilename, double dFromSecs, double dDurationSecs, TMP4ToolsProgressorCallback pProgressor)
         {
             if (!File.Exists(sSrcFilename)) return false;
-            File.Copy(sSrcFilename, sDstFilename, true);
+            if (!TFBMP4ToolsCore.WriteJoinedDescription(new[] { sSrcFilename }, sDstFilename, dFromSecs, dDurationSecs)) File.Copy(sSrcFilename, sDstFilename, true);
             pProgressor?.Invoke(1, 1);
             return true;
         }
