@@ -35,7 +35,7 @@ namespace FBMediaInfoCore
         public Tuple<long, long> tTrackLengthSecs = new Tuple<long, long>(0, 1);
         public long i64SamplesNumber;
         public TVideoMediaStreamInformationCore Video = new TVideoMediaStreamInformationCore();
-        public bool bIsWebCam, bIsWebCamMask, bIsScreenUnderWebCam, bIsScreenUnderWebCamInfo, bIsAreaUnderMouseCursor, bIsAreaUnderMouseCursorInfo;
+        public bool bIsWebCam, bIsMic, bIsPCSounds, bIsWebCamMask, bIsScreenUnderWebCam, bIsScreenUnderWebCamInfo, bIsAreaUnderMouseCursor, bIsAreaUnderMouseCursorInfo;
         internal bool bIsMousePointer, bIsScreen;
 
         public bool IsMousePointer() { return bIsMousePointer; }
@@ -208,7 +208,10 @@ namespace FBMediaInfoCore
                         }
                         else if (key == "track")
                         {
-                            audio.Add(AudioTrack(index, Double(v[2]), int.Parse(v[1])));
+                            TMediaTrackInfoCore t = AudioTrack(index, Double(v[2]), int.Parse(v[1]));
+                            t.bIsMic = v[3] == "mic";
+                            t.bIsPCSounds = v[3] == "system";
+                            audio.Add(t);
                             described.Add(new TMediaDescriptionTrackCore { SampleRate = int.Parse(v[1]), Role = v[3], LengthSecs = Double(v[2]) });
                             Role(v[3], index);
                             index++;

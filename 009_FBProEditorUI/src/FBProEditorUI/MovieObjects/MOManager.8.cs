@@ -89,9 +89,9 @@ namespace FBProEditorUI.MovieObjects
 
                 if (curMovieObj != null && curMovieObj.MOType == TFBMovieObjectType.Audio)
                 {
-                    if (info.i32TrackIndex == metaData?.AudioMicTrackId && audioMic == null)
+                    if (info.bIsMic && audioMic == null)
                         audioMic = curMovieObj;
-                    else if (info.i32TrackIndex == metaData?.AudioPCSoundsTrackId && audioPCSounds == null)
+                    else if (info.bIsPCSounds && audioPCSounds == null)
                         audioPCSounds = curMovieObj;
                     else if (audioFile == null)
                         audioFile = curMovieObj;
