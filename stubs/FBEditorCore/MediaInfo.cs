@@ -248,7 +248,8 @@ namespace FBMediaInfoCore
 
         /// <summary>For FBTypesCore's MP4 tools, which call it by name (this assembly references theirs): writes the description of the
         /// parts played one after another, cut to dLengthSecs from dFromSecs, with the first part's tracks and recording data; each
-        /// length (the description's and each track's) is the sum of the parts' so cut. False when a part is not a description.</summary>
+        /// length (the description's and each track's) is the sum of the parts' so cut, and the webcam placements move with their part
+        /// and the cut (one from before the cut holds from its start, those past its end are dropped). False when a part is not a description.</summary>
         static bool WriteJoinedDescription(IList<string> aParts, string sDstFilename, double dFromSecs, double dLengthSecs)
         {
             TFBMediaInformationCore[] parts = aParts.Select(p => ReadMediaInformation(p, TMediaReaderProviderCore.TMediaReaderProviderBest)).ToArray();
@@ -256,7 +257,16 @@ namespace FBMediaInfoCore
             Func<Func<TFBMediaInformationCore, double>, double> cut = length => Math.Max(0, Math.Min(parts.Sum(length) - dFromSecs, dLengthSecs));
             List<TMediaDescriptionTrackCore> tracks = parts[0].described;
             for (int i = 0; i < tracks.Count; i++) tracks[i].LengthSecs = cut(p => i < p.described.Count ? p.described[i].LengthSecs : 0);
-            WriteMediaDescription(sDstFilename, cut(p => p.describedLength), tracks, parts[0].metaData.VideoCaptureTrackMetadataCore, parts[0].metaData, parts[0].HasOverlay);
+            List<TVideoCaptureTrackMetadataCore> placements = new List<TVideoCaptureTrackMetadataCore>();
+            double dPartStartSecs = -dFromSecs;
+            foreach (TFBMediaInformationCore p in parts)
+            {
+                foreach (TVideoCaptureTrackMetadataCore m in p.metaData.VideoCaptureTrackMetadataCore)
+                    if ((m.TimestampMs = Math.Max(0, m.TimestampMs + (long)(dPartStartSecs * 1000))) < dLengthSecs * 1000) placements.Add(m);
+                dPartStartSecs += p.describedLength;
+            }
+            placements = placements.GroupBy(m => new { m.TrackIndex, m.TimestampMs }).Select(g => g.Last()).ToList();
+            WriteMediaDescription(sDstFilename, cut(p => p.describedLength), tracks, placements, parts[0].metaData, parts[0].HasOverlay);
             return true;
         }
 

@@ -123,7 +123,7 @@ namespace FBEditorCore
         {
             TMediaTrackInfoCore t = Track(sMediaFilenameRelative, true, i32TrackIndex);
             if (t == null) return false;
-            pMovieObject = AddTrack(i64PositionSceneAudioSampleIndex, sMediaFilenameRelative, t, TFBMovieObjectType.Video);
+            pMovieObject = AddTrack(i64PositionSceneAudioSampleIndex, sMediaFilenameRelative, t, VideoObjectType(t));
             return true;
         }
 
@@ -162,11 +162,11 @@ namespace FBEditorCore
             return true;
         }
 
-        /// <summary>A visual object with no media, drawn by the caller (an image-kind object).</summary>
+        /// <summary>A visual object with no media, drawn by the caller (a filler object).</summary>
         public bool InsertDummyVisualObject(long i64PositionSceneAudioSampleIndex, long i64SceneAudioSamplesLength, ref TFBMovieObjectCore pMovieObject)
         {
             if (i64SceneAudioSamplesLength <= 0) return false;
-            pMovieObject = AddObject(TFBMovieObjectType.TextImage, i64PositionSceneAudioSampleIndex, i64SceneAudioSamplesLength);
+            pMovieObject = AddObject(TFBMovieObjectType.Filler, i64PositionSceneAudioSampleIndex, i64SceneAudioSamplesLength);
             return true;
         }
 
@@ -220,7 +220,7 @@ namespace FBEditorCore
             {
                 MediaLength = o.MediaLength, Width = o.Width, Height = o.Height, Files = new List<string>(o.Files), ParentId = o.ParentId,
                 VideoType = o.VideoType, MediaType = o.MediaType, EffectParameters = (o.EffectParameters as TEffectParametersCore)?.Copy(),
-                SubtitlesParameters = o.SubtitlesParameters, SubtitlesList = o.SubtitlesList.Select(s => new TSubtitleCore { UniqueId = s.UniqueId, StartMs = s.StartMs, EndMs = s.EndMs, Text = s.Text }).ToList(),
+                SubtitlesParameters = o.SubtitlesParameters == null ? null : JsonConvert.DeserializeObject<TSubtitlesParametersCore>(JsonConvert.SerializeObject(o.SubtitlesParameters)), SubtitlesList = o.SubtitlesList.Select(s => new TSubtitleCore { UniqueId = s.UniqueId, StartMs = s.StartMs, EndMs = s.EndMs, Text = s.Text }).ToList(),
                 Depth = Objects.Max(x => x.Depth) + 1, Enabled = o.Enabled, Loop = o.Loop, Data = o.Data
             };
             c.MediaTrackId = o.MediaTrackId;

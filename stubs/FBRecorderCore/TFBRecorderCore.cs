@@ -2,7 +2,7 @@
 // the settings, state, webcam metadata and blur areas it is given; on stop it writes the output file in the
 // media description format that the media information stand-in reads: the tracks it was asked to record
 // (screen, webcams, cursor, microphone, system sound) over the time spent recording, the webcam placements
-// and the cursor settings. Its audio device list is one stand-in microphone and one system-sound device.
+// the cursor settings and the custom movie data. Its audio device list is one stand-in microphone and one system-sound device.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -172,7 +172,7 @@ namespace FBRecorderCore
         /// <summary>Writes the recording from its settings: the screen area (its resized size when set) at the
         /// frame rate, each webcam that has its own track at its format size (after its crop filter), the cursor
         /// track when cursor data is recorded, and one audio track per device (one mixed track when several are
-        /// mixed); with the webcam placements and the cursor settings.</summary>
+        /// mixed); with the webcam placements, the cursor settings and the custom movie data's bools.</summary>
         private void WriteRecording(TFBRecorderSettingsCore settings, double dLengthSecs)
         {
             var tracks = new List<TMediaDescriptionTrackCore>();
@@ -202,12 +202,15 @@ namespace FBRecorderCore
             if (!settings.bCreateTrackPerAudioOutput && audioRoles.Count > 1)
                 audioRoles = new List<string> { "" };
             tracks.AddRange(audioRoles.Select(x => new TMediaDescriptionTrackCore { SampleRate = AudioSampleRate, Role = x }));
-            TFBMetaData cursorSettings = !bCursorTrack ? null : new TFBMetaData
+            TFBMetaData recordingData = new TFBMetaData { CustomBool = new bool[settings.dictCustomMovieData.Keys.DefaultIfEmpty(-1).Max() + 1] };
+            foreach (KeyValuePair<int, object> data in settings.dictCustomMovieData)
+                recordingData.CustomBool[data.Key] = data.Value is bool bValue && bValue;
+            if (bCursorTrack)
             {
-                EditorHighlightMouseCursor = cursor.bEditorHighlightMouseCursor, EditorHighlightMouseCursorColor = cursor.ui32EditorHighlightMouseCursorColor,
-                EditorShowMouseCursorClicks = cursor.bEditorShowMouseCursorClicks, EditorShowMouseCursorClicksColor = cursor.ui32EditorShowMouseCursorClicksColor
-            };
-            TFBMediaInformationCore.WriteMediaDescription(settings.sRecordingFilename, dLengthSecs, tracks, listWebcamMetadata, cursorSettings);
+                recordingData.EditorHighlightMouseCursor = cursor.bEditorHighlightMouseCursor; recordingData.EditorHighlightMouseCursorColor = cursor.ui32EditorHighlightMouseCursorColor;
+                recordingData.EditorShowMouseCursorClicks = cursor.bEditorShowMouseCursorClicks; recordingData.EditorShowMouseCursorClicksColor = cursor.ui32EditorShowMouseCursorClicksColor;
+            }
+            TFBMediaInformationCore.WriteMediaDescription(settings.sRecordingFilename, dLengthSecs, tracks, listWebcamMetadata, recordingData);
         }
 
         #endregion

@@ -99,6 +99,32 @@ namespace FBEditorWrappersAndHelpers.Tests
             Assert.True(pManager.CheckIntegrity());
         }
 
+        /// <summary>As the editor puts in a rendered text or shape (a PNG as a video track) and a title (a dummy object).</summary>
+        [Fact]
+        public void AnImageInsertedAsAVideoTrackAndADummyObjectStayImageSegmentsOfTheirKindsAfterAReload()
+        {
+            string sFolder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            Directory.CreateDirectory(sFolder);
+            File.WriteAllBytes(Path.Combine(sFolder, "image.png"), Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNkYPhfDwAChwGA60e6kgAAAABJRU5ErkJggg=="));
+            TFBEditorCore pEditor = new TFBEditorCore(TFBGraphicsManagerTypeCore.AUTO, IntPtr.Zero);
+            Assert.True(pEditor.CreateEmptyProject(sFolder, 640, 480, new Tuple<long, long>(30, 1), 33, 2, Rate));
+            TSegmentsManager pManager = new TSegmentsManager(pEditor.Project.TopScene, true);
+            TVideoSegment pImage = null;
+            TImageSegment pDummy = null;
+
+            Assert.True(pManager.InsertVideoTrack(0, "image.png", 0, ref pImage));
+            Assert.True(pManager.InsertDummyVideoObject(0, 10 * Rate, ref pDummy));
+
+            Assert.Equal(TFBMovieObjectType.TextImage, pImage.CurrentMovieObject.Type);
+            Assert.Equal(TFBMovieObjectType.Filler, pDummy.CurrentMovieObject.Type);
+            Assert.Equal(new[] { pImage, pDummy }, pManager.ImageSegmentsList.ToArray());
+            Assert.True(pEditor.SaveState(Path.Combine(sFolder, "1.state")));
+            Assert.True(pEditor.LoadState(sFolder, Path.Combine(sFolder, "1.state")));
+            Assert.Equal(new[] { TFBMovieObjectType.TextImage, TFBMovieObjectType.Filler },
+                new TSegmentsManager(pEditor.Project.TopScene, true).ImageSegmentsList.Select(s => s.CurrentMovieObject.Type).ToArray());
+            Directory.Delete(sFolder, true);
+        }
+
         [Fact]
         public void RemovingTheLastSegmentRemovesItsObject()
         {

@@ -60,7 +60,7 @@ namespace FBEditorWrappersAndHelpers
 
 		/// <summary>
 		/// Maps the core movie object type onto the coarser segment type. Several core types share
-		/// one segment type: both image variants map to Image, and every effect kind, including
+		/// one segment type: both image variants and the filler map to Image, and every effect kind, including
 		/// smart blur, maps to Effect. Any core type not listed here yields Unknown, so a new core
 		/// type must be added here to be recognised.
 		/// </summary>
@@ -73,6 +73,7 @@ namespace FBEditorWrappersAndHelpers
 					return TSegment.TSegmentType.Video;
 				case TFBMovieObjectType.TextImage:
 				case TFBMovieObjectType.BitmapImage:
+				case TFBMovieObjectType.Filler:
 					return TSegment.TSegmentType.Image;
 				case TFBMovieObjectType.Audio:
 					return TSegment.TSegmentType.Audio;

@@ -694,7 +694,9 @@ namespace FBEditorWrappersAndHelpers
                 else
                 {
                     List<TVideoSegment> listNewVideoSegments = new List<TVideoSegment>();
-                    AppendSegmentsFromObject(pFBMovieObject, listNewVideoSegments, null, null, null, null, null);
+                    List<TImageSegment> listNewImageSegments = new List<TImageSegment>();
+                    AppendSegmentsFromObject(pFBMovieObject, listNewVideoSegments, null, listNewImageSegments, null, null, null);
+                    listNewVideoSegments.AddRange(listNewImageSegments);
                     // A new track object must hold exactly one non-empty segment. Otherwise false
                     // is returned, though any segments found stay registered.
                     if (listNewVideoSegments.Count != 1)
