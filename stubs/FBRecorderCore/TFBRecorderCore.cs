@@ -1,7 +1,7 @@
 // Stand-in for the recorder of the maker's capture engine (FBRecorderCore): no capture, no encoding. It keeps
 // the settings, state, webcam metadata and blur areas it is given; on stop it writes the output file in the
 // media description format that the media information stand-in reads: the tracks it was asked to record
-// (screen, webcams, cursor, microphone, system sound) over the time spent recording, the webcam placements
+// (screen, webcams, cursor, microphone, system sound) over the time spent recording, the webcam placements,
 // the cursor settings and the custom movie data. Its audio device list is one stand-in microphone and one system-sound device.
 using System;
 using System.Collections.Generic;
