@@ -152,10 +152,13 @@ namespace FBUtils
             // CurrentPath is private and not stored in the file, so it is set from the path that
             // was loaded. Without it, every media and state path would fail to resolve.
             FBProjectSettings Settings = (FBProjectSettings)FBSettings.LoadFromPath(ProjectPath, typeof(FBProjectSettings), null, false);
-            Settings.CurrentPath = ProjectPath;
-            // Older or hand-edited files may lack StateList. MediaList gets no such fallback.
-            if (Settings.StateList == null)
-                Settings.StateList = new List<FBStateItem>();
+            if (Settings != null)
+            {
+                Settings.CurrentPath = ProjectPath;
+                // Older or hand-edited files may lack StateList. MediaList gets no such fallback.
+                if (Settings.StateList == null)
+                    Settings.StateList = new List<FBStateItem>();
+            }
 
             BBLog.Info(System.Reflection.MethodBase.GetCurrentMethod(), "Exit with {0}", Settings != null);
             return Settings;
