@@ -38,9 +38,9 @@ namespace FBProCommon.Data
 
         public string URLLoginParam {
             get {
-                // Email and token go into the query string without URL encoding, so characters
-                // such as '&' or '+' would change the parameters.
-                return "_aid=" + fbcSettings.Email + "&_tid=" + fbcSettings.Token;
+                // Email and token are URL encoded, so characters such as '&' or '+' keep their
+                // meaning in the query string.
+                return "_aid=" + Uri.EscapeDataString(fbcSettings.Email ?? "") + "&_tid=" + Uri.EscapeDataString(fbcSettings.Token ?? "");
             }
         }
 
