@@ -398,7 +398,7 @@ namespace FBProCommon.Dialogs
                     // A false result after the token was cancelled means the dialog is closing, so
                     // no error box is shown. A false result with a connection error lands in the
                     // else branch and offers a retry instead of closing.
-                    if (!t.Result && !this.cancellationTokenSource.IsCancellationRequested)
+                    if (!t.Result && !this.cancellationTokenSource.IsCancellationRequested && !uploadConnectionError)
                     {
                         BBDialog.Show(Properties.Resources.Failed_uploading_video, this.Title,
                             BBMessageBoxButtons.Close, BBMessageBoxIcon.Error);

@@ -386,7 +386,7 @@ namespace FBProCommon.Dialogs
 
 			this.UploadVideo(path, this.edtTitle.Text, this.edtDescription.Text, this.GetPrivacy(), clearSession).ContinueWith((t) => this.Dispatcher.Invoke(() =>
 				  {
-					  if (!t.Result)
+					  if (!t.Result && !this.uploadConnectionError)
 					  {
 						  if (!this.cancellationTokenSource.IsCancellationRequested)
 						  {
