@@ -6,6 +6,7 @@ using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
 using System;
 using System.Reflection;
+using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Interop;
 using System.Windows.Threading;
@@ -40,10 +41,11 @@ namespace FBProCommonUI.Dialogs
             webBrowser.CoreWebView2InitializationCompleted += WebBrowser_CoreWebView2InitializationCompleted;
 
             var path = FBSettings.GetPath("WebView2");
-            // Blocks the UI thread until the environment exists; the user data folder comes from
+            // The environment is created without blocking the UI thread; the user data folder comes from
             // app settings rather than the default next to the executable.
-            var env = CoreWebView2Environment.CreateAsync(null, path, null).Result;
-            webBrowser.EnsureCoreWebView2Async(env)
+            CoreWebView2Environment.CreateAsync(null, path, null)
+                .ContinueWith(envTask => Dispatcher.Invoke(() => webBrowser.EnsureCoreWebView2Async(envTask.Result)))
+                .Unwrap()
                 .ContinueWith(t =>
                 {
                     BBLog.Info(MethodBase.GetCurrentMethod(), "Web browser initialized");
