@@ -557,11 +557,12 @@ namespace FTSUploadAgent
                     List<TransferDescription> completedList = transferEngine.GetAllFiles();
                     if(completedList != null)
                     {
-                        // Oldest first, so trimming removes the earliest created entries.
-                        completedList = completedList.OrderBy(x => x.Created).ToList();
+                        // Completed entries only, oldest first, so trimming removes the earliest
+                        // created finished entries.
+                        completedList = completedList.Where(x => x.State == TransferDescription.TransferStates.Completed).OrderBy(x => x.Created).ToList();
                         int i = 0;
-                        // Keeps at most 20 entries, removing the oldest until the count fits; the
-                        // just-finished entry is never removed.
+                        // Keeps at most 20 completed entries, removing the oldest until the count
+                        // fits; the just-finished entry is never removed.
                         while(completedList.Count > 20 && i < completedList.Count)
                         {
                             if(completedList[i] != td)
