@@ -709,9 +709,9 @@ namespace FBProHubUI
 		internal void Restart()
 		{
 			BBLog.Info(MethodBase.GetCurrentMethod(), "Enter");
-			// This splash is not kept, so the splash field used below may be null and those calls
-			// must accept that.
-			FBCommon.ShowSplash(SplashState.Load);
+			// This splash is kept in the splash field, so the calls below can advance and close
+			// it.
+			splash = FBCommon.ShowSplash(SplashState.Load);
 			// Closing the old window must not end the app before the new one exists.
 			ShutdownMode = System.Windows.ShutdownMode.OnExplicitShutdown;
 			(MainWindow as MainWindow)?.ExitApplication();

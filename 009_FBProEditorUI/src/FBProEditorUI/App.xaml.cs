@@ -559,9 +559,9 @@ namespace FBProEditorUI
     {
       BBLogLibraryCore.BBLog.Info("Enter");
 
-      // The splash shown here is not kept. The UpdateSplashState calls below act on the startup
-      // splash field, which may be null.
-      FBUtils.FBCommon.ShowSplash(FBUtils.SplashState.Load);
+      // The splash shown here is kept in the splash field, so the UpdateSplashState calls below
+      // advance and close it.
+      splash = FBUtils.FBCommon.ShowSplash(FBUtils.SplashState.Load);
 
       ShutdownMode = ShutdownMode.OnExplicitShutdown;
 
