@@ -321,7 +321,9 @@ namespace FBProHubUI.Data
 			{
 				if (BBUtils.PathsEqual(a.Path, b.Path) && BBUtils.PathsEqual(a.ProjectPath, b.ProjectPath)) return 0;
 
-				return string.CompareOrdinal(a.Id, b.Id);
+				int cmp = string.Compare(a.Path, b.Path, StringComparison.OrdinalIgnoreCase);
+
+				return cmp != 0 ? cmp : string.Compare(a.ProjectPath, b.ProjectPath, StringComparison.OrdinalIgnoreCase);
 			});
 
 			//Remove project duplicates (keep 1 with lastest date)
