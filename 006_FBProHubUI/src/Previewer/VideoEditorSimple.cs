@@ -666,6 +666,9 @@ namespace FBProHubUI.Previewer
                 FBVideoAudioPlayerCore.OnRecreateVideoAudioPlayerEvent =
                     FBVideoAudioPlayerCore_OnRecreateVideoAudioPlayer;
 
+                if (currentSample > 0)
+                    SeekInternal(currentSample);
+
                 result = true;
             }
             else
@@ -774,9 +777,8 @@ namespace FBProHubUI.Previewer
                     // example, with 48000 samples a CurrentSample of 47999 rewinds to 0, while
                     // 47998 plays on.
                     bool shouldRewind = rewind && (CurrentSample >= SamplesCount - 1);
-                    // Recreating the player loses its position, so the sample is read before
-                    // CreateAudioVideoPlayer and sought back afterwards. CreateAudioVideoPlayer's
-                    // own captured sample is not reapplied.
+                    // The sample is read before CreateAudioVideoPlayer and sought afterwards, so a
+                    // rewind can override the position restored by CreateAudioVideoPlayer.
                     if (FBVideoAudioPlayerCore.MustBeRecreated())
                     {
                         long previousCurrentSample = CurrentSample;

@@ -1138,8 +1138,8 @@ namespace FBProEditorUI.Data
             IsAtEndOfPlayback = false;
             pausedPlay = false;
             isPlaying = false;
-            // This value is read before the player is disposed but is not used to restore the
-            // position; callers such as Play seek again themselves.
+            // This value is read before the player is disposed and sought back silently on the new
+            // player, so a recreated player keeps its position.
             var currentSample = FBVideoAudioPlayerCore?.CurrentAudioSample;
             bool result = false;
             DisposePlayer();
@@ -1154,6 +1154,8 @@ namespace FBProEditorUI.Data
                 FBVideoAudioPlayerCore.OnFrameDisplayed = this.FBVideoAudioPlayerCore_OnFrameDisplayed;
                 FBVideoAudioPlayerCore.OnEndOfPlay = this.FBVideoAudioPlayerCore_OnEndOfPlay;
                 FBVideoAudioPlayerCore.OnRecreateVideoAudioPlayerEvent = this.FBVideoAudioPlayerCore_OnRecreateVideoAudioPlayer;
+                if (currentSample > 0)
+                    SeekInternal(currentSample.Value, true);
                 result = true;
             }
             else
@@ -1616,7 +1618,7 @@ namespace FBProEditorUI.Data
             {
                 WaitForAsyncOpComplete();
                 FBProjectCore.SetWidthAndHeight(width, height);
-                // A new size needs a new player; the old player and its position are discarded.
+                // A new size needs a new player; the old player is discarded, its position kept.
                 CreateAudioVideoPlayer();
                 return true;
             }
