@@ -95,13 +95,13 @@ namespace FBProHubUI
         }
 
         /// <summary>
-        /// The finalizer calls the same shutdown path as Closed; closeEventCalled keeps that work
-        /// from running twice.
+        /// The finalizer posts the same shutdown path as Closed to the window's Dispatcher, as it
+        /// runs on its own thread; closeEventCalled keeps that work from running twice.
         /// </summary>
         ~MainWindow()
         {
             BBLog.Info(MethodBase.GetCurrentMethod(), "Enter");
-            DoOnWindowClose();
+            Dispatcher.BeginInvoke(new Action(DoOnWindowClose));
             BBLog.Info(MethodBase.GetCurrentMethod(), "Exit");
         }
 

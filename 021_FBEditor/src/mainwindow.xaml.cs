@@ -97,14 +97,14 @@ namespace FBEditor
         }
 
         /// <summary>
-        /// The finalizer runs on the finalizer thread. It reaches DoOnWindowClose, which touches
-        /// the editor control and saves settings; closeEventCalled keeps that work to one pass if
-        /// Closed already ran.
+        /// The finalizer runs on the finalizer thread, so it posts DoOnWindowClose, which touches
+        /// the editor control and saves settings, to the window's Dispatcher; closeEventCalled
+        /// keeps that work to one pass if Closed already ran.
         /// </summary>
         ~MainWindow()
         {
             BBLog.Info(MethodBase.GetCurrentMethod(), "Enter");
-            DoOnWindowClose();
+            Dispatcher.BeginInvoke(new Action(DoOnWindowClose));
             BBLog.Info(MethodBase.GetCurrentMethod(), "Exit");
         }
 

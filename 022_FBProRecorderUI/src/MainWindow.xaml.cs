@@ -291,7 +291,9 @@ namespace FBProRecorderUI
         {
             BBLog.Info(MethodInfo.GetCurrentMethod(), "Enter");
 
-            DoOnWindowClose();
+            // The finalizer runs on its own thread, so the cleanup is posted to the window's
+            // Dispatcher.
+            Dispatcher.BeginInvoke(new Action(DoOnWindowClose));
 
             BBLog.Info(MethodInfo.GetCurrentMethod(), "Exit");
         }

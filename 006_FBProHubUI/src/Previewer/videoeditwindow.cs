@@ -162,7 +162,9 @@ namespace FBProHubUI.Previewer
         ~VideoEditWindow()
         {
             BBLogLibraryCore.BBLog.Info(MethodBase.GetCurrentMethod(), "Enter");
-            DoOnWindowClose();
+            // The finalizer runs on its own thread, so the cleanup is posted to the window's
+            // Dispatcher.
+            Dispatcher.BeginInvoke(new Action(DoOnWindowClose));
             BBLogLibraryCore.BBLog.Info(MethodBase.GetCurrentMethod(), "Exit");
         }
 
