@@ -25,7 +25,12 @@ namespace PrideVex
                 case BBPATH_TYPE.Registry:
                     {
                         string path = info.Path;
-                        if (info.IsFinalNode) return Microsoft.Win32.Registry.GetValue(path, null, null) != null;
+                        if (info.IsFinalNode)
+                        {
+                            // A final node is a value named by the path's last part, or a key.
+                            int valueIndex = path.LastIndexOf("\\");
+                            if (valueIndex >= 0 && Microsoft.Win32.Registry.GetValue(path.Substring(0, valueIndex), path.Substring(valueIndex + 1), null) != null) return true;
+                        }
 
                         Microsoft.Win32.RegistryKey rootKey = null;
                         if (path.StartsWith("HKEY_CLASSES_ROOT")) rootKey = Microsoft.Win32.Registry.ClassesRoot;
