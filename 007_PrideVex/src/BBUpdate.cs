@@ -252,6 +252,7 @@ namespace PrideVex
                                 }
 
 
+                                bool success = false;
                                 if (!stopThread)
                                 {
                                     // Check MD5
@@ -259,6 +260,7 @@ namespace PrideVex
                                     {
                                         BBLog.Info(MethodBase.GetCurrentMethod(), "Checksum is correct, rename file");
                                         File.Move(tempFile, GetFilePath(this.updateVersion));
+                                        success = true;
                                     }
                                     else
                                     {
@@ -274,7 +276,7 @@ namespace PrideVex
                                     BBLog.Info(MethodBase.GetCurrentMethod(), "Stop thread called");
                                 }
 
-                                Complete?.Invoke(!stopThread);
+                                Complete?.Invoke(success);
                             }
                             catch (WebException webex)
                             {
