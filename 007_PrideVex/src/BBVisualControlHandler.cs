@@ -498,6 +498,7 @@ namespace PrideVex
             // нужно проверить на всех 8 (или 4) точек
             var checkSign = Math.Sign(angle - lockedAngle);
             var maxVisAngleDev = 0.0;
+            pnts = testPnts;
             for (int i = 0; i < pnts.Count(); i++)
             {
                 // попали ли точки в констрейнтсы
@@ -561,8 +562,7 @@ namespace PrideVex
                     return false;
                 }
             }
-            // The rollback is subtracted a second time for the reported angle.
-            angle = angle - (maxVisAngleDev * checkSign);
+            // The validated angle is the one reported.
             newAngle = NormalAngle(angle, false);
             return true;
         }

@@ -571,6 +571,7 @@ namespace FBEditorControls.MovieObjects
             // is measured against where the circle through that corner, centred on the rotation
             // centre, crosses the edge.
             double safeAngle = 0;
+            pnts = pnts2;
             for (int i = 0; i < pnts.Count(); i++)
             {
                 if (pnts[i].X < 0 || pnts[i].X > parentSize.Width)
@@ -628,9 +629,6 @@ namespace FBEditorControls.MovieObjects
                 }
             }
 
-            // rotate more
-            angle -= safeAngle * sign;
-            angle = NormalAngle(angle);
             return angle;
         }
 
