@@ -108,4 +108,34 @@ namespace PrideVex.Tests
             }
         }
     }
+
+    public class DropboxClientTests
+    {
+        class LocalDropboxClient : DropboxClient
+        {
+            public LocalDropboxClient(string url) { httpClient.BaseAddress = new System.Uri(url); }
+        }
+
+        [Fact]
+        public void UserInfoIsReadWithTheRefreshedToken()
+        {
+            using (var server = new FakeServer((request, body, headers) =>
+            {
+                if (request.Url.AbsolutePath == "/oauth2/token")
+                    return (200, "{\"access_token\":\"new\"}");
+                if (request.Url.AbsolutePath == "/2/users/get_current_account" && request.Headers["Authorization"] == "Bearer new")
+                    return (200, "{\"email\":\"a@b.c\",\"name\":{\"display_name\":\"A\"}}");
+                return (401, "{}");
+            }))
+            using (var client = new LocalDropboxClient(server.Url))
+            {
+                string refresh = "r1", access = "old";
+                var info = client.GetUserInfo("id", "secret", ref refresh, ref access, out bool connErr);
+
+                Assert.NotNull(info);
+                Assert.Equal("a@b.c", info.Email);
+                Assert.Equal("new", access);
+            }
+        }
+    }
 }

@@ -460,8 +460,8 @@ namespace PrideVex.Social
 
         /// <summary>
         /// Same order as GetAccessTokenState: try the current token, then refresh and try again.
-        /// Returns null on any failure. Note that a refreshed access token is not applied to the
-        /// request headers here.
+        /// Returns null on any failure. The access token in use is applied to the request headers
+        /// before each request.
         /// </summary>
         public UserInfoResult GetUserInfo(string clientId, string clientSecret, ref string refreshToken, ref string accessToken, out bool connectionError)
         {
@@ -496,6 +496,8 @@ namespace PrideVex.Social
                         return null;
                     }
                 }
+
+                SetAccessToken(null, null, accessToken);
 
                 var res = Post<dynamic>("2/users/get_current_account");
                 if (res != null)
