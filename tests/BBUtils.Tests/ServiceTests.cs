@@ -138,4 +138,22 @@ namespace PrideVex.Tests
             }
         }
     }
+
+    public class FBConnectClientTests
+    {
+        [Fact]
+        public void ImageGenerationRunsWithNoProgressHandler()
+        {
+            using (var server = new FakeServer((request, body, headers) =>
+                request.QueryString["mode"] == "generate" ? (200, "{\"Result\":0,\"State\":2,\"Id\":\"j1\",\"GenerateResult\":{\"Images\":[]}}")
+                    : (200, "{\"Result\":0,\"Id\":\"j1\"}")))
+            using (var client = new FBConnectClient(server.Url.TrimEnd('/'), "user", "key", "1"))
+            {
+                var res = client.GenerateImage("a cat", "").Result;
+
+                Assert.Equal(ImageGenerationStatus.Completed, res.Item1);
+                Assert.Contains(server.Log, l => l.StartsWith("GET /imagegeneration.ashx?mode=complete&id=j1"));
+            }
+        }
+    }
 }

@@ -81,7 +81,7 @@ namespace PrideVex.Social
         protected virtual void RaiseProgressEvent(FBConnectClientStatus State, int Progress)
         {
             var e = new FBConnectClientProgressEventArgs(State, Progress);
-            ProgressEvent(this, e);
+            ProgressEvent?.Invoke(this, e);
         }
 
         public delegate void ImageGenerationProgressEventHandler(object sender, ImageGenerationProgressEventArgs e);
@@ -89,7 +89,7 @@ namespace PrideVex.Social
         protected virtual void RaiseImageGenerationProgressEvent(ImageGenerationStatus State, int Progress)
         {
             var e = new ImageGenerationProgressEventArgs(State, Progress);
-            ImageGenerationProgressEvent(this, e);
+            ImageGenerationProgressEvent?.Invoke(this, e);
         }
 
         #endregion Events
