@@ -554,7 +554,7 @@ namespace PrideVex.Social
             var data = new
             {
                 name    = fileName,
-                parents = fileName
+                parents = new[] { "root" }
             };
 
             return InitVideoUploadInternal(filePath, UploadDriveEndpoint, "uploadType=resumable", data);
@@ -1105,6 +1105,8 @@ namespace PrideVex.Social
                 catch (OperationCanceledException e)
                 {
                     BBLog.Warning(MethodBase.GetCurrentMethod(), "Exit, cancelled, error: {0}", e.Message);
+                    httpListener.Stop();
+                    httpListener.Close();
                     return null;
                 }
             }
