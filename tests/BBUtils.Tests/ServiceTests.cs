@@ -139,6 +139,29 @@ namespace PrideVex.Tests
         }
     }
 
+    public class MicrosoftClientTests
+    {
+        [Fact]
+        public void ARefusedChunkResumesFromTheRangeTheSessionStatusNames()
+        {
+            using (var server = new FakeServer((request, body, headers) =>
+                request.HttpMethod == "PUT" ? (416, "{}") : (200, "{\"nextExpectedRanges\":[\"4-\"]}")))
+            using (var client = new MicrosoftClient())
+            {
+                string file = Path.GetTempFileName();
+                File.WriteAllText(file, "0123456789");
+                var session = new VideoUploadSession { SessionData = server.Url + "session1", StartOffset = 0, EndOffset = 10 };
+
+                session = client.VideoUpload(session, file, out bool connErr);
+                Assert.NotNull(session);
+                Assert.Equal(4, session.StartOffset);
+                Assert.Equal(10, session.EndOffset);
+                Assert.Null(session.VideoId);
+                File.Delete(file);
+            }
+        }
+    }
+
     public class FBConnectClientTests
     {
         [Fact]

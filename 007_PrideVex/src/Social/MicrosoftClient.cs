@@ -207,6 +207,7 @@ namespace PrideVex.Social
                         byteContent.Headers.ContentRange = new ContentRangeHeaderValue(
                             session.StartOffset, session.EndOffset - 1, file.Length);
                         HttpResponseMessage res = null;
+                        bool statusQuery = false;
                         try
                         {
                             if (cancelToken == null)
@@ -242,6 +243,7 @@ namespace PrideVex.Social
                                 if (res.StatusCode == HttpStatusCode.RequestedRangeNotSatisfiable)
                                 {
                                     res.Dispose();
+                                    statusQuery = true;
 
                                     try
                                     {
@@ -265,10 +267,10 @@ namespace PrideVex.Social
                                     }
                                 }
 
-                                // 200 or 201 means the whole file is stored. Both offsets are set
-                                // to the file length, so the next call returns at once as
-                                // finished, and VideoId then holds the real item id.
-                                if (res.StatusCode == HttpStatusCode.OK || res.StatusCode == HttpStatusCode.Created)
+                                // 200 or 201 to a chunk PUT means the whole file is stored. Both
+                                // offsets are set to the file length, so the next call returns at
+                                // once as finished, and VideoId then holds the real item id.
+                                if (!statusQuery && (res.StatusCode == HttpStatusCode.OK || res.StatusCode == HttpStatusCode.Created))
                                 {
                                     dynamic fileInfo = Newtonsoft.Json.JsonConvert.DeserializeObject<dynamic>(
                                         res.Content.ReadAsStringAsync().Result);
@@ -300,7 +302,7 @@ namespace PrideVex.Social
                                         // "1310720-" gives a start offset and no end, while
                                         // "1310720-2621439" gives both.
                                         var regex = new Regex(@"^\s*(?<from>[^=\s]+)\s*-\s*(?<to>[^=\s]+)?\s*$", RegexOptions.Compiled);
-                                        foreach (var match in regex.Matches(nextExpectedRanges.First()))
+                                        foreach (var match in regex.Matches((string)nextExpectedRanges.First()))
                                         {
                                             nextOffset = long.Parse(((Match)match).Groups["from"].Value);
                                             if (!string.IsNullOrEmpty(((Match)match).Groups["to"].Value))
@@ -616,13 +618,15 @@ namespace PrideVex.Social
                 try
                 {
                     var t = httpListener.GetContextAsync();
-                    // Waiting with the token lets the sign-in be cancelled. The listener is left
-                    // started on this path.
+                    // Waiting with the token lets the sign-in be cancelled. The listener is
+                    // stopped and closed on this path.
                     t.Wait(cancelToken.Value);
                     context = t.Result;
                 }
                 catch(OperationCanceledException exc)
                 {
+                    httpListener.Stop();
+                    httpListener.Close();
                     BBLog.Warning(MethodBase.GetCurrentMethod(),
                         "Exit, cancelled, error: {0}", exc.Message);
                     return new AuthResult(ErrorCode.Cancelled);
