@@ -30,7 +30,7 @@ namespace PrideVex
                 // TrySet* keeps whichever of cancel or completion came first; the later one is
                 // ignored, not thrown.
                 if (task.IsCanceled) tcs.TrySetCanceled();
-                else if (task.IsFaulted) tcs.TrySetException(t.Exception);
+                else if (task.IsFaulted) tcs.TrySetException(t.Exception.InnerExceptions);
                 else tcs.TrySetResult(t.Result);
             }, CancellationToken.None, TaskContinuationOptions.ExecuteSynchronously, TaskScheduler.Default);
             return tcs.Task;
