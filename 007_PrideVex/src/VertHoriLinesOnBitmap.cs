@@ -311,7 +311,7 @@ namespace PrideVex
                             {
                                 // Nearest moves outward from pos in turn: offsets 0, -1, +1, -2,
                                 // +2, and so on.
-                                iPos += i % 2 == 0 ? 1 - i : i - 2;
+                                iPos += i % 2 == 0 ? -(i / 2) : (i - 1) / 2;
                             }
                             break;
                     }

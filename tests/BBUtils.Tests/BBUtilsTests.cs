@@ -108,4 +108,22 @@ namespace PrideVex.Tests
             Assert.Null(PrideVex.BBCrypto.SimpleDecryptWithPassword(System.Convert.ToBase64String(data), "hwid-123", 2));
         }
     }
+
+    public class VertHoriLinesOnBitmapTests
+    {
+        [Fact]
+        public void NearestFindsALineTwoPixelsAway()
+        {
+            // 10x10 black image, white from column 5 on: the only vertical line is column 5.
+            var pixels = new byte[10 * 10 * 4];
+            for (int y = 0; y < 10; y++)
+                for (int x = 5; x < 10; x++)
+                    for (int c = 0; c < 4; c++)
+                        pixels[(y * 10 + x) * 4 + c] = 255;
+            var lines = new VertHoriLinesOnBitmap(pixels, 10, 10, 40, 0, 5, null);
+
+            Assert.Equal(5, lines.GetVerticalLine(3, 0, 9, VertHoriLinesAlign.Nearest, 3, out bool found));
+            Assert.True(found);
+        }
+    }
 }
