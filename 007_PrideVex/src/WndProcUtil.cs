@@ -257,6 +257,7 @@ namespace PrideVex
                 switch ((int)wParam)
                 {
                 case BBUtils.DBT_DEVICEARRIVAL:
+                    if (lParam != IntPtr.Zero && Marshal.ReadInt32(lParam, 4) == BBUtils.DBT_DEVTYP_DEVICEINTERFACE)
                     {
                         BBUtils.DEV_BROADCAST_DEVICEINTERFACE dev = (BBUtils.DEV_BROADCAST_DEVICEINTERFACE)
                                 Marshal.PtrToStructure(lParam, typeof(BBUtils.DEV_BROADCAST_DEVICEINTERFACE));
@@ -264,6 +265,7 @@ namespace PrideVex
                     }
                     break;
                 case BBUtils.DBT_DEVICEREMOVECOMPLETE:
+                    if (lParam != IntPtr.Zero && Marshal.ReadInt32(lParam, 4) == BBUtils.DBT_DEVTYP_DEVICEINTERFACE)
                     {
                         BBUtils.DEV_BROADCAST_DEVICEINTERFACE dev = (BBUtils.DEV_BROADCAST_DEVICEINTERFACE)
                                 Marshal.PtrToStructure(lParam, typeof(BBUtils.DEV_BROADCAST_DEVICEINTERFACE));
