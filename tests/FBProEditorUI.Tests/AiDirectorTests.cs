@@ -152,6 +152,20 @@ namespace FBProEditorUI.Tests
         }
 
         [Fact]
+        public void HotkeyBadgesNameWholeKeys()
+        {
+            List<CalloutElement> badges = new CalloutGenerator().Generate(new[]
+            {
+                Sentence(0, 1000, "Press Ctrl+Enter to send."),
+                Sentence(2000, 3000, "Then press Shift Tab to go back."),
+                Sentence(4000, 5000, "The shortcut is F12."),
+                Sentence(6000, 7000, "The hotkey is Alt+Tab.")
+            }, new ScreenResolution { Width = 1920, Height = 1080 }, t => t);
+
+            Assert.Equal(new[] { "Ctrl+Enter", "Shift+Tab", "F12", "Alt+Tab" }, badges.Select(b => b.Text));
+        }
+
+        [Fact]
         public void EmptyRecordingKeepsEverything()
         {
             var input = Recording();

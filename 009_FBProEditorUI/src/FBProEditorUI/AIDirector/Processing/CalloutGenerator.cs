@@ -13,15 +13,15 @@ namespace FBProEditorUI.AIDirector.Processing
     public class CalloutGenerator
     {
         private static readonly Regex HotkeyVerbPattern = new Regex(
-            @"(?:press|hit|use|type)\s+((?:Ctrl|Cmd|Alt|Shift|Control|Command|Option)(?:(?:\s*\+\s*|\s+plus\s+|\s+and\s+)(?:Ctrl|Cmd|Alt|Shift|Control|Command|Option|\w))+)",
+            @"(?:press|hit|use|type)\s+((?:Ctrl|Cmd|Alt|Shift|Control|Command|Option)(?:(?:\s*\+\s*|\s+plus\s+|\s+and\s+)(?:Ctrl|Cmd|Alt|Shift|Control|Command|Option|\w+))+)",
             RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
         private static readonly Regex HotkeySpacePattern = new Regex(
-            @"(?:press|hit|use|type)\s+(Control|Command|Option|Ctrl|Cmd|Alt|Shift)\s+(?:plus\s+|and\s+)?(\w)",
+            @"(?:press|hit|use|type)\s+(Control|Command|Option|Ctrl|Cmd|Alt|Shift)\s+(?:plus\s+|and\s+)?(\w+)",
             RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
         private static readonly Regex ShortcutLabelPattern = new Regex(
-            @"(?:shortcut|hotkey)(?:\s+is|\s*[:\-]|\s+(?=(?:Ctrl|Cmd|Alt|Shift|Control|Command|Option|F\d)))\s*((?:Ctrl|Cmd|Alt|Shift|Control|Command|Option|F\d|\w)(?:(?:\+|\s+plus\s+|\s+and\s+)(?:Ctrl|Cmd|Alt|Shift|Control|Command|Option|F\d|\w))*)",
+            @"(?:shortcut|hotkey)(?:\s+is|\s*[:\-]|\s+(?=(?:Ctrl|Cmd|Alt|Shift|Control|Command|Option|F\d)))\s*((?:Ctrl|Cmd|Alt|Shift|Control|Command|Option|F\d+|\w)(?:(?:\+|\s+plus\s+|\s+and\s+)(?:Ctrl|Cmd|Alt|Shift|Control|Command|Option|F\d+|\w+))*)",
             RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
         /// <summary>
