@@ -48,22 +48,25 @@ namespace FBProEditorUI.Tests
             AiDirectorOutput output = new AiDirector().ProcessAsync(Recording(), new SyncProgress(p => stages.Add(p.Stage))).Result;
 
             // The silence between the sentences is cut, keeping 80 ms of breath on each side; the
-            // 1 s lead-in would leave an 80 ms kept piece, so it stays.
-            CutEvent cut = Assert.Single(output.Cuts);
+            // 1 s lead-in is cut from the very start, keeping 80 ms before the speech.
+            Assert.Equal(2, output.Cuts.Count);
+            CutEvent leadIn = output.Cuts[0], cut = output.Cuts[1];
+            Assert.Equal(0u, leadIn.SourceStartMs);
+            Assert.Equal(920u, leadIn.SourceEndMs);
             Assert.Equal(5080u, cut.SourceStartMs);
             Assert.Equal(8920u, cut.SourceEndMs);
-            Assert.Equal(14500u - 3840u, output.OutputDurationMs);
+            Assert.Equal(14500u - 4760u, output.OutputDurationMs);
 
-            // The click (source 10 s = timeline 6.16 s) zooms in 400 ms ahead onto a rectangle holding
+            // The click (source 10 s = timeline 5.24 s) zooms in 400 ms ahead onto a rectangle holding
             // the click, and back out to the full frame after the 1.6 s hold.
             Assert.Equal(2, output.ScreenZoomPans.Count);
             ZoomPanEvent zoomIn = output.ScreenZoomPans[0], zoomOut = output.ScreenZoomPans[1];
-            Assert.Equal(5760u, zoomIn.StartMs);
+            Assert.Equal(4840u, zoomIn.StartMs);
             Assert.Equal(400u, zoomIn.TransitionInMs);
             Assert.True(zoomIn.Rect.Width < 1920 && zoomIn.Rect.Height < 1080);
             Assert.InRange(1600, zoomIn.Rect.X, zoomIn.Rect.X + zoomIn.Rect.Width);
             Assert.InRange(200, zoomIn.Rect.Y, zoomIn.Rect.Y + zoomIn.Rect.Height);
-            Assert.Equal(7760u, zoomOut.StartMs);
+            Assert.Equal(6840u, zoomOut.StartMs);
             Assert.Equal(1920, zoomOut.Rect.Width);
             Assert.Equal(1080, zoomOut.Rect.Height);
 
@@ -78,11 +81,11 @@ namespace FBProEditorUI.Tests
             CalloutElement badge = Assert.Single(output.Callouts);
             Assert.Equal(CalloutKind.HotkeyBadge, badge.Kind);
             Assert.Contains("S", badge.Text);
-            Assert.Equal(9000u - 3840u, badge.StartMs);
-            Assert.Equal(14000u - 3840u + 500u, badge.EndMs);
+            Assert.Equal(9000u - 4760u, badge.StartMs);
+            Assert.Equal(14000u - 4760u + 500u, badge.EndMs);
 
-            Assert.Equal(1, output.Metadata.CutsApplied);
-            Assert.Equal(3840u, output.Metadata.SilenceRemovedMs);
+            Assert.Equal(2, output.Metadata.CutsApplied);
+            Assert.Equal(920u + 3840u, output.Metadata.SilenceRemovedMs);
             Assert.Equal(1, output.Metadata.ZoomEventsApplied);
             Assert.Equal(1, output.Metadata.CalloutsApplied);
             Assert.Equal("p1", output.ProjectId);
@@ -138,7 +141,7 @@ namespace FBProEditorUI.Tests
         }
 
         [Fact]
-        public void LowConfidenceShortGapsAndTheLeadInAreNotCut()
+        public void LowConfidenceAndShortGapsAreNotCutButTheLeadInIs()
         {
             var result = new SilenceAnalyzer().Analyze(new[]
             {
@@ -147,8 +150,11 @@ namespace FBProEditorUI.Tests
                 Sentence(9500, 12000, "third")
             }, 12000);
 
-            // The lead-in cut (80-1420) would keep an 80 ms piece at the start, so the normalizer drops it.
-            Assert.Empty(result.Cuts);
+            // The lead-in cut (80-1420) would keep only its 80 ms padding at the start, so the normalizer
+            // extends it to the start.
+            CutEvent leadIn = Assert.Single(result.Cuts);
+            Assert.Equal(0u, leadIn.SourceStartMs);
+            Assert.Equal(1420u, leadIn.SourceEndMs);
         }
 
         [Fact]
@@ -163,6 +169,17 @@ namespace FBProEditorUI.Tests
             }, new ScreenResolution { Width = 1920, Height = 1080 }, t => t);
 
             Assert.Equal(new[] { "Ctrl+Enter", "Shift+Tab", "F12", "Alt+Tab" }, badges.Select(b => b.Text));
+        }
+
+        [Fact]
+        public void TrailingSilenceIsCutToTheEnd()
+        {
+            var result = new SilenceAnalyzer().Analyze(new[] { Sentence(0, 4000, "only") }, 6000);
+
+            // The trailing cut (4080-5920) would keep only its 80 ms padding at the end.
+            CutEvent cut = Assert.Single(result.Cuts);
+            Assert.Equal(4080u, cut.SourceStartMs);
+            Assert.Equal(6000u, cut.SourceEndMs);
         }
 
         [Fact]

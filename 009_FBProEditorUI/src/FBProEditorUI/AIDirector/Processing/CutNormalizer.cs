@@ -12,9 +12,9 @@ namespace FBProEditorUI.AIDirector.Processing
     internal static class CutNormalizer
     {
         /// <summary>
-        /// Orders the proposed cuts and ensures no kept segment becomes shorter than 1000 ms, by removing a cut
-        /// that leaves a tiny kept segment at the start/end of the recording, or merging two cuts that leave a
-        /// tiny kept segment between them.
+        /// Orders the proposed cuts and ensures no kept segment becomes shorter than 1000 ms, by extending a cut
+        /// that leaves only its padding at the start/end of the recording to that edge, removing a cut that
+        /// leaves another tiny kept segment there, or merging two cuts that leave a tiny kept segment between them.
         /// </summary>
         public static List<CutEvent> Normalize(List<CutEvent> cuts, uint sourceDurationMs)
         {
@@ -47,11 +47,19 @@ namespace FBProEditorUI.AIDirector.Processing
             // Leading kept segment only exists when the first cut doesn't begin exactly at the start of the source,
             // and the tiny segment sits between the source start and the first cut.
             uint leadingKeptMs = cuts[0].SourceStartMs;
-            // A first cut starting at 0 leaves no leading segment. A first cut starting at 400
-            // leaves a 400 ms segment, so that cut is removed and the source start is kept.
+            // A first cut starting at 0 leaves no leading segment. A lead-in cut starting at 80 leaves
+            // only its padding, so that cut is extended to begin at the source start. A first cut
+            // starting at 400 leaves a 400 ms segment, so that cut is removed and the source start is kept.
             if (leadingKeptMs > 0 && leadingKeptMs < MIN_KEPT)
             {
-                cuts.RemoveAt(0);
+                if (leadingKeptMs <= AiDirectorConstants.CutPaddingMs)
+                {
+                    cuts[0].SourceStartMs = 0;
+                }
+                else
+                {
+                    cuts.RemoveAt(0);
+                }
                 return true;
             }
 
@@ -61,7 +69,14 @@ namespace FBProEditorUI.AIDirector.Processing
             uint trailingKeptMs = sourceDurationMs - cuts[lastIndex].SourceEndMs;
             if (trailingKeptMs > 0 && trailingKeptMs < MIN_KEPT)
             {
-                cuts.RemoveAt(lastIndex);
+                if (trailingKeptMs <= AiDirectorConstants.CutPaddingMs)
+                {
+                    cuts[lastIndex].SourceEndMs = sourceDurationMs;
+                }
+                else
+                {
+                    cuts.RemoveAt(lastIndex);
+                }
                 return true;
             }
 
