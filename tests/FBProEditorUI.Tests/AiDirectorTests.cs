@@ -121,6 +121,19 @@ namespace FBProEditorUI.Tests
         }
 
         [Fact]
+        public void ACutInsideALongerCutRemovesNothingMore()
+        {
+            var timeline = new TimelineBuilder().Build(new List<CutEvent>
+            {
+                new CutEvent { SourceStartMs = 1000, SourceEndMs = 6000 },
+                new CutEvent { SourceStartMs = 2000, SourceEndMs = 3000 }
+            }, 10000);
+
+            Assert.Equal(5000u, timeline.OutputDurationMs);
+            Assert.Equal(2, timeline.Segments.Count);
+        }
+
+        [Fact]
         public void NormalizerMergesCutsAroundATinyKeptPieceAndDropsEdgeCuts()
         {
             List<CutEvent> cuts = CutNormalizer.Normalize(new List<CutEvent>

@@ -20,9 +20,9 @@ namespace FBProEditorUI.AIDirector.Processing
     {
         public TimelineBuilderResult Build(List<CutEvent> cuts, uint sourceDurationMs)
         {
-            // Kept ranges are collected between the sorted cuts. Cuts are assumed not to overlap;
-            // an overlapping cut's start would fall before the source cursor, and no range would
-            // be added.
+            // Kept ranges are collected between the sorted cuts. Cuts may overlap; an overlapping
+            // cut's start falls before the source cursor, so no range is added, and the cursor
+            // never moves backward.
             List<CutEvent> ordered = (cuts ?? new List<CutEvent>()).OrderBy(c => c.SourceStartMs).ToList();
 
             var keptRanges = new List<KeptRange>();
@@ -31,7 +31,7 @@ namespace FBProEditorUI.AIDirector.Processing
             foreach (CutEvent cut in ordered)
             {
                 TryAddRange(keptRanges, ref timelineCursor, sourceCursor, cut.SourceStartMs);
-                sourceCursor = cut.SourceEndMs;
+                sourceCursor = Math.Max(sourceCursor, cut.SourceEndMs);
             }
             TryAddRange(keptRanges, ref timelineCursor, sourceCursor, sourceDurationMs);
 
