@@ -213,6 +213,23 @@ namespace FBProEditorUI.Tests
         }
 
         [Fact]
+        public void AZoomAcrossSegmentsListedOutOfOrderIsSplitAtTheLaterOne()
+        {
+            var click = new MouseEvent { TimestampMs = 1000, X = 960, Y = 540, EventType = MouseEventType.Click, Button = MouseButton.Left };
+            var segments = new List<TimelineSegment>
+            {
+                new TimelineSegment { TimelineStartMs = 2000, TimelineEndMs = 5000 },
+                new TimelineSegment { TimelineStartMs = 0, TimelineEndMs = 2000 }
+            };
+
+            ZoomAnalysisResult zooms = new ZoomAnalyzer().Analyze(null, new[] { click },
+                new ScreenResolution { Width = 1920, Height = 1080 }, s => s, segments);
+
+            // The zoom-in at 600 holds until 2600, so it goes on again at 2000, the later segment's start.
+            Assert.Equal(new uint[] { 600, 2000, 2600 }, zooms.ZoomPans.Select(z => z.StartMs));
+        }
+
+        [Fact]
         public void MissingSettingsAndCancellationFailAsDirectorErrors()
         {
             var input = Recording();

@@ -56,7 +56,7 @@ namespace FBProEditorUI.AIDirector.Processing {
             combined.AddRange(monologueEvents);
             // Corner and fullscreen events are built separately and merged here by source time, so
             // a fullscreen span can fall between corner moves.
-            combined.Sort((a, b) => a.SourceMs.CompareTo(b.SourceMs));
+            combined = combined.OrderBy(p => p.SourceMs).ToList();
 
             foreach (PendingPositionEvent pending in combined) {
                 positionEvents.Add(CreatePositionEvent(
@@ -67,11 +67,11 @@ namespace FBProEditorUI.AIDirector.Processing {
 
             // sourceToTimeline need not keep source order, so the events are sorted again by
             // timeline time before splitting.
-            positionEvents.Sort((a, b) => a.StartMs.CompareTo(b.StartMs));
+            positionEvents = positionEvents.OrderBy(e => e.StartMs).ToList();
             positionEvents = SplitByWebcamObjects(positionEvents, timelineSegments);
-            // Split pieces take segment start times in the order the segments are listed, so a
-            // final sort puts them back in time order.
-            positionEvents.Sort((a, b) => a.StartMs.CompareTo(b.StartMs));
+            // Split pieces are added event by event, so a final sort puts them back in time
+            // order.
+            positionEvents = positionEvents.OrderBy(e => e.StartMs).ToList();
 
             return new WebcamDirectorResult { PositionEvents = positionEvents };
         }
@@ -131,7 +131,7 @@ namespace FBProEditorUI.AIDirector.Processing {
                         ? current.StartMs
                         : soSegment.TimelineStartMs;
                     // Only the first piece animates, and its transition is trimmed against the
-                    // first overlapping segment in list order.
+                    // earliest overlapping segment.
                     uint pieceTransitionMs = (uint)(isFirstPiece
                         ? ClampTransitionMsToSegment(pieceStartMs, current.TransitionMs, soSegment)
                         : 0);
@@ -255,7 +255,7 @@ namespace FBProEditorUI.AIDirector.Processing {
                 }
             }
 
-            return overlapping;
+            return overlapping.OrderBy(s => s.TimelineStartMs).ToList();
         }
 
         private sealed class PendingPositionEvent {

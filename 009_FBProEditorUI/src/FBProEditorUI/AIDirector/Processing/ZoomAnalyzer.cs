@@ -238,7 +238,7 @@ namespace FBProEditorUI.AIDirector.Processing
                 if (startMs < s.TimelineEndMs && effectiveEndMs > s.TimelineStartMs)
                     result.Add(s);
             }
-            return result;
+            return result.OrderBy(s => s.TimelineStartMs).ToList();
         }
 
         /// <summary>Returns true when the zoom rectangle covers the whole output frame.</summary>
