@@ -171,6 +171,22 @@ namespace FBProEditorUI.Tests
         }
 
         [Fact]
+        public void AZoomOutIsShiftedBeforeTheZoomAfterASkippedOne()
+        {
+            MouseEvent[] clicks = new uint[] { 10000, 20000, 30000 }
+                .Select(t => new MouseEvent { TimestampMs = t, X = 960, Y = 540, EventType = MouseEventType.Click, Button = MouseButton.Left })
+                .ToArray();
+
+            // Mapped to 10 s, 10.5 s and 11 s: the middle zoom is skipped, and the first zooms out
+            // 400 ms before the third zooms in.
+            ZoomAnalysisResult zooms = new ZoomAnalyzer().Analyze(null, clicks,
+                new ScreenResolution { Width = 1920, Height = 1080 }, s => 10000 + (s - 10000) / 20);
+
+            Assert.Equal(2, zooms.ZoomEventsApplied);
+            Assert.Equal(new uint[] { 9600, 10200, 10600, 12600 }, zooms.ZoomPans.Select(z => z.StartMs));
+        }
+
+        [Fact]
         public void HotkeyBadgesNameWholeKeys()
         {
             List<CalloutElement> badges = new CalloutGenerator().Generate(new[]

@@ -537,6 +537,8 @@ namespace FBProEditorUI.AIDirector.Processing
                     {
                         // The previous zoom would end before its own focal point — skip the later zoom.
                         next.Skipped = true;
+                        // Check the same previous zoom again against the zoom after the skipped one.
+                        i--;
                     }
                     else
                     {
