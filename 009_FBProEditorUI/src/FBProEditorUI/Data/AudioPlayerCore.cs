@@ -26,6 +26,8 @@ namespace FBProEditorUI.Data
 
         private TAudioPlayer audioPlayer;
         private bool started;
+        private bool starting;
+        private readonly object sync = new object();
 
         public AudioPlayerCore(string url)
         {
@@ -41,36 +43,74 @@ namespace FBProEditorUI.Data
         {
             BBLog.Info(MethodBase.GetCurrentMethod(), "Enter");
 
-            if (IsPlaying)
-            {
-                BBLog.Info(MethodBase.GetCurrentMethod(), "Exit, IsPlaying");
-                return;
-            }
+            bool runStart;
 
-            IsPlaying = true;
+            lock (sync)
+            {
+                if (IsPlaying)
+                {
+                    BBLog.Info(MethodBase.GetCurrentMethod(), "Exit, IsPlaying");
+                    return;
+                }
+
+                IsPlaying = true;
+                runStart = !starting;
+                starting = true;
+            }
 
             // Download is raised before the task starts, because Start() can block until the
             // stream is ready.
             StateEvent?.Invoke(State.Download);
 
+            // An earlier Start() is still running; its task reports the outcome.
+            if (!runStart)
+            {
+                BBLog.Info(MethodBase.GetCurrentMethod(), "Exit, start in progress");
+                return;
+            }
+
             Task.Run(() =>
             {
                 BBLog.Info(MethodBase.GetCurrentMethod(), "Start playback in task");
 
+                bool result = false;
+
                 try
                 {
-                    started = this.audioPlayer.Start();
+                    result = this.audioPlayer.Start();
                 }
                 catch (System.Exception ex)
                 {
                     BBLog.Exception(MethodBase.GetCurrentMethod(), ex);
                 }
 
-                BBLog.Info(MethodBase.GetCurrentMethod(), "audioPlayer.Start returned {0}", started);
+                BBLog.Info(MethodBase.GetCurrentMethod(), "audioPlayer.Start returned {0}", result);
+
+                bool stopPlayer;
+                bool report;
+
+                lock (sync)
+                {
+                    starting = false;
+                    started = result;
+                    stopPlayer = !IsPlaying && started;
+                    report = IsPlaying;
+
+                    if (stopPlayer)
+                    {
+                        started = false;
+                    }
+                    else if (IsPlaying && !started)
+                    {
+                        // If Start() failed while playback was still wanted, IsPlaying is reset so a
+                        // later Play() can retry.
+                        IsPlaying = false;
+                    }
+                }
 
                 // Stop() may have run while Start() was blocking. In that case the player that
                 // just started is stopped here, and Stop is raised.
-                if(!IsPlaying && started)
+                if(stopPlayer)
                 {
                     BBLog.Info(MethodBase.GetCurrentMethod(), "Playback stopped");
 
@@ -83,21 +123,12 @@ namespace FBProEditorUI.Data
                         BBLog.Exception(MethodBase.GetCurrentMethod(), ex);
                     }
                     
-                    started = false;
-
                     StateEvent?.Invoke(State.Stop);
                 }
-                else if (IsPlaying)
+                else if (report)
                 {
-                    // If Start() failed while playback was still wanted, IsPlaying is reset so a
-                    // later Play() can retry.
-                    if (!started)
-                    {
-                        IsPlaying = false;
-                    }
-
-                    BBLog.Info(MethodBase.GetCurrentMethod(), $"Playback {(IsPlaying ? "started" : "failed")}");
-                    StateEvent?.Invoke(started ? State.Play : State.Error);
+                    BBLog.Info(MethodBase.GetCurrentMethod(), $"Playback {(result ? "started" : "failed")}");
+                    StateEvent?.Invoke(result ? State.Play : State.Error);
                 }
             });
 
@@ -108,23 +139,28 @@ namespace FBProEditorUI.Data
         {
             BBLog.Info(MethodBase.GetCurrentMethod(), "Enter");
 
-            if (!IsPlaying)
-            {
-                BBLog.Info(MethodBase.GetCurrentMethod(), "Exit, !IsPlaying");
-                return;
-            }
+            bool stopPlayer;
 
-            // Cleared before the check on started, so an in-flight Start() sees the cancellation
-            // and stops the player itself.
-            IsPlaying = false;
+            lock (sync)
+            {
+                if (!IsPlaying)
+                {
+                    BBLog.Info(MethodBase.GetCurrentMethod(), "Exit, !IsPlaying");
+                    return;
+                }
+
+                // Cleared before the check on started, so an in-flight Start() sees the cancellation
+                // and stops the player itself.
+                IsPlaying = false;
+                stopPlayer = started;
+                started = false;
+            }
 
             StateEvent?.Invoke(State.Stop);
             
-            if (started)
+            if (stopPlayer)
             {
                 BBLog.Info(MethodBase.GetCurrentMethod(), "Stop playback");
-
-                started = false;
             
                 // The player is stopped off the caller's thread.
                 Task.Run(() =>
