@@ -85,6 +85,19 @@ namespace FBProCommon.Tests
         }
 
         [Fact]
+        public void CustomSize_StartsAtTheSourceSize()
+        {
+            var exportParams = NewParams(false);
+            exportParams.VideoResolution = ExportParamsVideoResolution.Custom;
+
+            var info = Export(exportParams, "clip.mp4");
+
+            var video = Assert.Single(info.VideoTracks).Video;
+            Assert.Equal(1280, video.i32Width);
+            Assert.Equal(720, video.i32Height);
+        }
+
+        [Fact]
         public void AudioOnly_HasNoVideo_AndTheEncodersExtension()
         {
             var exportParams = NewParams(true);

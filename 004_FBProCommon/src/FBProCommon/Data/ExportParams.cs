@@ -443,8 +443,10 @@ namespace FBProCommon.Data {
             }
 
             // Set after the source size is stored so the custom width follows the real aspect
-            // ratio.
+            // ratio. CustomWidth is also set, since the height setter does not fire when
+            // CustomHeight was already this value.
             CustomHeight = videoHeight;
+            CustomWidth = videoWidth;
 
             BBLog.Info(MethodInfo.GetCurrentMethod(), "Exit");
         }

@@ -607,9 +607,10 @@ namespace FBProEditorUI.Data
             this.videoWidth = videoWidth;
             this.videoHeight = videoHeight;
             AudioAvailable = hasAudio;
-            // Custom size starts at the source size. If CustomHeight was already this value, the
-            // setter does not fire and CustomWidth is not updated.
+            // Custom size starts at the source size. CustomWidth is also set, since the height
+            // setter does not fire when CustomHeight was already this value.
             CustomHeight = videoHeight;
+            CustomWidth = videoWidth;
         }
 
         public TFBVideoAudioExportParametersCore GetParametersCore(TFBSceneCore FBSceneCore, out TAllSizesAndPositionsCore pAllSizesAndPositionsCore)
