@@ -130,6 +130,7 @@ namespace FBProEditorUI.Data
             if (theEditObj != null)
             {
                 EditProps = theEditObj.Control.Props;
+                ClearSiblingEditProps();
                 foreach (var sibling in theEditObj.Siblings)
                     AddSiblingEditProps(sibling.Control.Props);
             }
