@@ -13,6 +13,12 @@ namespace FBProEditorUI.Data
     /// </summary>
     public class SubtitleTimeConverter : IValueConverter
     {
+        private static readonly string[] EditFormats =
+        {
+            @"hh\:mm\:ss\.FFFFFFF", @"h\:mm\:ss\.FFFFFFF", @"h\:mm\:ss",
+            @"m\:ss\.FFFFFFF", @"m\:ss", @"s\.FFFFFFF", @"s"
+        };
+
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
             var ts = TimeSpan.FromSeconds((double)value);
@@ -32,7 +38,8 @@ namespace FBProEditorUI.Data
         {
             // Text that does not parse leaves the source unchanged instead of writing an invalid
             // time.
-            if (TimeSpan.TryParse(value as string, out TimeSpan ts))
+            if (TimeSpan.TryParseExact((value as string)?.Trim(), EditFormats, CultureInfo.InvariantCulture, out TimeSpan ts)
+                || TimeSpan.TryParse(value as string, out ts))
                 return ts.TotalSeconds;
             else
                 return Binding.DoNothing;
