@@ -213,7 +213,7 @@ namespace FBProEditorUI
                         }
                         // The task catches its own exceptions, so reading Result here yields its
                         // boolean outcome.
-                        if (!t.Result)
+                        if (!t.Result && atRes.Error == AutoTranscribeError.Success)
                         {
                             atRes.Error = AutoTranscribeError.Undefined;
                         }
