@@ -111,7 +111,7 @@ namespace FBProEditorUI {
             BBLog.Info(MethodBase.GetCurrentMethod(), "Enter, position: {0}", position);
             // The snapping grid is not rebuilt while an edit object is locked, for example during
             // zoom-and-pan editing.
-            if (!EditObjectLocked) {
+            if (!EditObjectLocked && moManager != null) {
                 UpdateSnappingGrid(position);
             }
             BBLog.Info(MethodBase.GetCurrentMethod(), "Exit");
@@ -472,7 +472,7 @@ namespace FBProEditorUI {
             // changes while leaving the same objects editable.
             if (keepEdit) {
                 foreach (var editData in editDataItems) {
-                    EditMovieObject(editData.Object, false);
+                    EditMovieObject(editData.Object, false, false, true);
                 }
             } else {
                 UpdateSnappingGrid(timeline.Position);
