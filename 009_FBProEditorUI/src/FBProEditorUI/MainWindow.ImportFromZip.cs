@@ -51,7 +51,7 @@ namespace FBProEditorUI
                         var prject = zip.Entries.FirstOrDefault(x => Path.GetExtension(x.Name) == FBProjectSettings.ProjectExtension);
                         if (prject != null)
                         {
-                            string rootFolder = Path.GetDirectoryName(prject.FullName);
+                            string rootFolder = Path.GetDirectoryName(prject.FullName).Replace('\\', '/');
                             // Every entry must lie under the project file's folder so that prefix
                             // can be cut off; with the project at the archive root, rootFolder is
                             // empty and every entry passes.
