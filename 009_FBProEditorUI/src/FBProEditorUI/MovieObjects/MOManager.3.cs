@@ -393,7 +393,7 @@ namespace FBProEditorUI.MovieObjects
             BBLog.Info(MethodBase.GetCurrentMethod(), "Enter");
             if (isFadeIn)
             {
-                DeleteCrossFade(obj.MOTrack.GetPrevObject(obj));
+                DeleteCrossFade(obj.MOTrack?.GetPrevObject(obj));
                 RemoveFadeIn(obj, duration);
                 if (obj.HasCrossFadeOut && obj.CrossFadeOut.StartTime < obj.StartTime + duration)
                     DeleteCrossFade(obj);
