@@ -361,7 +361,7 @@ namespace FBProEditorUI.MovieObjects
                                             (double)EditorCore.VideoWidth / newWidth,
                                             (double)EditorCore.VideoHeight / newHeight));
                                         foreach (var kf in newObj.Siblings.Where(x => x is MovieObjectLayoutKeyframe))
-                                            kf.MOVisualBase.Scale(kf.StartTime, Math.Min(
+                                            newObj.MOVisualBase.Scale(kf.StartTime, Math.Min(
                                                 (double)EditorCore.VideoWidth / newWidth,
                                                 (double)EditorCore.VideoHeight / newHeight));
 
