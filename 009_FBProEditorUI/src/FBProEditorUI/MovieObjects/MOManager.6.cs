@@ -192,7 +192,7 @@ public partial class MOManager {
                 siblingEditData.Object.StopEdit(save: false, visualChanged: false, willHandleEditControl: out var thisIsNotNeeded);
             }
             siblingEditData.Control.IsEditMode = false;
-            editData.RemoveControl();
+            siblingEditData.RemoveControl();
         }
 
         EditElements.Remove(editData);
