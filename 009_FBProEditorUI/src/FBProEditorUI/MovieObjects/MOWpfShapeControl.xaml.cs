@@ -272,6 +272,8 @@ namespace FBProEditorUI.MovieObjects
                 if (vec.Length < visualControlHandler.MinWidth)
                 {
                     double add = visualControlHandler.MinWidth - vec.Length;
+                    if (vec.Length == 0)
+                        vec = new Vector(lockedPnts[pntIndexOp].X - lockedPnts[pntIndex].X, lockedPnts[pntIndexOp].Y - lockedPnts[pntIndex].Y);
                     vec.Normalize();
                     vec = Vector.Multiply(vec, add);
                     pnts[pntIndex].X += vec.X;
