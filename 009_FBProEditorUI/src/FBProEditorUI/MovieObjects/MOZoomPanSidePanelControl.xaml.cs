@@ -124,9 +124,9 @@ namespace FBProEditorUI.MovieObjects
         }
 
         /// <summary>
-        /// This assumes the parent is a FrameworkElement and is sized to the project area.
+        /// The parent is expected to be a FrameworkElement sized to the project area; without one the size is empty.
         /// </summary>
-        public Size ProjectSize { get { return new Size((Parent as FrameworkElement).ActualWidth, (Parent as FrameworkElement).ActualHeight); } }
+        public Size ProjectSize { get { var parent = Parent as FrameworkElement; return parent != null ? new Size(parent.ActualWidth, parent.ActualHeight) : new Size(0, 0); } }
         public static readonly DependencyProperty ParentScaleXProperty = DependencyProperty.Register("ParentScaleX", typeof(double), typeof(MOZoomPanSidePanelControl), new PropertyMetadata(1.0, OnParentScaleChanged));
         public double ParentScaleX { get { return (double)GetValue(ParentScaleXProperty); } set { SetValue(ParentScaleXProperty, value); } }
         public static readonly DependencyProperty ParentScaleYProperty = DependencyProperty.Register("ParentScaleY", typeof(double), typeof(MOZoomPanSidePanelControl), new PropertyMetadata(1.0, OnParentScaleChanged));
