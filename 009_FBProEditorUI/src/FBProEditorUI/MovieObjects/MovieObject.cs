@@ -1871,14 +1871,17 @@ namespace FBProEditorUI.MovieObjects
                 {
                     long sample = EditorCore.GetSampleByTime(MOAudio.FadeInDuration);
                     destFadeInObj = MovieObjectAudioFadeIn.CreateNew(moManager, MOAudioEffectType.ObjectPropFadeInOut, StartSample, sample);
-                    destFadeInObj.Enabled = Enabled;
-                    // The fade is added to the list directly, so AddSibling's trimming and
-                    // UpdateProperties are not run for it here.
-                    _Siblings.Add(destFadeInObj);
-                    destFadeInObj.Parent = this;
-                    objectsChanged = true;
+                    if (destFadeInObj != null)
+                    {
+                        destFadeInObj.Enabled = Enabled;
+                        // The fade is added to the list directly, so AddSibling's trimming and
+                        // UpdateProperties are not run for it here.
+                        _Siblings.Add(destFadeInObj);
+                        destFadeInObj.Parent = this;
+                        objectsChanged = true;
+                    }
                 }
-                destFadeInObj.SetLength(MOAudio.FadeInDuration);
+                destFadeInObj?.SetLength(MOAudio.FadeInDuration);
             }
             else if (destFadeInObj != null)
             {
@@ -1894,12 +1897,15 @@ namespace FBProEditorUI.MovieObjects
                     // The fade-out starts fade-length samples before the end, and never before
                     // sample 0.
                     destFadeOutObj = MovieObjectAudioFadeOut.CreateNew(moManager, MOAudioEffectType.ObjectPropFadeInOut, Math.Max(0, StartSample + SamplesCount - sample), sample);
-                    destFadeOutObj.Enabled = Enabled;
-                    _Siblings.Add(destFadeOutObj);
-                    destFadeOutObj.Parent = this;
-                    objectsChanged = true;
+                    if (destFadeOutObj != null)
+                    {
+                        destFadeOutObj.Enabled = Enabled;
+                        _Siblings.Add(destFadeOutObj);
+                        destFadeOutObj.Parent = this;
+                        objectsChanged = true;
+                    }
                 }
-                destFadeOutObj.SetLength(MOAudio.FadeOutDuration);
+                destFadeOutObj?.SetLength(MOAudio.FadeOutDuration);
             }
             else if (destFadeOutObj != null)
             {

@@ -47,6 +47,11 @@ namespace FBProEditorUI.MovieObjects
             BBLog.Info(MethodBase.GetCurrentMethod(), "Enter");
 
             var MO = MovieObjectAudioEffect.CreateNew(moManager, MovieObjectAudioEffect.GetEffectKind(effectType), startSample, samplesCount);
+            if (MO == null)
+            {
+                BBLog.Info(MethodBase.GetCurrentMethod(), "Exit with {0}", false);
+                return null;
+            }
 
             MO.MOBase.SubType = MovieObjectUISubType.FadeIn;
             // Fixed length and left alignment keep the fade pinned to the start of its clip as the
@@ -106,6 +111,11 @@ namespace FBProEditorUI.MovieObjects
             BBLog.Info(MethodBase.GetCurrentMethod(), "Enter");
 
             var MO = MovieObjectAudioEffect.CreateNew(moManager, MovieObjectAudioEffect.GetEffectKind(effectType), startSample, samplesCount);
+            if (MO == null)
+            {
+                BBLog.Info(MethodBase.GetCurrentMethod(), "Exit with {0}", false);
+                return null;
+            }
 
             MO.MOBase.SubType = MovieObjectUISubType.FadeOut;
             MO.MOBase.FixedLength = moManager.EditorCore.GetSampleTime(samplesCount);
