@@ -212,7 +212,7 @@ namespace FBProEditorUI.MovieObjects
 
 			// SVG Background
 			if (!editor.moManager.GlobalObjects.Any(x => (x as MovieObjectImage)?.IsBackground ?? false) &&
-				(editor.FBSceneCore?.FillColor != 0 && editor.FBSceneCore?.FillColor != 0xFF000000))
+				(editor.FBSceneCore != null && editor.FBSceneCore.FillColor != 0 && editor.FBSceneCore.FillColor != 0xFF000000))
 			{
 				MovieObjectSvg objSvg =
 					moManager.CreateSvg(
