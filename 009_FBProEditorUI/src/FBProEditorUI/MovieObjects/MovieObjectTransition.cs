@@ -186,7 +186,7 @@ namespace FBProEditorUI.MovieObjects
                 if (normalize)
                 {
                     double min = Math.Min(part[0].Item2, part[part.Length - 1].Item2);
-                    double delta = 1d / (part[part.Length - 1].Item2 - part[0].Item2);
+                    double delta = 1d / Math.Abs(part[part.Length - 1].Item2 - part[0].Item2);
                     for (int i = 0; i < part.Length; i++)
                         part[i] = new Tuple<double, double>(part[i].Item1, (part[i].Item2 - min) * delta);
                 }
