@@ -360,8 +360,8 @@ namespace FBProEditorUI.MovieObjects
                 newZoomRect = NextSibling.MOZoomPan.ZoomRect;
                 // If the cut is refused or clamped, the new start moves to wherever the earlier
                 // zoom-pan really ends.
-                if (NextSibling.MoveResizeInternal(ResizeMode.ResizeRight, false, pos, NextSibling, false, false))//insert on previous
-                    pos = NextSibling.EndTime;
+                NextSibling.MoveResizeInternal(ResizeMode.ResizeRight, false, pos, NextSibling, false, false);//insert on previous
+                pos = NextSibling.EndTime;
             }
             Duration = Duration - pos;
 
