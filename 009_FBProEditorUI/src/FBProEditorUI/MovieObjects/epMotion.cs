@@ -384,7 +384,7 @@ namespace FBProEditorUI.MovieObjects
 			}
 			set
 			{
-				if (Owner != null)
+				if (Owner != null && !value.IsEmpty)
 				{
 					Rect r = value;
 					Size projectSize = (Owner as MovieObjectZoomPan).GetProjectSize();
@@ -596,7 +596,7 @@ namespace FBProEditorUI.MovieObjects
 
 			MotionKind = MOZoomPanMotionKind.Easing;
 			// An empty rectangle selects the full-frame default, and with an owner present the
-			// setter clamps it to the whole project.
+			// getter substitutes the whole project.
 			ZoomRect = Rect.Empty;
 			ZoomInDuration = DefaultZoomInDuration;
 			BlurIntensity = BlurIntensityMin;
