@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using FBUtils;
 using Newtonsoft.Json;
 using Xunit;
@@ -82,6 +83,21 @@ namespace FBShared.Tests
                 running.ClearStat(stat);
                 running.EndState(FBApplication.Editor, FBState.Recording);
                 Assert.Equal(0, new FileInfo(FBSettings.GetPath(FBConst.CrashFileName)).Length);
+            }
+        }
+
+        [Fact]
+        public void CrashStatIsKeptAfterAnotherHolderOfItsMutexEndedWithoutReleasingIt()
+        {
+            var holder = new Thread(() => new Mutex(false, "FBv6 Pro CrashStat Write Mutex").WaitOne());
+            holder.Start();
+            holder.Join();
+
+            using (var crashed = new CrashStat())
+            using (var running = new CrashStat())
+            {
+                crashed.BeginState(FBApplication.Editor, FBState.Recording);
+                Assert.Equal(FBState.Recording, running.GetStat(FBApplication.Editor).Single().State);
             }
         }
     }

@@ -85,7 +85,7 @@ namespace FBUtils
 
       // The named mutex serializes the whole read-modify-write across processes; FileShare.Read
       // alone would still let two writers take turns and lose an update.
-      writeMutex.WaitOne();
+      try { writeMutex.WaitOne(); } catch (AbandonedMutexException) { }
       try
       {
         using (var file = new FileStream(
@@ -188,7 +188,7 @@ namespace FBUtils
     {
       BBLog.Info(MethodBase.GetCurrentMethod(), "Enter");
 
-      writeMutex.WaitOne();
+      try { writeMutex.WaitOne(); } catch (AbandonedMutexException) { }
       try
       {
         using (var file = new FileStream(
@@ -272,7 +272,7 @@ namespace FBUtils
         return;
       }
 
-      writeMutex.WaitOne();
+      try { writeMutex.WaitOne(); } catch (AbandonedMutexException) { }
       try
       {
         using (var file = new FileStream(

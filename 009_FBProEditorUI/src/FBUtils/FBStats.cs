@@ -228,7 +228,7 @@ namespace FBUtils
 				return;
 			}
 
-			writeMutex.WaitOne();
+			try { writeMutex.WaitOne(); } catch (AbandonedMutexException) { }
 			try
 			{
 				// FileShare.Read lets others read during the append, and the named mutex keeps
@@ -277,7 +277,7 @@ namespace FBUtils
 				// The file is read under the mutex, and the sending then happens without it, so
 				// appends can go on during slow network calls.
 				var stats = new List<StatLine>();
-				writeMutex.WaitOne();
+				try { writeMutex.WaitOne(); } catch (AbandonedMutexException) { }
 				try
 				{
 					using (var fs = new System.IO.FileStream(GetStatFilePath(kind), System.IO.FileMode.OpenOrCreate, System.IO.FileAccess.ReadWrite, System.IO.FileShare.Read))
@@ -324,7 +324,7 @@ namespace FBUtils
 				{
 					return false;
 				}
-				writeMutex.WaitOne();
+				try { writeMutex.WaitOne(); } catch (AbandonedMutexException) { }
 				try
 				{
 					using (var fs = new System.IO.FileStream(GetStatFilePath(kind), System.IO.FileMode.OpenOrCreate, System.IO.FileAccess.ReadWrite, System.IO.FileShare.Read))
@@ -472,7 +472,7 @@ namespace FBUtils
 				return;
 			}
 
-			writeMutex.WaitOne();
+			try { writeMutex.WaitOne(); } catch (AbandonedMutexException) { }
 			try
 			{
 				using (var fs = new System.IO.FileStream(FBSettings.GetPath(FBConst.UsageStatFileName), System.IO.FileMode.OpenOrCreate, System.IO.FileAccess.ReadWrite, System.IO.FileShare.Read))
@@ -584,7 +584,7 @@ namespace FBUtils
 				}
 
 				var stats = new List<FB_UsageStatsStored>();
-				writeMutex.WaitOne();
+				try { writeMutex.WaitOne(); } catch (AbandonedMutexException) { }
 				try
 				{
 					using (var fs = new System.IO.FileStream(FBSettings.GetPath(FBConst.UsageStatFileName), System.IO.FileMode.OpenOrCreate, System.IO.FileAccess.ReadWrite, System.IO.FileShare.Read))
@@ -650,7 +650,7 @@ namespace FBUtils
 				if (stats.Count == 0)
 					return false;
 
-				writeMutex.WaitOne();
+				try { writeMutex.WaitOne(); } catch (AbandonedMutexException) { }
 				try
 				{
 					using (var fs = new System.IO.FileStream(FBSettings.GetPath(FBConst.UsageStatFileName), System.IO.FileMode.OpenOrCreate, System.IO.FileAccess.ReadWrite, System.IO.FileShare.Read))
