@@ -90,7 +90,7 @@ namespace FBRecorderWPFTest
             if (this.pFBRecorderCore == null) return -1;
             System.Drawing.Size size = new System.Drawing.Size();
             UInt64 u64DrawTime = 0;
-            IntPtr ScenePtr = this.pFBRecorderCore.GetCaptureDeviceImageAsD3D9SurfacePtr(0, ref size, ref u64DrawTime);
+            IntPtr ScenePtr = this.pFBRecorderCore.GetCaptureDeviceImageAsD3D9SurfacePtr(this.i32CaptureDeviceIndex, ref size, ref u64DrawTime);
             // An unchanged draw time means no new frame, so the back buffer is not rebound and the
             // image is not invalidated.
             if (ScenePtr != IntPtr.Zero && (Int64)u64DrawTime != lastDrawTime)
