@@ -140,9 +140,10 @@ namespace FBProLogServer
         {
             BBLog.Info(MethodInfo.GetCurrentMethod(), "Enter");
             base.OnSessionEnding(e);
-            // Cancels session ending so the process is not closed by logoff or shutdown while it
-            // waits for a report.
-            e.Cancel = true;
+            // Cancels session ending so the process is not closed by logoff or shutdown while a
+            // report is being sent.
+            if (bSendingReport)
+                e.Cancel = true;
             BBLog.Info(MethodInfo.GetCurrentMethod(), "Exit");
         }
         protected override void OnExit(ExitEventArgs e)
