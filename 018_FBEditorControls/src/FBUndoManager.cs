@@ -112,7 +112,7 @@ namespace FBEditorControls
         /// <summary>
         /// Сохранить состояние в файл состояния из EditorCore
         /// </summary>
-        public bool SaveState()
+        public bool SaveState(IEnumerable<string> keepMedia = null)
         {
             BBLogLibraryCore.BBLog.Info(MethodBase.GetCurrentMethod(), "Enter");
 
@@ -139,8 +139,9 @@ namespace FBEditorControls
                 while (CurrentStateIndex + 1 < StatesCount)
                 {
                     // Saving after an undo discards the redo branch. Each DeleteState call also
-                    // deletes files, so this has to run before the new item is added.
-                    DeleteState(CurrentStateIndex + 1);
+                    // deletes files, so this has to run before the new item is added; keepMedia
+                    // keeps the media of the new state, which is not in the list yet.
+                    DeleteState(CurrentStateIndex + 1, keepMedia);
                 }
 
                 //Добавить новое состояние в очередь
@@ -171,7 +172,7 @@ namespace FBEditorControls
         /// <summary>
         /// Удалить состояние из списка состояний 
         /// </summary>
-        private void DeleteState(int stateIndex)
+        private void DeleteState(int stateIndex, IEnumerable<string> keepMedia = null)
         {
             BBLogLibraryCore.BBLog.Info(MethodBase.GetCurrentMethod(), "Enter");
 
@@ -193,8 +194,8 @@ namespace FBEditorControls
             if (CurrentStateIndex >= stateIndex)
                 CurrentStateIndex--;
 
-            //Формируем список используемых медиа-файлов, только из состояний которые по-прежнему существуют в очереди состояний
-            var list = new List<string>();
+            //Формируем список используемых медиа-файлов из keepMedia и из состояний, которые по-прежнему существуют в очереди состояний
+            var list = keepMedia?.ToList() ?? new List<string>();
             foreach (var item in fbProject.StateList)
             {
                 // Every remaining state's editor file is reloaded, so a delete costs O(states)

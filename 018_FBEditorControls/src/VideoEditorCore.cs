@@ -525,7 +525,7 @@ namespace FBEditorControls
                 {
                     undoManager.CurrentEditorState.Position = this.Position;
                     undoManager.SaveEditorState();
-                    res = undoManager.SaveState();
+                    res = undoManager.SaveState(moManager?.GetMediaInUse());
                     if (res)
                     {
                         // moManager is used here without a null check, so this requires a project
