@@ -22,12 +22,17 @@ namespace FBEditorControls.MovieObjects
         protected Size _LastSize;
         [XmlIgnore]
         protected double _LastAngle;
+        [XmlIgnore]
+        protected bool _LastFlipVert;
+        [XmlIgnore]
+        protected bool _LastFlipHoriz;
 
         protected virtual Geometry GetBoundingPath()
         {
-            // The cached geometry is reused while Origin, Size and Angle equal the values it was
-            // last built from.
-            if (_BoundingPathGeom != null && _LastOrigin == Origin && _LastSize == Size && _LastAngle == Angle)
+            // The cached geometry is reused while Origin, Size, Angle and the flip flags equal the
+            // values it was last built from.
+            if (_BoundingPathGeom != null && _LastOrigin == Origin && _LastSize == Size && _LastAngle == Angle
+                && _LastFlipVert == FlipVert && _LastFlipHoriz == FlipHoriz)
             {
                 return _BoundingPathGeom;
             }
@@ -53,6 +58,8 @@ namespace FBEditorControls.MovieObjects
             _LastOrigin = Origin;
             _LastSize = Size;
             _LastAngle = Angle;
+            _LastFlipVert = FlipVert;
+            _LastFlipHoriz = FlipHoriz;
 
             return _BoundingPathGeom;
         }
