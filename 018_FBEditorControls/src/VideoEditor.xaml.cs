@@ -1087,7 +1087,6 @@ namespace FBEditorControls
             }
             // Depth changes go through ExecuteCommand so that an undo step is recorded.
             this.ExecuteCommand(() => { this.moManager.ChangeDepth(obj, mode); return CommandResult.Success; }, false);
-            this.moManager.ChangeDepth(obj, mode);
             if (this.moManager.EditObject != null)
             {
                 this.moManager.EditObject.moCore.Enabled = false;
