@@ -272,7 +272,10 @@ namespace FBEditorControls
                         image.Unlock();
                     }
                     else
+                    {
                         BBLog.Error(MethodInfo.GetCurrentMethod(), "image.TryLock timeout");
+                        image.Unlock();
+                    }
                     // The new stamp is returned even after a lock timeout, so that frame is not
                     // retried.
                     return (long)ullDrawTime;
