@@ -975,11 +975,15 @@ namespace FBEditorControls
         {
             BBLog.Info(MethodBase.GetCurrentMethod(), "Enter");
 
-            // While held the editor was already stopped by HoldState; here only the button state
-            // and events are updated.
+            // While held the editor was already stopped by HoldState; here the held state is set
+            // to pause and the button state and events are updated.
             if (currentState == CURRENT_STATE_READY)
             {
                 Editor.Stop();
+            }
+            else if (currentState == CURRENT_STATE_PLAY)
+            {
+                currentState = CURRENT_STATE_PAUSE;
             }
 
             if (videoIsPlaying)
