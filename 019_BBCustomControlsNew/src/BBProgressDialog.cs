@@ -440,17 +440,20 @@ namespace BBCustomControlsNew
                 }
                 Task.Delay(Options.VisibilityDelay, delayToken.Token).ContinueWith(task =>
                 {
-                    lock (this)
+                    // A cancelled delay means Close or a DialogResult set arrived before the
+                    // window became visible, so the window is closed without showing. A task
+                    // that runs only briefly therefore never flashes on screen.
+                    if (task.IsCanceled)
                     {
-                        // A cancelled delay means Close or a DialogResult set arrived before the
-                        // window became visible, so the window is closed without showing. A task
-                        // that runs only briefly therefore never flashes on screen.
-                        if (task.IsCanceled)
+                        lock (this)
                         {
                             DisposeDelayToken();
-                            Close();
-                            return;
                         }
+                        Close();
+                        return;
+                    }
+                    lock (this)
+                    {
                         // The delay continuation runs on a pool thread, so the window is shown
                         // through the dispatcher. The token is checked again there because Close
                         // may cancel it between the delay ending and this delegate running.
