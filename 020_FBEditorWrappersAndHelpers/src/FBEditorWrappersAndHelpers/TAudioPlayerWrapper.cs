@@ -23,7 +23,8 @@ namespace FBEditorWrappersAndHelpers
         /// </summary>
         private bool bDisposed;
         /// <summary>
-        /// Only the most recent StartAsync call's source is held; a new call replaces it.
+        /// Only the most recent StartAsync call's source is held; a new call replaces it and hands
+        /// its result on to the replaced one.
         /// </summary>
         private TaskCompletionSource<bool> _tcs_start;
         private TaskCompletionSource<bool> _tcs_stop;
@@ -101,14 +102,14 @@ namespace FBEditorWrappersAndHelpers
                 if (this.pAudioPlayer == null)
                 {
                     // The source is completed here so that StartAsync awaiters also see a failure.
-                    this._tcs_start?.SetResult(false);//TCS to catch thread result...
+                    this._tcs_start?.TrySetResult(false);//TCS to catch thread result...
                     return;
                 }
 
                 Boolean bRet = this.pAudioPlayer.Start();
-                // A direct Start call also completes the source left by an earlier StartAsync, so
-                // the source can only be completed once.
-                this._tcs_start?.SetResult(bRet);//TCS to catch thread result...
+                // A direct Start call also completes the source left by an earlier StartAsync; a
+                // source that is already completed keeps its first result.
+                this._tcs_start?.TrySetResult(bRet);//TCS to catch thread result...
                 
             }
         }
@@ -121,7 +122,12 @@ namespace FBEditorWrappersAndHelpers
             using (new AutoLog(MethodBase.GetCurrentMethod()))
             {
                 // Assigned before Task.Run so that Start always finds the source to complete.
+                TaskCompletionSource<bool> tcsPrevious = this._tcs_start;
                 this._tcs_start = new TaskCompletionSource<bool>();
+                if (tcsPrevious != null)
+                {
+                    this._tcs_start.Task.ContinueWith(t => tcsPrevious.TrySetResult(t.Result));
+                }
 
                 Task.Run(() =>
                 {
@@ -141,11 +147,11 @@ namespace FBEditorWrappersAndHelpers
             {
                 if (this.pAudioPlayer == null)
                 {
-                    this._tcs_stop?.SetResult(false);//TCS to catch thread result...
+                    this._tcs_stop?.TrySetResult(false);//TCS to catch thread result...
                     return;
                 }
                 Boolean bRet = this.pAudioPlayer.Stop();
-                this._tcs_stop?.SetResult(bRet);//TCS to catch thread result...
+                this._tcs_stop?.TrySetResult(bRet);//TCS to catch thread result...
                 
             }
         }
