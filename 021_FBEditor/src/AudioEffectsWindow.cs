@@ -151,17 +151,26 @@ namespace FBEditor
                     TAudioFadeEffectParametersCore pParameters = new TAudioFadeEffectParametersCore();
                     pParameters.PositionSceneAudioSampleIndex = pSegment.FromSceneAudioSample;
                     pParameters.SceneAudioSamplesLength = pSegment.LengthSceneAudioSamples;
-                    GetFromUI(pParameters);
+                    try
+                    {
+                        GetFromUI(pParameters);
+                    }
+                    catch (FormatException)
+                    {
+                        MessageBox.Show("The fade durations must be numbers.", "Warning", MessageBoxButton.OK, MessageBoxImage.Warning);
+                        return;
+                    }
                     TEffectSegment pEffectSegment = null;
                     if (!pSegmentsManager.InsertAudioEffect(pParameters, ref pEffectSegment))
                     {
                         MessageBox.Show("Insert error", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                        return;
                     }
                     else
                     {
                         MessageBox.Show("Insert OK", "Success", MessageBoxButton.OK, MessageBoxImage.Information);
                     }
-                    // These lines run whether or not the insert succeeded. A depth of 99 on the
+                    // These lines run only when the insert succeeded. A depth of 99 on the
                     // effect against 100 on the audio segment gives them a fixed relative order.
                     pEffectSegment.Depth = 99;
                     pSegment.Depth = 100;
@@ -219,7 +228,15 @@ namespace FBEditor
             }
             TEffectSegment pEffectSegment = (TEffectSegment)cbEffectsSegments.SelectedItem;
             TAudioFadeEffectParametersCore pParameters = new TAudioFadeEffectParametersCore();
-            GetFromUI(pParameters);
+            try
+            {
+                GetFromUI(pParameters);
+            }
+            catch (FormatException)
+            {
+                MessageBox.Show("The fade durations must be numbers.", "Warning", MessageBoxButton.OK, MessageBoxImage.Warning);
+                return;
+            }
             pEffectSegment.UpdateAudioEffectParameters(pParameters);
         }
     }
