@@ -124,8 +124,7 @@ namespace FBEditor
         {
             pBlurEffectParametersCore.PositionSceneAudioSampleIndex = (long)slStartPosition.Value;
             // The length is the number of samples from start to end. For start 48000 and end
-            // 144000 it is 96000. Insert rejects end <= start before calling this, but Update does
-            // not, so here the length can be zero or negative.
+            // 144000 it is 96000. Insert and Update both reject end <= start before calling this.
             pBlurEffectParametersCore.SceneAudioSamplesLength = (long)(slEndPosition.Value - slStartPosition.Value);
             pBlurEffectParametersCore.BoxStrength_1_16 = (int)cbStrength.SelectedItem;
             pBlurEffectParametersCore.BlurAlgorithm = (TBlurAlgorithmCore)cbAlgorythm.SelectedItem;
@@ -244,6 +243,12 @@ namespace FBEditor
 
                 TEffectSegment pEffectSegment = (TEffectSegment)cbEffectsSegments.SelectedItem;
 
+                if (slStartPosition.Value >= slEndPosition.Value)
+                {
+                    MessageBox.Show("Invalid start/end positions", "Error");
+                    return;
+                }
+
                 TBlurEffectParametersCore pBlurEffectParametersCore = new TBlurEffectParametersCore();
                 // Existing parameters are loaded first, so fields the UI does not set, such as the
                 // smart-blur image, survive the update.
@@ -309,6 +314,8 @@ namespace FBEditor
             using (AutoLog autoLog = new AutoLog(MethodInfo.GetCurrentMethod())) // Log function
 
             {
+                btnConvertToSmartBlur2.IsEnabled = false;
+
                 // Get selected blur
                 if (cbEffectsSegments.Items.Count == 0 || cbEffectsSegments.SelectedIndex == -1)
                 {
