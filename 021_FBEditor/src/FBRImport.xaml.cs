@@ -284,6 +284,9 @@ namespace FBEditor
                 // The empty project is created before SetupProject and Import. Both need its
                 // FBProjectCore, so the order cannot change.
                 VideoEditor pVideoEditor = await pCreateEmptyProject();
+                // The window may have been closed during the await, which drops the helper.
+                if (pFBRImportHelper == null)
+                    return;
                 // SetupProject runs on the new project before Import adds the "Media" content to
                 // it.
                 pFBRImportHelper.SetupProject(pVideoEditor.EditorCore.FBProjectCore);
