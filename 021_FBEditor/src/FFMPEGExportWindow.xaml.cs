@@ -312,11 +312,17 @@ namespace FBEditor
                     pProgressorWindow = new ProgressorWindow();
 
                     //spawn thread
-                    System.Threading.Tasks.Task.Factory.StartNew(() => { DoExportThread(sExportFilename, pFBVideoAudioExporterCore, pExportParams); });
+                    System.Threading.Tasks.Task exportTask = System.Threading.Tasks.Task.Factory.StartNew(() => { DoExportThread(sExportFilename, pFBVideoAudioExporterCore, pExportParams); });
 
                     // Blocks until the progress window closes, either by the user or by
                     // DoExportThread once Export returns; bExportResult is read only after this.
                     pProgressorWindow.ShowDialog();
+
+                    // The scene stays resized until the export thread has ended, so wait for it
+                    // while still processing window messages.
+                    System.Windows.Threading.DispatcherFrame pExportFrame = new System.Windows.Threading.DispatcherFrame();
+                    exportTask.ContinueWith(t => { pExportFrame.Continue = false; });
+                    System.Windows.Threading.Dispatcher.PushFrame(pExportFrame);
 
                     // A cancelled export shows no result message, whatever Export returned.
                     if (pProgressorWindow.bCancel == true)
@@ -367,7 +373,15 @@ namespace FBEditor
             {
                 // OnProgress is passed as the progress callback; returning false from it asks the
                 // exporter to stop.
-                bExportResult = pFBVideoAudioExporterCore.Export(0, 0, sFilename, pExportParams, OnProgress);
+                try
+                {
+                    bExportResult = pFBVideoAudioExporterCore.Export(0, 0, sFilename, pExportParams, OnProgress);
+                }
+                catch (Exception ex)
+                {
+                    bExportResult = false;
+                    BBLog.Info(System.Reflection.MethodBase.GetCurrentMethod(), "Export exception: {0}", ex.Message);
+                }
 
                 // The progress window belongs to the UI thread, so closing it has to be marshalled
                 // through the dispatcher; this also ends the ShowDialog call in DoExport.
