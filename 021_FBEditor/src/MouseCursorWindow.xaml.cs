@@ -708,12 +708,17 @@ namespace FBEditor
 
             // The smoothed track always uses track index 0 of the new file and is inserted at
             // scene position 0.
-            pSegmentsManager.InsertMousePointerTrack(0, options.MousePointerFileRelative, 0, ref segMousePointer);
+            if (pSegmentsManager.InsertMousePointerTrack(0, options.MousePointerFileRelative, 0, ref segMousePointer) == false)
+            {
+                MessageBox.Show("pSegmentsManager.InsertMousePointerTrack error.", "Error");
+                return;
+            }
 
             // The original pointer segment is removed only after the smoothed track has been
             // inserted.
             seg.Remove();
 
+            UpdateSegmentsLists();
             RefreshEditor();
 
 
@@ -744,10 +749,15 @@ namespace FBEditor
                 MousePointerFileRelative), TMediaReaderProviderCore.TMediaReaderProviderFFMPEG, null);
             TFBMousePointerSegment segMousePointer = null;
 
-            pSegmentsManager.InsertMousePointerTrack(0, MousePointerFileRelative, 0, ref segMousePointer);
+            if (pSegmentsManager.InsertMousePointerTrack(0, MousePointerFileRelative, 0, ref segMousePointer) == false)
+            {
+                MessageBox.Show("pSegmentsManager.InsertMousePointerTrack error.", "Error");
+                return;
+            }
 
             seg.Remove();
 
+            UpdateSegmentsLists();
             RefreshEditor();
 
 
