@@ -138,7 +138,7 @@ namespace FBEditor
             Random R = new Random();
             R.NextBytes(pixels);
 
-            BitmapSource pSource2 = new BitmapImage(new Uri("d:\\2.png"));
+            BitmapSource pSource2 = BitmapSource.Create(Width, Height, 96, 96, pf, null, pixels, stride);
 
             
             // The image is pushed into the existing context before the refresh that uses it.
