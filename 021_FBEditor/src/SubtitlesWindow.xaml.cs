@@ -124,11 +124,23 @@ namespace FBEditor
                 // The parameters store the path relative to the project folder, not the absolute
                 // path used for the copy.
                 var filenameRelative = System.IO.Path.Combine(folderNameSegment, guid + System.IO.Path.GetExtension(tbSRTFile.Text));
+                try
+                {
+                    pSubtitlesParametersCore = GetSubtitleParameters(pSubtitlesParametersCore);
+                }
+                catch (Exception ex)
+                {
+                    if (!(ex is FormatException || ex is OverflowException || ex is ArgumentException))
+                    {
+                        throw;
+                    }
+                    System.Windows.MessageBox.Show("Invalid subtitle parameters.", "Error");
+                    return;
+                }
+
                 File.Copy(tbSRTFile.Text, filename);
 
                 pSubtitlesParametersCore.FilenameRelative = filenameRelative;
-
-                pSubtitlesParametersCore = GetSubtitleParameters(pSubtitlesParametersCore);
 
                 TSubtitlesSegment pSubtitlesSegmentOut = null;
 
@@ -571,9 +583,15 @@ namespace FBEditor
                 TSubtitlesSegment pSubtitlesSegment = (TSubtitlesSegment)cbSubtitlesSegments.SelectedItem;
                 TSubtitleCore pSubtitle = (TSubtitleCore)cbSubtitles.SelectedItem;
 
-                // Start and end are taken as whole milliseconds. Empty or non-numeric text throws
-                // before the segment is touched.
-                pSubtitlesSegment.UpdateSubtitleTime(pSubtitle.UniqueId, long.Parse(tbStartTimeMs.Text), long.Parse(tbEndTimeMs.Text));
+                // Start and end are taken as whole milliseconds. Empty or non-numeric text is
+                // rejected before the segment is touched.
+                long startMs, endMs;
+                if (!long.TryParse(tbStartTimeMs.Text, out startMs) || !long.TryParse(tbEndTimeMs.Text, out endMs))
+                {
+                    System.Windows.MessageBox.Show("Start and end must be whole milliseconds.", "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
+                    return;
+                }
+                pSubtitlesSegment.UpdateSubtitleTime(pSubtitle.UniqueId, startMs, endMs);
 
                 GetSubtitlesList();
 
