@@ -206,7 +206,12 @@ namespace FBEditor
             while (true)
             {
                 DisplayPrompt();
-                ProcessCommand(Console.ReadLine());
+                string sLine = Console.ReadLine();
+                if (sLine == null)
+                {
+                    break;
+                }
+                ProcessCommand(sLine);
             }
         }
 
@@ -249,7 +254,7 @@ namespace FBEditor
                 // Tree keys are lowercased when built, so keywords match case-insensitively.
                 // Errors echo the original spelling.
                 string sArg = allArgs[iArgPosition].ToLower();
-                if (!dictCommandsTree.ContainsKey(sArg))
+                if (sArg == "$values" || !dictCommandsTree.ContainsKey(sArg))
                 {
                     return new Tuple<bool, string>(false, string.Format("Invalid keyword '{0}'", allArgs[iArgPosition]));
                 }
