@@ -53,7 +53,10 @@ namespace FBEditor
             }
 
             if (pMovieObject == null)
+            {
                 MessageBox.Show("There are no video tracks on the scene.", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                this.IsEnabled = false;
+            }
         }
 
         #endregion
@@ -206,12 +209,16 @@ namespace FBEditor
                 string [] aSplit = tbCustomParameters.Text.Split(',');
                 if (aSplit.Length == 5)
                 {
-                    lGenerateFromAudioSample = long.Parse(aSplit[0].Trim());
-                    lGenerateAudioSamplesLength = long.Parse(aSplit[1].Trim());
-                    iWidth = int.Parse(aSplit[2].Trim());
-                    iHeight = int.Parse(aSplit[3].Trim());
                     // The invariant culture makes "0.5" parse the same way on every system locale.
-                    dFrequency = double.Parse(aSplit[4].Trim(), CultureInfo.InvariantCulture);
+                    if (!long.TryParse(aSplit[0].Trim(), out lGenerateFromAudioSample) ||
+                        !long.TryParse(aSplit[1].Trim(), out lGenerateAudioSamplesLength) ||
+                        !int.TryParse(aSplit[2].Trim(), out iWidth) ||
+                        !int.TryParse(aSplit[3].Trim(), out iHeight) ||
+                        !double.TryParse(aSplit[4].Trim(), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out dFrequency))
+                    {
+                        MessageBox.Show("Invalid custom parameters.", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                        return;
+                    }
                 }
             }
 
