@@ -78,6 +78,7 @@ namespace FBEditor {
 		private void CreateWaveForms(Tuple<Int64, Int64> tFrequencySecs) {
 
 			// Runs on the worker thread, so every UI access below goes through the Dispatcher.
+			try {
 			if (!pMovieObject.CreateWaveForms(tFrequencySecs, sWaveFormsFilename, WaveFormsProgressorEvent)) {
 
 				this.Dispatcher.Invoke(() => MessageBox.Show("Unable to create thumbnails.", "Error", MessageBoxButton.OK, MessageBoxImage.Error));
@@ -86,11 +87,17 @@ namespace FBEditor {
 
 				this.Dispatcher.Invoke(() => MessageBox.Show("Finished.", "Info", MessageBoxButton.OK, MessageBoxImage.Information));
 			}
+			} catch (Exception) {
+
+				this.Dispatcher.Invoke(() => MessageBox.Show("Unable to create thumbnails.", "Error", MessageBoxButton.OK, MessageBoxImage.Error));
+
+			} finally {
 
 			/*
 			 * Enable main window elements
 			 */
 			this.Dispatcher.Invoke(() => this.IsEnabled = true);
+			}
 		}
 
 		/*
