@@ -194,7 +194,7 @@ namespace FBEditor
 
         /// <summary>
         /// Any box that is empty or not numeric throws FormatException from int.Parse or
-        /// float.Parse, and nothing catches it. The blur value passes through float, so it loses
+        /// float.Parse, and the callers catch it. The blur value passes through float, so it loses
         /// precision before being stored as double.
         /// </summary>
         private void FillParametersFromUI(TZoomPanEffectParametersCore pEffectParameters)
@@ -220,7 +220,18 @@ namespace FBEditor
             pParams.PositionSceneAudioSampleIndex = (long)slStartPosition.Value;
             pParams.SceneAudioSamplesLength = (long)slLength.Value;
 
-            FillParametersFromUI(pParams);
+            try
+            {
+                FillParametersFromUI(pParams);
+            }
+            catch (Exception ex) when (ex is FormatException || ex is OverflowException)
+            {
+                MessageBox.Show("All parameter values must be valid numbers.", "Warning",
+                          System.Windows.MessageBoxButton.OK,
+                          System.Windows.MessageBoxImage.Warning);
+
+                return;
+            }
 
 
             TEffectSegment pNewSegment = null;
@@ -313,7 +324,18 @@ namespace FBEditor
                 return;
             }
 
-            FillParametersFromUI(pParams);
+            try
+            {
+                FillParametersFromUI(pParams);
+            }
+            catch (Exception ex) when (ex is FormatException || ex is OverflowException)
+            {
+                MessageBox.Show("All parameter values must be valid numbers.", "Warning",
+                          System.Windows.MessageBoxButton.OK,
+                          System.Windows.MessageBoxImage.Warning);
+
+                return;
+            }
 
             if (!pSegment.UpdateVideoEffectParameters(pParams))
             {
@@ -361,10 +383,16 @@ namespace FBEditor
 
             TSegment pSegment = (TSegment)(cbZoomPanSegments.SelectedItem);
 
-            int left = int.Parse(tbCropLeft.Text);
-            int top = int.Parse(tbCropTop.Text);
-            int width= int.Parse(tbCropWidth.Text);
-            int height = int.Parse(tbCropHeight.Text);
+            int left, top, width, height;
+            if (!int.TryParse(tbCropLeft.Text, out left) || !int.TryParse(tbCropTop.Text, out top) ||
+                !int.TryParse(tbCropWidth.Text, out width) || !int.TryParse(tbCropHeight.Text, out height))
+            {
+                MessageBox.Show("The rectangle values must be whole numbers.", "Warning",
+                          System.Windows.MessageBoxButton.OK,
+                          System.Windows.MessageBoxImage.Warning);
+
+                return;
+            }
 
             // The rectangle becomes four corners. For example, left 300, top 300, size 300 gives
             // the corners (300,300), (600,300), (600,600) and (300,600).
@@ -403,10 +431,16 @@ namespace FBEditor
 
             TSegment pSegment = (TSegment)(cbZoomPanSegments.SelectedItem);
 
-            int left = int.Parse(tbDstLeft.Text);
-            int top = int.Parse(tbDstTop.Text);
-            int width = int.Parse(tbDstWidth.Text);
-            int height = int.Parse(tbDstHeight.Text);
+            int left, top, width, height;
+            if (!int.TryParse(tbDstLeft.Text, out left) || !int.TryParse(tbDstTop.Text, out top) ||
+                !int.TryParse(tbDstWidth.Text, out width) || !int.TryParse(tbDstHeight.Text, out height))
+            {
+                MessageBox.Show("The rectangle values must be whole numbers.", "Warning",
+                          System.Windows.MessageBoxButton.OK,
+                          System.Windows.MessageBoxImage.Warning);
+
+                return;
+            }
 
             // The destination corners are built the same way as the crop corners.
             pSegment.LeftTop = new Point(left, top);
