@@ -411,9 +411,9 @@ namespace FBProRecorderUI
         internal void Restart()
         {
             BBLog.Info(MethodBase.GetCurrentMethod(), "Enter");
-            // The splash returned here is not stored, so the later splash updates act on the
-            // startup splash field.
-            FBCommon.ShowSplash(SplashState.Load);
+            // The splash returned here is stored, so the later splash updates act on this
+            // restart splash.
+            splash = FBCommon.ShowSplash(SplashState.Load);
 
             // This keeps the process alive while the old main window exits and before the new one
             // exists.
