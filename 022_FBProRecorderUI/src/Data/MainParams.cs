@@ -435,6 +435,7 @@ namespace FBProRecorderUI.Data
                 }
 
                 bool downloadComplete = false;
+                res = false;
 
                 using (BBFileDownloader fileDownloader = new BBFileDownloader())
                 {

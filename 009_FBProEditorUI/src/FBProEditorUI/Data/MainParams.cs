@@ -1368,6 +1368,7 @@ namespace FBProEditorUI.Data
                     Text = dialogText,
                 });
                 bool downloadComplete = false;
+                res = false;
                 BBFileDownloader dldr = new BBFileDownloader();
                 dldr.Progress += (long current, long total, object customData) =>
                 {
@@ -1416,6 +1417,7 @@ namespace FBProEditorUI.Data
             if (!string.IsNullOrEmpty(url))
             {
                 bool downloadComplete = false;
+                res = false;
                 BBFileDownloader dldr = new BBFileDownloader();
                 dldr.Complete += (bool success, object customData) =>
                 {
