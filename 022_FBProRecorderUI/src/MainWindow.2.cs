@@ -575,10 +575,11 @@ namespace FBProRecorderUI
                 // Grow a too-narrow area to the minimum width, but never past the desktop's right
                 // edge. Whatever width is lost there is taken back by moving X left, so the area
                 // stays at least the minimum width overall. Example: min 200, X 1850, desktop
-                // right 1920 gives Width 70, then X becomes 1850-130=1720. Width itself stays 70
-                // here.
+                // right 1920 gives Width 70, then X becomes 1850-130=1720. Width then becomes
+                // 200.
                 recordRect.Width = Math.Min((int)frameMinSize.Width, pDesktopRect.X + pDesktopRect.Width - recordRect.X);
                 recordRect.X -= (int)frameMinSize.Width - recordRect.Width;
+                recordRect.Width = (int)frameMinSize.Width;
             }
             if (recordRect.Height < frameMinSize.Height)
             {
@@ -586,6 +587,7 @@ namespace FBProRecorderUI
                 // moves up by the amount the height was cut short.
                 recordRect.Height = Math.Min((int)frameMinSize.Height, pDesktopRect.Y + pDesktopRect.Height - recordRect.Y);
                 recordRect.Y -= (int)frameMinSize.Height - recordRect.Height;
+                recordRect.Height = (int)frameMinSize.Height;
             }
             BBLog.Info(MethodInfo.GetCurrentMethod(), "Exit with {0}", recordRect);
             return recordRect;
