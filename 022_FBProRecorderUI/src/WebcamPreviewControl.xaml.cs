@@ -232,6 +232,8 @@ namespace FBProRecorderUI
                         }));
                     }
                     previewEvent.Reset();
+                    if (curState != PreviewState)
+                        previewEvent.Set();
                     previewEvent.WaitOne();
                 }
                 curState = PreviewState;
@@ -353,7 +355,8 @@ namespace FBProRecorderUI
                                 // With no capture device the state moves to Release, so the next
                                 // pass tears down and the loop then settles on Release instead of
                                 // Init.
-                                PreviewState = WebcamPreviewState.Release;
+                                if (PreviewState == WebcamPreviewState.Init)
+                                    PreviewState = WebcamPreviewState.Release;
                                 BBLog.Error(MethodBase.GetCurrentMethod(), "Exit, failed creating capture device");
                             }
 
