@@ -1,4 +1,4 @@
-using VeldaRio = BBLogLibraryCore.BBLog;
+using BBLogLibraryCore;
 using Newtonsoft.Json;
 using System;
 using System.Net.Http;
@@ -54,7 +54,7 @@ namespace PrideVex.Social
         /// </summary>
         public override VideoUploadSession InitVideoUpload(string filePath, string title, string description, VideoPrivacy privacy)
         {
-            VeldaRio.Info(MethodInfo.GetCurrentMethod(), "Enter");
+            BBLog.Info(MethodInfo.GetCurrentMethod(), "Enter");
             bool tryAgain = true;
             while (true)
             {
@@ -63,7 +63,7 @@ namespace PrideVex.Social
                     var file = new System.IO.FileInfo(filePath);
                     if (!file.Exists)
                     {
-                        VeldaRio.Error(MethodInfo.GetCurrentMethod(), "Exit, file not found");
+                        BBLog.Error(MethodInfo.GetCurrentMethod(), "Exit, file not found");
                         return null;
                     }
 
@@ -85,23 +85,23 @@ namespace PrideVex.Social
                                 StartOffset = 0,
                                 EndOffset = Math.Min(ChunkSize, file.Length)
                             };
-                            VeldaRio.Info(MethodInfo.GetCurrentMethod(), "Exit");
+                            BBLog.Info(MethodInfo.GetCurrentMethod(), "Exit");
                             return upload;
                         }
                         var bv = res == null ? "res = null" : res.Content.ReadAsStringAsync().Result;
-                        VeldaRio.Error(MethodInfo.GetCurrentMethod(), "Request returned " + bv);
+                        BBLog.Error(MethodInfo.GetCurrentMethod(), "Request returned " + bv);
                     }
                 }
                 catch (Exception ex)
                 {
-                    VeldaRio.Exception(MethodInfo.GetCurrentMethod(), ex);
+                    BBLog.Exception(MethodInfo.GetCurrentMethod(), ex);
                 }
 
                 // On the first failure the host is asked for a fresh token and the whole step runs
                 // once more. A second failure, or no new token, ends the loop.
                 if (tryAgain == true)
                 {
-                    VeldaRio.Warning(MethodInfo.GetCurrentMethod(), "Failed init upload");
+                    BBLog.Warning(MethodInfo.GetCurrentMethod(), "Failed init upload");
                     tryAgain = false;
 
                     string newAccessToken;
@@ -114,7 +114,7 @@ namespace PrideVex.Social
                 break;
             }
 
-            VeldaRio.Error(MethodInfo.GetCurrentMethod(), "Failed");
+            BBLog.Error(MethodInfo.GetCurrentMethod(), "Failed");
             return null;
         }
 
@@ -125,7 +125,7 @@ namespace PrideVex.Social
         /// </summary>
         public override VideoUploadSession VideoUpload(VideoUploadSession session, string filePath, out bool connectionError, CancellationToken? cancelToken)
         {
-            VeldaRio.InfoD(MethodInfo.GetCurrentMethod(), "Enter");
+            BBLog.InfoD(MethodInfo.GetCurrentMethod(), "Enter");
             session = (VideoUploadSession)session.Clone();
             connectionError = false;
 
@@ -133,7 +133,7 @@ namespace PrideVex.Social
             // untouched.
             if (session.StartOffset >= session.EndOffset)
             {
-                VeldaRio.Info(MethodInfo.GetCurrentMethod(), "Exit no more upload chunks");
+                BBLog.Info(MethodInfo.GetCurrentMethod(), "Exit no more upload chunks");
                 return session;
             }
 
@@ -145,7 +145,7 @@ namespace PrideVex.Social
                     var file = new System.IO.FileInfo(filePath);
                     if (!file.Exists)
                     {
-                        VeldaRio.Error(MethodInfo.GetCurrentMethod(), "Exit, file not found");
+                        BBLog.Error(MethodInfo.GetCurrentMethod(), "Exit, file not found");
                         return null;
                     }
 
@@ -183,11 +183,11 @@ namespace PrideVex.Social
                                 // so a cancellation shows up as its inner TaskCanceledException.
                                 if (ex.InnerException is TaskCanceledException)
                                 {
-                                    VeldaRio.Error(MethodInfo.GetCurrentMethod(), "PutAsync cancelled");
+                                    BBLog.Error(MethodInfo.GetCurrentMethod(), "PutAsync cancelled");
                                     return session;
                                 }
-                                VeldaRio.Error(MethodInfo.GetCurrentMethod(), "PutAsync exception");
-                                VeldaRio.Exception(MethodInfo.GetCurrentMethod(), ex);
+                                BBLog.Error(MethodInfo.GetCurrentMethod(), "PutAsync exception");
+                                BBLog.Exception(MethodInfo.GetCurrentMethod(), ex);
                                 // A transport failure is reported through connectionError with no
                                 // token retry, unlike an error status.
                                 connectionError = true;
@@ -206,11 +206,11 @@ namespace PrideVex.Social
                                         session.StartOffset = session.EndOffset;
                                         session.EndOffset = Math.Min(session.StartOffset + ChunkSize, file.Length);
 
-                                        VeldaRio.InfoD(MethodInfo.GetCurrentMethod(), "Exit");
+                                        BBLog.InfoD(MethodInfo.GetCurrentMethod(), "Exit");
                                         return session;
                                     }
                                     var ds = res.Content.ReadAsStringAsync().Result;
-                                    VeldaRio.Error(MethodInfo.GetCurrentMethod(), "Request returned " + ds);
+                                    BBLog.Error(MethodInfo.GetCurrentMethod(), "Request returned " + ds);
                                 }
                                 finally
                                 {
@@ -219,19 +219,19 @@ namespace PrideVex.Social
                             }
                             else
                             {
-                                VeldaRio.Error(MethodInfo.GetCurrentMethod(), "PostAsync returned null");
+                                BBLog.Error(MethodInfo.GetCurrentMethod(), "PostAsync returned null");
                             }
                         }
                     }
                 }
                 catch (Exception ex)
                 {
-                    VeldaRio.Exception(MethodInfo.GetCurrentMethod(), ex);
+                    BBLog.Exception(MethodInfo.GetCurrentMethod(), ex);
                 }
 
                 if (tryAgain == true)
                 {
-                    VeldaRio.Warning(MethodInfo.GetCurrentMethod(), "Failed upload");
+                    BBLog.Warning(MethodInfo.GetCurrentMethod(), "Failed upload");
                     tryAgain = false;
 
                     string newAccessToken;
@@ -244,7 +244,7 @@ namespace PrideVex.Social
                 break;
             }
 
-            VeldaRio.Error(MethodInfo.GetCurrentMethod(), "Failed");
+            BBLog.Error(MethodInfo.GetCurrentMethod(), "Failed");
             return null;
         }
 
@@ -287,13 +287,13 @@ namespace PrideVex.Social
                     // connectionError and leaves the loop without retrying.
                     if (success == false && tryAgain == true)
                     {
-                        VeldaRio.Warning(MethodInfo.GetCurrentMethod(), "Failed finishing upload");
+                        BBLog.Warning(MethodInfo.GetCurrentMethod(), "Failed finishing upload");
                         tryAgain = false;
 
                         string newAccessToken;
                         if (RaiseAuthUpdateEvent(out newAccessToken))
                         {
-                            VeldaRio.Info(MethodInfo.GetCurrentMethod(), "Got new access token, retry");
+                            BBLog.Info(MethodInfo.GetCurrentMethod(), "Got new access token, retry");
                             SetAccessToken(null, null, newAccessToken);
                             continue;
                         }
@@ -301,8 +301,8 @@ namespace PrideVex.Social
                 }
                 catch (Exception ex)
                 {
-                    VeldaRio.Error(MethodInfo.GetCurrentMethod(), "Get<GoogleDriveFile> exception");
-                    VeldaRio.Exception(MethodInfo.GetCurrentMethod(), ex);
+                    BBLog.Error(MethodInfo.GetCurrentMethod(), "Get<GoogleDriveFile> exception");
+                    BBLog.Exception(MethodInfo.GetCurrentMethod(), ex);
                     connectionError = true;
                 }
                 break;
@@ -339,8 +339,8 @@ namespace PrideVex.Social
                     }
                     catch (Exception ex)
                     {
-                        VeldaRio.Error(MethodInfo.GetCurrentMethod(), "Get exception");
-                        VeldaRio.Exception(MethodInfo.GetCurrentMethod(), ex);
+                        BBLog.Error(MethodInfo.GetCurrentMethod(), "Get exception");
+                        BBLog.Exception(MethodInfo.GetCurrentMethod(), ex);
                         connectionError = true;
                     }
 
@@ -350,12 +350,12 @@ namespace PrideVex.Social
                         break;
                     }
 
-                    VeldaRio.Warning(MethodInfo.GetCurrentMethod(), "Failed creating shared link");
+                    BBLog.Warning(MethodInfo.GetCurrentMethod(), "Failed creating shared link");
                     tryAgain = false;
                     string newAccessToken;
                     if (RaiseAuthUpdateEvent(out newAccessToken))
                     {
-                        VeldaRio.Info(MethodInfo.GetCurrentMethod(), "Got new access token, retry");
+                        BBLog.Info(MethodInfo.GetCurrentMethod(), "Got new access token, retry");
                         SetAccessToken(null, null, newAccessToken);
                     }
                     else
@@ -436,7 +436,7 @@ namespace PrideVex.Social
             }
             catch (Exception ex)
             {
-                VeldaRio.Exception(MethodInfo.GetCurrentMethod(), ex);
+                BBLog.Exception(MethodInfo.GetCurrentMethod(), ex);
                 connectionError = true;
             }
 
@@ -511,7 +511,7 @@ namespace PrideVex.Social
             }
             catch (Exception ex)
             {
-                VeldaRio.Exception(MethodInfo.GetCurrentMethod(), ex);
+                BBLog.Exception(MethodInfo.GetCurrentMethod(), ex);
                 connectionError = true;
             }
 
@@ -524,15 +524,15 @@ namespace PrideVex.Social
         /// </summary>
         public static bool AuthenticateInBrowser(string clientId, string clientSecret, AuthInBrowserData data)
         {
-            VeldaRio.Info(MethodInfo.GetCurrentMethod(), "Enter");
+            BBLog.Info(MethodInfo.GetCurrentMethod(), "Enter");
 
             if (!BBUtils.NavigateWeb(data.url))
             {
-                VeldaRio.Error(MethodInfo.GetCurrentMethod(), "Failed opening web browser, but we proceed");
+                BBLog.Error(MethodInfo.GetCurrentMethod(), "Failed opening web browser, but we proceed");
                 return false;
             }
 
-            VeldaRio.Info(MethodInfo.GetCurrentMethod(), "Exit with true");
+            BBLog.Info(MethodInfo.GetCurrentMethod(), "Exit with true");
             return true;
         }
 
@@ -541,7 +541,7 @@ namespace PrideVex.Social
         /// </summary>
         public static RefreshTokenResult ExchangeAuthCode(string clientId, string clientSecret, AuthInBrowserData data, string code)
         {
-            VeldaRio.Info(MethodInfo.GetCurrentMethod(), "Enter");
+            BBLog.Info(MethodInfo.GetCurrentMethod(), "Enter");
 
             RefreshTokenResult result = null;
             try
@@ -555,10 +555,10 @@ namespace PrideVex.Social
             }
             catch (Exception ex)
             {
-                VeldaRio.Exception(MethodInfo.GetCurrentMethod(), ex);
+                BBLog.Exception(MethodInfo.GetCurrentMethod(), ex);
             }
 
-            VeldaRio.Info(MethodInfo.GetCurrentMethod(), "Exit with {0}", result != null);
+            BBLog.Info(MethodInfo.GetCurrentMethod(), "Exit with {0}", result != null);
             return result;
         }
     }

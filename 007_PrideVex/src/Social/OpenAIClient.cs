@@ -6,7 +6,7 @@ using Newtonsoft.Json.Linq;
 using System.Threading.Tasks;
 using System.Net.Http.Headers;
 using System.IO;
-using VeldaRio = BBLogLibraryCore.BBLog;
+using BBLogLibraryCore;
 using System.Reflection;
 
 namespace PrideVex.Social
@@ -31,19 +31,19 @@ namespace PrideVex.Social
         /// </summary>
         public override void Cancel()
         {
-            VeldaRio.Info(MethodBase.GetCurrentMethod(), "Enter");
+            BBLog.Info(MethodBase.GetCurrentMethod(), "Enter");
 
             if (cancellationToken != null)
             {
                 cancellationToken.Cancel();
             }
 
-            VeldaRio.Info(MethodBase.GetCurrentMethod(), "Exit");
+            BBLog.Info(MethodBase.GetCurrentMethod(), "Exit");
         }
 
         public override async Task<TranscribeStatus> TranscribeAudio(string filePath, TranscribeMode mode, string existingId, string preferredLang, int duration)
         {
-            VeldaRio.Info(MethodBase.GetCurrentMethod(), "Enter");
+            BBLog.Info(MethodBase.GetCurrentMethod(), "Enter");
 
             // Cleared first so that a failed or cancelled call never leaves the previous
             // transcript readable.
@@ -58,14 +58,14 @@ namespace PrideVex.Social
                 FileInfo fi = new FileInfo(filePath);
                 if (fi == null)
                 {
-                    VeldaRio.Error(MethodBase.GetCurrentMethod(), "Exit, file not found");
+                    BBLog.Error(MethodBase.GetCurrentMethod(), "Exit, file not found");
                     return TranscribeStatus.Error;
                 }
                 // 26214400 bytes is 25 * 1024 * 1024, which is 25 MB. Larger files return Error
                 // without any upload.
                 if (fi.Length > 26214400)
                 {
-                    VeldaRio.Error(MethodBase.GetCurrentMethod(), "Exit, file size too big: {0}", fi.Length);
+                    BBLog.Error(MethodBase.GetCurrentMethod(), "Exit, file size too big: {0}", fi.Length);
                     return TranscribeStatus.Error;
                 }
 
@@ -94,11 +94,11 @@ namespace PrideVex.Social
                 // A null result with no exception is still reported as Error.
                 if (TranscribeSRT == null)
                 {
-                    VeldaRio.Error(MethodBase.GetCurrentMethod(), "Exit, transcript failed");
+                    BBLog.Error(MethodBase.GetCurrentMethod(), "Exit, transcript failed");
                     return TranscribeStatus.Error;
                 }
 
-                VeldaRio.Info(MethodBase.GetCurrentMethod(), "Exit with Completed");
+                BBLog.Info(MethodBase.GetCurrentMethod(), "Exit with Completed");
                 return TranscribeStatus.Completed;
             }
             catch (Exception ex)
@@ -107,13 +107,13 @@ namespace PrideVex.Social
                 // exception. It maps to Cancelled rather than Error.
                 if (ex.InnerException is TaskCanceledException)
                 {
-                    VeldaRio.Error(MethodBase.GetCurrentMethod(), "Exit, file upload cancelled");
+                    BBLog.Error(MethodBase.GetCurrentMethod(), "Exit, file upload cancelled");
                     return TranscribeStatus.Cancelled;
                 }
-                VeldaRio.Exception(MethodBase.GetCurrentMethod(), ex);
+                BBLog.Exception(MethodBase.GetCurrentMethod(), ex);
             }
 
-            VeldaRio.Error(MethodBase.GetCurrentMethod(), "Failed");
+            BBLog.Error(MethodBase.GetCurrentMethod(), "Failed");
 
             return TranscribeStatus.Error;
         }
