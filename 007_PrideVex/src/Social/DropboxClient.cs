@@ -161,7 +161,7 @@ namespace PrideVex.Social
                         {
                             // The Arg header carries the session id and the offset this chunk
                             // starts at. The service places the bytes by this offset.
-                            var dropboxApiArg = new DropboxApiArg<Struct<string, long>>(new Struct<string, long>(session.SessionData, session.StartOffset));
+                            var dropboxApiArg = new DropboxApiArg<UploadSessionCursor<string, long>>(new UploadSessionCursor<string, long>(session.SessionData, session.StartOffset));
                             content.Headers.Add("Dropbox-API-Arg", JsonConvert.SerializeObject(dropboxApiArg));
                             content.Headers.ContentType = new MediaTypeHeaderValue("application/octet-stream");
 
@@ -268,10 +268,10 @@ namespace PrideVex.Social
                         // every chunk is appended. The commit path is "/" plus VideoId, followed
                         // by the positional commit values "add", true, false, true.
                         var dropboxApiArg = new DropboxApiArg<
-                            Struct<string, long>,
-                            Struct<string, string, bool, bool, bool>>(
-                            new Struct<string, long>(session.SessionData, session.StartOffset),
-                            new Struct<string, string, bool, bool, bool>("/" + session.VideoId, "add", true, false, true));
+                            UploadSessionCursor<string, long>,
+                            CommitInfo<string, string, bool, bool, bool>>(
+                            new UploadSessionCursor<string, long>(session.SessionData, session.StartOffset),
+                            new CommitInfo<string, string, bool, bool, bool>("/" + session.VideoId, "add", true, false, true));
                         content.Headers.Add("Dropbox-API-Arg", JsonConvert.SerializeObject(dropboxApiArg));
                         content.Headers.ContentType = new MediaTypeHeaderValue("application/octet-stream");
 
@@ -423,7 +423,7 @@ namespace PrideVex.Social
 
                 // The check endpoint echoes the query back. The token counts as valid only when
                 // the random value returned matches the one sent.
-                var checkStruct = new UserIdStruct<string>(RESTClient.randomDataBase64url(32));
+                var checkStruct = new CheckUserArg<string>(RESTClient.randomDataBase64url(32));
                 var checkResp = Post<dynamic>("2/check/user", checkStruct);
                 if (checkResp != null)
                 {
