@@ -129,7 +129,7 @@ namespace FBEditorWrappersAndHelpers
 
     internal bool GetState(TFBSerializerCore pWriter)
     {
-      bool flag = false;
+      bool result = false;
       // Count is written before the children so the reader knows how many numbered children to
       // expect; an empty list writes Count 0 and no children.
       if (!pWriter.WriteInt("Count", this.pList.Count))
@@ -144,43 +144,43 @@ namespace FBEditorWrappersAndHelpers
         // SetState reads back in the same order.
         for (int index = 0; index < this.pList.Count; ++index)
         {
-          TSegment tsegment = this.pList[index];
-          TFBSerializerCore pWriter1 = pWriter.AddChild(index.ToString());
-          if (!tsegment.GetState(pWriter1))
+          TSegment segment = this.pList[index];
+          TFBSerializerCore childWriter = pWriter.AddChild(index.ToString());
+          if (!segment.GetState(childWriter))
           {
             BBLog.Error(MethodBase.GetCurrentMethod(), "pSegment.GetState error");
             // Returns false with the children written so far, and SaveChild is not reached.
-            return flag;
+            return result;
           }
         }
         if (!pWriter.SaveChild())
           BBLog.Error(MethodBase.GetCurrentMethod(), "pWriter.SaveChild error");
         else
-          flag = true;
+          result = true;
       }
-      return flag;
+      return result;
     }
 
     internal bool SetState(TFBDeserializerCore pReader)
     {
-      bool flag = false;
-      int num1 = 0;
+      bool result = false;
+      int count = 0;
       // Builds the member map before the reads below.
       pReader.CreateMembersMap();
-      if (!pReader.ReadInt("Count", ref num1))
+      if (!pReader.ReadInt("Count", ref count))
       {
         BBLog.Error(MethodBase.GetCurrentMethod(), "pReader.ReadInt Count error");
       }
       else
       {
-        int num2 = 0;
-        if (!pReader.ReadInt("SegmentType", ref num2))
+        int segmentTypeValue = 0;
+        if (!pReader.ReadInt("SegmentType", ref segmentTypeValue))
         {
           BBLog.Error(MethodBase.GetCurrentMethod(), "pReader.ReadInt SegmentType error");
         }
         else
         {
-          TSegment.TSegmentType segmentType = (TSegment.TSegmentType) num2;
+          TSegment.TSegmentType segmentType = (TSegment.TSegmentType) segmentTypeValue;
           // A stored list of another segment type is rejected rather than converted, because each
           // segment is created empty with this list's type.
           if (segmentType != this.SegmentType)
@@ -191,35 +191,35 @@ namespace FBEditorWrappersAndHelpers
           {
             // Segments are rebuilt into a separate list and swapped in only after all of them
             // load, so a failure part way leaves the current contents untouched.
-            IList<TSegment> objList = (IList<TSegment>) new List<TSegment>();
-            for (int index = 0; index < num1; ++index)
+            IList<TSegment> segments = (IList<TSegment>) new List<TSegment>();
+            for (int index = 0; index < count; ++index)
             {
-              TSegment empty = TSegment.CreateEmpty(this.pSegmentsManager, this.SegmentType);
+              TSegment segment = TSegment.CreateEmpty(this.pSegmentsManager, this.SegmentType);
               if (!pReader.Exists(index.ToString()))
               {
                 BBLog.Error(MethodBase.GetCurrentMethod(), "pReader.Exists {0} false", (object) index);
-                return flag;
+                return result;
               }
               else
               {
-                TFBDeserializerCore pReader1 = pReader.GetChild(index.ToString());
-                if (!empty.SetState(pReader1))
+                TFBDeserializerCore childReader = pReader.GetChild(index.ToString());
+                if (!segment.SetState(childReader))
                 {
                   BBLog.Error(MethodBase.GetCurrentMethod(), "pSegment.SetState error");
-                  return flag;
+                  return result;
                 }
                 else
-                  objList.Add(empty);
+                  segments.Add(segment);
               }
             }
             // Reached only when every child in 0..Count-1 existed and loaded; any missing or
             // failing child returns false before this line.
-            this.pList = objList;
-            flag = true;
+            this.pList = segments;
+            result = true;
           }
         }
       }
-      return flag;
+      return result;
     }
   }
 }
