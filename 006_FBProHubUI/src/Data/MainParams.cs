@@ -728,7 +728,7 @@ namespace FBProHubUI.Data
 					}
 				}
 
-				bool result2 = false;
+				bool imported = false;
 
 				if (ex6RecordsList != null)
 				{
@@ -773,14 +773,14 @@ namespace FBProHubUI.Data
 							}
 
 							app.recordsList.Add(recordInfo);
-							result2 = true;
+							imported = true;
 						}
 					}
 				}
 
-				if (result2) app.recordsList.Save(false);
+				if (imported) app.recordsList.Save(false);
 
-				return result2;
+				return imported;
 			});
 
 			if (result)
