@@ -440,33 +440,33 @@ namespace FBEditorControls.MovieObjects
             int oldIndex = items.IndexOf(obj);
             if (oldIndex == -1)
                 return;
-            MovieObject s0 = null;
+            MovieObject target = null;
             switch (mode)
             {
                 case ChangeDepthMode.SendToBack:
                     if (oldIndex > 0)
-                        s0 = items[0];
+                        target = items[0];
                     break;
                 case ChangeDepthMode.SendBackward:
                     if (oldIndex > 0)
-                        s0 = items[oldIndex - 1];
+                        target = items[oldIndex - 1];
                     break;
                 case ChangeDepthMode.BringToFront:
                     if (oldIndex < items.Count - 1)
-                        s0 = items[items.Count - 1];
+                        target = items[items.Count - 1];
                     break;
                 case ChangeDepthMode.BringForward:
                     if (oldIndex < items.Count - 1)
-                        s0 = items[oldIndex + 1];
+                        target = items[oldIndex + 1];
                     break;
             }
-            if (s0 == null)
+            if (target == null)
                 return;
             // The move is then applied to the full depth order, so hidden objects keep their place
             // relative to each other.
             items = Objects.OrderBy(x => x.moCore.Depth).ToList();
             oldIndex = items.IndexOf(obj);
-            int newIndex = items.IndexOf(s0);
+            int newIndex = items.IndexOf(target);
             items.Remove(obj);
             // The object takes the target's index after removal, so it lands just before or after
             // the target depending on direction, e.g. [A,B,C] moving A forward past B gives
