@@ -288,12 +288,12 @@ namespace FBProCommon.Dialogs
 
 			try
 			{
-				BitmapImage bi3 = new BitmapImage();
-				bi3.BeginInit();
-				bi3.UriSource = new Uri(userInfo.PictureUrl);
-				bi3.EndInit();
+				BitmapImage picture = new BitmapImage();
+				picture.BeginInit();
+				picture.UriSource = new Uri(userInfo.PictureUrl);
+				picture.EndInit();
 
-				this.brushAccountImage.ImageSource = bi3;
+				this.brushAccountImage.ImageSource = picture;
 			}
 			catch (Exception ex)
 			{
