@@ -533,7 +533,7 @@ namespace FBProEditorUI
             {
                 return title;
             }
-            int num = 1;
+            int nextIndex = 1;
             // Matches titles of the form "<base> #<digits>" exactly, anchored at both ends, so the
             // next number is one past the highest existing suffix. With "Base #1" and "Base #4"
             // present the result is "Base #5"; when only the bare title exists it is "Base #1".
@@ -542,13 +542,13 @@ namespace FBProEditorUI
             {
                 foreach (Match match in root.Matches(item.Title))
                 {
-                    if (int.TryParse(match.Groups["index"].Value, out int item2))
+                    if (int.TryParse(match.Groups["index"].Value, out int index))
                     {
-                        num = System.Math.Max(num, item2 + 1);
+                        nextIndex = System.Math.Max(nextIndex, index + 1);
                     }
                 }
             }
-            return title + " #" + num;
+            return title + " #" + nextIndex;
         }
         private string GetNextProjectName()
         {
