@@ -407,9 +407,9 @@ namespace FBProEditorUI.Data
                     long expectedSize = (long)(moManager.EditorCore.GetSampleTime(sampleLength) / freq);
                     if (res.Length != expectedSize)
                     {
-                        var res2 = new sbyte[expectedSize];
-                        CopyArray(res2, res);
-                        res = res2;
+                        var resized = new sbyte[expectedSize];
+                        CopyArray(resized, res);
+                        res = resized;
                     }
                 }
             }
