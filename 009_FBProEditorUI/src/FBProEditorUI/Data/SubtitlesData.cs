@@ -186,9 +186,9 @@ namespace FBProEditorUI.Data
 					res.Add(new SubtitleItem(this, obj, item));
 				}
 			}
-			var res2 = res.OrderBy(x => x.StartTime);
+			var sorted = res.OrderBy(x => x.StartTime);
 			BBLog.Info(System.Reflection.MethodInfo.GetCurrentMethod(), "Exit");
-			return res2;
+			return sorted;
 		}
 
 		private void UpdateSubtitles()
