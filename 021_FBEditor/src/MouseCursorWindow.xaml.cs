@@ -162,11 +162,11 @@ namespace FBEditor
                         System.IO.File.Delete(absPath);
                     }
 
-                    using (FileStream stream2 = new FileStream(absPath, FileMode.Create))
+                    using (FileStream fileStream = new FileStream(absPath, FileMode.Create))
                     {
                         var encoder = new PngBitmapEncoder();
                         encoder.Frames.Add(BitmapFrame.Create((BitmapSource)(ClickImages[i].Source)));
-                        encoder.Save(stream2);
+                        encoder.Save(fileStream);
                     }
                     // The segment stores paths relative to the project folder, not absolute ones.
                     relPaths[i] = GetRelativePath(dir, absPath);
