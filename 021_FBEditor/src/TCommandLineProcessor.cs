@@ -425,9 +425,9 @@ namespace FBEditor
                 if (item.Key == "$values")
                 {
                     Dictionary<string, Type> dictValue = (Dictionary<string, Type>)item.Value;
-                    foreach (var item2 in dictValue)
+                    foreach (var entry in dictValue)
                     {
-                        Console.WriteLine("{0}{1}:{2}", sIndent + "  ", item2.Key, item2.Value);
+                        Console.WriteLine("{0}{1}:{2}", sIndent + "  ", entry.Key, entry.Value);
                     }
                 }
                 else
