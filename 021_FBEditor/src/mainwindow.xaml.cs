@@ -636,10 +636,10 @@ namespace FBEditor
             FBMediaInfoCore.TFBMediaInformationCore pMediaInfo = FBMediaInfoCore.TFBMediaInformationCore.ReadMediaInformation("D:/flower2.gif", FBMediaInfoCore.TMediaReaderProviderCore.TMediaReaderProviderFFMPEG, OnReadMediaInfoProgress);
             if (pMediaInfo.CanUse)
             {
-                var list1 = pMediaInfo.VideoTracks.ToList();
-                var list2 = pMediaInfo.VideoTracks.ToList();
+                var videoTrackList = pMediaInfo.VideoTracks.ToList();
+                var videoTrackCopy = pMediaInfo.VideoTracks.ToList();
 
-                var list3 = pMediaInfo.VideoTracks;
+                var videoTracks = pMediaInfo.VideoTracks;
                 var item = pMediaInfo.VideoTracks[0];
             }
         }
@@ -650,10 +650,10 @@ namespace FBEditor
                 FBMediaInfoCore.TMediaReaderProviderCore.TMediaReaderProviderFFMPEG, OnReadMediaInfoProgress);
             if (pMediaInfo.CanUse)
             {
-                var list1 = pMediaInfo.VideoTracks.ToList();
-                var list2 = pMediaInfo.VideoTracks.ToList();
+                var videoTrackList = pMediaInfo.VideoTracks.ToList();
+                var videoTrackCopy = pMediaInfo.VideoTracks.ToList();
 
-                var list3 = pMediaInfo.VideoTracks;
+                var videoTracks = pMediaInfo.VideoTracks;
                 var item = pMediaInfo.VideoTracks[0];
             }
         }
@@ -663,7 +663,7 @@ namespace FBEditor
             FBMediaInfoCore.TFBMediaInformationCore pMediaInfo = FBMediaInfoCore.TFBMediaInformationCore.ReadMediaInformation("C:/dev/FBGames/FBv6/Temp/TestProject/test.mp3", FBMediaInfoCore.TMediaReaderProviderCore.TMediaReaderProviderFFMPEG, OnReadMediaInfoProgress);
             if (pMediaInfo.CanUse)
             {
-                var list2 = pMediaInfo.AudioTracks;
+                var audioTracks = pMediaInfo.AudioTracks;
 
                 FBEditorCore.TFBMovieObjectCore pMovieObject = null;
 
@@ -676,7 +676,7 @@ namespace FBEditor
             FBMediaInfoCore.TFBMediaInformationCore pMediaInfo = FBMediaInfoCore.TFBMediaInformationCore.ReadMediaInformation("C:/dev/FBGames/FBv6/Temp/TestProject/test.wav", FBMediaInfoCore.TMediaReaderProviderCore.TMediaReaderProviderFFMPEG, OnReadMediaInfoProgress);
             if (pMediaInfo.CanUse)
             {
-                var list2 = pMediaInfo.AudioTracks;
+                var audioTracks = pMediaInfo.AudioTracks;
 
                 FBEditorCore.TFBMovieObjectCore pMovieObject = null;
 
