@@ -15,7 +15,7 @@ namespace FBEditorWrappersAndHelpers
   {
     private TSegmentsManager pSegmentsManager;
     private TSegment.TSegmentType SegmentType;
-    private IList<TSegment> pList = (IList<TSegment>) new List<TSegment>();
+    private IList<TSegment> pList = new List<TSegment>();
 
     public TSegmentsList(TSegmentsManager pSegmentsManager, TSegment.TSegmentType SegmentType)
     {
@@ -122,7 +122,7 @@ namespace FBEditorWrappersAndHelpers
       {
         // Only segments whose base movie object id equals the old id are changed, as the method
         // name says.
-        foreach (TSegment segment in (IEnumerable<TSegment>) this.pList)
+        foreach (TSegment segment in this.pList)
           segment.ReplaceBaseMovieObjectIdIfEqual(iBaseMovieObjectId, iNewBaseMovieObjectId);
       }
     }
@@ -185,19 +185,19 @@ namespace FBEditorWrappersAndHelpers
           // segment is created empty with this list's type.
           if (segmentType != this.SegmentType)
           {
-            BBLog.Error(MethodBase.GetCurrentMethod(), "TempSegmentType {0} != SegmentType {1}", (object) segmentType, (object) this.SegmentType);
+            BBLog.Error(MethodBase.GetCurrentMethod(), "TempSegmentType {0} != SegmentType {1}", segmentType, this.SegmentType);
           }
           else
           {
             // Segments are rebuilt into a separate list and swapped in only after all of them
             // load, so a failure part way leaves the current contents untouched.
-            IList<TSegment> segments = (IList<TSegment>) new List<TSegment>();
+            IList<TSegment> segments = new List<TSegment>();
             for (int index = 0; index < count; ++index)
             {
               TSegment segment = TSegment.CreateEmpty(this.pSegmentsManager, this.SegmentType);
               if (!pReader.Exists(index.ToString()))
               {
-                BBLog.Error(MethodBase.GetCurrentMethod(), "pReader.Exists {0} false", (object) index);
+                BBLog.Error(MethodBase.GetCurrentMethod(), "pReader.Exists {0} false", index);
                 return result;
               }
               else
