@@ -2305,7 +2305,7 @@ namespace FBEditor
                     return;
                 }
 
-                if ((object)videoEditor.EditorCore == null)
+                if (videoEditor.EditorCore == null)
                 {
                     MessageBox.Show("videoEditor.EditorCore is null", "Error");
                     BBLog.Error(MethodBase.GetCurrentMethod(), "videoEditor.EditorCore is null");
