@@ -50,7 +50,7 @@ namespace FBProEditorUI
         /// </summary>
         public static readonly DependencyProperty TimelineScaleProperty
             = DependencyProperty.Register(nameof(TimelineScale), typeof(Double), typeof(MainWindow),
-                new PropertyMetadata((Double)0.1, new PropertyChangedCallback(OnTimelineScaleChanged)));
+                new PropertyMetadata(0.1, new PropertyChangedCallback(OnTimelineScaleChanged)));
 
         /// <summary>
         /// No metadata, so the value starts as null until a project is assigned.
