@@ -226,14 +226,14 @@ namespace FBRecorderWPFTest
             cbRemoveBackgroundModel.Items.Add(TFBNNModelNameIDCore.MklDnnBackgroundRemoval);
             cbRemoveBackgroundModel.SelectedIndex = 0;
 
-            cbThreshold.Items.Add((double)0.75);
-            cbThreshold.Items.Add((double)0.2);
-            cbThreshold.Items.Add((double)0.3);
-            cbThreshold.Items.Add((double)0.4);
-            cbThreshold.Items.Add((double)0.5);
-            cbThreshold.Items.Add((double)0.6);
-            cbThreshold.Items.Add((double)0.8);
-            cbThreshold.Items.Add((double)0.9);
+            cbThreshold.Items.Add(0.75);
+            cbThreshold.Items.Add(0.2);
+            cbThreshold.Items.Add(0.3);
+            cbThreshold.Items.Add(0.4);
+            cbThreshold.Items.Add(0.5);
+            cbThreshold.Items.Add(0.6);
+            cbThreshold.Items.Add(0.8);
+            cbThreshold.Items.Add(0.9);
             cbThreshold.SelectedIndex = 0;
 
             cbBlurEffect.Items.Add(TFBBackgroundBlurEffectCore.GaussianBlur);
