@@ -1654,8 +1654,7 @@ namespace FBRecorderWPFTest
 
         private string GetSettingsPath()
         {
-            string sPath = System.IO.Path.Combine(new string[] { Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Contoso Labs", "FlashBack6", "FBRecorderWPFTest.settings" });
-            return sPath;
+            return System.IO.Path.Combine(new string[] { Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Contoso Labs", "FlashBack6", "FBRecorderWPFTest.settings" });
         }
 
         public static IEnumerable<T> FindVisualChildren<T>(DependencyObject depObj) where T : DependencyObject

@@ -679,8 +679,7 @@ namespace FBEditorControls
             int samplerate = FBSceneCore.AudioSampleRate;
             if (samplerate <= 0)
                 return 0;
-            double time = (sample + (addDuration == true ? 1 : 0)) / ((double)samplerate);
-            return time;
+            return (sample + (addDuration == true ? 1 : 0)) / ((double)samplerate);
         }
         public long GetSampleByTime(double time)
         {

@@ -136,8 +136,7 @@ namespace FBEditor
                 // Console keeps its previous stream.
                 if (!file.IsInvalid)
                 {
-                    var fs = new FileStream(file, dotNetFileAccess);
-                    return fs;
+                    return new FileStream(file, dotNetFileAccess);
                 }
                 return null;
             }

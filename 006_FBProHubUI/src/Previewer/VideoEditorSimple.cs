@@ -856,8 +856,7 @@ namespace FBProHubUI.Previewer
             if (sampleRate <= 0)
                 return 0.0;
 
-            double result = (double)(sample + (addDuration ? 1 : 0)) / sampleRate;
-            return result;
+            return (double)(sample + (addDuration ? 1 : 0)) / sampleRate;
         }
 
         public long GetSampleByTime(double time)

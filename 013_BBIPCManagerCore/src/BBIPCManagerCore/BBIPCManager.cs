@@ -54,8 +54,7 @@ namespace BBIPCManagerCore
         {
             var handlePtr = new IntPtr(ptr);
             var handle = GCHandle.FromIntPtr(handlePtr);
-            var obj = handle.Target;
-            return obj;
+            return handle.Target;
         }
 
         /// <summary>
