@@ -14,7 +14,7 @@ namespace FBProEditorUI.MovieObjects
     {
         /// <summary>
         /// Adds a media file to the project and one object per track, grouped as a recording's tracks belong
-        /// together (the first commit's GrabMediaPropsAndInsert command). Unless import is disabled the file
+        /// together. Unless import is disabled the file
         /// also goes to the project's media library.
         /// </summary>
         public CommandResult ImportMedia(double position, MovieObjectTrack track, string mediaPath, TMediaTrackInfoCore[] infos, TFBMetaData metaData,
