@@ -424,7 +424,7 @@ namespace FBProHubUI.Previewer
             gridVideoContainer.Visibility = Visibility.Collapsed;
             brdAudioOnly.Visibility = Visibility.Hidden;
 
-            lblTime.Text = "0"; // hack for #17535; WPF bug workaround, update lblTime width after closing the video properly
+            lblTime.Text = "0"; // WPF bug workaround, update lblTime width after closing the video properly
             lblTotalTime.Text = "0";
 
             // Usage stats are sent once per opened video, on close, and only if the flag was set
