@@ -126,8 +126,7 @@ namespace FBProRecorderUI
                       ExitApplication();
                       break;
                     case FBScheduledTaskEnd.SleepPC:
-                      // hibernate is false here, so the Hibernate choice puts the machine to sleep
-                      // rather than hibernating.
+                      // SleepPC puts the machine to sleep (hibernate false).
                       PrideVex.BBUtils.SetSuspendState(hibernate: false, forceCritical: true);
                       break;
                     case FBScheduledTaskEnd.ShutdownPC:
