@@ -51,11 +51,11 @@ namespace FBProEditorUI.AIDirector.Processing
             uint gapMs = gapEnd - gapStart;
             // The check repeats the one in TryAddCut so that short gaps are rejected before the
             // confidence test.
-            if (gapMs <= 600u)
+            if (gapMs <= AiDirectorConstants.SilenceCutThresholdMs)
             {
                 return;
             }
-            if (precedingConfidence < 0.75)
+            if (precedingConfidence < AiDirectorConstants.SilenceCutMinConfidence)
             {
                 return;
             }
@@ -68,21 +68,21 @@ namespace FBProEditorUI.AIDirector.Processing
             {
                 return;
             }
-            if (gapEnd - gapStart <= 600u)
+            if (gapEnd - gapStart <= AiDirectorConstants.SilenceCutThresholdMs)
             {
                 return;
             }
 
             // Keeps 80 ms of padding on each side of the speech. A 1000 ms gap from 2000 to 3000
             // becomes a cut from 2080 to 2920.
-            uint cutStart = gapStart + 80u;
-            uint cutEnd = gapEnd - 80u;
+            uint cutStart = gapStart + AiDirectorConstants.CutPaddingMs;
+            uint cutEnd = gapEnd - AiDirectorConstants.CutPaddingMs;
             if (cutEnd <= cutStart)
             {
                 return;
             }
             // Gaps just over 600 ms always pass this check, since 601 − 160 = 441 ms.
-            if (cutEnd - cutStart < 200u)
+            if (cutEnd - cutStart < AiDirectorConstants.MinCutDurationMs)
             {
                 return;
             }
