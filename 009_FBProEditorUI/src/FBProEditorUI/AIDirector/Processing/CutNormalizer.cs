@@ -38,7 +38,6 @@ namespace FBProEditorUI.AIDirector.Processing
 
         private static bool TryFixOneTinyKeptSegment(List<CutEvent> cuts, uint sourceDurationMs)
         {
-            const uint MIN_KEPT = 1000;
             if (cuts.Count == 0)
             {
                 return false;
@@ -50,7 +49,7 @@ namespace FBProEditorUI.AIDirector.Processing
             // A first cut starting at 0 leaves no leading segment. A lead-in cut starting at 80 leaves
             // only its padding, so that cut is extended to begin at the source start. A first cut
             // starting at 400 leaves a 400 ms segment, so that cut is removed and the source start is kept.
-            if (leadingKeptMs > 0 && leadingKeptMs < MIN_KEPT)
+            if (leadingKeptMs > 0 && leadingKeptMs < AiDirectorConstants.MinKeptSegmentDurationMs)
             {
                 if (leadingKeptMs <= AiDirectorConstants.CutPaddingMs)
                 {
@@ -67,7 +66,7 @@ namespace FBProEditorUI.AIDirector.Processing
             // This relies on the last cut ending at or before sourceDurationMs; a later end would
             // make the uint subtraction wrap around.
             uint trailingKeptMs = sourceDurationMs - cuts[lastIndex].SourceEndMs;
-            if (trailingKeptMs > 0 && trailingKeptMs < MIN_KEPT)
+            if (trailingKeptMs > 0 && trailingKeptMs < AiDirectorConstants.MinKeptSegmentDurationMs)
             {
                 if (trailingKeptMs <= AiDirectorConstants.CutPaddingMs)
                 {
@@ -86,7 +85,7 @@ namespace FBProEditorUI.AIDirector.Processing
                 // This relies on the cuts being sorted and not overlapping; an overlap would make
                 // the uint subtraction wrap to a huge value, and that pair would be skipped.
                 uint keptMs = cuts[i + 1].SourceStartMs - cuts[i].SourceEndMs;
-                if (keptMs > 0 && keptMs < MIN_KEPT)
+                if (keptMs > 0 && keptMs < AiDirectorConstants.MinKeptSegmentDurationMs)
                 {
                     cuts[i].SourceEndMs = cuts[i + 1].SourceEndMs;
                     // The merged cut keeps the lower of the two confidences.
