@@ -79,7 +79,7 @@ namespace FBProEditorUI.AIDirector.Processing
                 {
                     StartMs = z.ZoomOutStartMs,
                     Rect = fullFrame,
-                    TransitionInMs = 400
+                    TransitionInMs = AiDirectorConstants.ZoomTransitionMs
                 });
             }
 
@@ -277,7 +277,7 @@ namespace FBProEditorUI.AIDirector.Processing
                     var mouseEvent = mouseEvents[comboIndex];
                     // The combo anchors on the click position, not the screen centre, and uses the
                     // strongest scale with a 1000 ms hold.
-                    triggers.Add(CreateClickTrigger(mouseEvent, scale: 1.5f, holdMs: 1000));
+                    triggers.Add(CreateClickTrigger(mouseEvent, scale: AiDirectorConstants.ZoomScaleCombo, holdMs: AiDirectorConstants.ZoomHoldComboMs));
                     consumed.Add(comboIndex);
                     attendedSentences.Add(si);
                 }
@@ -298,11 +298,11 @@ namespace FBProEditorUI.AIDirector.Processing
                     // ai-studio.md §5.5: left DoubleClick -> ZoomIn 1.5/800; left Click -> ZoomIn 1.35/1600.
                     if (mouseEvent.EventType == MouseEventType.DoubleClick)
                     {
-                        triggers.Add(CreateClickTrigger(mouseEvent, scale: 1.5f, holdMs: 800));
+                        triggers.Add(CreateClickTrigger(mouseEvent, scale: AiDirectorConstants.ZoomScaleDoubleClick, holdMs: AiDirectorConstants.ZoomHoldDoubleClickMs));
                     }
                     else if (mouseEvent.EventType == MouseEventType.Click)
                     {
-                        triggers.Add(CreateClickTrigger(mouseEvent, scale: 1.35f, holdMs: 1600));
+                        triggers.Add(CreateClickTrigger(mouseEvent, scale: AiDirectorConstants.ZoomScaleClick, holdMs: AiDirectorConstants.ZoomHoldClickMs));
                     }
                 }
             }
@@ -324,8 +324,8 @@ namespace FBProEditorUI.AIDirector.Processing
                     triggers.Add(new ZoomTrigger
                     {
                         SourceMs = midpoint,
-                        Scale = 1.3f,
-                        HoldMs = 1200,
+                        Scale = AiDirectorConstants.ZoomScaleVerbalCue,
+                        HoldMs = AiDirectorConstants.ZoomHoldVerbalCueMs,
                         AnchorX = resolution.Width / 2,
                         AnchorY = resolution.Height / 2
                     });
@@ -343,11 +343,10 @@ namespace FBProEditorUI.AIDirector.Processing
         {
             if (mouseEvents == null) return -1;
 
-            const uint ComboWindowMs = 500;
             // Clamped at 0 so that a midpoint under 500 ms does not underflow to a huge window
             // start.
-            uint windowStart = midpointMs > ComboWindowMs ? midpointMs - ComboWindowMs : 0;
-            uint windowEnd = midpointMs + ComboWindowMs;
+            uint windowStart = midpointMs > AiDirectorConstants.ZoomComboWindowMs ? midpointMs - AiDirectorConstants.ZoomComboWindowMs : 0;
+            uint windowEnd = midpointMs + AiDirectorConstants.ZoomComboWindowMs;
 
             int bestIndex = -1;
             uint bestDistance = uint.MaxValue;
@@ -402,7 +401,7 @@ namespace FBProEditorUI.AIDirector.Processing
                 // The subtraction cannot underflow because the list is sorted ascending. The gap
                 // is measured from the trigger last kept, not from the first trigger in the run,
                 // so a chain of close triggers can merge across more than 1.5 s.
-                if (next.SourceMs - last.SourceMs <= 1500)
+                if (next.SourceMs - last.SourceMs <= AiDirectorConstants.ZoomMergeWindowMs)
                 {
                     // The replacement takes the winner's time and anchor as well as its scale.
                     // Example: a 1.35 click at 1000 followed by a 1.5 combo at 2000 leaves the
@@ -465,17 +464,16 @@ namespace FBProEditorUI.AIDirector.Processing
         /// </summary>
         private static ScheduledZoom ScheduleZoom(uint focalMs, ZoomTrigger trigger)
         {
-            uint zoomInLead = 400;
             uint zoomInStart;
             uint zoomInTransition;
 
             // Example: a focal point at 250 gives a zoom-in at 0 with a 250 ms transition, so the
             // glide still lands on the focal point.
-            if (focalMs >= zoomInLead)
+            if (focalMs >= AiDirectorConstants.ZoomTransitionMs)
             {
                 // Full lead before the focal point.
-                zoomInStart = focalMs - zoomInLead;
-                zoomInTransition = zoomInLead;
+                zoomInStart = focalMs - AiDirectorConstants.ZoomTransitionMs;
+                zoomInTransition = AiDirectorConstants.ZoomTransitionMs;
             }
             else
             {
@@ -508,8 +506,6 @@ namespace FBProEditorUI.AIDirector.Processing
             // triggers were sorted by source time and the mapping is assumed to keep that order.
             if (scheduled == null || scheduled.Count <= 1) return;
 
-            uint zoomOutSettle = 400;
-
             for (int i = 0; i < scheduled.Count - 1; i++)
             {
                 var prev = scheduled[i];
@@ -523,12 +519,12 @@ namespace FBProEditorUI.AIDirector.Processing
                 if (nextIdx >= scheduled.Count) break;
 
                 var next = scheduled[nextIdx];
-                uint prevSettledMs = prev.ZoomOutStartMs + zoomOutSettle;
+                uint prevSettledMs = prev.ZoomOutStartMs + AiDirectorConstants.ZoomTransitionMs;
 
                 if (next.ZoomInStartMs < prevSettledMs)
                 {
                     // Move the previous zoom-out earlier so it settles before the later zoom-in begins.
-                    uint shiftedZoomOutStart = next.ZoomInStartMs >= zoomOutSettle ? next.ZoomInStartMs - zoomOutSettle : 0;
+                    uint shiftedZoomOutStart = next.ZoomInStartMs >= AiDirectorConstants.ZoomTransitionMs ? next.ZoomInStartMs - AiDirectorConstants.ZoomTransitionMs : 0;
 
                     // Shortening is allowed back to the previous focal point and no further;
                     // beyond that the later zoom is dropped and the earlier one keeps its full
