@@ -311,18 +311,16 @@ namespace FBProEditorUI.AIDirector.Processing {
                 return new CollisionAvoidanceResult { Events = events, CornerChanges = cornerChanges };
             }
 
-            const int marginPx = 80;
-            const uint scanIntervalMs = 200;
             PipCorner currentCorner = initialCorner;
 
-            for (uint scanMs = 0; scanMs <= sourceDurationMs; scanMs += scanIntervalMs) {
+            for (uint scanMs = 0; scanMs <= sourceDurationMs; scanMs += AiDirectorConstants.PipCollisionCheckMs) {
                 // Scan times before the first pointer event have no position and are skipped.
                 if (!TryGetMousePositionAt(mouseEvents, scanMs, out int mouseX, out int mouseY)) {
                     continue;
                 }
 
                 BoundingBox bounds = GetCornerBounds(currentCorner, frameW, frameH, pipW, pipH);
-                if (!MouseMarginIntersectsBounds(mouseX, mouseY, bounds, marginPx)) {
+                if (!MouseMarginIntersectsBounds(mouseX, mouseY, bounds, AiDirectorConstants.PipCollisionMarginPx)) {
                     continue;
                 }
 
@@ -342,7 +340,7 @@ namespace FBProEditorUI.AIDirector.Processing {
                 cornerChanges.Add(new CornerChange { SourceMs = scanMs, Corner = currentCorner });
                 events.Add(new PendingPositionEvent {
                     SourceMs = scanMs,
-                    TransitionMs = 350,
+                    TransitionMs = AiDirectorConstants.PipTransitionMs,
                     TargetBounds = GetCornerBounds(currentCorner, frameW, frameH, pipW, pipH)
                 });
             }
@@ -370,12 +368,6 @@ namespace FBProEditorUI.AIDirector.Processing {
                 return events;
             }
 
-            const uint minMonologueGapMs = 3000;
-            const uint exitPointWindowMs = 2000;
-            const uint expandTransitionMs = 600;
-            const uint returnTransitionMs = 350;
-            const int stillnessThresholdPx = 15;
-
             foreach (TranscribeSentence sentence in sentences) {
                 if ((object)sentence == null) {
                     continue;
@@ -384,7 +376,7 @@ namespace FBProEditorUI.AIDirector.Processing {
                 uint gapDurationMs = sentence.end - sentence.start;
 
                 // A sentence must last more than 3000 ms. Exactly 3000 does not qualify.
-                if (gapDurationMs <= minMonologueGapMs) {
+                if (gapDurationMs <= AiDirectorConstants.MonologueMinUtteranceMs) {
                     continue;
                 }
 
@@ -394,22 +386,22 @@ namespace FBProEditorUI.AIDirector.Processing {
                     continue;
                 }
 
-                if (!IsMouseStillDuringRange(mouseEvents, sentence.start, sentence.end, stillnessThresholdPx)) {
+                if (!IsMouseStillDuringRange(mouseEvents, sentence.start, sentence.end, AiDirectorConstants.MonologueStillnessPx)) {
                     continue;
                 }
 
                 uint exitPointMs = FindMonologueExitPoint(
-                    mouseEvents, sentence.start, sentence.end, stillnessThresholdPx);
+                    mouseEvents, sentence.start, sentence.end, AiDirectorConstants.MonologueStillnessPx);
 
                 // At least 2000 ms must pass before the pointer moves, or expanding is not worth
                 // it.
-                if (exitPointMs - sentence.start < exitPointWindowMs) {
+                if (exitPointMs - sentence.start < AiDirectorConstants.MonologueMinHoldMs) {
                     continue;
                 }
 
                 events.Add(new PendingPositionEvent {
                     SourceMs = sentence.start,
-                    TransitionMs = expandTransitionMs,
+                    TransitionMs = AiDirectorConstants.MonologueExpandMs,
                     TargetBounds = GetFullscreenBounds(frameW, frameH)
                 });
 
@@ -417,7 +409,7 @@ namespace FBProEditorUI.AIDirector.Processing {
                 // way it does not land back under the pointer.
                 events.Add(new PendingPositionEvent {
                     SourceMs = exitPointMs,
-                    TransitionMs = returnTransitionMs,
+                    TransitionMs = AiDirectorConstants.PipTransitionMs,
                     TargetBounds = ResolveCornerBoundsAt(
                         exitPointMs, initialCorner, cornerChanges, frameW, frameH, pipW, pipH)
                 });
@@ -454,34 +446,32 @@ namespace FBProEditorUI.AIDirector.Processing {
         /// 876.
         /// </summary>
         private static BoundingBox GetCornerBounds(PipCorner corner, int frameW, int frameH, int pipW, int pipH) {
-            const int pipMargin = 24;
-
             switch (corner) {
                 case PipCorner.TopRight:
                     return new BoundingBox {
-                        X = frameW - pipW - pipMargin,
-                        Y = pipMargin,
+                        X = frameW - pipW - AiDirectorConstants.PipMarginPx,
+                        Y = AiDirectorConstants.PipMarginPx,
                         Width = pipW,
                         Height = pipH
                     };
                 case PipCorner.BottomLeft:
                     return new BoundingBox {
-                        X = pipMargin,
-                        Y = frameH - pipH - pipMargin,
+                        X = AiDirectorConstants.PipMarginPx,
+                        Y = frameH - pipH - AiDirectorConstants.PipMarginPx,
                         Width = pipW,
                         Height = pipH
                     };
                 case PipCorner.BottomRight:
                     return new BoundingBox {
-                        X = frameW - pipW - pipMargin,
-                        Y = frameH - pipH - pipMargin,
+                        X = frameW - pipW - AiDirectorConstants.PipMarginPx,
+                        Y = frameH - pipH - AiDirectorConstants.PipMarginPx,
                         Width = pipW,
                         Height = pipH
                     };
                 default:
                     return new BoundingBox {
-                        X = pipMargin,
-                        Y = pipMargin,
+                        X = AiDirectorConstants.PipMarginPx,
+                        Y = AiDirectorConstants.PipMarginPx,
                         Width = pipW,
                         Height = pipH
                     };
