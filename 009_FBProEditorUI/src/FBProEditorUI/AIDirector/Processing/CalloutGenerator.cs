@@ -55,7 +55,7 @@ namespace FBProEditorUI.AIDirector.Processing
                     result.Add(CreateHotkeyBadge(
                         hotkeyText,
                         sourceToTimeline(sentence.start),
-                        sourceToTimeline(sentence.end) + 500u,
+                        sourceToTimeline(sentence.end) + AiDirectorConstants.CalloutTrailingMs,
                         resolution));
                 }
             }
@@ -212,7 +212,7 @@ namespace FBProEditorUI.AIDirector.Processing
         {
             // Width assumes each character is about 0.6 of a 14 px font, plus 24 px padding.
             // "Ctrl+S" is 6 characters, giving (int)50.4 + 24 = 74.
-            int approximateWidth = (int)(text.Length * 14 * 0.6d) + 24;
+            int approximateWidth = (int)(text.Length * AiDirectorConstants.CalloutFontSize * 0.6d) + 24;
             int height = 26;
 
             return new CalloutElement
@@ -221,15 +221,15 @@ namespace FBProEditorUI.AIDirector.Processing
                 StartMs = startMs,
                 EndMs = endMs,
                 Text = text,
-                CornerRadius = 6,
-                BackgroundColor = "#CC000000",
-                TextColor = "#FFFFFF",
-                FadeInMs = 150,
-                FadeOutMs = 300,
+                CornerRadius = AiDirectorConstants.CalloutCornerRadius,
+                BackgroundColor = AiDirectorConstants.CalloutBgColor,
+                TextColor = AiDirectorConstants.CalloutTextColor,
+                FadeInMs = AiDirectorConstants.CalloutFadeInMs,
+                FadeOutMs = AiDirectorConstants.CalloutFadeOutMs,
                 Width = approximateWidth,
                 Height = height,
-                X = resolution.Width - approximateWidth - 32,
-                Y = resolution.Height - height - 32
+                X = resolution.Width - approximateWidth - AiDirectorConstants.CalloutMarginPx,
+                Y = resolution.Height - height - AiDirectorConstants.CalloutMarginPx
             };
         }
     }
