@@ -369,7 +369,7 @@ namespace FBProEditorUI.AIDirector.Processing {
             }
 
             foreach (TranscribeSentence sentence in sentences) {
-                if ((object)sentence == null) {
+                if (sentence == null) {
                     continue;
                 }
 
@@ -541,7 +541,7 @@ namespace FBProEditorUI.AIDirector.Processing {
 
             if (sentences != null) {
                 foreach (TranscribeSentence sentence in sentences) {
-                    if ((object)sentence != null && sentence.end > maxMs) {
+                    if (sentence != null && sentence.end > maxMs) {
                         maxMs = sentence.end;
                     }
                 }
