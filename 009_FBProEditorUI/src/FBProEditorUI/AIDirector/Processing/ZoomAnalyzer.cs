@@ -6,7 +6,7 @@ using FBProEditorUI.AIDirector.Contracts;
 namespace FBProEditorUI.AIDirector.Processing
 {
     /// <summary>
-    /// Phase 3: the callout zoom (see ai-studio.md §5.5). Pure ZoomAnalyzer logic operating on raw social
+    /// The callout zoom. Pure ZoomAnalyzer logic operating on raw social
     /// transcribe sentences + input-stream mouse events and a source-to-timeline mapping.
     /// </summary>
     public class ZoomAnalyzer
@@ -19,7 +19,7 @@ namespace FBProEditorUI.AIDirector.Processing
         /// <param name="resolution">Output canvas (to compute the zoom rectangle).</param>
         /// <param name="sourceToTimeline">Source-ms -&gt; output timeline-ms mapping.</param>
         /// <param name="timelineSegments">
-        /// Optional video-object segments used to split any event that crosses a object boundary (§5.10.3).
+        /// Optional video-object segments used to split any event that crosses a object boundary.
         /// When null/empty no splitting is applied. Narrow multi-source stories set this so a zoom never
         /// spans two different recordings.
         /// </param>
@@ -34,7 +34,7 @@ namespace FBProEditorUI.AIDirector.Processing
                 return new ZoomAnalysisResult { ZoomPans = zoomPans, ZoomEventsApplied = 0 };
             }
 
-            // 1. Collect triggers from source-timeline events (ai-studio.md §5.5).
+            // 1. Collect triggers from source-timeline events.
             var triggers = CollectTriggers(sentences, mouseEvents, resolution);
 
             // 2. Merge — two triggers within 1.5 s become one event at the stronger scale.
@@ -83,7 +83,7 @@ namespace FBProEditorUI.AIDirector.Processing
                 });
             }
 
-            // 5. Resolve video-object boundaries (ai-studio.md §5.10.3): split any event that crosses one.
+            // 5. Resolve video-object boundaries: split any event that crosses one.
             zoomPans = SplitByVideoObjects(zoomPans, timelineSegments, resolution);
 
             // The segment split can append events out of order, so the list is sorted again before
@@ -97,7 +97,7 @@ namespace FBProEditorUI.AIDirector.Processing
         }
 
         /// <summary>
-        /// §5.10.3: splits any ZoomPan event that crosses segment boundaries,
+        /// Splits any ZoomPan event that crosses segment boundaries,
         /// and clamps TransitionInMs so the pre-roll stays inside its own segment.
         /// No-op when segments are null or empty (single-source workflows remain unchanged).
         /// </summary>
@@ -259,7 +259,7 @@ namespace FBProEditorUI.AIDirector.Processing
             var consumed = new HashSet<int>(); // indices of click mouse events already used by an attention word
             var attendedSentences = new HashSet<int>(); // sentence indices already served by a click trigger
 
-            // Priority 1: attention word + click combo (ai-studio.md §5.5) — the click marks the spot the
+            // Priority 1: attention word + click combo — the click marks the spot the
             // speaker is pointing at, raising the ZoomIn strength to 1.5/1000.
             if (sentences != null)
             {
@@ -295,7 +295,7 @@ namespace FBProEditorUI.AIDirector.Processing
                     // trigger a zoom.
                     if (mouseEvent == null || mouseEvent.Button != MouseButton.Left) continue;
 
-                    // ai-studio.md §5.5: left DoubleClick -> ZoomIn 1.5/800; left Click -> ZoomIn 1.35/1600.
+                    // Left DoubleClick -> ZoomIn 1.5/800; left Click -> ZoomIn 1.35/1600.
                     if (mouseEvent.EventType == MouseEventType.DoubleClick)
                     {
                         triggers.Add(CreateClickTrigger(mouseEvent, scale: AiDirectorConstants.ZoomScaleDoubleClick, holdMs: AiDirectorConstants.ZoomHoldDoubleClickMs));
@@ -308,7 +308,7 @@ namespace FBProEditorUI.AIDirector.Processing
             }
 
             // Priority 3: a bare attention-word sentence -> ZoomIn 1.3/1200 at its midpoint, anchored at the
-            // screen centre (ai-studio.md §5.5). Sentences already served by a click trigger above are skipped.
+            // screen centre. Sentences already served by a click trigger above are skipped.
             if (sentences != null)
             {
                 for (int si = 0; si < sentences.Length; si++)
@@ -477,7 +477,7 @@ namespace FBProEditorUI.AIDirector.Processing
             }
             else
             {
-                // §5.10.3: clamp pre-roll to 0 instead of suppressing the zoom.
+                // Clamp pre-roll to 0 instead of suppressing the zoom.
                 zoomInStart = 0;
                 zoomInTransition = focalMs; // glide entirely at the very start
             }
