@@ -3,6 +3,9 @@ using System.Dynamic;
 
 namespace FBUtils
 {
+    /// <summary>
+    /// Message sent when an app starts, naming which app it is and its process id.
+    /// </summary>
     public class FBIPCAppStart {
         public FBApplication App { get; set; }
         public int ProcessId { get; set; }
@@ -14,6 +17,9 @@ namespace FBUtils
         }
     }
 
+    /// <summary>
+    /// Message carrying the process id of an app that is exiting.
+    /// </summary>
     public class FBIPCAppExit
     {
         public int ProcessId { get; set; }
@@ -24,6 +30,9 @@ namespace FBUtils
         }
     }
 
+    /// <summary>
+    /// Message that an app has started, naming the app and its process id.
+    /// </summary>
     public class FBIPCAppStarted {
         public FBApplication App { get; set; }
         public int ProcessId { get; set; }
