@@ -194,21 +194,33 @@ namespace FBEditor
 
         /// <summary>
         /// Any box that is empty or not numeric throws FormatException from int.Parse or
-        /// float.Parse, and the callers catch it. The blur value passes through float, so it loses
-        /// precision before being stored as double.
+        /// float.Parse; it is caught here, a warning is shown and false returned. The blur value
+        /// passes through float, so it loses precision before being stored as double.
         /// </summary>
-        private void FillParametersFromUI(TZoomPanEffectParametersCore pEffectParameters)
+        private bool FillParametersFromUI(TZoomPanEffectParametersCore pEffectParameters)
         {
-            pEffectParameters.ZoomInDurationSecs = slZoomIn.Value;
-            pEffectParameters.ZoomOutDurationSecs = slZoomOut.Value;
-            pEffectParameters.Left = int.Parse(tbLeft.Text);
-            pEffectParameters.Top = int.Parse(tbTop.Text);
-            pEffectParameters.Width = int.Parse(tbWidth.Text);
-            pEffectParameters.Height = int.Parse(tbHeight.Text);
-            // A null selection here would make the unboxing cast throw.
-            pEffectParameters.CurveType = (TEasyCurveTypeCore)(cbEasyCurveType.SelectedItem);
-            pEffectParameters.BlurIntensityMultiplier=(double)(float.Parse(tbBlurInternsityMultiplyer.Text, CultureInfo.InvariantCulture));
-            pEffectParameters.BlurSampleCount_8_16 = (int.Parse(tbBlurSampleCount.Text));
+            try
+            {
+                pEffectParameters.ZoomInDurationSecs = slZoomIn.Value;
+                pEffectParameters.ZoomOutDurationSecs = slZoomOut.Value;
+                pEffectParameters.Left = int.Parse(tbLeft.Text);
+                pEffectParameters.Top = int.Parse(tbTop.Text);
+                pEffectParameters.Width = int.Parse(tbWidth.Text);
+                pEffectParameters.Height = int.Parse(tbHeight.Text);
+                // A null selection here would make the unboxing cast throw.
+                pEffectParameters.CurveType = (TEasyCurveTypeCore)(cbEasyCurveType.SelectedItem);
+                pEffectParameters.BlurIntensityMultiplier=(double)(float.Parse(tbBlurInternsityMultiplyer.Text, CultureInfo.InvariantCulture));
+                pEffectParameters.BlurSampleCount_8_16 = (int.Parse(tbBlurSampleCount.Text));
+            }
+            catch (Exception ex) when (ex is FormatException || ex is OverflowException)
+            {
+                MessageBox.Show("All parameter values must be valid numbers.", "Warning",
+                          System.Windows.MessageBoxButton.OK,
+                          System.Windows.MessageBoxImage.Warning);
+
+                return false;
+            }
+            return true;
         }
 
         private void btnCreate_Click(object sender, RoutedEventArgs e)
@@ -220,18 +232,8 @@ namespace FBEditor
             pParams.PositionSceneAudioSampleIndex = (long)slStartPosition.Value;
             pParams.SceneAudioSamplesLength = (long)slLength.Value;
 
-            try
-            {
-                FillParametersFromUI(pParams);
-            }
-            catch (Exception ex) when (ex is FormatException || ex is OverflowException)
-            {
-                MessageBox.Show("All parameter values must be valid numbers.", "Warning",
-                          System.Windows.MessageBoxButton.OK,
-                          System.Windows.MessageBoxImage.Warning);
-
+            if (!FillParametersFromUI(pParams))
                 return;
-            }
 
 
             TEffectSegment pNewSegment = null;
@@ -324,18 +326,8 @@ namespace FBEditor
                 return;
             }
 
-            try
-            {
-                FillParametersFromUI(pParams);
-            }
-            catch (Exception ex) when (ex is FormatException || ex is OverflowException)
-            {
-                MessageBox.Show("All parameter values must be valid numbers.", "Warning",
-                          System.Windows.MessageBoxButton.OK,
-                          System.Windows.MessageBoxImage.Warning);
-
+            if (!FillParametersFromUI(pParams))
                 return;
-            }
 
             if (!pSegment.UpdateVideoEffectParameters(pParams))
             {
