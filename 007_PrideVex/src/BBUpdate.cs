@@ -377,7 +377,7 @@ namespace PrideVex
             BBLog.Info(MethodBase.GetCurrentMethod(), "Exit");
         }
 
-        public static bool GetLastUpdate(string productName, bool releaseOnly, bool forceUpdateOnly, out string version, out string updateUrl, string url = "http://updates.vendor.example/updates.asmx")
+        public static bool GetLastUpdate(string productName, bool releaseOnly, bool forceUpdateOnly, out string version, out string updateUrl, string url = "https://updates.vendor.example/updates.asmx")
         {
             BBLog.Info(MethodBase.GetCurrentMethod(), "Enter, productName: {0}, releaseOnly: {1}, forceUpdateOnly: {2}", productName, releaseOnly, forceUpdateOnly);
 
@@ -386,7 +386,7 @@ namespace PrideVex
             updateUrl = null;
             try
             {
-                BasicHttpBinding binding = new BasicHttpBinding();
+                BasicHttpBinding binding = new BasicHttpBinding(url.StartsWith("https:", StringComparison.OrdinalIgnoreCase) ? BasicHttpSecurityMode.Transport : BasicHttpSecurityMode.None);
 
                 using (UpdatesService.UpdatesSoapClient client = new UpdatesService.UpdatesSoapClient(binding, new EndpointAddress(url)))
                 {
