@@ -162,6 +162,30 @@ namespace PrideVex.Tests
         }
     }
 
+    public class OpenAIClientTests
+    {
+        class LocalOpenAIClient : OpenAIClient
+        {
+            public LocalOpenAIClient(string url) : base("key") { httpClient.BaseAddress = new System.Uri(url); }
+        }
+
+        [Fact]
+        public void AnUploadedFileIsTranscribedTwiceWithTheSameClient()
+        {
+            using (var server = new FakeServer((request, body, headers) => (200, "1\n00:00:00,000 --> 00:00:01,000\nhello\n")))
+            using (var client = new LocalOpenAIClient(server.Url))
+            {
+                string file = Path.GetTempFileName();
+                File.WriteAllText(file, "0123456789");
+
+                Assert.Equal(TranscribeStatus.Completed, client.TranscribeAudio(file, TranscribeMode.SRT, null, null, 1).Result);
+                Assert.Equal(TranscribeStatus.Completed, client.TranscribeAudio(file, TranscribeMode.SRT, null, null, 1).Result);
+                Assert.Contains("hello", client.TranscribeSRT);
+                File.Delete(file);
+            }
+        }
+    }
+
     public class FBConnectClientTests
     {
         [Fact]

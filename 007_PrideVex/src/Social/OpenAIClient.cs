@@ -23,6 +23,9 @@ namespace PrideVex.Social
         {
             httpClient.BaseAddress = new System.Uri("https://api.openai.com/v1/");
             httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", apiKey);
+            // Uploading and transcribing can run past the default client timeout, so the limit is
+            // lifted here: a client's timeout can't be changed once it has sent a request.
+            httpClient.Timeout = System.Threading.Timeout.InfiniteTimeSpan;
         }
 
         /// <summary>
@@ -82,12 +85,7 @@ namespace PrideVex.Social
                             content.Add(new StringContent("whisper-1"), "model");
                             content.Add(new StringContent("srt"), "response_format");
 
-                            // Uploading and transcribing can run past the default client timeout,
-                            // so the limit is lifted for this request and then put back.
-                            var curTimeout = httpClient.Timeout;
-                            httpClient.Timeout = System.Threading.Timeout.InfiniteTimeSpan;
                             TranscribeSRT = await PostAsync<string>("audio/transcriptions", content, null, cancellationToken.Token);
-                            httpClient.Timeout = curTimeout;
                         }
                     }
                 }
