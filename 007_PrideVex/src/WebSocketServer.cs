@@ -109,11 +109,14 @@ namespace PrideVex
 
             List<Task> tasks = new List<Task>();
 
-            foreach (var item in this.workingItems)
+            lock (this.workingItems)
             {
-                if (item.Item2.State == WebSocketState.Open)
+                foreach (var item in this.workingItems)
                 {
-                    tasks.Add(SendAsync(item.Item2, message, this.cancellationTokenSource.Token));
+                    if (item.Item2.State == WebSocketState.Open)
+                    {
+                        tasks.Add(SendAsync(item.Item2, message, this.cancellationTokenSource.Token));
+                    }
                 }
             }
 
@@ -145,7 +148,10 @@ namespace PrideVex
                         BBLog.Info(MethodBase.GetCurrentMethod(), "Request from client, accept");
                         var socketContext = context.AcceptWebSocketAsync(null).AsCancellable(cancelToken).Result;
                         Thread thread = new Thread(() => { ProcessSocket(this, socketContext.WebSocket, cancelToken); });
-                        this.workingItems.Add(new Tuple<Thread, WebSocket>(thread, socketContext.WebSocket));
+                        lock (this.workingItems)
+                        {
+                            this.workingItems.Add(new Tuple<Thread, WebSocket>(thread, socketContext.WebSocket));
+                        }
                         thread.Start();
                     }
                     else
