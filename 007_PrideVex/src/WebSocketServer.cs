@@ -141,23 +141,31 @@ namespace PrideVex
             {
                 while (!cancelToken.IsCancellationRequested)
                 {
-                    var context = this.httpListener.GetContextAsync().AsCancellable(cancelToken).Result;
+                    try
+                    {
+                        var context = this.httpListener.GetContextAsync().AsCancellable(cancelToken).Result;
 
-                    if (context.Request.IsWebSocketRequest)
-                    {
-                        BBLog.Info(MethodBase.GetCurrentMethod(), "Request from client, accept");
-                        var socketContext = context.AcceptWebSocketAsync(null).AsCancellable(cancelToken).Result;
-                        Thread thread = new Thread(() => { ProcessSocket(this, socketContext.WebSocket, cancelToken); });
-                        lock (this.workingItems)
+                        if (context.Request.IsWebSocketRequest)
                         {
-                            this.workingItems.Add(new Tuple<Thread, WebSocket>(thread, socketContext.WebSocket));
+                            BBLog.Info(MethodBase.GetCurrentMethod(), "Request from client, accept");
+                            var socketContext = context.AcceptWebSocketAsync(null).AsCancellable(cancelToken).Result;
+                            Thread thread = new Thread(() => { ProcessSocket(this, socketContext.WebSocket, cancelToken); });
+                            lock (this.workingItems)
+                            {
+                                this.workingItems.Add(new Tuple<Thread, WebSocket>(thread, socketContext.WebSocket));
+                            }
+                            thread.Start();
                         }
-                        thread.Start();
+                        else
+                        {
+                            context.Response.StatusCode = 400;
+                            context.Response.Close();
+                        }
                     }
-                    else
+                    catch (Exception ex) when (!cancelToken.IsCancellationRequested)
                     {
-                        context.Response.StatusCode = 400;
-                        context.Response.Close();
+                        BBLog.Info(MethodBase.GetCurrentMethod(), "Exception in loop");
+                        BBLog.Exception(MethodBase.GetCurrentMethod(), ex);
                     }
                 }
             }
