@@ -192,6 +192,9 @@ namespace PrideVex
         {
             BBLog.SetThreadName(string.Format("WebSocketThread_0x{0:X8}", socket.GetHashCode()));
             var inputBuffer = new ArraySegment<byte>(new byte[4 * 1024]);
+            // A message can take several receives (split into frames, or longer than the buffer):
+            // its bytes are gathered until its end.
+            var message = new System.IO.MemoryStream();
             while (socket.State == WebSocketState.Open && !ct.IsCancellationRequested)
             {
                 try
@@ -203,7 +206,15 @@ namespace PrideVex
                         break;
                     }
 
-                    var obj = self.DataFactory.Deserialize(GetMessage(inputBuffer, receiveResult.Count));
+                    message.Write(inputBuffer.Array, inputBuffer.Offset, receiveResult.Count);
+                    if (!receiveResult.EndOfMessage)
+                    {
+                        continue;
+                    }
+                    var text = GetMessage(new ArraySegment<byte>(message.GetBuffer()), (int)message.Length);
+                    message.SetLength(0);
+
+                    var obj = self.DataFactory.Deserialize(text);
                     if (obj != null)
                     {
                         self.DataReceived(self, obj);
