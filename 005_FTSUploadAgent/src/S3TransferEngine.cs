@@ -548,16 +548,20 @@ namespace FTSUploadAgent
 
             List<TransferDescription> allfiles = new List<TransferDescription>();
 
-            // This loop runs without the handler lock.
-            foreach (TransferDescription td in s3ft.TransferDescriptions)
+            // Holding the handler lock keeps the handler from loading or removing descriptions
+            // while the list is read.
+            lock (dtfHandler.lockAccess)
             {
-                if (td.State == TransferDescription.TransferStates.Ready ||
-                    td.State == TransferDescription.TransferStates.Completed ||
-                    td.State == TransferDescription.TransferStates.InProgress ||
-                    td.State == TransferDescription.TransferStates.Scheduled ||
-                    td.State == TransferDescription.TransferStates.Paused)
+                foreach (TransferDescription td in s3ft.TransferDescriptions)
                 {
-                    allfiles.Add(td);
+                    if (td.State == TransferDescription.TransferStates.Ready ||
+                        td.State == TransferDescription.TransferStates.Completed ||
+                        td.State == TransferDescription.TransferStates.InProgress ||
+                        td.State == TransferDescription.TransferStates.Scheduled ||
+                        td.State == TransferDescription.TransferStates.Paused)
+                    {
+                        allfiles.Add(td);
+                    }
                 }
             }
 
