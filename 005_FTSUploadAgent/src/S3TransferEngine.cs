@@ -576,15 +576,18 @@ namespace FTSUploadAgent
                 return null;
             }
 
-            foreach (TransferDescription td in s3ft.TransferDescriptions)
+            lock (dtfHandler.lockAccess)
             {
-                if (td.Source != null)
+                foreach (TransferDescription td in s3ft.TransferDescriptions)
                 {
-                    // Paths are compared case-insensitively, as Windows file names are.
-                    // Descriptions with no source are skipped.
-                    if (td.Source.Equals(file, StringComparison.OrdinalIgnoreCase))
+                    if (td.Source != null)
                     {
-                        return td;
+                        // Paths are compared case-insensitively, as Windows file names are.
+                        // Descriptions with no source are skipped.
+                        if (td.Source.Equals(file, StringComparison.OrdinalIgnoreCase))
+                        {
+                            return td;
+                        }
                     }
                 }
             }
