@@ -822,8 +822,6 @@ namespace FBRecorderWPFTest
                 WaitWithDoEvents(TimeSpan.FromMilliseconds(3000));
 
                 SimpleTimerWindow.Close();
-
-                pFBRecorder.StopRecording();
             }
 
             pFBGlobalData.ResetGlobalErrors();
