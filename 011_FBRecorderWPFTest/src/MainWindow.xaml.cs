@@ -735,7 +735,8 @@ namespace FBRecorderWPFTest
 
             if (cbTrackPerVideoCaptureDevice.IsChecked == true)
             {
-                if ((TFBFlipTypesCore)cbWebCamFlipMode.SelectedItem != TFBFlipTypesCore.None)
+                // With background removal on, SetupWebCamFilters below adds the flip itself.
+                if ((TFBFlipTypesCore)cbWebCamFlipMode.SelectedItem != TFBFlipTypesCore.None && cbRemoveBackground.IsChecked != true)
                 {
                     foreach (var VideoCaptureDevice in FBRecorderSettingsCore.listVideoCaptureDevices)
                     {
