@@ -61,25 +61,25 @@ namespace FBProRecorderUI
             TFBVideoCaptureDeviceFormatDescriptionCore[] formatsOriginal = new TFBVideoCaptureDeviceFormatDescriptionCore[formats.Count];
             formats.CopyTo(formatsOriginal);
 
-            // Sort ascending by height, then width, then the three order keys. After this, the
-            // first entry of each size is the one with the lowest AM format, subtype and FPS
-            // order.
+            // Sort descending by height, then width, then ascending by the three order keys. After
+            // this, the first entry of each size is the one with the lowest AM format, subtype and
+            // FPS order.
             formats.Sort((wcf1, wcf2) =>
             {
-                if (wcf1.Height < wcf2.Height)
+                if (wcf1.Height > wcf2.Height)
                 {
                     return -1;
                 }
-                if (wcf1.Height > wcf2.Height)
+                if (wcf1.Height < wcf2.Height)
                 {
                     return 1;
                 }
 
-                if (wcf1.Width < wcf2.Width)
+                if (wcf1.Width > wcf2.Width)
                 {
                     return -1;
                 }
-                if (wcf1.Width > wcf2.Width)
+                if (wcf1.Width < wcf2.Width)
                 {
                     return 1;
                 }
@@ -178,7 +178,7 @@ namespace FBProRecorderUI
                 } //foreach format
 
                 // Fallback order: a 4:3 match first, then a format of another aspect ratio, then
-                // the smallest format at index 0.
+                // the largest format at index 0.
                 if (nSelectedFormatIndex == -1)
                 {
                     nSelectedFormatIndex = firstFormatWithDifferentAR != -1 ? firstFormatWithDifferentAR : 0;
