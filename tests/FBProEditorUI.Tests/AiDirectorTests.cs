@@ -187,6 +187,25 @@ namespace FBProEditorUI.Tests
         }
 
         [Fact]
+        public void AWebcamUnderAStillPointerMovesToTheFarthestCorner()
+        {
+            // The pointer rests over the bottom-right inset for two seconds.
+            MouseEvent[] still = new uint[] { 0, 2000 }
+                .Select(t => new MouseEvent { TimestampMs = t, X = 1700, Y = 900, EventType = MouseEventType.Move })
+                .ToArray();
+
+            WebcamDirectorResult result = new WebcamDirector().Direct(null, still,
+                new BoundingBox { X = 1496, Y = 796, Width = 400, Height = 260 },
+                new ScreenResolution { Width = 1920, Height = 1080 }, s => s);
+
+            Assert.Equal(2, result.PositionEvents.Count);
+            WebcamPositionEvent moved = result.PositionEvents[1];
+            Assert.Equal(0u, moved.StartMs);
+            Assert.Equal(24, moved.X);
+            Assert.Equal(24, moved.Y);
+        }
+
+        [Fact]
         public void HotkeyBadgesNameWholeKeys()
         {
             List<CalloutElement> badges = new CalloutGenerator().Generate(new[]

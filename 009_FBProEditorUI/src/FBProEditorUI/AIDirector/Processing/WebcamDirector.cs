@@ -599,16 +599,11 @@ namespace FBProEditorUI.AIDirector.Processing {
                     continue;
                 }
 
-                // With zero velocity no corner is ever scored, so each corner in turn overwrites
-                // best and BottomRight is returned.
-                if (!TryNormalize(velocity.X, velocity.Y, out double normVelX, out double normVelY)) {
-                    if (bestScore == double.MaxValue) {
-                        best = corner;
-                    }
-                    continue;
-                }
-
-                double score = normDirX * normVelX + normDirY * normVelY;
+                // With zero velocity the pointer heads nowhere, so the corner farthest from it
+                // scores lowest.
+                double score = TryNormalize(velocity.X, velocity.Y, out double normVelX, out double normVelY)
+                    ? normDirX * normVelX + normDirY * normVelY
+                    : -Math.Sqrt(dirX * dirX + dirY * dirY);
                 if (score < bestScore) {
                     bestScore = score;
                     best = corner;
