@@ -276,11 +276,8 @@ namespace FBProEditorUI.MovieObjects
                                     FBMovieObject sibling = new FBMovieObject() { Id = newSeg.CurrentMovieObjectId, SegmentId = newSeg.Id };
                                     imageObj.Siblings.Add(sibling);
 
-                                    // The flags are set crosswise: the fade-out transition turns
-                                    // on UseFadeIn, and the fade-in transition below turns on
-                                    // UseFadeOut. Their durations are paired the same way.
-                                    img.UseFadeIn = true;
-                                    img.FadeInDuration = mot.FixedLength;
+                                    img.UseFadeOut = true;
+                                    img.FadeOutDuration = mot.FixedLength;
                                 }
                                 else
                                 {
@@ -315,8 +312,8 @@ namespace FBProEditorUI.MovieObjects
                                 FBMovieObject sibling = new FBMovieObject() { Id = effectSeg0.CurrentMovieObjectId, SegmentId = effectSeg0.Id };
                                 imageObj.Siblings.Add(sibling);
 
-                                img.UseFadeOut = true;
-                                img.FadeOutDuration = mot.FixedLength;
+                                img.UseFadeIn = true;
+                                img.FadeInDuration = mot.FixedLength;
                             }
                             else
                             {
