@@ -170,6 +170,7 @@ namespace FBProEditorUI
                         else
                         {
                             BBLog.Warning(MethodBase.GetCurrentMethod(), "subtitlesDataLocal.AutoTranscribe returned {0}",atRes.Error);
+                            return false;
                         }
 
                         // Call the AI Director engine with the sentences and mouse events
@@ -223,8 +224,8 @@ namespace FBProEditorUI
                             atRes.Error = SubtitlesData.AutoTranscribeError.Undefined;
                         }
                         // Returning false makes the continuation overwrite Error with
-                        // LocalAudioConvertion, so the Cancelled and Undefined values set here do
-                        // not reach the switch below.
+                        // Undefined, so the Cancelled and Undefined values set here do not reach
+                        // the switch below.
                         return false;
                     }
                     return true;
@@ -234,10 +235,11 @@ namespace FBProEditorUI
                     {
                         atRes = new Data.SubtitlesData.AutoTranscribeResult();
                     }
-                    // This runs for both outcomes and always replaces Error. A transcription error
-                    // that was only logged above still ends as Success here, and the director then
-                    // runs with null sentences.
-                    atRes.Error = t.Result ? SubtitlesData.AutoTranscribeError.Success : SubtitlesData.AutoTranscribeError.Undefined;
+                    // This runs for both outcomes. A failed run keeps an error that the
+                    // transcription returned, so the switch below shows its dialog; any other
+                    // failure becomes Undefined.
+                    atRes.Error = t.Result ? SubtitlesData.AutoTranscribeError.Success :
+                                  atRes.Error > SubtitlesData.AutoTranscribeError.Success ? atRes.Error : SubtitlesData.AutoTranscribeError.Undefined;
                     // The dialog is closed through the dispatcher because the continuation runs on
                     // a pool thread. Closing it ends the modal ShowDialog below.
                     this.Dispatcher.Invoke(() =>
@@ -279,6 +281,7 @@ namespace FBProEditorUI
                 case Data.SubtitlesData.AutoTranscribeError.LanguageNotDetected:
                     BBDialog.Show(Properties.Resources.No_speech_detected, "AI Director");
                     break;
+                case Data.SubtitlesData.AutoTranscribeError.TranslateError:
                 case Data.SubtitlesData.AutoTranscribeError.TranscribeError:
                     BBDialog.Show(Properties.Resources.Failed_generating_transcript, "AI Director");
                     break;
