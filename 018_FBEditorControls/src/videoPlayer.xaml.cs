@@ -1233,6 +1233,8 @@ namespace FBEditorControls
             {
                 double.TryParse(btnVideoSpeedX.Tag as string, out speedX);
             }
+            // The factor is numerator over denominator, so 4x is (4, 1).
+            Editor.SpeedFactor = new Tuple<long, long>((long)speedX, 1);
             // Calling Play(false) again while playing applies the new speed to the running
             // playback.
             if(Editor.IsPlaying)
