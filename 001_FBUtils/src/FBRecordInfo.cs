@@ -132,6 +132,7 @@ namespace FBUtils
                 // source record's thumbnail file.
                 this.ThumbId = Guid.NewGuid().ToString();
                 destImage.Save(this.GetThumbPath(), myImageCodecInfo, myEncoderParameters);
+                destImage.Dispose();
             }
             catch (Exception inner)
             {
@@ -156,10 +157,14 @@ namespace FBUtils
                 {
                     BitmapEncoder bmpEncoder = new BmpBitmapEncoder();
                     bmpEncoder.Frames.Add(BitmapFrame.Create(bitmapSource));
-                    MemoryStream mStream = new MemoryStream();
-                    bmpEncoder.Save(mStream);
-                    System.Drawing.Image img = new System.Drawing.Bitmap(mStream);
-                    this.ResizeThumbImageAndSave(img);
+                    using (MemoryStream mStream = new MemoryStream())
+                    {
+                        bmpEncoder.Save(mStream);
+                        using (System.Drawing.Image img = new System.Drawing.Bitmap(mStream))
+                        {
+                            this.ResizeThumbImageAndSave(img);
+                        }
+                    }
                 }
                 else
                 {
