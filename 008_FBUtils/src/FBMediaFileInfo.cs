@@ -81,6 +81,7 @@ namespace FBUtils
 				myEncoderParameters.Param[0] = myEncoderParameter;
 
 				destImage.Save(path, myImageCodecInfo, myEncoderParameters);
+				destImage.Dispose();
 
 				bRes = true;
 			}
