@@ -226,6 +226,7 @@ namespace PrideVex
                                         {
                                             BBLog.Info(MethodBase.GetCurrentMethod(), "Resume download from position {0}", fn.Position);
 
+                                            webResponse.Close();
                                             webex = (HttpWebRequest)WebRequest.Create(updateVersionUrl);
                                             webex.AddRange(fn.Position, totalLength - 1);
                                             webResponse = webex.GetResponse();
